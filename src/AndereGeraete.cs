@@ -1,0 +1,4 @@
+namespace FenvaRix;
+
+/// <summary>Angabe der Nutzungszeit an anderen Geraeten fuer einen Nutzungstag.</summary>
+public sealed record AndereGeraete(DateOnly Tag, long Sekunden, int Geraete);

@@ -1,0 +1,973 @@
+using System.IO;
+using System.Security.Principal;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace FenvaRix;
+
+/// <summary>Relay-Betriebsart: Das Gerät holt die Wächter-Regel beim Relay, meldet Anfragen dorthin
+/// und holt die Entscheidungen aus eigenem Antrieb – eingehende Verbindungen sind nicht nötig.</summary>
+public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDisposable
+{
+    /// <summary>Obergrenze der Wartezeit zwischen zwei Zyklen (Backoff und interner Fehler).</summary>
+    public static readonly TimeSpan MaxWartezeit = TimeSpan.FromMinutes(5);
+
+    internal static async Task<TimeSpan?> ZyklusSicher(
+        Func<Task<TimeSpan>> zyklus, Action<object> log, CancellationToken ct)
+    {
+        try
+        {
+            // A null result tells the loop to stop; this happens only on requested cancellation.
+            return await zyklus();
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            return null;
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            log(new { id = "relay", lage = "interner-fehler", grund = e.GetType().Name });
+            // Unexpected errors pause the loop for the maximum wait instead of ending it.
+            // OutOfMemoryException propagates.
+            return MaxWartezeit;
+        }
+    }
+    public static readonly TimeSpan SchutzNichtUnterstuetztPause = TimeSpan.FromHours(6);
+    public static readonly TimeSpan SchutzMaxAlter = TimeSpan.FromMinutes(25);
+
+    private readonly RelayKanalOptionen o;
+    private readonly IGeraeteTokenSpeicher tokens;
+    private readonly RelayKanalStore store;
+    private readonly HttpClient http;
+    private readonly bool eigenerClient;
+    private readonly RelayKanalZustand z;
+    private readonly Func<DateTimeOffset> uhr;
+    private readonly TimeSpan offlineNach;
+    private readonly TimeSpan heartbeatAlle;
+    private readonly Lock sync = new();
+    private readonly Dictionary<string, DateTimeOffset> webGeprueft = new();
+
+    private string? token;                 // nur im Speicher; im Zustand liegt nur die Kennung
+    private DateTimeOffset? letzterKontakt;
+    private DateTimeOffset? letzterHeartbeat;
+    private (DateOnly Tag, long Sekunden)? nutzung;
+    private int fehler;
+    private TimeSpan letzteWartezeit;
+    private string? letzterFehler;
+    private bool verbunden;
+    private CancellationTokenSource? pollUnterbrechen;
+    private CancellationTokenSource? cts;
+    private Task? schleife;
+    private AndereGeraete? andere;
+    private string? andereFehler;
+    private SchutzBericht? schutzOffen;
+    private DateTimeOffset? schutzNichtVor;
+    private string? schutzStand;
+    private const string PfadWuensche = "api/v1/device/wuensche";
+    private const int MaxErledigteWunschIds = 200;
+    private const int MaxWuenscheJeZyklus = 20;
+    private DateTimeOffset? wuenscheNichtVor;
+    private const int MaxQuittungVersuche = 20;
+    private bool ohneRegelGemeldet;
+    private const string RelayVollCode = "too_many_pending_requests";
+    private bool anfragenWarten;
+    private bool websitesWarten;
+    public const int MaxWebsitePruefungenJeZyklus = 10;
+
+    private RelayPolicyChannel(RelayKanalOptionen o, IGeraeteTokenSpeicher tokens,
+                               RelayKanalStore store, RelayKanalZustand z, string token,
+                               HttpClient? http)
+    {
+        this.o = o;
+        this.tokens = tokens;
+        this.store = store;
+        this.z = z;
+        this.token = token;
+        this.http = http ?? RelayEndpoint.NeuerClient(o.Relay);
+        eigenerClient = http == null;
+        uhr = o.Uhr ?? (() => DateTimeOffset.UtcNow);
+        // If not set, this is three poll waits but at least 90 s. A 20 s wait gives 90 s; a 40 s
+        // wait gives 120 s.
+        offlineNach = o.OfflineNach ?? TimeSpan.FromSeconds(Math.Max(90, o.PollWarteSekunden * 3));
+        heartbeatAlle = o.HeartbeatAlle ?? TimeSpan.FromSeconds(60);
+    }
+
+    /// <summary>Öffnet einen bereits gekoppelten Kanal. Unvollständige oder widersprüchliche
+    /// Gerätezustände scheitern laut statt halb verbunden zu starten – der Aufrufer rollt sauber zurück.</summary>
+    public static RelayPolicyChannel Oeffnen(RelayKanalOptionen o, IGeraeteTokenSpeicher tokens, HttpClient? http = null)
+    {
+        var store = new RelayKanalStore(o.Datenordner, o.Zusatz);
+        var z = store.Laden();
+        var gespeichert = tokens.Lesen();
+        // Every one of these checks throws before anything is created, so no half-open channel
+        // exists.
+        if (z.DeviceId == null || gespeichert is null)
+            throw new InvalidOperationException("Dieser Wächter ist nicht gekoppelt. Zuerst --waechter-koppeln <Code> ausführen.");
+        if (gespeichert.Value.DeviceId != z.DeviceId)
+            throw new InvalidOperationException("Kopplung unvollständig (Gerät passt nicht zum Tresor). Neu koppeln.");
+        if (!string.Equals(z.RelayUrl, o.Relay.AbsoluteUri, StringComparison.Ordinal))
+            throw new InvalidOperationException("Dieser Wächter ist mit einem anderen Relay gekoppelt.");
+        return new RelayPolicyChannel(o, tokens, store, z, gespeichert.Value.Token, http);
+    }
+
+    private sealed record PairAntwort(string DeviceId, string DeviceToken, string FamilyId);
+    private sealed record AnfrageAntwort(string RequestId, string State);
+    public sealed record KopplungErgebnis(string DeviceId, string FamilyId);
+
+    /// <summary>Einmalige Kopplung: der Kopplungscode wird gegen ein Geräte-Secret
+    /// getauscht und der Tresor erst NACH erfolgreicher Antwort beschrieben. Bei
+    /// Fehlschlag bleibt der Ordner unverändert – kein halber Kopplungszustand.</summary>
+    public static async Task<KopplungErgebnis> Koppeln(
+        Uri relay, string datenordner, string code, string? geraetename,
+        IGeraeteTokenSpeicher tokens, HttpClient? http, CancellationToken ct,
+        IReadOnlyCollection<SecurityIdentifier>? zusatz = null)
+    {
+        // The code must be non-blank and at most 32 characters; it is trimmed before sending.
+        if (string.IsNullOrWhiteSpace(code) || code.Length > 32)
+            throw new ArgumentException("Kopplungscode ungültig.");
+        var name = string.IsNullOrWhiteSpace(geraetename) ? Environment.MachineName : geraetename.Trim();
+        // Control characters or more than 64 characters reject the name.
+        if (name.Length > 64 || name.Any(char.IsControl))
+            throw new ArgumentException("Gerätename ungültig (höchstens 64 Zeichen).");
+        var store = new RelayKanalStore(datenordner, zusatz);
+        var vorhanden = store.Laden();
+        // Pairing again is allowed when the old pairing was revoked or its token is gone.
+        if (vorhanden.DeviceId != null && !vorhanden.Widerrufen && tokens.Lesen() != null)
+            throw new InvalidOperationException("Dieser Datenordner ist bereits gekoppelt.");
+        var client = http ?? RelayEndpoint.NeuerClient(relay);
+        try
+        {
+            var antwort = await RelayEndpoint.Senden(
+                client, HttpMethod.Post, "api/v1/device/pair", null,
+                new { pairingCode = code.Trim(), deviceName = name, platform = "windows", appVersion = "0.1.0" },
+                TimeSpan.FromSeconds(20), ct);
+            var p = RelayEndpoint.Lesen<PairAntwort>(antwort);
+            // Response IDs must carry the expected prefixes, and the token must be 5–200
+            // characters starting with "vdt_"; otherwise nothing is written.
+            if (!RelayEndpoint.IstId(p.DeviceId, 'd') || !RelayEndpoint.IstId(p.FamilyId, 'f')
+                || p.DeviceToken is not { Length: > 4 and <= 200 } || !p.DeviceToken.StartsWith("vdt_", StringComparison.Ordinal))
+                throw new JsonException("Kopplungsantwort unvollständig");
+            // The token is written before the state file.
+            tokens.Schreiben(p.DeviceId, p.DeviceToken);
+            store.Speichern(new RelayKanalZustand { RelayUrl = relay.AbsoluteUri, DeviceId = p.DeviceId, FamilyId = p.FamilyId });
+            return new KopplungErgebnis(p.DeviceId, p.FamilyId);
+        }
+        finally { if (http == null) client.Dispose(); }
+    }
+
+    // --- Zustandsabfragen ---
+
+    public string? DeviceId => z.DeviceId;
+    public string Datei => store.Datei;
+
+    public RelayKanalStatus Status
+    {
+        get { lock (sync)
+        {
+            RelayKanalLage lage;
+            if (z.Widerrufen) lage = RelayKanalLage.Widerrufen;
+            else if (token == null) lage = RelayKanalLage.Ungekoppelt;
+            else if (!Erreichbar()) lage = letzterKontakt == null && fehler == 0 ? RelayKanalLage.Verbindet : RelayKanalLage.Fehler;
+            else lage = RelayKanalLage.Verbunden;
+            return new RelayKanalStatus(lage, fehler, letzteWartezeit, letzterKontakt, letzterFehler);
+        } }
+    }
+
+    /// <summary>
+    /// Reachable only if the last cycle succeeded and that contact is no older than offlineNach. A
+    /// revoked device never counts as reachable.
+    /// </summary>
+    private bool Erreichbar() => !z.Widerrufen && verbunden && letzterKontakt is { } k && uhr() - k <= offlineNach;
+
+    public KanalVerbindung? Verbindung() => VerbindungAus(Status);
+
+    public bool? AnfrageUebermittelt(string anfrageId)
+    { lock (sync) { return Uebermittelt(z, anfrageId); } }
+
+    internal static KanalVerbindung? VerbindungAus(RelayKanalStatus s)
+        => s.Lage == RelayKanalLage.Ungekoppelt
+            ? null
+            : new KanalVerbindung(s.Lage == RelayKanalLage.Verbunden, s.LetzterKontakt);
+
+    internal static bool? Uebermittelt(RelayKanalZustand z, string anfrageId)
+    {
+        if (z.AnfragenOffen.Any(a => a.Id == anfrageId)) return false;     // noch ausstehend
+        return z.AnfrageZuordnung.ContainsValue(anfrageId) ? true : null;  // ja / unbekannt
+    }
+
+    private void Log(object e) => LogSicher(o.Log, e);
+
+    internal static bool LogSicher(Action<object>? log, object e)
+    {
+        // Returns false if the log callback throws; the exception is swallowed.
+        try { log?.Invoke(e); return true; }
+        catch (Exception e2) when (e2 is not OutOfMemoryException) { return false; /* Diagnose degradiert den Dienst nicht */ }
+    }
+
+    private void Speichern() => store.Speichern(z);
+
+    // --- der Kanal (IPolicyChannel) ---
+
+    private static T Kopie<T>(T wert) => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(wert, ScreenTimeJson.Options), ScreenTimeJson.Options)!;
+
+    public PolicyEnvelope? HoleRegel()
+    {
+        lock (sync)
+        {
+            // Throws instead of returning a rule that has not been confirmed recently.
+            if (!Erreichbar()) throw new IOException(z.Widerrufen ? "Gerät beim Relay widerrufen" : "Relay nicht erreichbar");
+            return z.Regel == null ? null : new PolicyEnvelope((int)z.RegelVersion, Kopie(z.Regel));
+        }
+    }
+
+    public IReadOnlyList<ScreenTimeGrant> HoleFreigaben()
+    {
+        lock (sync)
+        {
+            // Wie beim Regelzustand gilt auch hier: was abholbar ist, muss gerade bestätigt sein.
+            if (!Erreichbar()) throw new IOException("Relay nicht erreichbar");
+            // Returned as a copy, so callers cannot change the stored state.
+            return Kopie(z.ZeitFreigaben);
+        }
+    }
+
+    public IReadOnlyList<AnfrageEntscheidung> HoleEntscheidungen()
+    { lock (sync) { return Kopie(z.Entscheidungen); } }
+
+    public void BestaetigeRegel(int version)
+    {
+        lock (sync)
+        {
+            // A version already queued is not queued twice.
+            if (z.AcksOffen.Any(a => a.Version == version)) return;
+            // The rule hint is attached only when the ack is for the version currently held.
+            z.AcksOffen.Add(new RelayAckEintrag(version, "applied",
+                z.Regel?.Version == version ? z.RegelHinweis : null));
+            Speichern();
+        }
+        Wecken();
+    }
+
+    public void MeldeNutzung(DateOnly tag, long sekunden)
+    { lock (sync) { nutzung = (tag, sekunden); } }
+
+    public AndereGeraete? HoleAndereGeraete()
+    { lock (sync) { return andere; } }
+
+    private void AndereGeraeteLesen(JsonElement? antwort, DateOnly? nutzungTag)
+    {
+        // Eine ungültige Angabe verwirft die Antwort; der alte Wert bleibt als letzter bekannter Stand stehen.
+        var lies = GemeinsameZeit.Lesen(antwort, out var fehler);
+        // Other devices' time counts only if it is for the same day this device reported.
+        if (fehler == null && lies is { } l && l.Tag != nutzungTag)
+            fehler = "tag passt nicht zum gemeldeten nutzungTag";
+        if (fehler != null)
+        {
+            if (andereFehler != fehler) Log(new { id = "relay-andere-geraete-ungueltig", grund = fehler });
+            andereFehler = fehler;
+            return;
+        }
+        andereFehler = null;
+        // An unchanged value is not logged again.
+        if (lies is null || lies == andere) return;
+        andere = lies;
+        Log(new { id = "relay-andere-geraete", tag = lies.Tag, sekunden = lies.Sekunden, geraete = lies.Geraete });
+    }
+
+    public void MeldeAnfrage(ScreenTimeRequest anfrage)
+    {
+        lock (sync)
+        {
+            // A request already sent (mapped) or still queued is ignored, so repeated reports do
+            // not duplicate.
+            if (z.AnfrageZuordnung.ContainsValue(anfrage.Id) || z.AnfragenOffen.Any(a => a.Id == anfrage.Id)) return;
+            z.AnfragenOffen.Add(Kopie(anfrage));
+            Speichern();
+        }
+        Wecken();
+    }
+
+    public void MeldeWebsiteAnfrage(WebsiteAnfrageInhalt anfrage)
+    {
+        lock (sync)
+        {
+            // Same duplicate rule for website requests, keyed by the local ID.
+            if (z.WebZuordnung.Values.Any(x => x.LocalId == anfrage.LocalId)
+                || z.WebOffen.Any(a => a.LocalId == anfrage.LocalId)) return;
+            z.WebOffen.Add(anfrage);
+            Speichern();
+        }
+        Wecken();
+    }
+
+    public IReadOnlyList<WebsiteRueckmeldung> HoleWebsiteRueckmeldungen()
+    { lock (sync) { return z.WebStand.Values.ToList(); } }
+
+    // Wecker für den Ruhemodus: eine neue Meldung bricht ein laufendes Warten auf das Relay ab.
+    // Verpasst der Wecker ein Poll, holt der nächste Zyklus alles nach.
+    private void Wecken()
+    { lock (sync) { pollUnterbrechen?.Cancel(); } }
+
+    // --- Schutzstatus ---
+
+    public string? SchutzStand { get { lock (sync) { return schutzStand; } } }
+
+    public void MeldeSchutzstatus(SchutzBericht bericht)
+    {
+        lock (sync) { schutzOffen = bericht; }
+        Wecken();                       // wie jede andere Meldung: der Wecker holt aus der Leerlaufpause
+    }
+
+    public async Task<JsonElement?> HoleProgrammListeAsync(TimeSpan zeitlimit, CancellationToken ct)
+    {
+        var antwort = await RelayEndpoint.Senden(http, HttpMethod.Get, "api/v1/device/apps", GeraeteTokenFuerProgramme(), null, zeitlimit, ct);
+        return antwort.Json;
+    }
+
+    public async Task<JsonElement?> MeldeProgrammeAsync(IReadOnlyList<string> exeNamen, TimeSpan zeitlimit, CancellationToken ct)
+    {
+        var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/apps", GeraeteTokenFuerProgramme(), new { apps = exeNamen.Select(n => new { exeName = n }).ToList() }, zeitlimit, ct);
+        return antwort.Json;
+    }
+
+    private string GeraeteTokenFuerProgramme()
+    {
+        lock (sync)
+            return z.Widerrufen || token == null
+                ? throw new IOException("Geraet nicht gekoppelt oder beim Relay widerrufen")
+                : token;
+    }
+
+    // --- das Polling ---
+    public void Starten() { if (schleife != null) return; cts = new(); var ct = cts.Token; schleife = Task.Run(() => Schleife(ct), CancellationToken.None); }
+
+    private async Task Schleife(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            var warteZyklus = await ZyklusSicher(() => EinZyklusAsync(ct), Log, ct);
+            if (warteZyklus is not { } warte || ct.IsCancellationRequested) break;
+            // With a poll wait of 0 the relay answers at once, so a success is floored to 1 s
+            // between cycles.
+            if (o.PollWarteSekunden == 0 && warte < TimeSpan.FromSeconds(1)) warte = TimeSpan.FromSeconds(1);
+            // After a long poll the next cycle starts right away, because the poll itself already
+            // waited.
+            if (warte <= TimeSpan.Zero) continue;
+            try { await Task.Delay(warte, ct); } catch (OperationCanceledException) { break; }
+        }
+    }
+
+    /// <summary>Exakt ein Zyklus: versenden, pollen, verarbeiten. Liefert die Wartezeit bis zum
+    /// nächsten Zyklus (0 nach Erfolg, sonst ein Backoff).</summary>
+    public async Task<TimeSpan> EinZyklusAsync(CancellationToken ct)
+    {
+        string t;
+        lock (sync)
+        {
+            // Without a token there are no requests at all; returning zero counts the cycle as a
+            // success.
+            if (z.Widerrufen || token == null) return TimeSpan.Zero;   // ungekoppelt: nichts zu tun
+            t = token;
+        }
+        try
+        {
+            await AcksSenden(t, ct);
+            await QuittungenSenden(t, ct);
+            await SchutzSenden(t, ct);
+            await WuenscheHolen(t, ct);
+            await AnfragenSenden(t, ct);
+            await WebsitesSenden(t, ct);
+            await WebsiteUmsetzungLesen(t, ct);
+            // With no heartbeat sent yet, MinValue makes the first cycle always send one.
+            if (uhr() - (letzterHeartbeat ?? DateTimeOffset.MinValue) >= heartbeatAlle) await Heartbeat(t, ct);
+            await Poll(t, ct);
+            fehler = 0;
+            letzteWartezeit = TimeSpan.Zero;
+            letzterFehler = null;
+            verbunden = true;
+            letzterKontakt = uhr();
+            return TimeSpan.Zero;                                     // sofort weiter
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return TimeSpan.Zero; }
+        catch (RelayException e) when (e.Status == 401)
+        {
+            // A 401 marks the device as revoked in the persisted state and drops the token from
+            // memory. Later cycles return at the check above without contacting the relay.
+            lock (sync) { z.Widerrufen = true; Speichern(); token = null; }
+            letzterFehler = "widerrufen";
+            Log(new { id = "relay", lage = "widerrufen" });
+            return TimeSpan.FromSeconds(30);
+        }
+        catch (Exception e)
+        {
+            fehler++;
+            verbunden = false;
+            letzterFehler = e.GetType().Name;
+            var w = Backoff(fehler, (e as RelayException)?.RetryAfter);
+            letzteWartezeit = w;
+            Log(new { id = "relay", lage = "offline", versuch = fehler, warte = (int)w.TotalSeconds, grund = e.GetType().Name });
+            return w;
+        }
+    }
+
+    /// <summary>Wartezeit nach einem misslungenen Versuch: Retry-After gewinnt, sonst exponentiell
+    /// mit Obergrenze.</summary>
+    public static TimeSpan Backoff(int fehler, int? retryAfterSekunden)
+    {
+        if (retryAfterSekunden is { } s) return TimeSpan.FromSeconds(Math.Clamp(s, 1, (int)MaxWartezeit.TotalSeconds));
+        // Retry-After wins and is clamped to 1–300 s, so 0 or a negative value becomes 1 s.
+        // Otherwise the wait doubles per failure: fehler 1 → 1 s, 2 → 2 s, 5 → 16 s, 9 → 256 s,
+        // and from 10 on it is capped at 300 s. The exponent is clamped to 0–10, so a huge count
+        // cannot overflow Math.Pow, and a count of 0 or below still waits 1 s.
+        var sek = Math.Min(MaxWartezeit.TotalSeconds, Math.Pow(2, Math.Clamp(fehler - 1, 0, 10)));
+        return TimeSpan.FromSeconds(sek);
+    }
+
+    private async Task AcksSenden(string t, CancellationToken ct)
+    {
+        for (;;)
+        {
+            RelayAckEintrag? ack;
+            // The lock is not held across the await. Only the head entry is read and sent, one per
+            // request.
+            lock (sync) { ack = z.AcksOffen.FirstOrDefault(); }
+            if (ack == null) return;
+            try
+            {
+                // result und detail: ein Ack kann applied oder failed sein.
+                await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/rules/ack", t,
+                    new { version = ack.Version, result = ack.Result, detail = ack.Detail }, TimeSpan.FromSeconds(20), ct);
+                Log(new { id = "relay-bestaetigt", version = ack.Version, lage = ack.Result });
+            }
+            // 400/409: nicht anwendbar – verworfen, nicht wiederholt.
+            catch (RelayException e) when (e.Status is 400 or 409)
+            {
+                Log(new { id = "relay-bestaetigung-verworfen", version = ack.Version, grund = e.Code });
+            }
+            // Reached only after success or a 400/409 rejection. Any other error propagates and
+            // leaves the ack at the head of the queue, so acks go out strictly in order on a later
+            // cycle.
+            lock (sync) { z.AcksOffen.Remove(ack); Speichern(); }
+        }
+    }
+
+    private async Task QuittungenSenden(string t, CancellationToken ct, bool nurFrische = false)
+    {
+        DateOnly? heute;
+        lock (sync) { heute = z.Regel?.LocalDate(uhr()); }
+        var offen = new List<WunschQuittung>();
+        lock (sync)
+        {
+            // Only acks for yesterday, today or tomorrow, relative to the rule's local date, are
+            // kept. With today being the 10th, an ack for the 8th is discarded. Without a rule, no
+            // ack is discarded by date.
+            foreach (var q in z.QuittungenOffen.ToList())
+                if (nurFrische && q.Versuche > 0) continue;     // der Anschlusslauf sendet nur noch nicht versuchte Quittungen
+                else if (heute is { } h && q.Tag is { } tag && (tag < h.AddDays(-1) || tag > h.AddDays(1)))
+                    Verwerfen(q, "tagesgrenze-versaeumt");
+                else offen.Add(q);
+        }
+        foreach (var q in offen)
+            try
+            {
+                await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/extra-time/ack", t, q, TimeSpan.FromSeconds(20), ct);
+                lock (sync) { z.QuittungenOffen.Remove(q); Speichern(); }
+            }
+            catch (RelayException e) when (e.Status is 400 or 404 or 409) { Verwerfen(q, e.Code); }
+            finally
+            {
+                // Nach Transportfehlern bleibt die Quittung im Journal, bis MaxQuittungVersuche erreicht ist.
+                lock (sync)                                       // auch beim Abbruch muss der Zähler sitzen
+                {
+                    // The counter only moves while the ack is still queued. Success and rejection
+                    // have already removed it, so this counts transport failures and
+                    // cancellations.
+                    if (z.QuittungenOffen.Contains(q))
+                    {
+                        q.Versuche++;
+                        // After 20 counted attempts the ack is dropped without being sent.
+                        if (q.Versuche >= MaxQuittungVersuche) { z.QuittungenOffen.Remove(q); Speichern(); }
+                    }
+                }
+            }
+    }
+
+    private async Task SchutzSenden(string t, CancellationToken ct)
+    {
+        SchutzBericht? bericht;
+        lock (sync)
+        {
+            bericht = schutzOffen;
+            // After a "not supported" answer, nothing is sent until the pause of
+            // SchutzNichtUnterstuetztPause has passed.
+            if (bericht == null || (schutzNichtVor is { } nv && uhr() < nv)) return;
+            // A report older than SchutzMaxAlter (25 minutes) is dropped instead of sent.
+            if (uhr() - bericht.ErstelltAm > SchutzMaxAlter)
+            { schutzOffen = null; schutzStand = "veraltet"; Log(new { id = "relay-schutzstatus-verworfen", grund = "veraltet" }); return; }
+            // The device ID from the pairing state is stamped onto the copy; the queued report
+            // itself is not changed.
+            bericht = bericht with { DeviceId = z.DeviceId! };
+        }
+        try
+        {
+            await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/schutzstatus", t, SchutzJson.Element(bericht), TimeSpan.FromSeconds(20), ct);
+            lock (sync)
+            {
+                // Cleared only if no newer report replaced it while the send was running; a newer
+                // report stays queued for the next cycle.
+                if (schutzOffen is { } aktuell && aktuell.ErstelltAm <= bericht.ErstelltAm) schutzOffen = null;
+                schutzStand = "gesendet"; schutzNichtVor = null;
+            }
+            Log(new { id = "relay-schutzstatus-gesendet", fehler = bericht.QuellenFehler?.Count ?? 0 });
+        }
+        catch (RelayException e) when (e.Status is 404 or 405)
+        {   // kennt das Relay den Befehl nicht, wird der Bericht verworfen und erst nach einer Pause neu versucht
+            lock (sync) { schutzOffen = null; schutzStand = "nicht-unterstuetzt"; schutzNichtVor = uhr() + SchutzNichtUnterstuetztPause; }
+            Log(new { id = "relay-schutzstatus-nicht-unterstuetzt", grund = "Relay kennt den Schutzstatus nicht (aelterer Relay); naechster Versuch in 6 h" });
+        }
+        // Abgewiesen: der Bericht wird vergessen, nicht in Dauerschleife wiederholt.
+        catch (RelayException e) when (e.Status is 400 or 413)
+        { lock (sync) { schutzOffen = null; schutzStand = "abgewiesen:" + e.Code; } Log(new { id = "relay-schutzstatus-abgewiesen", grund = e.Code }); }
+    }
+
+    private async Task WuenscheHolen(string t, CancellationToken ct)
+    {
+        lock (sync)
+        {
+            // After a 404/405 the wishes endpoint is skipped for an hour. This pause lives only in
+            // memory.
+            if (wuenscheNichtVor is { } nv && uhr() < nv) return;
+            if (z.Regel == null)                                        // ohne Regel keine Extrazeit
+            { if (!ohneRegelGemeldet) { ohneRegelGemeldet = true; Log(new { id = "relay-extra-zeit-ohne-regel" }); } return; }
+            ohneRegelGemeldet = false;
+        }
+        RelayEndpoint.Antwort antwort;
+        try { antwort = await RelayEndpoint.Senden(http, HttpMethod.Get, PfadWuensche, t, null, TimeSpan.FromSeconds(20), ct); }
+        catch (RelayException e) when (e.Status is 404 or 405)          // älteres Relay – einmal, dann pausieren
+        {
+            lock (sync) { wuenscheNichtVor = uhr().AddHours(1); }
+            Log(new { id = "relay-extra-zeit-nicht-unterstuetzt", status = e.Status });
+            return;
+        }
+        // A response that is not an object with a "wuensche" array is ignored without error.
+        if (antwort.Json is not { ValueKind: JsonValueKind.Object } kommando
+            || !kommando.TryGetProperty("wuensche", out var list) || list.ValueKind != JsonValueKind.Array) return;
+        var jetzt = uhr();
+        lock (sync)
+        {
+            var policy = z.Regel;
+            if (policy == null) return;
+            var heute = policy.LocalDate(jetzt);
+            // Grants from before yesterday's local date are pruned on every fetch.
+            z.ZeitFreigaben.RemoveAll(g => g.Day < heute.AddDays(-1));
+            // At most MaxWuenscheJeZyklus (20) entries are handled per cycle; later entries are
+            // not marked done here.
+            foreach (var w in list.EnumerateArray().Take(MaxWuenscheJeZyklus))
+            {
+                var id = w.ValueKind == JsonValueKind.Object && w.TryGetProperty("wunschId", out var wid)
+                    && wid.ValueKind == JsonValueKind.String ? wid.GetString() : null;
+                if (!RelayEndpoint.IstId(id, 'w')) continue;                // fremde ID: ignorieren, nicht quittieren
+                // A repeated copy of a wish that is already done is only acknowledged again, never
+                // granted twice. The detail says whether a grant still exists for it.
+                if (z.ErledigteWunschIds.Contains(id!, StringComparer.Ordinal))
+                { var tat = z.ZeitFreigaben.FirstOrDefault(g => g.By == id);
+                  QuittungEinreihen(id!, tat == null ? "fehlgeschlagen" : "umgesetzt", tat == null ? "bereits gemeldet" : tat.Minutes + " Minuten (bereits gewaehrt)", heute); continue; }  // Nachzüglerkopie nur melden
+                if (w.TryGetProperty("gueltigBis", out var gb) && gb.ValueKind == JsonValueKind.String
+                    && DateTimeOffset.TryParse(gb.GetString(), System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.RoundtripKind, out var bis) && jetzt >= bis)
+                { Log(new { id = "relay-extra-zeit-abgelaufen", wunsch = id }); continue; }  // weder gewähren noch melden
+                var minuten = ExtraMinutenAus(w, policy, jetzt, out var grund);
+                // während einer aktiven Sperre gilt die Freigabe höchstens bis Mitternacht
+                var sperreAktiv = minuten != null && ScreenTimeEngine.SperreAktiv(policy, jetzt);
+                if (sperreAktiv)
+                {
+                    var bisMitternacht = MinutenBisMitternacht(policy, jetzt);
+                    // Under an active lock with less than a full minute left, the wish is rejected
+                    // rather than granted as 0 minutes.
+                    if (bisMitternacht < 1) { minuten = null; grund = "tag ist vorbei"; }
+                    else minuten = Math.Min(minuten!.Value, bisMitternacht);
+                }
+                // Marked as done before the outcome is applied, so a later copy of the same ID
+                // takes the repeat branch above.
+                Erledigt(id!);                                              // umgesetzt oder abgelehnt: erledigt
+                if (minuten != null)
+                {
+                    z.ZeitFreigaben.Add(sperreAktiv
+                        ? ScreenTimeGrant.AllowFor(jetzt, minuten.Value, id)
+                        : ScreenTimeGrant.ExtraMinutes(policy, jetzt, minuten.Value, id));
+                    Log(new { id = "relay-extra-zeit", wunsch = id, minuten = minuten.Value, tag = heute, art = sperreAktiv ? "sperrzeit" : "budget" });
+                    QuittungEinreihen(id!, "umgesetzt", (sperreAktiv ? "sperrzeit:" : "budget:") + minuten.Value, heute);
+                }
+                else
+                {
+                    Log(new { id = "relay-extra-zeit-abgelehnt", wunsch = id, grund });
+                    QuittungEinreihen(id!, "fehlgeschlagen", grund, heute);
+                }
+            }
+            Speichern();
+        }
+        // Only acks that were never tried are sent here, so failing acks are not retried twice in
+        // one cycle.
+        await QuittungenSenden(t, ct, nurFrische: true);                    // neue Quittungen gleich versenden
+    }
+
+    /// <summary>`minuten` gewinnt; ohne minuten die Tagesstufe (bis Tagesende);
+    /// sonst oder bei Unsinn nichts.</summary>
+    private static int? ExtraMinutenAus(JsonElement w, ScreenTimePolicy policy, DateTimeOffset jetzt, out string grund)
+    {
+        if (w.TryGetProperty("minuten", out var feld) && feld.ValueKind == JsonValueKind.Number
+            && feld.TryGetInt32(out var eigen))
+        { if (eigen is >= 1 and <= 720) { grund = ""; return eigen;
+          }
+          // Explicit minutes outside 1–720 reject the wish; they are not clamped.
+          grund = "minuten ausserhalb 1-720"; return null; }
+        var stufe = w.TryGetProperty("stufe", out var sf) && sf.ValueKind == JsonValueKind.String ? sf.GetString() : null;
+        if (stufe == "tag")
+        { var bisMitternacht = MinutenBisMitternacht(policy, jetzt);
+          if (bisMitternacht < 1) { grund = "tag ist vorbei"; return null; }
+          // Day stage: the rest of the local day, at most 720 minutes. For example, 20:30 gives
+          // 210 minutes.
+          grund = ""; return Math.Min(bisMitternacht, 720); }
+        grund = stufe == null ? "weder minuten noch stufe" : "unbekannte stufe";
+        return null;
+    }
+
+    /// <summary>Volle Minuten bis zur Ortsmitternacht (abgerundet).</summary>
+    private static int MinutenBisMitternacht(ScreenTimePolicy policy, DateTimeOffset jetzt)
+    {
+        var ort = policy.ToLocal(jetzt);
+        // Truncated down: at 23:59:30 local time this gives 0, which callers treat as "day is
+        // over". At 20:30 it gives 210.
+        return (int)Math.Floor((ort.Date.AddDays(1) - ort.DateTime).TotalMinutes);
+    }
+
+    private void Erledigt(string id)
+    {
+        z.ErledigteWunschIds.Add(id);
+        // Keeps only the newest 200 IDs; the oldest are removed first. An ID older than that would
+        // be treated as new again.
+        if (z.ErledigteWunschIds.Count > MaxErledigteWunschIds)
+            z.ErledigteWunschIds.RemoveRange(0, z.ErledigteWunschIds.Count - MaxErledigteWunschIds);
+    }
+
+    private void QuittungEinreihen(string id, string ergebnis, string? detail, DateOnly tag)
+    {
+        // The detail is truncated to 120 characters.
+        if (detail is { Length: > 120 }) detail = detail[..120];
+        // At most one queued ack per wish and result.
+        if (!z.QuittungenOffen.Any(q => q.WunschId == id && q.Ergebnis == ergebnis))
+            z.QuittungenOffen.Add(new WunschQuittung(id, ergebnis, detail, 0, tag));
+    }
+
+    private void Verwerfen(WunschQuittung q, string grund)
+    {
+        Log(new { id = "relay-extra-zeit-quittung-verworfen", wunsch = q.WunschId, grund });
+        lock (sync) { z.QuittungenOffen.Remove(q); Speichern(); }
+    }
+
+    private static bool RelayVoll(RelayException e) => e is { Status: 429, Code: RelayVollCode };
+
+    private async Task AnfragenSenden(string t, CancellationToken ct)
+    {
+        while (true)
+        {
+            ScreenTimeRequest? r;
+            string ort;
+            // Without a rule, a fixed fallback time zone is sent.
+            lock (sync) { r = z.AnfragenOffen.FirstOrDefault(); ort = z.Regel?.TimeZoneId ?? "Europe/Madrid"; }
+            if (r == null) return;
+            var inhalt = new RelayAnfrageInhalt(r.Id, o.KindId, r.App, r.Reason, r.Note, r.CreatedAt, ort);
+            var relayId = (string?)null;
+            try
+            {
+                var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/requests", t,
+                    new { type = "more-time", requestId = r.Id, payload = inhalt }, TimeSpan.FromSeconds(20), ct);
+                var ok = RelayEndpoint.Lesen<AnfrageAntwort>(antwort);
+                if (!RelayEndpoint.IstId(ok.RequestId, 'r')) throw new JsonException("Anfrage-ID fehlt");
+                relayId = ok.RequestId;
+                Log(new { id = "relay-anfrage-gesendet", anfrage = r.Id, relay = relayId });
+            }
+            catch (RelayException e) when (e.Status is 400 or 413)
+            { Log(new { id = "relay-anfrage-verworfen", anfrage = r.Id, grund = e.Code }); }   // verworfen, nicht in Dauerschleife
+            catch (RelayException e) when (RelayVoll(e))           // bei voller Eltern-Schlange wird gewartet;
+            {                                                      // die Meldung bleibt offen
+                // Logged once per stall. The break leaves this and all later requests queued.
+                // anfragenWarten stops Poll from forcing wait=0 while the relay's queue is full.
+                if (!anfragenWarten) Log(new { id = "relay-anfrage-wartet", anfrage = r.Id, grund = e.Code });
+                anfragenWarten = true;
+                break;
+            }
+            lock (sync)
+            {
+                // Reached after acceptance or after a 400/413 rejection. In both cases the local
+                // entry is removed, but only an accepted one gets a relay mapping.
+                anfragenWarten = false;                           // eine angenommene Meldung räumt den Stau ab
+                if (relayId != null) z.AnfrageZuordnung[relayId] = r.Id;
+                z.AnfragenOffen.RemoveAll(a => a.Id == r.Id);
+                Speichern();
+            }
+            relayId = null;
+        }
+    }
+
+    private async Task WebsitesSenden(string t, CancellationToken ct)
+    {
+        while (true)
+        {
+            WebsiteAnfrageInhalt? w;
+            lock (sync) { w = z.WebOffen.FirstOrDefault(); }
+            if (w == null) return;
+            var relayId = (string?)null;
+            try
+            {
+                var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/requests", t,
+                    new { type = "website", requestId = w.LocalId, payload = w }, TimeSpan.FromSeconds(20), ct);
+                var ok = RelayEndpoint.Lesen<AnfrageAntwort>(antwort);
+                if (!RelayEndpoint.IstId(ok.RequestId, 'r')) throw new JsonException("Anfrage-ID fehlt");
+                relayId = ok.RequestId;
+                Log(new { id = "relay-website-gesendet", anfrage = w.LocalId, relay = relayId });
+            }
+            catch (RelayException e) when (e.Status is 400 or 413)
+            { Log(new { id = "relay-website-verworfen", anfrage = w.LocalId, grund = e.Code }); }
+            catch (RelayException e) when (RelayVoll(e))
+            {
+                if (!websitesWarten) Log(new { id = "relay-website-wartet", anfrage = w.LocalId, grund = e.Code });
+                websitesWarten = true;
+                break;
+            }
+            lock (sync)
+            {
+                websitesWarten = false;
+                if (relayId != null)
+                {
+                    z.WebZuordnung[relayId] = w;
+                    // A pending entry is created only if none exists, so an existing decision is
+                    // never reset to Pending.
+                    if (!z.WebStand.ContainsKey(relayId))
+                        z.WebStand[relayId] = new WebsiteRueckmeldung(w.LocalId, w.Domain, RequestStatus.Pending);
+                }
+                z.WebOffen.RemoveAll(x => x.LocalId == w.LocalId);
+                Speichern();
+            }
+            relayId = null;
+        }
+    }
+
+    private async Task WebsiteUmsetzungLesen(string t, CancellationToken ct)
+    {
+        var alle = o.UmsetzungPruefenAlle ?? TimeSpan.FromSeconds(30);
+        DateTimeOffset jetzt;
+        List<string> ids;
+        lock (sync)
+        {
+            jetzt = uhr();
+            ids = z.WebStand.Where(kv => kv.Value.Status == RequestStatus.Approved
+                && kv.Value.EntschiedenAm is { } e && jetzt - e < TimeSpan.FromDays(30)
+                && !(kv.Value.Umsetzung == "applied" && kv.Value.Dauer == "1tag")
+                && (!webGeprueft.TryGetValue(kv.Key, out var sp) || jetzt - sp >= (kv.Value.Umsetzung == "applied" ? alle * 20 : alle)))
+                .Select(kv => kv.Key).Take(MaxWebsitePruefungenJeZyklus).ToList();
+        }
+        foreach (var id in ids)
+        {
+            RelayEndpoint.Antwort antwort;
+            try { antwort = await RelayEndpoint.Senden(http, HttpMethod.Get,
+                        "api/v1/device/requests/" + RelayEndpoint.Id(id, 'r'), t, null, TimeSpan.FromSeconds(20), ct); }
+            catch (RelayException e) when (e.Status is 404 or 405)
+            { lock (sync) webGeprueft[id] = DateTimeOffset.MaxValue; continue; }
+            lock (sync)
+            {
+                webGeprueft[id] = uhr();
+                if (antwort.Json is { ValueKind: JsonValueKind.Object } ist
+                    && z.WebStand.TryGetValue(id, out var stand)
+                    && ist.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String && ty.GetString() == "website"
+                    && ist.TryGetProperty("fulfillment", out var fill) && fill.ValueKind == JsonValueKind.Object)
+                {
+                    var ergebnis = fill.TryGetProperty("result", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString() : null;
+                    var detailWert = fill.TryGetProperty("detail", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
+                    DateTimeOffset? antwortZeit = fill.TryGetProperty("at", out var an) && an.ValueKind == JsonValueKind.String
+                        && an.TryGetDateTimeOffset(out var antV) ? antV : null;
+                    if ((ergebnis is "applied" or "failed") && antwortZeit is { } zeit
+                        && !(stand.UmsetzungAm is { } bisher && zeit <= bisher))
+                    {
+                        z.WebStand[id] = stand with
+                        {
+                            Umsetzung = ergebnis,
+                            UmsetzungDetail = detailWert is { Length: > 300 } ? detailWert[..300] : detailWert,
+                            UmsetzungAm = antwortZeit
+                        };
+                        Log(new { id = "relay-website-umsetzung", anfrage = stand.AnfrageId, lage = ergebnis });
+                        Speichern();
+                    }
+                }
+            }
+        }
+    }
+
+    private async Task Heartbeat(string t, CancellationToken ct)
+    {
+        JsonObject json;
+        object faehigkeiten = WaechterFaehigkeiten.ImHerzschlag(o.StatusZusatz?.Invoke());
+        DateOnly? nutzungTag;
+        lock (sync)
+        {
+            nutzungTag = nutzung?.Tag;
+            json = JsonSerializer.SerializeToNode(new
+            {
+                rulesVersion = z.RegelVersion,
+                nutzungTag,
+                nutzungSekunden = nutzung?.Sekunden,
+                offeneAcks = z.AcksOffen.Count,
+                offeneAnfragen = z.AnfragenOffen.Count,
+                faehigkeiten
+            }, ScreenTimeJson.Options)!.AsObject();
+        }
+        if (GemeinsameZeit.KindKennung(o.KindId) is { } warteKind) json["kind"] = warteKind;
+        var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/heartbeat", t,
+            new { appVersion = "0.1.0", device = json }, TimeSpan.FromSeconds(20), ct);
+        lock (sync) { letzterHeartbeat = uhr(); AndereGeraeteLesen(antwort.Json, nutzungTag); }
+    }
+
+    private async Task Poll(string t, CancellationToken ct)
+    {
+        long regelVersion, entschSeq;
+        lock (sync) { regelVersion = z.RegelVersion; entschSeq = z.EntscheidungSeq; }
+        // The wait is clamped to 0–30 s.
+        var wait = Math.Clamp(o.PollWarteSekunden, 0, 30);
+        // Ein Arbeitsauftrag muss eine schlafende Warteaktion unterbrechen können (Wecken).
+        using var unterbrechen = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        RelayEndpoint.Antwort antwort;
+        try
+        {
+            lock (sync)
+            {
+                pollUnterbrechen = unterbrechen;
+                // Pending work forces wait=0, so the long poll returns at once and the next cycle
+                // sends the work. Acks that were already tried (Versuche > 0) and queues stalled
+                // on a full relay do not force this, otherwise the loop would spin without pause.
+                if (z.AcksOffen.Count > 0
+                    || z.QuittungenOffen.Any(q => q.Versuche == 0)
+                    || (z.AnfragenOffen.Count > 0 && !anfragenWarten)
+                    || (z.WebOffen.Count > 0 && !websitesWarten))
+                    wait = 0;                                         // Arbeit offen → nicht warten
+            }
+            antwort = await RelayEndpoint.Senden(http, HttpMethod.Get,
+                $"api/v1/device/poll?rulesVersion={regelVersion}&decisionSeq={entschSeq}&wait={wait}", t, null,
+                TimeSpan.FromSeconds(wait + 20), unterbrechen.Token);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return; }   // Unterbrechung: sofort neuer Zyklus
+        finally { lock (sync) { pollUnterbrechen = null; } }
+        // 204 or a non-object body means nothing new.
+        if (antwort.Status == 204 || antwort.Json is not { ValueKind: JsonValueKind.Object } cmd) return;
+        lock (sync)
+        {
+            if (cmd.TryGetProperty("rules", out var regel) && regel.ValueKind == JsonValueKind.Object
+                && regel.TryGetProperty("version", out var ver) && ver.TryGetInt64(out var version) && version > z.RegelVersion
+                && regel.TryGetProperty("payload", out var nutzlast))
+            {
+                var entpackt = RelayRegelFormat.Entpacken(nutzlast, version, out var ablehnung, out var hinweis);
+                z.RegelVersion = version;
+                if (entpackt != null) { z.Regel = entpackt; z.RegelHinweis = hinweis; Log(new { id = "relay-regel", version }); }
+                else
+                {
+                    if (!z.AcksOffen.Any(a => a.Version == version))
+                        z.AcksOffen.Add(new RelayAckEintrag(version, "failed", ablehnung));
+                    Log(new { id = "relay-regel-abgelehnt", version, grund = ablehnung });
+                }
+            }
+            if (cmd.TryGetProperty("decisions", out var dec) && dec.ValueKind == JsonValueKind.Array)
+                foreach (var d in dec.EnumerateArray())
+                    Entscheidung(d);
+            // The sequence only moves forward, never back.
+            if (cmd.TryGetProperty("decisionSeq", out var seq) && seq.TryGetInt64(out var neu) && neu > z.EntscheidungSeq)
+                z.EntscheidungSeq = neu;
+            var altHeute = uhr().AddDays(-2);
+            // Decisions older than two days are pruned.
+            z.Entscheidungen.RemoveAll(e => e.EntschiedenAm < altHeute);
+            // die Website-Zuordnung verfällt nach 31 Tagen, die Rückmeldung mit ihr
+            var altWebseit = uhr().AddDays(-31);
+            // Website mappings are removed 31 days after the request's creation time, and their
+            // feedback is removed with them.
+            foreach (var an in z.WebZuordnung.Where(kv => kv.Value.CreatedAt < altWebseit).Select(kv => kv.Key).ToList())
+            { z.WebZuordnung.Remove(an); z.WebStand.Remove(an); }
+            Speichern();
+        }
+    }
+
+    private void Entscheidung(JsonElement d)
+    {
+        // The sequence advances for every decision seen, including ones ignored below, so they are
+        // not delivered again.
+        if (d.TryGetProperty("seq", out var s) && s.TryGetInt64(out var seq) && seq > z.EntscheidungSeq) z.EntscheidungSeq = seq;
+        string? remoteNullable =
+            d.TryGetProperty("requestId", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString() : null;
+        if (remoteNullable != null && d.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String
+            && ty.GetString() == "website")
+        { WebsiteEntscheidung(d, remoteNullable); return; }    // andere Spur, gleicher Kanal
+        string lokal;
+        if (remoteNullable == null || !z.AnfrageZuordnung.TryGetValue(remoteNullable, out lokal))
+        { Log(new { id = "relay-entscheidung-ignoriert", grund = "unbekannte Anfrage" }); return; }
+        var ergebnis = d.TryGetProperty("result", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+        AnfrageEntscheidung? inhalt = null;
+        try { if (d.TryGetProperty("payload", out var p) && p.ValueKind == JsonValueKind.Object)
+                inhalt = JsonSerializer.Deserialize<AnfrageEntscheidung>(p, ScreenTimeJson.Options); }
+        catch (Exception ex) when (ex is JsonException or NotSupportedException or InvalidOperationException) { inhalt = null; }
+        // The decision is applied only if the payload parses, names the same local request and
+        // agrees with the "result" field, and that field is "approved" or "denied".
+        bool widerspruch = inhalt == null || inhalt.AnfrageId != lokal
+            || ergebnis == "approved" != (inhalt.Status == RequestStatus.Approved)
+            || ergebnis is not ("approved" or "denied");
+        if (widerspruch) { Log(new { id = "relay-entscheidung-ignoriert", anfrage = lokal, grund = "Inhalt passt nicht" }); return; }
+        // The local ID and child ID overwrite whatever the relay sent.
+        inhalt = inhalt! with { AnfrageId = lokal, KindId = o.KindId };
+        z.Entscheidungen.RemoveAll(x => x.AnfrageId == lokal);            // genau einmal je Anfrage
+        z.Entscheidungen.Add(inhalt);
+        Log(new { id = "relay-entscheidung", anfrage = lokal, entscheidung = inhalt.Status.ToString(), freigabe = inhalt.Freigabe?.Kind.ToString(), minuten = inhalt.Freigabe?.Minutes });
+    }
+
+    /// <summary>Website-Entscheidung vom Relay: der Bitten-Stand nimmt sie an, sofern sie zur
+    /// Anfrage passt und noch offen ist.</summary>
+    private void WebsiteEntscheidung(JsonElement d, string relayId)
+    {
+        if (!z.WebZuordnung.TryGetValue(relayId, out var anfrage))
+        { Log(new { id = "relay-entscheidung-ignoriert", grund = "unbekannte Website-Anfrage" }); return; }
+        var ergebnis = d.TryGetProperty("result", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+        // Der Inhalt wird genau geprüft; eine Abweichung wird ignoriert.
+        var inhalt = WebsiteVertrag.EntscheidungLesen(d.TryGetProperty("payload", out var p) ? p : null, out var ablehnung);
+        var widerspruch = inhalt == null ? ablehnung : WebsiteVertrag.Pruefen(anfrage, inhalt, ergebnis);
+        if (inhalt == null || widerspruch != null)
+        { Log(new { id = "relay-website-ignoriert", lage = anfrage.LocalId, grund = widerspruch }); return; }
+        lock (sync)
+        {
+            // The first decision for a website request wins; later ones are ignored.
+            if (z.WebStand.TryGetValue(relayId, out var standV) && standV.Status != RequestStatus.Pending) return;
+            z.WebStand[relayId] = new WebsiteRueckmeldung(anfrage.LocalId, anfrage.Domain, inhalt.Status,
+                inhalt.Dauer, inhalt.Bis, inhalt.EntschiedenAm);
+        }
+        Log(new { id = "relay-website-entscheidung", lage = anfrage.LocalId, entscheidung = inhalt.Status.ToString(), dauer = inhalt.Dauer });
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (cts != null)
+        {
+            cts.Cancel();
+            Wecken();                                          // der Ruhemodus bricht sofort ab
+            // The loop is awaited after both cancellation and wake, so no cycle is still running
+            // when the client is disposed.
+            if (schleife != null) { try { await schleife; } catch (OperationCanceledException) { } }
+            cts.Dispose();
+        }
+        // Only a client this channel created is disposed.
+        if (eigenerClient) http.Dispose();
+        token = null;                                          // nur im Speicher geführt
+    }
+
+    /// <summary>Lokales Entkoppeln: Gerätetoken und Relay-Zustand werden gelöscht.</summary>
+    public static (bool TokenGeloescht, bool StatusGeloescht) LokalEntkoppeln(
+        string datenordner, IGeraeteTokenSpeicher tokens, IReadOnlyCollection<SecurityIdentifier>? zusatz = null)
+    {
+        var t = tokens.Loeschen();
+        var s = new RelayKanalStore(datenordner, zusatz).Loeschen();
+        return (t, s);
+    }
+}

@@ -1,0 +1,7 @@
+using System.Runtime.Versioning;
+
+namespace FenvaRix;
+
+public static partial class WebsiteTests
+{
+}
