@@ -53,3 +53,24 @@ public sealed record Action1Inventar(
     Action1Zaehler Vulnerabilities,
     string UpdateStatus,
     string VulnerabilityStatus);
+
+/// <summary>
+/// Fehlende Updates eines Geräts, so wie Action1 sie liefert (nur Rohschicht).
+/// </summary>
+public sealed record Action1MissingUpdates(string Organisation, string Endpoint, IReadOnlyList<Action1MissingUpdate> Items)
+{
+    public int Count => Items.Count;
+}
+
+/// <summary>
+/// Eine Schwachstelle eines Geräts. CvssScore bleibt Text, weil Action1 ihn als Text oder Zahl
+/// liefert; Software sind die betroffenen Produktnamen.
+/// </summary>
+public sealed record Action1Schwachstelle(
+    string CveId,
+    string CvssScore,
+    string? CisaKev,
+    string PublishedDate,
+    string RemediationStatus,
+    string RemediationDeadline,
+    IReadOnlyList<string> Software);

@@ -124,6 +124,79 @@ public sealed class AdGuardAuswertung
         }
     }
 
+    /// <summary>
+    /// Wertet ein Kindergerät über „24h“ oder „7d“ aus: Summen aus stats/time, gesperrte Anfragen
+    /// aus query_log (höchstens <see cref="MaxSeiten"/> Seiten, Überlappungen entfernt).
+    /// Ergebnisse bleiben kurz im Speicher, nie auf der Platte.
+    /// </summary>
+    public async Task<GeraeteAuswertung> Auswerten(string geraet, string zeitraum, CancellationToken ct = default)
+    {
+        var spanne = zeitraum switch
+        {
+            "24h" => "LAST_HOUR_24",
+            "7d" => "LAST_DAYS_7",
+            _ => throw new DienstFehler(400, "Zeitraum muss 24h oder 7d sein."),
+        };
+        if (!kinderGeraete.Contains(geraet, StringComparer.Ordinal))
+            throw new DienstFehler(400, "„" + geraet + "“ ist kein Kindergerät aus der Konfiguration.");
+        if (cache.TryGetValue((geraet, zeitraum), out var alt) && zeit.GetUtcNow() - alt.Item1 < zwischenspeicher)
+            return alt.Item2 with { AusZwischenspeicher = true };
+
+        var id = await GeraetId(geraet, ct);
+        var filter = "devices=" + Uri.EscapeDataString(id) + "&timespan=" + spanne;
+        var stats = await Get("/oapi/v1/stats/time?" + filter, ct);
+        long anfragen = 0, blockiert = 0;
+        foreach (var st in stats["stats"]?.AsArray() ?? throw new InvalidDataException("stats fehlt"))
+        {
+            anfragen += (long?)st?["value"]?["queries"] ?? 0;
+            blockiert += (long?)st?["value"]?["blocked"] ?? 0;
+        }
+
+        var gesehen = new HashSet<string>(StringComparer.Ordinal);
+        var cursors = new HashSet<string>(StringComparer.Ordinal);
+        var zaehler = new Dictionary<string, (int Anzahl, string Grund)>(StringComparer.Ordinal);
+        int eintraege = 0, duplikate = 0, seiten = 0;
+        string? cursor = null;
+        var vollstaendig = false;
+        while (seiten < MaxSeiten)
+        {
+            var log = await Get("/oapi/v1/query_log?devices=" + Uri.EscapeDataString(id) + "&dns_servers=" + Uri.EscapeDataString(serverId)
+                + "&limit=" + Limit + "&statuses=REQUEST_BLOCKED&statuses=RESPONSE_BLOCKED&timespan=" + spanne
+                + (cursor is null ? "" : "&cursor=" + Uri.EscapeDataString(cursor)), ct);
+            seiten++;
+            foreach (var it in log["items"]?.AsArray() ?? throw new InvalidDataException("items fehlt"))
+            {
+                // Einträge eines anderen Geräts oder Servers dürfen nie mitgezählt werden.
+                if ((string?)it?["device_id"] != id || (string?)it["dns_server_id"] != serverId)
+                    throw new DienstFehler(502, "AdGuard lieferte Protokolleinträge eines anderen Geräts – Auswertung abgebrochen.");
+                if (!gesehen.Add(it.ToJsonString())) { duplikate++; continue; }
+                eintraege++;
+                var domain = (string?)it["domain"] ?? "";
+                zaehler[domain] = zaehler.TryGetValue(domain, out var z)
+                    ? (z.Anzahl + 1, z.Grund)
+                    : (1, (string?)it["filtering_info"]?["filtering_type"] ?? "");
+            }
+            var hinweise = log["pages"]?.AsArray().Select(x => x!).ToList() ?? [];
+            var aktuell = hinweise.Where(x => (bool?)x["current"] == true).ToList();
+            if (hinweise.Count > 0 && aktuell.Count != 1)
+                throw new DienstFehler(502, "AdGuard lieferte keine eindeutige Protokollseite.");
+            var weiter = aktuell.Count == 0 ? null
+                : hinweise.FirstOrDefault(x => (int?)x["page_number"] == (int?)aktuell[0]["page_number"] + 1);
+            if (weiter is null) { vollstaendig = true; break; }
+            cursor = (string?)weiter["page_cursor"];
+            if (string.IsNullOrWhiteSpace(cursor) || !cursors.Add(cursor))
+                throw new DienstFehler(502, "AdGuard lieferte eine Protokollseite doppelt – Auswertung abgebrochen.");
+        }
+
+        var top = zaehler.OrderByDescending(x => x.Value.Anzahl)
+            .Select(x => new TopDomain(x.Key, x.Value.Anzahl, x.Value.Grund)).ToList();
+        var ergebnis = new GeraeteAuswertung(geraet, zeitraum, anfragen, blockiert, top, eintraege, duplikate, seiten,
+            vollstaendig, zeit.GetUtcNow(), false,
+            vollstaendig ? "" : $"Protokoll unvollständig: nach {MaxSeiten} Seiten abgebrochen, die Top-Liste zeigt nur diesen Teil.");
+        cache[(geraet, zeitraum)] = (ergebnis.Stand, ergebnis);
+        return ergebnis;
+    }
+
     /// <summary>Obergrenze für die Größe einer Antwort (16 MiB).</summary>
     private const int MaxAntwort = 16 * 1024 * 1024;
 

@@ -3,13 +3,6 @@ using System.Text;
 
 namespace FenvaRix;
 
-public sealed record AgentEnrollment(
-    string DeviceId,
-    string ProfileId,
-    string ComputerName,
-    string Fingerprint,
-    string Backend);
-
 public sealed class AgentBackend
 {
     private Konfig config;

@@ -74,16 +74,6 @@ public enum DienstzugangErgebnis {
   Format,
 }
 
-public enum EreignisArt {
-  AmpelRot,
-  WaechterOffline,
-  WebsiteAnfrage,
-  FreigabeAbgelaufen,
-  SicherungFehler,
-  Action1Kritisch,
-  Test,
-}
-
 /// <summary>
 /// Kinds of screen-time grant, each a different way to give extra time.
 /// </summary>

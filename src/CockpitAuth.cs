@@ -66,20 +66,20 @@ public sealed partial class CockpitAuth
     /// </summary>
     readonly Queue<DateTimeOffset> versuche = new();
 
-    public CockpitAuth(string ordner, TimeProvider uhr, DatenSicherung? sicherung = null,
-        Action<string>? warnung = null, ProduktLog? log = null, int? testIterationen = null)
+    public CockpitAuth(string ordner, TimeProvider? uhr = null, DatenSicherung? sicherung = null,
+        Action<string>? warnen = null, ProduktLog? log = null, int? iterationen = null)
     {
         // Test counts below 1000 are rejected outright. A null count means production: 600,000
         // iterations, and stored accounts need at least 100,000.
-        if (testIterationen is < TestIterationenMin)
-            throw new ArgumentOutOfRangeException(nameof(testIterationen));
-        iterationen = testIterationen ?? Pbkdf2Iterationen; // 600.000 fuer echte Konten, Tests duerfen niedriger
-        minIterationen = testIterationen is null ? ProduktIterationenMin : TestIterationenMin;
+        if (iterationen is < TestIterationenMin)
+            throw new ArgumentOutOfRangeException(nameof(iterationen));
+        this.iterationen = iterationen ?? Pbkdf2Iterationen; // 600.000 fuer echte Konten, Tests duerfen niedriger
+        minIterationen = iterationen is null ? ProduktIterationenMin : TestIterationenMin;
         this.sicherung = sicherung;
-        this.warnung = warnung;
+        this.warnung = warnen;
         this.log = log;
         this.ordner = Path.GetFullPath(ordner);
-        this.uhr = uhr;
+        this.uhr = uhr ?? TimeProvider.System;
         datei = Path.Combine(this.ordner, "konten.dat");
         EinrichtungscodePfad = Path.Combine(this.ordner, "einrichtungscode.txt");
         try { PrivateStoreFiles.PrepareDirectory(this.ordner); }
@@ -122,6 +122,38 @@ public sealed partial class CockpitAuth
         }
         catch (Exception e) when (e is JsonException or FormatException or System.Security.Cryptography.CryptographicException or InvalidOperationException or IOException)
         { throw new InvalidDataException("Kontendatei nicht lesbar oder manipuliert: " + e.GetType().Name); }
+    }
+
+    /// <summary>
+    /// Decrypts and checks an account file: schema 1, known roles, unique valid names, salt (16
+    /// bytes) and hash (32 bytes) in Base64 and at least minIterationen. Anything else, decryption
+    /// and JSON errors included, is an InvalidDataException.
+    /// </summary>
+    static List<CockpitKonto> Pruefe(byte[] geschuetzt, int minIterationen)
+    {
+        byte[] klar = [];
+        CockpitKontenDatei? d;
+        try
+        {
+            klar = Schutz.Entschluesseln(geschuetzt);
+            d = JsonSerializer.Deserialize(klar, CockpitAuthJson.Default.CockpitKontenDatei);
+        }
+        catch (Exception e) when (e is JsonException or System.Security.Cryptography.CryptographicException)
+        { throw new InvalidDataException("Kontendatei nicht lesbar oder manipuliert: " + e.GetType().Name); }
+        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(klar); }
+        if (d is not { Schema: 1, Konten: { } liste }) throw new InvalidDataException("Unbekanntes Kontenformat.");
+        var namen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var k in liste)
+            if (k?.Name is null || !NameMuster().IsMatch(k.Name) || !namen.Add(k.Name) || !Rollen.Contains(k.Rolle)
+                || k.Iterationen < minIterationen || !Base64(k.Salt, 16) || !Base64(k.Hash, 32))
+                throw new InvalidDataException("Kontendatei enthaelt ein ungueltiges Konto.");
+        return liste;
+
+        static bool Base64(string? t, int laenge)
+        {
+            var b = new byte[laenge + 1];
+            return t is not null && Convert.TryFromBase64String(t, b, out var n) && n == laenge;
+        }
     }
 
     /// <summary>
@@ -759,3 +791,8 @@ if(document.readyState==='loading')document.addEventListener('DOMContentLoaded',
 })();
 """;
 }
+
+/// <summary>Die Kontendatei als JSON (camelCase): {"schema":1,"konten":[{"name","rolle","salt","hash","iterationen"}]}.</summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(CockpitKontenDatei))]
+internal sealed partial class CockpitAuthJson : JsonSerializerContext;

@@ -147,7 +147,7 @@ public sealed class DatenSicherung
     /// Für den Geräte-Spiegel (DienstSpiegel) – kein Anspruch auf alle denkbaren Ursachen, eine
     /// nicht mehr lesbare Datei wird als vollständige gewertet und wie unter ADR-017 beiseitegelegt.
     /// </summary>
-    internal bool Wiederherstellen(string datei, Func<byte[], bool> gueltig, Action<string>? warnung)
+    internal bool Wiederherstellen(string datei, Func<byte[], bool> gueltig, Action<string>? warnung = null)
     {
         using (sync.EnterScope())
         {

@@ -32,7 +32,7 @@ public sealed class TresorGeraeteToken : IGeraeteTokenSpeicher {
     /// <summary>
     /// Null when the vault holds no entry for this target.
     /// </summary>
-    public (string Geraet, string Token)? Lesen() {
+    public (string DeviceId, string Token)? Lesen() {
         var x = Secrets.ReadWithUser(enc);
         return x is { } v ? (v.Item1, v.Item2) : null;
     }
@@ -48,8 +48,9 @@ public sealed class SpeicherGeraeteToken : IGeraeteTokenSpeicher {
     /// Null until Schreiben is first called; one value per instance, nothing is kept across
     /// instances.
     /// </summary>
-    private (string Geraet, string Token)? wert;
+    private (string DeviceId, string Token)? wert;
     public string Beschreibung => "Speicher (Test)";
-    public (string Geraet, string Token)? Lesen() => wert;
+    public (string DeviceId, string Token)? Lesen() => wert;
     public void Schreiben(string deviceId, string token) => wert = (deviceId, token);
+    public bool Loeschen() { var da = wert is not null; wert = null; return da; }
 }

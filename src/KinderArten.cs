@@ -86,9 +86,9 @@ public static class KinderArten
             }
             else
             {
-                // Limited without its own category limit (for example only the daily budget) shows
+                // Allowed without its own category limit (for example only the daily budget) shows
                 // as plain "erlaubt", so the remaining time belongs to the category limit alone.
-                lage.Add(d.State == UsageState.Limited && limits.ContainsKey(art)
+                lage.Add(d.State == UsageState.Allowed && limits.ContainsKey(art)
                     ? new KindArt(art, ErlaubtLimit, d.RemainingSeconds)
                     : new KindArt(art, Erlaubt));
             }

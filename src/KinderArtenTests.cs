@@ -86,7 +86,7 @@ public static class KinderArtenTests
                     p, b, g, t, Programme[art], andere)?.Text,
                 _ => "gesperrt",
             };
-        if (second.State == UsageState.Limited
+        if (second.State == UsageState.Allowed
             && p.RulesFor(p.LocalDate(t)).CategoryMinutes.ContainsKey(art))
             return "erlaubt-limit@" + second.RemainingSeconds;
         return "erlaubt";

@@ -10,7 +10,9 @@ public enum UpdateArt
     Gesperrt,
     Abgelehnt,
     Fehler,
-    Gestartet
+    Gestartet,
+    /// <summary>The manifest offers no newer version.</summary>
+    Aktuell
 }
 
 /// <summary>Zustand der Nutzungszeit des Kinderkontos.</summary>

@@ -5,7 +5,7 @@ public sealed record UsageDecision(
     UsageState State,
     BlockReason Reason,
     long RemainingSeconds,
-    UsageWarning Warning);
+    UsageWarning Warning = UsageWarning.None);
 
 // Eine manuelle Freigabe mit Art, Tag, Minuten und optionalem Zeitraum.
 public sealed record ScreenTimeGrant(

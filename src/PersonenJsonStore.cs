@@ -14,10 +14,10 @@ public sealed partial class PersonenJsonStore : IPersonenStore
     private readonly Action<string>? warnung;
 
     public PersonenJsonStore(string root, Konfig config, Guid? familyId = null,
-        DatenSicherung? sicherung = null, Action<string>? warnung = null)
+        DatenSicherung? sicherung = null, Action<string>? warnen = null)
     {
         this.sicherung = sicherung;
-        this.warnung = warnung;
+        this.warnung = warnen;
         if (familyId == Guid.Empty) throw new ArgumentException("Leere Familien-ID.", nameof(familyId));
         this.familyId = familyId;
 

@@ -56,7 +56,7 @@ internal static class PrivateStoreFiles
         CheckPrivate(root, true, extraFull);
     }
 
-    internal static void CheckPrivate(string path, bool directory, IReadOnlyCollection<SecurityIdentifier>? extraFull = null)
+    internal static void CheckPrivate(string path, bool directory = false, IReadOnlyCollection<SecurityIdentifier>? extraFull = null)
     {
         NoLinks(path);
         if (OperatingSystem.IsWindows())
@@ -124,11 +124,23 @@ internal static class PrivateStoreFiles
         {
             Mode = mode, Access = FileAccess.ReadWrite, Share = FileShare.None,
             Options = FileOptions.WriteThrough,
-            UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+            // Only a mode that may create the file takes a create mode; Open and Truncate throw on it.
+            UnixCreateMode = mode is FileMode.Open or FileMode.Truncate ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite
         });
         // Checks the result once more; if that fails, the handle is closed before the exception
         // propagates.
         try { CheckPrivate(path, false, extraFull); return stream; }
         catch { stream.Dispose(); throw; }
+    }
+
+    /// <summary>
+    /// Puts a flushed temp file in place of the target in one step, so readers see either the old
+    /// file or the new one. Links on either side are rejected.
+    /// </summary>
+    internal static void ReplaceByMove(string source, string target)
+    {
+        NoLinks(source);
+        NoLinks(target);
+        File.Move(source, target, true);
     }
 }

@@ -4,8 +4,6 @@ using System.Text.Json;
 
 namespace FenvaRix;
 
-public enum ProgrammZustand { Erlaubt, Gesperrt, Befristet, Unbekannt }
-
 public sealed record ProgrammEintrag(string Id, string Pfad, string Exe,
     ProgrammZustand Zustand, DateTimeOffset? Bis)
 {

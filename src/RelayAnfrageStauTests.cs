@@ -357,7 +357,7 @@ public static class RelayAnfrageStauTests
         var token = new SpeicherGeraeteToken();
         RelayPolicyChannel.KopplungErgebnis geraet = await RelayPolicyChannel.Koppeln(
             relay.Basis, daten, code.Code, "Stau-PC", token, ct: ct);
-        geheimnisse.Add(token.Lesen()!.Value.token);
+        geheimnisse.Add(token.Lesen()!.Value.Token);
         // The recorder wraps the real endpoint handler, so every call to the real relay is
         // recorded with its status.
         var mitschrift = new Mitschrift(RelayEndpoint.NeuerHandler());

@@ -41,6 +41,9 @@ public sealed record RelayKanalStatus(
     RelayKanalLage Lage, int Fehler, TimeSpan LetzteWartezeit,
     DateTimeOffset? LetzterKontakt, string LetzterFehler);
 
+/// <summary>Ob der Kanal gerade verbunden ist und wann er zuletzt Kontakt hatte.</summary>
+public sealed record KanalVerbindung(bool Verbunden, DateTimeOffset? LetzterKontakt);
+
 /// <summary>Der Zustand unter dem Datenordner: der fortgeschriebene Stand des
 /// gekoppelten Relays (<c>relay-kanal.json</c>).</summary>
 public sealed class RelayKanalStore {

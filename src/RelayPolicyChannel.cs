@@ -181,6 +181,9 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
 
     public KanalVerbindung? Verbindung() => VerbindungAus(Status);
 
+    /// <summary>Zeitpunkt des letzten vom Relay angenommenen Herzschlags dieses Kanals.</summary>
+    public DateTimeOffset? LetzterHerzschlag { get { lock (sync) return letzterHeartbeat; } }
+
     public bool? AnfrageUebermittelt(string anfrageId)
     { lock (sync) { return Uebermittelt(z, anfrageId); } }
 

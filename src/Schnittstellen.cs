@@ -42,11 +42,6 @@ public interface IBestaetigung {
   bool Fragen(string text);
 }
 
-public interface IBrowseRuleWriter {
-  Task<IReadOnlyList<string>> ReadRules(CancellationToken ct);
-  Task WriteRules(IReadOnlyList<string> rules, CancellationToken ct);
-}
-
 public interface IDienstProzesse {
   IReadOnlyList<WaechterProzess> Sitzung(int sitzung);
   /// <summary>
@@ -78,7 +73,7 @@ public interface IFensterOeffner {
 }
 
 public interface IGeraeteTokenSpeicher {
-  (string, string)? Lesen();
+  (string DeviceId, string Token)? Lesen();
   void Schreiben(string deviceId, string token);
   bool Loeschen();
   string Beschreibung { get; }
@@ -205,15 +200,6 @@ public interface ISperrseitenAktionen {
   ScreenTimeRequest MehrZeitBitten(string? app, string? notiz);
   WebsiteAnsicht WebsiteAnfragen(string adresse, string? notiz);
   IReadOnlyList<WebsiteAnsicht> WebsiteStatus();
-}
-
-public interface ITelegramSender {
-  bool Eingerichtet { get; }
-  /// <summary>
-  /// Sending waits until this point in time.
-  /// </summary>
-  DateTimeOffset GesperrtBis { get; }
-  Task<SendeErgebnis> Senden(string chatId, string text, CancellationToken ct);
 }
 
 public interface IUpdateSystem {

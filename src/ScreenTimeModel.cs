@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 namespace FenvaRix;
 
 // Bildschirmzeit-Modelle: reine Policy-Abbildung, ohne Datei- oder UI-Abhängigkeit.
-public enum DayKind { School, Weekend }
 
 /// <summary>
 /// An end earlier than the start means the window wraps past midnight, e.g. 22:00–06:30; equal ends

@@ -52,9 +52,9 @@ public sealed class ScreenTimeRequests
         else
         {
             var minutes = option == ApprovalOption.Hour1 ? 60 : 15;
-            // Total and worktime limits get minutes added to the day's allowance. Other reasons
+            // Budget and category limits get minutes added to the day's allowance. Other reasons
             // get a window of 15 or 60 minutes starting at now.
-            grant = req.Reason is BlockReason.DailyTotalLimit or BlockReason.WorktimeLimit
+            grant = req.Reason is BlockReason.Budget or BlockReason.Category
                 ? ScreenTimeGrant.ExtraMinutes(p, now, minutes, by)
                 : ScreenTimeGrant.AllowFor(now, minutes, by);
         }

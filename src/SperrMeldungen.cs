@@ -160,7 +160,7 @@ public static class SperrMeldungen
     {
         // An allowed decision produces no message. Aus already returns null for anything that is
         // not blocked.
-        if (k.Grund == BlockReason.Allowed) return null;
+        if (k.Grund == BlockReason.None) return null;
 
         // Das Wort der Kategorie, nur wo ein Programm betroffen ist.
         var wort = k.ProgrammBezug ? Wort(k.Kategorie) : null;

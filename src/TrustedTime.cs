@@ -31,7 +31,7 @@ public sealed class TrustedClock
     DateTimeOffset? baseTrusted;
     TimeSpan baseMono;
 
-    public TrustedClock(DateTimeOffset? persistedLast)
+    public TrustedClock(DateTimeOffset? persistedLast = null)
     {
         startPersisted = persistedLast;
         LastTrusted = persistedLast;

@@ -1,20 +1,11 @@
 using System;
 using System.Security.Claims;
 using System.Text.Json;
-using FenvaRix.Core;
 
 namespace FenvaRix;
 
 public static partial class UiSicherheitTests
 {
-    /// <summary>
-    /// Totals across all checks; failed never exceeds count.
-    /// </summary>
-    private static int count, failed;
-    private const string Pw = "Ui-Test-Passwort-12345";
-    private const string Geheim = "GEHEIM-Ausnahmetext-8c1f " +
-                                  "Bearer abcdefghijklmnopqrstuvwxyz0123456789";
-
     private static void Check(string name, bool ok)
     {
         count++;

@@ -166,10 +166,10 @@ Exit: 0 OK, 2 Parameter, 3 Schluessel existiert schon/fehlt/unlesbar, 4 Setup me
         { aus.WriteLine($"FEHLER: {Path.GetFileName(setup)} meldet Version '{gemeldet ?? "(keine)"}' statt {version}. (Exit 4)"); return 4; }
         try
         {
-            string name = SetupName(version), url = "https://updates.example/updates/" + name;
+            string name = SetupName(version), url = UpdateKonstanten.UrlBasis + name;
             // The built URL must pass the same address rules the clients apply, or UpdateAbgelehnt
             // gives exit 6.
-            UpdateAdresse.Pruefen(url, "updates.example", ".exe");
+            UpdateAdresse.Pruefen(url, UpdateKonstanten.Host, ".exe");
             long groesse; byte[] hash;
             // Size and hash come from one open stream, so both describe the same bytes.
             using (var f = File.OpenRead(setup)) { groesse = f.Length; hash = SHA256.HashData(f); }
@@ -203,7 +203,7 @@ Exit: 0 OK, 2 Parameter, 3 Schluessel existiert schon/fehlt/unlesbar, 4 Setup me
             aus.WriteLine($"  sha256 {hex}, {groesse} Byte");
             // Upload order matters: the manifest last, so clients never see a manifest whose EXE
             // isn't there yet.
-            aus.WriteLine($"Hochladen nach https://updates.example/updates/ - zuerst {name}, zuletzt {ManifestDatei} (Kinder-PCs pruefen alle 6 h).");
+            aus.WriteLine($"Hochladen nach {UpdateKonstanten.UrlBasis} - zuerst {name}, zuletzt {ManifestDatei} (Kinder-PCs pruefen alle 6 h).");
             return 0;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or UpdateAbgelehnt or CryptographicException)

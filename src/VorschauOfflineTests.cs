@@ -46,7 +46,7 @@ internal static class VorschauOfflineTests
                 Console.Error.WriteLine("Relay-Testzugang fehlt.");
                 return 2;
             }
-            var endpoint = RelayEndpoint.Pruefen(text.Url, erlaubeLokal: true);
+            var endpoint = RelayEndpoint.Pruefen(text.Url, loopbackTestErlaubt: true);
             // The credentials are captured once and stay in memory only; the relay reads them
             // through the delegate.
             var familie = (text.FamilyId, text.Password);

@@ -367,7 +367,7 @@ public sealed class Waechter : ISperrseitenAktionen
     /// <summary>
     /// Kind bittet um eine Ausnahme für ein gesperrtes Programm.
     /// </summary>
-    public ProgrammBitte ProgrammBitten(string exe, string? notiz)
+    public ProgrammBitte ProgrammBitten(string exe, string? notiz = null)
     {
         lock (sync)
         {
@@ -399,7 +399,7 @@ public sealed class Waechter : ISperrseitenAktionen
     }
 
     public System.Action<string>? Protokoll { get; set; }
-    private void Verworfen(Data.AnfrageEntscheidung d, ScreenTimeRequest? r, string grund)
+    private void Verworfen(AnfrageEntscheidung d, ScreenTimeRequest? r, string grund)
     {
         // The duplicate-log memory is simply cleared beyond 1000 entries, so old rejects may be
         // logged again.
@@ -411,7 +411,7 @@ public sealed class Waechter : ISperrseitenAktionen
         var was = r is null ? "unbekannt" : r.Reason == BlockReason.Program ? "Programm" : "Zeit";
         WarnWeg.Sicher(Protokoll, $"Eltern-Entscheidung verworfen: Anfrage {id}, {d.Status}, Bitte um {was} - {grund}");
     }
-    private void UebernehmeEntscheidung(Data.AnfrageEntscheidung d, DateTimeOffset now)
+    private void UebernehmeEntscheidung(AnfrageEntscheidung d, DateTimeOffset now)
     {
         if (d is null || Zustand.Regel is null) return;
         // A decision must be for this child, from a non-blank sender of at most 200 characters,
@@ -451,7 +451,7 @@ public sealed class Waechter : ISperrseitenAktionen
             // choice.
             if (g is null || string.IsNullOrWhiteSpace(g.Id) || g.Id.Length > 128 || g.By != d.Von || g.From != d.EntschiedenAm)
             { Verworfen(d, r, "Zeit-Freigabe fehlt oder passt nicht zur Entscheidung"); return; }
-            var halbEs = r.Reason == BlockReason.Screen || r.Reason == BlockReason.Downtime;
+            var halbEs = r.Reason is BlockReason.Budget or BlockReason.Category;
             // Keine Freigabe beliebiger Art übernehmen, nur die festen Auswahlen, die die
             // Kind-Bitte anbietet (15/30/60 Min., Heute-Freigabe ohne Ende).
             bool hatAuswahl = g.Kind switch
@@ -854,11 +854,11 @@ public sealed class Waechter : ISperrseitenAktionen
             letzteZeit, app, false, Andere(p, letzteZeit));
         // When the app is not blocked by time, or there is no rule, the request is filed under
         // screen time.
-        return Zustand.Anfragen.Create(opt.KindId, u?.State == UsageState.Blocked ? u.Reason : BlockReason.Screen,
+        return Zustand.Anfragen.Create(opt.KindId, u?.State == UsageState.Blocked ? u.Reason : BlockReason.Budget,
             app, notiz, letzteZeit);
     }
 
-    public ScreenTimeRequest MehrZeitBitten(string app, string? notiz)
+    public ScreenTimeRequest MehrZeitBitten(string app = "", string? notiz = null)
     {
         lock (sync)
         {

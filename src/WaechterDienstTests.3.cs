@@ -225,7 +225,7 @@ public static partial class WaechterDienstTests
             Check("Token-Datei DPAPI-verschluesselt (weder Token noch Geraete-ID im Klartext), wieder lesbar",
                 !Encoding.UTF8.GetString(wire).Contains("vdt_") && !Encoding.UTF8.GetString(wire).Contains("d_0123")
                 && !Encoding.Unicode.GetString(wire).Contains("vdt_")
-                && tok.Lesen() is { Geraet: "d_0123456789abcdef01234567", Token: "vdt_testtoken_0123456789" });
+                && tok.Lesen() is { DeviceId: "d_0123456789abcdef01234567", Token: "vdt_testtoken_0123456789" });
 
             // Gekoppelter Kanal wird ohne neuen Code wieder geoeffnet
             var kanal2 = anb.Oeffnen("timo");

@@ -9,9 +9,6 @@ namespace FenvaRix;
 
 public static partial class WaechterTests
 {
-    private const string Spiel = "vv-testspiel-ab12.exe";
-    private const string SSpiel = "minecraft.exe";
-
     // Kindansicht - die Arten in der Uebersicht (alle Zustaende an einer Art) und unter
     // /status.arten am echten Endpunkt.
     private static async Task KinderArtenImWaechter()

@@ -17,5 +17,5 @@ public sealed record WaechterTick(
     bool Offline,
     bool Aktiv,
     string? App,
-    UsageDecision Entscheidung,
+    UsageDecision? Entscheidung,
     IReadOnlyList<string> Beendet);

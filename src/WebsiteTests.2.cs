@@ -284,8 +284,6 @@ public static partial class WebsiteTests
             !"! VISINVISION-BROWSE-DAUERHAFT v1 ".StartsWith("! VISINVISION-BROWSE v1 ", StringComparison.Ordinal));
     }
 
-    static readonly DateTimeOffset T0 = DateTimeOffset.Parse("2026-11-06T10:00:00Z");
-
     internal static async Task<int> FehlerCode(Func<Task> f)
     {
         // Success maps to 200. Only DienstFehler is translated, and any other exception

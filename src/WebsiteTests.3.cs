@@ -1,16 +1,12 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using FenvaRix;
-using RelayTests;
 
 namespace FenvaRix;
 
 public static partial class WebsiteTests
 {
-    internal sealed partial record TestRelay
-    {
-        public string Passwort { get; init; }
-    }
+    internal sealed partial record TestRelay;
 
     internal sealed record TestGeraet(
         string DeviceId,

@@ -17,7 +17,7 @@ public static partial class WebsiteTests
     /// Eltern-Entscheid über den rohen Entscheiden-Weg (damit die Schreibwirkung
     /// vom Cockpit stammt) und Kind-Anfrage/-Status über den Relay-Client.
     /// </summary>
-    public static async Task Websites(TestRelay tr, string root)
+    internal static async Task Websites(TestRelay tr, string root)
     {
         var ct = CancellationToken.None;
         using var eltern = new RelayElternClient(tr.Basis);

@@ -4,6 +4,8 @@ namespace FenvaRix;
 public sealed record WiederFrei(DateTimeOffset? Zeit, string? Uhrzeit, string? Tag) {
   /// <summary>Was die Sperrseite schreibt; ohne Uhrzeit nichts.</summary>
   public string? Text => Uhrzeit is null ? null : Tag is null ? Uhrzeit : $"{Tag} {Uhrzeit}";
+  /// <summary>Ob der Zeitpunkt bekannt ist (unbekannt: alle drei Felder null).</summary>
+  public bool Bekannt => Zeit is not null;
 }
 
 /// <summary>

@@ -1,0 +1,73 @@
+#!/usr/bin/env bash
+# Builds the Windows build and runs every --selftest-* suite of Main under Wine.
+#   bash selftest.sh                   all suites
+#   bash selftest.sh --selftest-auth   one suite
+# Ends with "N passed, N failed[, N skipped]"; exit 1 if a suite failed or crashed.
+# selftest-skip.txt names checks (or whole suites) that may not count, as "<exact text> :: <reason>".
+set -u
+cd "$(dirname "$0")"
+export WINEDEBUG=-all
+OUT=out/win-x64
+RID=win-x64; [ "$(uname -m)" = aarch64 ] && RID=win-arm64 && OUT=out/win-arm64
+
+dotnet publish FenvaRix.csproj -c Release -r "$RID" --self-contained -o "$OUT" -nologo -v q || exit 1
+
+# Stand-ins (stubs/<name>/), built as Windows programs since the Wine process starts them.
+for p in stubs/*/*.csproj; do
+  [ -e "$p" ] || continue
+  n=$(basename "$(dirname "$p")")
+  dotnet publish "$p" -c Release -r "$RID" --self-contained -o "out/stubs/$n" -nologo -v q || exit 1
+done
+
+if grep -q 'Remove="src/Program.2.cs"' FenvaRix.csproj; then
+  echo "Main (src/Program.2.cs) is not in the build yet: build only."
+  exit 0
+fi
+
+SUITES=(--selftest-release --selftest-auth --selftest-ampel --selftest-betrieb --selftest-daten --selftest-log
+  --selftest-ui --selftest-schutzstatus --selftest-telegram --selftest-dienstzugang --selftest-update
+  --selftest-dienst --selftest-screentime --selftest-relay --selftest-website --selftest-cockpit
+  --selftest-waechter --selftest-browse-adguard --selftest-browse --selftest-action1-lesen --selftest-action1
+  --selftest-adguard --selftest-product --selftest-konten --selftest-personen --selftest-agent
+  --selftest-dienste --selftest-adguard-w2 --selftest)
+[ $# -gt 0 ] && SUITES=("$@")
+
+declare -A SKIP
+if [ -f selftest-skip.txt ]; then
+  while IFS= read -r line; do
+    case "$line" in ''|'#'*) continue ;; esac
+    SKIP["${line%% :: *}"]=1
+  done < selftest-skip.txt
+fi
+
+wineserver -p 2>/dev/null
+passed=0; failed=0; skipped=0; bad=0
+for s in "${SUITES[@]}"; do
+  echo "== $s"
+  if [ -n "${SKIP[$s]:-}" ]; then echo "   not run (selftest-skip.txt)"; continue; fi
+  log=$(mktemp)
+  timeout -k 10 "${SUITE_TIMEOUT:-600}" wine "$OUT/FenvaRix.exe" "$s" > "$log" 2>&1
+  rc=$?
+  tr -d '\r' < "$log" > "$log.u"
+  summary=$(grep -E '[0-9]+/[0-9]+ bestanden' "$log.u" | tail -n 1)
+  if [ -z "$summary" ]; then
+    tail -n 30 "$log.u"
+    echo "   crashed or timed out (exit $rc)"
+    failed=$((failed + 1)); bad=1; rm -f "$log" "$log.u"; continue
+  fi
+  p=$(sed -E 's/.*[^0-9]([0-9]+)\/([0-9]+) bestanden.*/\1/' <<<"$summary")
+  t=$(sed -E 's/.*[^0-9]([0-9]+)\/([0-9]+) bestanden.*/\2/' <<<"$summary")
+  f=$((t - p)); sk=0
+  while IFS= read -r l; do
+    name="${l#FEHL }"
+    if [ -n "${SKIP[$name]:-}" ]; then sk=$((sk + 1)); else echo "   $l"; fi
+  done < <(grep -E '^FEHL ' "$log.u")
+  f=$((f - sk))
+  if [ "$sk" -gt 0 ]; then echo "   $summary ($sk skipped)"; else echo "   $summary"; fi
+  passed=$((passed + p)); failed=$((failed + f)); skipped=$((skipped + sk))
+  if [ "$f" -gt 0 ] || { [ "$rc" -ne 0 ] && [ "$sk" -eq 0 ]; }; then bad=1; fi
+  rm -f "$log" "$log.u"
+done
+
+if [ "$skipped" -gt 0 ]; then echo "$passed passed, $failed failed, $skipped skipped"; else echo "$passed passed, $failed failed"; fi
+exit $bad
