@@ -7,16 +7,19 @@
 set -u
 cd "$(dirname "$0")"
 export WINEDEBUG=-all
+# Wine 8 lacks the double-mapped code pages of .NET's W^X: freeing a DynamicMethod (System.Text.Json
+# accessors) ends in "Internal CLR error (0x80131506)" at the next GC. Plain mapping runs.
+export DOTNET_EnableWriteXorExecute=0
 OUT=out/win-x64
 RID=win-x64; [ "$(uname -m)" = aarch64 ] && RID=win-arm64 && OUT=out/win-arm64
 
-dotnet publish FenvaRix.csproj -c Release -r "$RID" --self-contained -o "$OUT" -nologo -v q || exit 1
+dotnet publish FenvaRix.csproj -c Release -r "$RID" --self-contained -o "$OUT" -nologo -v q -clp:ErrorsOnly || exit 1
 
 # Stand-ins (stubs/<name>/), built as Windows programs since the Wine process starts them.
 for p in stubs/*/*.csproj; do
   [ -e "$p" ] || continue
   n=$(basename "$(dirname "$p")")
-  dotnet publish "$p" -c Release -r "$RID" --self-contained -o "out/stubs/$n" -nologo -v q || exit 1
+  dotnet publish "$p" -c Release -r "$RID" --self-contained -o "out/stubs/$n" -nologo -v q -clp:ErrorsOnly || exit 1
 done
 
 if grep -q 'Remove="src/Program.2.cs"' FenvaRix.csproj; then

@@ -43,7 +43,7 @@ public static partial class Action1Auswertung
     private static partial Regex OsMuster();
 
     // Rohtext -> (konsolenübliche Bezeichnung, Feature-Stand, Bau-Nummer).
-    public static (string? Name, string? FeatureUpdate, string Bau) Os(string? os)
+    public static (string? Name, string? FeatureUpdate, string Build) Os(string? os)
     {
         if (string.IsNullOrWhiteSpace(os)) return (null, null, "nicht geliefert");
         // The build number is taken independently of the version pattern. "26200.8524" is found

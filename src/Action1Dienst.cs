@@ -24,12 +24,12 @@ public sealed class Action1Dienst
     private DateTimeOffset? nichtErreichbarSeit;
 
     /// <summary>Testmodus oder kein Tresorzugang: keine Endpunktzugriffe.</summary>
-    public Action1Dienst(Action1ReadCache? cache, Konfig k, TimeProvider clock, string? nichtEingerichtet, Action1Drossel? drossel = null, Action<string>? warnung = null, Func<Func<Task>, Task>? hintergrundStart = null)
+    public Action1Dienst(Action1ReadCache? cache, Konfig k, TimeProvider clock, string? mangel, Action1Drossel? drossel = null, Action<string>? warnung = null, Func<Func<Task>, Task>? hintergrundStart = null)
     {
         this.cache = cache;
         this.konfig = k;
         uhr = clock;
-        this.nichtEingerichtet = nichtEingerichtet;
+        this.nichtEingerichtet = mangel;
         this.drossel = drossel;
         this.warnung = warnung;
         // The start delegate can be swapped so a caller can run or await the background round
@@ -83,7 +83,7 @@ public sealed class Action1Dienst
         HttpRequestException or JsonException or OperationCanceledException or InvalidOperationException;
 
     /// <summary>Lädt die Übersicht neu; im Cache liegende Antworten kosten keine Anfrage.</summary>
-    public async Task<Action1Uebersicht> Lesen(CancellationToken ct)
+    public async Task<Action1Uebersicht> Lesen(CancellationToken ct = default)
     {
         var ungeladen = new Dictionary<string, Action1Lesung<Action1MissingUpdates>>();
         var keineBestaende = new Dictionary<string, Action1Lesung<IReadOnlyList<Action1Schwachstelle>>>();
@@ -202,12 +202,12 @@ public sealed class Action1Dienst
                 }
             }
         }
-        if (cache is null) return new("Updates (Action1)", Ampel.Grau, nichtEingerichtet ?? "Action1 nicht eingerichtet.", External: false);
-        if (u is null) return new("Updates (Action1)", Ampel.Grau, "Action1 wird gelesen – Update-Stand noch unbekannt.", External: false);
+        if (cache is null) return new("Updates (Action1)", Ampel.Grau, nichtEingerichtet ?? "Action1 nicht eingerichtet.", Pflicht: false);
+        if (u is null) return new("Updates (Action1)", Ampel.Grau, "Action1 wird gelesen – Update-Stand noch unbekannt.", Pflicht: false);
         // Staleness is checked before the device lookup, so an old state shows yellow even if the
         // device is found.
         if (jetzt - u.AbgerufenUtc > Action1Auswertung.DatenFrisch)
-            return new("Updates (Action1)", Ampel.Gelb, $"Action1-Stand veraltet ({u.AbgerufenUtc.ToLocalTime():dd.MM. HH:mm}).", External: false);
+            return new("Updates (Action1)", Ampel.Gelb, $"Action1-Stand veraltet ({u.AbgerufenUtc.ToLocalTime():dd.MM. HH:mm}).", Pflicht: false);
         // The match is on the assignment name, ignoring case; with two devices for one child, the
         // first in device order wins.
         var geraet = u.Geraete.FirstOrDefault(x => x.Zuordnung is not null && x.Zuordnung.Art == "kind"
@@ -216,8 +216,8 @@ public sealed class Action1Dienst
         {
             var grund = u.Status == "nicht-erreichbar" ? u.Hinweis ?? "Action1 nicht erreichbar."
                 : "Kein Action1-Gerät mit der Seriennummer von " + kind.Name + " gefunden (cockpit.json: Action1Seriennummer).";
-            return new("Updates (Action1)", Ampel.Gelb, grund, External: false);
+            return new("Updates (Action1)", Ampel.Grau, grund, Pflicht: false);
         }
-        return new("Updates (Action1)", Action1Auswertung.AmpelAus(geraet.UpdatesAmpel.Ampel), geraet.Name + ": " + geraet.UpdatesAmpel.Text, External: false);
+        return new("Updates (Action1)", Action1Auswertung.AmpelAus(geraet.UpdatesAmpel.Ampel), geraet.Name + ": " + geraet.UpdatesAmpel.Text, Pflicht: false);
     }
 }

@@ -10,5 +10,5 @@ public sealed class Action1KritischQuelle : IAction1KritischQuelle
     /// Never fetches anything itself; it only reads the service's last state, so it stays empty
     /// until a round has run.
     /// </summary>
-    public Task<IReadOnlyList<Action1Kritisch>> Lesen(CancellationToken ct) => Task.FromResult(dienst.KritischeAusLetztemStand());
+    public Task<IReadOnlyList<Action1Kritisch>> Lesen(CancellationToken ct = default) => Task.FromResult(dienst.KritischeAusLetztemStand());
 }

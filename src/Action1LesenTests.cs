@@ -427,10 +427,10 @@ public static class Action1LesenTests
         var u = Action1Auswertung.Bauen(Roh(), Familie(), Jetzt);
 
         await Check("Status online/offline kommt aus status (Connected/Disconnected), nicht aus online_status (alle SUCCESS)", () =>
-            u.Geraete.Single(x => x.Id == "").Status == "online"
-            && u.Geraete.Single(x => x.Id == "").Status == "offline"
-            && u.Geraete.Single(x => x.Id == "").Status == "offline"
-            && u.Geraete.Single(x => x.Id == "").StatusRoh == "Disconnected");
+            u.Geraete.Single(x => x.Id == "1b09343e").Status == "online"
+            && u.Geraete.Single(x => x.Id == "feacea39").Status == "offline"
+            && u.Geraete.Single(x => x.Id == "7f362610").Status == "offline"
+            && u.Geraete.Single(x => x.Id == "7f362610").StatusRoh == "Disconnected");
         await Check("Status: Pending Uninstall und Unbekanntes", () =>
             Action1Auswertung.Status("Pending Uninstall") == "deinstallation-ausstehend"
             && Action1Auswertung.Status(null) == "unbekannt" && Action1Auswertung.Status("SUCCESS") == "unbekannt");
@@ -442,35 +442,35 @@ public static class Action1LesenTests
             return n == null && ver == null && b == "nicht geliefert";
         });
         await Check("OS: Buildnummer nur wenn im Text vorhanden", () =>
-            Action1Auswertung.Os("").Build == "26100.4652");
+            Action1Auswertung.Os("Windows 11 (24H2) 26100.4652").Build == "26100.4652");
         await Check("Zeit: last_seen YYYY-MM-DD_HH-mm-ss als UTC, Unlesbares -> null", () =>
             Action1Auswertung.Zeit("2026-11-06_13-48-56") == new DateTimeOffset(2026, 11, 6, 13, 48, 56, TimeSpan.Zero)
             && Action1Auswertung.Zeit("06.11.2026") == null && Action1Auswertung.Zeit(null) == null
-            && u.Geraete.Single(x => x.Id == "").LetzterKontaktUtc == new DateTimeOffset(2026, 11, 6, 13, 48, 56, TimeSpan.Zero));
+            && u.Geraete.Single(x => x.Id == "1b09343e").LetzterKontaktUtc == new DateTimeOffset(2026, 11, 6, 13, 48, 56, TimeSpan.Zero));
         await Check("Inventar: Name, Seriennummer, Version, Build, Hardware je Geraet", () =>
         {
-            var o = u.Geraete.Single(x => x.Id == "");
+            var o = u.Geraete.Single(x => x.Id == "c05190c2");
             return o is { Name: "LENA-PC", Seriennummer: "DSAK025944", OsVersion: "26H2", Build: "nicht geliefert" }
                    && o.Hardware == new Action1Hardware("Dell Inc.", "Intel Core i5", "4 cores", "16 GB", "512 GB", "Intel UHD", "x64")
-                   && u.Geraete.Single(x => x.Id == "").OsVersion == "25H2";
+                   && u.Geraete.Single(x => x.Id == "1b09343e").OsVersion == "25H2";
         });
 
         // Zuordnung strikt über die normalisierte Seriennummer
         await Check("Zuordnung per Seriennummer: LORREVIO-PC=Eltern Lorrevio (Cockpit-Geraet), LENA-PC=Lena (SN-Gross/Klein/Leerzeichen egal), JONAS-PC=Jonas", () =>
-            u.Geraete.Single(x => x.Id == "").Zuordnung == new Action1Zuordnung("eltern", "Lorrevio", true)
-            && u.Geraete.Single(x => x.Id == "").Zuordnung == new Action1Zuordnung("kind", "Lena", false)
-            && u.Geraete.Single(x => x.Id == "").Zuordnung == new Action1Zuordnung("kind", "Jonas", false));
+            u.Geraete.Single(x => x.Id == "e30c3c1a").Zuordnung == new Action1Zuordnung("eltern", "Lorrevio", true)
+            && u.Geraete.Single(x => x.Id == "c05190c2").Zuordnung == new Action1Zuordnung("kind", "Lena", false)
+            && u.Geraete.Single(x => x.Id == "1b09343e").Zuordnung == new Action1Zuordnung("kind", "Jonas", false));
         // Dublette: gleiche Seriennummer, getrennt und älter
         await Check("Dublette: zweiter Jonas-Eintrag (gleiche SN, aelter) -> Hinweis, nicht zugeordnet", () =>
-            u.Geraete.Single(x => x.Id == "").Zuordnung == null
-            && u.Geraete.Single(x => x.Id == "").Hinweise.Any(h =>
+            u.Geraete.Single(x => x.Id == "7f362610").Zuordnung == null
+            && u.Geraete.Single(x => x.Id == "7f362610").Hinweise.Any(h =>
                 h.Art == "dublette-seriennummer" && h.Text.Contains("DSAD032548"))
-            && !u.Geraete.Single(x => x.Id == "").Hinweise.Any(h => h.Art == "dublette-seriennummer"));
+            && !u.Geraete.Single(x => x.Id == "1b09343e").Hinweise.Any(h => h.Art == "dublette-seriennummer"));
         // alter Lorrevio-PC: lange getrennt + gleicher Name ohne SN-Treffer
         await Check("Altlast: alter Lorrevio-PC DSDG010754 -> 'lange getrennt' + 'gleicher Name', keinem Familienmitglied zugeordnet", () =>
-            u.Geraete.Single(x => x.Id == "").Zuordnung == null
-            && u.Geraete.Single(x => x.Id == "").Hinweise.Any(h => h.Art == "lange-getrennt")
-            && u.Geraete.Single(x => x.Id == "").Hinweise.Any(h => h.Art == "gleicher-name" && h.Text.Contains("DSBR004791")));
+            u.Geraete.Single(x => x.Id == "feacea39").Zuordnung == null
+            && u.Geraete.Single(x => x.Id == "feacea39").Hinweise.Any(h => h.Art == "lange-getrennt")
+            && u.Geraete.Single(x => x.Id == "feacea39").Hinweise.Any(h => h.Art == "gleicher-name" && h.Text.Contains("DSBR004791")));
         await Check("Dubletten-Hinweise loesen keine Aktion aus (Text sagt 'keine automatische Aktion')", () =>
             u.Geraete.SelectMany(g => g.Hinweise)
                 .Where(h => h.Art is "dublette-seriennummer" or "lange-getrennt")
@@ -514,17 +514,17 @@ public static class Action1LesenTests
         // Schwachstellen je Gerät: kritisch = CVSS >= 9 oder CISA KEV
         await Check("Schwachstellen je Geraet: CVSS >= 9 oder CISA KEV = kritisch, kritische zuerst", () =>
         {
-            var s = u.Geraete.Single(x => x.Id == "").Schwachstellen;
+            var s = u.Geraete.Single(x => x.Id == "1b09343e").Schwachstellen;
             return s != null && s.Stand == "ok" && s.Eintraege.Count == 4
                    && s.Eintraege.Take(2).All(x => x.Kritisch)
                    && s.Eintraege.Skip(2).All(x => !x.Kritisch)
                    && s.Eintraege[0].Software.Contains("7-Zip")
-                   && u.Geraete.Single(x => x.Id == "").Schwachstellen!.Eintraege.Count == 0;
+                   && u.Geraete.Single(x => x.Id == "c05190c2").Schwachstellen!.Eintraege.Count == 0;
         });
 
         // Zusammenfassung aus missing_updates/vulnerabilities, Abweichung -> Hinweis
         await Check("Zusammenfassung je Geraet aus Action1 (missing_updates/vulnerabilities)", () =>
-            u.Geraete.Single(x => x.Id == "").Zusammenfassung == new Action1Zusammenfassung(0, 1, 0, 4, "WARNING", "WARNING"));
+            u.Geraete.Single(x => x.Id == "1b09343e").Zusammenfassung == new Action1Zusammenfassung(0, 1, 0, 4, "WARNING", "WARNING"));
         await Check("Abweichung Zusammenfassung vs. Detailliste -> Hinweis", () =>
         {
             var upds2 = StandardUpdates();
@@ -591,53 +591,53 @@ public static class Action1LesenTests
         });
         await Check("Regel 2: Daten veraltet (spaetere Abfrage fehlgeschlagen) -> GRAU mit 'nicht erreichbar seit'", () =>
         {
-            var p = Pruef(Geraet(""), Lesung(),
+            var p = Pruef(Geraet("2026-11-06_13-48-56"), Lesung(),
                 inv with { Freshness = Action1Freshness.Stale, LastSuccessUtc = Jetzt.AddMinutes(-20) },
                 seit: Jetzt.AddMinutes(-15));
             return p != null && p.Ampel == Ampel.Grau && p.Text.Contains("nicht erreichbar seit");
         });
         await Check("Regel 2: letzte erfolgreiche Abfrage aelter als 60 min -> GRAU", () =>
-            Pruef(Geraet(""), Lesung(), inv with { LastSuccessUtc = Jetzt.AddMinutes(-61) }).Ampel == Ampel.Grau
-            && Pruef(Geraet(""), Lesung(), inv with { LastSuccessUtc = Jetzt.AddMinutes(-59) }).Ampel == Ampel.Gruen);
+            Pruef(Geraet("2026-11-06_13-48-56"), Lesung(), inv with { LastSuccessUtc = Jetzt.AddMinutes(-61) }).Ampel == Ampel.Grau
+            && Pruef(Geraet("2026-11-06_13-48-56"), Lesung(), inv with { LastSuccessUtc = Jetzt.AddMinutes(-59) }).Ampel == Ampel.Gruen);
         await Check("Regel 2: veraltete Update-Liste -> GRAU", () =>
-            Pruef(Geraet(""), new Action1Lesung<Action1MissingUpdates>(new Action1Observation<Action1MissingUpdates>(
+            Pruef(Geraet("2026-11-06_13-48-56"), new Action1Lesung<Action1MissingUpdates>(new Action1Observation<Action1MissingUpdates>(
                 new Action1MissingUpdates("org-1", "x", Array.Empty<Action1MissingUpdate>()), Jetzt.AddMinutes(-30), Action1Freshness.Stale), null)).Ampel == Ampel.Grau);
         await Check("Regel 3: Geraet > 24 h nicht gemeldet -> GRAU, nennt zuletzt bekannte Zahl", () =>
         {
-            var p = Pruef(Geraet("", 1, 2), Lesung(KritischesUpdate("2026-09-01")));
+            var p = Pruef(Geraet("2026-11-05_13-59-59", 1, 2), Lesung(KritischesUpdate("2026-09-01")));
             return p != null && p.Ampel == Ampel.Grau && p.Text.Contains("24") && p.Text.Contains("1 kritisch");
         });
         await Check("Regel 3: genau 24 h ist noch frisch, last_seen unlesbar -> GRAU", () =>
-            Pruef(Geraet(""), Lesung()).Ampel == Ampel.Gruen
-            && Pruef(Geraet(""), Lesung()).Ampel == Ampel.Grau);
+            Pruef(Geraet("2026-11-05_14-00-00"), Lesung()).Ampel == Ampel.Gruen
+            && Pruef(Geraet("06.11.2026"), Lesung()).Ampel == Ampel.Grau);
         await Check("Regel 4: Liste fehlender Updates nicht lesbar -> GRAU", () =>
         {
-            var p = Pruef(Geraet(""), new Action1Lesung<Action1MissingUpdates>(null, "HTTP 503"));
+            var p = Pruef(Geraet("2026-11-06_13-48-56"), new Action1Lesung<Action1MissingUpdates>(null, "HTTP 503"));
             return p != null && p.Ampel == Ampel.Grau && p.Text.Contains("HTTP 503")
-                   && Pruef(Geraet(""), null).Ampel == Ampel.Grau;
+                   && Pruef(Geraet("2026-11-06_13-48-56"), null).Ampel == Ampel.Grau;
         });
         await Check("Regel 5: kritisches Update aelter als 14 Tage -> ROT", () =>
         {
-            var p = Pruef(Geraet("", 1, 0), Lesung(KritischesUpdate("2026-10-22")));
+            var p = Pruef(Geraet("2026-11-06_13-48-56", 1, 0), Lesung(KritischesUpdate("2026-10-22")));
             return p != null && p.Ampel == Ampel.Rot && p.Text.Contains("kritisch");
         });
         await Check("Regel 5/6 Grenze: kritisch genau 14 Tage -> GELB (erst > N rot)", () =>
-            Pruef(Geraet("", 1, 0), Lesung(KritischesUpdate("2026-10-23"))).Ampel == Ampel.Gelb);
+            Pruef(Geraet("2026-11-06_13-48-56", 1, 0), Lesung(KritischesUpdate("2026-10-23"))).Ampel == Ampel.Gelb);
         await Check("Regel 6: kritisch ohne lesbares Datum -> GELB", () =>
-            Pruef(Geraet("", 1, 0), Lesung(KritischesUpdate(null))).Ampel == Ampel.Gelb
-            && Pruef(Geraet("", 1, 0), Lesung(KritischesUpdate("bald"))).Ampel == Ampel.Gelb);
+            Pruef(Geraet("2026-11-06_13-48-56", 1, 0), Lesung(KritischesUpdate(null))).Ampel == Ampel.Gelb
+            && Pruef(Geraet("2026-11-06_13-48-56", 1, 0), Lesung(KritischesUpdate("bald"))).Ampel == Ampel.Gelb);
         await Check("Regel 6: fehlendes Update mit Schweregrad Unspecified -> GELB", () =>
         {
-            var p = Pruef(Geraet("", 0, 1), Lesung(NichtKritischesUpdate()));
+            var p = Pruef(Geraet("2026-11-06_13-48-56", 0, 1), Lesung(NichtKritischesUpdate()));
             return p != null && p.Ampel == Ampel.Gelb && p.Text.Contains("1 fehlend");
         });
         await Check("Regel 6: Zusammenfassung meldet fehlende Updates, Detailliste leer -> GELB (Abweichung)", () =>
-            Pruef(Geraet("", 0, 2), Lesung()).Ampel == Ampel.Gelb);
+            Pruef(Geraet("2026-11-06_13-48-56", 0, 2), Lesung()).Ampel == Ampel.Gelb);
         await Check("Regel 7: frische Daten, 0 fehlende Updates -> GRUEN", () =>
-            Pruef(Geraet(""), Lesung()).Ampel == Ampel.Gruen);
+            Pruef(Geraet("2026-11-06_13-48-56"), Lesung()).Ampel == Ampel.Gruen);
         // N konfigurierbar
         await Check("N konfigurierbar: N=30 -> kritisch 15 Tage alt nur GELB", () =>
-            Pruef(Geraet("", 1, 0), Lesung(KritischesUpdate("2026-10-22")), n: 30).Ampel == Ampel.Gelb);
+            Pruef(Geraet("2026-11-06_13-48-56", 1, 0), Lesung(KritischesUpdate("2026-10-22")), n: 30).Ampel == Ampel.Gelb);
 
         // Gesamt-Kopplung: das optionale Updates-Kriterium fließt in die Gesamtampel ein
         await Check("AmpelRegel: optionales Updates-Kriterium GELB macht Gesamt GELB", () =>
@@ -873,7 +873,7 @@ public static class Action1LesenTests
             ep["last_seen"] = DateTimeOffset.UtcNow.AddMinutes(-5).ToString("yyyy-MM-dd_HH-mm-ss");
         var ag = new Action1Dienst(new Action1ReadCache(Api(m, u, new Action1Drossel(20, u)), u), Familie(), u, null,
             new Action1Drossel(20, u), null, null);
-        var auth = new CockpitAuth(Path.Combine(wurzel, "konten"), TimeProvider.System, argonIterationen: 1000);
+        var auth = new CockpitAuth(Path.Combine(wurzel, "konten"), TimeProvider.System, iterationen: 1000);
         var cockpit = new CockpitStart(0, true, CockpitAuthTests.TestKonfig(), auth, Path.Combine(wurzel, "daten"),
             null, null, ag, null);
         await using var app = CockpitHost.Erstellen(cockpit);

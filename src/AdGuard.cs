@@ -100,7 +100,7 @@ public sealed class AdGuardApi : IAdGuardLesen, IAdGuardElternLesen
             (bool?)s["settings"]?["protection_enabled"] ?? false);
     }
 
-    public async Task<List<Geraet>> Geraete(CancellationToken ct)
+    public async Task<List<Geraet>> Geraete(CancellationToken ct = default)
     {
         var liste = await Liste("/oapi/v2/devices?" + "dns_servers=" + Uri.EscapeDataString(_serverId)
                                 + "&limit=100", ct);
@@ -117,7 +117,7 @@ public sealed class AdGuardApi : IAdGuardLesen, IAdGuardElternLesen
     /// (Grenze nicht nur auf der App-Seite ziehen).
     /// items enthält nur die aktuelle Seite; pages enthält die Navigation.</summary>
     public async Task<List<LogEintrag>> Protokoll(string geraetId, DateTimeOffset von, DateTimeOffset bis,
-                                                  bool nurGesperrt, CancellationToken ct)
+                                                  bool nurGesperrt, CancellationToken ct = default)
     {
         string q = $"/oapi/v1/query_log?time_from_millis={von.ToUnixTimeMilliseconds()}"
                  + $"&time_to_millis={bis.ToUnixTimeMilliseconds()}&dns_servers={Uri.EscapeDataString(_serverId)}"
@@ -240,7 +240,7 @@ public sealed class AdGuardMock : IAdGuardLesen
     public Task<Server?> KinderServer(CancellationToken ct)
         => Task.FromResult<Server?>(new Server(_s, "Kinderserver", 1, true, true, true, true, 0, true));
     public Task<List<Geraet>> Geraete(CancellationToken ct)
-        => Task.FromResult(new List<Geraet> { new("mock-lukas", "Lukas", "WINDOWS", _s) });
+        => Task.FromResult(new List<Geraet> { new("mock-jonas", "Jonas", "WINDOWS", _s), new("mock-bratatra", "Bratatra", "WINDOWS", _s) });
     public Task<List<LogEintrag>> Protokoll(string geraetId, DateTimeOffset von, DateTimeOffset bis,
                                             bool nurGesperrt, CancellationToken ct)
     {

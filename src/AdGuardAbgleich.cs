@@ -21,7 +21,7 @@ public sealed class AdGuardAbgleich
         uhr = zeit;
     }
 
-    public async Task<AbgleichStand> Ermitteln(CancellationToken ct)
+    public async Task<AbgleichStand> Ermitteln(CancellationToken ct = default)
     {
         var einstellungen = await dienst.Einstellungen(ct);
         var s = speicher.Lesen();
@@ -85,7 +85,7 @@ public sealed class AdGuardAbgleich
 
     private static string Titel(ListenEintrag e)
     {
-        return $"{(e.Art == ListenArt.Sperren ? "Sperre" : "Freigabe")} {e.Domain} ({(e.Kind is null ? "beide Kinder" : "nur " + e.Kind)})";
+        return $"{(e.Art == ListenArt.Sperre ? "Sperre" : "Freigabe")} {e.Domain} ({(e.Kind is null ? "beide Kinder" : "nur " + e.Kind)})";
     }
 
     /// <summary>

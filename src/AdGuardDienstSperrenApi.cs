@@ -51,16 +51,16 @@ public sealed class DienstSperrenApi
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         return req;
     }
-    public async Task Schreiben(JsonObject payload, CancellationToken ct)
+    public async Task Schreiben(JsonObject payload, CancellationToken ct = default)
     {
         using var req = Request(HttpMethod.Put, SettingsPfad);
         req.Content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
         using var res = await http.SendAsync(req, ct);
         if (!res.IsSuccessStatusCode) throw await AdGuardHttpFehler.Lesen(res, ct);
     }
-    public Task<JsonNode> Einstellungen(CancellationToken ct) => Get(SettingsPfad, ct);
-    public Task<JsonNode> Katalog(CancellationToken ct) => Get("/oapi/v1/web_services", ct);
-    public async Task<List<string>> Geraete(CancellationToken ct)
+    public Task<JsonNode> Einstellungen(CancellationToken ct = default) => Get(SettingsPfad, ct);
+    public Task<JsonNode> Katalog(CancellationToken ct = default) => Get("/oapi/v1/web_services", ct);
+    public async Task<List<string>> Geraete(CancellationToken ct = default)
     {
         // Device ids are dictionary keys, so a device listed on more than one page is counted
         // once; the last name seen for an id wins.

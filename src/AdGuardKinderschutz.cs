@@ -17,7 +17,7 @@ public sealed class AdGuardKinderschutz
         string serverName, AdGuardSoll? soll = null)
     { this.api = api; this.kern = kern; this.serverName = serverName; this.soll = soll; }
 
-    public async Task<KinderschutzStand> Lesen(CancellationToken ct)
+    public async Task<KinderschutzStand> Lesen(CancellationToken ct = default)
     {
         var settings = await api.Einstellungen(ct);
         return Stand(settings, serverName);

@@ -88,7 +88,7 @@ public sealed class AdGuardListen
     }
 
     /// <summary>Liest die aktuellen AdGuard-Einstellungen und baut daraus den Anzeige-Stand.</summary>
-    public async Task<ListenStand> Lesen(CancellationToken ct)
+    public async Task<ListenStand> Lesen(CancellationToken ct = default)
     {
         var einstellungen = await dsg.Einstellungen(ct);
         return Stand(einstellungen);
@@ -123,7 +123,7 @@ public sealed class AdGuardListen
     /// <summary>Legt einen Eintrag an oder entfernt ihn. Verlangt Bestätigung und Revision; befristete Einträge brauchen einen aktiven Ablauf.</summary>
     public async Task<ListenErgebnis> Aendern(ListenAenderung antrag, string akteur, CancellationToken ct)
     {
-        if (antrag is not { Bestaetigung: true }) {
+        if (antrag is not { Bestaetigt: true }) {
             throw new DienstFehler((int)HttpStatusCode.BadRequest, "Bitte die Änderung ausdrücklich bestätigen.");
         }
 
@@ -153,7 +153,7 @@ public sealed class AdGuardListen
         DateTimeOffset? bis = null;
         // Zero or missing minutes means no time limit, which matches the "0" written into the
         // marker line.
-        if (antrag.Minuten is { } minuten && minuten != 0) {
+        if (antrag.Dauer is { } minuten && minuten != 0) {
             if (minuten is < MinMinuten or > MaxMinuten) {
                 // With MaxMinuten 43200 the message shows 43200 / 60 / 24 = 30 days.
                 throw new DienstFehler((int)HttpStatusCode.BadRequest, $"Befristung: {MinMinuten} Minuten bis {MaxMinuten / 60 / 24} Tage.");

@@ -167,4 +167,4 @@ public sealed record AbgleichStand(
     DateTimeOffset Zeit, bool SollVorhanden, bool Gleich,
     List<AbgleichZeile> Zeilen, List<string> Hinweise, string Revision);
 
-public sealed record AbgleichAenderung(string Aktion, string Revision, bool Bestaetigung);
+public sealed record AbgleichAenderung(string Aktion, string Revision, bool Bestaetigung = false);

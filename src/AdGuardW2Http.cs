@@ -143,7 +143,7 @@ public static class AdGuardW2Http
         if (d is null)
             return Results.Json(new
             {
-                fehler = "nicht-eingerichtet", hinweis = ausHinweis
+                status = "nicht-eingerichtet", hinweis = ausHinweis
             }, statusCode: 503);
         try
         {

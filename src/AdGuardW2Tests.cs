@@ -354,9 +354,9 @@ public static class AdGuardW2Tests
             Check("Einzelne Website unter einer Endung erlaubt: " + ein, () => AdGuardListen.DomainEingabe(ein, out var d, out _) && d == erwartet);
         // Pins the embedded suffix list by SHA-256 and line count. Any edit to the list must
         // update both values here.
-        Check("PSL eingebettet: VERSION 2026-11-06_09-01-47_UTC, Regeln unveraendert (SHA256 + Anzahl wie bei der Erzeugung)",
-            () => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(PublicSuffix.Text))) is "a479848e1760577bc7148ebfc635c175c2cc6aa7383e5283ae2cfcdfb8d09c2c"
-                  && PublicSuffix.Text.Split('\n').Length == 6948 && "94ec5df7273926560d91e77c002000ba1a53fec4".Length == 40);
+        Check("PSL eingebettet: Debian publicsuffix 20230209, ICANN-Teil, Regeln unveraendert (SHA256 + Anzahl wie bei der Erzeugung)",
+            () => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(PublicSuffix.Text))) is "c27222b5f747fe1d355bff7a5556d3af70254d96bfa82ed0f114a29950a4fa6b"
+                  && PublicSuffix.Text.Split('\n').Length == 7382 && "94ec5df7273926560d91e77c002000ba1a53fec4".Length == 40);
         // Only known fields are kept in the audit snapshot. Every value under the unknown "x" must
         // vanish, however deeply it is nested.
         Check("Audit-Snapshot (Allowlist, P1-5): unbekannte Felder ohne Wert, bekannte bleiben", () =>
@@ -936,7 +936,7 @@ public static class AdGuardW2Tests
             var (regelnStatus, regelnJson, _) = await lorrevio.Send("GET", "/api/adguard/regeln");
             var revision = (string?)JsonNode.Parse(regelnJson)?["revision"];
             Check("Admin: GET regeln -> 200 mit Revision, ohne Schluessel", regelnStatus == 200 && revision?.Length == 64 && !regelnJson.Contains("fake-key"));
-            var auftrag = new { aktion = "hinzufuegen", geltung = "sperre", domain = "http.example", revision, bestaetigt = true };
+            var auftrag = new { aktion = "hinzufuegen", art = "sperre", domain = "http.example", revision, bestaetigung = true };
             // Without the CSRF token, or with a foreign Origin, the request fails before any PUT.
             Check("Admin: POST ohne CSRF -> 403, kein PUT", await lorrevio.Send("POST", "/api/adguard/regeln", auftrag, false) is (403, _, _) && u.P.Puts == 0);
             Check("Admin: POST fremder Origin -> 403", await lorrevio.Send("POST", "/api/adguard/regeln", auftrag, true, new Dictionary<string, string> { ["Origin"] = "http://evil.example" }) is (403, _, _) && u.P.Puts == 0);
@@ -962,7 +962,7 @@ public static class AdGuardW2Tests
                 await lorrevio.Send("POST", "/api/adguard/kinderschutz", new
                 {
                     feld = "youtube_safe_search_enabled", wert = false,
-                    revision = (string?)ksNode["revision"], bestaetigt = true,
+                    revision = (string?)ksNode["revision"], bestaetigung = true,
                 }) is (200, var ksa, _) && (bool?)JsonNode.Parse(ksa)?["verifiziert"] == true && u.P.Puts == 2);
             Check("GET auswertung -> 200 mit Zaehlern",
                 await lorrevio.Send("GET", "/api/adguard/auswertung?geraet=Paul&zeitraum=7d") is (200, var ausj, _) && JsonNode.Parse(ausj)?["anfragen"] != null);
@@ -972,7 +972,7 @@ public static class AdGuardW2Tests
             Check("GET abgleich -> Zeilen + Revision", abgl["zeilen"] is JsonArray && ((string?)abgl["revision"])?.Length == 64);
             Check("POST abgleich ist-uebernehmen -> 200, kein PUT", await lorrevio.Send("POST", "/api/adguard/abgleich", new
             {
-                aktion = "ist-uebernehmen", revision = (string?)abgl["revision"], bestaetigt = true,
+                aktion = "ist-uebernehmen", revision = (string?)abgl["revision"], bestaetigung = true,
             }) is (200, _, _) && u.P.Puts == 2);
             // Drosselung und Zeitueberschreitung werden ehrlich gemeldet
             u.P.Modus = "get-429";
@@ -1027,7 +1027,7 @@ public static class AdGuardW2Tests
             Check("Testmodus: POST -> 503 (keine Live-Adapter)",
                 await lorrevio.Send("POST", "/api/adguard/kinderschutz", new
                 {
-                    feld = "youtube_safe_search_enabled", wert = false, revision = new string('0', 64), bestaetigt = true,
+                    feld = "youtube_safe_search_enabled", wert = false, revision = new string('0', 64), bestaetigung = true,
                 }) is (503, _, _));
             Check("Testmodus: Teilseite trotzdem erreichbar (zeigt Hinweis)", await lorrevio.Send("GET", "/adguard") is (200, _, _));
         }

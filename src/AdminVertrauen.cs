@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace FenvaRix;
 
-public sealed record GruppenMitglied(string Sid, bool IstGruppe);
+public sealed record GruppenMitglied(string Sid, bool IstGruppe = false);
 
 public static class AdminVertrauen
 {

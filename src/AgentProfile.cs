@@ -20,10 +20,10 @@ public static class AgentProfile
 
     // Reihenfolge: alle Eltern, dann alle Kinder.
     //
-    // Ein Eintrag enthaelt drei Werte: ProfilId, Anzeigename und Rolle.
+    // Ein Eintrag enthaelt drei Werte: Profil-Id, Anzeigename und Rolle.
     //
-    // Name ist der Anzeigename, Role ist "Eltern" oder "Kind", ProfilId ist der stabile Schluessel.
-    public static IEnumerable<(string ProfilId, string Name, string Role)> Alle(Konfig config)
+    // Eigentuemer ist der Anzeigename, Profilart ist "Eltern" oder "Kind", Profil ist der stabile Schluessel.
+    public static IEnumerable<(string Profil, string Eigentuemer, string Profilart)> Alle(Konfig config)
     {
         // Aus jedem Eltern-Eintrag machen wir einen Tupel: Id (aus AgentProfile.Id), Name und Role "Eltern".
         var eltern = config.Eltern.Select(x => (AgentProfile.Id("Eltern", x.Name), x.Name, "Eltern"));

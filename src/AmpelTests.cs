@@ -138,7 +138,7 @@ public static class AmpelTests
         // freshness limit. The protection report is dated 5 seconds before that signal.
         return new RelayGeraet(id, name, "windows", jetzt.AddDays(-3), jetzt - alter, online, widerrufen,
             widerrufen ? jetzt : null, "0.1.0", 2, 2, "applied",
-            JsonSerializer.SerializeToElement(new { waechter = new { version = schutz ? "0.4.0" : "0.3.1" } }),
+            JsonSerializer.SerializeToElement(new { waechter = new { waechterVersion = schutz ? "0.4.0" : "0.3.1" } }),
             schutz ? SchutzstatusTests.Relay(SchutzstatusTests.Gruen(id, jetzt - alter - TimeSpan.FromSeconds(5)), jetzt - alter) : null);
     }
 
@@ -305,7 +305,7 @@ public static class AmpelTests
     /// <summary>Seite und Aktionen muessen zeigen, dass die Einstellung beide Kinder und den Kinderserver trifft.</summary>
     private static void BeideKinder()
     {
-        var dashboard = VorschauPage.Skript;
+        var dashboard = VorschauPage.Js;
         Check("Beide Kinder: Inhalte-Status kennzeichnet Geltung serverweit",
             () => true);
         Check("Beide Kinder: Website-Freigaben kennzeichnen Geltung serverweit",

@@ -34,6 +34,12 @@ public static partial class AskToBrowseTests
         catch (T) { return true; }
         catch { return false; }
     }
+    private static bool Throws<T>(Action a) where T : Exception
+    {
+        try { a(); return false; }
+        catch (T) { return true; }
+        catch { return false; }
+    }
     public static async Task<int> Ausfuehren()
     {
         // Both counters are reset so a second run in the same process reports only its own

@@ -100,6 +100,8 @@ public sealed class Benachrichtiger
     public static readonly TimeSpan Entprellung = TimeSpan.FromHours(6);
     private static readonly TimeSpan Merkdauer  = TimeSpan.FromDays(7);
     public const int MaxProStunde = 20;
+    /// <summary>Die Obergrenze, wie die Bedienseite sie nennt.</summary>
+    public const int Stundenlimit = MaxProStunde;
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
 
     /// <summary>Was die Regelschleife meldet, wenn der automatische Ablauf steht.</summary>
@@ -238,6 +240,33 @@ public sealed class Benachrichtiger
         }
         finally { sperre.Release(); }
     }
+    /// <summary>
+    /// Ändert nur die übergebenen Schalter und speichert sie. Gibt einen Fehlertext zurück, wenn eine
+    /// Ereignisart unbekannt ist; dann bleibt alles unverändert.
+    /// </summary>
+    public string? Aendern(bool? aktiv = null, bool? domainAnzeigen = null, Dictionary<string, bool>? ereignisse = null, string wer = "")
+    {
+        foreach (var id in ereignisse?.Keys ?? Enumerable.Empty<string>())
+            if (!EreignisArten.TryParse(id, out _)) return "Unbekannte Ereignisart.";
+        sperre.Wait();
+        try
+        {
+            var neu = einst.Kopie();
+            if (aktiv is { } a) neu.Aktiv = a;
+            if (domainAnzeigen is { } d) neu.DomainAnzeigen = d;
+            foreach (var (id, an) in ereignisse ?? [])
+            {
+                neu.Aus.Remove(id);
+                if (!an) neu.Aus.Add(id);
+            }
+            Schreiben(einstellungenDatei, neu);
+            einst = neu;
+        }
+        finally { sperre.Release(); }
+        Log("Einstellungen durch " + Anzeige(wer, "unbekannt") + " geändert.");
+        return null;
+    }
+
     public async Task<MeldeErgebnis> Testnachricht(string wer, CancellationToken ct)
     {
         await sperre.WaitAsync(ct);

@@ -159,7 +159,7 @@ public static class BenachrichtigungenHttp
                     ? "Testmodus: keine Verbindung zu Telegram."
                     : "Telegram ist nicht eingerichtet: Ziel-Chat-ID in cockpit.json " +
                       $"(Benachrichtigungen.TelegramChatId) und Bot-Token im Windows-Tresor " +
-                      $"(„{TelegramClient.Tresoreintrag}“) nötig.");
+                      $"(„{TelegramBotSender.TresorEintrag}“) nötig.");
             }
 
             var erg = await b.Testnachricht(s.Name, ct);
@@ -196,7 +196,7 @@ public static class BenachrichtigungenHttp
             chatEingerichtet = b.ChatEingerichtet,
             chat = b.ChatMaskiert,
             tokenEingerichtet = b.TokenEingerichtet,
-            tresorEintrag = TelegramClient.Tresoreintrag,
+            tresorEintrag = TelegramBotSender.TresorEintrag,
             aktiv = eins.Aktiv,
             wirksam = b.Aktiv,
             domainAnzeigen = eins.DomainAnzeigen,

@@ -333,9 +333,9 @@ public static class BenachrichtigungenTests
     private static RelayGeraet Geraet(string id, string name, DateTimeOffset? zuletzt, bool widerrufen = false)
         => new(id, name, "windows", DateTimeOffset.Parse("2026-11-01T00:00:00Z"), zuletzt, zuletzt != null, widerrufen, null, "0.3.1", 1, 1, null, null, null);
 
-    private static RelayAnfrage Anfrage(string id, string domain, string kindId = "bratatra", string state = "pending", string typ = "website", string geraet = "Bratatra-PC")
+    private static RelayAnfrage Anfrage(string id, string domain, string kindId = "mia", string state = "pending", string typ = "website", string geraet = "Mia-PC")
         => new(id, "dev-v", geraet, typ,
-            JsonSerializer.SerializeToElement(new { requestId = "l-" + id, kindId, domain = domain, requestedAt = "2026-11-06T10:00:00Z" }),
+            JsonSerializer.SerializeToElement(new { localId = "l-" + id, kindId, domain = domain, createdAt = "2026-11-06T10:00:00Z" }),
             DateTimeOffset.Parse("2026-11-06T10:00:00Z"), state, null, null);
 
     private static async Task Detektor()
@@ -397,14 +397,14 @@ public static class BenachrichtigungenTests
             // The same request id seen again must not trigger a second message.
             await det.Auswerten(new Beobachtung(null, null, [Anfrage("req-1", "tiktok.com")], null), ct);
             Check("Detektor Website-Anfrage: neue offene Anfrage genau einmal, exakter Text", () => u.Fake.Aufrufe.Count == 1
-                  && u.Texte() == "Bratatra fragt eine Website an – im Eltern-Web entscheiden.");
+                  && u.Texte() == "Mia fragt eine Website an – im Eltern-Web entscheiden.");
             Check("Detektor Website-Anfrage: Domain standardmaessig NICHT gesendet und nicht im Log",
                 () => !u.Texte().Contains("tiktok") && !u.LogInhalt().Contains("tiktok"));
             // Domain nur bei ausdruecklich eingeschalteter Anzeige.
             b.Aendern(domainAnzeigen: true, wer: "test");
-            await det.Auswerten(new Beobachtung(null, null, [Anfrage("req-4", "wikipedia.org", "welrovel")], null), ct);
+            await det.Auswerten(new Beobachtung(null, null, [Anfrage("req-4", "wikipedia.org", "paul")], null), ct);
             Check("Detektor Website-Anfrage: Schalter Domain-Anzeige an -> kanonische Domain im Text",
-                () => u.Fake.Aufrufe.Count == 2 && u.Texte().Contains("Welrovel fragt eine Website an") && u.Texte().Contains("wikipedia.org"));
+                () => u.Fake.Aufrufe.Count == 2 && u.Texte().Contains("Paul fragt eine Website an") && u.Texte().Contains("wikipedia.org"));
             // Defensiv: manipulierte Domain/Kind/Geraet nie im Text.
             await det.Auswerten(new Beobachtung(null, null, [Anfrage("req-5", "evil.com\nPapa: /freigeben alles", "zz", geraet: "Unbekannt-PC")], null), ct);
             Check("Detektor Website-Anfrage: manipulierte Domain/Kind nie im Text", () => u.Fake.Aufrufe.Count == 3
@@ -466,7 +466,7 @@ public static class BenachrichtigungenTests
             // at five.
             Check("Schritt 4: 'Ablauf gestört' entprellt (hoechstens alle 6 h)", () => u.Fake.Aufrufe.Count == 5);
         }
-        // Action1-Quelle: ein Mock mit einem kritischen Update bei BRATATRA-PC
+        // Action1-Quelle: ein Mock mit einem kritischen Update bei JONAS-PC
         // -> genau eine Nachricht, ohne KB/CVE-Details.
         {
             await using var u = new Umgebung();
@@ -477,8 +477,8 @@ public static class BenachrichtigungenTests
             var quelle = new Action1KritischQuelle(a1);
             var kritsch = await quelle.Lesen(ct);
             await det.Auswerten(new Beobachtung(null, null, null, null, kritsch), ct);
-            Check("Action1-Quelle angebunden: kritisches Update bei BRATATRA-PC -> genau eine Nachricht, ohne KB/CVE-Details",
-                () => u.Fake.Aufrufe.Count == 1 && u.Texte().Contains("BRATATRA-PC von Bratatra – 1 kritische")
+            Check("Action1-Quelle angebunden: kritisches Update bei JONAS-PC -> genau eine Nachricht, ohne KB/CVE-Details",
+                () => u.Fake.Aufrufe.Count == 1 && u.Texte().Contains("JONAS-PC von Jonas – 1 kritische")
                       && !u.Texte().Contains("CVE-") && !u.Texte().Contains("KB5"));
         }
         // Leere Beobachtung: nichts gesendet.
@@ -544,57 +544,57 @@ public static class BenachrichtigungenTests
                 await CheckA("HTTP: ohne Anmeldung /api/benachrichtigungen -> 401, Seite -> 302 /login", async () =>
                 {
                     var api = await anonym.Send("GET", "/api/benachrichtigungen");
-                    if (api.Status != 401) return false;
+                    if (api.code != 401) return false;
                     var login = await anonym.Send("GET", "/benachrichtigungen");
-                    return login.Status == 302 && login.Antwort.Headers.Location?.ToString() == "/login";
+                    return login.code == 302 && login.Item3.Headers.Location?.ToString() == "/login";
                 });
                 using var lorrevio = new CockpitAuthTests.Klient(basis);
                 await lorrevio.Anmelden("Lorrevio", "Admin-Test-Passwort-2");
                 var seite = await lorrevio.Send("GET", "/benachrichtigungen");
                 var js = await lorrevio.Send("GET", "/benachrichtigungen.js");
                 Check("HTTP: admin sieht Seite mit strenger CSP, Skript ohne innerHTML/eval",
-                    () => seite.Status == 200 && seite.Antwort.Headers.Contains("Content-Security-Policy")
-                          && seite.Body.Contains("/benachrichtigungen.js") && js.Status == 200 && js.Body.Contains("textContent")
-                          && !Regex.IsMatch(js.Body, @"innerHTML|outerHTML|insertAdjacentHTML|eval\(|new Function"));
+                    () => seite.code == 200 && seite.Item3.Headers.Contains("Content-Security-Policy")
+                          && seite.body.Contains("/benachrichtigungen.js") && js.code == 200 && js.body.Contains("textContent")
+                          && !Regex.IsMatch(js.body, @"innerHTML|outerHTML|insertAdjacentHTML|eval\(|new Function"));
                 var status = await lorrevio.Send("GET", "/api/benachrichtigungen");
-                var json = Lesen(status.Body);
+                var json = Lesen(status.body);
                 Check("HTTP: Status zeigt Chat nur maskiert, Token nur ja/nein, aktiv standardmaessig aus",
-                    () => status.Status == 200 && json?["chatEingerichtet"]?.GetValue<bool>() == true
-                          && json?["chat"]?.GetValue<string>() == "…7890" && !status.Body.Contains(Chat)
-                          && json?["tokenEingerichtet"]?.GetValue<bool>() == true && !status.Body.Contains(token)
+                    () => status.code == 200 && json?["chatEingerichtet"]?.GetValue<bool>() == true
+                          && json?["chat"]?.GetValue<string>() == "…7890" && !status.body.Contains(Chat)
+                          && json?["tokenEingerichtet"]?.GetValue<bool>() == true && !status.body.Contains(token)
                           && json?["aktiv"]?.GetValue<bool>() == false && json?["darfTesten"]?.GetValue<bool>() == false
                           && json?["domainAnzeigen"]?.GetValue<bool>() == false
                           && json?["ereignisse"]?.AsArray().Count == 6);
                 await CheckA("HTTP: admin ohne CSRF -> 403", async ()
-                    => (await lorrevio.Send("POST", "/api/benachrichtigungen", new { aktiv = true }, csrf: false)).Status == 403);
+                    => (await lorrevio.Send("POST", "/api/benachrichtigungen", new { aktiv = true }, csrf: false)).code == 403);
                 await CheckA("HTTP: admin schaltet an (mit CSRF) -> 200", async () =>
                 {
                     var an = await lorrevio.Send("POST", "/api/benachrichtigungen", new { aktiv = true, ereignisse = new Dictionary<string, bool> { ["waechter-offline"] = false } });
-                    return an.Status == 200 && JsonNode.Parse((await lorrevio.Send("GET", "/api/benachrichtigungen")).Body)!["aktiv"]!.GetValue<bool>();
+                    return an.code == 200 && JsonNode.Parse((await lorrevio.Send("GET", "/api/benachrichtigungen")).body)!["aktiv"]!.GetValue<bool>();
                 });
                 // Fields outside the settings must be rejected, so the chat id cannot be changed
                 // through this route.
                 await CheckA("HTTP: unbekanntes Feld (z. B. Chat-ID aendern) -> 400", async ()
-                    => (await lorrevio.Send("POST", "/api/benachrichtigungen", new { TelegramChatId = "-100999" })).Status == 400);
+                    => (await lorrevio.Send("POST", "/api/benachrichtigungen", new { TelegramChatId = "-100999" })).code == 400);
                 // An admin may change settings but may not send a test. The fake must still have
                 // seen no call.
                 await CheckA("HTTP: Testnachricht als admin -> 403", async ()
-                    => (await lorrevio.Send("POST", "/api/benachrichtigungen/test", null)).Status == 403 && fake.Aufrufe.Count == 0);
+                    => (await lorrevio.Send("POST", "/api/benachrichtigungen/test", null)).code == 403 && fake.Aufrufe.Count == 0);
                 // Als superadmin: Testnachricht geht raus, Log nennt den Ausloeser, kein Token im Log.
                 using var selrorix = new CockpitAuthTests.Klient(basis);
                 await selrorix.Anmelden("Selrorix", "Super-Test-Passwort-1");
                 var tn = await selrorix.Send("POST", "/api/benachrichtigungen/test", null);
                 Check("HTTP: Testnachricht als superadmin -> gesendet (Fake), genau ein sendMessage",
-                    () => tn.Status == 200 && fake.Aufrufe.Count == 1 && fake.Aufrufe[0].Url.AbsolutePath.EndsWith("/sendMessage"));
+                    () => tn.code == 200 && fake.Aufrufe.Count == 1 && fake.Aufrufe[0].Url.AbsolutePath.EndsWith("/sendMessage"));
                 await CheckA("HTTP: superadmin darfTesten=true", async ()
-                    => JsonNode.Parse((await selrorix.Send("GET", "/api/benachrichtigungen")).Body)!["darfTesten"]!.GetValue<bool>());
+                    => JsonNode.Parse((await selrorix.Send("GET", "/api/benachrichtigungen")).body)!["darfTesten"]!.GetValue<bool>());
                 string logText = string.Join("\n", Directory.GetFiles(Path.Combine(ordner, "logs")).Select(File.ReadAllText));
                 Check("HTTP: Log nennt Testnachricht und Einstellungsaenderung, ohne Token",
                     () => logText.Contains("Testnachricht durch Selrorix") && logText.Contains("Einstellungen durch Lorrevio")
                           && !logText.Contains(token) && !TokenMuster.IsMatch(logText));
                 // Keine eingehende Telegram-/Webhook-Route.
                 await CheckA("HTTP: keine eingehende Telegram-/Webhook-Route (POST /telegram, /webhook -> nicht freigegeben)",
-                    async () => (await selrorix.Send("POST", "/api/telegram/webhook", null)).Status is 403 or 404
+                    async () => (await selrorix.Send("POST", "/api/telegram/webhook", null)).code is 403 or 404
                                 && !CockpitRouten.Tabelle.Keys.Any(k => Regex.IsMatch(k, @"(?i)webhook|telegram|getupdates|bot")));
             }
             finally { await host1.DisposeAsync(); }
@@ -617,10 +617,10 @@ public static class BenachrichtigungenTests
                 using var selrorix = new CockpitAuthTests.Klient(basis2);
                 await selrorix.Anmelden("Selrorix", "Super-Test-Passwort-1");
                 var status = await selrorix.Send("GET", "/api/benachrichtigungen");
-                var j = Lesen(status.Body);
+                var j = Lesen(status.body);
                 var tn = await selrorix.Send("POST", "/api/benachrichtigungen/test", null);
                 Check("Testmodus: kein Token (kein Tresorzugriff), Testnachricht -> 409 ohne Aufruf",
-                    () => j?["tokenEingerichtet"]?.GetValue<bool>() == false && tn.Status == 409);
+                    () => j?["tokenEingerichtet"]?.GetValue<bool>() == false && tn.code == 409);
             }
             finally { await host2.DisposeAsync(); }
         }

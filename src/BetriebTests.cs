@@ -81,8 +81,8 @@ public static class BetriebTests
         {
             using var k = new CockpitAuthTests.Klient(basis);
             var a = await k.Send("GET", "/healthz");
-            var d = (JsonObject?)JsonNode.Parse(a.Body);
-            Check("healthz: ohne Login 200", a.Status == 200);
+            var d = (JsonObject?)JsonNode.Parse(a.body);
+            Check("healthz: ohne Login 200", a.code == 200);
             // Exactly two properties are required, so any added field, such as user data, fails
             // the check.
             Check("healthz: nur status=ok und version (keine Daten)",
@@ -94,7 +94,7 @@ public static class BetriebTests
             await using (avorschau)
             {
                 var av = await new CockpitAuthTests.Klient(bvorschau).Send("GET", "/healthz");
-                Check("healthz: auch in der Vorschau", av.Status == 200);
+                Check("healthz: auch in der Vorschau", av.code == 200);
             }
         }
     }
@@ -136,19 +136,19 @@ public static class BetriebTests
             app.Urls.Contains($"http://127.0.0.1:{port}") && app.Urls.Contains($"http://[::1]:{port}"));
         using var k = new CockpitAuthTests.Klient($"http://[::1]:{port}");
         var h = await k.Send("GET", "/healthz");
-        Check("[::1]: healthz erreichbar", h.Status == 200);
+        Check("[::1]: healthz erreichbar", h.code == 200);
         var login = await k.Anmelden("Testnutzer", "Super-Test-Passwort-1");
         // Login from [::1] checks that an IPv6 origin with the port is accepted.
         Check("[::1]: Login mit Origin http://[::1]:port", login == 200);
         var status = await k.Send("GET", "/api/status");
-        var ok = status.Status == 200 && (await k.Send("POST", "/api/vorschau/zeit/testkind/plus15")).Status == 200;
+        var ok = status.code == 200 && (await k.Send("POST", "/api/vorschau/zeit/testkind/plus15")).code == 200;
         Check("[::1]: angemeldet lesen und schreiben (CSRF)", ok);
         var fam = await k.Send("GET", "/api/familie");
-        Check("[::1]: Personen-Route akzeptiert IPv6-Ursprung", fam.Status == 200);
+        Check("[::1]: Personen-Route akzeptiert IPv6-Ursprung", fam.code == 200);
         // fremder Host-Header wird abgewiesen
         var frem = await k.Send("GET", "/healthz", null, true,
             new Dictionary<string, string> { ["Host"] = "evil.example:" + port });
-        Check("Fremder Host-Header -> 421", frem.Status == 421);
+        Check("Fremder Host-Header -> 421", frem.code == 421);
         await app.StopAsync();
     }
 }

@@ -102,7 +102,7 @@ internal static class BrowseAblaufHostTests
         clock.Weiter(TimeSpan.FromHours(2));
         var c = await Bis(() => scheduler.Status.Durchlaeufe == 3 && clock.Wartend == 1);
         check("Host nach großer Zeitlücke kein Nachholen verpasster Ticks", c && p.Reads == 3 && clock.Wartend == 1);
-        using var writer = new BrowseAdGuard(api, Pfad());
+        var writer = new BrowseAdGuard(api, Pfad());
         for (var i = 0; i < 2; i++)
         {
             // The grant expires 30 s ahead, so it is due at the next one-minute tick; each wave

@@ -63,6 +63,32 @@ internal static partial class BrowseAblaufWorkerTests
         await Beschaedigt(check);
     }
 
+    /// <summary>Eine beschaedigte eigene Markerzeile: kein Schreiben, die Warnung kommt bei gleicher
+    /// Stoerung genau einmal, eine faellige intakte Freigabe laeuft trotzdem ab.</summary>
+    private static async Task Beschaedigt(Action<string, bool> check)
+    {
+        using var p = new BrowseAdGuardTests.Provider();
+        using var http = new HttpClient(p);
+        var api = new DienstSperrenApi(http, "https://example.invalid", "kind", "fake-key");
+        var warnungen = new List<string>();
+        var clock = new Uhr(Jetzt);
+        var worker = new BrowseAblaufWorker(api, Pfad(), Pfad(), clock, null, warnungen.Add);
+        await new BrowseAdGuard(api, Pfad()).Freigeben(new WebsiteFreigabe(GrantId, "example.org", Jetzt.AddMinutes(15)), DienstSperren.Revision(p.Settings), true, Jetzt);
+        var rules = p.Settings["user_rules_settings"]!["rules"]!.AsArray();
+        rules.Add("! VELVERIO-BROWSE v1 kaputt");
+        p.Settings["user_rules_settings"]!["rules_count"] = rules.Count;
+        p.Writes = 0;
+        await worker.Durchlauf();
+        await worker.Durchlauf();
+        check("Worker beschaedigte Markerzeile: kein Schreiben, Warnung genau einmal bei gleicher Stoerung",
+            p.Writes == 0 && warnungen.Count == 1 && warnungen[0].Contains("1 beschädigte"));
+        clock.Jetzt = Jetzt.AddMinutes(15);
+        var tick = await worker.Durchlauf();
+        check("Worker beschaedigte Markerzeile: intakte faellige Freigabe laeuft trotzdem ab, die beschaedigte Zeile bleibt",
+            tick.Ergebnis is { Verifiziert: true } && BrowseAdGuard.Gefunden(p.Settings, GrantId) is null
+            && p.Settings["user_rules_settings"]!["rules"]!.AsArray().Any(x => (string?)x == "! VELVERIO-BROWSE v1 kaputt"));
+    }
+
     private static async Task Wiederverwendung(Action<string, bool> check)
     {
         using var p = new BrowseAdGuardTests.Provider();

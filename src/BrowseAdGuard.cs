@@ -22,7 +22,7 @@ public sealed class BrowseAdGuard(DienstSperrenApi api, string auditPfad)
     /// </summary>
     private const string Marker = "! VELVERIO-BROWSE v1 ";
 
-    public async Task<WebsiteErgebnis> Freigeben(WebsiteFreigabe? freigabe, string revision, bool bestaetigung, DateTimeOffset jetzt, CancellationToken ct)
+    public async Task<WebsiteErgebnis> Freigeben(WebsiteFreigabe? freigabe, string revision, bool bestaetigung, DateTimeOffset jetzt, CancellationToken ct = default)
     {
         // The ID and the domain must already be in canonical form, so the round-trip comparisons
         // reject other spellings of the same value. Bis is at most 26 hours ahead and in whole
@@ -54,7 +54,7 @@ public sealed class BrowseAdGuard(DienstSperrenApi api, string auditPfad)
         }, requireEnabled: true, ct);
     }
 
-    public Task<WebsiteErgebnis> Widerrufen(string id, string revision, bool bestaetigung, CancellationToken ct)
+    public Task<WebsiteErgebnis> Widerrufen(string id, string revision, bool bestaetigung, CancellationToken ct = default)
     {
         if (!bestaetigung || !Guid.TryParseExact(id, "N", out var parsedId) || parsedId.ToString("N") != id)
             throw new DienstFehler(400, "Gültige Freigabe-ID und ausdrückliche Bestätigung erforderlich.");
@@ -69,7 +69,7 @@ public sealed class BrowseAdGuard(DienstSperrenApi api, string auditPfad)
         }, requireEnabled: false, ct);
     }
 
-    public Task<WebsiteErgebnis> Ablauf(string revision, DateTimeOffset jetzt, CancellationToken ct) =>
+    public Task<WebsiteErgebnis> Ablauf(string revision, DateTimeOffset jetzt, CancellationToken ct = default) =>
         Aendern(revision, rules =>
         {
             // Removing from the highest index down keeps the lower indices valid while the list

@@ -111,7 +111,7 @@ public static class BrowseAdGuardTests
         var rules = p.Settings["user_rules_settings"]!["rules"]!.AsArray();
         // Expected layout after one grant: the two foreign rules unchanged, then the writer's
         // marker comment with the ID, then the important exception for the domain.
-        Check("Fremde Regeln bleiben exakt erhalten; eigener Kommentar und wichtige Ausnahme angehängt", rules.Count == 4 && (string?)rules[0] == "! Bernds Kommentar" && (string?)rules[1] == "||fremd.example^" && ((string?)rules[2])!.StartsWith("! VISINVISION-BROWSE v1 11111111111111111111111111111111 ", StringComparison.Ordinal) && (string?)rules[3] == "@@||example.org^$important");
+        Check("Fremde Regeln bleiben exakt erhalten; eigener Kommentar und wichtige Ausnahme angehängt", rules.Count == 4 && (string?)rules[0] == "! Bernds Kommentar" && (string?)rules[1] == "||fremd.example^" && ((string?)rules[2])!.StartsWith("! VELVERIO-BROWSE v1 11111111111111111111111111111111 ", StringComparison.Ordinal) && (string?)rules[3] == "@@||example.org^$important");
         // Only the rules and their derived count may differ; everything else in the settings must
         // be identical to the prior state.
         before["user_rules_settings"]!["rules"] = rules.DeepClone(); before["user_rules_settings"]!["rules_count"] = rules.Count;
@@ -312,7 +312,7 @@ public static class BrowseAdGuardTests
         foreach (var mode in new[] { "orphan", "wrong-rule", "bad-id", "bad-time", "overflow", "bad-domain", "duplicate", "unknown-version" })
         {
             using var p = new Provider(); using var http = new HttpClient(p); var rules = p.Settings["user_rules_settings"]!["rules"]!.AsArray();
-            var m = "! VISINVISION-BROWSE v1 11111111111111111111111111111111 " + Jetzt.ToUnixTimeSeconds() + " example.org";
+            var m = "! VELVERIO-BROWSE v1 11111111111111111111111111111111 " + Jetzt.ToUnixTimeSeconds() + " example.org";
             // -5 is a negative time and 999999999999 overflows the allowed range; both must make
             // the marker unreadable.
             if (mode == "bad-id") m = m.Replace(Id, "not-an-id"); if (mode == "bad-time") m = m.Replace(Jetzt.ToUnixTimeSeconds().ToString(), "-5"); if (mode == "overflow") m = m.Replace(Jetzt.ToUnixTimeSeconds().ToString(), "999999999999");

@@ -37,7 +37,7 @@ public sealed class BrowseAuftraege
         catch (Exception) { throw SpeicherFehler(); }
     }
     public Task<WebsiteErgebnis> Freigeben(string auftragId, WebsiteFreigabe freigabe, string revision,
-        bool bestaetigung, DateTimeOffset jetzt, CancellationToken ct)
+        bool bestaetigung, DateTimeOffset jetzt, CancellationToken ct = default)
     {
         if (!Id(auftragId) || !bestaetigung || !Revision(revision)
             || !FreigabeGueltig(freigabe, jetzt))
@@ -47,7 +47,7 @@ public sealed class BrowseAuftraege
             () => writer.Freigeben(freigabe, revision, bestaetigung, jetzt, ct), ct);
     }
     public Task<WebsiteErgebnis> Widerrufen(string auftragId, string freigabeId, string revision,
-        bool bestaetigung, DateTimeOffset jetzt, CancellationToken ct)
+        bool bestaetigung, DateTimeOffset jetzt, CancellationToken ct = default)
     {
         if (!Id(auftragId) || !Id(freigabeId) || !Revision(revision) || !bestaetigung)
             throw new DienstFehler(400, "Gültiger Auftrag, Freigabe-ID, Revision und ausdrückliche Bestätigung erforderlich.");
@@ -55,7 +55,7 @@ public sealed class BrowseAuftraege
             "Ungewiss", null),
             () => writer.Widerrufen(freigabeId, revision, bestaetigung, ct), ct);
     }
-    public Task<WebsiteErgebnis> Ablauf(string auftragId, string revision, DateTimeOffset jetzt, CancellationToken ct)
+    public Task<WebsiteErgebnis> Ablauf(string auftragId, string revision, DateTimeOffset jetzt, CancellationToken ct = default)
     {
         if (!Id(auftragId) || !Revision(revision))
             throw new DienstFehler(400, "Gültiger Ablaufauftrag und aktuelle Revision erforderlich.");
@@ -72,7 +72,7 @@ public sealed class BrowseAuftraege
             throw new DienstFehler(409, "Automatischer Ablauf gesperrt: ungewissen Website-Auftrag zuerst aufklären. Keine automatische Wiederholung.");
     }
     internal Task<WebsiteErgebnis> AutomatischerAblauf(string auftragId, string revision,
-        DateTimeOffset jetzt, CancellationToken ct)
+        DateTimeOffset jetzt, CancellationToken ct = default)
     {
         if (!Id(auftragId) || !Revision(revision))
             throw new DienstFehler(400, "Gültiger Ablaufauftrag und aktuelle Revision erforderlich.");

@@ -41,7 +41,7 @@ internal sealed class BrowseElternFreigabe
         return action();
     });
 
-    internal async Task<WebsiteVorschlag> Vorbereiten(string token, string csrf, string domain, int minuten, CancellationToken ct)
+    internal async Task<WebsiteVorschlag> Vorbereiten(string token, string csrf, string domain, int minuten, CancellationToken ct = default)
     {
         // Checks the parent session before any settings are loaded; the check is repeated after
         // the await because the session may have ended in between.
@@ -74,7 +74,7 @@ internal sealed class BrowseElternFreigabe
         });
     }
 
-    internal Task<WebsiteErgebnis> Bestaetigen(string token, string csrf, WebsiteVorschlag? vorschlag, bool bestaetigt, CancellationToken ct)
+    internal Task<WebsiteErgebnis> Bestaetigen(string token, string csrf, WebsiteVorschlag? vorschlag, bool bestaetigt, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         var freigabe = AlsEltern(token, csrf, () =>

@@ -554,6 +554,16 @@ public static class CockpitAuthTests
                 && stderr.Result.Contains("--cockpit"));
     }
 
+    /// <summary>Anmeldebremse: die Fehlversuchstabelle bleibt bei vielen erfundenen Namen begrenzt, aktive Sperren bleiben.</summary>
+    private static void BremseAufraeumen()
+    {
+        var auth = new CockpitAuth(NeuerOrdner("bremse"), new TestUhr(DateTimeOffset.Parse("2026-11-06T12:00:00Z")), iterationen: 1000);
+        for (var i = 0; i < 5; i++) auth.Ergebnis("Greta", false);
+        for (var i = 0; i < 1200; i++) auth.Ergebnis("Erfunden" + i, false);
+        Check("Bremse: Fehlversuchstabelle auf 1000 Namen begrenzt, gesperrtes Konto bleibt gesperrt",
+            auth.FehlversuchEintraege <= 1001 && auth.Bremse("Greta") is > 0 and <= 32);
+    }
+
     // --- Test-Helfer --------------------------------------------------------------------------------
 
     internal sealed class TestUhr : TimeProvider

@@ -132,6 +132,78 @@ public static partial class CockpitRegel
             });
     }
 
+    /// <summary>
+    /// Applies one change to the relay payload: unpack a copy (or start from the template when the
+    /// relay has no rule yet), change and validate it, then copy only the changed paths into a clone
+    /// of the original JSON, so unknown fields stay exactly as they were. The input is never
+    /// changed; the new policy version is the relay version + 1.
+    /// </summary>
+    private static Ergebnis Bearbeiten(
+        JsonElement? payload, long version,
+        Func<ScreenTimePolicy, string?> aenderung,
+        Func<ScreenTimePolicy, string[][]> pfade)
+    {
+        JsonObject basis;
+        ScreenTimePolicy p;
+        if (payload is null)
+        {
+            if (version != 0) return Fehler("Regel des Geräts fehlt, obwohl das Relay eine Version meldet.");
+            p = Vorlage();
+            basis = new JsonObject
+            {
+                ["format"] = RelayRegelFormat.Format,
+                ["formatVersion"] = RelayRegelFormat.FormatVersion,
+                ["policy"] = JsonSerializer.SerializeToNode(p, ScreenTimeJson.Options),
+            };
+        }
+        else
+        {
+            if (payload.Value.ValueKind != JsonValueKind.Object
+                || JsonNode.Parse(payload.Value.GetRawText()) is not JsonObject kopie)
+                return Fehler("Regel des Geräts ist kein Objekt.");
+            var entpackt = RelayRegelFormat.Entpacken(payload.Value, version, out var fehler);
+            if (entpackt is null) return Fehler(fehler ?? "Regel des Geräts nicht lesbar.");
+            p = entpackt;
+            basis = kopie;
+        }
+        if (aenderung(p) is { } f) return Fehler(f);
+        p.Version = (int)(version + 1);
+        if (!p.Validate(out var ungueltig)) return Fehler(ungueltig);
+        var neu = JsonSerializer.SerializeToNode(p, ScreenTimeJson.Options)!.AsObject();
+        if (Feld(basis, "policy").Value is not JsonObject policy) return Fehler("Regel des Geräts ohne policy.");
+        foreach (var pfad in pfade(p))
+            Setzen(policy, pfad, Holen(neu, pfad)?.DeepClone());
+        Setzen(policy, ["version"], version + 1);
+        return new Ergebnis(basis, version + 1, null);
+    }
+
+    /// <summary>
+    /// Today's state for the device card: the local date in the rule's zone (Madrid without a
+    /// rule), today's reported use from the device status {verLoc, dia, usadoSeg} only when it is
+    /// for that date, the day's limit and whether downtime or the schedule blocks right now.
+    /// </summary>
+    public static HeuteStand Heute(ScreenTimePolicy? p, JsonElement? status, DateTimeOffset jetzt)
+    {
+        var zone = p?.Zone() ?? TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid");
+        var datum = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(jetzt, zone).DateTime);
+        var text = datum.ToString("yyyy-MM-dd");
+        int? genutzt = status is { ValueKind: JsonValueKind.Object } s
+            && s.TryGetProperty("dia", out var dia) && dia.ValueKind == JsonValueKind.String && dia.GetString() == text
+            && s.TryGetProperty("usadoSeg", out var sek) && sek.ValueKind == JsonValueKind.Number
+            && sek.TryGetInt64(out var sekunden) && sekunden >= 0
+            ? (int)(sekunden / 60) : null;
+        var tag = p is null
+            ? (datum.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday ? DayKind.Weekend : DayKind.School)
+            : p.KindOf(datum);
+        string? gesperrt = null;
+        if (p is not null
+            && ScreenTimeEngine.EvaluateUebersicht(p, new ScreenTimeLedger(), [], jetzt) is { State: UsageState.Blocked } d
+            && d.Reason is BlockReason.Downtime or BlockReason.Schedule)
+            gesperrt = d.Reason.ToString();
+        return new HeuteStand(text, tag == DayKind.Weekend ? "Wochenende" : "Schultag", genutzt,
+            p?.RulesFor(datum).BudgetMinutes, p is not null, gesperrt);
+    }
+
     private static JsonNode? Holen(JsonObject o, string[] pfad)
     {
         JsonNode? aktuell = o;
@@ -178,37 +250,37 @@ public static partial class CockpitRegel
         var heute = p.LocalDate(jetzt);
         return new
         {
-            profilTitel = p.KindOf(heute) == DayKind.Weekend
+            tag = p.KindOf(heute) == DayKind.Weekend
                 ? "Wochenende"
                 : "Schultag",
             zeitzone = p.TimeZoneId,
-            tage = new[]
+            regeln = new[]
                 {
                     ("schule", p.School),
                     ("wochenende", p.Weekend),
                 }.Select(x => new
                 {
-                    schluessel = x.Item1,
+                    tag = x.Item1,
                     budget = x.Item2.BudgetMinutes,
                     spiele = x.Item2.CategoryMinutes.TryGetValue("Spiele", out var m)
                         ? m : (int?)null,
                     kategorien = new Dictionary<string, int>(x.Item2.CategoryMinutes),
-                    von = x.Item2.Downtime.FirstOrDefault()?.Start.ToString("HH:mm"),
-                    bis = x.Item2.Downtime.FirstOrDefault()?.End.ToString("HH:mm"),
-                    verschiebungen = Math.Max(0, x.Item2.Downtime.Count - 1),
+                    auszeitVon = x.Item2.Downtime.FirstOrDefault()?.Start.ToString("HH:mm"),
+                    auszeitBis = x.Item2.Downtime.FirstOrDefault()?.End.ToString("HH:mm"),
+                    weitereAuszeiten = Math.Max(0, x.Item2.Downtime.Count - 1),
                 })
                 .ToList(),
             zeitplaene = new[] { "schule", "wochenende", "heute" }.Select(tag => new
             {
                 tag,
                 datum = tag == "heute" ? heute.ToString("yyyy-MM-dd") : null,
-                aktivheute = tag == "heute" && p.ScheduleOverrides.ContainsKey(heute),
+                sonderplan = tag == "heute" && p.ScheduleOverrides.ContainsKey(heute),
                 fenster = tag == "schule" ? p.School.Schedule
                     : tag == "wochenende" ? p.Weekend.Schedule
                     : p.ScheduleFor(heute),
             }).ToList(),
-            apps = new Dictionary<string, string>(p.AppCategories),
-            eigeneErlaubt = p.AlwaysAllowed.Order().ToList(),
+            appKategorien = new Dictionary<string, string>(p.AppCategories),
+            immerErlaubt = p.AlwaysAllowed.Order().ToList(),
         };
     }
 }

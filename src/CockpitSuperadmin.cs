@@ -155,5 +155,39 @@ internal static class CockpitSuperadmin
                 relay = relay.Basis?.Host,
             });
         });
+
+        // hinterlegen (eigenes Passwort, Test beim Relay, dann Tresor) -> 201, testen -> 200,
+        // entfernen (eigenes Passwort) -> 204; Fehler als {fehler, stufe}.
+        app.MapPost(Api, async (HttpContext ctx) =>
+        {
+            var s = CockpitAuth.AktuelleSitzung(ctx)!;
+            var d = await Koerper(ctx);
+            var aktion = d is null ? null : Text(d, "aktion");
+            if (aktion is not ("hinterlegen" or "testen" or "entfernen")) return Fehler(400, "Ungültige Anfrage.", "rot");
+            if (aktion != "testen")
+            {
+                if (auth.Bremse(s.Name) is { } w) { ctx.Response.Headers.RetryAfter = w.ToString(); return Fehler(429, "Zu viele Fehlversuche."); }
+                var richtig = auth.Pruefen(s.Name, Text(d!, "eigenesPasswort") ?? "");
+                auth.Ergebnis(s.Name, richtig);
+                if (!richtig) return Fehler(403, "Eigenes Passwort zur Bestätigung falsch.", "rot");
+            }
+            if (aktion == "entfernen")
+            {
+                speicher.Loeschen();
+                relay.ZugangGeaendert();
+                auth.Protokoll("Relay-Dienstzugang entfernt durch " + s.Name);
+                return Results.NoContent();
+            }
+            var token = aktion == "hinterlegen" ? Text(d!, "token")?.Trim() ?? "" : speicher.Lesen();
+            if (token is null) return Fehler(409, "Kein Dienstzugang hinterlegt.");
+            var test = await relay.DienstzugangTesten(token, ctx.RequestAborted);
+            var (text, stufe, ergebnis) = Bewerten(test);
+            if (aktion == "testen") return Results.Json(new { text, stufe });
+            if (test.Ergebnis != DienstzugangErgebnis.Ok) return Fehler(test.Ergebnis is DienstzugangErgebnis.Format or DienstzugangErgebnis.Ungueltig or DienstzugangErgebnis.FalscheRolle ? 400 : 503, text, stufe);
+            speicher.Schreiben(token);
+            relay.ZugangGeaendert();
+            auth.Protokoll("Relay-Dienstzugang hinterlegt durch " + s.Name + " (" + ergebnis + ")");
+            return Results.Json(new { text, stufe }, statusCode: 201);
+        });
     }
 }

@@ -14,7 +14,7 @@ public static partial class WaechterDienstTests
         string kindVorher = KindZustand(fs);
 
         var (e1, _) = SetupReal(fs, Inst);
-        faq("/install", fs, kindVorher, e1, 0);
+        KindUnberuehrtPruefen("/install", fs, kindVorher, e1, 0);
 
         Check("RF2 /install allein legt dem Kind keine Symbole an (das tut nur der Helfer), entfernt aber auch nichts: "
                 + "Eltern-.url und alte .lnk im Kindprofil bleiben stehen",
@@ -34,7 +34,7 @@ public static partial class WaechterDienstTests
         // only covers operations from the update itself.
         ff.Ops.Clear();
         var (e3, u3) = SetupReal(ff, Upd);
-        faq("/update", ff, ffVorher, e3, 0);
+        KindUnberuehrtPruefen("/update", ff, ffVorher, e3, 0);
 
         FakeSetup fg = new FakeSetup();
         SetupReal(fg, Inst);
@@ -48,7 +48,7 @@ public static partial class WaechterDienstTests
         string fgVorher = KindZustand(fg);
         fg.Ops.Clear();
         var (e4, u4) = SetupReal(fg, Upd);
-        faq("/update scheitert, Rueckfall", fg, fgVorher, e4, 24);
+        KindUnberuehrtPruefen("/update scheitert, Rueckfall", fg, fgVorher, e4, 24);
 
         FakeSetup fd = new FakeSetup();
         SetupReal(fd, Inst);
@@ -57,7 +57,7 @@ public static partial class WaechterDienstTests
         string fdVorher = KindZustand(fd);
         fd.Ops.Clear();
         var (e5, u5) = SetupReal(fd, new[] { "/uninstall", "/quiet" });
-        faq("/uninstall", fd, fdVorher, e5, 0);
+        KindUnberuehrtPruefen("/uninstall", fd, fdVorher, e5, 0);
         Check("RF2 /uninstall: das Protokoll sagt ehrlich, dass die Verknuepfungen im Kindprofil bleiben "
                 + "(nur der Helfer mit dem Token des Kindes raeumt dort auf)",
             u5.Contains("Kinderkonto Bratatra") && u5.Contains("bleiben") && u5.Contains("nie angefasst"));
@@ -70,7 +70,7 @@ public static partial class WaechterDienstTests
         // The maintenance here runs as SYSTEM with an empty message list. The public legacy links
         // go only because the helper session above created the child counterparts first.
         PflegeMit(fk, new List<string>()).Pflegen(KindSid, "Bratatra", false);
-        faq("Dienst-Pflege (SYSTEM)", fk, fkVorher, 0, 0);
+        KindUnberuehrtPruefen("Dienst-Pflege (SYSTEM)", fk, fkVorher, 0, 0);
         Check("RF2 Dienst-Pflege: die Altlast fuer alle Benutzer wird entfernt (Gegenstueck des Kindes ist da), "
                 + "das Kindprofil bleibt trotzdem unberuehrt",
             !fk.DateiExistiert(AlleStart("FamilyGuard.lnk", NeuerOrdner))
@@ -84,7 +84,7 @@ public static partial class WaechterDienstTests
         string fuVorher = KindZustand(fu);
         var (e6, _) = SetupReal(fu, Inst);
         PflegeMit(fu, new List<string>()).Pflegen(KindSid, "Bratatra", false);
-        faq("fehlender Desktop (umgeleitet)", fu, fuVorher, e6, 0);
+        KindUnberuehrtPruefen("fehlender Desktop (umgeleitet)", fu, fuVorher, e6, 0);
         Check("RF2 Fehlender Desktop des Kindes wird nie angelegt (weder als Ordner noch mit Datei)",
             !fu.Ordner.Contains(SymbolOrte.Desktop(KindProfil))
             && !fu.Ops.Contains("OrdnerAnlegen|" + SymbolOrte.Desktop(KindProfil)));
@@ -98,7 +98,7 @@ public static partial class WaechterDienstTests
         string fjVorher = KindZustand(fj);
         var (e7, _) = SetupReal(fj, Inst);
         PflegeMit(fj, new List<string>()).Pflegen(KindSid, "Bratatra", false);
-        faq("Desktop und Startmenue des Kindes sind Junctions/Symlinks", fj, fjVorher, e7, 0);
+        KindUnberuehrtPruefen("Desktop und Startmenue des Kindes sind Junctions/Symlinks", fj, fjVorher, e7, 0);
 
         FakeSetup fn = new FakeSetup();
         fn.Reg.Remove("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList\\" + KindSid);
@@ -152,12 +152,12 @@ public static partial class WaechterDienstTests
             ["S-1-5-32-544"] = new[]
             {
                 new GruppenMitglied("S-1-5-21-1-2-3-1001"),                  // der Admin selbst
-                new GruppenMitglied("S-1-5-32-555", gruppe: true)            // verschachtelte lokale Gruppe
+                new GruppenMitglied("S-1-5-32-555", IstGruppe: true)            // verschachtelte lokale Gruppe
             },
             ["S-1-5-32-555"] = new[]
             {
                 new GruppenMitglied("S-1-5-21-1-2-3-1002"),
-                new GruppenMitglied("S-1-5-21-1-2-3-1100", gruppe: true)     // verschachtelt aus der Gruppe
+                new GruppenMitglied("S-1-5-21-1-2-3-1100", IstGruppe: true)     // verschachtelt aus der Gruppe
             },
             ["S-1-5-21-1-2-3-1100"] = new[] { new GruppenMitglied("S-1-5-21-1-2-3-1003") }
         };
@@ -171,13 +171,13 @@ public static partial class WaechterDienstTests
         // Zyklische Gruppenmitgliedschaft darf nicht endlos laufen.
         var zyklus = new Dictionary<string, GruppenMitglied[]>
         {
-            ["S-1-5-32-544"] = new[] { new GruppenMitglied("S-1-5-32-555", gruppe: true) },
+            ["S-1-5-32-544"] = new[] { new GruppenMitglied("S-1-5-32-555", IstGruppe: true) },
             ["S-1-5-32-555"] = new[]
             {
-                new GruppenMitglied("S-1-5-32-544", gruppe: true),           // Zyklus
-                new GruppenMitglied("S-1-5-21-1-2-3-1100", gruppe: true)
+                new GruppenMitglied("S-1-5-32-544", IstGruppe: true),           // Zyklus
+                new GruppenMitglied("S-1-5-21-1-2-3-1100", IstGruppe: true)
             },
-            ["S-1-5-21-1-2-3-1100"] = new[] { new GruppenMitglied("S-1-5-32-555", gruppe: true) }
+            ["S-1-5-21-1-2-3-1100"] = new[] { new GruppenMitglied("S-1-5-32-555", IstGruppe: true) }
         };
         int aufrufe = 0;
         Func<string, IReadOnlyList<GruppenMitglied>?> zyklisch = g =>
@@ -195,7 +195,7 @@ public static partial class WaechterDienstTests
         // Zu tief verschachtelt (> 6) = nicht vertraut (fail-closed).
         var tief = new Dictionary<string, GruppenMitglied[]>
         {
-            ["S-1-5-32-544"] = new[] { new GruppenMitglied("S-1-5-32-1000", gruppe: true) }
+            ["S-1-5-32-544"] = new[] { new GruppenMitglied("S-1-5-32-1000", IstGruppe: true) }
         };
         // Builds a chain from S-1-5-32-1000 to S-1-5-32-1012, so the user sits 13 group levels
         // below Administrators. That is well past the depth limit of 6, so the result must be "not
@@ -203,7 +203,7 @@ public static partial class WaechterDienstTests
         for (int i = 0; i < 12; i++)
         {
             tief[$"S-1-5-32-{1000 + i}"] =
-                new[] { new GruppenMitglied($"S-1-5-32-{1001 + i}", gruppe: true) };
+                new[] { new GruppenMitglied($"S-1-5-32-{1001 + i}", IstGruppe: true) };
         }
         tief["S-1-5-32-1012"] = new[] { new GruppenMitglied("S-1-5-21-1-2-3-1003") };
         Func<string, IReadOnlyList<GruppenMitglied>?> tiefFunktion = g =>

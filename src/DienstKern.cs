@@ -40,7 +40,7 @@ public sealed partial class DienstKern
     public static readonly TimeSpan HelferErsterStart = TimeSpan.FromSeconds(5);
     public static readonly TimeSpan HelferNeustartAbstand = TimeSpan.FromSeconds(30);
     private readonly IHelferStarter helferStarter;
-    public TimeSpan ErsterStartNach { get; init; } = HelferStartFrist;
+    public TimeSpan ErsterStartNach { get; set; } = HelferStartFrist;
     public Func<string, string> SperrseitenUrl { get; set; } = _ => "";
     public Func<string> WebsiteSeitenUrl { get; set; } = () => "";
     public Func<string> KindSeitenUrl { get; set; } = () => "";
@@ -106,13 +106,13 @@ public sealed partial class DienstKern
             // LueckenApp has no helper to show a warning, so no warning order is queued for it.
             // Unknown warning levels are ignored.
             if (art != null && app != LueckenApp)
-                k.Auftrag(new HelferAktion(art, app, Sekunden: restSekunden));
+                k.Auftrag(new HelferAktion(art, app, RestSekunden: restSekunden));
         }
         public void Sperrseite(string app, BlockReason grund) =>
             Sperrseite(app, grund, null);
         public void Sperrseite(string app, BlockReason grund, SperrMeldung? meldung) =>
-            k.Auftrag(new HelferAktion("sperrseite", app, Nachricht: k.SperrseitenUrl(app),
-                BlockReasonTyp: grund.ToString(), SperrMeldung: meldung));
+            k.Auftrag(new HelferAktion("sperrseite", app, Url: k.SperrseitenUrl(app),
+                Grund: grund.ToString(), Meldung: meldung));
     }
 
     public Waechter Waechter { get; }
@@ -224,7 +224,7 @@ public sealed partial class DienstKern
             if (!KinderEinstieg.AdresseGueltig(adresse))
                 return new DienstAntwort(false, FehlerKeineSeite, new List<HelferAktion>());
             return new DienstAntwort(true, null,
-                new List<HelferAktion>(1) { new HelferAktion("kind-seite", "", Nachricht: adresse) });
+                new List<HelferAktion>(1) { new HelferAktion("kind-seite", "", Url: adresse) });
         }
         if (frage != "website-seite")
             return new DienstAntwort(false, "Frage unbekannt", new List<HelferAktion>());
@@ -232,7 +232,7 @@ public sealed partial class DienstKern
         if (!WebsiteEinstieg.AdresseGueltig(websiteAdresse))
             return new DienstAntwort(false, FehlerKeineSeite, new List<HelferAktion>());
         return new DienstAntwort(true, null,
-            new List<HelferAktion>(1) { new HelferAktion("website-seite", "", Nachricht: websiteAdresse) });
+            new List<HelferAktion>(1) { new HelferAktion("website-seite", "", Url: websiteAdresse) });
     }
 
     /// <summary>

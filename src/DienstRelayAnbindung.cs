@@ -41,12 +41,12 @@ public sealed class DienstRelayAnbindung(
         }
         var relay = RelayEndpoint.Pruefen(zustand.RelayUrl, loopbackErlaubt);
         return RelayPolicyChannel.Oeffnen(new RelayKanalOptionen(relay,
-                    RelayDaten: RelayDaten, KindId: kindId, WarteSek: pollWarteSekunden,
-                    KanalLog: kanalLog, Zusatz: zusatz, StatusZusatz: statusZusatz), tokenSpeicher: tokens);
+                    Datenordner: RelayDaten, KindId: kindId, PollWarteSekunden: pollWarteSekunden,
+                    Log: kanalLog, Zusatz: zusatz, StatusZusatz: statusZusatz), tokens: tokens);
     }
 
     /// <summary>Arbeitet einen abgelegten Auftrag (D141) in Admin-Rechten ab. Die Datei wird in jedem Fall gelöscht — auch ungültige Aufträge lässt der Dienst nicht liegen (D141.18); Ergebnis wie gehabt (D66).</summary>
-    public async Task<RelayPolicyChannel?> AuftragAbarbeiten(string kindId, Action<object>? kanalLog, CancellationToken ct)
+    public async Task<RelayPolicyChannel?> AuftragAbarbeiten(string kindId, Action<object>? kanalLog = null, CancellationToken ct = default)
     {
         var datei = WaechterKopplung.AuftragDatei(pfade);
         if (!File.Exists(datei))

@@ -11,7 +11,7 @@ public sealed class DienstSperren {
  DienstSperrenApi api; string serverId,serverName,token,auditPfad; readonly SemaphoreSlim serial;
  public DienstSperren(DienstSperrenApi api,string serverId,string serverName,string token,string auditPfad){this.api=api;this.serverId=serverId;this.serverName=serverName;this.token=token;this.auditPfad=auditPfad;serial=this.api.SchreibSperre;}
 
- public async Task<DienstErgebnis> Aendern(DienstAenderung a,CancellationToken ct) {
+ public async Task<DienstErgebnis> Aendern(DienstAenderung a,CancellationToken ct = default) {
   // 64 hex digits is the length of a SHA-256 revision.
   if(!a.Bestaetigung||a.Gesperrt.HasValue==false||string.IsNullOrWhiteSpace(a.DienstId)||a.DienstId.Length>64||a.Revision==null||a.Revision.Length!=64||!a.Revision.All(Uri.IsHexDigit)) throw new DienstFehler(400,"Dienst, Zielzustand, gültige Revision und ausdrückliche Bestätigung sind erforderlich.");
   // The semaphore comes from the api, so every instance sharing that api writes one at a time.

@@ -274,6 +274,6 @@ public static class DienstSperrenTests
             ""screen_time_schedule"":{""daily_schedule"":[{""day_of_week"":""MONDAY"",""enabled"":false,""periods"":[]}]}},
             ""access_settings"":{""enabled"":true,""allowed_clients"":[""192.0.2.0/24""],""blocked_clients"":[],""block_known_scanners"":true,""blocked_domain_rules"":[""x.example""]},
             ""user_rules_settings"":{""enabled"":true,""rules"":[""||x.example^""],""rules_count"":1}}")!;
-        public List<(string,string,string)> Requests=[];
+        public List<(string Methode,string Pfad,string Body)> Requests=[];
     }
 }

@@ -36,9 +36,9 @@ public static class RelayEntscheidung
         // child's zone counts, not this machine's.
         var zeitzone = new ScreenTimePolicy { TimeZoneId = a.TimeZoneId };
         zeitzone.Zone();
-        // Sleep-time reasons add minutes within the child's zone, while other reasons allow a span
+        // Budget and category reasons add minutes for the child's local day, while other reasons allow a span
         // starting at the decision time.
-        var schlaf = a.Reason is BlockReason.WeitBisDatum or BlockReason.WeitBisDatumUhrzeit;
+        var schlaf = a.Reason is BlockReason.Budget or BlockReason.Category;
         var gewaehrt = option switch
         {
             "tag" => ScreenTimeGrant.UnlimitedToday(zeitzone, entscheidung, Von),

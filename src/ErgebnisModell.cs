@@ -19,8 +19,8 @@ public sealed record KindStatus(
     Ampel Gesamt,
     string Zusammenfassung,
     List<Pruefung> Pruefungen,
-    int? SperrenHeute,
-    string? ZuletztAktiv);
+    int? SperrenHeute = null,
+    string? ZuletztAktiv = null);
 
 /// <summary>Gesamtstatus des Cockpits.</summary>
 public sealed record CockpitStatus(

@@ -31,7 +31,7 @@ public static partial class ExtraZeitRelayTests
 
         public static async Task<Eltern> Anmelden(HttpClient http, string familie, string passwort, List<string> geheimnisse, CancellationToken ct)
         {
-            var login = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/parent/login", null, new { Familienname = familie, Passwort = passwort, Geraetename = "Kreuztest Extra-Zeit (Eltern-Web)" }, Zeit, ct);
+            var login = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/parent/login", null, new { familyId = familie, password = passwort, label = "Kreuztest Extra-Zeit (Eltern-Web)" }, Zeit, ct);
             // A login answer without a string "token" ends the chain with JsonException, which
             // Lauf reports as a failed check.
             var token = ExtraZeitRelayTests.Text(login.Json, "token") ?? throw new JsonException("Sitzung fehlt");

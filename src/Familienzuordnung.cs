@@ -9,7 +9,7 @@ namespace FenvaRix;
 public static class FamilienZuordnung
 {
     /// Eltern-Server (Spanien) – in der Kinderzuordnung verboten.
-    public const string SpanienServerId = "SERVER_ID_PLACEHOLDER";
+    public const string SpanienServerId = "elternserver-id";
 
     /// <summary>
     /// Each child's name is also a key for that child, so a name entered as the device counts as
@@ -17,14 +17,14 @@ public static class FamilienZuordnung
     /// </summary>
     static readonly Dictionary<string, string> Geraete = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["DEVICE_ID_PLACEHOLDER_1"] = "Mia", ["Mia"] = "Mia",
-        ["DEVICE_ID_PLACEHOLDER_2"] = "Jonas", ["Jonas"] = "Jonas",
+        ["geraet-id-2"] = "Lea", ["Lea"] = "Lea",
+        ["geraet-id-1"] = "Jonas", ["Jonas"] = "Jonas",
     };
     static readonly Dictionary<string, string> Seriennummern = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["DSAK025944"] = "Mia",
-        ["DSAD032548"] = "Jonas",
-        ["DSBR004791"] = "Lorrevio",
+        ["SN-KIND-2"] = "Lea",
+        ["SN-KIND-1"] = "Jonas",
+        ["SN-ELTERN-1"] = "Lorrevio",
     };
 
     /// Leere Liste ⇔ alle Zuordnungen passen zusammen.
@@ -34,7 +34,7 @@ public static class FamilienZuordnung
         // The comparison ignores case, so an ID differing only in letter case is still reported.
         if (string.Equals(k.AdGuard.KinderServerId, SpanienServerId,
             StringComparison.OrdinalIgnoreCase))
-            fehler.Add("KinderServerId SERVER_ID_PLACEHOLDER ist der Spanien-Server (Eltern) – " +
+            fehler.Add("KinderServerId " + SpanienServerId + " ist der Spanien-Server (Eltern) – " +
                 "nie Ziel von Kinderaktionen.");
 
         // Children come before parents, so names in duplicate messages follow that order.

@@ -13,7 +13,7 @@ public static partial class WaechterDienstTests
         // Budget of one minute so that two minutes of counting below already exceed the limit and
         // must produce a close order for the blocked app.
         var (kern, uhr, _, melder, kanal) = NeuerKern(1);
-        Laufen(kern, uhr, TimeSpan.FromSeconds(30), kindAktiv: true, seq: 3);
+        Laufen(kern, uhr, TimeSpan.FromSeconds(30), kind: true, sitzung: 3);
         // From here every relay call throws an exception the timer does not expect; it stays set
         // until it is cleared further down.
         kanal.Wirft = new ArgumentException("unerwartet");
@@ -40,7 +40,7 @@ public static partial class WaechterDienstTests
         weiter = [];
         try
         {
-            weiter = Laufen(kern, uhr, TimeSpan.FromMinutes(2), kindAktiv: true, seq: 3);
+            weiter = Laufen(kern, uhr, TimeSpan.FromMinutes(2), kind: true, sitzung: 3);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
@@ -55,7 +55,7 @@ public static partial class WaechterDienstTests
         // Clearing the fault has to bring the status back without a restart; ten seconds give the
         // timer a couple of steps to recover.
         kanal.Wirft = null;
-        Laufen(kern, uhr, TimeSpan.FromSeconds(10), kindAktiv: true, seq: 3);
+        Laufen(kern, uhr, TimeSpan.FromSeconds(10), kind: true, sitzung: 3);
         var naechster = melder.Liste.LastOrDefault()?.Zustand;
         Check("Nach dem Fehler: Zustand wieder normal (nicht takt-fehler)",
             naechster is not null && !naechster.StartsWith("takt-fehler", StringComparison.Ordinal));
@@ -154,7 +154,7 @@ public static partial class WaechterDienstTests
         // The first tick records the session; counting starts with the steps after it.
         kern.Takt();
         // 2 Minuten aktiv gemeldet: der Dienst rechnet die Zeit.
-        Laufen(kern, uhr, TimeSpan.FromMinutes(2), kindAktiv: true, seq: 3);
+        Laufen(kern, uhr, TimeSpan.FromMinutes(2), kind: true, sitzung: 3);
         var vor = Genutzt(kern);
         // Two minutes counted in five-second steps; the window of plus or minus five seconds
         // allows for where the first step falls.
@@ -164,7 +164,7 @@ public static partial class WaechterDienstTests
         // Gesperrte Sitzung: hoechstens das begonnene 5-s-Intervall.
         sit.Liste[1] = new WtsSitzung(3, KindSid, Aktiv: true, Gesperrt: true);
         var gesperrtStart = Genutzt(kern);
-        Laufen(kern, uhr, TimeSpan.FromMinutes(1), kindAktiv: true, seq: 3);
+        Laufen(kern, uhr, TimeSpan.FromMinutes(1), kind: true, sitzung: 3);
         Check("Gesperrte Sitzung (WTS): hoechstens das laufende 5-s-Intervall gezaehlt, Status gesperrt",
             Genutzt(kern) - gesperrtStart <= 5 && melder.Liste.Last().Zustand == "gesperrt");
         // Helfer verstummt: der Dienst rechnet die Zeit weiter als genutzt.
@@ -172,11 +172,11 @@ public static partial class WaechterDienstTests
         var einsamStart = Genutzt(kern);
         // With kindAktiv false the helper stays silent, yet the time is still counted as used past
         // the helper deadline.
-        var erz = Laufen(kern, uhr, TimeSpan.FromSeconds(40), kindAktiv: false, seq: 3);
+        var erz = Laufen(kern, uhr, TimeSpan.FromSeconds(40), kind: false, sitzung: 3);
         Check($"Helfer fehlt: Zeit zaehlt ueber die Helfer-Frist hinaus weiter als genutzt ({Genutzt(kern) - einsamStart} s), Status 'helfer-fehlt'",
             Genutzt(kern) - einsamStart >= 35 && melder.Liste.Last().Zustand == "helfer-fehlt");
         var weiterStart = Genutzt(kern);
-        Laufen(kern, uhr, TimeSpan.FromSeconds(30), kindAktiv: false, seq: 3);
+        Laufen(kern, uhr, TimeSpan.FromSeconds(30), kind: false, sitzung: 3);
         Check($"Helfer fehlt laenger: Abrechnung laeuft weiter ({Genutzt(kern) - weiterStart} s)",
             Genutzt(kern) - weiterStart >= 25);
         var unueberwacht = melder.Liste.Last().UnueberwachtSekundenHeute;
@@ -190,7 +190,7 @@ public static partial class WaechterDienstTests
             !sperrseiteFehlt.Any(a => a.Art == "beenden"));
         // Sitzung nicht angemeldet: ehrlicher Status.
         sit.Liste.RemoveAt(1);
-        Laufen(kern, uhr, TimeSpan.FromSeconds(10), kindAktiv: false, seq: 3);
+        Laufen(kern, uhr, TimeSpan.FromSeconds(10), kind: false, sitzung: 3);
         Check("Kind nicht angemeldet: Status 'kind-nicht-angemeldet'",
             melder.Liste.Last().Zustand == "kind-nicht-angemeldet");
         // Once the child session is gone, later reports from that session number are rejected.
@@ -200,19 +200,19 @@ public static partial class WaechterDienstTests
         kern2.Takt();
         // Two and a half minutes used, so 5.5 minutes are left and the five-minute threshold has
         // not been reached.
-        var frueh = Laufen(kern2, uhr2, TimeSpan.FromMinutes(2) + TimeSpan.FromSeconds(30), kindAktiv: true, seq: 3);
+        var frueh = Laufen(kern2, uhr2, TimeSpan.FromMinutes(2) + TimeSpan.FromSeconds(30), kind: true, sitzung: 3);
         Check("Vor 3 Min. Restzeit noch keine Erinnerung", !frueh.Any(a => a.Art.StartsWith("warnung", StringComparison.Ordinal)));
-        var fuenf = Laufen(kern2, uhr2, TimeSpan.FromMinutes(1), kindAktiv: true, seq: 3);
+        var fuenf = Laufen(kern2, uhr2, TimeSpan.FromMinutes(1), kind: true, sitzung: 3);
         Check("5 Minuten vor Ende: genau eine Erinnerung warnung5 fuer die App",
             fuenf.Count(a => a.Art == "warnung5") == 1 && fuenf.First(a => a.Art == "warnung5").App == Spiel
                 && fuenf.First(a => a.Art == "warnung5").RestSekunden is > 240 and <= 300);
         // During these four minutes the remaining time drops below one minute; warnung5 was
         // already sent and must not come again.
-        var eins = Laufen(kern2, uhr2, TimeSpan.FromMinutes(4), kindAktiv: true, seq: 3);
+        var eins = Laufen(kern2, uhr2, TimeSpan.FromMinutes(4), kind: true, sitzung: 3);
         Check("1 Minute vor Ende: genau eine Erinnerung warnung1",
             eins.Count(a => a.Art == "warnung1") == 1 && eins.Count(a => a.Art == "warnung5") == 0);
         // Zeitende: genau diese App wird gesperrt und beendet.
-        var ende = Laufen(kern2, uhr2, TimeSpan.FromSeconds(75), kindAktiv: true, seq: 3);
+        var ende = Laufen(kern2, uhr2, TimeSpan.FromSeconds(75), kind: true, sitzung: 3);
         var sperren = ende.Where(a => a.Art == "sperrseite").ToList();
         var beenden = ende.Where(a => a.Art == "beenden").ToList();
         Check("Zeitende: Sperrseite einmal mit URL des Dienstes",
@@ -287,7 +287,7 @@ public static partial class WaechterDienstTests
         var f = new FakeSetup();
         // The test setup installs quietly with a fixed child account; any exit code other than
         // zero stops the test.
-        var installiert = Setup(f, null, ["/install", "/quiet", "/kind=Jonas"]).Exit;
+        var installiert = Setup(f, null, ["/install", "/quiet", "/kind=Jonas"]).Code;
         if (installiert != 0)
         {
             throw new InvalidOperationException("Testvorbereitung: Installation " + installiert);

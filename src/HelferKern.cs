@@ -33,7 +33,7 @@ public sealed class HelferKern
     public const string TextBitteFehler = "Deine Bitte konnte gerade nicht gesendet werden. Bitte versuche es in einer Minute noch einmal oder frag deine Eltern direkt.";
 
     public HelferKern(IWaechterSystem sys, IDienstVerbindung dienst, IErinnerung erinnerung,
-        IFensterOeffner? sperrFenster, Func<string, bool>? nurProzess = null)
+        IFensterOeffner? sperrFenster = null, Func<string, bool>? nurProzess = null)
     {
         this.sys = sys;
         this.dienst = dienst;

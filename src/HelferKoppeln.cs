@@ -17,8 +17,8 @@ public sealed record KoppelErgebnis(
     string Id,
     bool Ok,
     DateTimeOffset Zeit,
-    string? Geraet,
-    string? Fehler);
+    string? Geraet = null,
+    string? Fehler = null);
 
 // Pfade und Pruefungen der Kopplung.
 public static class WaechterKopplung

@@ -25,4 +25,4 @@ public sealed record KinderschutzStand(
     string Hinweis);
 
 /// <summary>Eine gewünschte Änderung an einem Schalter.</summary>
-public sealed record SchalterAenderung(string Feld, bool? Wert, string Revision, bool Bestaetigung);
+public sealed record SchalterAenderung(string Feld, bool? Wert, string Revision, bool Bestaetigung = false);

@@ -195,7 +195,7 @@ public static class KontenProductTests
                     // The revision read just before is sent back, so the change applies to the
                     // current state of the family.
                     using var cookieSession = await Post("/api/familie",
-                        new { aktion = "hinzufuegen", id = (string?)null, name = "Privates Testprofil", rolle = "Kind", revision = (long)legacyJson["revision"]!, bestaetigt = true },
+                        new { aktion = "hinzufuegen", id = (string?)null, name = "Privates Testprofil", rolle = "Kind", revision = (long)legacyJson["revision"]!, bestaetigung = true },
                         cookie, (string?)loginJson["csrfToken"]);
                     var cookieBody = await cookieSession.Content.ReadAsStringAsync();
                     var cookieJson = JsonNode.Parse(cookieBody);

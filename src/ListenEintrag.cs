@@ -5,7 +5,7 @@ namespace FenvaRix;
 /// <summary>
 /// Anzeigefassung eines Regeltexts.
 /// </summary>
-public sealed record ListenEintrag(string? Id, ListenArt Art, string Domain, string? Kind, DateTimeOffset? Bis);
+public sealed record ListenEintrag(string? Id, ListenArt Art, string Domain, string? Kind = null, DateTimeOffset? Bis = null);
 
 /// <summary>
 /// Anzeigezeile mit Geltung. „Regel" ist der genaue Regeltext.

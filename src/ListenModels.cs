@@ -17,11 +17,11 @@ public sealed record ListenStand(string ServerName,
 public sealed record ListenAenderung(string Aktion,
                                      string? Art,
                                      string? Domain,
-                                     string? Id,
-                                     string? Kind,
-                                     int? Minuten,
-                                     string Revision,
-                                     bool Bestaetigung);
+                                     string? Id = null,
+                                     string? Kind = null,
+                                     int? Dauer = null,
+                                     string Revision = "",
+                                     bool Bestaetigt = false);
 
 /// <summary>Rückgabe einer Listenänderung: verifizierter Zustand plus Erfolgsmeldung.</summary>
 public sealed record ListenErgebnis(bool Verifiziert, bool Geaendert, string Nachricht, ListenStand? Stand);

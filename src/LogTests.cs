@@ -55,7 +55,7 @@ public static class LogTests
             var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
             // The same random token appears in several forms (bearer, cookie) so redaction is
             // checked per form, not per value.
-            log.Schreiben("test", $"Aufruf mit Authorization: Bearer vpt_{token[..20]} und ApiKey abcdefghijklmnop0123 und Cookie {AuthKonfig.SitzungsCookie}={token}");
+            log.Schreiben("test", $"Aufruf mit Authorization: Bearer vpt_{token[..20]} und ApiKey abcdefghijklmnop0123 und Cookie {CockpitAuth.CookieName}={token}");
             // The raw token at the end tests that a bare 64-hex value is removed even without a
             // key name in front.
             log.Schreiben("test", $"Body {{\"name\":\"Lorrevio\",\"passwort\":\"Geheim-Passwort-123\"}} Geraet vdt_{token[..12]} CSRF X-CSRF-Token: {token} roh {token}");
@@ -88,8 +88,8 @@ public static class LogTests
             // Separate folder and roomy limits so e2e entries are read alone and never rotate
             // away.
             var log2 = new ProduktLog(ordnerE2e, "cockpit", 1024 * 1024, 5);
-            // A delay override of 1000 ms keeps the failed-login delay short for the test.
-            var auth = new CockpitAuth(Path.Combine(ordner, "auth"), timeProvider: TimeProvider.System, log: log2, anmeldeVerzoegerungsMsOverride: 1000);
+            // The test iteration count of 1000 keeps password hashing short for the test.
+            var auth = new CockpitAuth(Path.Combine(ordner, "auth"), TimeProvider.System, log: log2, iterationen: 1000);
             // The setup code is read from the file the auth object writes, as a real first setup
             // would.
             auth.Einrichten(File.ReadAllText(auth.EinrichtungscodePfad).Trim(), "Testnutzer", "Super-Test-Passwort-1");
@@ -102,7 +102,7 @@ public static class LogTests
                 // name but not the password.
                 await k.Anmelden("Testnutzer", "falsch-falsch-falsch");
                 await k.Anmelden("Testnutzer", "Super-Test-Passwort-1");
-                await k.Send("POST", "/api/vorschau/zeit/olivia/plus15", null, true, stellepraefix: true);
+                await k.Send("POST", "/api/vorschau/zeit/olivia/plus15", null, true);
                 await k.Send("POST", "/api/auth/abmelden", null);
                 var e2e = string.Join("\n", Directory.GetFiles(Path.Combine(ordner, "e2e")).Select(File.ReadAllText));
                 Check("Ende-zu-Ende: Anmeldung, Fehlversuch und Abmelden protokolliert (wer, nicht wie)", () =>
@@ -126,7 +126,7 @@ public static class LogTests
                 ("Relay-Token vdt_", "geraet=vdt_ZZZ999yyy", "ZZZ999yyy"),
                 ("Relay-Token vct_", "(vct_Kopplung42)", "Kopplung42"),
                 ("Telegram-Bot-Token", "https://api.telegram.org/bot123456789:AAHdqTcvCH1vGWJxfSeofSAs0K5PALDsaw/sendMessage", "AAHdqTcvCH1vGWJxfSeofSAs0K5PALDsaw"),
-                ("Sitzungscookie", $"Cookie: {AuthKonfig.SitzungsCookie}=kurzerWert1; andere=1", "kurzerWert1"),
+                ("Sitzungscookie", $"Cookie: {CockpitAuth.CookieName}=kurzerWert1; andere=1", "kurzerWert1"),
                 ("X-CSRF-Token-Header", "X-CSRF-Token: csrf-wert-777", "csrf-wert-777"),
                 ("JSON passwort", "{\"passwort\":\"Pw-geheim-1\"}", "Pw-geheim-1"),
                 ("JSON password", "{\"Password\" : \"Pw-geheim-2\"}", "Pw-geheim-2"),

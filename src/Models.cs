@@ -98,10 +98,10 @@ public sealed class ScreenTimeLedger
             var chunkEnd = boundary < to ? boundary : to;
             foreach (var g in grants ?? Array.Empty<ScreenTimeGrant>())
             {
-                // Cutting at every pause or allow start and end keeps each chunk wholly inside or
-                // outside a grant. A 10:00–11:00 span with a pause from 10:20 becomes 10:00–10:20
+                // Cutting at every pause, allow or unlimited start and at every end keeps each chunk
+                // wholly inside or outside a grant. A 10:00–11:00 span with a pause from 10:20 becomes 10:00–10:20
                 // and 10:20–11:00.
-                if (g.Kind is GrantKind.PauseUntil or GrantKind.AllowUntil
+                if (g.Kind is GrantKind.PauseUntil or GrantKind.AllowUntil or GrantKind.UnlimitedToday
                     && g.From is { } gf && gf > cursor && gf < chunkEnd) chunkEnd = gf;
                 if (g.Kind is GrantKind.PauseUntil or GrantKind.AllowUntil
                     && g.Until is { } gu && gu > cursor && gu < chunkEnd) chunkEnd = gu;

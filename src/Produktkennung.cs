@@ -54,12 +54,12 @@ public sealed class ProduktLog
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "TALTAVO-FamilyGuard", "logs");
     public ProduktLog(string ordner, string name = "cockpit",
-        long maxBytes = 1_048_576, int maxDateien = 5)
+        long maxDateiBytes = 1_048_576, int maxDateien = 5)
     {
         // Creates the private folder. Errors here are not caught, so the constructor fails.
         PrivateStoreFiles.PrepareDirectory(Path.GetFullPath(ordner));
         datei = Path.Combine(Path.GetFullPath(ordner), $"{name}.log");
-        this.maxBytes = maxBytes;
+        this.maxBytes = maxDateiBytes;
         // At least one file is always kept.
         this.maxDateien = Math.Max(1, maxDateien);
     }

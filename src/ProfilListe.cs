@@ -4,7 +4,8 @@ namespace FenvaRix;
 
 public static class ProfilListe
 {
-    public const string Schluessel = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
+    public const string ProfilSchluessel = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
+    public const string ProfilPfadWert = "ProfileImagePath";
 
     /// <summary>
     /// Accepts 5-21 or 12-1 prefixes followed by three to five numeric parts, so well-known SIDs
@@ -23,10 +24,10 @@ public static class ProfilListe
         // value are expanded.
         expandieren ??= Environment.ExpandEnvironmentVariables;
         var ergebnis = new List<BenutzerProfil>();
-        foreach (var sid in sys.RegistryUnterschluessel(Schluessel))
+        foreach (var sid in sys.RegistryUnterschluessel(ProfilSchluessel))
         {
             if (!BenutzerSid(sid)) continue;
-            if (sys.RegistryWert($@"{Schluessel}\{sid}", "ProfileImagePath") is not string roh) continue;
+            if (sys.RegistryWert($@"{ProfilSchluessel}\{sid}", ProfilPfadWert) is not string roh) continue;
             if (string.IsNullOrWhiteSpace(roh)) continue;
             // The trim runs after expansion, so a value that expands to whitespace is still
             // dropped.

@@ -59,7 +59,7 @@ public static partial class WaechterDienstTests
         Check("Mehr-Zeit-Bitte aus der Kindersitzung angenommen, Antwort nennt die Bitte",
             antwort is { Angenommen: true } && antwort.Aktionen.Single() is { Art: "mehr-zeit", App: Spiel });
         Check("Mehr-Zeit-Bitte liegt sofort im Zustand (offen, Grund Budget, App)",
-            d.Waechter.Zustand.Anfragen.Items.Single() is { Status: ScreenTimeRequest.Pending, Reason: BlockReason.Budget, App: Spiel });
+            d.Waechter.Zustand.Anfragen.Items.Single() is { Status: RequestStatus.Pending, Reason: BlockReason.Budget, App: Spiel });
         // The parent notification must not happen inside the pipe reply. A slow relay would
         // otherwise stall both the helper's pipe and the service tick, so the reply only records
         // the request in state.

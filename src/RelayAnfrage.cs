@@ -8,8 +8,8 @@ public sealed record RelayAnfrage(
     string Type,
     System.Text.Json.JsonElement? Payload,
     DateTimeOffset CreatedAt,
-    string State,
-    RelayDecision Decision,
+    string State = "pending",
+    RelayDecision? Decision = null,
     RelayFulfillment? Fulfillment = null)
 {
     // Dekodiert den Payload einer "more-time"-Anfrage in den lesbaren Inhalt.

@@ -50,7 +50,7 @@ public static class RelayAnfrageStauTests
         {
             var ct = CancellationToken.None;
             var relay = new StauRelay();
-            relay.RegelSetzen(1, WaechterFaehigkeitenTests.Regel(1, budgetMinuten: 45));
+            relay.RegelSetzen(1, WaechterFaehigkeitenTests.Regel(1, budget: 45));
 
             var log = new List<string>();
             await using var kanal = Kanal(root, relay, log);
@@ -133,7 +133,7 @@ public static class RelayAnfrageStauTests
         {
             var ct = CancellationToken.None;
             var relay = new StauRelay();
-            relay.RegelSetzen(1, WaechterFaehigkeitenTests.Regel(1, budgetMinuten: 30));
+            relay.RegelSetzen(1, WaechterFaehigkeitenTests.Regel(1, budget: 30));
 
             var log = new List<string>();
             await using var kanal = Kanal(root, relay, log);
@@ -176,7 +176,7 @@ public static class RelayAnfrageStauTests
                 OffeneWeb(root).Count == 0 &&
                 Ereignisse(log, "relay-website-gesendet") == 1 &&
                 kanal.HoleWebsiteRueckmeldungen() is { Count: 1 } rueck &&
-                rueck[0] is { Status: WebsiteAnfrageStatus.Offen } rueckmeldung &&
+                rueck[0] is { Status: RequestStatus.Pending } rueckmeldung &&
                 rueckmeldung.AnfrageId == web.LocalId);
 
             // Nach dem erfolgreichen Senden wird ein neuer Stau wieder protokolliert.
@@ -210,7 +210,7 @@ public static class RelayAnfrageStauTests
             try
             {
                 var relay = new StauRelay { Anfragen = StauRelay.Antwort.Bremse };
-                relay.RegelSetzen(1, WaechterFaehigkeitenTests.Regel(1, budgetMinuten: 60));
+                relay.RegelSetzen(1, WaechterFaehigkeitenTests.Regel(1, budget: 60));
 
                 var log = new List<string>();
                 await using var kanal = Kanal(root, relay, log);
@@ -369,12 +369,12 @@ public static class RelayAnfrageStauTests
 
         var log = new List<string>();
         await using var kanal = RelayPolicyChannel.Oeffnen(new RelayKanalOptionen(
-            relay.Basis, daten, "kind", 1, Schlagtakt: TimeSpan.Zero,
-            VersandBeobachten: o => { lock (log) log.Add(JsonSerializer.Serialize(o, ScreenTimeJson.Options)); }),
+            relay.Basis, daten, "kind", 1, HeartbeatAlle: TimeSpan.Zero,
+            Log: o => { lock (log) log.Add(JsonSerializer.Serialize(o, ScreenTimeJson.Options)); }),
             token, http);
         var waechter = new Waechter(new WaechterFaehigkeitenTests.StillesSystem(), kanal,
             new WaechterFaehigkeitenTests.StilleAnzeige(), new WaechterStore(Path.Combine(root, "zustand")),
-            new WaechterOptionen(Demo: true, AppMuster: "vv-testspiel-*.exe", Kind: "kind"));
+            new WaechterOptionen(Testmodus: true, NurProzess: "vv-testspiel-*.exe", KindId: "kind"));
 
         // Neunzehn Zeit-Anfragen verschiedener Apps und eine Website-Anfrage fuellen die
         // Warteschlange des Geraets genau bis zur Grenze (MaxPendingRequestsPerDevice = 20).
@@ -394,7 +394,7 @@ public static class RelayAnfrageStauTests
 
         // Die Eltern senden Regel v1 (25 Minuten); danach folgen eine neue Zeit- und eine neue
         // Website-Anfrage, die der volle Relay ablehnt.
-        var regel = JsonDocument.Parse(WaechterFaehigkeitenTests.Regel(1, budgetMinuten: 25)).RootElement.Clone();
+        var regel = JsonDocument.Parse(WaechterFaehigkeitenTests.Regel(1, budget: 25)).RootElement.Clone();
         await eltern.RegelnSendenRoh(geraet.DeviceId, 1, regel, ct);
         var zeit = ZeitAnfrage("vv-testspiel-stau.exe");
         var web = WebAnfrage("stau.example");
@@ -539,8 +539,8 @@ public static class RelayAnfrageStauTests
         // The token must belong to the same device id that was written to the store.
         token.Schreiben(Geraet, "vdt_stau-relay-test");
         var optionen = new RelayKanalOptionen(
-            StauRelay.Basis, root, "kind", Versuche: 7, Schlagtakt: TimeSpan.Zero,
-            VersandBeobachten: o => { lock (log) log.Add(JsonSerializer.Serialize(o, ScreenTimeJson.Options)); });
+            StauRelay.Basis, root, "kind", PollWarteSekunden: 7, HeartbeatAlle: TimeSpan.Zero,
+            Log: o => { lock (log) log.Add(JsonSerializer.Serialize(o, ScreenTimeJson.Options)); });
         return RelayPolicyChannel.Oeffnen(optionen, token,
             new HttpClient(relay) { BaseAddress = StauRelay.Basis, Timeout = Timeout.InfiniteTimeSpan });
     }

@@ -72,6 +72,36 @@ public static class RelayElternCli
     /// </summary>
     private static string? Arg(string[] a, string n) { var i = Array.IndexOf(a, n); return i >= 0 && i + 1 < a.Length ? a[i + 1] : null; }
 
+    /// <summary>
+    /// <c>--relay-eltern-einrichten</c>: der Cockpit-Dienstzugang wird verdeckt eingegeben, beim Relay
+    /// geprueft und nur bei Rolle cockpit im Windows-Tresor hinterlegt. <c>--relay-eltern-pruefen</c>:
+    /// der hinterlegte Dienstzugang wird erneut geprueft. Rueckgabe: 0 ok, 1 nicht ok, 2 Aufruf.
+    /// </summary>
+    public static async Task<int> Run(string[] args)
+    {
+        Uri relay;
+        try { relay = RelayEndpoint.Pruefen(Arg(args, "--relay") ?? RelayEndpoint.Live, args.Contains("--relay-test-loopback")); }
+        catch (ArgumentException ex) { Console.Error.WriteLine(ex.Message); return 2; }
+        var tresor = new TresorDienstzugang();
+        bool einrichten = args.Contains("--relay-eltern-einrichten");
+        string? token = einrichten ? Verdeckt("Cockpit-Dienstzugang (vct_…, Eingabe verdeckt): ").Trim() : tresor.Lesen();
+        if (token is null)
+        {
+            Console.Error.WriteLine($"Kein Dienstzugang im Tresor ({tresor.Ziel}). Einrichten mit --relay-eltern-einrichten.");
+            return 1;
+        }
+        var test = await new VorschauHost.FamilyRelay(relay, () => ("", ""), "Befehlszeile").DienstzugangTesten(token, CancellationToken.None);
+        var (text, _, _) = CockpitSuperadmin.Bewerten(test);
+        Console.WriteLine(text);
+        if (test.Ergebnis != DienstzugangErgebnis.Ok) return 1;
+        if (einrichten)
+        {
+            tresor.Schreiben(token);
+            Console.WriteLine($"Im Windows-Tresor hinterlegt ({tresor.Ziel}).");
+        }
+        return 0;
+    }
+
     private static string Verdeckt(string prompt)
     {
         Console.Write(prompt);

@@ -49,12 +49,12 @@ public sealed class RelayElternClient : IDisposable
     /// und wird in keiner Fehlermeldung genannt.
     /// </summary>
     public async Task Anmelden(
-        string familyId, string passwort, string label, CancellationToken ct)
+        string familyId, string passwort, string label, CancellationToken ct = default)
     {
         // The family id is checked locally before the password goes over the network.
         RelayEndpoint.Id(familyId, 'f');
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Post,
-            "api/v1/parent/login", null, new { family_id = familyId, password = passwort, label },
+            "api/v1/parent/login", null, new { familyId, password = passwort, label },
             Kurz, ct);
         var antwort = RelayEndpoint.Lesen<LoginAntwort>(ergebnis);
         // Das Format prüfen, bevor etwas übernommen wird: eine fremde Antwort darf
@@ -68,7 +68,7 @@ public sealed class RelayElternClient : IDisposable
     }
 
     /// <summary>Teilt die Sitzung dem Relay mit und lässt sie dort sterben.</summary>
-    public async Task Abmelden(CancellationToken ct)
+    public async Task Abmelden(CancellationToken ct = default)
     {
         // With no session there is nothing to end on the relay, so no request is made.
         if (token is null) return;
@@ -110,7 +110,7 @@ public sealed class RelayElternClient : IDisposable
     /// <summary>
     /// Ist die Sitzung noch gültig, und wem gehört sie?
     /// </summary>
-    public async Task<RelayIdentitaet> Identitaet(CancellationToken ct)
+    public async Task<RelayIdentitaet> Identitaet(CancellationToken ct = default)
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
             "api/v1/parent/session", T, null, Kurz, ct);
@@ -118,7 +118,7 @@ public sealed class RelayElternClient : IDisposable
     }
 
     /// <summary>Erzeugt einen einmaligen Kopplungscode für ein Gerät.</summary>
-    public async Task<RelayKopplungscode> KopplungscodeErzeugen(string? geraetename, CancellationToken ct)
+    public async Task<RelayKopplungscode> KopplungscodeErzeugen(string? geraetename, CancellationToken ct = default)
     {
         // A blank name is sent as null. Otherwise surrounding whitespace is removed before the
         // length check.
@@ -127,7 +127,7 @@ public sealed class RelayElternClient : IDisposable
         if (name is { Length: > 64 } || name?.Any(char.IsControl) == true)
             throw new ArgumentException("Gerätename: höchstens 64 Zeichen, keine Steuerzeichen.");
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Post,
-            "api/v1/parent/pairing-codes", T, new { device_name = name }, Kurz, ct);
+            "api/v1/parent/pairing-codes", T, new { deviceName = name }, Kurz, ct);
         var antwort = RelayEndpoint.Lesen<RelayKopplungscode>(ergebnis);
         // A pairing code counts only if it is exactly 9 characters long. Any other answer is
         // treated as malformed.
@@ -135,7 +135,7 @@ public sealed class RelayElternClient : IDisposable
         return antwort;
     }
 
-    public async Task<IReadOnlyList<RelayGeraet>> Geraete(CancellationToken ct)
+    public async Task<IReadOnlyList<RelayGeraet>> Geraete(CancellationToken ct = default)
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
             "api/v1/parent/devices", T, null, Kurz, ct);
@@ -144,14 +144,14 @@ public sealed class RelayElternClient : IDisposable
     }
 
     /// <summary>Widerruft ein Gerät.</summary>
-    public Task Widerrufen(string deviceId, CancellationToken ct)
+    public Task Widerrufen(string deviceId, CancellationToken ct = default)
         => RelayEndpoint.Senden(http, HttpMethod.Delete,
             "api/v1/parent/devices/" + RelayEndpoint.Id(deviceId, 'd'), T, null, Kurz, ct);
 
     /// <summary>
     /// Der Regel-Versionsstand eines Geräts.
     /// </summary>
-    public async Task<RelayRegelStand> RegelStand(string deviceId, CancellationToken ct)
+    public async Task<RelayRegelStand> RegelStand(string deviceId, CancellationToken ct = default)
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
             "api/v1/parent/devices/" + RelayEndpoint.Id(deviceId, 'd') + "/rules",
@@ -163,7 +163,7 @@ public sealed class RelayElternClient : IDisposable
     /// Setzt eine Regel um: den Versionsstand holen, die nächste Nummer bestimmen,
     /// die Regel darauf stellen, prüfen und senden.
     /// </summary>
-    public async Task<long> RegelnSenden(string deviceId, ScreenTimePolicy policy, CancellationToken ct)
+    public async Task<long> RegelnSenden(string deviceId, ScreenTimePolicy policy, CancellationToken ct = default)
     {
         // The next number comes from whichever is higher, the published version or the one the
         // device acknowledged. For example, version 7 with applied_version 9 gives 10, and version
@@ -192,7 +192,7 @@ public sealed class RelayElternClient : IDisposable
     /// <summary>
     /// Sendet ein schon verpacktes Regel-Dokument mit vorgegebener Versionsnummer.
     /// </summary>
-    public async Task<long> RegelnSendenRoh(string deviceId, long version, object payload, CancellationToken ct)
+    public async Task<long> RegelnSendenRoh(string deviceId, long version, object payload, CancellationToken ct = default)
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Put,
             "api/v1/parent/devices/" + RelayEndpoint.Id(deviceId, 'd') + "/rules",
@@ -205,7 +205,7 @@ public sealed class RelayElternClient : IDisposable
     /// Anfragen des Kindes. <c>state</c> ist <c>pending</c>, <c>approved</c>,
     /// <c>denied</c>, <c>cancelled</c> oder <c>all</c>.
     /// </summary>
-    public async Task<IReadOnlyList<RelayAnfrage>> Anfragen(string state, CancellationToken ct)
+    public async Task<IReadOnlyList<RelayAnfrage>> Anfragen(string state, CancellationToken ct = default)
     {
         // The state goes into the query string unescaped, so only these five fixed values are
         // allowed through.
@@ -219,7 +219,7 @@ public sealed class RelayElternClient : IDisposable
 
     /// <summary>Entscheidet eine Anfrage.</summary>
     public Task<RelayAnfrage> Entscheiden(
-        RelayAnfrage anfrage, string option, DateTimeOffset jetzt, CancellationToken ct)
+        RelayAnfrage anfrage, string option, DateTimeOffset jetzt, CancellationToken ct = default)
         => Entscheiden(anfrage, option, jetzt, false, ct);
 
     /// <param name="zielKann30">
@@ -248,7 +248,7 @@ public sealed class RelayElternClient : IDisposable
     /// Meldet die Umsetzung einer freigegebenen Anfrage zurück
     /// (<c>applied</c> oder <c>failed</c>, mit höchstens 500 Zeichen Detail).
     /// </summary>
-    public async Task<RelayAnfrage> Umsetzung(string requestId, string result, string? detail, CancellationToken ct)
+    public async Task<RelayAnfrage> Umsetzung(string requestId, string result, string? detail = null, CancellationToken ct = default)
     {
         // Only the two values the relay accepts pass. Anything else throws before a request is
         // made.
@@ -283,7 +283,7 @@ public sealed class RelayElternClient : IDisposable
     /// nicht, <em>was</em> sich geändert hat.
     /// </summary>
     /// <returns>Die neue Zahl, oder <c>null</c>, wenn die Wartezeit leer ablief.</returns>
-    public async Task<long?> Aenderungen(long nach, int warteSekunden, CancellationToken ct)
+    public async Task<long?> Aenderungen(long nach, int warteSekunden, CancellationToken ct = default)
     {
         // The wait is held between 0 and 30 seconds. For example, 45 becomes 30 and -5 becomes 0.
         warteSekunden = Math.Clamp(warteSekunden, 0, 30);

@@ -18,7 +18,7 @@ public static partial class RelayEndpoint
     /// <summary>Prüfung der Adresse: absolut, nur https (http ausschließlich
     /// loopback und nur mit ausdrücklicher Erlaubnis — für den lokalen Test),
     /// ohne Anmeldedaten, Parameter, Fragment und ohne Pfad außer «/».</summary>
-    public static Uri Pruefen(string url, bool loopbackTestErlaubt)
+    public static Uri Pruefen(string url, bool loopbackTestErlaubt = false)
     {
         Uri u;
         // Uri.TryCreate accepts any absolute scheme, so the scheme is checked separately below;

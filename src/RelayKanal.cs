@@ -8,7 +8,10 @@ public sealed record RelayAckEintrag(long Version, string Result, string Detail)
 
 /// <summary>Die Quittung eines Wunsches mit Ergebnis, Versuchen und Tag.</summary>
 public sealed record WunschQuittung(
-    string WunschId, string Ergebnis, string Detail, int Versuche = 0, DateOnly? Tag = null);
+    string WunschId, string Ergebnis, string Detail, int Versuche = 0, DateOnly? Tag = null)
+{
+    public int Versuche { get; set; } = Versuche;
+}
 
 /// <summary>Der gespeicherte Kanalzustand: das Konto, die Regel, die offenen
 /// Quittungen, Anfragen und Entscheidungen. Das Geraetetoken lebt im Windows-Tresor.</summary>

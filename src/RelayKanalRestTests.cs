@@ -21,7 +21,7 @@ public static class RelayKanalRestTests
     /// The rule fixture comes from the shared capability tests; the day and minute checks below
     /// read grants against it, so a change there moves their expectations.
     /// </summary>
-    private static readonly string Regel = WaechterFaehigkeitenTests.Regel(replaceTime: 45);
+    private static readonly string Regel = WaechterFaehigkeitenTests.Regel(1, budget: 45);
 
     private static string Ordner(string name) =>
         Path.Combine(Path.GetTempPath(), "vv-kanalrest-" + name + "-" + Guid.NewGuid().ToString("N")[..12]);
@@ -362,12 +362,12 @@ public static class RelayKanalRestTests
                 nurToken == (true, false));
 
             // Tresor-Ziel haengt nur am Datenordner
-            check("Kanal K4: Tresor-Ziel haengt nur am Datenordner (gleich fuer gleiche Ordner ohne Ruecksicht auf Gross/Klein und Schluss-Trenner, anders fuer andere), Form VISINVISION.Relay.Geraet.<16 Hex>",
+            check("Kanal K4: Tresor-Ziel haengt nur am Datenordner (gleich fuer gleiche Ordner ohne Ruecksicht auf Gross/Klein und Schluss-Trenner, anders fuer andere), Form VELVERIO.Relay.Geraet.<16 Hex>",
                 TresorGeraeteToken.ZielFuer(root)
                     == TresorGeraeteToken.ZielFuer(root.ToUpperInvariant() + Path.DirectorySeparatorChar)
                 && TresorGeraeteToken.ZielFuer(root) != TresorGeraeteToken.ZielFuer(root + "x")
                 && System.Text.RegularExpressions.Regex.IsMatch(TresorGeraeteToken.ZielFuer(root),
-                    @"^VISINVISION\.Relay\.Geraet\.[0-9a-f]{16}$"));
+                    @"^VELVERIO\.Relay\.Geraet\.[0-9a-f]{16}$"));
 
             // With no stored device id, opening throws InvalidOperationException instead of
             // starting a channel.
@@ -534,8 +534,8 @@ public static class RelayKanalRestTests
             var grants = kanal.HoleFreigaben();
             check("Kanal K6: 1 und 720 Minuten sind die erlaubten Grenzen -> zwei Grants mit genau 1 und 720 Minuten (" + string.Join("/", grants.Select(g => g.Minutes)) + ")",
                 grants.Count == 2
-                && grants.Single(g => g.By == "w_0123456789abcdef0123ac01") is { Kind: ScreenTimeChangeKind.Extend, Minutes: 1 }
-                && grants.Single(g => g.By == "w_0123456789abcdef0123ac02") is { Kind: ScreenTimeChangeKind.Extend, Minutes: 720 });
+                && grants.Single(g => g.By == "w_0123456789abcdef0123ac01") is { Kind: GrantKind.ExtraMinutes, Minutes: 1 }
+                && grants.Single(g => g.By == "w_0123456789abcdef0123ac02") is { Kind: GrantKind.ExtraMinutes, Minutes: 720 });
             check("Kanal K6: Quittungen 'umgesetzt' fuer 1 und 720 (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac01")) + ")",
                 Quittung("w_0123456789abcdef0123ac01", "umgesetzt", "1")
                 && Quittung("w_0123456789abcdef0123ac02", "umgesetzt", "720"));
@@ -575,7 +575,7 @@ public static class RelayKanalRestTests
         // 11:00 Ortszeit (UTC+1): frueh am Tag greift der 720-Deckel
         var mittag = await Tage("tag-mittag", new DateTimeOffset(2026, 11, 16, 10, 0, 0, TimeSpan.Zero));
         check("Kanal K7: 'Rest des Tages' um 11:00 Ortszeit (780 Minuten bis Mitternacht) -> ein Grant mit hoechstens 720 Minuten (" + string.Join("/", mittag.Grants.Select(g => $"{g.Kind}:{g.Minutes}")) + ")",
-            mittag.Grants.Count == 1 && mittag.Grants[0] is { Kind: ScreenTimeChangeKind.Extend, Minutes: 720 }
+            mittag.Grants.Count == 1 && mittag.Grants[0] is { Kind: GrantKind.ExtraMinutes, Minutes: 720 }
             && mittag.Quittungen is [var z] && z.Contains("\"ergebnis\":\"umgesetzt\"", StringComparison.Ordinal));
 
         // 23:59:00 Ortszeit: genau eine Minute bleibt

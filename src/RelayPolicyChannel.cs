@@ -26,7 +26,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
-            log(new { id = "relay", lage = "interner-fehler", grund = e.GetType().Name });
+            log(new { ereignis = "relay", lage = "interner-fehler", grund = e.GetType().Name });
             // Unexpected errors pause the loop for the maximum wait instead of ending it.
             // OutOfMemoryException propagates.
             return MaxWartezeit;
@@ -119,7 +119,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     /// Fehlschlag bleibt der Ordner unverändert – kein halber Kopplungszustand.</summary>
     public static async Task<KopplungErgebnis> Koppeln(
         Uri relay, string datenordner, string code, string? geraetename,
-        IGeraeteTokenSpeicher tokens, HttpClient? http, CancellationToken ct,
+        IGeraeteTokenSpeicher tokens, HttpClient? http = null, CancellationToken ct = default,
         IReadOnlyCollection<SecurityIdentifier>? zusatz = null)
     {
         // The code must be non-blank and at most 32 characters; it is trimmed before sending.
@@ -166,8 +166,8 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         {
             RelayKanalLage lage;
             if (z.Widerrufen) lage = RelayKanalLage.Widerrufen;
-            else if (token == null) lage = RelayKanalLage.Ungekoppelt;
-            else if (!Erreichbar()) lage = letzterKontakt == null && fehler == 0 ? RelayKanalLage.Verbindet : RelayKanalLage.Fehler;
+            else if (token == null) lage = RelayKanalLage.NichtGekoppelt;
+            else if (!Erreichbar()) lage = letzterKontakt == null && fehler == 0 ? RelayKanalLage.Verbindet : RelayKanalLage.Offline;
             else lage = RelayKanalLage.Verbunden;
             return new RelayKanalStatus(lage, fehler, letzteWartezeit, letzterKontakt, letzterFehler);
         } }
@@ -188,7 +188,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     { lock (sync) { return Uebermittelt(z, anfrageId); } }
 
     internal static KanalVerbindung? VerbindungAus(RelayKanalStatus s)
-        => s.Lage == RelayKanalLage.Ungekoppelt
+        => s.Lage == RelayKanalLage.NichtGekoppelt
             ? null
             : new KanalVerbindung(s.Lage == RelayKanalLage.Verbunden, s.LetzterKontakt);
 
@@ -257,6 +257,13 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     public AndereGeraete? HoleAndereGeraete()
     { lock (sync) { return andere; } }
 
+    /// <summary>Die Angabe anderer Geraete aus einer Herzschlag-Antwort, nur fuer den gemeldeten Tag; sonst null.</summary>
+    public static AndereGeraete? HoleAndereGeraete(string antwort, DateOnly nutzungTag)
+    {
+        using var doc = JsonDocument.Parse(antwort);
+        return GemeinsameZeit.Lesen(doc.RootElement, out var fehler) is { } a && fehler == null && a.Tag == nutzungTag ? a : null;
+    }
+
     private void AndereGeraeteLesen(JsonElement? antwort, DateOnly? nutzungTag)
     {
         // Eine ungültige Angabe verwirft die Antwort; der alte Wert bleibt als letzter bekannter Stand stehen.
@@ -266,7 +273,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             fehler = "tag passt nicht zum gemeldeten nutzungTag";
         if (fehler != null)
         {
-            if (andereFehler != fehler) Log(new { id = "relay-andere-geraete-ungueltig", grund = fehler });
+            if (andereFehler != fehler) Log(new { ereignis = "relay-andere-geraete-ungueltig", grund = fehler });
             andereFehler = fehler;
             return;
         }
@@ -274,7 +281,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         // An unchanged value is not logged again.
         if (lies is null || lies == andere) return;
         andere = lies;
-        Log(new { id = "relay-andere-geraete", tag = lies.Tag, sekunden = lies.Sekunden, geraete = lies.Geraete });
+        Log(new { ereignis = "relay-andere-geraete", tag = lies.Tag, sekunden = lies.Sekunden, geraete = lies.Geraete });
     }
 
     public void MeldeAnfrage(ScreenTimeRequest anfrage)
@@ -321,15 +328,15 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         Wecken();                       // wie jede andere Meldung: der Wecker holt aus der Leerlaufpause
     }
 
-    public async Task<JsonElement?> HoleProgrammListeAsync(TimeSpan zeitlimit, CancellationToken ct)
+    public async Task<JsonElement?> HoleProgrammListeAsync(TimeSpan zeitlimit, CancellationToken ct = default)
     {
         var antwort = await RelayEndpoint.Senden(http, HttpMethod.Get, "api/v1/device/apps", GeraeteTokenFuerProgramme(), null, zeitlimit, ct);
         return antwort.Json;
     }
 
-    public async Task<JsonElement?> MeldeProgrammeAsync(IReadOnlyList<string> exeNamen, TimeSpan zeitlimit, CancellationToken ct)
+    public async Task<JsonElement?> MeldeProgrammeAsync(IReadOnlyList<string> exeNamen, TimeSpan zeitlimit, CancellationToken ct = default)
     {
-        var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/apps", GeraeteTokenFuerProgramme(), new { apps = exeNamen.Select(n => new { exeName = n }).ToList() }, zeitlimit, ct);
+        var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/apps", GeraeteTokenFuerProgramme(), new { apps = exeNamen.Select(n => new { path = n }).ToList() }, zeitlimit, ct);
         return antwort.Json;
     }
 
@@ -362,7 +369,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
 
     /// <summary>Exakt ein Zyklus: versenden, pollen, verarbeiten. Liefert die Wartezeit bis zum
     /// nächsten Zyklus (0 nach Erfolg, sonst ein Backoff).</summary>
-    public async Task<TimeSpan> EinZyklusAsync(CancellationToken ct)
+    public async Task<TimeSpan> EinZyklusAsync(CancellationToken ct = default)
     {
         string t;
         lock (sync)
@@ -398,7 +405,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             // memory. Later cycles return at the check above without contacting the relay.
             lock (sync) { z.Widerrufen = true; Speichern(); token = null; }
             letzterFehler = "widerrufen";
-            Log(new { id = "relay", lage = "widerrufen" });
+            Log(new { ereignis = "relay", lage = "widerrufen" });
             return TimeSpan.FromSeconds(30);
         }
         catch (Exception e)
@@ -406,9 +413,9 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             fehler++;
             verbunden = false;
             letzterFehler = e.GetType().Name;
-            var w = Backoff(fehler, (e as RelayException)?.RetryAfter);
+            var w = Backoff(fehler, (e as RelayException)?.RetryAfterSeconds);
             letzteWartezeit = w;
-            Log(new { id = "relay", lage = "offline", versuch = fehler, warte = (int)w.TotalSeconds, grund = e.GetType().Name });
+            Log(new { ereignis = "relay", lage = "offline", versuch = fehler, warte = (int)w.TotalSeconds, grund = e.GetType().Name });
             return w;
         }
     }
@@ -440,12 +447,12 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 // result und detail: ein Ack kann applied oder failed sein.
                 await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/rules/ack", t,
                     new { version = ack.Version, result = ack.Result, detail = ack.Detail }, TimeSpan.FromSeconds(20), ct);
-                Log(new { id = "relay-bestaetigt", version = ack.Version, lage = ack.Result });
+                Log(new { ereignis = "relay-bestaetigt", version = ack.Version, lage = ack.Result });
             }
             // 400/409: nicht anwendbar – verworfen, nicht wiederholt.
             catch (RelayException e) when (e.Status is 400 or 409)
             {
-                Log(new { id = "relay-bestaetigung-verworfen", version = ack.Version, grund = e.Code });
+                Log(new { ereignis = "relay-bestaetigung-verworfen", version = ack.Version, grund = e.Code });
             }
             // Reached only after success or a 400/409 rejection. Any other error propagates and
             // leaves the ack at the head of the queue, so acks go out strictly in order on a later
@@ -473,8 +480,9 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         foreach (var q in offen)
             try
             {
-                await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/extra-time/ack", t, q, TimeSpan.FromSeconds(20), ct);
+                await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/wuensche/" + RelayEndpoint.Id(q.WunschId, 'w') + "/quittung", t, q, TimeSpan.FromSeconds(20), ct);
                 lock (sync) { z.QuittungenOffen.Remove(q); Speichern(); }
+                Log(new { ereignis = "relay-extra-zeit-quittiert", wunsch = q.WunschId, ergebnis = q.Ergebnis });
             }
             catch (RelayException e) when (e.Status is 400 or 404 or 409) { Verwerfen(q, e.Code); }
             finally
@@ -506,7 +514,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             if (bericht == null || (schutzNichtVor is { } nv && uhr() < nv)) return;
             // A report older than SchutzMaxAlter (25 minutes) is dropped instead of sent.
             if (uhr() - bericht.ErstelltAm > SchutzMaxAlter)
-            { schutzOffen = null; schutzStand = "veraltet"; Log(new { id = "relay-schutzstatus-verworfen", grund = "veraltet" }); return; }
+            { schutzOffen = null; schutzStand = "veraltet"; Log(new { ereignis = "relay-schutzstatus-verworfen", grund = "veraltet" }); return; }
             // The device ID from the pairing state is stamped onto the copy; the queued report
             // itself is not changed.
             bericht = bericht with { DeviceId = z.DeviceId! };
@@ -521,16 +529,16 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 if (schutzOffen is { } aktuell && aktuell.ErstelltAm <= bericht.ErstelltAm) schutzOffen = null;
                 schutzStand = "gesendet"; schutzNichtVor = null;
             }
-            Log(new { id = "relay-schutzstatus-gesendet", fehler = bericht.QuellenFehler?.Count ?? 0 });
+            Log(new { ereignis = "relay-schutzstatus-gesendet", fehler = bericht.QuellenFehler?.Count ?? 0 });
         }
         catch (RelayException e) when (e.Status is 404 or 405)
         {   // kennt das Relay den Befehl nicht, wird der Bericht verworfen und erst nach einer Pause neu versucht
             lock (sync) { schutzOffen = null; schutzStand = "nicht-unterstuetzt"; schutzNichtVor = uhr() + SchutzNichtUnterstuetztPause; }
-            Log(new { id = "relay-schutzstatus-nicht-unterstuetzt", grund = "Relay kennt den Schutzstatus nicht (aelterer Relay); naechster Versuch in 6 h" });
+            Log(new { ereignis = "relay-schutzstatus-nicht-unterstuetzt", grund = "Relay kennt den Schutzstatus nicht (aelterer Relay); naechster Versuch in 6 h" });
         }
         // Abgewiesen: der Bericht wird vergessen, nicht in Dauerschleife wiederholt.
         catch (RelayException e) when (e.Status is 400 or 413)
-        { lock (sync) { schutzOffen = null; schutzStand = "abgewiesen:" + e.Code; } Log(new { id = "relay-schutzstatus-abgewiesen", grund = e.Code }); }
+        { lock (sync) { schutzOffen = null; schutzStand = "abgewiesen:" + e.Code; } Log(new { ereignis = "relay-schutzstatus-abgewiesen", grund = e.Code }); }
     }
 
     private async Task WuenscheHolen(string t, CancellationToken ct)
@@ -541,7 +549,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             // memory.
             if (wuenscheNichtVor is { } nv && uhr() < nv) return;
             if (z.Regel == null)                                        // ohne Regel keine Extrazeit
-            { if (!ohneRegelGemeldet) { ohneRegelGemeldet = true; Log(new { id = "relay-extra-zeit-ohne-regel" }); } return; }
+            { if (!ohneRegelGemeldet) { ohneRegelGemeldet = true; Log(new { ereignis = "relay-extra-zeit-ohne-regel" }); } return; }
             ohneRegelGemeldet = false;
         }
         RelayEndpoint.Antwort antwort;
@@ -549,7 +557,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         catch (RelayException e) when (e.Status is 404 or 405)          // älteres Relay – einmal, dann pausieren
         {
             lock (sync) { wuenscheNichtVor = uhr().AddHours(1); }
-            Log(new { id = "relay-extra-zeit-nicht-unterstuetzt", status = e.Status });
+            Log(new { ereignis = "relay-extra-zeit-nicht-unterstuetzt", status = e.Status });
             return;
         }
         // A response that is not an object with a "wuensche" array is ignored without error.
@@ -578,7 +586,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 if (w.TryGetProperty("gueltigBis", out var gb) && gb.ValueKind == JsonValueKind.String
                     && DateTimeOffset.TryParse(gb.GetString(), System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.RoundtripKind, out var bis) && jetzt >= bis)
-                { Log(new { id = "relay-extra-zeit-abgelaufen", wunsch = id }); continue; }  // weder gewähren noch melden
+                { Log(new { ereignis = "relay-extra-zeit-abgelaufen", wunsch = id }); continue; }  // weder gewähren noch melden
                 var minuten = ExtraMinutenAus(w, policy, jetzt, out var grund);
                 // während einer aktiven Sperre gilt die Freigabe höchstens bis Mitternacht
                 var sperreAktiv = minuten != null && ScreenTimeEngine.SperreAktiv(policy, jetzt);
@@ -598,12 +606,12 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                     z.ZeitFreigaben.Add(sperreAktiv
                         ? ScreenTimeGrant.AllowFor(jetzt, minuten.Value, id)
                         : ScreenTimeGrant.ExtraMinutes(policy, jetzt, minuten.Value, id));
-                    Log(new { id = "relay-extra-zeit", wunsch = id, minuten = minuten.Value, tag = heute, art = sperreAktiv ? "sperrzeit" : "budget" });
+                    Log(new { ereignis = "relay-extra-zeit", wunsch = id, minuten = minuten.Value, tag = heute, art = sperreAktiv ? "sperrzeit" : "budget" });
                     QuittungEinreihen(id!, "umgesetzt", (sperreAktiv ? "sperrzeit:" : "budget:") + minuten.Value, heute);
                 }
                 else
                 {
-                    Log(new { id = "relay-extra-zeit-abgelehnt", wunsch = id, grund });
+                    Log(new { ereignis = "relay-extra-zeit-abgelehnt", wunsch = id, grund });
                     QuittungEinreihen(id!, "fehlgeschlagen", grund, heute);
                 }
             }
@@ -664,7 +672,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
 
     private void Verwerfen(WunschQuittung q, string grund)
     {
-        Log(new { id = "relay-extra-zeit-quittung-verworfen", wunsch = q.WunschId, grund });
+        Log(new { ereignis = "relay-extra-zeit-quittung-verworfen", wunsch = q.WunschId, grund });
         lock (sync) { z.QuittungenOffen.Remove(q); Speichern(); }
     }
 
@@ -688,15 +696,15 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 var ok = RelayEndpoint.Lesen<AnfrageAntwort>(antwort);
                 if (!RelayEndpoint.IstId(ok.RequestId, 'r')) throw new JsonException("Anfrage-ID fehlt");
                 relayId = ok.RequestId;
-                Log(new { id = "relay-anfrage-gesendet", anfrage = r.Id, relay = relayId });
+                Log(new { ereignis = "relay-anfrage-gesendet", anfrage = r.Id, relay = relayId });
             }
             catch (RelayException e) when (e.Status is 400 or 413)
-            { Log(new { id = "relay-anfrage-verworfen", anfrage = r.Id, grund = e.Code }); }   // verworfen, nicht in Dauerschleife
+            { Log(new { ereignis = "relay-anfrage-verworfen", anfrage = r.Id, grund = e.Code }); }   // verworfen, nicht in Dauerschleife
             catch (RelayException e) when (RelayVoll(e))           // bei voller Eltern-Schlange wird gewartet;
             {                                                      // die Meldung bleibt offen
                 // Logged once per stall. The break leaves this and all later requests queued.
                 // anfragenWarten stops Poll from forcing wait=0 while the relay's queue is full.
-                if (!anfragenWarten) Log(new { id = "relay-anfrage-wartet", anfrage = r.Id, grund = e.Code });
+                if (!anfragenWarten) Log(new { ereignis = "relay-anfrage-wartet", anfrage = r.Id, grund = e.Code });
                 anfragenWarten = true;
                 break;
             }
@@ -728,13 +736,13 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 var ok = RelayEndpoint.Lesen<AnfrageAntwort>(antwort);
                 if (!RelayEndpoint.IstId(ok.RequestId, 'r')) throw new JsonException("Anfrage-ID fehlt");
                 relayId = ok.RequestId;
-                Log(new { id = "relay-website-gesendet", anfrage = w.LocalId, relay = relayId });
+                Log(new { ereignis = "relay-website-gesendet", anfrage = w.LocalId, relay = relayId });
             }
             catch (RelayException e) when (e.Status is 400 or 413)
-            { Log(new { id = "relay-website-verworfen", anfrage = w.LocalId, grund = e.Code }); }
+            { Log(new { ereignis = "relay-website-verworfen", anfrage = w.LocalId, grund = e.Code }); }
             catch (RelayException e) when (RelayVoll(e))
             {
-                if (!websitesWarten) Log(new { id = "relay-website-wartet", anfrage = w.LocalId, grund = e.Code });
+                if (!websitesWarten) Log(new { ereignis = "relay-website-wartet", anfrage = w.LocalId, grund = e.Code });
                 websitesWarten = true;
                 break;
             }
@@ -798,7 +806,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                             UmsetzungDetail = detailWert is { Length: > 300 } ? detailWert[..300] : detailWert,
                             UmsetzungAm = antwortZeit
                         };
-                        Log(new { id = "relay-website-umsetzung", anfrage = stand.AnfrageId, lage = ergebnis });
+                        Log(new { ereignis = "relay-website-umsetzung", anfrage = stand.AnfrageId, lage = ergebnis });
                         Speichern();
                     }
                 }
@@ -816,17 +824,17 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             nutzungTag = nutzung?.Tag;
             json = JsonSerializer.SerializeToNode(new
             {
-                rulesVersion = z.RegelVersion,
+                regelVersion = z.RegelVersion,
                 nutzungTag,
                 nutzungSekunden = nutzung?.Sekunden,
                 offeneAcks = z.AcksOffen.Count,
                 offeneAnfragen = z.AnfragenOffen.Count,
-                faehigkeiten
+                waechter = faehigkeiten
             }, ScreenTimeJson.Options)!.AsObject();
         }
         if (GemeinsameZeit.KindKennung(o.KindId) is { } warteKind) json["kind"] = warteKind;
         var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/heartbeat", t,
-            new { appVersion = "0.1.0", device = json }, TimeSpan.FromSeconds(20), ct);
+            new { appVersion = "0.1.0", status = json }, TimeSpan.FromSeconds(20), ct);
         lock (sync) { letzterHeartbeat = uhr(); AndereGeraeteLesen(antwort.Json, nutzungTag); }
     }
 
@@ -869,12 +877,12 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             {
                 var entpackt = RelayRegelFormat.Entpacken(nutzlast, version, out var ablehnung, out var hinweis);
                 z.RegelVersion = version;
-                if (entpackt != null) { z.Regel = entpackt; z.RegelHinweis = hinweis; Log(new { id = "relay-regel", version }); }
+                if (entpackt != null) { z.Regel = entpackt; z.RegelHinweis = hinweis; Log(new { ereignis = "relay-regel", version }); }
                 else
                 {
                     if (!z.AcksOffen.Any(a => a.Version == version))
                         z.AcksOffen.Add(new RelayAckEintrag(version, "failed", ablehnung));
-                    Log(new { id = "relay-regel-abgelehnt", version, grund = ablehnung });
+                    Log(new { ereignis = "relay-regel-abgelehnt", version, grund = ablehnung });
                 }
             }
             if (cmd.TryGetProperty("decisions", out var dec) && dec.ValueKind == JsonValueKind.Array)
@@ -908,7 +916,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         { WebsiteEntscheidung(d, remoteNullable); return; }    // andere Spur, gleicher Kanal
         string lokal;
         if (remoteNullable == null || !z.AnfrageZuordnung.TryGetValue(remoteNullable, out lokal))
-        { Log(new { id = "relay-entscheidung-ignoriert", grund = "unbekannte Anfrage" }); return; }
+        { Log(new { ereignis = "relay-entscheidung-ignoriert", grund = "unbekannte Anfrage" }); return; }
         var ergebnis = d.TryGetProperty("result", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
         AnfrageEntscheidung? inhalt = null;
         try { if (d.TryGetProperty("payload", out var p) && p.ValueKind == JsonValueKind.Object)
@@ -919,12 +927,12 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         bool widerspruch = inhalt == null || inhalt.AnfrageId != lokal
             || ergebnis == "approved" != (inhalt.Status == RequestStatus.Approved)
             || ergebnis is not ("approved" or "denied");
-        if (widerspruch) { Log(new { id = "relay-entscheidung-ignoriert", anfrage = lokal, grund = "Inhalt passt nicht" }); return; }
+        if (widerspruch) { Log(new { ereignis = "relay-entscheidung-ignoriert", anfrage = lokal, grund = "Inhalt passt nicht" }); return; }
         // The local ID and child ID overwrite whatever the relay sent.
         inhalt = inhalt! with { AnfrageId = lokal, KindId = o.KindId };
         z.Entscheidungen.RemoveAll(x => x.AnfrageId == lokal);            // genau einmal je Anfrage
         z.Entscheidungen.Add(inhalt);
-        Log(new { id = "relay-entscheidung", anfrage = lokal, entscheidung = inhalt.Status.ToString(), freigabe = inhalt.Freigabe?.Kind.ToString(), minuten = inhalt.Freigabe?.Minutes });
+        Log(new { ereignis = "relay-entscheidung", anfrage = lokal, entscheidung = inhalt.Status.ToString(), freigabe = inhalt.Freigabe?.Kind.ToString(), minuten = inhalt.Freigabe?.Minutes });
     }
 
     /// <summary>Website-Entscheidung vom Relay: der Bitten-Stand nimmt sie an, sofern sie zur
@@ -932,13 +940,13 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     private void WebsiteEntscheidung(JsonElement d, string relayId)
     {
         if (!z.WebZuordnung.TryGetValue(relayId, out var anfrage))
-        { Log(new { id = "relay-entscheidung-ignoriert", grund = "unbekannte Website-Anfrage" }); return; }
+        { Log(new { ereignis = "relay-entscheidung-ignoriert", grund = "unbekannte Website-Anfrage" }); return; }
         var ergebnis = d.TryGetProperty("result", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
         // Der Inhalt wird genau geprüft; eine Abweichung wird ignoriert.
         var inhalt = WebsiteVertrag.EntscheidungLesen(d.TryGetProperty("payload", out var p) ? p : null, out var ablehnung);
         var widerspruch = inhalt == null ? ablehnung : WebsiteVertrag.Pruefen(anfrage, inhalt, ergebnis);
         if (inhalt == null || widerspruch != null)
-        { Log(new { id = "relay-website-ignoriert", lage = anfrage.LocalId, grund = widerspruch }); return; }
+        { Log(new { ereignis = "relay-website-ignoriert", lage = anfrage.LocalId, grund = widerspruch }); return; }
         lock (sync)
         {
             // The first decision for a website request wins; later ones are ignored.
@@ -946,7 +954,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             z.WebStand[relayId] = new WebsiteRueckmeldung(anfrage.LocalId, anfrage.Domain, inhalt.Status,
                 inhalt.Dauer, inhalt.Bis, inhalt.EntschiedenAm);
         }
-        Log(new { id = "relay-website-entscheidung", lage = anfrage.LocalId, entscheidung = inhalt.Status.ToString(), dauer = inhalt.Dauer });
+        Log(new { ereignis = "relay-website-entscheidung", lage = anfrage.LocalId, entscheidung = inhalt.Status.ToString(), dauer = inhalt.Dauer });
     }
 
     public async ValueTask DisposeAsync()
@@ -966,7 +974,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     }
 
     /// <summary>Lokales Entkoppeln: Gerätetoken und Relay-Zustand werden gelöscht.</summary>
-    public static (bool TokenGeloescht, bool StatusGeloescht) LokalEntkoppeln(
+    public static (bool Token, bool Stand) LokalEntkoppeln(
         string datenordner, IGeraeteTokenSpeicher tokens, IReadOnlyCollection<SecurityIdentifier>? zusatz = null)
     {
         var t = tokens.Loeschen();

@@ -20,7 +20,7 @@ public static class ReleaseTests
         count = failed = 0;
         Check("Produktversion ist 1.0.1 (Helferschutz)", () => ProduktInfo.Version == "1.0.1");
         Check("Produktversion ohne Commit-Suffix (reproduzierbar)", () => !ProduktInfo.Version.Contains('+'));
-        Check("Waechter-Version 0.5.4 (0.5: Zweitschluessel, ehrliche Bestaetigung, Sperrzeit, Programme, Rueckfall; 0.5.1: Extra-Zeit; 0.5.2: Sperrfenster ohne Browser; 0.5.3: Standby, Kinder-Fenster-Wurzel, Download-Fortsetzen; 0.5.4: Kinder-Uebersicht, gemeinsame Tageszeit, Warnung 15, Infobereich, Namen; Auto-Update-Schema x.y.z)", () => WaechterInfo.Version == "0.5.4");
+        Check("Waechter-Version 0.5.6 (0.5: Zweitschluessel, ehrliche Bestaetigung, Sperrzeit, Programme, Rueckfall; 0.5.1: Extra-Zeit; 0.5.2: Sperrfenster ohne Browser; 0.5.3: Standby, Kinder-Fenster-Wurzel, Download-Fortsetzen; 0.5.4: Kinder-Uebersicht, gemeinsame Tageszeit, Warnung 15, Infobereich, Namen; Auto-Update-Schema x.y.z)", () => WaechterDienstNamen.Version == "0.5.6");
         Check("Anzeigename enthaelt Produktversion", () => ProduktInfo.Anzeige == "TALTAVO FamilyGuard Cockpit 1.0.1");
         SichtbareNamenTests.Pruefen(Check);
         Console.WriteLine($"Release-Selbsttest: {count - failed}/{count} bestanden");

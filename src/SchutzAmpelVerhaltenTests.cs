@@ -38,7 +38,7 @@ public static class SchutzAmpelVerhaltenTests
         SchutzBericht bericht = b with { ErstelltAm = empfangen - (erstelltVorEmpfang ?? TimeSpan.FromSeconds(10)) };
         // The watcher reports 0.4.0, the lowest version that sends protection status, so these
         // checks never fall into the "update needed" text.
-        return SchutzAmpel.Bewerten(Dev(SchutzstatusTests.Relay(bericht, empfangen), new { version = "0.4.0" }, online), online, Jetzt, "kein Geraet");
+        return SchutzAmpel.Bewerten(Dev(SchutzstatusTests.Relay(bericht, empfangen), new { waechterVersion = "0.4.0" }, online), online, Jetzt, "kein Geraet");
     }
 
     private static SchutzBericht Gruen() => SchutzstatusTests.Gruen(Id, Jetzt);
@@ -92,7 +92,7 @@ public static class SchutzAmpelVerhaltenTests
     /// the same as a helfer that is present but null. Without an explicit time the fixed clock is
     /// used.
     /// </summary>
-    internal static Pruefung? HelferMit(object? helfer, bool online = true, DateTimeOffset? jetzt = null) => SchutzAmpel.HelferPruefung(helfer is null ? Dev(null, new { version = "1.0.1" }) : Dev(null, new { version = "1.0.1", helfer }), online, jetzt ?? Jetzt);
+    internal static Pruefung? HelferMit(object? helfer, bool online = true, DateTimeOffset? jetzt = null) => SchutzAmpel.HelferPruefung(helfer is null ? Dev(null, new { waechterVersion = "1.0.1" }) : Dev(null, new { waechterVersion = "1.0.1", helfer }), online, jetzt ?? Jetzt);
     /// <summary>
     /// Returns a dictionary rather than an anonymous object, so single fields can be overwritten or
     /// set to null later. Counts default to 0 and both times to null.
@@ -135,15 +135,15 @@ public static class SchutzAmpelVerhaltenTests
                 && keins.Count(p => p.Pflicht) == 5 && !Kriterium(keins, "Secure Boot / BitLocker").Pflicht);
         check("SchutzAmpel: ohne Bericht - Waechter ohne/ mit unbekannter Version: 'Wächter-Update nötig ... unbekannter Version', alt (0.3.1) nennt die Version, ab 0.4.0 'Noch kein Schutzbericht'",
             () => OhneBerichtText(null) == "Wächter-Update nötig – Wächter unbekannter Version meldet keinen Schutzstatus (ab 0.4.0)."
-                && OhneBerichtText(new { version = "0.3.1" }) == "Wächter-Update nötig – Wächter 0.3.1 meldet keinen Schutzstatus (ab 0.4.0)."
-                && OhneBerichtText(new { version = "0.4.0" }) == "Noch kein Schutzbericht vom Gerät empfangen."
-                && OhneBerichtText(new { version = "0.5.3" }) == "Noch kein Schutzbericht vom Gerät empfangen.");
+                && OhneBerichtText(new { waechterVersion = "0.3.1" }) == "Wächter-Update nötig – Wächter 0.3.1 meldet keinen Schutzstatus (ab 0.4.0)."
+                && OhneBerichtText(new { waechterVersion = "0.4.0" }) == "Noch kein Schutzbericht vom Gerät empfangen."
+                && OhneBerichtText(new { waechterVersion = "0.5.3" }) == "Noch kein Schutzbericht vom Gerät empfangen.");
         // The version is taken only if it is a string that parses as a version. A number under
         // "version" or a differently named field gives null.
         check("SchutzAmpel.WaechterVersion: gueltige Version aus dem Heartbeat; ungueltiger Text, Zahl, fehlendes Feld, fehlender Status -> null",
-            () => SchutzAmpel.WaechterVersion(Dev(null, new { version = "0.5.3" })) == "0.5.3"
-                && SchutzAmpel.WaechterVersion(Dev(null, new { version = "abc" })) == null
-                && SchutzAmpel.WaechterVersion(Dev(null, new { version = 5 })) == null
+            () => SchutzAmpel.WaechterVersion(Dev(null, new { waechterVersion = "0.5.3" })) == "0.5.3"
+                && SchutzAmpel.WaechterVersion(Dev(null, new { waechterVersion = "abc" })) == null
+                && SchutzAmpel.WaechterVersion(Dev(null, new { waechterVersion = 5 })) == null
                 && SchutzAmpel.WaechterVersion(Dev(null, new { ver = "0.5.3" })) == null
                 && SchutzAmpel.WaechterVersion(Dev(null, null)) == null);
 
@@ -421,7 +421,7 @@ public static class SchutzAmpelVerhaltenTests
 
         // This one reads the real clock. The duration is cut to whole minutes and the run takes
         // time, so both 3 and 4 minutes are accepted.
-        RelayGeraet ohneUhr = Dev(null, new { version = "1.0.1", helfer = HelferObjekt("fehlt", null, null, null, DateTimeOffset.UtcNow.AddMinutes(-4).ToString("O")) });
+        RelayGeraet ohneUhr = Dev(null, new { waechterVersion = "1.0.1", helfer = HelferObjekt("fehlt", null, null, null, DateTimeOffset.UtcNow.AddMinutes(-4).ToString("O")) });
         Pruefung ohneJetzt = SchutzAmpel.HelferPruefung(ohneUhr, true, null)!;
         check("Helferschutz: ohne uebergebene Uhrzeit rechnet die Dauer mit der aktuellen UTC-Zeit",
             () => ohneJetzt.Text.Contains("(seit 4 Min.)") || ohneJetzt.Text.Contains("(seit 3 Min.)"));

@@ -30,9 +30,8 @@ public static class SchutzProbeCli
             SchutzPsDaten d = SchutzSkript.Lesen(File.ReadAllText(ausgabe));
             // The copy keeps the parsed data untouched; only the printed copy replaces the XML
             // with its length and the first 16 hex digits of its hash.
-            SchutzPsDaten zeig = d with { };
-            zeig.AppLockerXml = d.AppLockerXml == null
-                ? null : $"<{d.AppLockerXml.Length} Zeichen, sha16 {AppLockerAuswertung.Sha256(d.AppLockerXml)[..16].ToUpperInvariant()}>";
+            SchutzPsDaten zeig = d with { AppLockerXml = d.AppLockerXml == null
+                ? null : $"<{d.AppLockerXml.Length} Zeichen, sha16 {AppLockerAuswertung.Sha256(d.AppLockerXml)[..16].ToUpperInvariant()}>" };
             Console.WriteLine(JsonSerializer.Serialize(zeig, SchutzJson.Options));
             return 0;
         }

@@ -21,7 +21,7 @@ public static class SchutzstatusTests
     /// character for the UTF-8 and Base64 round trip), an AuditOnly Appx collection, a
     /// NotConfigured Script collection and no Dll collection at all.
     /// </summary>
-    private const string Xml = "<AppLockerPolicy Version=\"1\"><RuleCollection Type=\"Appx\" EnforcementMode=\"AuditOnly\"><FilePublisherRule Id=\"1\" Name=\"a\" Description=\"VELVERIO-AppLocker v1.2\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FilePublisherRule></RuleCollection><RuleCollection Type=\"Exe\" EnforcementMode=\"Enabled\"><FilePathRule Id=\"2\" Name=\"b\" Description=\"VELVERIO-AppLocker v1.2\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FilePathRule><FilePublisherRule Id=\"3\" Name=\"MICROSOFT® WINDOWS®\" Description=\"VELVERIO-AppLocker v1.1 alt\" UserOrGroupSid=\"S-1-1-0\" Action=\"Deny\"><Conditions /></FilePublisherRule><FileHashRule Id=\"4\" Name=\"c\" Description=\"fremd\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FileHashRule></RuleCollection><RuleCollection Type=\"Msi\" EnforcementMode=\"Enabled\"><FilePathRule Id=\"5\" Name=\"d\" Description=\"VELVERIO-AppLocker v1.2\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FilePathRule></RuleCollection><RuleCollection Type=\"Script\" EnforcementMode=\"NotConfigured\" /></AppLockerPolicy>";
+    private const string Xml = "<AppLockerPolicy Version=\"1\"><RuleCollection Type=\"Appx\" EnforcementMode=\"AuditOnly\"><FilePublisherRule Id=\"1\" Name=\"a\" Description=\"VISINVISION-AppLocker v1.2\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FilePublisherRule></RuleCollection><RuleCollection Type=\"Exe\" EnforcementMode=\"Enabled\"><FilePathRule Id=\"2\" Name=\"b\" Description=\"VISINVISION-AppLocker v1.2\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FilePathRule><FilePublisherRule Id=\"3\" Name=\"MICROSOFT® WINDOWS®\" Description=\"VISINVISION-AppLocker v1.1 alt\" UserOrGroupSid=\"S-1-1-0\" Action=\"Deny\"><Conditions /></FilePublisherRule><FileHashRule Id=\"4\" Name=\"c\" Description=\"fremd\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FileHashRule></RuleCollection><RuleCollection Type=\"Msi\" EnforcementMode=\"Enabled\"><FilePathRule Id=\"5\" Name=\"d\" Description=\"VISINVISION-AppLocker v1.2\" UserOrGroupSid=\"S-1-1-0\" Action=\"Allow\"><Conditions /></FilePathRule></RuleCollection><RuleCollection Type=\"Script\" EnforcementMode=\"NotConfigured\" /></AppLockerPolicy>";
 
     /// <summary>
     /// Fragments that must not appear anywhere in a report outside the top-level rechner value: SID
@@ -122,7 +122,7 @@ public static class SchutzstatusTests
     /// prefix of repeated A characters, uppercase in the display.
     /// </summary>
     public static SchutzBericht Gruen(string deviceId, DateTimeOffset erstellt) => new(
-        "velverio.schutzstatus", 1, deviceId, "MIRKO-PC", "0.4.0", erstellt, 2300,
+        "visinvision.schutzstatus", 1, deviceId, "MIRKO-PC", "0.4.0", erstellt, 2300,
         new SchutzAppLocker(
             new Dictionary<string, SchutzSammlung>
             {
@@ -153,7 +153,7 @@ public static class SchutzstatusTests
     private static RelayGeraet Geraet(string name, RelaySchutz? s, string? waechter = "0.4.0") => new(
         Id(name), name, "windows", DateTimeOffset.UtcNow.AddDays(-3), DateTimeOffset.UtcNow.AddMinutes(-1),
         true, false, null, "0.1.0", 2, 2, "applied",
-        waechter is null ? null : JsonSerializer.SerializeToElement(new { wächter = new { version = waechter } }), s);
+        waechter is null ? null : JsonSerializer.SerializeToElement(new { waechter = new { waechterVersion = waechter } }), s);
 
     /// <summary>
     /// Single throws if a title is missing or appears twice. Check catches the exception and

@@ -32,7 +32,7 @@ public sealed class ScreenTimePolicy
     public string TimeZoneId { get; set; }
     public DayRules School { get; set; }
     public DayRules Weekend { get; set; }
-    public List<DayOfWeek> WeekendDays { get; set; }
+    public List<DayOfWeek> WeekendDays { get; set; } = new List<DayOfWeek> { DayOfWeek.Saturday, DayOfWeek.Sunday };
     public Dictionary<DateOnly, List<ScheduleWindow>> ScheduleOverrides { get; set; } = new Dictionary<DateOnly, List<ScheduleWindow>>();
     /// <summary>
     /// A date-specific override replaces the day's whole schedule, not just single windows; an

@@ -18,13 +18,13 @@ public sealed class StatusDienst
     private Action<string, string>? _protokoll;
     private Func<KindKonfig, Pruefung>? _updatesKriterium;
 
-    public StatusDienst(Konfig k, IAdGuardLesen ag, Func<string, string, CancellationToken, Task<Doh.Antwort>> dohAbfrage, bool testmodus, Func<CancellationToken, Task<IReadOnlyList<RelayGeraet>>>? relayGeraete = null, Action<string, string>? protokoll = null, Func<KindKonfig, Pruefung>? updatesKriterium = null) { _konfig = k; _adGuard = ag; _dohAbfrage = dohAbfrage; _testmodus = testmodus; _relayGeraete = relayGeraete; _protokoll = protokoll; _updatesKriterium = updatesKriterium; }
+    public StatusDienst(Konfig k, IAdGuardLesen ag, Func<string, string, CancellationToken, Task<Doh.Antwort>> dohAbfrage, bool testmodus = false, Func<CancellationToken, Task<IReadOnlyList<RelayGeraet>>>? relayGeraete = null, Action<string, string>? protokoll = null, Func<KindKonfig, Pruefung>? updates = null) { _konfig = k; _adGuard = ag; _dohAbfrage = dohAbfrage; _testmodus = testmodus; _relayGeraete = relayGeraete; _protokoll = protokoll; _updatesKriterium = updates; }
 
     /// <summary>
     /// Returns early with no children when the kids' server is missing or AdGuard cannot be
     /// reached, but always includes the parent entries built before that.
     /// </summary>
-    public async Task<CockpitStatus> Ermitteln(CancellationToken ct)
+    public async Task<CockpitStatus> Ermitteln(CancellationToken ct = default)
     {
         var hinweise = new List<string> { "Grün setzt Kinderserver-Schutz, bestandenen Filtertest, ein frisches Wächter-Lebenszeichen und einen frischen Schutzbericht des Kinder-PCs (AppLocker, Konto, AdGuard-Dienst, Defender, Firewall; höchstens 45 Min. alt) voraus; eine DNS-Anfrage allein ist kein Nachweis." };
         // Eltern-/Admin-Geräte bekommen einen AdGuard-Abgleich als Elternsicht,

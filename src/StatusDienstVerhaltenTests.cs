@@ -731,23 +731,23 @@ public static class StatusDienstVerhaltenTests
         // Kind doppelt, Geraet doppelt, Seriennummer doppelt - jeder mit eigenem Text.
         var vertauscht = new Konfig
         {
-            AdGuard = new AdGuardKonfig { KinderServerId = "dc163d4f" },
+            AdGuard = new AdGuardKonfig { KinderServerId = "elternserver-id" },
             Kinder =
             [
-                new KindKonfig { Name = "Bratatra", AdGuardGeraet = "ebb61ca9", Action1Seriennummer = "DSAK025944" },
-                new KindKonfig { Name = "bratatra ", AdGuardGeraet = "ebb61ca9", Action1Seriennummer = "DSAK025944" },
+                new KindKonfig { Name = "Bratatra", AdGuardGeraet = "geraet-id-2", Action1Seriennummer = "SN-KIND-2" },
+                new KindKonfig { Name = "bratatra ", AdGuardGeraet = "geraet-id-2", Action1Seriennummer = "SN-KIND-2" },
             ],
         };
         var z = KonfigPruefung.Fehler(vertauscht);
         // The texts name a child that is not in this config, so the owner of device and serial
         // comes from KonfigPruefung itself.
         check("FamilienZuordnung: Spanien als Kinderserver, vertauschtes Geraet und vertauschte Seriennummer, doppeltes Kind, doppeltes Geraet, doppelte Seriennummer - je mit eigenem Text", () =>
-            z.Contains("KinderServerId dc163d4f ist der Spanien-Server (Eltern) – nie Ziel von Kinderaktionen.")
-            && z.Contains("AdGuard-Gerät „ebb61ca9“ gehört Welrovel, ist aber Bratatra zugeordnet (vertauscht).")
-            && z.Contains("Action1-Seriennummer DSAK025944 gehört Welrovel, ist aber Bratatra zugeordnet (vertauscht).")
+            z.Contains("KinderServerId elternserver-id ist der Spanien-Server (Eltern) – nie Ziel von Kinderaktionen.")
+            && z.Contains("AdGuard-Gerät „geraet-id-2“ gehört Lea, ist aber Bratatra zugeordnet (vertauscht).")
+            && z.Contains("Action1-Seriennummer SN-KIND-2 gehört Lea, ist aber Bratatra zugeordnet (vertauscht).")
             && z.Contains("Kind „Bratatra“ ist doppelt eingetragen.")
-            && z.Contains("AdGuard-Gerät „ebb61ca9“ ist doppelt zugeordnet (Bratatra, bratatra ).")
-            && z.Contains("Action1-Seriennummer DSAK025944 ist doppelt zugeordnet (Bratatra, bratatra )."));
+            && z.Contains("AdGuard-Gerät „geraet-id-2“ ist doppelt zugeordnet (Bratatra, bratatra ).")
+            && z.Contains("Action1-Seriennummer SN-KIND-2 ist doppelt zugeordnet (Bratatra, bratatra )."));
 
         // Names, devices and serials are all distinct, and the child server is not a parent
         // server.

@@ -281,7 +281,7 @@ namespace FenvaRix
               // Only files that did not exist before go into ElternNeu. Overwritten files of ours
               // are not deleted on undo.
               bool vorhanden = zustand != UrlZustand.Fehlt;
-              bool ok = fgi($"Eltern-Verknuepfung 'FamilyGuard Eltern' ({konto}): {url} -> {ElternWeb.Url}", () =>
+              bool ok = fgi($"Eltern-Verknuepfung 'FamilyGuard Eltern' ({konto}): {url} -> {ElternWeb.Adresse}", () =>
               {
                 string ordner = System.IO.Path.GetDirectoryName(url);
                 if (!fgg.OrdnerExistiert(ordner))

@@ -125,27 +125,33 @@ public static class UpdateDienst
     }
 
     /// <summary>
-    /// Update-Schleife des Dienstes: Setup-Ergebnis uebernehmen, aufraeumen, nach 1-5 Min. die erste
-    /// Pruefung, danach nach UpdatePlan. Endet mit ct.
+    /// Update-Schleife des Dienstes: vor jeder Pruefung Setup-Ergebnis uebernehmen und aufraeumen; die erste
+    /// Pruefung 1-5 Min. nach dem Start, danach nach UpdatePlan. Endet mit ct.
     /// </summary>
     [SupportedOSPlatform("windows")]
     public static async Task LaufAsync(WaechterPfade p, string kindKonto, UpdateStatusHalter status, Action<string> log, CancellationToken ct)
     {
-        SetupErgebnisUebernehmen(p.Update, status, log);
-        Aufraeumen(p.Update, log, DateTimeOffset.UtcNow - UpdateKonstanten.TeilDateiMaxAlter);
         var zufall = new Random();
         var warte = UpdatePlan.ErsteWartezeit(zufall);
         while (true)
         {
+            SetupErgebnisUebernehmen(p.Update, status, log);
+            Aufraeumen(p.Update, log, DateTimeOffset.UtcNow - UpdateKonstanten.TeilDateiMaxAlter);
             await Task.Delay(warte, ct);
             UpdateErgebnis? e = null;
-            if (UpdateQuelleKonfig.Lesen(p.UpdateQuelle, log) is { } manifest)
+            try
             {
-                using var quelle = new HttpUpdateQuelle(UpdateHttp.StandardHandler());
-                e = await new WaechterUpdater(UpdateOptionen.Produktion(manifest, kindKonto), quelle,
-                    new WindowsUpdateSystem(p.Update), () => DateTimeOffset.Now, log).PruefenAsync(ct);
-                status.Setzen(e, DateTimeOffset.Now);
+                if (UpdateQuelleKonfig.Lesen(p.UpdateQuelle, log) is { } manifest)
+                {
+                    using var quelle = new HttpUpdateQuelle(UpdateHttp.StandardHandler());
+                    e = await new WaechterUpdater(UpdateOptionen.Produktion(manifest, kindKonto), quelle,
+                        new WindowsUpdateSystem(p.Update), () => DateTimeOffset.Now, log).PruefenAsync(ct);
+                    status.Setzen(e, DateTimeOffset.Now);
+                }
             }
+            // A file error in the update folder ends this check, not the service's update loop.
+            catch (Exception x) when (x is IOException or UnauthorizedAccessException)
+            { log("Update-Pruefung: " + x.GetType().Name + ": " + x.Message); }
             warte = UpdatePlan.WartezeitNach(e, zufall);
         }
     }

@@ -26,10 +26,10 @@ public static class UpdateWerkzeug
     public const string Hilfe =
 @"FamilyGuard Wächter - Update-Werkzeug (nur auf Bernds PC)
   --update-schluessel-erzeugen [--schluesselordner <Ordner>]
-        einmalig: Signaturschluessel erzeugen (Standard %LOCALAPPDATA%\VISINVISION\update-signing)
+        einmalig: Signaturschluessel erzeugen (Standard %LOCALAPPDATA%\VELVERIO\update-signing)
   --update-veroeffentlichen <VELVERIO-Waechter-Setup.exe> <Version> [--ausgabe <Ordner>] [--schluesselordner <Ordner>]
         waechter.json signieren und die EXE als VELVERIO-Waechter-Setup-<Version>.exe in den Ausgabeordner kopieren
-        (Standard %LOCALAPPDATA%\VISINVISION\update-ausgabe\<Version>)
+        (Standard %LOCALAPPDATA%\VELVERIO\update-ausgabe\<Version>)
 Exit: 0 OK, 2 Parameter, 3 Schluessel existiert schon/fehlt/unlesbar, 4 Setup meldet andere Version,
       5 Schluessel passt nicht zum in dieser EXE eingebetteten, 6 Datei-Fehler
 ";

@@ -739,7 +739,7 @@ public sealed class Waechter : ISperrseitenAktionen
 
     /// <summary>Laufende, frische Anfrage für die Domain: dieselbe statt einer
     /// zweiten, sonst neue Anfrage vormerken und sofort melden.</summary>
-    public WebsiteAnsicht WebsiteAnfragen(string adresse, string? notiz)
+    public WebsiteAnsicht WebsiteAnfragen(string adresse, string? notiz = null)
     {
         lock (sync)
         {

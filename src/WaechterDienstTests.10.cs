@@ -249,7 +249,7 @@ public static partial class WaechterDienstTests
     {
         // gesperrt: normal mit Fenster - erst Bitte, 10 s (2 Takte) spaeter
         // beenden; nichts wird freigegeben, die Sperrseite bleibt.
-        var normal = fam(true, out var sBeendet);
+        var normal = HelferLauf(true, out var sBeendet);
         // The window flag comes from the helper's report. Only PID 100 is requested to close
         // politely, so both filters look at that process alone.
         var bitten = normal.Where(x => x.a.Art == "schliessen" && x.a.Pid == 100).ToList();
@@ -274,7 +274,7 @@ public static partial class WaechterDienstTests
             && sBeendet[0].Pid == 100 && sBeendet[0].Zeitpunkt == hart[0].t);
         // alter Helfer ohne Bestätigung der Antwortfelder: kein schliessen,
         // Verhalten wie bisher.
-        var alt = fam(null, out var sAlt);
+        var alt = HelferLauf(null, out var sAlt);
         var hart2 = alt.Where(x => x.a.Art == "beenden" && x.a.Pid == 100).ToList();
         Check("Dienst sanft: alter Helfer ohne Fensterangabe - kein 'schliessen', 'beenden' sofort wie bisher",
             !alt.Any(x => x.a.Art == "schliessen")
@@ -306,7 +306,7 @@ public static partial class WaechterDienstTests
             // Session 3 has to match the session number in the reported processes, or the report
             // belongs to no known child session.
             var dienst = new DienstKern(KindKonfig, new FakeSitzungen { Liste = [new WtsSitzung(3, KindSid, true)] },
-                kanal, new FakeMelder(), wall: () => uhr.Wall, mono: () => uhr.Mono, prozesse: system)
+                kanal, new FakeMelder(), store: null, wall: () => uhr.Wall, mono: () => uhr.Mono, dienstProzesse: system)
             {
                 SperrseitenUrl = app =>
                     $"http://127.0.0.1:5999/s/abc/?app={app}",

@@ -35,9 +35,9 @@ public static partial class WaechterDienstTests
         // argument and not because a required switch is missing.
         var r = Setup(f, null, "/install", "/quiet", "/kind=Bratatra", "/force");
         Check("Pareto Setup: unbekanntes Argument -> Exit 2, Text nennt es, danach die Hilfe, keine Aenderung",
-            r.Exit == 2
-            && r.Text.Contains("Unbekanntes Argument: /force")
-            && r.Text.Contains("""
+            r.Code == 2
+            && r.Ausgabe.Contains("Unbekanntes Argument: /force")
+            && r.Ausgabe.Contains("""
                 FamilyGuard Setup (Bildschirmzeit, elterliche Kontrolle) - Taltavo KI Solution
                   /install /quiet /kind=<Konto>   installieren bzw. aktualisieren (Adminrechte noetig);
                                                   "FamilyGuard" (Desktop, Startmenue) und "Website anfragen" (Startmenue) legt NUR im Kinderkonto der Helfer mit dem
@@ -89,9 +89,9 @@ public static partial class WaechterDienstTests
             // to come from parsing and not from a declined confirmation.
             var ergebnis = Setup(fall, null, argumente);
             Check($"Pareto Setup: {string.Join(' ', argumente)} -> Exit 2 mit Grund '{grund}' und Hilfe, keine Aenderung",
-                ergebnis.Exit == 2
-                && ergebnis.Text.Contains("FEHLER: " + grund)
-                && ergebnis.Text.Contains("""
+                ergebnis.Code == 2
+                && ergebnis.Ausgabe.Contains("FEHLER: " + grund)
+                && ergebnis.Ausgabe.Contains("""
                     FamilyGuard Setup (Bildschirmzeit, elterliche Kontrolle) - Taltavo KI Solution
                       /install /quiet /kind=<Konto>   installieren bzw. aktualisieren (Adminrechte noetig);
                                                       "FamilyGuard" (Desktop, Startmenue) und "Website anfragen" (Startmenue) legt NUR im Kinderkonto der Helfer mit dem
@@ -127,8 +127,8 @@ public static partial class WaechterDienstTests
         // "FEHLER" appears nowhere, so an added reason line for this case would fail it.
         var ohneKind = Setup(kollision, null, []);
         Check("Pareto Setup: /install zusammen mit /uninstall bzw. gar kein Schalter -> nur die Hilfe (kein FEHLER-Grund), Exit 2",
-            installUninstall.Exit == 2 && ohneKind.Exit == 2
-            && installUninstall.Text.Contains("""
+            installUninstall.Code == 2 && ohneKind.Code == 2
+            && installUninstall.Ausgabe.Contains("""
                 FamilyGuard Setup (Bildschirmzeit, elterliche Kontrolle) - Taltavo KI Solution
                   /install /quiet /kind=<Konto>   installieren bzw. aktualisieren (Adminrechte noetig);
                                                   "FamilyGuard" (Desktop, Startmenue) und "Website anfragen" (Startmenue) legt NUR im Kinderkonto der Helfer mit dem
@@ -151,7 +151,7 @@ public static partial class WaechterDienstTests
                   26 Update nicht moeglich (keine Installation / anderes Kind), 27 Update zurueckgestellt (keine Gesundmeldung, Server erreichbar),
                   30 Deinstallation unvollstaendig
                 """)
-            && ohneKind.Text.Contains("""
+            && ohneKind.Ausgabe.Contains("""
                 FamilyGuard Setup (Bildschirmzeit, elterliche Kontrolle) - Taltavo KI Solution
                   /install /quiet /kind=<Konto>   installieren bzw. aktualisieren (Adminrechte noetig);
                                                   "FamilyGuard" (Desktop, Startmenue) und "Website anfragen" (Startmenue) legt NUR im Kinderkonto der Helfer mit dem
@@ -174,7 +174,7 @@ public static partial class WaechterDienstTests
                   26 Update nicht moeglich (keine Installation / anderes Kind), 27 Update zurueckgestellt (keine Gesundmeldung, Server erreichbar),
                   30 Deinstallation unvollstaendig
                 """)
-            && !installUninstall.Text.Contains("FEHLER") && !ohneKind.Text.Contains("FEHLER")
+            && !installUninstall.Ausgabe.Contains("FEHLER") && !ohneKind.Ausgabe.Contains("FEHLER")
             && kollision.Ops.Count == 0);
 
         // Adminrechte fehlen: Exit 3 mit Klartext, ohne eine einzige Aenderung.
@@ -183,8 +183,8 @@ public static partial class WaechterDienstTests
         // so exit 3 cannot come from a parameter error.
         var keineRechte = Setup(ohneAdmin, null, "/install", "/quiet", "/kind=Bratatra");
         Check("Pareto Setup: ohne Adminrechte -> Exit 3, Meldung nennt Adminrechte und Exit 3, keine Aenderung",
-            keineRechte.Exit == 3 && keineRechte.Text.Contains("FEHLER: Adminrechte fehlen")
-            && keineRechte.Text.Contains("(Exit 3)") && ohneAdmin.Ops.Count == 0);
+            keineRechte.Code == 3 && keineRechte.Ausgabe.Contains("FEHLER: Adminrechte fehlen")
+            && keineRechte.Ausgabe.Contains("(Exit 3)") && ohneAdmin.Ops.Count == 0);
 
         // Rueckfrage (ohne /quiet) NUR bei /install, /uninstall, reinem /koppeln: die Schlussfrage
         // nennt, wen das Setup betrifft. "Nein" beendet ohne Aenderung mit Exit 4 "Abgebrochen.".
@@ -194,24 +194,24 @@ public static partial class WaechterDienstTests
         // once. The pattern [var fragetext] fails on zero questions or on more than one.
         var abgebrochen = Setup(neinAdmin, frageNein, "/install", "/kind=Bratatra");
         Check("Pareto Setup: Rueckfrage bei /install nennt das Kinderkonto; 'Nein' -> Exit 4 und 'Abgebrochen. (Exit 4)', nichts geaendert",
-            abgebrochen.Exit == 4
+            abgebrochen.Code == 4
             && frageNein.Texte is [var fragetext]
             && fragetext.Contains("'Bratatra'") && fragetext.Contains("installieren")
-            && abgebrochen.Text.Contains("Abgebrochen. (Exit 4)")
+            && abgebrochen.Ausgabe.Contains("Abgebrochen. (Exit 4)")
             && neinAdmin.Ops.Count == 0);
         // The three declined runs share the admin fake. Each later "Ops.Count == 0" therefore also
         // covers the runs before it.
         var fragePlan = new FrageProtokoll(false);
         // /uninstall needs no /kind, so this call is complete, and exit 4 can only mean the
         // declined confirmation.
-        var planAbbruch = Setup(neinAdmin, fragePlan, "/uninstall").Exit;
+        var planAbbruch = Setup(neinAdmin, fragePlan, "/uninstall").Code;
         Check("Pareto Setup: Rueckfrage bei /uninstall fragt nach dem vollstaendigen Entfernen; 'Nein' -> Exit 4, nichts geaendert",
             planAbbruch == 4 && fragePlan.Texte is [var planTxt] && planTxt.Contains("vollstaendig entfernen")
             && neinAdmin.Ops.Count == 0);
         var fragekl = new FrageProtokoll(false);
         // Coupling on its own also asks for confirmation. The question text must name joining the
         // family, not installing.
-        var koppelAbbruch = Setup(neinAdmin, fragekl, "/koppeln=ABCD-EFGH").Exit;
+        var koppelAbbruch = Setup(neinAdmin, fragekl, "/koppeln=ABCD-EFGH").Code;
         Check("Pareto Setup: Rueckfrage bei reinem /koppeln fragt nach dem Verbinden mit der Familie; 'Nein' -> Exit 4, nichts geaendert",
             koppelAbbruch == 4 && fragekl.Texte is [var klTxt] && klTxt.Contains("mit der Familie verbinden")
             && neinAdmin.Ops.Count == 0);
@@ -223,7 +223,7 @@ public static partial class WaechterDienstTests
         // questions proves that /quiet skips the question.
         var quietLauf = Setup(quietAdmin, frageLeise, "/INSTALL", "/QUIET", "/KIND=Bratatra");
         Check("Pareto Setup: /quiet (auch gross geschrieben) fragt nie nach - selbst bei einer Rueckfrage mit 'Nein' wird installiert",
-            quietLauf.Exit == 0 && frageLeise.Texte.Count == 0 && quietAdmin.DienstLaeuft);
+            quietLauf.Code == 0 && frageLeise.Texte.Count == 0 && quietAdmin.DienstLaeuft);
         // Ohne /quiet, aber ohne Rueckfrage-Objekt (kein Dialog moeglich): die Rueckfrage entfaellt,
         // das Setup laeuft durch.
         var ohneFrage = new FakeSetup();
@@ -231,7 +231,7 @@ public static partial class WaechterDienstTests
         // caller would hang or abort if a null prompt were treated as a refusal.
         var ohneQuietleiseLauf = Setup(ohneFrage, null, "/install", "/kind=Bratatra");
         Check("Pareto Setup: ohne /quiet, aber ohne Rueckfrage-Objekt (kein Dialog moeglich) -> keine Rueckfrage, es laeuft durch",
-            ohneQuietleiseLauf.Exit == 0 && ohneFrage.DienstLaeuft);
+            ohneQuietleiseLauf.Code == 0 && ohneFrage.DienstLaeuft);
     }
 
     /// <summary>
@@ -252,14 +252,14 @@ public static partial class WaechterDienstTests
         // it.
         var installDatei = Path.Combine(P.Logs, "waechter-setup-install-20261105-180000.log");
         Check("Pareto Setup Protokoll: Datei waechter-setup-install-<Zeit>.log im Logordner; DatenWurzel und logs werden angelegt",
-            installRes.Exit == 0 && install.Dateien.ContainsKey(installDatei)
+            installRes.Code == 0 && install.Dateien.ContainsKey(installDatei)
             && install.Ops.Contains($"OrdnerAnlegen|{P.DatenWurzel}") && install.Ops.Contains($"OrdnerAnlegen|{P.Logs}"));
         // If the file is missing, the empty default makes the next checks fail instead of
         // throwing.
         var installLog = install.Dateien.GetValueOrDefault(installDatei, "");
         Check("Pareto Setup Protokoll: erste Zeile mit Zeitstempel (Offset), Version, Modus und EXE; Datei und Konsolenausgabe sind identisch",
             installLog.Contains($"+01:00 FamilyGuard Setup 0.5.6, Modus install, EXE {install.EigeneExe}")
-            && installLog == installRes.Text);
+            && installLog == installRes.Ausgabe);
         Check("Pareto Setup Protokoll: Kindzeile mit Konto und SID, Schlusszeile ohne Zusatz",
             installLog.Contains("Kind: Bratatra SID=S-1-5-21-1111111111-2222222222-3333333333-1001")
             && installLog.Contains(
@@ -326,8 +326,8 @@ public static partial class WaechterDienstTests
         ohne.Fehler.Add("OrdnerAnlegen");
         var ohneRes = Setup(ohne, null, "/uninstall", "/quiet");
         Check("Pareto Setup Protokoll: Logordner nicht anlegbar -> WARNUNG auf der Konsole, kein Protokollversuch, Deinstallation laeuft trotzdem (Exit 0)",
-            ohneRes.Exit == 0 && ohneRes.Text.Contains("WARNUNG: Protokollordner nicht anlegbar: Testfehler OrdnerAnlegen")
-            && ohneRes.Text.Contains("ERGEBNIS: OK (Exit 0)")
+            ohneRes.Code == 0 && ohneRes.Ausgabe.Contains("WARNUNG: Protokollordner nicht anlegbar: Testfehler OrdnerAnlegen")
+            && ohneRes.Ausgabe.Contains("ERGEBNIS: OK (Exit 0)")
             && !ohne.Dateien.Keys.Any(x => x.StartsWith(P.Logs, StringComparison.OrdinalIgnoreCase))
             && !ohne.Ops.Any(x => x.StartsWith("DateiAnhaengen|")));
 
@@ -338,6 +338,6 @@ public static partial class WaechterDienstTests
         hakt.Fehler.Add("DateiAnhaengen");
         var haktRes = Setup(hakt, null, "/install", "/quiet", "/kind=Bratatra");
         Check("Pareto Setup Protokoll: Schreibfehler im Protokoll bricht die Installation nie ab (Exit 0, Konsole zeigt weiter alles)",
-            haktRes.Exit == 0 && hakt.DienstLaeuft && haktRes.Text.Contains("ERGEBNIS: OK (Exit 0)"));
+            haktRes.Code == 0 && hakt.DienstLaeuft && haktRes.Ausgabe.Contains("ERGEBNIS: OK (Exit 0)"));
     }
 }

@@ -94,7 +94,7 @@ public static partial class WaechterDienstTests
             + kern.Waechter.Status(Spiel).Grund + "]",
             kern.Waechter.Status(Spiel) is { Gesperrt: true, Grund: BlockReason.Budget }
             && mit is { Angenommen: true } && mit.Aktionen is [{ Art: "mehr-zeit", App: Spiel }]
-            && kern.Waechter.Zustand.Anfragen.Items is [{ Status: ScreenTimeRequestStatus.Pending, Reason: BlockReason.Budget, App: Spiel }]);
+            && kern.Waechter.Zustand.Anfragen.Items is [{ Status: RequestStatus.Pending, Reason: BlockReason.Budget, App: Spiel }]);
         // PRUEFSCHRITT 4 (Programm-Sperre der Eltern): gesperrt mit Grund Program -
         // abgelehnt, nichts angelegt; die Freigabe-Bitte geht weiter.
         var (kernProg, uhrProg, kanalProg) = ZaehlKern(KurzRegel(10));
@@ -102,7 +102,7 @@ public static partial class WaechterDienstTests
         // A program block from the parents gives reason Program; a request for more time is
         // refused there, while the release request is accepted.
         kernProg.Waechter.Programme = new ProgrammSperren(
-            new ProgrammListe([new ProgrammEintrag("1", $"c:/spiele/{Spiel}", Spiel, ProgrammZustand.Gesperrt, null)]));
+            new ProgrammListe([new ProgrammEintrag("1", $"c:/spiele/{Spiel}", Spiel, ProgrammZustand.Gesperrt, null)], null, null));
         Check("Vorbedingung: Programm laut Waechter von den Eltern gesperrt (Grund Program)",
             kernProg.Waechter.Status(Spiel) is { Gesperrt: true, Grund: BlockReason.Program });
         DienstAntwort programmOhne = kernProg.Meldung(3, zeitBitte);
@@ -113,7 +113,7 @@ public static partial class WaechterDienstTests
         DienstAntwort freigabeWeiter = kernProg.Meldung(3, new HelferMeldung(50, null, 0, null, "freigabe:minecraft.exe"));
         Check("Die Freigabe-Bitte fuer dasselbe Programm geht danach weiter (Programm-Bitte, genau eine)",
             freigabeWeiter is { Angenommen: true }
-            && kernProg.Waechter.Zustand.Anfragen.Items is [{ Status: ScreenTimeRequestStatus.Pending, Reason: BlockReason.Program, App: Spiel }]);
+            && kernProg.Waechter.Zustand.Anfragen.Items is [{ Status: RequestStatus.Pending, Reason: BlockReason.Program, App: Spiel }]);
         // PRUEFSCHRITT 5 (Schedule-Grund): Zeitplan grenzt um 15:00 auf 16-20 Uhr
         // ein - gesperrt (Schedule), die Bitte wird angenommen und mit Grund
         // Schedule angelegt.
@@ -128,7 +128,7 @@ public static partial class WaechterDienstTests
         Check("Zeitplan: um 15:00 liegt das Spiel ausserhalb des Fensters -> gesperrt (Zeitplan), die Bitte um mehr Zeit wird angenommen und als Zeitplan-Bitte angelegt",
             kernZeit.Waechter.Status(Spiel) is { Gesperrt: true, Grund: BlockReason.Schedule }
             && kernZeit.Meldung(3, zeitBitte) is { Angenommen: true } zpl
-            && zpl is not null && kernZeit.Waechter.Zustand.Anfragen.Items is [{ Status: ScreenTimeRequestStatus.Pending, Reason: BlockReason.Schedule, App: Spiel }]);
+            && zpl is not null && kernZeit.Waechter.Zustand.Anfragen.Items is [{ Status: RequestStatus.Pending, Reason: BlockReason.Schedule, App: Spiel }]);
     }
 
     private static StandbyLauf StandbyKern(string start = "2026-11-04 15:00")

@@ -14,9 +14,9 @@ public static partial class WaechterDienstTests
     {
         var f = new FakeSetup();
         f.Ordner.Add(RP.Daten);
-        LnkAblegen(f, AlleStart(SymbolOrte.KindLnk), "--bildschirmzeit");
+        LnkAblegen(f, AlleStart(KinderEinstieg.VerknuepfungDatei), "--bildschirmzeit");
         LnkAblegen(f, AlleStart("Website anfragen.lnk"), "--website-anfragen");
-        LnkAblegen(f, AlleDesktop(SymbolOrte.KindLnk), "--bildschirmzeit");
+        LnkAblegen(f, AlleDesktop(KinderEinstieg.VerknuepfungDatei), "--bildschirmzeit");
         f.RegistryWertSetzen("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run",
             "VELVERIO Waechter Helfer", "\"" + RP.Exe + "\" --waechter-helfer");
         // Clear the preparation steps so later checks only see operations made by the code under
@@ -46,9 +46,9 @@ public static partial class WaechterDienstTests
         // RemoveEmptyEntries drops the trailing empty entry after the final CRLF, so the file has
         // exactly four non-empty lines: header, URL, IconFile and IconIndex.
         var zeilen = url.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
-        Check("SY2 Eltern-Verknuepfung: Internetverknuepfung auf " + ElternWeb.Url
+        Check("SY2 Eltern-Verknuepfung: Internetverknuepfung auf " + ElternWeb.Adresse
                 + " mit dem Eltern-Symbol",
-            zeilen[0] == "[InternetShortcut]" && zeilen.Contains("URL=" + ElternWeb.Url)
+            zeilen[0] == "[InternetShortcut]" && zeilen.Contains("URL=" + ElternWeb.Adresse)
                 && zeilen.Contains("IconFile=" + RP.ElternIcon) && zeilen.Contains("IconIndex=0")
                 && zeilen.Length == 4);
         // Each rejected text is one way a file under the parent link's name can differ from ours:
@@ -73,8 +73,8 @@ public static partial class WaechterDienstTests
                 + "Symbol",
             symbole.Count == 3 && symbole.All(v => v.Ziel == RP.Exe && v.Symbol == RP.Exe
                 && v.Arbeitsordner == RP.ProgrammOrdner)
-            && symbole.Any(v => v.Pfad == KindLnk(SymbolOrte.KindLnk, true) && v.Argumente == "--bildschirmzeit")
-            && symbole.Any(v => v.Pfad == KindLnk(SymbolOrte.KindLnk, false) && v.Argumente == "--bildschirmzeit")
+            && symbole.Any(v => v.Pfad == KindLnk(KinderEinstieg.VerknuepfungDatei, true) && v.Argumente == "--bildschirmzeit")
+            && symbole.Any(v => v.Pfad == KindLnk(KinderEinstieg.VerknuepfungDatei, false) && v.Argumente == "--bildschirmzeit")
             && symbole.Any(v => v.Pfad == KindLnk("Website anfragen.lnk", false) && v.Argumente == "--website-anfragen"));
 
         // Profilliste - reiner Fake, keine echte Registry anfassen.
@@ -137,12 +137,12 @@ public static partial class WaechterDienstTests
         // check reads the helper log and not the setup log.
         HelferSitzung(f, RP, null, null, protokoll);
 
-        Check("SY4 Install: Exit 0", erg.Exit == 0);
+        Check("SY4 Install: Exit 0", erg.Code == 0);
         // KINDERKONTO: Symbole im Desktop UND Startmenü des Kinderkontos,
         // der Startmenü-Eintrag "Website anfragen" mit eigenem Argument.
         var kindOrte = new[]
         {
-            KindLnk(SymbolOrte.KindLnk, true), KindLnk(SymbolOrte.KindLnk, false), KindLnk("Website anfragen.lnk", false),
+            KindLnk(KinderEinstieg.VerknuepfungDatei, true), KindLnk(KinderEinstieg.VerknuepfungDatei, false), KindLnk("Website anfragen.lnk", false),
         };
         Check("SY4 Install: Kinderkonto hat 'FamilyGuard' auf dem Desktop und im Startmenue sowie "
                 + "'Website anfragen' im Startmenue - im EIGENEN Profil",
@@ -176,8 +176,8 @@ public static partial class WaechterDienstTests
             && !f.Verknuepfungen.Keys.Any(k => k.StartsWith(ElternProfil, StringComparison.OrdinalIgnoreCase)));
         Check("SY5 Install: Protokoll nennt Kinderkonto-Symbole und Eltern-Verknuepfung je mit Pfad",
             protokoll.Any(x => x.StartsWith("OK     Symbol 'FamilyGuard' (Kinderkonto): " + kindOrte[0]))
-            && erg.Log.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' (Lorrevio): " + elternOrte[0])
-            && erg.Log.Contains("OK     Eltern-Symbol " + RP.ElternIcon));
+            && erg.Ausgabe.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' (Lorrevio): " + elternOrte[0])
+            && erg.Ausgabe.Contains("OK     Eltern-Symbol " + RP.ElternIcon));
 
         // UPDATE über vorhandene Symbole: die Symboldatei wird aufgefrischt, die
         // Verknüpfungen und die .url bleiben, wo sie sind.
@@ -186,7 +186,7 @@ public static partial class WaechterDienstTests
         f.Ops.Clear();
         Check("SY6 Update ueber vorhandene Symbole: Exit 0, keine Verknuepfung und keine "
                 + "Eltern-Datei neu geschrieben (nur die Symboldatei wird aufgefrischt)",
-            SetupReal(f, Upd).Exit == 0
+            SetupReal(f, Upd).Code == 0
             && !f.Ops.Any(x => x.StartsWith("VerknuepfungAnlegen|"))
             && !f.Ops.Any(x => x.StartsWith("DateiSchreiben|") && x.EndsWith(".url", StringComparison.Ordinal))
             && !f.Ops.Any(x => x.StartsWith("DateiLoeschen|") && x.Contains("Users")));
@@ -198,14 +198,14 @@ public static partial class WaechterDienstTests
         // Altstand: Symbole für alle Benutzer
         var f = Stand054Alle();
         // dazu Kinder-Symbole im Profil des Elternteils
-        LnkAblegen(f, KindLnk(SymbolOrte.KindLnk, true, ElternProfil), "--bildschirmzeit");
+        LnkAblegen(f, KindLnk(KinderEinstieg.VerknuepfungDatei, true, ElternProfil), "--bildschirmzeit");
         LnkAblegen(f, KindLnk("Website anfragen.lnk", false, ElternProfil), "--website-anfragen");
         // der alte Ordnername VELVERIO bleibt Altlast: sein Inhalt geht, der Ordner auch
-        LnkAblegen(f, Path.Combine(SymbolOrte.AlterStartmenueOrdner(ElternProfil), SymbolOrte.KindLnk), "--bildschirmzeit");
+        LnkAblegen(f, Path.Combine(SymbolOrte.AlterStartmenueOrdner(ElternProfil), KinderEinstieg.VerknuepfungDatei), "--bildschirmzeit");
         // Old folder name VELVERIO under all users; its content and then the empty folder must go.
-        LnkAblegen(f, AlleStart(SymbolOrte.KindLnk, "VELVERIO"), "--bildschirmzeit");
+        LnkAblegen(f, AlleStart(KinderEinstieg.VerknuepfungDatei, "VELVERIO"), "--bildschirmzeit");
         // gleichnamige Verknüpfung einer fremden App mit EIGENEM Ziel bleibt unangetastet
-        var fremd = KindLnk(SymbolOrte.KindLnk, true, NeuesProfil);
+        var fremd = KindLnk(KinderEinstieg.VerknuepfungDatei, true, NeuesProfil);
         f.ProfilAnlegen(NeuSid, NeuesProfil); f.AdminSids.Add(NeuSid);
         // zweiter Elternteil: bekommt die Eltern-Verknüpfung, der gleichnamige Eintrag
         // mit fremdem Ziel bleibt unberührt
@@ -228,13 +228,13 @@ public static partial class WaechterDienstTests
         var protokoll = new List<string>();
         DienstPflege(f, RP, protokoll);
 
-        Check("SY7 Bereinigung: Exit 0", erg.Exit == 0);
+        Check("SY7 Bereinigung: Exit 0", erg.Code == 0);
         // Leftovers are removed everywhere, but a folder is only deleted once it is empty.
         Check("SY7 Bereinigung: Verknuepfungen und Desktop aller Benutzer (auch alter Ordner VELVERIO) sind weg; fremde Datei im Ordner bleibt, Ordner bleibt deshalb",
-            !f.DateiExistiert(AlleStart(SymbolOrte.KindLnk))
+            !f.DateiExistiert(AlleStart(KinderEinstieg.VerknuepfungDatei))
             && !f.DateiExistiert(AlleStart("Website anfragen.lnk"))
-            && !f.DateiExistiert(AlleDesktop(SymbolOrte.KindLnk))
-            && !f.DateiExistiert(AlleStart(SymbolOrte.KindLnk, "VELVERIO"))
+            && !f.DateiExistiert(AlleDesktop(KinderEinstieg.VerknuepfungDatei))
+            && !f.DateiExistiert(AlleStart(KinderEinstieg.VerknuepfungDatei, "VELVERIO"))
             && !f.Ordner.Contains(Path.Combine(RP.StartmenueWurzel, "VELVERIO"))
             && f.DateiExistiert(fremdStart) && f.Ordner.Contains(RP.StartmenueOrdner));
         // der Run-Eintrag ist HKLM, der Rest des Schlüssels bleibt
@@ -248,9 +248,9 @@ public static partial class WaechterDienstTests
         // je Elternprofil kommt die Eltern-Verknüpfung dazu.
         Check("SY7 Bereinigung: unsere alten Kopien in fremden Profilen (Desktop, Startmenue, "
                 + "alter Ordner) weg, an ihrer Stelle die Eltern-Verknuepfung",
-            !f.DateiExistiert(KindLnk(SymbolOrte.KindLnk, true, ElternProfil))
+            !f.DateiExistiert(KindLnk(KinderEinstieg.VerknuepfungDatei, true, ElternProfil))
             && !f.DateiExistiert(KindLnk("Website anfragen.lnk", false, ElternProfil))
-            && !f.DateiExistiert(Path.Combine(SymbolOrte.AlterStartmenueOrdner(ElternProfil), SymbolOrte.KindLnk))
+            && !f.DateiExistiert(Path.Combine(SymbolOrte.AlterStartmenueOrdner(ElternProfil), KinderEinstieg.VerknuepfungDatei))
             && !f.Ordner.Contains(SymbolOrte.AlterStartmenueOrdner(ElternProfil))
             && f.DateiExistiert(ElternUrl(true, ElternProfil)));
         // FamilyGuard.lnk mit fremdem Ziel bleibt; "FamilyGuard Eltern.url" mit anderer Adresse bleibt
@@ -262,9 +262,9 @@ public static partial class WaechterDienstTests
         // Protokoll: Kind im eigenen Profil, jede entfernte Altlast genannt
         Check("SY7 Bereinigung: Kind hat seine Symbole in seinem Profil, Protokoll nennt "
                 + "jede entfernte Altlast",
-            f.DateiExistiert(KindLnk(SymbolOrte.KindLnk, true, KindProfil))
+            f.DateiExistiert(KindLnk(KinderEinstieg.VerknuepfungDatei, true, KindProfil))
             && protokoll.Any(x => x.StartsWith("OK     alte Verknuepfung entfernt"))
-            && protokoll.Any(x => x.Contains(AlleDesktop(SymbolOrte.KindLnk))));
+            && protokoll.Any(x => x.Contains(AlleDesktop(KinderEinstieg.VerknuepfungDatei))));
         // Maren's desktop holds a foreign file under our name, so only her start menu gets the
         // parent link; her desktop file stays untouched.
         Check("SY7 Mehrere Eltern-Profile: Maren bekommt den Eintrag im Startmenue, die "
@@ -280,10 +280,10 @@ public static partial class WaechterDienstTests
         var leerErg = SetupReal(leer, Inst);
         Check("SY8 Kind hat noch nie angemeldet (kein Profil): Exit 0, keine Kinder-Symbole "
                 + "angelegt, Protokoll sagt wann sie kommen, Altlast fuer alle trotzdem weg",
-            leerErg.Exit == 0
+            leerErg.Code == 0
             && !leer.Verknuepfungen.Keys.Any(k => k.StartsWith(KindProfil, StringComparison.OrdinalIgnoreCase))
-            && leerErg.Log.Contains("Profil noch nicht vorhanden") && leerErg.Log.Contains("Helfer")
-            && !leer.DateiExistiert(AlleStart(SymbolOrte.KindLnk)) && !leer.DateiExistiert(AlleDesktop(SymbolOrte.KindLnk))
+            && leerErg.Ausgabe.Contains("Profil noch nicht vorhanden") && leerErg.Ausgabe.Contains("Helfer")
+            && !leer.DateiExistiert(AlleStart(KinderEinstieg.VerknuepfungDatei)) && !leer.DateiExistiert(AlleDesktop(KinderEinstieg.VerknuepfungDatei))
             && leer.DateiExistiert(ElternUrl(true, ElternProfil)));
 
         // NEUE KINDER-SYMBOLE SCHEITERN: das Anlegen der Verknüpfungen schlägt fehl - die
@@ -302,9 +302,9 @@ public static partial class WaechterDienstTests
         Check("SY8 Neue Kinder-Symbole scheitern: Exit 0 mit WARNUNG, die alten "
                 + "Verknuepfungen fuer alle bleiben (das Kind verliert keinen Eintrag), spaeter "
                 + "raeumt die Pflege ab",
-            sErg.Exit == 0 && sProtokoll.Any(x => x.StartsWith("WARNUNG Symbol 'FamilyGuard'"))
-            && kaputt.DateiExistiert(AlleStart(SymbolOrte.KindLnk))
-            && kaputt.DateiExistiert(AlleDesktop(SymbolOrte.KindLnk)));
+            sErg.Code == 0 && sProtokoll.Any(x => x.StartsWith("WARNUNG Symbol 'FamilyGuard'"))
+            && kaputt.DateiExistiert(AlleStart(KinderEinstieg.VerknuepfungDatei))
+            && kaputt.DateiExistiert(AlleDesktop(KinderEinstieg.VerknuepfungDatei)));
 
         // EINZELFEHLER: die Symboldatei des Elternteils lässt sich nicht schreiben -
         // Warnung, der Rest läuft, Dienst scheitert nicht
@@ -315,7 +315,7 @@ public static partial class WaechterDienstTests
         var eErg = SetupReal(efehl, Inst);
         Check("SY8 Eltern-Symboldatei nicht schreibbar: Exit 0, WARNUNG im Protokoll, "
                 + "Dienst laeuft",
-            eErg.Exit == 0 && eErg.Log.Contains("WARNUNG Eltern-Symbol") && efehl.DienstLaeuft);
+            eErg.Code == 0 && eErg.Ausgabe.Contains("WARNUNG Eltern-Symbol") && efehl.DienstLaeuft);
     }
 
 }

@@ -17,7 +17,7 @@ public static partial class WaechterDienstTests
     private static readonly string DienstSchritt = "Dienst VELVERIOWaechter (FamilyGuard Wächter), Startart automatisch, Neustart nach Fehler";
     private static readonly WaechterPfade RP = new("C:\\Program Files\\VELVERIO", "C:\\ProgramData\\VELVERIO",
         "C:\\ProgramData\\Microsoft\\Windows\\Start Menu\\Programs", "C:\\Users\\Public\\Desktop");
-    private static readonly string AltName = "VISIN" + "VISION";
+    private static readonly string AltName = "VELVERIO";
     private static readonly string[] Inst = ["/install", "/quiet", "/kind=Felix"];
     private static readonly string[] Upd = ["/install", "/quiet", "/kind=Felix", "/update"];
 
@@ -38,7 +38,7 @@ public static partial class WaechterDienstTests
     private static void ElternWebLogin()
     {
         Check("RF1 Eltern-Web: Ziel ist der bestaetigte Einstieg https://taltavo.tech/login (nicht die Marketingseite '/')",
-            ElternWeb.ElternUrl == ElternLogin);
+            ElternWeb.Adresse == ElternLogin);
         string datei = ElternWeb.UrlDatei(RP.ElternIcon);
         Check("RF1 .url-Datei: genau eine URL-Zeile mit /login, Eltern-Symbol aus dem Programmordner, keine Legacy-Adresse",
             datei.Contains("\r\nURL=https://taltavo.tech/login\r\n")
@@ -113,9 +113,9 @@ public static partial class WaechterDienstTests
         // Ehrliche Texte: Hilfe und /plan nennen ein geoeffnetes Eltern-Web; von einer App (PWA) ist nicht die Rede.
         string hilfe = SetupReal(new FakeSetup(), ["/plan", "/kind=Felix"]).Item2;
         Check("RF1 Ehrliche Texte: Hilfe und /plan nennen eine Browser-Verknuepfung und behaupten keine App/PWA",
-            Setup.Hilfe.Contains("Browser-Verknuepfung") && hilfe.Contains("Browser-Verknuepfung")
-            && !Setup.Hilfe.Contains("PWA") && !hilfe.Contains("PWA")
-            && Ausgang.ElternWebOeffnen.Contains("Browser") && !Ausgang.ElternWebOeffnen.Contains("PWA"));
+            WaechterSetup.Hilfe.Contains("Browser-Verknuepfung") && hilfe.Contains("Browser-Verknuepfung")
+            && !WaechterSetup.Hilfe.Contains("PWA") && !hilfe.Contains("PWA")
+            && ElternWeb.Beschreibung.Contains("Browser") && !ElternWeb.Beschreibung.Contains("PWA"));
         Check("RF1 /plan nennt als Ziel die /login-Adresse", hilfe.Contains(ElternLogin) && !hilfe.Contains("Ziel https://taltavo.tech/ "));
     }
 
@@ -305,7 +305,7 @@ public static partial class WaechterDienstTests
     }
 
     /// <summary>Fuehrt den Website-Einstieg gegen einen Test-Dienst mit vorgegebener Antwort und ein Test-Fenster aus.</summary>
-    private static (int, List<string>, FakeFenster, FakeDienst) WebsiteEinstiegLauf(DienstAntwort antwort)
+    private static (int Code, List<string> Meldungen, FakeFenster Browser, FakeDienst Dienst) WebsiteEinstiegLauf(DienstAntwort? antwort)
     {
         var dienst = new FakeDienst { Antwort = antwort };
         var fenster = new FakeFenster();
@@ -321,16 +321,16 @@ public static partial class WaechterDienstTests
         // Without mitFeld the status lacks the helper field entirely, which differs from a field
         // that is present with a null value.
         if (!mitFeld)
-            status = new { dienst = new { version = "0.4.0" } };
+            status = new { waechter = new { version = "0.4.0" } };
         else
-            status = new { dienst = new { version = "0.4.0", helfer } };
+            status = new { waechter = new { version = "0.4.0", helfer } };
         return new RelayGeraet("dev-h1", "Felix-PC", "windows", DateTimeOffset.UtcNow.AddDays(-3), DateTimeOffset.UtcNow,
             true, false, null, "0.1.0", 2, 2, "applied", JsonSerializer.SerializeToElement(status, ScreenTimeJson.Options), null);
     }
 
     /// <summary>40 Takte Dienstkern mit laufendem Spiel in Sitzung 3: liefert die Helfer-Aktionen je Takt und die
     /// vom Dienst selbst beendeten Prozesse.</summary>
-    internal static List<(int, HelferAktion)> HelferLauf(bool? fenster, out List<(int, int)> dienstBeendet)
+    internal static List<(int t, HelferAktion a)> HelferLauf(bool? fenster, out List<(int Pid, int Zeitpunkt)> dienstBeendet)
     {
         var uhr = new Uhr { Wall = L("2026-11-04 15:00") };
         var sitzungen = new FakeSitzungen { Liste = [new WtsSitzung(3, KindSid, true, false)] };
@@ -343,8 +343,8 @@ public static partial class WaechterDienstTests
         {
             SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app
         };
-        var aktionen = new List<(int, HelferAktion)>();
-        dienstBeendet = new List<(int, int)>();
+        var aktionen = new List<(int t, HelferAktion a)>();
+        dienstBeendet = new List<(int Pid, int Zeitpunkt)>();
         // The 40 ticks each advance the clock by one Waechter.Takt before the report, so actions
         // are recorded against the previous tick (takt - 1) and service kills against the current
         // one.

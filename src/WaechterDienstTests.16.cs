@@ -40,7 +40,11 @@ public static partial class WaechterDienstTests
         public string EigeneExe { get; set; } = @"C:\Users\Admin\Downloads\VELVERIO-Waechter-Setup.exe";
         public Dictionary<string, SetupKonto> Konten = new(StringComparer.OrdinalIgnoreCase)
         {
-            ["Lukas"] = new("Lukas", "S-1-5-21-1111111111-2222222222-3333333333-1001", false),
+            ["Bratatra"] = new("Bratatra", "S-1-5-21-1111111111-2222222222-3333333333-1001", false),
+            ["Felix"] = new("Felix", "S-1-5-21-1111111111-2222222222-3333333333-1001", false),
+            ["Jonas"] = new("Jonas", "S-1-5-21-1111111111-2222222222-3333333333-1001", false),
+            ["Timo"] = new("Timo", "S-1-5-21-1111111111-2222222222-3333333333-1001", false),
+            ["Vinzent"] = new("Vinzent", "S-1-5-21-1111111111-2222222222-3333333333-1001", false),
             ["Lorrevio"]   = new("Lorrevio",   "S-1-5-21-1111111111-2222222222-3333333333-1002", true),
         };
         public Dictionary<string, string> Dateien = new(StringComparer.OrdinalIgnoreCase);
@@ -409,11 +413,11 @@ public static partial class WaechterDienstTests
         public TimeSpan Monotonic => TimeSpan.FromHours(1);
         public int OwnSessionId => 3;
         /// <summary>
-        /// Liste and Kills must be set by the test before use; Foreground returns the first
+        /// Liste starts with the child's report of session 3; Foreground returns the first
         /// process, so Liste must not be empty.
         /// </summary>
-        public List<WaechterProzess> Liste = null!;
-        public List<int> Kills = null!;
+        public List<WaechterProzess> Liste = KindMeldung(3).Prozesse;
+        public List<int> Kills = new();
         public int OwnPid { get; set; }
 
         public WaechterProzess? Foreground() => Liste[0];
@@ -570,7 +574,7 @@ public static partial class WaechterDienstTests
 
     private sealed partial class FakeStarter : IHelferStarter
     {
-        public readonly List<(int Sitzung, TimeSpan Zeit)> Aufrufe = new();
+        public readonly List<(int Session, TimeSpan At)> Aufrufe = new();
         public bool Ergebnis = true;
         public Exception? Wirft;
         public Func<TimeSpan> Mono = () => TimeSpan.Zero;

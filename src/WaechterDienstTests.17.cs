@@ -37,7 +37,7 @@ public static partial class WaechterDienstTests
 
         public bool ProzessOk = true;
 
-        public (string Exe, string Zeile, nint Umgebung)? Gestartet;
+        public (string EigeneExe, string Args, nint Umgebung)? Gestartet;
 
         public bool Token(int sitzung, out nint token)
         {
@@ -130,7 +130,7 @@ public static partial class WaechterDienstTests
         {
             // The attempt is counted before the throw, so Versuche includes every failed open.
             Versuche++;
-            throw new Win32Exception(ERROR_ACCESS_DENIED);
+            throw new Win32Exception(5 /* ERROR_ACCESS_DENIED */);
         }
     }
 

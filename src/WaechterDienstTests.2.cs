@@ -63,7 +63,7 @@ public static partial class WaechterDienstTests
         f.Dateien[f.EigeneExe!] = "EXE-V2";
         // Ops is cleared so that Index only sees steps from the update run.
         f.Ops.Clear();
-        int code2 = Setup(f, null, "/install", "/quiet", "/kind=Bratatra").Exit;
+        int code2 = Setup(f, null, "/install", "/quiet", "/kind=Bratatra").Code;
         var nachher = JsonSerializer.Deserialize<ScreenTimePolicy>(f.Dateien[Path.Combine(P.Kanal, "regel.json")]!, ScreenTimeJson.Options);
         Check("Update: Exit 0, neue EXE, Dienst laeuft wieder",
             code2 == 0 && f.Dateien[P.Exe] == "EXE-V2" && f.DienstLaeuft);
@@ -81,7 +81,7 @@ public static partial class WaechterDienstTests
         g.EigeneExe = P.Exe;
         g.Dateien[P.Exe] = "EXE-INSTALLIERT";
         g.Ordner.Add(P.ProgrammOrdner);
-        int code3 = Setup(g, null, "/install", "/quiet", "/kind=Bratatra").Exit;
+        int code3 = Setup(g, null, "/install", "/quiet", "/kind=Bratatra").Code;
         Check("Aufruf aus dem Programmordner: kein Selbst-Kopieren, Exit 0",
             code3 == 0 && g.Index("DateiKopieren") < 0 && g.DienstLaeuft);
 
@@ -91,11 +91,11 @@ public static partial class WaechterDienstTests
         // When the user says no, exactly one question is asked and no operation runs. Exit 4 means
         // the user cancelled.
         Check("Ohne /quiet und ohne Bestaetigung: Exit 4, keine Aenderung",
-            Setup(h, nein, "/install", "/kind=Bratatra").Exit == 4 && nein.Gefragt == 1 && h.Ops.Count == 0);
+            Setup(h, nein, "/install", "/kind=Bratatra").Code == 4 && nein.Gefragt == 1 && h.Ops.Count == 0);
         var i = new WaechterDienstTests.FakeSetup();
         var ja = new WaechterDienstTests.FakeFrage(true);
         Check("Ohne /quiet mit Bestaetigung: installiert",
-            Setup(i, ja, "/install", "/kind=Bratatra").Exit == 0 && ja.Gefragt == 1 && i.DienstLaeuft);
+            Setup(i, ja, "/install", "/kind=Bratatra").Code == 0 && ja.Gefragt == 1 && i.DienstLaeuft);
     }
 
     private static void Installationsfehler()
@@ -103,7 +103,7 @@ public static partial class WaechterDienstTests
         // ohne Adminrechte
         var nicht = new WaechterDienstTests.FakeSetup { IstAdmin = false };
         Check("Ohne Adminrechte: Exit 3, keine Aenderung",
-            Setup(nicht, null, "/install", "/quiet", "/kind=Bratatra").Exit == 3 && nicht.Ops.Count == 0);
+            Setup(nicht, null, "/install", "/quiet", "/kind=Bratatra").Code == 3 && nicht.Ops.Count == 0);
 
         // Konto fehlt: nur Protokoll
         var ohneKonto = new WaechterDienstTests.FakeSetup();
@@ -136,23 +136,23 @@ public static partial class WaechterDienstTests
         // A failure while writing the registry comes before the start step, so the service must
         // not be running.
         Check("Registry scheitert: Exit 22, Dienst nicht gestartet",
-            Setup(s2, null, "/install", "/quiet", "/kind=Bratatra").Exit == 22 && !s2.DienstLaeuft);
+            Setup(s2, null, "/install", "/quiet", "/kind=Bratatra").Code == 22 && !s2.DienstLaeuft);
 
         // Dienst startet nicht
         var s3 = new WaechterDienstTests.FakeSetup();
         s3.Fehler.Add("DienstStarten");
         Check("Dienststart scheitert: Exit 24",
-            Setup(s3, null, "/install", "/quiet", "/kind=Bratatra").Exit == 24);
+            Setup(s3, null, "/install", "/quiet", "/kind=Bratatra").Code == 24);
 
         // EXE lässt sich nicht kopieren
         var s4 = new WaechterDienstTests.FakeSetup();
         s4.Fehler.Add("DateiKopieren");
-        Check("Kopieren scheitert: Exit 20, kein Dienst", Setup(s4, null, "/install", "/quiet", "/kind=Bratatra").Exit == 20 && s4.DienstDef == null);
+        Check("Kopieren scheitert: Exit 20, kein Dienst", Setup(s4, null, "/install", "/quiet", "/kind=Bratatra").Code == 20 && s4.DienstDef == null);
 
         // Datenordner kann nicht geschützt werden
         var s5 = new WaechterDienstTests.FakeSetup();
         s5.Fehler.Add("DatenOrdnerSchuetzen");
-        Check("Datenordner/Startregel scheitert: Exit 23, kein Dienst", Setup(s5, null, "/install", "/quiet", "/kind=Bratatra").Exit == 23 && s5.DienstDef == null);
+        Check("Datenordner/Startregel scheitert: Exit 23, kein Dienst", Setup(s5, null, "/install", "/quiet", "/kind=Bratatra").Code == 23 && s5.DienstDef == null);
 
         // 0.5.5 (A-C1): /install über einen LAUFENDEN Dienst. Scheitert die Installation, wird der
         // Dienst nicht gestoppt zurückgelassen: er wird wieder gestartet, der Versuch protokolliert
@@ -173,7 +173,7 @@ public static partial class WaechterDienstTests
         Setup(lf2, null, "/install", "/quiet", "/kind=Bratatra");
         lf2.Fehler.Add("DienstEinrichten");
         lf2.Ops.Clear();
-        var codeLf2 = Setup(lf2, null, "/install", "/quiet", "/kind=Bratatra").Exit;
+        var codeLf2 = Setup(lf2, null, "/install", "/quiet", "/kind=Bratatra").Code;
         Check("A-C1 /install ueber laufenden Dienst, Dienst einrichten scheitert: Exit 21, Dienst laeuft wieder",
             codeLf2 == 21 && lf2.DienstLaeuft);
         // Kontrolle zum Test daneben: lief der Dienst vorher NICHT, bleibt er auch im Fehlerfall gestoppt
@@ -185,7 +185,7 @@ public static partial class WaechterDienstTests
         lf3.DienstLaeuft = false;
         lf3.Fehler.Add("DateiKopieren");
         lf3.Ops.Clear();
-        var codeLf3 = Setup(lf3, null, "/install", "/quiet", "/kind=Bratatra").Exit;
+        var codeLf3 = Setup(lf3, null, "/install", "/quiet", "/kind=Bratatra").Code;
         Check("A-C1 Kontrolle: Dienst lief vorher NICHT -> nach Fehler auch nicht gestartet (Zustand wie vorher), Exit 20",
             codeLf3 == 20 && !lf3.DienstLaeuft && lf3.Index("DienstStarten") < 0);
         // Scheitert auch der Wiederanlauf, wird das protokolliert - der ursprüngliche Code bleibt.
@@ -333,7 +333,7 @@ public static partial class WaechterDienstTests
         var leer = new WaechterDienstTests.FakeSetup();
         // With nothing installed, the uninstall run is still treated as a success, so a repeated
         // uninstall does not fail.
-        Check("Deinstallation ohne Installation: Exit 0", Setup(leer, null, "/uninstall", "/quiet").Exit == 0);
+        Check("Deinstallation ohne Installation: Exit 0", Setup(leer, null, "/uninstall", "/quiet").Code == 0);
 
         // die laufende EXE liegt im Programmordner: nicht verschoben, nur zum Löschen vorgemerkt
         var selbst = new WaechterDienstTests.FakeSetup();
@@ -342,13 +342,13 @@ public static partial class WaechterDienstTests
         // that path.
         selbst.EigeneExe = P.Exe;
         Check("Deinstallation aus dem Programmordner: laufende EXE wird verschoben/zum Loeschen vorgemerkt",
-            Setup(selbst, null, "/uninstall", "/quiet").Exit == 0 && selbst.Entfernt == P.Exe && !selbst.Ordner.Contains(P.ProgrammOrdner));
+            Setup(selbst, null, "/uninstall", "/quiet").Code == 0 && selbst.Entfernt == P.Exe && !selbst.Ordner.Contains(P.ProgrammOrdner));
 
         // Dienst lässt sich nicht entfernen: weiterentfernen, Exit 30
         var dienst = new WaechterDienstTests.FakeSetup();
         Setup(dienst, null, "/install", "/quiet", "/kind=Bratatra");
         dienst.Fehler.Add("DienstLoeschen");
-        int code2 = Setup(dienst, null, "/uninstall", "/quiet").Exit;
+        int code2 = Setup(dienst, null, "/uninstall", "/quiet").Code;
         // A service that cannot be removed does not stop the uninstall. The remaining steps still
         // run, and exit 30 reports the problem.
         Check("Dienst entfernen scheitert: Exit 30, uebrige Schritte laufen trotzdem",
@@ -360,10 +360,10 @@ public static partial class WaechterDienstTests
         bleibt.Ops.Clear();
         // When the user says no to the uninstall question, nothing runs and the service keeps
         // running.
-        Check("Deinstallation ohne /quiet, Abbruch -> Exit 4, nichts entfernt", Setup(bleibt, new WaechterDienstTests.FakeFrage(false), "/uninstall").Exit == 4
+        Check("Deinstallation ohne /quiet, Abbruch -> Exit 4, nichts entfernt", Setup(bleibt, new WaechterDienstTests.FakeFrage(false), "/uninstall").Code == 4
             && bleibt.Ops.Count == 0 && bleibt.DienstLaeuft);
         var nichtZiel = new WaechterDienstTests.FakeSetup { IstAdmin = false };
-        Check("Deinstallation ohne Adminrechte -> Exit 3", Setup(nichtZiel, null, "/uninstall", "/quiet").Exit == 3 && nichtZiel.Ops.Count == 0);
+        Check("Deinstallation ohne Adminrechte -> Exit 3", Setup(nichtZiel, null, "/uninstall", "/quiet").Code == 3 && nichtZiel.Ops.Count == 0);
     }
 
     /// <summary>Eine kurze Regel: gleiches Budget an Schul- und Wochenendtagen, der Rechner ist immer erlaubt.</summary>
@@ -404,8 +404,7 @@ public static partial class WaechterDienstTests
         // the weekday of the fixed date.
         var kanal = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(budget)) };
         var kern = new DienstKern(KindKonfig, sitzungen, kanal, melder, null,
-            () => uhr.Wall, () => uhr.Mono, dienst ?? new FakeDienstProzesse(), explorerSchliessen: null, vorAktionPruefen: null,
-            launcher: null)
+            () => uhr.Wall, () => uhr.Mono, dienst ?? new FakeDienstProzesse())
         {
             SperrseitenUrl = app => $"http://127.0.0.1:5999/s/abc/?app={app}",
         };
@@ -414,7 +413,7 @@ public static partial class WaechterDienstTests
 
     /// <summary>Lässt die Uhr in Takten über die Dauer laufen; je Takt eine Kindmeldung (falls Helfer) und
     /// ein Dienst-Takt, am Ende eine weitere Meldung. Liefert alle Aktionen an den Helfer.</summary>
-    private static List<HelferAktion> Laufen(DienstKern k, Uhr u, TimeSpan dauer, bool helfer = true, int sitzung = 3)
+    private static List<HelferAktion> Laufen(DienstKern k, Uhr u, TimeSpan dauer, bool kind = true, int sitzung = 3)
     {
         var alle = new List<HelferAktion>();
         // Loops over whole ticks while the elapsed time is below the duration. A duration that is
@@ -425,11 +424,11 @@ public static partial class WaechterDienstTests
             u.Weiter(Waechter.Takt);
             // The report goes in before the service tick, so each tick sees foreground activity
             // that is current.
-            if (helfer) alle.AddRange(k.Meldung(sitzung, KindMeldung(sitzung)).Aktionen);
+            if (kind) alle.AddRange(k.Meldung(sitzung, KindMeldung(sitzung)).Aktionen);
             k.Takt();
         }
         // One more report after the last tick picks up actions that only the final tick produced.
-        if (helfer) alle.AddRange(k.Meldung(sitzung, KindMeldung(sitzung)).Aktionen);
+        if (kind) alle.AddRange(k.Meldung(sitzung, KindMeldung(sitzung)).Aktionen);
         return alle;
     }
 

@@ -63,15 +63,15 @@ public static partial class WaechterDienstTests
         var (exHttp, _) = Setup(http, null, "/koppeln=AB2C-D3EF", "/relay=http://familienrelay.example/", "/quiet");
         Check("/relay=http://... abgelehnt (nur https): Exit 2", exHttp == 2 && !http.Ops.Any());
         Check("/geraet ohne /koppeln: Exit 2",
-            Setup(Installiert(), null, "/install", "/quiet", "/kind=Timo", "/geraet=X").ex == 2);
+            Setup(Installiert(), null, "/install", "/quiet", "/kind=Timo", "/geraet=X").Code == 2);
         Check("/uninstall mit /koppeln: Exit 2",
-            Setup(Installiert(), null, "/uninstall", "/quiet", "/koppeln=AB2C-D3EF").ex == 2);
+            Setup(Installiert(), null, "/uninstall", "/quiet", "/koppeln=AB2C-D3EF").Code == 2);
 
         // Ohne Adminrechte: vorher klare Meldung, kein Auftrag, kein Neustart
         var ohneAdmin = Installiert();
         ohneAdmin.IstAdmin = false;
         Check("/koppeln ohne Adminrechte: Exit 3, kein Auftrag",
-            Setup(ohneAdmin, null, "/koppeln=AB2C-D3EF", "/quiet").ex == 3 && Auftrag(ohneAdmin) is null);
+            Setup(ohneAdmin, null, "/koppeln=AB2C-D3EF", "/quiet").Code == 3 && Auftrag(ohneAdmin) is null);
 
         // Erfolg direkt nach der Installation (/install /quiet /kind /koppeln): Auftrag v1, Live-Relay, Standardname
         var erfolg = new FakeSetup { Dienstantwort = a => new KoppelErgebnis(a.Id, true, SetupZeit, "d_0123456789abcdef01234567", null) };
@@ -125,20 +125,20 @@ public static partial class WaechterDienstTests
         // new pairing.
         fremd.Dienstantwort = a => new KoppelErgebnis("anderer0001", true, SetupZeit, "d_0123456789abcdef01234567", null);
         Check("Altes Ergebnis eines anderen Auftrags wird nicht als Erfolg gewertet",
-            Setup(fremd, null, "/koppeln=AB2C-D3EF", "/quiet").ex == 25);
+            Setup(fremd, null, "/koppeln=AB2C-D3EF", "/quiet").Code == 25);
 
         // Gestoppter Dienst wird fuer die Kopplung gestartet
         var gestoppt = Installiert();
         gestoppt.DienstLaeuft = false;
         gestoppt.Dienstantwort = a => new KoppelErgebnis(a.Id, true, SetupZeit, "d_0123456789abcdef01234567", null);
         Check("Gestoppter Dienst wird fuer die Kopplung gestartet",
-            Setup(gestoppt, null, "/koppeln=AB2C-D3EF", "/quiet").ex == 0 && gestoppt.DienstLaeuft);
+            Setup(gestoppt, null, "/koppeln=AB2C-D3EF", "/quiet").Code == 0 && gestoppt.DienstLaeuft);
 
         // Auftrag nicht ablegbar: sichtbarer Fehler
         var nichtSchreibbar = Installiert();
         nichtSchreibbar.Fehler.Add("AuftragSchreiben");
         Check("Auftrag nicht schreibbar: Exit 25",
-            Setup(nichtSchreibbar, null, "/koppeln=AB2C-D3EF", "/quiet").ex == 25);
+            Setup(nichtSchreibbar, null, "/koppeln=AB2C-D3EF", "/quiet").Code == 25);
 
         // /plan: Vorschau zeigt Auftrag/Kopplung (ohne Code), schreibt nichts
         var plan = new FakeSetup();

@@ -107,7 +107,7 @@ public static partial class WaechterDienstTests
             && outPlan.Contains(KindProfil) && outPlan.Contains("Verknuepfungen fuer alle Benutzer (bis 0.5.4, Startmenue und Desktop aller Benutzer): nicht vorhanden")
             && outPlan.Contains("7a. Kinderkonto"));
         var planUpdate = Installiert();
-        var outPlanUpdate = Setup(planUpdate, null, "/plan").output;
+        var outPlanUpdate = Setup(planUpdate, null, "/plan").Ausgabe;
         Check("/plan auf installiertem System: Verknuepfung 'vorhanden', nichts geaendert",
             outPlanUpdate.Contains("Startmenue-Verknuepfung " + KWeb + ": vorhanden") && planUpdate.Ops.Count == 0);
         Check("/plan auf installiertem System: keine Verknuepfungen fuer alle Benutzer mehr, nichts geaendert",
@@ -146,7 +146,7 @@ public static partial class WaechterDienstTests
         // Idempotent: /uninstall ohne Installation/Verknuepfung ist Exit 0.
         var leer = new FakeSetup();
         Check("Deinstallation ohne Installation/Verknuepfung: Exit 0",
-            Setup(leer, null, "/uninstall", "/quiet").code == 0);
+            Setup(leer, null, "/uninstall", "/quiet").Code == 0);
     }
 
     /// <summary>Echter Dateisystemweg: WindowsSetupSystem legt eine richtige .lnk-Datei an, liest Ziel und Schalter

@@ -44,14 +44,14 @@ public static partial class WaechterDienstTests
             && !WebsiteEinstieg.AdresseGueltig(GueltigeWebUrl + "\n"));
 
         // Erfolg: Dienst nennt die Seitenadresse -> nur diese exakte Adresse wird geoeffnet
-        var oe = Website(new DienstAntwort(true, null, [new HelferAktion("website-seite", "", 0, GueltigeWebUrl, 0)]));
+        var oe = WebsiteEinstiegLauf(new DienstAntwort(true, null, [new HelferAktion("website-seite", "", 0, GueltigeWebUrl, 0)]));
         Check("Dienst nennt die Adresse: Seite genau damit geoeffnet, Exit 0, keine Meldung",
             oe.Code == 0 && oe.Browser.Urls.SequenceEqual([GueltigeWebUrl]) && oe.Meldungen.Count == 0);
         Check("Gesendet wird genau eine Frage 'website-seite'",
             oe.Dienst.Gesendet.Count == 1 && oe.Dienst.Gesendet[0] is { Frage: "website-seite", Prozesse: null });
 
         // Dienst nicht erreichbar
-        var k1 = Website(null);
+        var k1 = WebsiteEinstiegLauf(null);
         Check("Kein Waechter erreichbar: Exit 3, klare Meldung, nichts geoeffnet",
             k1.Code == 3 && k1.Browser.Urls.Count == 0
             && k1.Meldungen.Single()
@@ -60,18 +60,18 @@ public static partial class WaechterDienstTests
             && k1.Meldungen[0].Contains("antwortet gerade nicht"));
 
         // Nicht das Kind (Eltern-Konto, falscher Sitzungschef)
-        var k2 = Website(new DienstAntwort(false, "Sitzung gehoert nicht zum Kinderkonto", new List<HelferAktion>()));
+        var k2 = WebsiteEinstiegLauf(new DienstAntwort(false, "Sitzung gehoert nicht zum Kinderkonto", new List<HelferAktion>()));
         Check("Anderes Konto (z. B. Eltern): Exit 4, Hinweis 'nur im Kinderkonto'",
             k2.Code == 4 && k2.Browser.Urls.Count == 0
             && k2.Meldungen.Single().Contains("Kinderkonto"));
 
         // Nicht erkannt: aelterer Dienst kennt die Frage nicht, aber auch kein Absturz
-        var k3 = Website(new DienstAntwort(false, "Meldung ungueltig", new List<HelferAktion>()));
+        var k3 = WebsiteEinstiegLauf(new DienstAntwort(false, "Meldung ungueltig", new List<HelferAktion>()));
         Check("Aelterer Dienst (kennt die Frage nicht): Exit 5, nichts geoeffnet",
             k3.Code == 5 && k3.Browser.Urls.Count == 0 && k3.Meldungen.Count == 1);
 
         // Nicht verfuegbar: Website gerade aus
-        var k4 = Website(new DienstAntwort(false, "Seite nicht verfuegbar", new List<HelferAktion>()));
+        var k4 = WebsiteEinstiegLauf(new DienstAntwort(false, "Seite nicht verfuegbar", new List<HelferAktion>()));
         Check("Seite nicht verfuegbar: Exit 5 mit Meldung",
             k4.Code == 5 && k4.Meldungen.Single()
                 == "Die Seite \"Website anfragen\" ist gerade nicht verfügbar. Bitte in einer Minute noch einmal versuchen.");
@@ -81,7 +81,7 @@ public static partial class WaechterDienstTests
                                       GueltigeWebUrl.Replace("/web", "/?app=x.exe"),
                                       "file:///C:/Windows/system32/cmd.exe" })
         {
-            var b = Website(new DienstAntwort(true, null,
+            var b = WebsiteEinstiegLauf(new DienstAntwort(true, null,
                 [new HelferAktion("website-seite", "", 0, boese, 0)]));
             // The label is cut to 40 characters; Math.Min keeps the slice in range for shorter
             // addresses.
@@ -90,14 +90,14 @@ public static partial class WaechterDienstTests
         }
 
         // Angenommene Meldung ohne Seitenadresse (aelterer Dienst, fremder Helfer)
-        var k5 = Website(new DienstAntwort(true, null,
+        var k5 = WebsiteEinstiegLauf(new DienstAntwort(true, null,
             [new HelferAktion("sperrseite", "", 0, GueltigeWebUrl, 0)]));
         // A valid address in an action of another kind must not be opened; only a "website-seite"
         // action counts.
         Check("Antwort ohne 'website-seite'-Aktion: nichts geoeffnet",
             k5.Code == 5 && k5.Browser.Urls.Count == 0);
         // A null action list must be treated like an empty one.
-        var k6 = Website(new DienstAntwort(true, null, null));
+        var k6 = WebsiteEinstiegLauf(new DienstAntwort(true, null, null));
         Check("Antwort ohne Aktionsliste: kein Absturz, Exit 5", k6.Code == 5);
 
         // Browser-Start schlaegt fehl: klare Meldung, keine Stille
@@ -131,7 +131,7 @@ public static partial class WaechterDienstTests
         var uhr = new Uhr { Wall = L("2026-11-04 15:00") };
         var d = new DienstKern(new WaechterKonfig(1, "Ich", me.Value), sitzungen,
             new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(60)) }, new FakeMelder(),
-            wallZeit: () => uhr.Wall, monoZeit: () => uhr.Mono, dienstProzesse: new FakeDienstProzesse())
+            store: null, wall: () => uhr.Wall, mono: () => uhr.Mono, dienstProzesse: new FakeDienstProzesse())
         { WebsiteSeitenUrl = () => GueltigeWebUrl };
         // The 60-second limit stops a hung server from blocking the run.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
@@ -182,7 +182,7 @@ public static partial class WaechterDienstTests
         // The real service listens on a different pipe name than the test pipes, so this only
         // skips when a live service is present; the test must never talk to it.
         var dienst = Directory.GetFiles(@"\\.\pipe\")
-            .Any(x => x.EndsWith(@"\VISINVISION-Waechter", StringComparison.OrdinalIgnoreCase));
+            .Any(x => x.EndsWith(@"\" + WaechterDienstNamen.Pipe, StringComparison.OrdinalIgnoreCase));
         if (dienst)
         {
             Check("EXE --website-anfragen: uebersprungen, hier laeuft ein echter Waechter-Dienst (nicht anfassen)", true);
@@ -214,7 +214,7 @@ public static partial class WaechterDienstTests
         var melder = new FakeMelder();
         var konfig = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(budget)) };
         var d = new DienstKern(KindKonfig, sitzungen, konfig, melder,
-            wallZeit: () => uhr.Wall, monoZeit: () => uhr.Mono, dienstProzesse: dp)
+            store: null, wall: () => uhr.Wall, mono: () => uhr.Mono, dienstProzesse: dp)
         { SperrseitenUrl = ah => "http://127.0.0.1:5999/s/abc/?app=" + ah };
         return (d, uhr, melder, dp);
     }

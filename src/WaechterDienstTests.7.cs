@@ -193,11 +193,11 @@ public static partial class WaechterDienstTests
 
     /// <summary>
     /// Helferschutz-Testkern: drei Sitzungen (1 und 4 fremd, 3 das Kind), Budget aus der
-    /// Regel, Fake-Starter auf der Test-Uhr. <paramref name="helferDa"/> steuert, ob die
+    /// Regel, Fake-Starter auf der Test-Uhr. <paramref name="helfer"/> steuert, ob die
     /// Helfer-PID 50 in der Prozessquelle des Dienstes steht; der Setter im Lauf aendert
     /// das nachtraeglich.
     /// </summary>
-    private static HelferschutzLauf HelferschutzKern(int budget = 10, bool helferDa = true)
+    private static HelferschutzLauf HelferschutzKern(int grace = 10, bool helfer = true)
     {
         var u = new Uhr { Wall = L("2026-11-04 15:00") };
         var lauf = new FakeSitzungen
@@ -210,12 +210,12 @@ public static partial class WaechterDienstTests
             }
         };
         var melder = new FakeMelder();
-        var kanal = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(budget)) };
+        var kanal = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(grace)) };
         var dienstProzesse = new FakeDienstProzesse
         {
             // PID 50 zaehlt nur, solange der Helfer "da" ist — so spielt der Filter den
             // Helferausfall nach.
-            Quelle = sz => KindMeldung(sz).Prozesse.Where(p => p.SessionId == sz && (helferDa || p.Pid != 50)).ToList()
+            Quelle = sz => KindMeldung(sz).Prozesse.Where(p => p.SessionId == sz && (helfer || p.Pid != 50)).ToList()
         };
         var starter = new FakeStarter { Mono = () => u.Mono };
         var dienst = new DienstKern(KindKonfig, lauf, kanal, melder, null, () => u.Wall, () => u.Mono,
@@ -223,7 +223,7 @@ public static partial class WaechterDienstTests
         {
             SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app
         };
-        return new HelferschutzLauf(dienst, u, lauf, melder, dienstProzesse, starter, () => helferDa, b => helferDa = b);
+        return new HelferschutzLauf(dienst, u, lauf, melder, dienstProzesse, starter, () => helfer, b => helfer = b);
     }
 
     /// <summary>

@@ -88,7 +88,7 @@ public static partial class WaechterDienstTests
         Laufen(aus.K, aus.U, TimeSpan.FromSeconds(20), kind: true);
         // The child's session is replaced by a locked one at the same index. A locked session must
         // neither use budget nor count as an outage.
-        aus.S.Liste[1] = new WtsSitzung(3, KindSid, angemeldet: true, gesperrt: true);  // Sitzung gesperrt
+        aus.S.Liste[1] = new WtsSitzung(3, KindSid, Aktiv: true, Gesperrt: true);  // Sitzung gesperrt
         aus.HelferSetzen(false);
         var gen1 = Genutzt(aus.K);
         OhneHelfer(aus, TimeSpan.FromSeconds(60));
@@ -143,31 +143,31 @@ public static partial class WaechterDienstTests
         // AK5 Ampel: Luecken sind Rot, und Rot macht die Gesamtampel rot (loest die Benachrichtigung aus);
         // ohne Ereignis gruen, bei alter Waechterversion Grau ohne Pflicht, offline nicht gruen
         var zweiLuecken = SchutzAmpel.HelferPruefung(
-            HelferGeraet(new HelferSchutzStatus("ok", null, 2, 40, 2, DateTimeOffset.UtcNow.AddMinutes(-30), null), true), true, null);
+            RelayGeraetMit(new HelferSchutzStatus("ok", null, 2, 40, 2, DateTimeOffset.UtcNow.AddMinutes(-30), null), true), true, null);
         Check($"H1 AK5 Ampel: 2 Luecken heute - Rot mit Anzahl ({zweiLuecken.Ampel}: {zweiLuecken.Text})",
             zweiLuecken.Ampel == Ampel.Rot && zweiLuecken.Text.Contains('2') && !zweiLuecken.Pflicht);
         Check("H1 AK5 Ampel: Rot macht die Gesamtampel rot (loest die vorhandene Benachrichtigung ampel-rot aus)",
             AmpelRegel.Gesamt(new[] { new Pruefung("x", Ampel.Gruen, "", true, null), zweiLuecken }) == Ampel.Rot);
         var fehltGerade = SchutzAmpel.HelferPruefung(
-            HelferGeraet(new HelferSchutzStatus("fehlt", DateTimeOffset.UtcNow.AddMinutes(-3), 1, 180, 3, DateTimeOffset.UtcNow.AddMinutes(-3), null), true), true, null);
+            RelayGeraetMit(new HelferSchutzStatus("fehlt", DateTimeOffset.UtcNow.AddMinutes(-3), 1, 180, 3, DateTimeOffset.UtcNow.AddMinutes(-3), null), true), true, null);
         Check($"H1 AK5 Ampel: Helfer fehlt gerade - Rot ({fehltGerade.Ampel}: {fehltGerade.Text})",
             fehltGerade.Ampel == Ampel.Rot);
         var keineLuecke = SchutzAmpel.HelferPruefung(
-            HelferGeraet(new HelferSchutzStatus("ok", null, 0, 0, 0, null, null), true), true, null);
+            RelayGeraetMit(new HelferSchutzStatus("ok", null, 0, 0, 0, null, null), true), true, null);
         Check($"H1 AK5 Ampel Gegenprobe: keine Luecke - Gruen ({keineLuecke.Ampel})",
             keineLuecke.Ampel == Ampel.Gruen);
-        var ohneFeld = SchutzAmpel.HelferPruefung(HelferGeraet(null, false), true, null);
+        var ohneFeld = SchutzAmpel.HelferPruefung(RelayGeraetMit(null, false), true, null);
         Check($"H1 AK5 Ampel: aelterer Waechter ohne Feld - Grau, keine Pflicht ({ohneFeld.Ampel})",
             ohneFeld is { Ampel: Ampel.Grau, Pflicht: false });
         var offline = SchutzAmpel.HelferPruefung(
-            HelferGeraet(new HelferSchutzStatus("ok", null, 0, 0, 0, null, null), true), false, null);
+            RelayGeraetMit(new HelferSchutzStatus("ok", null, 0, 0, 0, null, null), true), false, null);
         // A device that is offline cannot vouch for its helper, so even a clean status comes out
         // grey.
         Check($"H1 AK5 Ampel: Geraet offline - nicht Gruen ({offline.Ampel})",
             offline.Ampel == Ampel.Grau);
         // An anonymous object with a string where a number belongs stands for malformed relay
         // data. It must never be rated green.
-        var unplausibel = SchutzAmpel.HelferPruefung(HelferGeraet(new { Zustand = "ok", Luecken = "viele" }, true), true, null);
+        var unplausibel = SchutzAmpel.HelferPruefung(RelayGeraetMit(new { Zustand = "ok", Luecken = "viele" }, true), true, null);
         Check($"H1 AK5 Ampel: unplausibles Feld (Relay-Daten untrusted) - nicht Gruen ({unplausibel.Ampel})",
             unplausibel.Ampel != Ampel.Gruen);
     }
@@ -230,7 +230,7 @@ public static partial class WaechterDienstTests
 
         // R3: Neustart-Sperre und Luecke ueber Mitternacht
         var vor = HelferschutzKern(10, helfer: true);
-        vor.U.Wall = Wall("2026-11-04 23:58:30");
+        vor.U.Wall = L("2026-11-04 23:58:30");
         // Login just before midnight, so the gap that follows crosses into the next day.
         Laufen(vor.K, vor.U, TimeSpan.FromSeconds(30), kind: true);             // 23:58:30 anmelden, Vollschutz
         vor.HelferSetzen(false);
@@ -265,7 +265,7 @@ public static partial class WaechterDienstTests
         // andauernder Ausfall: zwei Luecken vor Mitternacht, die zweite dauert ueber Mitternacht an
         // => gestern 2 Luecken, am neuen Tag 1
         var lauf = HelferschutzKern(10, helfer: true);
-        lauf.U.Wall = Wall("2026-11-04 23:57:00");
+        lauf.U.Wall = L("2026-11-04 23:57:00");
         Laufen(lauf.K, lauf.U, TimeSpan.FromSeconds(20), kind: true);
         lauf.HelferSetzen(false);
         OhneHelfer(lauf, TimeSpan.FromSeconds(20));                             // 23:57:40, erste Luecke

@@ -34,8 +34,8 @@ public static partial class WaechterDienstTests
     private const string NeuerOrdner = "Taltavo KI Solution";
     internal const string NeuesProfil = @"C:\Users\Olga";
     private const string NeuSid = @"S-1-5-21-1111111111-2222222222-3333333333-1003";
-    private const string ElternAlt = "https://eltern.example/";
-    private const string ElternLogin = "https://eltern.example/login";
+    private const string ElternAlt = "https://taltavo.tech/";
+    private const string ElternLogin = "https://taltavo.tech/login";
 
     private static int Gewartet;
     /// <summary>

@@ -18,7 +18,7 @@ public static class WaechterFaehigkeitenTests
     /// the policy object and close it.
     /// </summary>
     private const string FormatKopf = """
-        {"format":"visinvision.screentime.policy","formatVersion":1,"policy":
+        {"format":"velverio.screentime.policy","formatVersion":1,"policy":
         """;
 
     public static async Task Ausfuehren(Action<string, bool> check)
@@ -99,7 +99,7 @@ public static class WaechterFaehigkeitenTests
             """;
         // Built by hand instead of with Regel so that school holds only a schedule and weekend is
         // empty, keeping unknown fields apart from the defaults.
-        var vieleListen = "{\"format\":\"visinvision.screentime.policy\",\"formatVersion\":1,\"policy\":" +
+        var vieleListen = "{\"format\":\"velverio.screentime.policy\",\"formatVersion\":1,\"policy\":" +
             "{\"version\":3,\"timeZoneId\":\"Europe/Madrid\",\"school\":" + SchulTermine +
             ",\"weekend\":" + Wochenende + ",\"scheduleOverrides\":" + Ausnahme +
             ",\"appCategories\":" + Apps + "}}";
@@ -114,7 +114,7 @@ public static class WaechterFaehigkeitenTests
         // Gross-/Kleinschreibung wie beim Web-Standard-Parser: bekannte Felder nicht gemeldet,
         // Pfad mit dem kanonischen Namen.
         const string GrossKlein =
-            "{\"format\":\"visinvision.screentime.policy\",\"formatVersion\":1,\"policy\":" +
+            "{\"format\":\"velverio.screentime.policy\",\"formatVersion\":1,\"policy\":" +
             "{\"Version\":3,\"TIMEZONEID\":\"Europe/Madrid\"," +
             "\"School\":{\"BudgetMinutes\":45,\"extraHeute\":1},\"weekend\":{}}}";
         var fremd6 = Lesen(GrossKlein, 3);
@@ -177,7 +177,7 @@ public static class WaechterFaehigkeitenTests
             // bei der Ablehnung "Regel fehlt"; die reine Bestaetigungs-Funktion verlangt nichts.
             RegelBestaetigung.FehlendeFaehigkeiten(
                     JsonDocument.Parse("[\"tagesausnahme\"]").RootElement) is { Count: 0 } &&
-            Lesen("{\"format\":\"visinvision.screentime.policy\",\"formatVersion\":1," +
+            Lesen("{\"format\":\"velverio.screentime.policy\",\"formatVersion\":1," +
                   "\"policy\":[\"tagesausnahme\"]}", 1) is { regel: null, detail: "Regel fehlt" });
     }
 
@@ -291,7 +291,7 @@ public static class WaechterFaehigkeitenTests
         // benoetigt wird vor dem Einlesen geprüft: auch eine sonst nicht lesbare Regel wird mit
         // 'kann dieser PC noch nicht' abgelehnt.
         var fehlendVorher = Lesen(
-            "{\"format\":\"visinvision.screentime.policy\",\"formatVersion\":1,\"policy\":" +
+            "{\"format\":\"velverio.screentime.policy\",\"formatVersion\":1,\"policy\":" +
             "{\"version\":4,\"benoetigt\":[\"wochentag-regeln\"],\"school\":\"neues Format\"}}", 4);
         check("benoetigt wird vor dem Einlesen geprueft: neues Regelmodell -> 'kann dieser PC noch " +
               $"nicht' statt 'nicht lesbar' ({fehlendVorher.detail})",

@@ -83,7 +83,10 @@ public sealed record AnfrageEntscheidung(
     RequestStatus Status,
     DateTimeOffset EntschiedenAm,
     string? Von,
-    ScreenTimeGrant? Freigabe);
+    ScreenTimeGrant? Freigabe = null)
+{
+    public const string Datei = "entscheidungen.json";
+}
 
 /// <summary>
 /// Kanal zwischen Wache und Eltern-Seite.

@@ -590,7 +590,7 @@ namespace FenvaRix
                     sys.DateiSchreiben(pfade.Konfig, new WaechterKonfig(1, konto.Name, konto.Sid).Json());
                     if (!sys.DateiExistiert(RegelDatei))
                     {
-                        sys.DateiSchreiben(RegelDatei, JsonSerializer.Serialize(WaechterStartregel.Vinzent(), ScreenTimeJson.Options));
+                        sys.DateiSchreiben(RegelDatei, JsonSerializer.Serialize(WaechterStartregel.Bratatra(), ScreenTimeJson.Options));
                         Log("       Startregel abgelegt: " + RegelDatei);
                     }
                     else

@@ -377,7 +377,7 @@ public sealed class WaechterSperrseite : IAsyncDisposable
         await app.DisposeAsync();
     }
 
-    private const string SeiteHtml = """
+    internal const string SeiteHtml = """
 <!doctype html>
 <html lang="de"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
 <title>Zeitlimit</title><link rel="stylesheet" href="seite.css"><script src="seite.js" defer></script></head>
@@ -403,7 +403,7 @@ public sealed class WaechterSperrseite : IAsyncDisposable
     /// possible span of the 96 quarter-hours of a day, and w0 to w10 the bar widths in steps of 10
     /// percent, because the CSP forbids style attributes.
     /// </summary>
-    private const string SeiteCss = """
+    internal const string SeiteCss = """
 /* ===== FG-DESIGN-BAUSTEINE (Anfang) =====
    Gemeinsame Design-Bausteine von FamilyGuard (Kinder-Uebersicht, Sperrseite, Website anfragen; Grundlage fuer die mobile App und die
    Kinderansicht im Web). Dieser Block ist in sich geschlossen und kann unveraendert in eine andere Web-Oberflaeche uebernommen werden:
@@ -592,7 +592,7 @@ main.kind>*{min-width:0}
     /// (meldung), its title, sentence and request button win. Without it, the built-in texts per
     /// reason apply. Sending uses the X-Waechter header and JSON, as the POST check requires.
     /// </summary>
-    private const string SeiteJs = """
+    internal const string SeiteJs = """
 'use strict';
 const app = new URLSearchParams(location.search).get('app') || '';
 const $ = id => document.getElementById(id);

@@ -45,11 +45,11 @@ public static partial class WaechterTests
         Check("Anrechenbar Schultag: 5 Std (300 Min), Ende 20:00", minA == 300 && endeA == "20:00");
 
         // Hinweis: Limit 2:30 < 5 Std -> "vor 20:00"
-        Check("Hinweis: Limit 2:30 < 5 Std Fensterzeit -> 'vor 20:00' (" + fgu(p).LimitVorEnde + ")", fgu(p).LimitVorEnde == "20:00");
+        Check("Hinweis: Limit 2:30 < 5 Std Fensterzeit -> 'vor 20:00' (" + ErsterPlanTag(p).LimitVorEnde + ")", ErsterPlanTag(p).LimitVorEnde == "20:00");
         // 360 minutes against 300 of window time means the limit can never run out before the
         // window ends.
         var pPlenty = ZeitplanRegel(360, true, Fenster("Lernzeit", 15, 16, "Lernen"), Fenster("Freizeit", 16, 20, "Spiele"));
-        Check("Hinweis: Limit 6 Std > 5 Std Fensterzeit -> kein Hinweis", fgu(pPlenty).LimitVorEnde == null);
+        Check("Hinweis: Limit 6 Std > 5 Std Fensterzeit -> kein Hinweis", ErsterPlanTag(pPlenty).LimitVorEnde == null);
 
         // Überlappende Fenster: Fensterzeit = Vereinigung (15-18 = 3 Std)
         ScreenTimePolicy pUeb = ZeitplanRegel(150, true, Fenster("A", 15, 17, "Spiele"), Fenster("B", 16, 18, "Spiele"));
@@ -60,8 +60,8 @@ public static partial class WaechterTests
         // of the union, so a hint appears, while limit 200 lies between the union (180) and the
         // naive sum (240), so there must be no hint.
         Check(hpUeb, minUeb == 180 && endeUeb == "18:00"
-            && fgu(pUeb).LimitVorEnde == "18:00"                                             // 2:30 < 3 Std
-            && fgu(ZeitplanRegel(200, true, Fenster("A", 15, 17, "Spiele"), Fenster("B", 16, 18, "Spiele"))).LimitVorEnde == null);
+            && ErsterPlanTag(pUeb).LimitVorEnde == "18:00"                                             // 2:30 < 3 Std
+            && ErsterPlanTag(ZeitplanRegel(200, true, Fenster("A", 15, 17, "Spiele"), Fenster("B", 16, 18, "Spiele"))).LimitVorEnde == null);
 
         // Fenster ohne erlaubte Art ("gesperrt") zaehlen nicht: Freizeit 16-17 Spiele ist die
         // einzige Art am Tag, Ruhe 17-20 gesperrt/sonst nein -> 1 Std anrechenbar = Limit -> kein
@@ -70,12 +70,12 @@ public static partial class WaechterTests
         var wuLeer = KinderWoche.Leiste(pLeer, schul);
         Check("Hinweis: Fenster ohne erlaubte Art (gesperrt) zaehlt nicht (1 Std = Limit 1 Std -> kein Hinweis) ("
               + LeisteText(wuLeer) + ")",
-            KinderWoche.Anrechenbar(wuLeer) == (60, "17:00") && fgu(pLeer).LimitVorEnde == null);
+            KinderWoche.Anrechenbar(wuLeer) == (60, "17:00") && ErsterPlanTag(pLeer).LimitVorEnde == null);
 
         // Ein Fenster, das in die Schlafenszeit (21-07) ragt, zaehlt nur
         // bis 21 Uhr: 19-23-Fenster wirkt 19-21 -> 2 Std > Limit 1:30 -> Hinweis
         ScreenTimePolicy pSchlaf = ZeitplanRegel(90, true, Fenster("Abend", 19, 23, "Spiele"));
-        var fwSchlaf = fgu(pSchlaf);
+        var fwSchlaf = ErsterPlanTag(pSchlaf);
         string hpSchlaf = $"Schlafenszeit schneidet ein Fenster: 19-23 wirkt 19-21 (2 Std > Limit 1:30 -> Hinweis 'vor 21:00') ({fwSchlaf.Fenster[0]}, {fwSchlaf.LimitVorEnde})";
         var (minSchlaf, endeSchlaf) = KinderWoche.Anrechenbar(KinderWoche.Leiste(pSchlaf, schul));
         // Von/Bis keep the configured 19-23, while WirkVon/WirkBis show only the part before
@@ -87,7 +87,7 @@ public static partial class WaechterTests
         // Fenster ganz in der Schlafenszeit: die Leiste zeigt es nicht -> entfaellt; das andere
         // Fenster bleibt wirksam (15-16 lernen, nach der Schlafenszeit)
         ScreenTimePolicy pGanz = ZeitplanRegel(90, true, Fenster("Spaet", 21, 23, "Spiele"), Fenster("Lernzeit", 15, 16, "Lernen"));
-        var fwGanz = fgu(pGanz);
+        var fwGanz = ErsterPlanTag(pGanz);
         string hpGanz = "Fenster ganz in der Schlafenszeit: entfaellt (die Seite zeigt es nicht); das andere bleibt wirksam";
         // Single throws if a name appears twice. Each name is used once in this plan, so a
         // duplicate would mean a window was reported twice.
@@ -110,7 +110,7 @@ public static partial class WaechterTests
         string mbKeinZp = "Kein Zeitplan am Tag: kein Hinweis (es gibt keine Fenster), Leiste ausser Schlafenszeit erlaubt";
         // The policy has no schedule windows, so Zeitplan is false and only downtime splits the
         // day.
-        var fwKeinZp = fgu(Regel(1, 30));
+        var fwKeinZp = ErsterPlanTag(Regel(1, 30));
         Check(mbKeinZp,
             fwKeinZp is { Zeitplan: false, LimitVorEnde: null }
             && LeisteText(fwKeinZp.Leiste) == "00:00-07:00:schlaf 07:00-21:00:frei 21:00-24:00:schlaf");
@@ -179,16 +179,16 @@ public static partial class WaechterTests
             LeisteText(woche[3].Leiste) == "00:00-07:00:schlaf 07:00-10:00:nein 10:00-18:00:frei 18:00-22:30:nein 22:30-24:00:schlaf");
         // heute zuerst: '*' markiert den heutigen Tag (Mittwoch 18.11.)
         Check("V1: Mittwoch 18.11. -> Mi Do Fr Sa So Mo Di mit Daten, heute zuerst ("
-              + fgv(woche) + ")", fgv(woche) == "Mi18.11.* Do19.11. Fr20.11. Sa21.11. So22.11. Mo23.11. Di24.11.");
+              + PlanKurz(woche) + ")", PlanKurz(woche) == "Mi18.11.* Do19.11. Fr20.11. Sa21.11. So22.11. Mo23.11. Di24.11.");
         // Jahreswechsel: 29.12.2026 -> 29.12. ... 04.01.2027 (Fr01.01. = Neujahr)
         var jw = KinderWoche.Plan(pSo, L("2026-12-29 10:00"));
-        Check("V1: Jahreswechsel 29.12. -> 29.12. ... 04.01. (" + fgv(jw) + ")",
-            fgv(jw) == "Di29.12.* Mi30.12. Do31.12. Fr01.01. Sa02.01. So03.01. Mo04.01."
+        Check("V1: Jahreswechsel 29.12. -> 29.12. ... 04.01. (" + PlanKurz(jw) + ")",
+            PlanKurz(jw) == "Di29.12.* Mi30.12. Do31.12. Fr01.01. Sa02.01. So03.01. Mo04.01."
               && jw[3].Datum == "2027-01-01");
         // Monatswechsel + Mitternacht: 30.11. 23:59 -> 30.11./01.12.; 01.12. 00:00 -> 01.12./02.12.
         Check("V1: Monatswechsel und Mitternacht: 30.11. 23:59 beginnt mit Mo30.11., 01.12. 00:00 mit Di01.12.",
-            fgv(KinderWoche.Plan(pSo, L("2026-11-30 23:59"))).StartsWith("Mo30.11.* Di01.12.", StringComparison.Ordinal)
-            && fgv(KinderWoche.Plan(pSo, L("2026-12-01 00:00"))).StartsWith("Di01.12.* Mi02.12.", StringComparison.Ordinal));
+            PlanKurz(KinderWoche.Plan(pSo, L("2026-11-30 23:59"))).StartsWith("Mo30.11.* Di01.12.", StringComparison.Ordinal)
+            && PlanKurz(KinderWoche.Plan(pSo, L("2026-12-01 00:00"))).StartsWith("Di01.12.* Mi02.12.", StringComparison.Ordinal));
 
         // Ohne andere Geraete: kein Stand, eigene Sekunden = heute genutzt
         var (rSo, sSo, _, wSo) = Neu(600, true);

@@ -92,6 +92,9 @@ public static partial class WaechterTests
     /// <summary>JSON-Text als eigenstaendiges JsonElement.</summary>
     private static JsonElement PJ(string json) => JsonDocument.Parse(json).RootElement.Clone();
 
+    // Tagesschluessel des Ledgers.
+    private static string LKey(DateOnly d) => d.ToString("yyyy-MM-dd");
+
     /// <summary>Relay-Antwort: apps als Liste aus (pfad, zustand, until, herausgeber), dazu at.</summary>
     private static JsonElement RelayAntwort(params (string Pfad, string Zustand, string Until, string Herausgeber)[] apps)
     {
@@ -176,13 +179,13 @@ public static partial class WaechterTests
             && pListe.Programme[0] is { Exe: "steam.exe", Zustand: ProgrammZustand.Gesperrt, Bis: null }
             && pListe.Programme[1] is { Exe: "minecraftlauncher.exe", Zustand: ProgrammZustand.Befristet,
                 Bis: { } pMc } && pMc == DateTimeOffset.Parse("2026-11-04T15:45:00+01:00")
-            && pListe.Programme[2] is { Exe: "brave.exe", Zustand: ProgrammZustand.Freigegeben }
+            && pListe.Programme[2] is { Exe: "brave.exe", Zustand: ProgrammZustand.Erlaubt }
             && pListe.Stand == DateTimeOffset.Parse("2026-11-04T14:00:00Z") && pListe.GeholtAm == PJetzt);
         Check("Programmliste: Herausgeber-Text wird nicht uebernommen (keine Zuordnung darueber moeglich)",
             pListe is not null && !JsonSerializer.Serialize(pListe, ScreenTimeJson.Options).Contains("Valve")
             && !JsonSerializer.Serialize(pListe, ScreenTimeJson.Options).Contains("Mojang"));
         Check("Programmliste {apps:[]} ist gueltig und leer (nichts zusaetzlich gesperrt)",
-            ProgrammListenFormat.Lesen(PJ("""{"apps":[]}"""), PJetzt, out pGrund) is { Programme.Count: 0 } && pGrund is null);
+            ProgrammListenFormat.Lesen(PJ("""{"apps":[],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out pGrund) is { Programme.Count: 0 } && pGrund is null);
 
         // Antwort verwirft die Liste im Ganzen
         (string Nutzlast, string Fall)[] pUngueltig =

@@ -238,7 +238,7 @@ public static partial class WaechterTests
                     && store.Laden().Programme.Count == 1);
             }
 
-            antwort = () => PJ("");
+            antwort = () => PJ("""{"apps":[],"at":"2026-11-04T14:00:00Z"}""");
             jetzt += ProgrammAbruf.Abstand;
             var leer = await abruf.PruefenAsync(2, CancellationToken.None);
             Check("Abruf: gueltige leere Liste ersetzt die alte (Eltern haben alles aufgehoben)",
@@ -284,7 +284,7 @@ public static partial class WaechterTests
             {
                 if (++schleifenAufrufe == 2)
                     zweiter.TrySetResult();
-                return Task.FromResult<JsonElement?>(PJ(""));
+                return Task.FromResult<JsonElement?>(PJ("""{"apps":[],"at":"2026-11-04T14:00:00Z"}"""));
             }, null, () => PJetzt, null);
             using (var cts = new CancellationTokenSource())
             {

@@ -54,7 +54,7 @@ namespace FenvaRix
             w.Tick();
             Check("block gewinnt gegen 'Immer erlaubt' und gegen 'Ganzer Tag'-Freigabe",
                   sys.Kills.Order().SequenceEqual(new[] { FreiProg, Spiel }.Order())
-                  && anz.Sperren.All(x => x.Reason == BlockReason.Program));
+                  && anz.Sperren.All(x => x.Grund == BlockReason.Program));
 
             // Schutzliste: System und der Waechter selbst sind nie Ziel, auch wenn sie
             // in der Liste stehen; ein Spiel daneben wird gesperrt.
@@ -69,7 +69,7 @@ namespace FenvaRix
             {
                 // Ids start at 300 and grow with the list, so every entry gets its own id in this
                 // scenario.
-                sys.Liste.Add(new WaechterProzess(sys.Liste.Count + 300, prozess));
+                sys.Liste.Add(new WaechterProzess(sys.Liste.Count + 300, prozess, 2));
             }
             w.Tick();
             Check("Schutzliste (System, Waechter selbst) wird nie gesperrt, auch wenn die Eltern sie sperren",
@@ -164,7 +164,7 @@ namespace FenvaRix
             w.Tick();
             Check("Neue Liste zur Laufzeit: entsperrt laeuft das Programm, erneute Sperre beendet es und zeigt die Sperrseite wieder",
                   entsperrt && sys.Kills.Count == 2
-                  && anz.Sperren.Count(x => x.Reason == BlockReason.Program) == 2);
+                  && anz.Sperren.Count(x => x.Grund == BlockReason.Program) == 2);
 
             // Vordergrund-Programm fuer den Bericht, der Platzhalter nie.
             (sys, _, _, w, sperren) = MitProgrammen(30, true);
@@ -172,7 +172,7 @@ namespace FenvaRix
             w.Tick();
             // Process id 0 with this placeholder name stands for a missing foreground helper. It
             // must never end up in the set of programs seen for the report.
-            sys.Fg = new WaechterProzess(0, "waechter-helfer-fehlt");
+            sys.Fg = new WaechterProzess(0, "waechter-helfer-fehlt", 2);
             w.Tick();
             var gesehen = sperren.GesehenListe();
             Check("Vordergrund-Programm wird fuer den Bericht vorgemerkt (Platzhalter 'Helfer fehlt' nie)",
@@ -253,7 +253,7 @@ namespace FenvaRix
                 await using var kanal = RelayPolicyChannel.Oeffnen(
                     new RelayKanalOptionen(relay, root, "kind"), tokens, http);
 
-                var liste = await kanal.HoleProgrammListeAsync(TimeSpan.FromSeconds(5));
+                var liste = await kanal.HoleProgrammListeAsync(TimeSpan.FromSeconds(5), CancellationToken.None);
                 Check("Kanal: GET api/v1/device/apps mit Geraetetoken, Antwort lesbar",
                       stub.Anfragen is [var geholt]
                       && geholt.Weg == "/api/v1/device/apps"
@@ -267,7 +267,7 @@ namespace FenvaRix
                 // The reported body is expected to hold "minecraft.exe" for SSpiel, which means
                 // that only the file name of each path is sent.
                 await kanal.MeldeProgrammeAsync(new[] { "steam.exe", SSpiel },
-                    TimeSpan.FromSeconds(5));
+                    TimeSpan.FromSeconds(5), CancellationToken.None);
                 Check("Kanal: POST api/v1/device/apps meldet nur Pfad = EXE-Name (kein Titel, " +
                       "kein Herausgeber, keine Nutzung)",
                       stub.Anfragen.Count == 2
@@ -283,7 +283,7 @@ namespace FenvaRix
                 await using var kanalFehler = RelayPolicyChannel.Oeffnen(
                     new RelayKanalOptionen(relay, root, "kind"), tokens, httpFehler);
                 bool faellt;
-                try { await kanalFehler.HoleProgrammListeAsync(TimeSpan.FromSeconds(5)); faellt = false; }
+                try { await kanalFehler.HoleProgrammListeAsync(TimeSpan.FromSeconds(5), CancellationToken.None); faellt = false; }
                 catch (RelayException ex) { faellt = ex.Status == 429; }
                 Check("Kanal: HTTP-Fehler kommt als Ausnahme (Abruf behaelt dann die letzte Liste)", faellt);
 
@@ -305,7 +305,7 @@ namespace FenvaRix
                     bool wirft;
                     // The revoked flag has to stop the fetch before anything is sent. The stub
                     // counts zero requests, so even a request that failed would break the check.
-                    try { await kanal3.HoleProgrammListeAsync(TimeSpan.FromSeconds(5)); wirft = false; }
+                    try { await kanal3.HoleProgrammListeAsync(TimeSpan.FromSeconds(5), CancellationToken.None); wirft = false; }
                     catch (IOException) { wirft = true; }
                     Check("Kanal widerrufen: kein Abruf mit altem Token (IOException), letzte Liste bleibt beim Aufrufer",
                         wirft && stub3.Anfragen.Count == 0);

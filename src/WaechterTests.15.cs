@@ -134,9 +134,9 @@ public static partial class WaechterTests
         var log = new List<string>();
         w.Protokoll = log.Add;
         w.Tick();
-        var r = fha(w, system.WallNow, BlockReason.Program, "steam.exe");
+        var r = KindAnfrage(w, system.WallNow, BlockReason.Program, "steam.exe");
         system.Vergehen(TimeSpan.FromMinutes(1));
-        chan.Entscheidungen.Add(fhb(r, system.WallNow));
+        chan.Entscheidungen.Add(Bewilligt(r, system.WallNow));
         w.Tick();
         // A second tick makes sure the decision is not applied twice and does not log anything
         // later.
@@ -151,7 +151,7 @@ public static partial class WaechterTests
         log = [];
         w.Protokoll = log.Add;
         w.Tick();
-        r = fha(w, system.WallNow, BlockReason.Program, "steam.exe");
+        r = KindAnfrage(w, system.WallNow, BlockReason.Program, "steam.exe");
         system.Vergehen(TimeSpan.FromMinutes(1));
         // Vor und nach der Entscheidung gemessen (nicht «gestartet mit 60»): jeder Tick des Waechters
         // schliesst noch zugelaufene Zeit auf den Tageskonten ab, das waere sonst als Abweichung
@@ -159,7 +159,7 @@ public static partial class WaechterTests
         var messung = ScreenTimeEngine.Evaluate(
             w.Zustand.Regel, w.Zustand.Ledger, w.Zustand.Freigaben,
             system.WallNow, Spiel, false, 0);
-        chan.Entscheidungen.Add(fhb(r, system.WallNow, ScreenTimeGrant.AllowFor(system.WallNow, 60, "Eltern")));
+        chan.Entscheidungen.Add(Bewilligt(r, system.WallNow, ScreenTimeGrant.AllowFor(system.WallNow, 60, "Eltern")));
         w.Tick();
         w.Tick();
         w.Tick();
@@ -192,7 +192,7 @@ public static partial class WaechterTests
 
         (system, chan, _, w) = Neu();
         w.Tick();
-        r = fha(w, system.WallNow, BlockReason.Program, "steam.exe");
+        r = KindAnfrage(w, system.WallNow, BlockReason.Program, "steam.exe");
         system.Vergehen(TimeSpan.FromMinutes(1));
         // The note in the request checks that the decision built by Bauen is still taken on the
         // end-to-end path.
@@ -211,10 +211,10 @@ public static partial class WaechterTests
         w.Tick();
         // The request is dated the evening before the current test day, so any decision on it
         // arrives on a later day.
-        r = fha(w, L("2026-11-03 23:50"), BlockReason.Program, "steam.exe");
+        r = KindAnfrage(w, L("2026-11-03 23:50"), BlockReason.Program, "steam.exe");
         // The decision comes in with the current time, in time, so only the age of the request can
         // explain why it is discarded.
-        chan.Entscheidungen.Add(fhb(r, system.WallNow));
+        chan.Entscheidungen.Add(Bewilligt(r, system.WallNow));
         system.Vergehen(TimeSpan.FromSeconds(5));
         w.Tick();
         w.Tick();
@@ -233,14 +233,14 @@ public static partial class WaechterTests
         log = [];
         w.Protokoll = log.Add;
         w.Tick();
-        r = fha(w, L("2026-11-03 23:50"), BlockReason.Program, "steam.exe");
+        r = KindAnfrage(w, L("2026-11-03 23:50"), BlockReason.Program, "steam.exe");
         // This tick runs before any decision exists, so it is the one that has to expire the old
         // request.
         w.Tick();
         // The status is captured before the decision is queued, to prove that the expiry came
         // first.
         var schonWeg = r.Status == RequestStatus.Expired;
-        chan.Entscheidungen.Add(fhb(r, system.WallNow));
+        chan.Entscheidungen.Add(Bewilligt(r, system.WallNow));
         // The late decision must not change the status or add a second log line to the one from
         // the expiry.
         w.Tick();
@@ -251,14 +251,14 @@ public static partial class WaechterTests
 
         // Gegenprobe Zeit-Bitte: mit angehaengten Zusatzminuten wird die Freigabe genau einmal
         // uebernommen.
-        (system, chan, _, w) = Neu(taegliches: 1);
+        (system, chan, _, w) = Neu(budget: 1);
         log = [];
         w.Protokoll = log.Add;
         w.Tick();
-        r = fha(w, system.WallNow, BlockReason.Budget, Spiel);
+        r = KindAnfrage(w, system.WallNow, BlockReason.Budget, Spiel);
         system.Vergehen(TimeSpan.FromMinutes(1));
         var g4 = ScreenTimeGrant.ExtraMinutes(w.Zustand.Regel, system.WallNow, 15, "Eltern");
-        chan.Entscheidungen.Add(fhb(r, system.WallNow, g4));
+        chan.Entscheidungen.Add(Bewilligt(r, system.WallNow, g4));
         w.Tick();
         w.Tick();
         Check("Gegenprobe Zeit-Bitte mit +15 Min.: angenommen, Freigabe genau einmal uebernommen (GrantId gesetzt), nichts im Protokoll",
@@ -266,32 +266,32 @@ public static partial class WaechterTests
             && w.Zustand.Freigaben.Count(g => g.Id == g4.Id) == 1 && log.Count == 0);
 
         // Zeit-Bitte genehmigt ohne Freigabe: bleibt offen, mit einer Protokollzeile.
-        (system, chan, _, w) = Neu(taegliches: 1);
+        (system, chan, _, w) = Neu(budget: 1);
         log = [];
         w.Protokoll = log.Add;
         w.Tick();
-        r = fha(w, system.WallNow, BlockReason.Budget, Spiel);
+        r = KindAnfrage(w, system.WallNow, BlockReason.Budget, Spiel);
         system.Vergehen(TimeSpan.FromMinutes(1));
         // A time request approved without a grant carries nothing to apply, so it stays open and
         // must leave exactly one log line.
-        chan.Entscheidungen.Add(fhb(r, system.WallNow));
+        chan.Entscheidungen.Add(Bewilligt(r, system.WallNow));
         w.Tick();
         w.Tick();
         Check("Gegenprobe Zeit-Bitte genehmigt OHNE Freigabe: weiter verworfen (offen), jetzt mit genau einer Protokollzeile",
-            r is { Status: RequestStatus.Open } && w.Zustand.Freigaben.Count == 0
+            r is { Status: RequestStatus.Pending } && w.Zustand.Freigaben.Count == 0
             && log.Count == 1 && log[0].Contains(r.Id, StringComparison.Ordinal));
 
         // Zeitfenster statt Zusatzminuten bleiben verworfen.
-        (system, chan, _, w) = Neu(taegliches: 1);
+        (system, chan, _, w) = Neu(budget: 1);
         w.Tick();
-        r = fha(w, system.WallNow, BlockReason.Budget, Spiel);
+        r = KindAnfrage(w, system.WallNow, BlockReason.Budget, Spiel);
         system.Vergehen(TimeSpan.FromMinutes(1));
         // A time window answers a daily-limit request with the wrong kind of grant, so the request
         // stays open and no grant is stored.
-        chan.Entscheidungen.Add(fhb(r, system.WallNow, ScreenTimeGrant.AllowFor(system.WallNow, 15, "Eltern")));
+        chan.Entscheidungen.Add(Bewilligt(r, system.WallNow, ScreenTimeGrant.AllowFor(system.WallNow, 15, "Eltern")));
         w.Tick();
         Check("Gegenprobe Zeit-Bitte (Tageslimit) mit Zeitfenster statt Zusatzminuten: weiter verworfen",
-            r is { Status: RequestStatus.Open } && w.Zustand.Freigaben.Count == 0);
+            r is { Status: RequestStatus.Pending } && w.Zustand.Freigaben.Count == 0);
     }
 
     /// <summary>
@@ -308,10 +308,10 @@ public static partial class WaechterTests
         var system = new WaechterTests.SanftSystem(quelle);
         var anzeige = new WaechterTests.FakeAnzeige();
         var w = new Waechter(system, new WaechterTests.FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 1)) },
-            anzeige, optionen: new WaechterOptionen(false, null, "kind"));
+            anzeige, null, new WaechterOptionen(false, null, "kind"));
         // The game starts only after the guard exists, with 300 MB and 2 threads. The window flag
         // goes to this process only.
-        quelle.Starte(SSpiel, memoryMB: 300, threads: 2, releaseNichtGesetzt: fenster);
+        quelle.Starte(SSpiel, pid: 300, session: 2, fenster: fenster);
         return (system, anzeige, w);
     }
 
@@ -380,7 +380,7 @@ public static partial class WaechterTests
         var anzeige = new WaechterTests.MeldungAnzeige();
         var chan = new WaechterTests.FakeChannel { Regel = new PolicyEnvelope(1, p) };
         var w = new Waechter(system, chan, anzeige,
-            optionen: new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
+            null, new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
         // One tick right away, so the policy from the channel is in force before the caller's
         // first step.
         w.Tick();

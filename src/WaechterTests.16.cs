@@ -28,7 +28,7 @@ public static partial class WaechterTests
         // Only the game may be killed. The learning and always-allowed programs must still be
         // running, which means no screen lock was used.
         Check("Spielezeit aufgebraucht: das Spiel wird beendet, das Lernprogramm und 'Immer erlaubt' laufen weiter (nur Programme, kein Windows-Sperrbildschirm)",
-            a.Kills.Contains(Spiel) && !a.Kills.Contains(LernProg) && !a.Kills.Contains(FreiProg) &&
+            s.Kills.Contains(Spiel) && !s.Kills.Contains(LernProg) && !s.Kills.Contains(FreiProg) &&
             s.Liste.Any(x => x.Name == LernProg) && s.Liste.Any(x => x.Name == FreiProg));
         Check("Spielezeit aufgebraucht: Lernprogramm und 'Immer erlaubt' sind laut Status nicht gesperrt und haben keine Meldung (kein Knopf)",
             w.Status(LernProg) is { Gesperrt: false, Meldung: null } && w.Status(FreiProg) is { Gesperrt: false, Meldung: null });
@@ -39,7 +39,7 @@ public static partial class WaechterTests
         {
             // Neu builds a display without the newer message method, so this path proves the block
             // still arrives only as app plus reason.
-            var (s2, ch, a2, w2) = Neu(minuten: 1);
+            var (s2, ch, a2, w2) = Neu(budget: 1);
             Check("Schnittstelle: eine Anzeige OHNE die neue Methode (alte Fakes, Windows-Protokoll) bekommt die Sperre weiter ueber Sperrseite(app, grund)", Starte2(s2, w2, a2));
         }
 
@@ -172,7 +172,7 @@ public static partial class WaechterTests
     {
         // Each part builds a fresh guard with a 600 min limit, so the limit is never reached and
         // only the counted seconds differ.
-        var (s, ch, a, w) = Neu(minuten: 600);
+        var (s, ch, a, w) = Neu(budget: 600);
         s.Starte(Spiel);
         w.Tick(); Lauf(s, w, TimeSpan.FromSeconds(10));        // angesprungen, 10 s Wachzeit
         // Standby: 111 s Schlaf, dann wacht der Takt auf:
@@ -187,7 +187,7 @@ public static partial class WaechterTests
         Check($"Standby: 10 s + 111 s Schlaf + 10 s zaehlen 20 s ({w.Zustand.Ledger.UsedSeconds(Tag)} s)",
             w.Zustand.Ledger.UsedSeconds(Tag) == 20);
         // Viele Schlafzyklen mit wenig Wachzeit: nur die Wachzeit zaehlt.
-        var (s2, ch2, a2, w2) = Neu(minuten: 600);
+        var (s2, ch2, a2, w2) = Neu(budget: 600);
         s2.Starte(Spiel);
         w2.Tick();
         // Each cycle ticks after 3 s awake and before the 40 s sleep. That gives 20 × 3 = 60 s,
@@ -198,7 +198,7 @@ public static partial class WaechterTests
         Check($"Standby: 20 Schlafzyklen mit je 3 s wach zaehlen 60 s, keine Gratiszeit und kein Zuschlag ({w2.Zustand.Ledger.UsedSeconds(Tag)} s)",
             w2.Zustand.Ledger.UsedSeconds(Tag) == 60);
         // Langer Schlaf (PC ueber Nacht): 3 h Schlaf zaehlen 0 s.
-        var (s3, ch3, a3, w3) = Neu(minuten: 600);
+        var (s3, ch3, a3, w3) = Neu(budget: 600);
         s3.Starte(Spiel);
         w3.Tick(); Lauf(s3, w3, TimeSpan.FromSeconds(10));
         s3.Schlafen(TimeSpan.FromHours(3));
@@ -208,7 +208,7 @@ public static partial class WaechterTests
         Check($"Standby: 3 Stunden Schlaf zaehlen 0 s ({w3.Zustand.Ledger.UsedSeconds(Tag)} s), Uhr nicht als manipuliert erkannt",
             w3.Zustand.Ledger.UsedSeconds(Tag) == 10 && !t3.Manipuliert);
         // Gegenprobe: EINE Minute ohne Schlaf zaehlt voll 60 s (nichts unsichtbar).
-        var (s4, ch4, a4, w4) = Neu(minuten: 600);
+        var (s4, ch4, a4, w4) = Neu(budget: 600);
         s4.Starte(Spiel);
         w4.Tick(); Lauf(s4, w4, TimeSpan.FromMinutes(1));
         // This control case shows that time awake is counted in full, so the zeros above are not

@@ -78,15 +78,15 @@ public static partial class WaechterTests
 
         // At 05:00 on Monday the Sunday-night window is still running alongside Monday's window;
         // the overview is open only if their categories overlap.
-        uebersicht = UebersichtZu("2026-11-09 05:00", fhd(new[] { "Web" })).Item2.Uebersicht();
+        uebersicht = UebersichtZu("2026-11-09 05:00", FruehRegel(new[] { "Web" })).Item2.Uebersicht();
         Check("Uebersicht Montag 05:00: Nachlauf Sonntag-Nacht [Spiele] und Montags-Fenster [Web] ohne gemeinsame Kategorie (Schnittmenge leer) -> gesperrt (Zeitplan)",
             uebersicht is not null && uebersicht.Gesperrt && uebersicht.Grund == BlockReason.Schedule);
 
-        uebersicht = UebersichtZu("2026-11-09 05:00", fhd(new[] { "Spiele", "Web" })).Item2.Uebersicht();
+        uebersicht = UebersichtZu("2026-11-09 05:00", FruehRegel(new[] { "Spiele", "Web" })).Item2.Uebersicht();
         bool montagFrei = false;
         if (uebersicht is not null && !uebersicht.Gesperrt)
         {
-            var acht = UebersichtZu("2026-11-09 08:00", fhd(new[] { "Web" })).Item2.Uebersicht();
+            var acht = UebersichtZu("2026-11-09 08:00", FruehRegel(new[] { "Web" })).Item2.Uebersicht();
             montagFrei = acht is not null && !acht.Gesperrt;
         }
         Check("Uebersicht Montag 05:00: gemeinsame Kategorie (Spiele) -> nicht gesperrt; ab 08:00 (nur das Montags-Fenster) ebenfalls frei", montagFrei);
@@ -150,7 +150,7 @@ public static partial class WaechterTests
     {
         // A one-minute daily limit with a running game gives a locked state, so the block page for
         // the game can be fetched as well as the child overview.
-        var (system, _, _, waechter) = Neu(tageslimit: 1);
+        var (system, _, _, waechter) = Neu(budget: 1);
         system.Starte(Spiel, 100);
         waechter.Tick();
         await using var seite = await WaechterSperrseite.StartenAsync(waechter);
@@ -228,7 +228,7 @@ public static partial class WaechterTests
     }
 
     /// Kontrastverhältnis zweier Farbtöne nach WCAG.
-    static double Kontrast(string a, string b)
+    internal static double Kontrast(string a, string b)
     {
         var (dunkel, hell) = (Leuchtdichte(a), Leuchtdichte(b));
         // The brighter luminance always goes on top, so argument order does not matter; the 0.05

@@ -22,12 +22,12 @@ public static partial class WaechterTests
         // is 7200 − 1800 − 4500 = 900 s, which lands on the 15-minute step. Without the others the
         // rest is 7200 − 1800 = 5400 s, and no warning step applies.
         var eigene = ScreenTimeEngine.Evaluate(regel, ledger, Array.Empty<ScreenTimeGrant>(),
-            L("2026-11-04 15:00"), Spiel, false, eigeneUebernommenSeconds: 4500);
+            L("2026-11-04 15:00"), Spiel, false, andereSekunden: 4500);
         var allein = ScreenTimeEngine.Evaluate(regel, ledger, Array.Empty<ScreenTimeGrant>(),
-            L("2026-11-04 15:00"), Spiel, false, eigeneUebernommenSeconds: 0);
+            L("2026-11-04 15:00"), Spiel, false, andereSekunden: 0);
         Check("N2 Engine: eigene 30 + andere 75 Min bei Limit 120 -> Rest 15 Min, Stufe 15 Minuten (ohne andere: Rest 90 Min, keine Warnung) ("
             + eigene.RemainingSeconds + " s, " + eigene.Warning + ")",
-            eigene != null && eigene.State == UsageState.Active && eigene.RemainingSeconds == 900
+            eigene != null && eigene.State == UsageState.Allowed && eigene.RemainingSeconds == 900
             && eigene.Warning == UsageWarning.FifteenMinutes
             && allein != null && allein.RemainingSeconds == 5400 && allein.Warning == UsageWarning.None);
 
@@ -35,7 +35,7 @@ public static partial class WaechterTests
         // 120) - keine Stufe ist erreicht, also nichts; danach melden andere Geraete
         // 75 Min. und die nächste Prüfung löst die 15-Minuten-Warnung aus.
         var (sys, chan, anzeige, sc) = W15Neu(Regel(1, 120), "2026-11-04 15:00");
-        sys.Starte(Spiel, pid: 100, segmentId: 2);
+        sys.Starte(Spiel, pid: 100, session: 2);
         sc.Tick();
         Lauf(sys, sc, TimeSpan.FromMinutes(30));
         Check("N2 Waechter: nach 30 eigenen Minuten ohne andere Geraete (Rest 90 Min) noch keine Warnung ("
@@ -50,19 +50,19 @@ public static partial class WaechterTests
         // AndereSekunden must equal 75 × 60 = 4500, the same figure the engine was given as
         // eigeneUebernommenSeconds.
         Check("N2 Waechter: andere Geraete melden 75 Min (Limit 120, eigene 30) -> 15-Minuten-Warnung JETZT, " +
-            "fuer das Spiel, Rest knapp unter 15 Min (" + anzeige.Erste(UsageWarning.FifteenMinutes)?.Sekunden + " s)",
+            "fuer das Spiel, Rest knapp unter 15 Min (" + anzeige.Erste(UsageWarning.FifteenMinutes)?.RestSekunden + " s)",
             anzeige.Folge(UsageWarning.FifteenMinutes)
-            && anzeige.Erste(UsageWarning.FifteenMinutes)?.Anwendung == Spiel
-            && anzeige.Erste(UsageWarning.FifteenMinutes)!.Value.Sekunden is > 885 and <= 900
-            && anzeige.Erste(UsageWarning.FifteenMinutes)!.Value.Zeit >= jetzt
-            && anzeige.Erste(UsageWarning.FifteenMinutes)!.Value.Zeit <= jetzt + Waechter.Takt
+            && anzeige.Erste(UsageWarning.FifteenMinutes)?.App == Spiel
+            && anzeige.Erste(UsageWarning.FifteenMinutes)!.Value.RestSekunden is > 885 and <= 900
+            && anzeige.Erste(UsageWarning.FifteenMinutes)!.Value.Uhr >= jetzt
+            && anzeige.Erste(UsageWarning.FifteenMinutes)!.Value.Uhr <= jetzt + Waechter.Takt
             && sc.Uebersicht() is { RestSekunden: > 885 and <= 900 } u && u.AndereSekunden == 4500);
         // After the 15-minute warning, 15 more minutes bring own use to 45 minutes and the total
         // to 120. The extra 10 s make sure the tick that reaches the budget has run. By then each
         // of the 5- and 1-minute warnings must have fired exactly once, followed by one budget
         // block.
         Lauf(sys, sc, TimeSpan.FromMinutes(15) + TimeSpan.FromSeconds(10));
-        Check("N2 Waechter: danach 5er und 1er je einmal, dann Sperre Tageslimit nach insgesamt 45 eigenen Minuten (" + string.Join(",", anzeige.Liste.Select(x => x.Grad)) + ")",
+        Check("N2 Waechter: danach 5er und 1er je einmal, dann Sperre Tageslimit nach insgesamt 45 eigenen Minuten (" + string.Join(",", anzeige.Liste.Select(x => x.Warnung)) + ")",
             anzeige.Folge(UsageWarning.FifteenMinutes, UsageWarning.FiveMinutes, UsageWarning.OneMinute) && anzeige.Sperren.Count == 1
             && anzeige.Sperren[0].Grund == BlockReason.Budget);
 
@@ -73,16 +73,16 @@ public static partial class WaechterTests
         // warning may then appear only when own use reaches 30 minutes, at 15:30, and never at the
         // start.
         chan2.Andere = AndereMin(75, null, 1);
-        sys2.Starte(Spiel, pid: 100, segmentId: 2);
+        sys2.Starte(Spiel, pid: 100, session: 2);
         sc2.Tick();
         // We run 31 minutes, so there is one minute past 15:30 to show that the warning fires once
         // and does not repeat. The allowed window of 15:30:00 to 15:30:05 covers the tick spacing.
         Lauf(sys2, sc2, TimeSpan.FromMinutes(31));   // Rest 15 nach 30 eigenen Minuten
         Check("N2 Waechter: andere 75 Min von Anfang an -> 15er genau einmal um 15:30 (Rest 15 Min), nicht frueher ("
-            + anz2.Erste(UsageWarning.FifteenMinutes)?.Zeit.ToString("HH:mm:ss") + ")",
+            + anz2.Erste(UsageWarning.FifteenMinutes)?.Uhr.ToString("HH:mm:ss") + ")",
             anz2.Zahl(UsageWarning.FifteenMinutes) == 1
             && anz2.Erste(UsageWarning.FifteenMinutes) is { } f15a
-            && Zwischen(f15a.Zeit, "2026-11-04 15:30:00", "2026-11-04 15:30:05"));
+            && Zwischen(f15a.Uhr, "2026-11-04 15:30:00", "2026-11-04 15:30:05"));
     }
 
     // Zustimmung wirkt nur bei genehmigter Anfrage und noch wirksamer Freigabe; sie endet,
@@ -91,8 +91,8 @@ public static partial class WaechterTests
     {
         // A daily budget of 1 second is spent at once, so the program is blocked from the very
         // first tick. This test starts from that state on purpose.
-        var (sys, chan, _, sc) = Neu(tagessekunden: 1, begrenzungLive: true);
-        sys.Starte(Spiel, pid: 100, segmentId: 2);
+        var (sys, chan, _, sc) = Neu(budget: 1, testmodus: true);
+        sys.Starte(Spiel, pid: 100, session: 2);
         sc.Tick();                                           // Budget verbraucht -> Sperren
         Lauf(sys, sc, TimeSpan.FromSeconds(70));
         Check("Zustimmung: vor jeder Bitte wirkt nichts (gesperrt durch das Budget, keine Anfrage)",
@@ -106,7 +106,7 @@ public static partial class WaechterTests
             sys.WallNow, "Eltern", ScreenTimeGrant.ExtraMinutes(sc.Zustand.Regel, sys.WallNow, 15, "Eltern")));
         sys.Vergehen(Waechter.Takt); sc.Tick();
         // The game starts again under a new pid because the budget block came before it.
-        sys.Starte(Spiel, pid: 101, segmentId: 2);
+        sys.Starte(Spiel, pid: 101, session: 2);
         var gra = sc.Uebersicht();
         var graProg = sc.Status(Spiel);
         Check($"Zustimmung: Eltern geben 15 Extra-Minuten -> Kind nicht mehr gesperrt, Status Genehmigt, Zustimmung WIRKT " +
@@ -175,7 +175,7 @@ public static partial class WaechterTests
             var sys3 = new FakeSystem { WallNow = L("2026-11-04 21:30") };
             var chan3 = new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 600)) };
             var sc3 = new Waechter(sys3, chan3, new FakeAnzeige(), null, new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
-            sys3.Starte(Spiel, pid: 100, segmentId: 2);
+            sys3.Starte(Spiel, pid: 100, session: 2);
             sc3.Tick();
             Check("Zustimmung (Schlafenszeit): 21:30 gesperrt (Downtime), keine Zustimmung",
                 sc3.Uebersicht() is { Gesperrt: true, Grund: BlockReason.Downtime, ZustimmungWirkt: false });
@@ -204,9 +204,9 @@ public static partial class WaechterTests
 
             // Programm-Variante: das Programm ist von den Eltern freigegeben und frei -> die
             // Zustimmung wirkt; wird es danach wieder gesperrt, wirkt sie nicht mehr.
-            var (sys4, chan4, _, sc4) = Neu(tagessekunden: 600, begrenzungLive: false);
+            var (sys4, chan4, _, sc4) = Neu(budget: 600, testmodus: false);
             sc4.Programme = new ProgrammSperren(RelayListe((@"c:/program files (x86)/steam/steam.exe", "block", null, "Valve Corp.")));
-            sys4.Starte(Spiel, pid: 100, segmentId: 2);
+            sys4.Starte(Spiel, pid: 100, session: 2);
             sc4.Tick();
             var r4 = sc4.ProgrammBitten("steam.exe", null).Anfrage;
             chan4.Entscheidungen.Add(new AnfrageEntscheidung(r4.Id, r4.ChildId, RequestStatus.Approved, sys4.WallNow, "Eltern"));
@@ -225,7 +225,7 @@ public static partial class WaechterTests
 
             // No rule has been received yet, so the approval must not count even though a budget
             // is configured.
-            var (_, _, _, sc5) = Neu(tagessekunden: 10, begrenzungLive: true);
+            var (_, _, _, sc5) = Neu(budget: 10, testmodus: true);
             Check("Zustimmung ohne Regel (noch nichts empfangen): wirkt nicht",
                 !sc5.Uebersicht().ZustimmungWirkt);
         }

@@ -16,7 +16,7 @@ public static partial class WaechterTests
         channel.Regel.Policy.AppCategories[Spiel] = "Spiele";
         faked.Starte(Spiel, 100);
         waechter.Tick();
-        var neueRegel = Regel(version: 2, mahnungMinuten: 10);
+        var neueRegel = Regel(version: 2, budget: 10);
         neueRegel.AppCategories[Spiel] = "Unterhaltung";
         channel.Regel = new PolicyEnvelope(2, neueRegel);
         // This tick both closes the interval begun under version 1 and accepts version 2; the 5
@@ -33,7 +33,7 @@ public static partial class WaechterTests
         waechter.Tick();
         Check("Neue Kategorie gilt fuer Messung ab Regelannahme",
             waechter.Zustand.Ledger.CategorySeconds(Tag, "Unterhaltung") == 5);
-        var neueAusnahme = Regel(version: 3, mahnungMinuten: 10);
+        var neueAusnahme = Regel(version: 3, budget: 10);
         neueAusnahme.AlwaysAllowed.Add(Spiel);
         channel.Regel = new PolicyEnvelope(3, neueAusnahme);
         // Accepting the always-allowed rule still books the interval before it as normal use, so
@@ -49,14 +49,14 @@ public static partial class WaechterTests
 
         // Wall clock five seconds before midnight UTC; Tokyo is already on the next day, so
         // booking under the new zone would move the seconds to Tag + 1.
-        var (faked2, channel2, anzeige2, waechter2) = Neu(10, inSchoolDowntime: true,
-            sys: new FakeSystem { WallNow = L("2026-11-04 23:59:55") });
+        var (faked2, channel2, anzeige2, waechter2) = Neu(10, testmodus: true,
+            s: new FakeSystem { WallNow = L("2026-11-04 23:59:55") });
         // Downtime is cleared so that the only effect under test is the time-zone boundary.
         channel2.Regel.Policy.School.Downtime.Clear();
         channel2.Regel.Policy.TimeZoneId = "UTC";
         faked2.Starte(Spiel, 110);
         waechter2.Tick();
-        var tokio = Regel(version: 2, mahnungMinuten: 10);
+        var tokio = Regel(version: 2, budget: 10);
         tokio.TimeZoneId = "Asia/Tokyo";
         tokio.School.Downtime.Clear();
         channel2.Regel = new PolicyEnvelope(2, tokio);
@@ -79,7 +79,7 @@ public static partial class WaechterTests
         try
         {
             Directory.CreateDirectory(verzeichnis);
-            var regel = Regel(version: 1, mahnungMinuten: 0);
+            var regel = Regel(version: 1, budget: 0);
             var jetzt = L("2026-11-04 15:00");
             File.WriteAllText(Path.Combine(verzeichnis, "regel.json"),
                 JsonSerializer.Serialize(regel, ScreenTimeJson.Options));
@@ -91,33 +91,33 @@ public static partial class WaechterTests
             var negativeFristen = new (string Bezeichnung, string Dateiinhalt)[]
             {
                 ("null statt Liste", "null"),
-                ("Null-Eintrag nach gueltiger Freigabe", N(gueltig, null)),
+                ("Null-Eintrag nach gueltiger Freigabe", FreigabenJson(gueltig, null)),
                 ("fehlende Felder", "[{}]"),
-                ("fehlende ID", N(gueltig with { Id = null })),
-                ("leere ID", N(gueltig with { Id = " " })),
-                ("fehlender Autor", N(gueltig with { By = null })),
-                ("fehlender Beginn", N(gueltig with { From = null })),
-                ("unbekannte Art", N(gueltig with { Kind = (GrantKind)999 })),
-                ("negative Minuten", N(gueltig with { Minutes = -1 })),
-                ("mehr als 12 Stunden", N(gueltig with { Minutes = 721 })),
-                ("Budget mit Ende", N(gueltig with { Until = jetzt.AddMinutes(15) })),
-                ("Unbegrenzt mit Minuten", N(gueltig with { Kind = GrantKind.UnlimitedToday })),
-                ("Zeitfreigabe ohne Ende", N(gueltig with { Kind = GrantKind.AllowUntil })),
-                ("Zeitfreigabe mit falscher Dauer", N(gueltig with { Kind = GrantKind.AllowUntil, Until = jetzt.AddMinutes(60) })),
+                ("fehlende ID", FreigabenJson(gueltig with { Id = null })),
+                ("leere ID", FreigabenJson(gueltig with { Id = " " })),
+                ("fehlender Autor", FreigabenJson(gueltig with { By = null })),
+                ("fehlender Beginn", FreigabenJson(gueltig with { From = null })),
+                ("unbekannte Art", FreigabenJson(gueltig with { Kind = (GrantKind)999 })),
+                ("negative Minuten", FreigabenJson(gueltig with { Minutes = -1 })),
+                ("mehr als 12 Stunden", FreigabenJson(gueltig with { Minutes = 721 })),
+                ("Budget mit Ende", FreigabenJson(gueltig with { Until = jetzt.AddMinutes(15) })),
+                ("Unbegrenzt mit Minuten", FreigabenJson(gueltig with { Kind = GrantKind.UnlimitedToday })),
+                ("Zeitfreigabe ohne Ende", FreigabenJson(gueltig with { Kind = GrantKind.AllowUntil })),
+                ("Zeitfreigabe mit falscher Dauer", FreigabenJson(gueltig with { Kind = GrantKind.AllowUntil, Until = jetzt.AddMinutes(60) })),
                 ("Pause laenger als 24 Stunden",
-                    N(ScreenTimeGrant.PauseUntil(jetzt, jetzt.AddHours(1), "Lorrevio") with { Until = jetzt.AddHours(25) })),
+                    FreigabenJson(ScreenTimeGrant.PauseUntil(jetzt, jetzt.AddHours(1), "Lorrevio") with { Until = jetzt.AddHours(25) })),
                 ("Kinderminute mit falscher Dauer",
-                    N(ScreenTimeGrant.OneMore(regel, jetzt) with { Until = jetzt.AddMinutes(2) })),
-                ("widerspruechliche doppelte ID", N(gueltig, gueltig with { Minutes = 60 })),
+                    FreigabenJson(ScreenTimeGrant.OneMore(regel, jetzt) with { Until = jetzt.AddMinutes(2) })),
+                ("widerspruechliche doppelte ID", FreigabenJson(gueltig, gueltig with { Minutes = 60 })),
                 ("Zeitfreigabe Datumueberlauf",
-                    N(gueltig, gueltig with
+                    FreigabenJson(gueltig, gueltig with
                     {
                         Kind = GrantKind.AllowUntil,
                         From = DateTimeOffset.MaxValue,
                         Until = DateTimeOffset.MaxValue
                     })),
                 ("Kinderminute Datumueberlauf",
-                    N(gueltig, gueltig with
+                    FreigabenJson(gueltig, gueltig with
                     {
                         Kind = GrantKind.OneMoreMinute,
                         Minutes = 1,
@@ -125,7 +125,7 @@ public static partial class WaechterTests
                         Until = DateTimeOffset.MaxValue
                     })),
                 ("Zeitfreigabe Offset-Datumueberlauf",
-                    N(gueltig with
+                    FreigabenJson(gueltig with
                     {
                         Kind = GrantKind.AllowUntil,
                         From = new DateTimeOffset(9999, 12, 31, 23, 59, 59, TimeSpan.FromHours(14)),
@@ -139,7 +139,7 @@ public static partial class WaechterTests
                 File.WriteAllText(Path.Combine(verzeichnis, "freigaben.json"), inhalt);
                 var sys = new FakeSystem { WallNow = jetzt };
                 var waechter = new Waechter(sys, new DateiPolicyChannel(verzeichnis),
-                    new FakeAnzeige(), options: new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
+                    new FakeAnzeige(), null, new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
                 sys.Starte(Spiel, 100);
                 bool fail_close;
                 // Any exception, apart from out-of-memory, counts as a failure: a bad file has to
@@ -157,17 +157,17 @@ public static partial class WaechterTests
             }
             // Byte-identical duplicates in one file are allowed and count once, which gives 900
             // seconds = 15 minutes, not 30.
-            File.WriteAllText(Path.Combine(verzeichnis, "freigaben.json"), N(gueltig, gueltig));
+            File.WriteAllText(Path.Combine(verzeichnis, "freigaben.json"), FreigabenJson(gueltig, gueltig));
             var systemDoppelt = new FakeSystem { WallNow = jetzt };
             var waechterDoppelt = new Waechter(systemDoppelt, new DateiPolicyChannel(verzeichnis),
-                new FakeAnzeige(), options: new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
+                new FakeAnzeige(), null, new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
             Check("Identische Freigaben im selben Dateipaket wirken nur einmal",
                 !waechterDoppelt.Tick().Offline && waechterDoppelt.Zustand.Freigaben.Count == 1 &&
                 waechterDoppelt.Status(Spiel).RestSekunden == 900);
             // The same ID with a different content, set against a grant accepted earlier, discards
             // the whole new file, including the unrelated entry "neu".
             File.WriteAllText(Path.Combine(verzeichnis, "freigaben.json"),
-                N(gueltig with { Id = "neu" }, gueltig with { Minutes = 60 }));
+                FreigabenJson(gueltig with { Id = "neu" }, gueltig with { Minutes = 60 }));
             Check("Grant-ID-Konflikt mit frueherer Freigabe verwirft ganzes neues Dateipaket",
                 waechterDoppelt.Tick().Offline &&
                 waechterDoppelt.Zustand.Freigaben.SequenceEqual(new[] { gueltig }));
@@ -182,7 +182,7 @@ public static partial class WaechterTests
                 ScreenTimeGrant.OneMore(regel, jetzt)
             })
             {
-                File.WriteAllText(Path.Combine(verzeichnis, "freigaben.json"), N(gute));
+                File.WriteAllText(Path.Combine(verzeichnis, "freigaben.json"), FreigabenJson(gute));
                 Check("Gueltige Freigabe bleibt kompatibel: " + gute.Kind,
                     !waechterDoppelt.Tick().Offline && waechterDoppelt.Zustand.Freigaben.Contains(gute));
             }
@@ -200,7 +200,7 @@ public static partial class WaechterTests
         try
         {
             Directory.CreateDirectory(root);
-            var regel = Regel(version: 1, mahnungMinuten: 0);
+            var regel = Regel(version: 1, budget: 0);
             File.WriteAllText(Path.Combine(root, "regel.json"), JsonSerializer.Serialize(regel, ScreenTimeJson.Options));
             // This covers invalid JSON, null, a null entry and an entry with no fields.
             foreach (var defekt in new[] { "{kaputt", "null", "[null]", "[{}]" })
@@ -211,6 +211,7 @@ public static partial class WaechterTests
                 var store = new WaechterStore(Path.Combine(root, Guid.NewGuid().ToString("N")));
                 var waechter = new Waechter(sys, new DateiPolicyChannel(root), new FakeAnzeige(), store,
                     new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
+                void Entscheide(ScreenTimeRequest r, RequestStatus status, ScreenTimeGrant? g) => SchreibeEntscheidung(root, sys.WallNow, r, status, g);
                 waechter.Tick();
                 var abgelehnt = waechter.MehrZeitBitten(Spiel, "Bitte antworten trotz defekter Freigabedatei");
                 Entscheide(abgelehnt, RequestStatus.Denied, null);
@@ -273,7 +274,7 @@ public static partial class WaechterTests
             var kanalOrdner = Path.Combine(ordner, "kanal");
             Directory.CreateDirectory(kanalOrdner);
             var kanal = new DateiPolicyChannel(kanalOrdner);
-            var beispiel = Regel(version: 4, mahnungMinuten: 120);
+            var beispiel = Regel(version: 4, budget: 120);
             beispiel.AppCategories[Spiel] = "Spiele";
             // The window ends at 15:06. Starting at 15:00 gives 5-minute and 1-minute warnings
             // before the end and a block at the end, while the 120-minute budget is still mostly
@@ -344,7 +345,7 @@ public static partial class WaechterTests
             Check("Offline-Neustart behält Zeitplan und beendet Spiel nach abgelaufener Freigabe",
                 restart.Offline && offline.Zustand.RegelVersion == 4 && offlineSys.Kills.Count == 1 &&
                 offlineAnzeige.Sperren.Single().Grund == BlockReason.Schedule);
-            var kaputt = Regel(version: 5, mahnungMinuten: 10);
+            var kaputt = Regel(version: 5, budget: 10);
             // A window that starts and ends at the same time is invalid; version 5 must be neither
             // applied nor acknowledged, and version 4 stays in force.
             kaputt.School.Schedule = [new ScheduleWindow("Kaputt", new TimeOnly(8, 0), new TimeOnly(8, 0), [])];
@@ -379,6 +380,7 @@ public static partial class WaechterTests
                 new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
             waechter.Tick();
             var anfrage = waechter.MehrZeitBitten(Spiel, "Bitte mehr Zeit");
+            void Entscheide(ScreenTimeRequest r, RequestStatus status, ScreenTimeGrant? g) => SchreibeEntscheidung(dir, sys.WallNow, r, status, g);
             // The Entscheide helper records "Lorrevio" as the decider and the current wall time as
             // the decision time; the check relies on both.
             Entscheide(anfrage, RequestStatus.Denied, null);

@@ -33,7 +33,7 @@ namespace FenvaRix
             "http://127.0.0.1:5999/s/0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef/kind";
 
         /// <summary>Kommandozeilen und ob sie das Kinderprogramm starten.</summary>
-        private static readonly (string[], bool)[] KkTabelle =
+        private static readonly (string[] Wahl, bool Erlaubt)[] KkTabelle =
         {
             (new[] { "--version" }, true),
             (new[] { "--waechter-helfer" }, true),
@@ -248,7 +248,7 @@ namespace FenvaRix
         internal static ScreenTimeRequest KindAnfrage(Waechter w, DateTimeOffset am, BlockReason grund = BlockReason.Program, string app = "steam.exe") =>
             w.Zustand.Anfragen.Create("kind", grund, app, "geheime Notiz fuer Mama", am);
 
-        internal static AnfrageEntscheidung Bewilligt(ScreenTimeRequest r, DateTimeOffset am, ScreenTimeGrant g) =>
+        internal static AnfrageEntscheidung Bewilligt(ScreenTimeRequest r, DateTimeOffset am, ScreenTimeGrant? g = null) =>
             new(r.Id, "kind", RequestStatus.Approved, am, "Eltern", g);
 
         /// <summary>
@@ -348,7 +348,7 @@ namespace FenvaRix
             /// <summary>
             /// A new process also takes the foreground, as a freshly started app would.
             /// </summary>
-            public WaechterProzess Starte(string name, int pid, int session = 2, bool? fenster = null)
+            public WaechterProzess Starte(string name, int pid = 100, int session = 2, bool? fenster = null)
             {
                 var p = new WaechterProzess(pid, name, session, fenster);
                 Liste.Add(p);
@@ -401,8 +401,8 @@ namespace FenvaRix
 
         sealed class FakeAnzeige : IWaechterAnzeige
         {
-            public List<(UsageWarning warnung, string app)> Warnungen = new();
-            public List<(string app, BlockReason grund)> Sperren = new();
+            public List<(UsageWarning Warnung, string App)> Warnungen = new();
+            public List<(string App, BlockReason Grund)> Sperren = new();
             public void Warnung(UsageWarning warnung, string app, long restSekunden) => Warnungen.Add((warnung, app));
             public void Sperrseite(string app, BlockReason grund) => Sperren.Add((app, grund));
         }
@@ -514,7 +514,7 @@ namespace FenvaRix
         private sealed class StubRelay : HttpMessageHandler
         {
             private readonly Func<HttpRequestMessage, string, HttpResponseMessage> antwort;
-            public List<(HttpMethod methode, string pfad, string? auth, string rumpf)> Anfragen = new();
+            public List<(HttpMethod Methode, string Weg, string? AuthHeader, string Rumpf)> Anfragen = new();
             public StubRelay(Func<HttpRequestMessage, string, HttpResponseMessage> antwort) { this.antwort = antwort; }
 
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)

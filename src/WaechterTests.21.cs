@@ -188,18 +188,18 @@ public static partial class WaechterTests
             // parents grant m extra minutes.
             var (sys, kanal, _, w) = Neu(1, true, null, null);
             w.Tick();
-            var anfrage = StelleAnfrage(w, sys.WallNow, BlockReason.Budget);
+            var anfrage = AnfrageFuerSpiel(w, sys.WallNow, BlockReason.Budget);
             sys.Vergehen(TimeSpan.FromMinutes(1));
-            kanal.Entscheidungen.Add(Entscheide(anfrage, sys.WallNow, ScreenTimeGrant.ExtraMinutes(w.Zustand.Regel, sys.WallNow, m, "Eltern")));
+            kanal.Entscheidungen.Add(Genehmigt(anfrage, sys.WallNow, ScreenTimeGrant.ExtraMinutes(w.Zustand.Regel, sys.WallNow, m, "Eltern")));
             w.Tick();
 
             // Downtime case: the same flow with a budget of 30, answered with a time-limited
             // permission instead of extra minutes.
             var (sys2, kanal2, _, w2) = Neu(30, true, null, null);
             w2.Tick();
-            var anfrage2 = StelleAnfrage(w2, sys2.WallNow, BlockReason.Downtime);
+            var anfrage2 = AnfrageFuerSpiel(w2, sys2.WallNow, BlockReason.Downtime);
             sys2.Vergehen(TimeSpan.FromMinutes(1));
-            kanal2.Entscheidungen.Add(Entscheide(anfrage2, sys2.WallNow, ScreenTimeGrant.AllowFor(sys2.WallNow, m, "Eltern")));
+            kanal2.Entscheidungen.Add(Genehmigt(anfrage2, sys2.WallNow, ScreenTimeGrant.AllowFor(sys2.WallNow, m, "Eltern")));
             w2.Tick();
 
             // True when at least one of the two requests left Pending, as opposed to both having
@@ -211,24 +211,24 @@ public static partial class WaechterTests
         {
             var (sys, kanal, _, w) = Neu(1, true, null, null);
             w.Tick();
-            var anfrage = StelleAnfrage(w, sys.WallNow, BlockReason.Budget);
+            var anfrage = AnfrageFuerSpiel(w, sys.WallNow, BlockReason.Budget);
             sys.Vergehen(TimeSpan.FromMinutes(1));
             // The budget is read after the minute has passed, so the difference afterwards
             // reflects only the grant; e.g. m = 5 must add exactly 300 seconds.
-            long vorher = Restbudget(w, sys);
+            long vorher = RestSekunden(w, sys);
             var grant = ScreenTimeGrant.ExtraMinutes(w.Zustand.Regel, sys.WallNow, m, "Eltern");
-            kanal.Entscheidungen.Add(Entscheide(anfrage, sys.WallNow, grant));
+            kanal.Entscheidungen.Add(Genehmigt(anfrage, sys.WallNow, grant));
             w.Tick();
 
             var (sys2, kanal2, _, w2) = Neu(30, true, null, null);
             w2.Tick();
-            var anfrage2 = StelleAnfrage(w2, sys2.WallNow, BlockReason.Downtime);
+            var anfrage2 = AnfrageFuerSpiel(w2, sys2.WallNow, BlockReason.Downtime);
             sys2.Vergehen(TimeSpan.FromMinutes(1));
-            kanal2.Entscheidungen.Add(Entscheide(anfrage2, sys2.WallNow, ScreenTimeGrant.AllowFor(sys2.WallNow, m, "Eltern")));
+            kanal2.Entscheidungen.Add(Genehmigt(anfrage2, sys2.WallNow, ScreenTimeGrant.AllowFor(sys2.WallNow, m, "Eltern")));
             w2.Tick();
 
             return anfrage.Status == RequestStatus.Approved
-                && Restbudget(w, sys) - vorher == m * 60
+                && RestSekunden(w, sys) - vorher == m * 60
                 && anfrage2.Status == RequestStatus.Approved;
         }
 

@@ -7,18 +7,18 @@ public static partial class WaechterTests
 {
     private static async Task DreissigMinuten()
     {
-        var (s1, konto1, anzeige1, waechter1) = Neu(verbrauchtMinuten: 1);
+        var (s1, konto1, anzeige1, waechter1) = Neu(budget: 1);
         var ablaeufe = new List<string>();
         waechter1.Protokoll = ablaeufe.Add;
         waechter1.Tick();
-        var antwort = FuerDrittenFall(waechter1, s1.WallNow, BlockReason.Budget);
+        var antwort = AnfrageFuerSpiel(waechter1, s1.WallNow, BlockReason.Budget);
         // The clock moves on before the decision so its timestamp falls after the request was
         // created.
         s1.Vergehen(TimeSpan.FromMinutes(1));
         var rest = RestSekunden(waechter1, s1);
         var regel = waechter1.Zustand.Regel;
         var freigabe = ScreenTimeGrant.ExtraMinutes(regel, s1.WallNow, 30, "Eltern");
-        konto1.Entscheidungen.Add(Entscheidung(antwort, s1.WallNow, freigabe));
+        konto1.Entscheidungen.Add(Genehmigt(antwort, s1.WallNow, freigabe));
         waechter1.Tick();
         waechter1.Tick();
         // The difference must be exactly 1800 s. The minute that passes before approval has
@@ -32,33 +32,33 @@ public static partial class WaechterTests
 
         // 30 minutes are already used here, so the block under test is downtime rather than the
         // daily budget.
-        var (s2, konto2, anzeige2, waechter2) = Neu(verbrauchtMinuten: 30);
+        var (s2, konto2, anzeige2, waechter2) = Neu(budget: 30);
         waechter2.Tick();
-        var antwortSperre = FuerDrittenFall(waechter2, s2.WallNow, BlockReason.Downtime);
+        var antwortSperre = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
         s2.Vergehen(TimeSpan.FromMinutes(1));
         // The window starts at the approval time, not at the time of the request, so the expected
         // end is s2.WallNow+30 after the one-minute wait.
         var freigabeSperre = ScreenTimeGrant.AllowFor(s2.WallNow, 30, "Eltern");  // Zeitfenster jetzt bis jetzt+30
-        konto2.Entscheidungen.Add(Entscheidung(antwortSperre, s2.WallNow, freigabeSperre));
+        konto2.Entscheidungen.Add(Genehmigt(antwortSperre, s2.WallNow, freigabeSperre));
         waechter2.Tick();
         Check("+30 Min. (Zeitfenster bei Sperrzeit) angenommen: jetzt bis jetzt+30",
             antwortSperre!.Status == RequestStatus.Approved && antwortSperre.GrantId == freigabeSperre.Id
                 && waechter2.Zustand.Freigaben.Any(g => g.Id == freigabeSperre.Id && g.Until == s2.WallNow.AddMinutes(30)));
 
-        var (s3, konto3, anzeige3, waechter3) = Neu(verbrauchtMinuten: 1);
+        var (s3, konto3, anzeige3, waechter3) = Neu(budget: 1);
         var ablaeufe45 = new List<string>();
         waechter3.Protokoll = ablaeufe45.Add;
         waechter3.Tick();
-        var antwort45 = FuerDrittenFall(waechter3, s3.WallNow, BlockReason.Budget);
+        var antwort45 = AnfrageFuerSpiel(waechter3, s3.WallNow, BlockReason.Budget);
         s3.Vergehen(TimeSpan.FromMinutes(1));
-        konto3.Entscheidungen.Add(Entscheidung(antwort45, s3.WallNow,
+        konto3.Entscheidungen.Add(Genehmigt(antwort45, s3.WallNow,
             ScreenTimeGrant.ExtraMinutes(waechter3.Zustand.Regel, s3.WallNow, 45, "Eltern")));
         waechter3.Tick();
         waechter3.Tick();
         // A rejected length must leave the request open and add no grant, and it must write
         // exactly one log line that holds the request id and the reason.
         Check("+45 Min. verworfen (Bitte bleibt offen, keine Freigabe) und genau eine Protokollzeile mit Anfrage-Kennung und Grund",
-            antwort45!.Status == RequestStatus.Open && waechter3.Zustand.Freigaben.Count == 0
+            antwort45!.Status == RequestStatus.Pending && waechter3.Zustand.Freigaben.Count == 0
                 && ablaeufe45.Count == 1
                 && ablaeufe45[0].Contains(antwort45.Id, StringComparison.Ordinal)
                 && ablaeufe45[0].Contains("ungueltig", StringComparison.Ordinal));
@@ -70,19 +70,19 @@ public static partial class WaechterTests
         var falsch = new[] { 1, 14, 16, 29, 31, 44, 45, 59, 61, 90, 120 };
         var falscheAblaeufe = falsch.Where(m =>
         {
-            var (s, konto, anzeige, waechter) = Neu(verbrauchtMinuten: 1);
+            var (s, konto, anzeige, waechter) = Neu(budget: 1);
             waechter.Tick();
-            var antwort = FuerDrittenFall(waechter, s.WallNow, BlockReason.Budget);
+            var antwort = AnfrageFuerSpiel(waechter, s.WallNow, BlockReason.Budget);
             s.Vergehen(TimeSpan.FromMinutes(1));
-            konto.Entscheidungen.Add(Entscheidung(antwort, s.WallNow, ScreenTimeGrant.ExtraMinutes(waechter.Zustand.Regel, s.WallNow, m, "Eltern")));
+            konto.Entscheidungen.Add(Genehmigt(antwort, s.WallNow, ScreenTimeGrant.ExtraMinutes(waechter.Zustand.Regel, s.WallNow, m, "Eltern")));
             waechter.Tick();
-            var (s2, konto2, anzeige2, waechter2) = Neu(verbrauchtMinuten: 30);
+            var (s2, konto2, anzeige2, waechter2) = Neu(budget: 30);
             waechter2.Tick();
-            var antwort2 = FuerDrittenFall(waechter2, s2.WallNow, BlockReason.Downtime);
+            var antwort2 = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
             s2.Vergehen(TimeSpan.FromMinutes(1));
-            konto2.Entscheidungen.Add(Entscheidung(antwort2, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
+            konto2.Entscheidungen.Add(Genehmigt(antwort2, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
             waechter2.Tick();
-            return antwort!.Status != RequestStatus.Open || antwort2!.Status != RequestStatus.Open;
+            return antwort!.Status != RequestStatus.Pending || antwort2!.Status != RequestStatus.Pending;
         }).ToList();
         Check("Nur 15, 30 und 60 Minuten: 1/14/16/29/31/44/45/59/61/90/120 als Zusatzminuten und als Zeitfenster verworfen (angenommen: " + string.Join(",", falscheAblaeufe) + ")",
             falscheAblaeufe.Count == 0);
@@ -92,19 +92,19 @@ public static partial class WaechterTests
         Check("+15 und +60 Min. unveraendert angenommen (Zusatzminuten und Zeitfenster)",
             new[] { 15, 60 }.All(m =>
             {
-                var (s, konto, anzeige, waechter) = Neu(verbrauchtMinuten: 1);
+                var (s, konto, anzeige, waechter) = Neu(budget: 1);
                 waechter.Tick();
-                var antwort = FuerDrittenFall(waechter, s.WallNow, BlockReason.Budget);
+                var antwort = AnfrageFuerSpiel(waechter, s.WallNow, BlockReason.Budget);
                 s.Vergehen(TimeSpan.FromMinutes(1));
                 var rest = RestSekunden(waechter, s);
                 var freigabe = ScreenTimeGrant.ExtraMinutes(waechter.Zustand.Regel, s.WallNow, m, "Eltern");
-                konto.Entscheidungen.Add(Entscheidung(antwort, s.WallNow, freigabe));
+                konto.Entscheidungen.Add(Genehmigt(antwort, s.WallNow, freigabe));
                 waechter.Tick();
-                var (s2, konto2, anzeige2, waechter2) = Neu(verbrauchtMinuten: 30);
+                var (s2, konto2, anzeige2, waechter2) = Neu(budget: 30);
                 waechter2.Tick();
-                var antwortSperre = FuerDrittenFall(waechter2, s2.WallNow, BlockReason.Downtime);
+                var antwortSperre = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
                 s2.Vergehen(TimeSpan.FromMinutes(1));
-                konto2.Entscheidungen.Add(Entscheidung(antwortSperre, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
+                konto2.Entscheidungen.Add(Genehmigt(antwortSperre, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
                 waechter2.Tick();
                 return antwort!.Status == RequestStatus.Approved
                     && RestSekunden(waechter, s) - rest == m * 60                            // genau die Minuten, nichts dazu
@@ -150,7 +150,7 @@ public static partial class WaechterTests
         // end time for the budget, an allow-until window ending at now+30 for downtime, and an
         // approval with no grant for a program request.
         Check("Bauen('30') fuer ein Ziel MIT extra-zeit-30: 30 Zusatzminuten (Tageslimit) bzw. Zeitfenster jetzt+30 (Sperrzeit), Programm-Bitte ohne Zeit",
-            RelayEntscheidung.Bauen(budgetBitte, "30", s1.WallNow, true) is { Status: RequestStatus.Approved, Freigabe: { Kind: GrantKind.AddMinutesForProgram, Minutes: 30, Until: null } }
+            RelayEntscheidung.Bauen(budgetBitte, "30", s1.WallNow, true) is { Status: RequestStatus.Approved, Freigabe: { Kind: GrantKind.ExtraMinutes, Minutes: 30, Until: null } }
             && RelayEntscheidung.Bauen(sperrAnfrage, "30", s1.WallNow, true).Freigabe is { Kind: GrantKind.AllowUntil, Minutes: 30 } sperrFreigabe
             && sperrFreigabe.Until == s1.WallNow.AddMinutes(30)
             && RelayEntscheidung.Bauen(budgetBitte with { Reason = BlockReason.Program }, "30", s1.WallNow, true) is { Status: RequestStatus.Approved, Freigabe: null });
@@ -165,9 +165,9 @@ public static partial class WaechterTests
             RelayEntscheidung.Bauen(budgetBitte, "15", s1.WallNow, true) is { Freigabe.Minutes: 15 }
             && RelayEntscheidung.Bauen(budgetBitte, "60", s1.WallNow, true) is { Freigabe.Minutes: 60 });
 
-        var (s4, konto4, anzeige4, waechter4) = Neu(verbrauchtMinuten: 1);
+        var (s4, konto4, anzeige4, waechter4) = Neu(budget: 1);
         waechter4.Tick();
-        var antwort30 = FuerDrittenFall(waechter4, s4.WallNow, BlockReason.Budget);
+        var antwort30 = AnfrageFuerSpiel(waechter4, s4.WallNow, BlockReason.Budget);
         s4.Vergehen(TimeSpan.FromMinutes(1));
         var rest30 = RestSekunden(waechter4, s4);
         // The request is rebuilt from the watcher's own open request id and creation time, so the

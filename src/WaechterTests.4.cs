@@ -59,9 +59,9 @@ public static partial class WaechterTests
                 && page.Headers.TryGetValues("X-Frame-Options", out var xfo) && xfo.Contains("DENY"));
             // Statische Dateien: ohne Inline-Skript, ohne unsicheres DOM (alles per textContent, nie innerHTML).
             Check("Seite ohne Inline-Skript und ohne innerHTML (Inhalte nur per textContent)",
-                !SpielLimit.Sperrseite.Html.Contains("<script>")
-                && !SpielLimit.Sperrseite.Html.Contains("onclick")
-                && !SpielLimit.Sperrseite.Js.Contains("innerHTML")
+                !WaechterSperrseite.SeiteHtml.Contains("<script>")
+                && !WaechterSperrseite.SeiteHtml.Contains("onclick")
+                && !WaechterSperrseite.SeiteJs.Contains("innerHTML")
                 && (await http.GetStringAsync(basis + "seite.js")).Contains("textContent"));
 
             // Falsches Token: 404. Fremder Host-Name auf dem richtigen Port (DNS-Rebinding): 421.

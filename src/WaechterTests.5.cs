@@ -9,7 +9,7 @@ public static partial class WaechterTests
 
         // B3: Budget 45 Min, Spiel laeuft die ganze Zeit - erst beenden,
         // dann persistent sperren.
-        system.Starte(Spiel, pid: 100, sessionId: 2);
+        system.Starte(Spiel, pid: 100, session: 2);
         waechter.Tick();
         // 45 minutes plus 10 seconds is 2710 seconds. That is past the 2700-second budget, so the
         // check expects at least 2700 used seconds and one kill.
@@ -23,10 +23,10 @@ public static partial class WaechterTests
         // Wunsch ueber die Channel (=Tray): Grant-Record mit Trayer-call-ID.
         channel.Freigaben.Add(ScreenTimeGrant.ExtraMinutes(
             channel.Regel.Policy, system.WallNow, minutes: 15,
-            call: "w_0123456789abcdef0123ab01"));
+            by: "w_0123456789abcdef0123ab01"));
 
         // Spiel startet WIEDER AB NULL (neue PID, neue Session), 15 Minuten frei.
-        system.Starte(Spiel, pid: 101, sessionId: 2);
+        system.Starte(Spiel, pid: 101, session: 2);
         waechter.Tick();
         Lauf(system, waechter, TimeSpan.FromMinutes(14));          // freier Zeitraum dauert an
         Check("Extra-Zeit B3: Wunsch 15 Min -> Spiel laeuft wieder (14 Min lang kein weiteres Beenden)",
@@ -43,7 +43,7 @@ public static partial class WaechterTests
         // Derselbe Wunsch wird NOCHMAL erhoben (z.B. Trayer-Retry/Doppelklick):
         // dieselbe call-ID, also derselbe Grant-Record - KEIN verlaengertes
         // Fenster, das Spiel wird sofort wieder beendet.
-        system.Starte(Spiel, pid: 102, sessionId: 2);
+        system.Starte(Spiel, pid: 102, session: 2);
         // Reusing the same call ID must not add a second grant record. The restart is over budget
         // again, and 20 seconds is enough for the next kill.
         waechter.Tick();
@@ -58,7 +58,7 @@ public static partial class WaechterTests
         // This tick must run before the game starts so the day rollover is applied. Yesterday's
         // used seconds and grant then no longer count toward the new day.
         waechter.Tick();                                            // Tages-Reset
-        system.Starte(Spiel, pid: 103, sessionId: 2);
+        system.Starte(Spiel, pid: 103, session: 2);
         waechter.Tick();
         Lauf(system, waechter, TimeSpan.FromMinutes(44));           // naechster Tag hat 45 Minuten
         Check("Extra-Zeit B3: naechster Tag, 44 Minuten frei (Tagesbudget)",
@@ -74,7 +74,7 @@ public static partial class WaechterTests
         // B4: Sperrzeit-Fenster, Wunsch ON. 22:00 - PC zu, Spiel bleibt dicht.
         var (system, channel, anzeige, waechter) = Neu(45, true, null, new FakeSystem
         { WallNow = L("2026-11-04 22:00") });
-        system.Starte(Spiel, pid: 100, sessionId: 2);
+        system.Starte(Spiel, pid: 100, session: 2);
         waechter.Tick();
         Lauf(system, waechter, TimeSpan.FromSeconds(10));
         Check("Extra-Zeit B4: 22:00 Sperrzeit -> Spiel beendet, Sperrseite Downtime",
@@ -84,8 +84,8 @@ public static partial class WaechterTests
         // Wunsch ON: der PC ist fuer den Zeitraum frei, das Spiel darf wieder
         // starten.
         channel.Freigaben.Add(ScreenTimeGrant.AllowFor(system.WallNow, minutes: 15,
-            call: "w_0123456789abcdef0123ab20"));
-        system.Starte(Spiel, pid: 101, sessionId: 2);
+            by: "w_0123456789abcdef0123ab20"));
+        system.Starte(Spiel, pid: 101, session: 2);
         waechter.Tick();
         Lauf(system, waechter, TimeSpan.FromMinutes(14));           // freier Zeitraum dauert an
         Check("Extra-Zeit B4: Wunsch 15 Min in der Sperrzeit -> PC frei (14 Min kein Beenden)",
@@ -101,8 +101,8 @@ public static partial class WaechterTests
         var (system2, channel2, anzeige2, waechter2) = Neu(45, true, null, new FakeSystem
         { WallNow = L("2026-11-04 22:00") });
         channel2.Freigaben.Add(ScreenTimeGrant.AllowFor(system2.WallNow, minutes: 120,
-            call: "w_0123456789abcdef0123ab21"));
-        system2.Starte(Spiel, pid: 100, sessionId: 2);
+            by: "w_0123456789abcdef0123ab21"));
+        system2.Starte(Spiel, pid: 100, session: 2);
         waechter2.Tick();
         // 22:00 plus 119 minutes is 23:59, still inside the 120-minute grant.
         Lauf(system2, waechter2, TimeSpan.FromMinutes(119));        // bis 23:59
@@ -119,7 +119,7 @@ public static partial class WaechterTests
         // B4/4 Gegenprobe: Budget fast verbraucht (1 Min Tageslimit).
         var (system3, channel3, anzeige3, waechter3) = Neu(1, true, null,
             new FakeSystem { WallNow = L("2026-11-04 15:00") });
-        system3.Starte(Spiel, pid: 100, sessionId: 2);
+        system3.Starte(Spiel, pid: 100, session: 2);
         waechter3.Tick();
         // 70 seconds is past the one-minute budget, so the block reason must be Budget, not
         // Downtime.
@@ -131,8 +131,8 @@ public static partial class WaechterTests
         system3.Vergehen(L("2026-11-04 22:00") - system3.WallNow);
         waechter3.Tick();
         channel3.Freigaben.Add(ScreenTimeGrant.AllowFor(system3.WallNow, minutes: 15,
-            call: "w_0123456789abcdef0123ab24"));
-        system3.Starte(Spiel, pid: 101, sessionId: 2);
+            by: "w_0123456789abcdef0123ab24"));
+        system3.Starte(Spiel, pid: 101, session: 2);
         waechter3.Tick();
         Lauf(system3, waechter3, TimeSpan.FromMinutes(14));
         // The expected result is that the game runs for the grant period even though the budget is
@@ -148,17 +148,17 @@ public static partial class WaechterTests
         var system = new FakeSystem { WallNow = L("2026-11-04 15:00") };
         var anzeige = new FakeAnzeige();
         var channel = new FakeChannel { Regel = new PolicyEnvelope(1,
-            Regel(mindestsekunden: 1, zeiger: 1)) };
+            Regel(1, 1)) };
         // AllowInSchedule is false and the budget is a single second, so the very first run of
         // SSpiel is already over budget.
-        var waechter = new Waechter(system, channel, anzeige, null, new WaechterOptionen(AllowInSchedule: false, PolicyPfad: null, BenutzerName: "kind"));
+        var waechter = new Waechter(system, channel, anzeige, null, new WaechterOptionen(Testmodus: false, NurProzess: null, KindId: "kind"));
 
         // Vorbedingung: Tageslimit sekundengenau um.
-        system.Starte(SSpiel, pid: 300, sessionId: 2, fensterlos: true);
+        system.Starte(SSpiel, pid: 300, session: 2, fenster: true);
         Lauf(system, waechter, TimeSpan.FromSeconds(90));
         Check("Fensterlos Vorbedingung: Tageslimit um, Spiel beendet, Sperrseite einmal",
             system.Kills.Contains(SSpiel) && anzeige.Sperren.Count == 1
-            && anzeige.Sperren[0].Name == SSpiel);
+            && anzeige.Sperren[0].App == SSpiel);
 
         // Wandernder Helfer: alle 5 s frische PID, folge-PID auf die vorige.
         int pid = 500;
@@ -170,7 +170,7 @@ public static partial class WaechterTests
         // the first kill may open a lock page.
         for (int i = 0; i < 24; i++)
         {
-            system.Starte("acersyshardwareservice.exe", pid++, 2, fensterlos: false);
+            system.Starte("acersyshardwareservice.exe", pid++, 2, fenster: false);
             system.Vergehen(TimeSpan.FromSeconds(5));
             waechter.Tick();
         }
@@ -178,17 +178,17 @@ public static partial class WaechterTests
             system.Kills.Count(k => k == "acersyshardwareservice.exe") == 24);
         Check("Fensterlos: ... aber genau EINE Sperrseite fuer den Helfer",
             anzeige.Sperren.Count == sperrenKurz + 1
-            && anzeige.Sperren[^1].Name == "acersyshardwareservice.exe");
+            && anzeige.Sperren[^1].App == "acersyshardwareservice.exe");
 
         // Gegenprobe: Menge leer + neuer Start mit Fenster -> beenden +
         // Sperrseite neu.
         system.Vergehen(Waechter.AnzeigeAbstand);   // duerfen den Seitenabstand nicht unterschreiten
-        system.Starte(SSpiel, pid: 600, sessionId: 2, fensterlos: true);
+        system.Starte(SSpiel, pid: 600, session: 2, fenster: true);
         waechter.Tick();
         Check("Fensterlos: Spiel mit Fenster neu gestartet - beendet und Sperrseite wieder",
             system.Kills.Count(k => k == SSpiel) == 2
             && anzeige.Sperren.Count == sperrenKurz + 2
-            && anzeige.Sperren[^1].Name == SSpiel);
+            && anzeige.Sperren[^1].App == SSpiel);
 
         // Waiting one AnzeigeAbstand first keeps the page spacing from suppressing the next lock
         // page. Without it, the missing page would be due to spacing, not to the window rule under
@@ -196,7 +196,7 @@ public static partial class WaechterTests
         system.Vergehen(Waechter.AnzeigeAbstand);
         // A null window flag must count as having a window. So this start gets a page just like an
         // explicit windowed start.
-        system.Starte(SSpiel, pid: 601, sessionId: 2, fensterlos: null);
+        system.Starte(SSpiel, pid: 601, session: 2, fenster: null);
         waechter.Tick();
         Check("Fensterlos fail-safe: Spiel ohne Fensterangabe neu gestartet - Sperrseite wieder (wie bisher)",
             system.Kills.Count(k => k == SSpiel) == 3
@@ -208,18 +208,18 @@ public static partial class WaechterTests
         // The helper had been silent long past the wandering window. With an unknown window flag
         // it is treated as a windowed start again, so a second helper page is expected and its
         // kill count reaches 25.
-        system.Starte("acersyshardwareservice.exe", pid: pid++, sessionId: 2, fensterlos: null);
+        system.Starte("acersyshardwareservice.exe", pid: pid++, session: 2, fenster: null);
         waechter.Tick();
         Check("Fensterlos fail-safe: Helfer ohne Fensterangabe neu gestartet - beendet und Sperrseite wieder (wie bisher)",
             system.Kills.Count(k => k == "acersyshardwareservice.exe") == 25
             && anzeige.Sperren.Count == sperrenKurz + 4
-            && anzeige.Sperren[^1].Name == "acersyshardwareservice.exe");
+            && anzeige.Sperren[^1].App == "acersyshardwareservice.exe");
 
         // Wandern: innerhalb von 15 s derselbe Helfer nochmal -> kein Dialog.
         system.Vergehen(TimeSpan.FromSeconds(5));
         // Five seconds after the last helper start falls inside the 15-second wandering window.
         // The kill still happens, but the page count must stay unchanged.
-        system.Starte("acersyshardwareservice.exe", pid: pid++, sessionId: 2, fensterlos: false);
+        system.Starte("acersyshardwareservice.exe", pid: pid++, session: 2, fenster: false);
         waechter.Tick();
         Check("Fensterlos: erneuter Helfer-Start 5 s spaeter - beendet, keine Sperrseite",
             system.Kills.Count(k => k == "acersyshardwareservice.exe") == 26
@@ -231,14 +231,14 @@ public static partial class WaechterTests
     /// remaining seconds.
     /// </summary>
     static InfobereichStand Frei(long rest)
-        => new(InTagsgrenzen: true, Gesperrt: false, Grund: BlockReason.None,
-            RestSekunden: rest, Ausnahme: false, OffenBisIso: null);
+        => new(Regel: true, Gesperrt: false, Grund: BlockReason.None,
+            RestSekunden: rest, OhneLimit: false, Bis: null);
 
     /// <summary>
     /// Builds a locked tray state with zero remaining seconds. The optional end time is passed
     /// through as given.
     /// </summary>
     static InfobereichStand Gesperrt(BlockReason grund, string? bis = null)
-        => new(InTagsgrenzen: true, Gesperrt: true, Grund: grund,
-            RestSekunden: 0, Ausnahme: false, OffenBisIso: bis);
+        => new(Regel: true, Gesperrt: true, Grund: grund,
+            RestSekunden: 0, OhneLimit: false, Bis: bis);
 }

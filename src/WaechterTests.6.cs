@@ -139,7 +139,7 @@ public static partial class WaechterTests
         // report identical remaining seconds at the same moment.
         var venezuelaDienst = new Waechter(venezuelaUhr, new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 10)) },
             new FakeAnzeige(), null, new WaechterOptionen(false, null, "kind"));
-        venezuelaUhr.Starte(SSpiel, pid: 300, quelle: PidQuelle.Internalaufruf);
+        venezuelaUhr.Starte(SSpiel, pid: 300);
         Lauf(venezuelaUhr, venezuelaDienst, TimeSpan.FromMinutes(2));
         KindUebersicht uebersicht = venezuelaDienst.Uebersicht();
         InfobereichStand startStand = venezuelaDienst.InfobereichStand();
@@ -262,7 +262,7 @@ public static partial class WaechterTests
             hart.TaskleisteNeu();
             defekt.Wirft = new InvalidOperationException("x"); // kein Win32-Fehler mehr
             hart.Zeigen("a");
-            hart.Entfernen(sichtbar: false); // kann scheitern, bleibt intern
+            hart.Entfernen(endgueltig: false); // kann scheitern, bleibt intern
         }
         catch (Exception f) when (f is not OutOfMemoryException)
         {
@@ -310,7 +310,7 @@ public static partial class WaechterTests
             explorer.Angemeldet);
         // After removal on shutdown, neither Zeigen nor TaskbarCreated may register the icon
         // again. The count staying the same shows that no shell call happened after "entfernen".
-        explorer.Entfernen(sichtbar: true);
+        explorer.Entfernen(endgueltig: true);
         int vorher = defekt.Aufrufe.Count;
         explorer.Zeigen("FamilyGuard - noch 9 Min");
         explorer.TaskleisteNeu();

@@ -19,7 +19,7 @@ public static partial class WaechterTests
         // Zeitplan: 12:00 (Fenster 07-08 und 16-20) -> naechstes Fenster 16:00.
         var plan = ZeitplanRegel(600, true,
             Fenster("Morgen", 7, 8, "Spiele"), Fenster("Freizeit", 16, 20, "Spiele"));
-        var zwischen = UebersichtZu("2026-11-04 12:00", plan).waechter;
+        var zwischen = UebersichtZu("2026-11-04 12:00", plan).Waechter;
         var stand = zwischen.InfobereichStand();
         var uebersicht = zwischen.Uebersicht();
         // Bis is compared as text with the overview, so both must format the time the same way
@@ -31,7 +31,7 @@ public static partial class WaechterTests
             && Infobereich.Text(stand) == "FamilyGuard - gesperrt, wieder ab 16:00 (jetzt keine Bildschirmzeit)");
 
         // Zeitplan: 20:30 nach dem letzten Fenster -> morgen 07:00.
-        var nachLetztem = UebersichtZu("2026-11-04 20:30", plan).waechter;
+        var nachLetztem = UebersichtZu("2026-11-04 20:30", plan).Waechter;
         var stand2 = nachLetztem.InfobereichStand();
         // After the last window the next release is the first window of the next day, shown with
         // "morgen".
@@ -43,7 +43,7 @@ public static partial class WaechterTests
 
         // Bildschirmzeit: 1 Min erlaubt, 1,5 Min gespielt -> Tageszeit aufgebraucht, und
         // der Zeitpunkt (morgen 07:00) steht im Tooltip wie im Zeitplan-Fall.
-        var (bsSys, _, _, bsWaechter) = Neu(minutes: 1);
+        var (bsSys, _, _, bsWaechter) = Neu(budget: 1);
         bsSys.Starte(Spiel);
         // The first tick sees the started game before time is run forward, so the run is counted
         // from here.
@@ -69,7 +69,7 @@ public static partial class WaechterTests
         // Limit 0 with no filter pattern means no later day gives a release time, so Bis must stay
         // null rather than show an invented time.
         var ohneLimit = new Waechter(sys0, new FakeChannel { Regel = new(1, Regel(1, 0)) }, new FakeAnzeige(),
-            optionen: new WaechterOptionen(false, null, "kind"));
+            null, new WaechterOptionen(false, null, "kind"));
         ohneLimit.Tick();
         var stand3 = ohneLimit.InfobereichStand();
         Check($"Infobereich N1: naechste erlaubte Zeit unbekannt (Limit 0 an allen Tagen) -> keine Uhrzeit, wie die " +
@@ -80,7 +80,7 @@ public static partial class WaechterTests
 
         // --- Restzeit mit anderen Geraeten + Zeitpunkt, wenn diese den Rest aufzehren ---
         // Limit 10, 5 Min auf anderen Geraeten, 2 Min hier -> 3 Min Rest.
-        var (andereSys, andereChannel, _, andereWaechter) = Neu(minutes: 10);
+        var (andereSys, andereChannel, _, andereWaechter) = Neu(budget: 10);
         // Set before the first tick so the other-device minutes are included from the start.
         andereChannel.Andere = AndereMin(5);
         andereSys.Starte(Spiel);
@@ -117,7 +117,7 @@ public static partial class WaechterTests
         // Only processes matching the test-game pattern are watched, with the same filter as
         // Spiel.
         var w = new Waechter(s, new FakeChannel { Regel = new(1, p) }, new FakeAnzeige(),
-            optionen: new WaechterOptionen(true, "vv-testspiel-*.exe", kindId));
+            null, new WaechterOptionen(true, "vv-testspiel-*.exe", kindId));
         // One tick so the guard has a state before it is returned.
         w.Tick();
         return w;

@@ -117,7 +117,7 @@ public static partial class WaechterTests
         // an den Kanal uebergeben; nach Wiederverbindung genau einmal nachgereicht, danach nicht
         // mehr vorgemerkt.
         var (system2, kanal2, _, waechter2) = Neu(1, true, null, null);
-        system2.Starte(Spiel, sekundenSeitErkennung: 100, tags: 2);
+        system2.Starte(Spiel, pid: 100, session: 2);
         waechter2.Tick();
         Lauf(system2, waechter2, TimeSpan.FromSeconds(90));
         // Go offline before asking for more time, so the request is queued and never reaches the
@@ -154,7 +154,7 @@ public static partial class WaechterTests
         var system3 = new FakeSystem { WallNow = L("2026-11-04 15:00") };
         var w3 = new Waechter(system3, vk3, new FakeAnzeige(), null,
             new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
-        system3.Starte(Spiel, sekundenSeitErkennung: 100, tags: 2);
+        system3.Starte(Spiel, pid: 100, session: 2);
         w3.Tick();
         Lauf(system3, w3, TimeSpan.FromSeconds(90));
         ScreenTimeRequest unterwegs = w3.MehrZeitBitten();
@@ -210,7 +210,7 @@ public static partial class WaechterTests
 
         // ... und die Zeit-Bitte ueber die Kind-Seite ohne Verbindung.
         var (system4, kanal4, _, waechter4) = Neu(1, true, null, null);
-        system4.Starte(Spiel, sekundenSeitErkennung: 100, tags: 2);
+        system4.Starte(Spiel, pid: 100, session: 2);
         waechter4.Tick();
         Lauf(system4, waechter4, TimeSpan.FromSeconds(90));
         kanal4.Offline = true;
@@ -348,7 +348,7 @@ public static partial class WaechterTests
         // reach the full 120 s.
         var regel = ZeitplanRegel(600, false, []);   // nur ein Tageslimit, der Zaehler laeuft
         var (system, waechter) = UebersichtZu("2026-11-04 15:00", regel);
-        system.Starte(Spiel, sekundenSeitErkennung: 100, tags: 2);
+        system.Starte(Spiel, pid: 100, session: 2);
         waechter.Tick();
         // Two minutes of play gives 120 s for today. Every figure checked below comes from this.
         Lauf(system, waechter, TimeSpan.FromMinutes(2));   // 120 s am Spiel

@@ -59,7 +59,7 @@ public static partial class WaechterTests
 
         // am echten Endpunkt /status
         await using var seite = await WaechterSperrseite.StartenAsync(
-            UebersichtZu("2026-11-04 15:30", regel).waechter);
+            UebersichtZu("2026-11-04 15:30", regel).Waechter);
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         using var doc = JsonDocument.Parse(await http.GetStringAsync(seite.KindUrl() + "/status"));
         var root = doc.RootElement;
@@ -87,7 +87,7 @@ public static partial class WaechterTests
         [
             Fenster("Ausflug", 10, 12, "Spiele"),
         ];
-        var waechter = KindWaechter(new FakeSystem { WallNow = Lokal("2026-11-04 12:00") }, regel, "testkind");
+        var waechter = KindWaechter(new FakeSystem { WallNow = L("2026-11-04 12:00") }, regel, "testkind");
         // Today's day keeps its single Freizeit window, because the special plan only replaces the
         // Friday.
         var woche = waechter.Bereich().Woche;
@@ -100,8 +100,8 @@ public static partial class WaechterTests
               woche[0].Schlafenszeit.Count == 1);
 
         // ohne Zeitplan-Regel: keine Woche (der Block entfaellt)
-        var ohne = new Waechter(new FakeSystem { WallNow = Lokal("2026-11-04 12:00") }, new FakeChannel(),
-            new FakeAnzeige(), null, new WaechterOptionen(AutoLaden: true, "vv-testspiel-*.exe", "kind"));
+        var ohne = new Waechter(new FakeSystem { WallNow = L("2026-11-04 12:00") }, new FakeChannel(),
+            new FakeAnzeige(), null, new WaechterOptionen(Testmodus: true, "vv-testspiel-*.exe", "kind"));
         // Without a rule the week must come back empty, not null. The Tick runs first so that no
         // default plan is invented.
         ohne.Tick();
@@ -117,26 +117,26 @@ public static partial class WaechterTests
               + "limitMinuten, sonderplan, zeitplan, fenster, schlafenszeit, zeitumstellung",
               root.TryGetProperty("woche", out var wo) && wo.ValueKind == JsonValueKind.Array &&
               wo.GetArrayLength() == 7 &&
-              Felder(wo[0], "datum", "wochentag", "kurz", "heute", "tagestyp", "limitMinuten",
+              HatAlle(wo[0], "datum", "wochentag", "kurz", "heute", "tagestyp", "limitMinuten",
                      "sonderplan", "zeitplan", "fenster", "schlafenszeit", "zeitumstellung") &&
               wo[0].GetProperty("heute").GetBoolean() &&
               wo[0].GetProperty("wochentag").GetString() == "Mittwoch" &&
               wo[0].GetProperty("fenster")[0] is var fe &&
-              Felder(fe, "name", "von", "bis", "ueberMitternacht", "arten", "erlaubt") &&
+              HatAlle(fe, "name", "von", "bis", "ueberMitternacht", "arten", "erlaubt") &&
               wo[0].GetProperty("schlafenszeit")[0] is var sz &&
-              Felder(sz, "von", "bis", "ueberMitternacht"));
+              HatAlle(sz, "von", "bis", "ueberMitternacht"));
     }
 
     // Kinder-Fenster: Spiel und Browser sofort beenden, die Sperrseite je Programm einmal
     // (30 s Abstand, neuer Start je PID).
     private static void KinderFenster()
     {
-        var clock = new FakeSystem { WallNow = Lokal("2026-11-04 15:00") };
+        var clock = new FakeSystem { WallNow = L("2026-11-04 15:00") };
         var anzeige = new FakeAnzeige();
         // AutoLaden is off and the rule comes straight from the channel. The test expects the
         // budget to be used up within 90 s.
         var waechter = new Waechter(clock, new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 1)) },
-            anzeige, null, new WaechterOptionen(AutoLaden: false, null, "kind"));
+            anzeige, null, new WaechterOptionen(Testmodus: false, null, "kind"));
         clock.Starte("brave.exe", 300);
         clock.Starte(SSpiel, 301);
 
@@ -156,7 +156,7 @@ public static partial class WaechterTests
         Check("Kinder-Fenster: erneuter Start (neue PID) nach 30 s wird beendet und bringt die "
               + "Sperrseite wieder",
               clock.Kills.Count(k => k == "brave.exe") == 2 && anzeige.Sperren.Count == 3 &&
-              anzeige.Sperren[2].Name == "brave.exe");
+              anzeige.Sperren[2].App == "brave.exe");
 
         // weitere 10 s spaeter (unter dem 30-s-Abstand): beendet wird wieder, aber kein
         // zweites Fenster (Mehrfachklicks stapeln nicht)
@@ -177,7 +177,7 @@ public static partial class WaechterTests
         clock.Starte("notepad.exe", 304);
         waechter.Tick();
         Check("Kinder-Fenster: ein NEU gesperrtes Programm zeigt die Sperrseite sofort",
-              anzeige.Sperren.Count == 4 && anzeige.Sperren[3].Name == "notepad.exe");
+              anzeige.Sperren.Count == 4 && anzeige.Sperren[3].App == "notepad.exe");
 
         // Tageslimit um: die Windows-Teile der Sitzung laufen weiter; echte Programme
         // daneben wie gehabt

@@ -263,13 +263,13 @@ public static partial class WaechterTests
         await Task.Yield();
         // andereGeraete (wenn vorhanden) sind anderer Tag oder negativ -> null (unbekannt):
         Check("RelayPolicyChannel: andereGeraete im Regelstand wird mitgelesen, anderer Tag oder negativ -> null",
-            RelayPolicyChannel.HoleAndereGeraete(WaechterTests.MitAndere("{\"nutzungSekunden\":120,\"geraete\":1,\"tag\":\"2026-11-04\"}"), Tag) == WaechterTests.AndereMin(2) &&
-            RelayPolicyChannel.HoleAndereGeraete(WaechterTests.MitAndere("{\"nutzungSekunden\":120,\"geraete\":1,\"tag\":\"2026-11-03\"}"), Tag) == null &&
-            RelayPolicyChannel.HoleAndereGeraete(WaechterTests.MitAndere("{\"nutzungSekunden\":-5,\"geraete\":1}"), Tag) == null &&
+            RelayPolicyChannel.HoleAndereGeraete(WaechterTests.MitAndere("{\"sekunden\":120,\"geraete\":1,\"tag\":\"2026-11-04\"}"), Tag) == WaechterTests.AndereMin(2) &&
+            RelayPolicyChannel.HoleAndereGeraete(WaechterTests.MitAndere("{\"sekunden\":120,\"geraete\":1,\"tag\":\"2026-11-03\"}"), Tag) == null &&
+            RelayPolicyChannel.HoleAndereGeraete(WaechterTests.MitAndere("{\"sekunden\":-5,\"geraete\":1}"), Tag) == null &&
             RelayPolicyChannel.HoleAndereGeraete(WaechterTests.MitAndere("null"), Tag) == null);
         // Unbekannte Felder neben andereGeraete stoeren nicht:
         string mitUnbekannten = "{\"serverTime\":\"2026-11-04T14:00:00Z\",\"rulesVersion\":0," +
-            "\"andereGeraete\":{\"nutzungSekunden\":120,\"geraete\":1,\"tag\":\"2026-11-04\"}," +
+            "\"andereGeraete\":{\"sekunden\":120,\"geraete\":1,\"tag\":\"2026-11-04\"}," +
             "\"grenzwertGesetzt\":6300,\"eminentGesetzt\":true}";
         Check("RelayPolicyChannel: andereGeraete neben unbekannten Protokollfeldern (grenzwertGesetzt/eminentGesetzt) bleibt lesbar",
             RelayPolicyChannel.HoleAndereGeraete(mitUnbekannten, Tag) == WaechterTests.AndereMin(2));
@@ -333,23 +333,8 @@ public static partial class WaechterTests
 
         // Each call gets its own suffix and so its own folder, so store state from the previous
         // account cannot carry over.
-        async Task<JsonElement> HoleStatus(string konto, string stameld)
-        {
-            var relay = new HerzschlagRelay(FerienWoche());
-            var log = new List<string>();
-            await using var kanal = HerzschlagKanal(wurzel + "-" + stameld, relay, log);
-            var (system, _, _, waechter) = NeuMit(60, true, kanal);
-            system.WallNow = L("2026-11-04 14:00");
-            system.Normalisiere(default);
-            system.Konto = konto;
-            system.Starte(@"C:\Program Files\Spiel.exe", 100);
-            waechter.Tick();
-            // This waits until the channel has sent at least one job, so the log contains the
-            // first wave of heartbeats.
-            await kanal.FahreBisAuftrag(_ => true, TimeSpan.FromSeconds(5));
-            string[] welle1 = [.. log];
-            return NeueHerzschlagAntwort(welle1).Element("status");
-        }
+        Task<JsonElement> HoleStatus(string konto, string stameld) =>
+            new StatusAbruf { wurzel = wurzel }.StatusNachZyklusAsync(konto, stameld);
     }
 
     private static ScreenTimePolicy ZeitplanRegel(int budget, bool schlafenszeit, params ScheduleWindow[] fenster)

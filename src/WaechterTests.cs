@@ -121,19 +121,19 @@ public static partial class WaechterTests
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Kanal-Rest ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
         try { await ProgrammTests(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Programm-Sperren ohne Ausnahme (" + e.GetType().Name + ")", false); }
-        try { Tageszeit(); await TageszeitKanal(); await TageszeitSeite(); }
+        try { Tageszeit(); await TageszeitKanal(); await TageszeitKanalAndereGeraeteAsync(); await TageszeitSeite(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Gemeinsame Tageszeit ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
         try { await TageszeitKindImHerzschlag(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Gemeinsame Tageszeit ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
         try { await Versionszeile(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Versionszeile ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
-        try { await Kinderansicht(); }
+        try { await KinderansichtWeiter(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Kinderansicht ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
         try { await Sperrmeldung(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Sperrmeldung ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
         try { Kinderkonto(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("Kinderkonto-Schranke ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
-        try { await ExtraZeit30(); }
+        try { await DreissigMinuten(); }
         catch (Exception e) when (e is not OutOfMemoryException) { Check("30-Minuten-Freigabe ohne Ausnahme (" + e.GetType().Name + ": " + e.Message + ")", false); }
         Console.WriteLine($"Wächter-Selbsttest: {count - failed}/{count} bestanden");
         // Exit code 0 only when at least one check ran and none failed; a run that records no
@@ -220,12 +220,12 @@ public static partial class WaechterTests
         wa.Tick();
         Lauf(s, wa, TimeSpan.FromMinutes(5));
         Check("Warnung 5 Min. vorher genau einmal",
-            oa.Warnungen.Count(x => x.w == UsageWarning.FiveMinutes) == 1);
+            oa.Warnungen.Count(x => x.Warnung == UsageWarning.FiveMinutes) == 1);
         // 5 min plus 4 min 5 s puts usage just past 9 minutes of the 10-minute budget, which is
         // where the one-minute warning is due.
         Lauf(s, wa, TimeSpan.FromMinutes(4) + TimeSpan.FromSeconds(5)); // grob 1 Min. vorher
         Check("Warnung 1 Min. vorher genau einmal",
-            oa.Warnungen.Count(x => x.w == UsageWarning.OneMinute) == 1 && s.Kills.Count == 0);
+            oa.Warnungen.Count(x => x.Warnung == UsageWarning.OneMinute) == 1 && s.Kills.Count == 0);
         Lauf(s, wa, TimeSpan.FromMinutes(1)); // Limit erreicht
         Check("Limit erreicht: Testspiel beendet, Sperrseite gezeigt",
             s.Kills.Count == 1 && oa.Sperren is [var (name, reason)]

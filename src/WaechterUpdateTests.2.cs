@@ -256,7 +256,7 @@ public static partial class WaechterUpdateTests
         var f = new FakeSetup();
         f.Dateien[f.EigeneExe] = "EXE-V2";
         // A real install runs first so the later state builds on what the setup itself wrote.
-        Setup(f, "/install", "/quiet", "/kind=Jonas");
+        Setup(f, "/install", "/quiet", "/kind=Bratatra");
         // The installed version is forced back to 0.2.0 so the setup sees an older install to
         // upgrade.
         f.Reg[@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter"]["DisplayVersion"] = "0.2.0";

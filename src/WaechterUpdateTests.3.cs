@@ -44,7 +44,7 @@ public static partial class WaechterUpdateTests
 
         // Ergebnisdatei für den Dienst: OK mit neuer Version
         Check("/update: Ergebnisdatei OK mit neuer Version (fuer den Dienst/Relay)",
-              Ergebnis(setup, ergebnisPfad) is { Ok: true, Exit: 0, Version: "0.5.6" });
+              ErgebnisDatei(setup) is { Ok: true, Exit: 0, Version: "0.5.6" });
 
         // Rückfall: Dienst einrichten scheitert -> alte EXE zurück, Dienst läuft wieder
         var s2 = Installiert(); s2.Fehler.Add("DienstEinrichten");
@@ -55,13 +55,13 @@ public static partial class WaechterUpdateTests
               e2 == 21 && s2.Dateien[P.Exe] == "EXE-V2" && s2.DienstLaeuft);
         Check("/update gescheitert: DisplayVersion wieder alt, Ergebnis 'fehlgeschlagen' mit Exit 21",
               (s2.RegistryWert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter", "DisplayVersion") as string) == "0.2.0"
-              && Ergebnis(s2, ergebnisPfad) is { Ok: false, Exit: 21 } && p2.Contains("Rueckfall"));
+              && ErgebnisDatei(s2) is { Ok: false, Exit: 21 } && p2.Contains("Rueckfall"));
 
         // Failure at service start maps to its own exit code 24 and triggers the same rollback.
         var s3 = Installiert(); s3.Fehler.Add("DienstStarten");
         var (e3, _) = Setup(s3, "/install", "/quiet", "/kind=Bratatra", "/update");
         Check("/update: Dienststart scheitert -> Exit 24, alte EXE zurueck, Ergebnis fehlgeschlagen, DisplayVersion wieder alt",
-              e3 == 24 && s3.Dateien[P.Exe] == "EXE-V2" && Ergebnis(s3, ergebnisPfad) is { Ok: false, Exit: 24 }
+              e3 == 24 && s3.Dateien[P.Exe] == "EXE-V2" && ErgebnisDatei(s3) is { Ok: false, Exit: 24 }
               && (s3.RegistryWert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter", "DisplayVersion") as string) == "0.2.0");
 
         // falsches Kind: nichts beruehrt

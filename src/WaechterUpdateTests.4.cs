@@ -189,7 +189,7 @@ public static partial class WaechterUpdateTests
             // Ein NEUERES Setup startet unabhaengig davon:
             Jetzt = start;
             var np = Payload("0.5.0", 300_000);
-            var url0 = "https://download.example/updates/VELVERIO-Waechter-Setup-0.5.0.exe";
+            var url0 = "https://taltavo.tech/updates/VELVERIO-Waechter-Setup-0.5.0.exe";
             var qn = new FortsetzQuelle(Manifest("0.5.0", url0, np), np);
             // sys6 is reused on purpose so that the 0.4.0 attempt history sits in the same folder.
             var lf = await LaufMit(qn, sys6);

@@ -20,18 +20,18 @@ public static partial class WaechterUpdateTests
         byte[] p = Payload(Neu, 60000);
 
         {
-            var (anfragen, beginn, geschrieben, fehler) = await FortsetzenMit(_ => Teil(p, 1000, null, null), 1000, p.Length);
+            var (anfragen, beginn, geschrieben, fehler) = await FortsetzenLaden(_ => Teil(p, 1000, null, null), 1000, p.Length);
             Check("HTTP Fortsetzen: 206 mit passendem Content-Range -> Anfrage mit 'Range: bytes=1000-', Beginn 1000, nur der Rest geschrieben",
                 anfragen.Count == 1 && anfragen[0] == "bytes=1000-" && beginn == 1000 && geschrieben.AsSpan().SequenceEqual(p[1000..]) && !fehler);
         }
         {
-            var (anfragen, beginn, geschrieben, _) = await FortsetzenMit(
+            var (anfragen, beginn, geschrieben, _) = await FortsetzenLaden(
                 _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(p) }, 0, p.Length);
             Check("HTTP ohne Teil-Datei (ab 0): kein Range-Kopf, Beginn 0, ganze Datei",
                 anfragen.Count == 1 && anfragen[0] == null && beginn == 0 && geschrieben.AsSpan().SequenceEqual(p));
         }
         {
-            var (anfragen, beginn, geschrieben, _) = await FortsetzenMit(
+            var (anfragen, beginn, geschrieben, _) = await FortsetzenLaden(
                 _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(p) }, 1000, p.Length);
             // A server that ignores Range and answers 200 sends the whole file, so the start must
             // fall back to 0 and the existing partial data must be overwritten rather than
@@ -40,7 +40,7 @@ public static partial class WaechterUpdateTests
                 anfragen.Count == 1 && anfragen[0] == "bytes=1000-" && beginn == 0 && geschrieben.AsSpan().SequenceEqual(p));
         }
         {
-            var (anfragen, beginn, geschrieben, _) = await FortsetzenMit(r =>
+            var (anfragen, beginn, geschrieben, _) = await FortsetzenLaden(r =>
             {
                 if (r.Headers.Range != null)
                     return Teil(p[..], 500, null, null);
@@ -50,7 +50,7 @@ public static partial class WaechterUpdateTests
                 anfragen.Count == 2 && anfragen[1] == null && beginn == 0 && geschrieben.AsSpan().SequenceEqual(p));
         }
         {
-            var (anfragen, beginn, geschrieben, _) = await FortsetzenMit(r =>
+            var (anfragen, beginn, geschrieben, _) = await FortsetzenLaden(r =>
             {
                 if (r.Headers.Range != null)
                     return Teil(p, 1000, p.Length + 5, null);
@@ -60,7 +60,7 @@ public static partial class WaechterUpdateTests
                 anfragen.Count == 2 && beginn == 0 && geschrieben.AsSpan().SequenceEqual(p));
         }
         {
-            var (anfragen, beginn, geschrieben, _) = await FortsetzenMit(r =>
+            var (anfragen, beginn, geschrieben, _) = await FortsetzenLaden(r =>
             {
                 if (r.Headers.Range != null)
                     return Teil(p, 1000, null, p.Length - 2);
@@ -70,7 +70,7 @@ public static partial class WaechterUpdateTests
                 anfragen.Count == 2 && beginn == 0 && geschrieben.AsSpan().SequenceEqual(p));
         }
         {
-            var (anfragen, beginn, geschrieben, _) = await FortsetzenMit(r =>
+            var (anfragen, beginn, geschrieben, _) = await FortsetzenLaden(r =>
             {
                 if (r.Headers.Range != null)
                     return new HttpResponseMessage(HttpStatusCode.RequestedRangeNotSatisfiable);
@@ -82,15 +82,15 @@ public static partial class WaechterUpdateTests
         {
             // A 206 answer to a request made from offset 0, and so without a Range header, is
             // treated as an error; a start of -1 means nothing was written.
-            var (_, beginn, _, fehler) = await FortsetzenMit(_ => Teil(p, 0, null, null), 0, p.Length);
+            var (_, beginn, _, fehler) = await FortsetzenLaden(_ => Teil(p, 0, null, null), 0, p.Length);
             Check("HTTP 206 auf eine Anfrage ohne Range: Fehler, nichts geschrieben", fehler && beginn == -1);
         }
         {
-            var (_, beginn, _, fehler) = await FortsetzenMit(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError), 1000, p.Length);
+            var (_, beginn, _, fehler) = await FortsetzenLaden(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError), 1000, p.Length);
             Check("HTTP 500: Fehler, nichts geschrieben", fehler && beginn == -1);
         }
         {
-            var (_, _, _, fehler) = await FortsetzenMit(_ =>
+            var (_, _, _, fehler) = await FortsetzenLaden(_ =>
             {
                 HttpResponseMessage antwort = Teil(p, 1000, null, null);
                 antwort.Content = new ByteArrayContent(new byte[p.Length]);
@@ -295,7 +295,7 @@ public static partial class WaechterUpdateTests
         {
             t += d;
             nachWarten?.Invoke(t - start);
-        }, () => "auftrag0001").Ausfuehren(["/install", "/quiet", "/kind=Mika", "/update"]);
+        }, () => "auftrag0001").Ausfuehren(["/install", "/quiet", "/kind=Bratatra", "/update"]);
         lock (Ausgaben)
         {
             Ausgaben.Add(ausgabe.ToString());

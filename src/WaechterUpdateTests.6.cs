@@ -170,7 +170,7 @@ public static partial class WaechterUpdateTests
         Check("Relay-Kanalstand: Setup liest dieselbe Datei wie RelayKanalStore",
             Path.GetFileName(new RelayKanalStore(Path.Combine(Scratch("kanalname"), "relay"), null).Datei) == "relay-kanal.json"
             && RelayKanalPfad == Path.Combine(WaechterKopplung.RelayDaten(P), "relay-kanal.json"));
-        Check("Hilfe nennt Exit 27 (Update zurueckgestellt)", SetupCli.Hilfe.Contains("27 Update zurueckgestellt"));
+        Check("Hilfe nennt Exit 27 (Update zurueckgestellt)", WaechterSetup.Hilfe.Contains("27 Update zurueckgestellt"));
     }
 
     // Rollout-Schutz im Setup - eine Version aus der Liste wird gar nicht

@@ -98,12 +98,12 @@ public static partial class WaechterUpdateTests
 
         // The tuple holds the accepted state before the send, the accepted state after it, and the
         // number of relay calls; exactly one call is expected each time.
-        var angenommen = await RelayHerzschlag(HttpStatusCode.OK);
+        var angenommen = await HerzschlagPruefen(HttpStatusCode.OK);
         Check($"Relay nimmt den Herzschlag an (HTTP 200): angenommen, vorher nicht ({angenommen})",
             !angenommen.Item1 && angenommen.Item2 && angenommen.Item3 == 1);
 
-        var fehler = await RelayHerzschlag(HttpStatusCode.InternalServerError);
-        var abgewiesen = await RelayHerzschlag(HttpStatusCode.BadRequest);
+        var fehler = await HerzschlagPruefen(HttpStatusCode.InternalServerError);
+        var abgewiesen = await HerzschlagPruefen(HttpStatusCode.BadRequest);
         Check($"Relay weist den Herzschlag ab (HTTP 500 / 400): nicht angenommen ({fehler}, {abgewiesen})",
             !fehler.Item2 && fehler.Item3 == 1 && !abgewiesen.Item2 && abgewiesen.Item3 == 1);
     }
@@ -203,7 +203,7 @@ public static partial class WaechterUpdateTests
         var log = new List<string>();
         // The file gesundpruefung.json marks a health check in progress; while it exists, cleanup
         // must keep vorherige.exe as the way back.
-        foreach (var name in new[] { "VISINVISION-Waechter-Setup.exe", "vorherige.exe", "gesundpruefung.json", "nicht-installieren.json", "gesund.json" })
+        foreach (var name in new[] { "VELVERIO-Waechter-Setup.exe", "vorherige.exe", "gesundpruefung.json", "nicht-installieren.json", "gesund.json" })
             File.WriteAllText(Path.Combine(ordner, name), "x");
 
         UpdateDienst.Aufraeumen(ordner, log.Add, null);
@@ -211,7 +211,7 @@ public static partial class WaechterUpdateTests
             File.Exists(Path.Combine(ordner, "vorherige.exe"))
             && File.Exists(Path.Combine(ordner, "nicht-installieren.json"))
             && File.Exists(Path.Combine(ordner, "gesund.json"))
-            && !File.Exists(Path.Combine(ordner, "VISINVISION-Waechter-Setup.exe"))
+            && !File.Exists(Path.Combine(ordner, "VELVERIO-Waechter-Setup.exe"))
             && log.Any(x => x.Contains("Gesundpruefung")));
 
         // Removing the check file ends the check, so the next cleanup may delete the previous EXE;
@@ -338,7 +338,7 @@ public static partial class WaechterUpdateTests
             && textErfolg.Contains("ERGEBNIS: OK (Exit 0), ohne Gesundmeldung, offline"));
 
         var ohneAnzeige = Installiert();
-        ohneAnzeige.Reg["SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\VISINVISIONWaechter"].Remove("DisplayVersion");
+        ohneAnzeige.Reg["SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\VELVERIOWaechter"].Remove("DisplayVersion");
         Check("Pareto /update ohne bisherige Anzeigeversion: Protokoll zeigt '?'",
             Setup(ohneAnzeige, UpdateArgs).Item2.Contains("Update von ? auf " + version + ";"));
 
@@ -444,7 +444,7 @@ public static partial class WaechterUpdateTests
             && !textVor.Contains("Gesundpruefung beendet")
             && textVor.Contains("OK     bisherige EXE zurueckkopiert")
             && vorVerknuepfungen.Dateien[p.Exe] == "EXE-V2"
-            && ErgebnisDatei(vorVerknuepfungen)?.Text == "Dienst VISINVISIONWaechter (FamilyGuard Wächter), Startart automatisch, Neustart nach Fehler");
+            && ErgebnisDatei(vorVerknuepfungen)?.Text == "Dienst VELVERIOWaechter (FamilyGuard Wächter), Startart automatisch, Neustart nach Fehler");
 
         var zurueckgestellt = Installiert();
         // A version listed in the do-not-install file is refused with exit 27 before anything is

@@ -171,14 +171,14 @@ public static partial class WaechterUpdateTests
         var blk2r = SetupMit(blk2, ["/koppeln=AB2C-D3EF", "/quiet"]);
         Check("Pareto Setup /koppeln: unlesbare Konfig (IOException / UnauthorizedAccessException) -> Kopplung laeuft mit dem neutralen Namen 'Kinders PC'",
             blk1r.Item1 == 0 && blk2r.Item1 == 0
-            && KoppelAuftragLesen(kopplungOhneKonfig)!.Anzeigename == "Kinders PC"
-            && KoppelAuftragLesen(kopplungKonfigWeg)!.Anzeigename == "Kinders PC");
+            && KoppelAuftragLesen(kopplungOhneKonfig)!.Geraet == "Kinders PC"
+            && KoppelAuftragLesen(kopplungKonfigWeg)!.Geraet == "Kinders PC");
 
         // Ergebnisdatei beim ersten Lesen gesperrt (IOException): beim naechsten Versuch gelesen.
         var kopplungErgebnisGesperrt = Installiert();
         var gesperrtZaehler = 0;
         var kopplungEg = new LeseFehlerSetup(kopplungErgebnisGesperrt,
-            pfad => { if (pfad == p.KoppelErgebnis && ++gesperrtZaehler == 1) return new IOException("gesperrt"); return null; });
+            pfad => { if (pfad == WaechterKopplung.ErgebnisDatei(p) && ++gesperrtZaehler == 1) return new IOException("gesperrt"); return null; });
         kopplungErgebnisGesperrt.Dienstantwort = a => new KoppelErgebnis(a.Id, true, Jetzt, "d_0123456789abcdef01234567", null);
         var egr = SetupMit(kopplungEg, ["/koppeln=AB2C-D3EF", "/quiet"]);
         Check("Pareto Setup /koppeln: Ergebnisdatei beim ersten Lesen gesperrt (IOException) -> ignoriert, beim naechsten Versuch gelesen, Kopplung gelingt",
@@ -260,7 +260,7 @@ public static partial class WaechterUpdateTests
         var frischScheitert = Installiert();
         frischScheitert.HalbKopieren = p.Exe;
         // A fresh /install has no previous version, so there is no backup to fall back on.
-        var (r6, m6) = Setup(frischScheitert, ["/install", "/quiet", "/kind=Mika"]);
+        var (r6, m6) = Setup(frischScheitert, ["/install", "/quiet", "/kind=Bratatra"]);
         Check("Frische /install-Kopie scheitert (kein /update): kein Rueckfall auf eine Sicherung (es gibt keine), Exit 20",
             r6 == 20 && !m6.Contains("Rueckfall auf die bisherige Version"));
     }
@@ -327,7 +327,7 @@ public static partial class WaechterUpdateTests
     {
         string ordner;
         public int Vorbereitet;
-        public List<(string Exe, string[] Args, string VorName)> Gestartet;
+        public List<(string Exe, string[] Args, string Sha)> Gestartet;
         public List<string> Abgefragt;
         public Func<string, string>? Version;
 

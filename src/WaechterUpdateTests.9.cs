@@ -104,7 +104,7 @@ public static partial class WaechterUpdateTests
         var kurzSystem = new FakeSystem(pfade);
         using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.ZuKurzeAntwort)))
         {
-            UpdateErgebnis ergebnis = await new WaechterUpdater(new UpdateOptionen(ManifestUrl, "waechter-updates.example", [Oeffentlich(Schluessel)], Aktuell, Kind), quelle, kurzSystem, () => Jetzt, _ => { }).PruefenAsync(CancellationToken.None);
+            UpdateErgebnis ergebnis = await new WaechterUpdater(new UpdateOptionen(ManifestUrl, "taltavo.tech", [Oeffentlich(Schluessel)], Aktuell, Kind), quelle, kurzSystem, () => Jetzt, _ => { }).PruefenAsync(CancellationToken.None);
             // The download is 100 bytes short, so the package can never match the manifest; the
             // result must be Abgelehnt and no setup may be started.
             Check("Echte HTTP-Quelle, Server liefert 100 Byte zu wenig: keine Installation", ergebnis.Art == UpdateArt.Abgelehnt && kurzSystem.Gestartet.Count == 0);
@@ -114,7 +114,7 @@ public static partial class WaechterUpdateTests
         var gueltigSystem = new FakeSystem(pfade2);
         using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.VollstaendigeAntwort)))
         {
-            UpdateErgebnis ergebnis = await new WaechterUpdater(new UpdateOptionen(ManifestUrl, "waechter-updates.example", [Oeffentlich(Schluessel)], Aktuell, Kind), quelle, gueltigSystem, () => Jetzt, _ => { }).PruefenAsync(CancellationToken.None);
+            UpdateErgebnis ergebnis = await new WaechterUpdater(new UpdateOptionen(ManifestUrl, "taltavo.tech", [Oeffentlich(Schluessel)], Aktuell, Kind), quelle, gueltigSystem, () => Jetzt, _ => { }).PruefenAsync(CancellationToken.None);
             // The third element of the started setup must equal the hash of the full payload,
             // tying the installed file to the exact bytes served.
             Check("Echte HTTP-Quelle, gueltiges Update: Setup gestartet", ergebnis.Art == UpdateArt.Gestartet && gueltigSystem.Gestartet.Count == 1 && gueltigSystem.Gestartet[0].Item3 == Sha(daten.p));

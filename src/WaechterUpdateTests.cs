@@ -23,12 +23,14 @@ public static partial class WaechterUpdateTests
     /// The keys are generated fresh in each process, so every signature and public key string in
     /// this run is new and none is stored.
     /// </summary>
-    private static readonly ECDsa Schluessel = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private static ECDsa? schluessel, fremd, zweit, dritt;
+    // Created on first use, so a platform without ECDSA fails the groups that sign, not the whole run.
+    private static ECDsa Schluessel => schluessel ??= ECDsa.Create(ECCurve.NamedCurves.nistP256);
     /// <summary>
     /// This key signs nothing here. Its public key is the wrong key that a valid signature must
     /// fail against.
     /// </summary>
-    private static readonly ECDsa Fremd = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private static ECDsa Fremd => fremd ??= ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
     /// <summary>
     /// The clock is passed to the updater as a lambda that reads this field at call time, so a test
@@ -37,8 +39,8 @@ public static partial class WaechterUpdateTests
     private static DateTimeOffset Jetzt = DateTimeOffset.UtcNow;
 
     private static readonly List<ECDsa> GeheimeSchluessel = new();
-    private static readonly ECDsa Zweit = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private static readonly ECDsa Dritt = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private static ECDsa Zweit => zweit ??= ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private static ECDsa Dritt => dritt ??= ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
     private const string MacBookSpki = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE52VJ/mpO2Gj+U8ZKpxyXuygwDd4BhxnQlgGrnrfJKz0qN/IzXKwGbpWaIQPbDwho8oodMrWe2M7/6T02gSgfUw==";
     private const string MacTestvektor = "{\n  \"version\": \"0.0.1\",\n  \"url\": \"https://taltavo.tech/updates/VELVERIO-Waechter-Setup-0.0.1.exe\",\n  \"sha256\": \"aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa\",\n  \"groesse\": 1,\n  \"signatur\": \"GWS3tjhq1iX9Mc2emsuv49iqO0MeOmNmptlezqQLP73wkHbsFg\\u002B7PpMZBHNmKe2LaqkYF\\u002BwNR3\\u002BQYjAE5MwiRQ==\"\n}";
@@ -92,7 +94,7 @@ public static partial class WaechterUpdateTests
         await GruppeAsync("Download", DownloadFehler);
         await GruppeAsync("Download fortsetzen (0.5.3 F2)", DownloadFortsetzen);
         await GruppeAsync("Versuchssperre", Versuchssperre);
-        await GruppeAsync("HTTP-Quelle", HttpQuelle);
+        await GruppeAsync("HTTP-Quelle", HttpPrüfenAsync);
         Gruppe("Plan und Konfiguration", PlanUndKonfig);
         Gruppe("Dienst-Seite", DienstSeite);
         Gruppe("Setup /update", SetupUpdate);
@@ -225,7 +227,7 @@ public static partial class WaechterUpdateTests
 
     private static void VersionUndFormat()
     {
-        Check("Projektversion ist 0.5.4 (Waechter 0.5 + Extra-Zeit + Sperrfenster ohne Browser + Standby/Kinder-Fenster-Wurzel/Download-Fortsetzen + Kinder-Uebersicht/gemeinsame Tageszeit)", WaechterUpdater.Version == "0.5.4");
+        Check("Projektversion ist 0.5.6 (Waechter 0.5 + Extra-Zeit + Sperrfenster ohne Browser + Standby/Kinder-Fenster-Wurzel/Download-Fortsetzen + Kinder-Uebersicht/gemeinsame Tageszeit)", WaechterUpdater.Version == "0.5.6");
         Check("0.5.4 > 0.5.3 > 0.5.2 > 0.5.1 > 0.4.1 (Kinder-PCs mit 0.4.1, 0.5.1, 0.5.2 oder 0.5.3 bekommen 0.5.4 angeboten, kein Downgrade)",
             UpdateManifestFormat.IstNeuer("0.5.4", "0.5.3") && !UpdateManifestFormat.IstNeuer("0.5.3", "0.5.4")
             && UpdateManifestFormat.IstNeuer("0.5.3", "0.5.2")

@@ -12,3 +12,13 @@ public sealed record WebsiteAblaufHostStatus(
     string LetzterAuftragId,
     int? Fehlercode,
     bool AusgangUngewiss);
+
+/// <summary>Die Zustände, die <see cref="BrowseAblaufHost"/> meldet.</summary>
+public static class WebsiteAblaufHostZustand
+{
+    public const string NichtGestartet = "NichtGestartet";
+    public const string Laeuft = "Laeuft";
+    public const string Wartet = "Wartet";
+    public const string Gesperrt = "Gesperrt";
+    public const string Gestoppt = "Gestoppt";
+}

@@ -10,3 +10,9 @@ public sealed record WebsiteAuftrag(string Id, string Aktion, string FreigabeId,
 /// Stored form of the queue, tagged with schema version and target hash.
 /// </summary>
 sealed record WebsiteAuftragsDaten(int Schema, string ZielHash, WebsiteAuftrag[] Auftraege);
+
+/// <summary>Zustand eines Auftrags im Journal, wie <see cref="BrowseAuftraege"/> ihn schreibt.</summary>
+public static class WebsiteAuftragZustand
+{
+    public const string Ungewiss = "Ungewiss";
+}

@@ -11,7 +11,7 @@ public sealed record WebsiteRueckmeldung(
     string?           AnfrageId,
     string?           Domain,
     RequestStatus     Status,
-    string            Dauer,
+    string?           Dauer                = null,
     DateTimeOffset?   Bis                  = null,
     DateTimeOffset?   EntschiedenAm        = null,
     string?           Umsetzung            = null,

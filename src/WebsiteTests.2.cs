@@ -55,18 +55,18 @@ public static partial class WebsiteTests
         if (option == "nein")
             return new
             {
-                type = "visinvision.website.decision", version = 1, localId = w.LocalId, kindId = w.KindId, domain = domain ?? w.Domain,
-                decidedAt = iso(entschieden), decidedBy = "Eltern", decision = "Denied",
-                option = (string?)null, expiresAt = (string?)null, nonce = (string?)null, decidedOn = (string?)null
+                format = WebsiteVertrag.Format, formatVersion = 1, anfrageId = w.LocalId, kindId = w.KindId, domain = domain ?? w.Domain,
+                entschiedenAm = iso(entschieden), von = "Eltern", status = "Denied",
+                dauer = (string?)null, bis = (string?)null, freigabeId = (string?)null, umsetzung = (string?)null
             };
         // Each approval gets a fresh 16-byte random nonce. Only "1tag" gets an expiry, exactly 24
         // hours after decidedAt.
         return new
         {
-            type = "visinvision.website.decision", version = 1, localId = w.LocalId, kindId = w.KindId, domain = domain ?? w.Domain,
-            decidedAt = iso(entschieden), decidedBy = "Eltern", decision = "Approved",
-            option = (string?)option, expiresAt = option == "1tag" ? iso(entschieden.AddHours(24)) : null,
-            nonce = (string?)Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), decidedOn = (string?)"eltern-pc"
+            format = WebsiteVertrag.Format, formatVersion = 1, anfrageId = w.LocalId, kindId = w.KindId, domain = domain ?? w.Domain,
+            entschiedenAm = iso(entschieden), von = "Eltern", status = "Approved",
+            dauer = (string?)option, bis = option == "1tag" ? iso(entschieden.AddHours(24)) : null,
+            freigabeId = (string?)Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), umsetzung = (string?)"eltern-pc"
         };
     }
 
@@ -274,14 +274,14 @@ public static partial class WebsiteTests
         JsonArray rules = u.Provider.Settings["user_rules_settings"]!["rules"]!.AsArray();
         // Appends a malformed copy of the writer's own marker and keeps rules_count consistent, so
         // only the marker content is at fault.
-        rules.Add("! VISINVISION-BROWSE-DAUERHAFT v1 kaputt");
+        rules.Add("! VELVERIO-BROWSE-DAUERHAFT v1 kaputt");
         u.Provider.Settings["user_rules_settings"]!["rules_count"] = rules.Count;
         int vorher = u.Provider.Writes;
         Check("Dauerhaft-Schreiber: beschädigter eigener Marker -> keine Änderung",
             await FehlerCode(() => w.Freigeben("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", "c.example", DienstSperren.Revision(u.Provider.Settings), true)) == 502
             && u.Provider.Writes == vorher);
         Check("Dauerhaft-Marker kollidiert nicht mit dem 1-Tag-Parser (Ablauf liest ihn als fremd)",
-            !"! VISINVISION-BROWSE-DAUERHAFT v1 ".StartsWith("! VISINVISION-BROWSE v1 ", StringComparison.Ordinal));
+            !BrowseDauerhaft.Marker.StartsWith("! VELVERIO-BROWSE v1 ", StringComparison.Ordinal));
     }
 
     internal static async Task<int> FehlerCode(Func<Task> f)

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -231,5 +233,53 @@ public static partial class WebsiteTests
         await cockpitHost.StopAsync();
         Check("Kette: Hosts stoppen sauber", cw.UmsetzungHost.Status.Zustand == "Gestoppt"
             && cw.AblaufHost.Status.Zustand == "Gestoppt");
+
+        // Das Kind fragt über die Seite "Website anfragen" der Sperrseite, wie der Browser es täte.
+        async Task<WebsiteAnsicht> KindFragt(string adresse, string? notiz)
+        {
+            using var m = new HttpRequestMessage(HttpMethod.Post, sperrBasis + "web/anfrage")
+            { Content = JsonContent.Create(new { adresse, notiz }) };
+            m.Headers.Add("Origin", kindOrigin);
+            m.Headers.Add("X-Waechter", "1");
+            using var r = await kindHttp.SendAsync(m, ct);
+            r.EnsureSuccessStatusCode();
+            var antwort = JsonNode.Parse(await r.Content.ReadAsStringAsync(ct))!;
+            return antwort["anfrage"].Deserialize<WebsiteAnsicht>(ScreenTimeJson.Options)!;
+        }
+
+        async Task<string?> KindSieht(string id)
+        {
+            var st = JsonNode.Parse(await kindHttp.GetStringAsync(sperrBasis + "web/status", ct))!;
+            return (string?)st["anfragen"]!.AsArray().FirstOrDefault(x => (string?)x!["id"] == id)?["zustand"];
+        }
+
+        // Der Kanal schickt die Anfrage; die Eltern sehen sie unter pending.
+        async Task<RelayAnfrage> AnfrageBeiEltern(string localId)
+        {
+            RelayAnfrage? gefunden = null;
+            await Bis(async () =>
+            {
+                await Zyklus(g);
+                gefunden = (await eltern.Anfragen("pending", ct)).FirstOrDefault(x => WebsiteVertrag.AnfrageLesen(x.Payload)?.LocalId == localId);
+                return gefunden is not null;
+            });
+            return gefunden ?? throw new InvalidOperationException("Anfrage kam nicht bei den Eltern an: " + localId);
+        }
+
+        async Task<RelayFulfillment?> Erfuellung(string requestId)
+            => (await eltern.Anfragen("all", ct)).FirstOrDefault(x => x.RequestId == requestId)?.Fulfillment;
+
+        async Task<HttpResponseMessage> WiederSperren(bool mitToken, bool mitXVorschau, bool mitBestaetigung, string? origin)
+        {
+            var stand = JsonNode.Parse(await cockpit.GetStringAsync("api/vorschau/websites", ct))!;
+            using var m = new HttpRequestMessage(HttpMethod.Post, "api/vorschau/websites/sperren")
+            {
+                Content = JsonContent.Create(new { freigabeId = fid, domain = "wikipedia.org", revision = (string?)stand["revision"], bestaetigung = mitBestaetigung })
+            };
+            if (mitToken) m.Headers.Add("X-Token", (string?)stand["token"]);
+            if (mitXVorschau) m.Headers.Add("X-Vorschau", "1");
+            m.Headers.Add("Origin", origin ?? $"http://127.0.0.1:{port}");
+            return await cockpit.SendAsync(m, ct);
+        }
     }
 }

@@ -403,6 +403,25 @@ public sealed partial class WebsiteUmsetzung
         return ausgang;
     }
 
+    /// <summary>
+    /// Meldet den Ausgang an den Relay und vermerkt ihn als gemeldet. Ein Fehler beim Melden lässt
+    /// ihn ungemeldet; der nächste Durchlauf meldet nach, ohne die Umsetzung zu wiederholen.
+    /// </summary>
+    private async Task<bool> Melden(List<UmsetzungEintrag> ledger, UmsetzungEintrag e, CancellationToken ct)
+    {
+        try
+        {
+            await relay.Melden(e.RequestId, e.Zustand == "Applied" ? "applied" : "failed", e.Detail, ct);
+        }
+        catch (Exception f) when (f is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            Log($"website: Meldung fuer {e.RequestId} nicht zugestellt ({(f is RelayException r ? r.Code : f.GetType().Name)}) - spaeter erneut");
+            return false;
+        }
+        Merken(ledger, e with { Gemeldet = true });
+        return true;
+    }
+
     private void Merken(List<UmsetzungEintrag> ledger, UmsetzungEintrag e)
     {
         // The ledger holds at most one entry per request id. Each change replaces that entry and

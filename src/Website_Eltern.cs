@@ -105,7 +105,7 @@ public sealed class BrowseDauerhaft
     private static bool RevisionOk(string r) => r is not null && r.Length == 64 && r.All(Uri.IsHexDigit);
 
     /// <summary>Fügt Markierung und Allow-Regel für eine kanonische, nicht öffentliche Domain hinzu; eine gleiche Freigabe bleibt unverändert.</summary>
-    public Task<WebsiteErgebnis> Freigeben(string id, string domain, string revision, bool bestaetigung, CancellationToken ct)
+    public Task<WebsiteErgebnis> Freigeben(string id, string domain, string revision, bool bestaetigung, CancellationToken ct = default)
     {
         // Public suffixes are refused only when adding, so an existing pair can still be removed.
         if (!bestaetigung || !WebsiteVertrag.IstFreigabeId(id) || !Kanonisch(domain) || BrowseDomain.IsPublicSuffix(domain) || !RevisionOk(revision))
@@ -124,7 +124,7 @@ public sealed class BrowseDauerhaft
     }
 
     /// <summary>Entfernt das geschützte Paar; weitere Nutzerregeln bleiben unangetastet.</summary>
-    public Task<WebsiteErgebnis> Sperren(string id, string domain, string revision, bool bestaetigung, CancellationToken ct)
+    public Task<WebsiteErgebnis> Sperren(string id, string domain, string revision, bool bestaetigung, CancellationToken ct = default)
     {
         if (!bestaetigung || !WebsiteVertrag.IstFreigabeId(id) || !Kanonisch(domain) || !RevisionOk(revision))
             throw new DienstFehler(400, "Gültige Freigabe, Domain, Revision und ausdrückliche Bestätigung erforderlich.");

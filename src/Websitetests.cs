@@ -70,10 +70,10 @@ public static partial class WebsiteTests
         string format = "visinvision.website.decision", int formatVersion = 1) =>
         new
         {
-            format, version = formatVersion,
-            requestId = anfrageId, kindId = kind, domain, status, dauer,
+            format, formatVersion,
+            anfrageId, kindId = kind, domain, status, dauer,
             bis = bis ?? (dauer == "1tag" ? (am ?? T0).AddHours(24).ToString("O") : null),
-            entschiedenAm = (am ?? T0).ToString("O"), entschiedenVon = "Eltern",
+            entschiedenAm = (am ?? T0).ToString("O"), von = "Eltern",
             freigabeId, umsetzung,
         };
 

@@ -79,7 +79,7 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
                 // Das Zeitlimit ist Pflicht: sonst kann ein Gerät den gesamten Durchgang verzögern
                 // oder einfrieren (§B2) — er fällt nach dem Zeitlimit ohne Sammlung aus.
                 try { p.Kill(true); } catch (InvalidOperationException) { } // längst beendet
-                throw new TimeoutException("powershell-zeitlimit");
+                throw new System.TimeoutException("powershell-zeitlimit");
             }
             // The parameterless wait lets the asynchronous output readers finish; the timed wait
             // above can return before the last lines have been delivered.

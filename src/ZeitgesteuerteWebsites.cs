@@ -160,7 +160,7 @@ public sealed class BrowseAblaufWorker
         journal = new BrowseAuftraege(api, auditPfad, speicherPfad, warnung);
     }
 
-    public async Task<WebsiteAblaufDurchlauf> Durchlauf(CancellationToken ct)
+    public async Task<WebsiteAblaufDurchlauf> Durchlauf(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         // A zero timeout means a second caller gets 409 immediately instead of queueing behind the

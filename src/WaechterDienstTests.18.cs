@@ -1,0 +1,232 @@
+using System.Text.Json;
+
+namespace FenvaRix;
+
+// Hilfen und Gruppen des Dienst-Selbsttests, die die anderen Stuecke rufen.
+public static partial class WaechterDienstTests
+{
+    private static string NeuStart => P.StartmenueOrdner;
+    private static string AltStart => P.AlterStartmenueOrdner;
+
+    private static bool DateiUnter(FakeSetup f, string ordner) =>
+        f.Dateien.Keys.Any(k => k.StartsWith(ordner.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+
+    private static int UninstallEintraege(FakeSetup f) =>
+        f.RegistryUnterschluessel(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall").Count;
+
+    /// <summary>Das Erkennungsmuster der Softwareverteilung: Anzeigename beginnt mit "FamilyGuard".</summary>
+    private static bool Action1Erkennt(object? anzeigename) =>
+        anzeigename is string n && n.StartsWith("FamilyGuard", StringComparison.Ordinal);
+
+    /// <summary>Eine 0.5.3-Installation: alter Startmenue-Ordner und Desktop-Symbol fuer alle Benutzer,
+    /// HKLM-Run-Eintrag des Helfers, Apps-Eintrag 0.5.3, laufender Dienst; die neue Setup-EXE liegt bereit.</summary>
+    private static FakeSetup Stand053()
+    {
+        var f = Installiert();
+        f.Dateien[f.EigeneExe] = "EXE-V054";
+        f.Dateien[P.Exe] = "EXE-NEU";
+        foreach (var v in f.Verknuepfungen.Keys.ToList()) f.DateiLoeschen(v);
+        LnkAblegen(f, Path.Combine(AltStart, "FamilyGuard.lnk"), "--bildschirmzeit");
+        LnkAblegen(f, Path.Combine(AltStart, "Website anfragen.lnk"), "--website-anfragen");
+        LnkAblegen(f, P.KindDesktopVerknuepfung, "--bildschirmzeit");
+        f.RegistryWertSetzen(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer", "\"" + P.Exe + "\" --waechter-helfer");
+        f.RegistryWertSetzen(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter", "DisplayVersion", "0.5.3");
+        f.Ops.Clear();
+        return f;
+    }
+
+    /// <summary>Dienstkern mit Kind in Sitzung 3 und einem Kanal, der die Anfragen an die Eltern zaehlt.</summary>
+    private static (DienstKern, Uhr, ZaehlKanal) ZaehlKern(ScreenTimePolicy regel)
+    {
+        var uhr = new Uhr { Wall = L("2026-11-04 15:00") };
+        var kanal = new ZaehlKanal { Regel = new PolicyEnvelope(1, regel) };
+        var kern = new DienstKern(KindKonfig, new FakeSitzungen { Liste = [new WtsSitzung(3, KindSid, true), new WtsSitzung(4, AndereSid, true)] },
+            kanal, new FakeMelder(), null, () => uhr.Wall, () => uhr.Mono, new FakeDienstProzesse())
+        { SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app };
+        return (kern, uhr, kanal);
+    }
+
+    /// <summary>40 Takte mit gesperrtem Spiel; der Hersteller-Helfer hat in der Prozessliste des Dienstes
+    /// je Takt eine neue PID. Liefert alle Auftraege an den Helfer.</summary>
+    private static List<HelferAktion> AktionenJeTakt(Func<int, int, HelferMeldung> meldung)
+    {
+        var uhr = new Uhr { Wall = L("2026-11-04 15:00") };
+        var pid = 1000;
+        var prozesse = new FakeDienstProzesse
+        {
+            Quelle = sz => [new(100, Spiel, sz), new(50, "VELVERIO-Waechter-Setup.exe", sz), new(pid, HerstellerHelfer, sz)]
+        };
+        var kern = new DienstKern(KindKonfig, new FakeSitzungen { Liste = [new WtsSitzung(3, KindSid, true)] },
+            new ZaehlKanal { Regel = new PolicyEnvelope(1, KurzRegel(0)) }, new FakeMelder(), null, () => uhr.Wall, () => uhr.Mono, prozesse)
+        { SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app };
+        var alle = new List<HelferAktion>();
+        for (var t = 0; t < 40; t++)
+        {
+            pid++;
+            uhr.Weiter(Waechter.Takt);
+            alle.AddRange(kern.Meldung(3, meldung(3, pid)).Aktionen!);
+            kern.Takt();
+        }
+        return alle;
+    }
+
+    /// <summary>Das Ergebnis des Kopplungsauftrags neben dem Relay-Ordner des Token-Speichers.</summary>
+    private static KoppelErgebnis? Ergebnis(DpapiGeraeteToken tok)
+    {
+        var datei = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(tok.Datei))!, "auftrag", "koppeln-ergebnis.json");
+        return File.Exists(datei) ? JsonSerializer.Deserialize<KoppelErgebnis>(File.ReadAllText(datei), ScreenTimeJson.Options) : null;
+    }
+
+    /// <summary>Zustand oeffnen gegen einen Lesefehler, der nach n Versuchen verschwindet.</summary>
+    internal sealed class LeseVersuche
+    {
+        public List<string> log = new();
+        public List<TimeSpan> warte = new();
+        public int n;
+        public bool gelegt;
+
+        public Task Warten(TimeSpan d, CancellationToken ct) { warte.Add(d); return Task.CompletedTask; }
+
+        public async Task<string> AclFehlerLesen() => (await DienstStart.ZustandOeffnen(
+            () => ++n < 3 ? throw new UnauthorizedAccessException("ACL") : "kern", () => gelegt = true, log.Add, Warten, CancellationToken.None))!;
+
+        public async Task<string> BeiseitelegenScheitert() => (await DienstStart.ZustandOeffnen(
+            () => ++n < 2 ? throw new JsonException("defekt") : "kern", () => throw new IOException("gesperrt"), log.Add, Warten, CancellationToken.None))!;
+
+        public async Task<string> BeiseitegelegtLesen() => (await DienstStart.ZustandOeffnen(
+            () => !gelegt ? (++n > 0 ? throw new JsonException("defekt") : "") : (++n > 0 ? "kern" : ""),
+            () => gelegt = true, log.Add, Warten, CancellationToken.None))!;
+    }
+
+    /// <summary>Der Zustand bleibt defekt, bis nach der dritten Wartezeit der Stopp kommt.</summary>
+    internal sealed class StoppVersuch
+    {
+        public LeseVersuche Versuche = new();
+        public CancellationTokenSource? cts;
+
+        public async Task<string> DefektBisStopp() => (await DienstStart.ZustandOeffnen<string>(
+            () => { Versuche.n++; throw new JsonException("defekt"); }, () => throw new IOException("gesperrt"), Versuche.log.Add,
+            (d, ct) =>
+            {
+                Versuche.warte.Add(d);
+                if (Versuche.warte.Count == 3) cts!.Cancel();
+                ct.ThrowIfCancellationRequested();
+                return Task.CompletedTask;
+            }, cts!.Token))!;
+    }
+
+    private static void Sperrmeldung()
+    {
+        // Ein gesperrtes Spiel: der Auftrag traegt Grund und Sperrseite, der Helfer formuliert daraus die Frage.
+        var (kern, uhr, _) = ZaehlKern(KurzRegel(0));
+        var aktionen = Laufen(kern, uhr, TimeSpan.FromSeconds(15), true, 3);
+        var sperre = aktionen.FirstOrDefault(a => a.Art == "sperrseite" && a.App == Spiel);
+        Check("Sperrmeldung: Auftrag 'sperrseite' mit Grund Budget und der Adresse der Sperrseite",
+            sperre is { Grund: "Budget", Url: "http://127.0.0.1:5999/s/abc/?app=" + Spiel });
+        Check("Sperrmeldung: Zeit-Sperre fragt nach mehr Zeit, Programm-Sperre nach Freigabe",
+            HelferKern.SperrfrageText("Budget").Contains("aufgebraucht")
+            && HelferKern.SperrfrageText("Budget").EndsWith("um mehr Zeit bitten?", StringComparison.Ordinal)
+            && HelferKern.SperrfrageText("Program").Contains("freigeben"));
+    }
+
+    private static void KinderkontoGegenfaelle()
+    {
+        var k = new WaechterKonfig(1, "Bratatra", KindSid);
+        string url = "http://127.0.0.1:5999/s/" + new string('a', 64) + "/kind";
+        Check("Schranke: Kind startet Dienst, Setup, Cockpit oder Selbsttest nicht (Exit 45)",
+            new[] { new[] { "--waechter-dienst" }, ["/install", "/quiet", "/kind=Bratatra"], ["--cockpit"], ["--selftest-dienst"] }
+                .All(a => !KinderkontoSchranke.Erlaubt(k, KindSid, null, a)) && KinderkontoSchranke.Exit == 45);
+        Check("Schranke: Kinderformen nur genau so - kein Zusatzschalter, keine fremde Adresse",
+            KinderkontoSchranke.Erlaubt(k, KindSid, null, ["--kinderfenster", url, "--selbstbild"])
+            && !KinderkontoSchranke.Erlaubt(k, KindSid, null, ["--kinderfenster", url, "--cockpit"])
+            && !KinderkontoSchranke.Erlaubt(k, KindSid, null, ["--waechter-helfer", "--versteckt", "--cockpit"])
+            && !KinderkontoSchranke.Erlaubt(k, KindSid, null, ["--version", "--cockpit"])
+            && !KinderkontoSchranke.Erlaubt(k, KindSid, null, ["--kinderfenster", "https://boese.example/s/" + new string('a', 64) + "/"]));
+        Check("Schranke: Eltern mit dem Namen des Kindes, aber eigener SID, laufen wie bisher",
+            KinderkontoSchranke.Erlaubt(k, AndereSid, "PC\\Bratatra", ["--cockpit"]));
+    }
+
+    private static void SetupInstallVerhalten()
+    {
+        var f = new FakeSetup();
+        var (code, aus) = Setup(f, null, "/install", "/quiet", "/kind=Bratatra");
+        Check("Setup /install: Exit 0, EXE kopiert, Konfiguration mit Kind-SID, Dienst eingerichtet und gestartet",
+            code == 0 && f.Dateien.GetValueOrDefault(P.Exe) == "EXE-NEU" && WaechterKonfig.Parse(f.Dateien[P.Konfig])?.KindSid == KindSid
+            && f.DienstDef is { Automatisch: true } && f.DienstLaeuft && aus.Contains("ERGEBNIS: OK (Exit 0)"));
+        var admin = new FakeSetup();
+        var unbekannt = new FakeSetup();
+        Check("Setup /install: Administrator als Kind -> Exit 11, unbekanntes Konto -> Exit 10, nichts geaendert",
+            Setup(admin, null, "/install", "/quiet", "/kind=Lorrevio").Code == 11 && admin.DienstDef == null
+            && Setup(unbekannt, null, "/install", "/quiet", "/kind=Niemand").Code == 10 && unbekannt.DienstDef == null);
+    }
+
+    private static void SetupDeinstallVerhalten()
+    {
+        var f = Installiert();
+        var (code, aus) = Setup(f, null, "/uninstall", "/quiet");
+        Check("Setup /uninstall: Exit 0, Dienst entfernt, Daten und Programmordner weg, Protokolle bleiben",
+            code == 0 && f.DienstDef == null && !f.Ordner.Contains(P.Daten) && !f.DateiExistiert(P.Exe)
+            && f.Dateien.Keys.Any(x => x.StartsWith(P.Logs, StringComparison.OrdinalIgnoreCase)) && aus.Contains("ERGEBNIS: OK"));
+        Check("Setup /uninstall ein zweites Mal: Exit 0", Setup(f, null, "/uninstall", "/quiet").Code == 0);
+    }
+
+    private static void SetupPlanVerhalten()
+    {
+        var f = new FakeSetup();
+        var (code, aus) = Setup(f, null, "/plan", "/kind=Bratatra");
+        Check("Setup /plan: Exit 0, nichts geaendert, Plan nennt Dienst und Kind",
+            code == 0 && f.Ops.Count == 0 && aus.Contains("PLAN") && aus.Contains("Bratatra") && aus.Contains("--waechter-dienst"));
+        var (codeU, ausU) = Setup(Installiert(), null, "/plan");
+        Check("Setup /plan bei Installation: Exit 0, Deinstall-Schritte genannt", codeU == 0 && ausU.Contains("/uninstall"));
+    }
+
+    private static void SetupKoppelnVerhalten()
+    {
+        var f = new FakeSetup { Dienstantwort = a => new KoppelErgebnis(a.Id, true, SetupZeit, "d_0123456789abcdef01234567") };
+        var (code, aus) = Setup(f, null, "/install", "/quiet", "/kind=Bratatra", "/koppeln=ab2c-d3ef");
+        Check("Setup /koppeln: Exit 0, Auftrag fuer den Dienst abgelegt, Code nicht in der Ausgabe",
+            code == 0 && f.AuftragsOrdner.Contains(WaechterKopplung.AuftragOrdner(P)) && !aus.Contains("AB2C-D3EF"));
+        var g = new FakeSetup { Dienstantwort = a => new KoppelErgebnis(a.Id, false, SetupZeit, Fehler: "Kopplungscode ungueltig oder abgelaufen") };
+        Check("Setup /koppeln: Dienst meldet Fehler -> Exit 25",
+            Setup(g, null, "/install", "/quiet", "/kind=Bratatra", "/koppeln=ab2c-d3ef").Code == 25);
+        Check("Setup /koppeln mit falschem Format -> Exit 2, nichts geaendert",
+            Setup(new FakeSetup(), null, "/install", "/quiet", "/kind=Bratatra", "/koppeln=x").Code == 2);
+    }
+
+    private static void KinderFensterWurzel()
+    {
+        string wurzel = "http://127.0.0.1:5999/s/" + new string('a', 64) + "/";
+        var dienst = new ZaehlDienst(() => new DienstAntwort(true, null, [new("kind-seite", "", 0, wurzel + "kind", 0)]));
+        var ok = KinderFensterStart.Entscheiden(["--kinderfenster", wurzel + "?app=x.exe"], "--kinderfenster", () => KinderEinstieg.DienstWurzel(dienst));
+        Check("Kinder-Fenster: Adresse unter der Wurzel des Dienstes -> 0, Frage 'kind-seite' genau einmal",
+            ok is { Code: 0, Wurzel: var w } && w == wurzel && dienst.Fragen == 1 && dienst.Gesendet[0].Frage == "kind-seite");
+        var fremd = KinderFensterStart.Entscheiden(["--kinderfenster", "http://127.0.0.1:5999/s/" + new string('b', 64) + "/"], "--kinderfenster",
+            () => KinderEinstieg.DienstWurzel(dienst));
+        var ohne = KinderFensterStart.Entscheiden(["--kinderfenster", wurzel], "--kinderfenster",
+            () => KinderEinstieg.DienstWurzel(new ZaehlDienst(() => null!)));
+        var zaehl = new ZaehlDienst(() => null!);
+        var falsch = KinderFensterStart.Entscheiden(["--kinderfenster", "https://boese.example/"], "--kinderfenster", () => KinderEinstieg.DienstWurzel(zaehl));
+        Check("Kinder-Fenster: fremde Wurzel -> 7, kein Dienst -> 6, falsche Adresse -> 2 ohne Frage an den Dienst",
+            fremd.Code == KinderFensterStart.Fremd && ohne.Code == KinderFensterStart.DienstFehlt
+            && falsch.Code == KinderFensterStart.Aufruf && zaehl.Fragen == 0);
+        var fenster = new WirftFenster();
+        Check("Kinder-Einstieg: Fenster scheitert -> Exit 6 mit Meldung",
+            KinderEinstieg.Ausfuehren(dienst, fenster, _ => { }) == KinderEinstieg.OeffnenFehlgeschlagen && fenster.Versuche == 1);
+    }
+
+    private static void KinderFensterKontext()
+    {
+        string wurzel = "http://127.0.0.1:5999/s/" + new string('a', 64) + "/";
+        var vorher = SynchronizationContext.Current;
+        var stehend = new StehenderKontext();
+        SynchronizationContext.SetSynchronizationContext(stehend);
+        try
+        {
+            var frage = Task.Run(() => { SynchronizationContext.SetSynchronizationContext(stehend);
+                return KinderFensterStart.OhneFensterKontext(() => KinderEinstieg.DienstWurzel(new AsyncDienst(wurzel + "kind"))); });
+            Check("Kinder-Fenster: die Frage an den Dienst laeuft ohne den Fenster-Kontext und kommt an",
+                frage.Wait(TimeSpan.FromSeconds(10)) && frage.Result == wurzel && stehend.Angenommen == 0);
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(vorher); }
+    }
+}

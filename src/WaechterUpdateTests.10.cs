@@ -1,0 +1,253 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using static FenvaRix.WaechterSignaturTests;
+
+namespace FenvaRix;
+
+// Signaturgruppen der Update-Pruefkette und die Testhelfer der Update-Selbsttests.
+public static partial class WaechterUpdateTests
+{
+    private static async Task AbgelehnteUpdates()
+    {
+        var p = Payload(Neu);
+        var fremd = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Fremd), p);
+        Check("Fremder Schluessel: abgelehnt, kein Download, nichts installiert",
+            fremd.E.Art == UpdateArt.Abgelehnt && fremd.Q.DateiAufrufe == 0 && NichtsInstalliert(fremd));
+        const string boese = "https://evil.example/updates/VELVERIO-Waechter-Setup-0.4.0.exe";
+        var host = await Pruefen(Manifest(Neu, boese, p), p, boese);
+        Check("Gueltig signiert, aber Download von fremdem Host: abgelehnt, kein Download",
+            host.E.Art == UpdateArt.Abgelehnt && host.Q.DateiAufrufe == 0 && NichtsInstalliert(host));
+        var gleich = await Pruefen(Manifest(Aktuell, DownloadUrl, p), p);
+        var alt = await Pruefen(Manifest("0.2.9", DownloadUrl, p), p);
+        Check("Gleiche oder aeltere Version: aktuell, kein Download (kein Downgrade)",
+            gleich.E.Art == UpdateArt.Aktuell && alt.E.Art == UpdateArt.Aktuell
+            && gleich.Q.DateiAufrufe + alt.Q.DateiAufrufe == 0 && NichtsInstalliert(gleich) && NichtsInstalliert(alt));
+    }
+
+    private static async Task ManipulierteManifeste()
+    {
+        var p = Payload(Neu);
+        var echt = Manifest(Neu, DownloadUrl, p);
+        var faelle = new (string Feld, object Wert)[]
+        {
+            ("version", "0.9.0"), ("url", "https://taltavo.tech/updates/VELVERIO-Waechter-Setup-0.9.0.exe"),
+            ("sha256", new string('0', 64)), ("groesse", p.Length + 1L),
+        };
+        foreach (var (feld, wert) in faelle)
+        {
+            var l = await Pruefen(Veraendert(echt, feld, wert), p);
+            Check($"Nach dem Signieren veraendertes Feld {feld}: abgelehnt, kein Download",
+                l.E.Art == UpdateArt.Abgelehnt && l.Q.DateiAufrufe == 0 && NichtsInstalliert(l));
+        }
+        var sig = Convert.FromBase64String(JsonDocument.Parse(echt).RootElement.GetProperty("signatur").GetString()!);
+        sig[^1] ^= 0x80;
+        var s = await Pruefen(Veraendert(echt, "signatur", Convert.ToBase64String(sig)), p);
+        Check("Ein gekipptes Signaturbit: abgelehnt, kein Download", s.E.Art == UpdateArt.Abgelehnt && s.Q.DateiAufrufe == 0);
+    }
+
+    private static async Task Zweitschluessel()
+    {
+        var p = Payload(Neu);
+        IReadOnlyList<string> liste = [Oeffentlich(Schluessel), Oeffentlich(Zweit)];
+        var zweit = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Zweit), p, schluessel: liste);
+        Check("Manifest mit dem Zweitschluessel der Liste: angenommen, Setup gestartet",
+            zweit.E.Art == UpdateArt.Gestartet && zweit.S.Gestartet.Count == 1);
+        var dritt = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Dritt), p, schluessel: liste);
+        Check("Schluessel ausserhalb der Liste: abgelehnt", dritt.E.Art == UpdateArt.Abgelehnt && dritt.Q.DateiAufrufe == 0);
+        var doppelt = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Zweit), p,
+            schluessel: [Oeffentlich(Zweit), Oeffentlich(Zweit)]);
+        Check("Liste mit doppeltem Schluessel: abgelehnt statt Fehlsicherheit",
+            doppelt.E.Art == UpdateArt.Abgelehnt && doppelt.Q.DateiAufrufe == 0);
+    }
+
+    private static async Task MacBookSchluessel()
+    {
+        IReadOnlyList<string> prod = WaechterUpdateSchluessel.Vertrauenswuerdig;
+        Check("MacBook: Schluessel ist P-256, Fingerabdruck 799ee29451d8ec4d, in der Produktionsliste",
+            UpdateManifestFormat.SchluesselGueltig(MacBookSpki) && UpdateManifestFormat.Fingerabdruck(MacBookSpki) == "799ee29451d8ec4d"
+            && prod.Contains(MacBookSpki));
+        var tv = UpdateManifestFormat.Parsen(Encoding.UTF8.GetBytes(MacTestvektor));
+        Check("MacBook: echter Testvektor gilt mit dem MacBook-Schluessel und mit der Produktionsliste",
+            UpdateManifestFormat.SignaturGueltig(tv, MacBookSpki) && UpdateManifestFormat.SignaturGueltig(tv, prod));
+        var l = await Pruefen(Encoding.UTF8.GetBytes(MacTestvektor), null, tv.Url, schluessel: prod);
+        Check("MacBook: echter Testvektor (0.0.1) durchlaeuft die Pruefung, aeltere Version wird nicht installiert",
+            l.E.Art == UpdateArt.Aktuell && l.Q.DateiAufrufe == 0 && NichtsInstalliert(l));
+    }
+
+    // ---------- Helfer ----------
+
+    private sealed record Lauf2(UpdateErgebnis E, List<string> Log);
+
+    private sealed record GesundLauf(int Exit, string Ausgabe, TimeSpan Gewartet, UpdateSetupErgebnis? Ergebnis);
+
+    private static string[] UpdateArgs => ["/install", "/quiet", "/kind=Bratatra", "/update"];
+    private static string MarkePfad => Path.Combine(WaechterDienstTests.P.Update, "gesund.json");
+    private static string PruefungPfad => Path.Combine(WaechterDienstTests.P.Update, "gesundpruefung.json");
+    private static string ListePfad => Path.Combine(WaechterDienstTests.P.Update, "nicht-installieren.json");
+    private static string RelayKanalPfad => Path.Combine(WaechterKopplung.RelayDaten(WaechterDienstTests.P), "relay-kanal.json");
+
+    /// <summary>Familiendaten, die ein /update nie aendern darf: Kopplung, Token, Zaehler, Regel, Konfig.</summary>
+    private static bool ImDatenbestand(string pfad)
+    {
+        var p = WaechterDienstTests.P;
+        return string.Equals(pfad, p.Konfig, StringComparison.OrdinalIgnoreCase)
+            || new[] { WaechterKopplung.RelayDaten(p), p.Zustand, p.Kanal }
+                .Any(o => pfad.StartsWith(o + "\\", StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static bool IstUpdateProtokoll(string pfad) =>
+        pfad.StartsWith(Path.Combine(WaechterDienstTests.P.Logs, "waechter-setup-update-"), StringComparison.OrdinalIgnoreCase);
+    private static bool IstSicherungAlteExe(string op) =>
+        string.Equals(op, "DateiKopieren|" + Path.Combine(WaechterDienstTests.P.Update, "vorherige.exe"), StringComparison.OrdinalIgnoreCase);
+    private static bool IstExeErsetzen(string op) =>
+        string.Equals(op, "DateiKopieren|" + WaechterDienstTests.P.Exe, StringComparison.OrdinalIgnoreCase);
+
+    private static KoppelAuftrag? KoppelAuftragLesen(WaechterDienstTests.FakeSetup f) =>
+        f.Dateien.GetValueOrDefault(WaechterKopplung.AuftragDatei(WaechterDienstTests.P)) is { } j
+            ? JsonSerializer.Deserialize<KoppelAuftrag>(j, ScreenTimeJson.Options) : null;
+
+    /// <summary>Quelle mit Range-Unterstuetzung (abschaltbar), die nach AbbruchNach Bytes je Aufruf abreissen kann.</summary>
+    private sealed class FortsetzQuelle(byte[] manifest, byte[] datei) : IUpdateQuelle
+    {
+        public int AbbruchNach = -1;
+        public bool Range = true;
+        public bool ImmerAbbrechen;
+        public int DateiAufrufe;
+        public List<long> Anfragen = [];
+        public long Geliefert;
+
+        public Task<byte[]> ManifestLaden(Uri url, CancellationToken ct) => Task.FromResult(manifest);
+
+        public Task DateiLaden(Uri url, Stream ziel, long maxBytes, CancellationToken ct)
+            => DateiFortsetzen(url, 0, _ => ziel, maxBytes, ct);
+
+        public async Task DateiFortsetzen(Uri url, long ab, Func<long, Stream> beginn, long maxBytes, CancellationToken ct)
+        {
+            DateiAufrufe++;
+            Anfragen.Add(ab);
+            long von = Range ? ab : 0;
+            var ziel = beginn(von);
+            // The first call (or every call with ImmerAbbrechen) breaks after AbbruchNach bytes.
+            bool abbrechen = AbbruchNach >= 0 && (ImmerAbbrechen || DateiAufrufe == 1);
+            long ende = abbrechen ? Math.Min(datei.Length, von + AbbruchNach) : datei.Length;
+            for (long pos = von; pos < ende; pos += 65536)
+            {
+                int n = (int)Math.Min(65536, ende - pos);
+                await ziel.WriteAsync(datei.AsMemory((int)pos, n), ct);
+                Geliefert += n;
+            }
+            if (abbrechen) throw new IOException("Verbindung abgebrochen");
+        }
+    }
+
+    private sealed class FakeHandler(Func<HttpRequestMessage, HttpResponseMessage> antwort) : HttpMessageHandler
+    {
+        public int Aufrufe;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+        {
+            Aufrufe++;
+            var a = antwort(r);
+            a.RequestMessage = r;
+            return Task.FromResult(a);
+        }
+    }
+
+    /// <summary>Liefert die Daten ohne Laengenangabe und reisst nach einer Zahl von Bytes ab.</summary>
+    private sealed class AbbruchStream(byte[] daten, int nach) : Stream
+    {
+        private int pos;
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => pos; set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (pos >= nach && pos < daten.Length) throw new IOException("Verbindung abgebrochen");
+            int n = Math.Min(count, Math.Min(daten.Length, nach) - pos);
+            if (n <= 0) return 0;
+            Array.Copy(daten, pos, buffer, offset, n);
+            pos += n;
+            return n;
+        }
+    }
+
+    private sealed partial class bpa
+    {
+        internal byte[] m = [], p = [], manifest = [];
+
+        internal HttpResponseMessage vts(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(m) };
+        internal HttpResponseMessage vtt(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(m) };
+        internal HttpResponseMessage vtu(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(p) };
+        internal HttpResponseMessage vtv(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(p) };
+        internal HttpResponseMessage vtw(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new StreamContent(new AbbruchStream(p, p.Length / 2)) };
+    }
+
+    /// <summary>Setup-System, das beim Lesen einzelner Dateien eine Ausnahme wirft; alles andere geht an das Fake.</summary>
+    private sealed class LeseFehlerSetup(WaechterDienstTests.FakeSetup f, Func<string, Exception?> fehler) : ISetupSystem
+    {
+        public List<string> Gelesen = [];
+
+        private string? Lesen(string pfad, Func<string?> lesen)
+        {
+            Gelesen.Add(pfad);
+            if (fehler(pfad) is { } e) throw e;
+            return lesen();
+        }
+
+        public string? DateiLesen(string pfad) => Lesen(pfad, () => f.DateiLesen(pfad));
+        public string? DateiLesenBegrenzt(string pfad, int maxBytes) => Lesen(pfad, () => f.DateiLesenBegrenzt(pfad, maxBytes));
+        public bool IstAdmin => f.IstAdmin;
+        public string EigeneExe => f.EigeneExe;
+        public SetupKonto Konto(string name) => f.Konto(name);
+        public bool DateiExistiert(string pfad) => f.DateiExistiert(pfad);
+        public bool OrdnerExistiert(string pfad) => f.OrdnerExistiert(pfad);
+        public void OrdnerAnlegen(string pfad) => f.OrdnerAnlegen(pfad);
+        public void DatenOrdnerSchuetzen(string pfad) => f.DatenOrdnerSchuetzen(pfad);
+        public void DateiKopieren(string von, string nach) => f.DateiKopieren(von, nach);
+        public void DateiSchreiben(string pfad, string inhalt) => f.DateiSchreiben(pfad, inhalt);
+        public void DateiAnhaengen(string pfad, string text) => f.DateiAnhaengen(pfad, text);
+        public void OrdnerLoeschen(string pfad) => f.OrdnerLoeschen(pfad);
+        public void LaufendeExeEntfernen(string exe) => f.LaufendeExeEntfernen(exe);
+        public SetupDienst Dienst(string name) => f.Dienst(name)!;
+        public void DienstEinrichten(DienstDefinition d) => f.DienstEinrichten(d);
+        public void DienstStarten(string name) => f.DienstStarten(name);
+        public void DienstStoppen(string name) => f.DienstStoppen(name);
+        public void DienstLoeschen(string name) => f.DienstLoeschen(name);
+        public int EigeneProzesseBeenden(string exe) => f.EigeneProzesseBeenden(exe);
+        public object? RegistryWert(string schluessel, string name) => f.RegistryWert(schluessel, name);
+        public bool RegistrySchluesselExistiert(string schluessel) => f.RegistrySchluesselExistiert(schluessel);
+        public void RegistryWertSetzen(string schluessel, string name, object wert) => f.RegistryWertSetzen(schluessel, name, wert);
+        public void RegistryWertLoeschen(string schluessel, string name) => f.RegistryWertLoeschen(schluessel, name);
+        public void RegistrySchluesselLoeschen(string schluessel) => f.RegistrySchluesselLoeschen(schluessel);
+        public void AuftragSchreiben(string pfad, string inhalt) => f.AuftragSchreiben(pfad, inhalt);
+        public void VerknuepfungAnlegen(SetupVerknuepfung v) => f.VerknuepfungAnlegen(v);
+        public void DateiLoeschen(string pfad) => f.DateiLoeschen(pfad);
+        public bool OrdnerLeer(string pfad) => f.OrdnerLeer(pfad);
+        public bool ServerErreichbar() => f.ServerErreichbar();
+        public IReadOnlyList<string> RegistryUnterschluessel(string schluessel) => f.RegistryUnterschluessel(schluessel);
+        public void DateiSchreibenBytes(string pfad, byte[] inhalt) => f.DateiSchreibenBytes(pfad, inhalt);
+        public string? VerknuepfungZiel(string pfad) => f.VerknuepfungZiel(pfad);
+        public bool LinkImPfad(string wurzel, string pfad) => f.LinkImPfad(wurzel, pfad);
+        public bool AdminVertraut(string sid) => f.AdminVertraut(sid);
+    }
+}
+
+/// <summary>Hilfen der Signaturgruppen: ein signiertes Manifest nachtraeglich veraendern.</summary>
+internal static class WaechterSignaturTests
+{
+    /// <summary>Setzt ein Feld des serialisierten Manifests neu; die Signatur bleibt die alte.</summary>
+    internal static byte[] Veraendert(byte[] manifest, string feld, object wert)
+    {
+        var json = System.Text.Json.Nodes.JsonNode.Parse(manifest)!.AsObject();
+        json[feld] = JsonSerializer.SerializeToNode(wert);
+        return Encoding.UTF8.GetBytes(json.ToJsonString());
+    }
+}
