@@ -21,6 +21,9 @@ for p in stubs/*/*.csproj; do
   n=$(basename "$(dirname "$p")")
   dotnet publish "$p" -c Release -r "$RID" --self-contained -o "out/stubs/$n" -nologo -v q -clp:ErrorsOnly || exit 1
 done
+# The relay self-tests start the relay stand-in from the Wine process (RelayTests.LokalerRelay runs
+# an .exe directly, so no DOTNET_EXE is needed).
+export VV_RELAY_DLL="${VV_RELAY_DLL:-$(winepath -w out/stubs/relay/RelayStandIn.exe 2>/dev/null)}"
 
 if grep -q 'Remove="src/Program.2.cs"' FenvaRix.csproj; then
   echo "Main (src/Program.2.cs) is not in the build yet: build only."

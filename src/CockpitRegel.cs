@@ -173,7 +173,7 @@ public static partial class CockpitRegel
         if (Feld(basis, "policy").Value is not JsonObject policy) return Fehler("Regel des Geräts ohne policy.");
         foreach (var pfad in pfade(p))
             Setzen(policy, pfad, Holen(neu, pfad)?.DeepClone());
-        Setzen(policy, ["version"], version + 1);
+        Setzen(policy, ["version"], p.Version);
         return new Ergebnis(basis, version + 1, null);
     }
 

@@ -97,7 +97,7 @@ public sealed class CockpitWebsite
     /// </summary>
     public static void MapAus(WebApplication app, string hinweis)
     {
-        app.MapGet("/api/vorschau/websites", () => Results.Json(new { zustand = "nicht-eingerichtet", hinweis }));
+        app.MapGet("/api/vorschau/websites", () => Results.Json(new { status = "nicht-eingerichtet", hinweis }));
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public sealed class CockpitWebsite
             var freigaben = BrowseAdGuard.BefristeteAnzeige(settings, out var beschaedigt);
             return new
             {
-                zustand = "live",
+                status = "live",
                 geltung = Geltung,
                 token = Token,
                 revision = DienstSperren.Revision(settings),
@@ -166,7 +166,7 @@ public sealed class CockpitWebsite
                 dauerhaft = BrowseDauerhaft.Liste(settings).Select(x => new { id = x.Id, domain = x.Domain }).ToList(),
                 befristet = freigaben
                     .Where(x => x.Bis > zeit.GetUtcNow())
-                    .Select(x => new { id = x.Id, domain = x.Domain, bis = x.Bis, ende = Zeit(x.Bis) })
+                    .Select(x => new { id = x.Id, domain = x.Domain, bis = x.Bis, bisText = Zeit(x.Bis) })
                     .ToList(),
                 beschaedigt,
                 umsetzung = UmsetzungText(),
@@ -178,7 +178,7 @@ public sealed class CockpitWebsite
         {
             // Any read failure yields a fixed message and no settings data; the token is withheld
             // too, so no re-block can be started from this response.
-            return new { zustand = "fehler", hinweis = "Kinderfilter gerade nicht lesbar. Es wurde nichts geändert.", umsetzung = UmsetzungText(), ablauf = AblaufText() };
+            return new { status = "fehler", hinweis = "Kinderfilter gerade nicht lesbar. Es wurde nichts geändert.", umsetzung = UmsetzungText(), ablauf = AblaufText() };
         }
     }
 

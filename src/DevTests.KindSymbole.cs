@@ -60,7 +60,7 @@ public static partial class WaechterDienstTests
         KindUnberuehrtPruefen("/uninstall", fd, fdVorher, e5, 0);
         Check("RF2 /uninstall: das Protokoll sagt ehrlich, dass die Verknuepfungen im Kindprofil bleiben "
                 + "(nur der Helfer mit dem Token des Kindes raeumt dort auf)",
-            u5.Contains("Kinderkonto Bratatra") && u5.Contains("bleiben") && u5.Contains("nie angefasst"));
+            u5.Contains("Kinderkonto Felix") && u5.Contains("bleiben") && u5.Contains("nie angefasst"));
 
         FakeSetup fk = Stand054Alle();
         HelferSitzung(fk, RP);

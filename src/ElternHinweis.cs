@@ -6,7 +6,7 @@ public static class ElternHinweis
 {
     public const string Titel = "FamilyGuard";
     public const string Frage = "Eltern-Web jetzt öffnen?";
-    public const string Adresse = "https://eltern-web.example/login";
+    public const string Adresse = ElternWeb.Adresse;
     public const int Exit = 4;
 
     public static string DialogText(string kind) => Text(kind) + "\n\n" + Frage;

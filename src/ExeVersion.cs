@@ -35,7 +35,7 @@ public static class ExeVersion
             var lesen = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(limit))
             {
-                try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+                try { p.Kill(); } catch (InvalidOperationException) { }
                 return null;
             }
             var zeile = lesen.Result.Split('\n')[0].Trim();

@@ -149,7 +149,7 @@ public static partial class RelayEndpoint
 
 /// <summary>Fehler des Open Relay in lesbarer Form.</summary>
 public sealed class RelayException(int status, string code, int? retryAfter = null)
-    : Exception($"Relay: {code} ({status})")
+    : Exception($"Relay antwortet HTTP {status} ({code})")
 {
     public int Status { get; } = status;
     public string Code { get; } = code;

@@ -1400,14 +1400,14 @@ public static class ScreenTimeTests
     /// </summary>
     private static RegelAenderung RegelMitKategorien(object categories, string tag = "schule") =>
         JsonSerializer.Deserialize<RegelAenderung>(JsonSerializer.Serialize(
-            new { tag, budgetMinuten = 120, spieleMinuten = 60, auszeitStart = "21:00", auszeitEnde = "07:00", immerErlaubteApps = false, kategorien = categories }), ScreenTimeJson.Options)!;
+            new { tag, budget = 120, spiele = 60, auszeitVon = "21:00", auszeitBis = "07:00", auszeitAus = false, kategorien = categories }), ScreenTimeJson.Options)!;
 
     /// <summary>
     /// The window list is always empty. Only the date and the restore flag vary between cases.
     /// </summary>
     private static ZeitplanAenderung HeuteAenderung(string? date, bool restore = false) =>
         JsonSerializer.Deserialize<ZeitplanAenderung>(JsonSerializer.Serialize(
-            new { tag = "heute", datum = date, fenster = Array.Empty<ScheduleWindow>(), wiederherstellen = restore }), ScreenTimeJson.Options)!;
+            new { tag = "heute", datum = date, fenster = Array.Empty<ScheduleWindow>(), wochenplan = restore }), ScreenTimeJson.Options)!;
 
     /// <summary>
     /// Only argument and invalid-operation errors count as a rejection. Any other exception

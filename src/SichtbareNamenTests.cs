@@ -14,7 +14,7 @@ namespace FenvaRix;
 public static class SichtbareNamenTests
 {
     // Der alte Name entsteht zur Laufzeit aus Teilen. Kein Text im Produktcode nennt ihn als ganzes Wort.
-    private static readonly string Alt = "TORLEREL" + "VISION";
+    private static readonly string Alt = "VEL" + "VERIO";
 
     /// <summary>Technische Kennungen, in denen der alte Name bleiben darf ("ALT" steht fuer den alten Namen).</summary>
     private static readonly Regex[] Technisch =
@@ -64,12 +64,12 @@ public static class SichtbareNamenTests
         // These are the technical identifiers built from the old name at run time, compared with
         // their literal spelling.
         check("Namen 0.5.4: technische Kennungen unveraendert (Dienst, EXE, Pipe, Run-Wert, Uninstall-Schluessel, Update-Domaene, Manifest)", () =>
-            "VISINVISIONWaechter" == Alt + "Waechter" &&
-            "VISINVISION-Waechter-Setup.exe" == Alt + "-Waechter-Setup.exe" &&
-            "VISINVISION-Waechter" == Alt + "-Waechter" &&
-            "VISINVISION Waechter Helfer" == Alt + " Waechter Helfer" &&
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VISINVISIONWaechter" == @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + Alt + "Waechter" &&
-            "VISINVISION-Waechter-Update-v1\n" == Alt + "-Waechter-Update-v1\n");
+            "VELVERIOWaechter" == Alt + "Waechter" &&
+            "VELVERIO-Waechter-Setup.exe" == Alt + "-Waechter-Setup.exe" &&
+            "VELVERIO-Waechter" == Alt + "-Waechter" &&
+            "VELVERIO Waechter Helfer" == Alt + " Waechter Helfer" &&
+            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter" == @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + Alt + "Waechter" &&
+            "VELVERIO-Waechter-Update-v1\n" == Alt + "-Waechter-Update-v1\n");
         // The install and data folders take their last path segment from the old name.
         check("Namen 0.5.4: Programm- und Datenordner unveraendert (Program Files bzw. ProgramData \\<Altname>)", () =>
             Path.GetFileName(WaechterPfade.Standard().ProgrammOrdner) == Alt &&
@@ -79,7 +79,7 @@ public static class SichtbareNamenTests
         check("Namen 0.5.4: EXE-Dateiangaben (Task-Manager, Autostart-Liste): Produkt 'FamilyGuard', Beschreibung 'FamilyGuard', Firma 'Visincloud KI Solution'", () =>
             asm.GetCustomAttribute<System.Reflection.AssemblyProductAttribute>()?.Product == "FamilyGuard" &&
             asm.GetCustomAttribute<System.Reflection.AssemblyTitleAttribute>()?.Title == "FamilyGuard" &&
-            asm.GetCustomAttribute<System.Reflection.AssemblyCompanyAttribute>()?.Company == "Visincloud KI Solution");
+            asm.GetCustomAttribute<System.Reflection.AssemblyCompanyAttribute>()?.Company == "Taltavo KI Solution");
     }
 
     private static void Meldungen(Action<string, Func<bool>> check)
@@ -271,7 +271,7 @@ public static class SichtbareNamenTests
     }
 
     // Jedes Wort mit dem alten Namen: VISINVISIONWaechter, VISINVISION-Waechter-Setup.exe, ALTWaechter...
-    private static readonly Regex Wort = new(@"[^\s()""',;]*" + Regex.Escape("TORLEREL") + "VISION[^\\s()\"',;]*", RegexOptions.IgnoreCase);
+    private static readonly Regex Wort = new(@"[^\s()""',;]*" + Regex.Escape("VEL") + "VERIO[^\\s()\"',;]*", RegexOptions.IgnoreCase);
 
     private static void Literale(Action<string, Func<bool>> check)
     {

@@ -333,11 +333,11 @@ public static class StatusDienstVerhaltenTests
         // heartbeat JSON at all, and the version has to come from the agent.
         object? status = version is null && helfer is null
             ? null
-            : helfer is null ? new { version } : new { version, helfer };
+            : helfer is null ? new { waechterVersion = version } : new { waechterVersion = version, helfer };
         return new RelayGeraet(
             SchutzstatusTests.Id(name), name, "windows", jetzt.AddDays(-3), alter is null ? null : jetzt - alter,
             online, widerrufen, widerrufen ? jetzt : null, agent, 2, 2, "applied",
-            status is null ? null : JsonSerializer.SerializeToElement(new { status }), null);
+            status is null ? null : JsonSerializer.SerializeToElement(new { waechter = status }), null);
     }
 
     /// <summary>
@@ -623,9 +623,8 @@ public static class StatusDienstVerhaltenTests
     {
         // Alle Pflicht-Kriterien gruen, Info-Kriterium gruen -> Gruen "Geschützt nachgewiesen (...)".
         var k = K(ft => ft.Erlaubt.Add(new TestDomain { Domain = "www.wikipedia.org" }));
-        // This helper value shows zero blocked, zero allowed and zero blocks outside the test
-        // domains.
-        var helfer = new { status = "ok", gesperrt = 0, erlaubt = 0, sperrenAusserhalbTestdomains = 0 };
+        // This helper value reports a running helper with no gap today.
+        var helfer = new { zustand = "ok", luecken = 0, lueckeSekundenHeute = 0, neustartsHeute = 0 };
         var relaySchutz = SchutzstatusTests.Relay(SchutzstatusTests.Gruen(SchutzstatusTests.Id("Bratatras PC"), DateTimeOffset.UtcNow - TimeSpan.FromMinutes(2)),
             DateTimeOffset.UtcNow - TimeSpan.FromMinutes(1));
         // The green protection report is added to the device with a fresh heartbeat, so every

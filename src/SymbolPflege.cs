@@ -406,7 +406,9 @@ namespace FenvaRix
           /// when the path is a folder or the file already exists.
           /// </summary>
           public void Zurueck(Ergebnis e) {
-            foreach (string pfad in e.KindNeu.Concat(e.WebsiteNeu).Concat(e.ElternNeu).Where(o => !fgg.OrdnerExistiert(o)))
+            // Paths in the child's profile or in untrusted profiles are never touched, even if listed.
+            foreach (string pfad in e.KindNeu.Concat(e.WebsiteNeu).Concat(e.ElternNeu)
+                         .Where(o => !fgg.OrdnerExistiert(o) && !e.Gesperrt.Any(g => UnterOderGleich(o, g))))
             {
               fgi("neue Verknuepfung entfernt: " + pfad, () => fgg.DateiLoeschen(pfad));
             }

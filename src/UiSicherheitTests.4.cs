@@ -223,7 +223,7 @@ public static partial class UiSicherheitTests
         public KaputtesAdGuard(bool serverKaputt) => this.serverKaputt = serverKaputt;
         public Task<Server> KinderServer(CancellationToken ct)
             => serverKaputt ? throw new HttpRequestException(Geheim) : Task.FromResult(new Server("kinder-test", "Kinderserver", 2, true, true, true, true, 0, true));
-        public Task<List<Geraet>> Geraete(CancellationToken ct) => Task.FromResult(new List<Geraet> { new("g1", "Kind Eins", "WINDOWS", "kinder-test"), new("g2", "Kind Zwei", "WINDOWS", "kinder-test") });
+        public Task<List<Geraet>> Geraete(CancellationToken ct) => Task.FromResult(new List<Geraet> { new("g1", "Mia", "WINDOWS", "kinder-test"), new("g2", "Paul", "WINDOWS", "kinder-test") });
         public Task<List<LogEintrag>> Protokoll(string geraetId, DateTimeOffset von, DateTimeOffset bis, bool nurGesperrt, CancellationToken ct)
             => throw new InvalidOperationException(Geheim);
     }

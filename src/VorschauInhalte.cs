@@ -60,7 +60,7 @@ internal sealed class VorschauInhalte
     /// </summary>
     public async Task<object> Status(CancellationToken ct)
     {
-        if (sperren is null || api is null) return new { zustand = "nicht-eingerichtet", nachricht = fehler };
+        if (sperren is null || api is null) return new { status = "nicht-eingerichtet", hinweis = fehler };
         try
         {
             JsonNode einst = await api.Einstellungen(ct);
@@ -72,25 +72,25 @@ internal sealed class VorschauInhalte
             // Missing or non-boolean flags count as off.
             bool auszeit = (bool?)pc["enabled"] == true, plaene = (bool?)pc["block_adult_websites_enabled"] == true;
             bool suche = (bool?)pc["engines_safe_search_enabled"] == true, ytSuche = (bool?)pc["youtube_safe_search_enabled"] == true;
-            var inhalte = new { auszeitAktiv = auszeit, altersbeschraenkungAktiv = plaene, safesearchAktiv = suche, youtubeSafesearchAktiv = ytSuche };
+            var schutz = new { kinderschutz = auszeit, erwachsene = plaene, sichereSuche = suche, youtubeEingeschraenkt = ytSuche };
             var gruppen = Gruppen.Select(g => new
             {
                 name = g.Name,
-                dienste = g.Ids.Where(byId.ContainsKey).Select(id => new { id, name = byId[id].Name, gesperrt = byId[id].Gesperrt }).ToList()
+                apps = g.Ids.Where(byId.ContainsKey).Select(id => new { id, name = byId[id].Name, gesperrt = byId[id].Gesperrt }).ToList()
             }).ToList();
             // Blocked services outside all groups, which this page cannot toggle.
             int zweitlagig = zustand.Dienste.Count(d => d.Gesperrt && !Gruppen.Any(g => g.Ids.Contains(d.Id)));
             List<object> aktivitaet = await Aktivitaet(ct);
             return new
             {
-                zustand = "live", geltung = Geltung, token, serverName = name, revision = version,
-                betroffeneGeraete = geraete, inhalte, gruppen, zweitlagig, aktivitaet
+                status = "live", geltung = Geltung, token, server = name, revision = version,
+                geraete, schutz, gruppen, weitereGesperrt = zweitlagig, aktivitaet
             };
         }
         catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException or InvalidDataException
             or System.Text.Json.JsonException or NullReferenceException or InvalidOperationException)
         {
-            return new { zustand = "fehler", nachricht = "AdGuard gerade nicht lesbar. Es wurde nichts geändert." };
+            return new { status = "fehler", hinweis = "AdGuard gerade nicht lesbar. Es wurde nichts geändert." };
         }
     }
 
@@ -115,7 +115,7 @@ internal sealed class VorschauInhalte
             // Missing values count as zero.
             long abfragen = werte.Sum(x => (long?)x!["value"]?["queries"] ?? 0);
             long blockiert = werte.Sum(x => (long?)x!["value"]?["blocked"] ?? 0);
-            result.Add(new { geraet = (string)d["name"]!, abfragen, blockiert });
+            result.Add(new { name = (string)d["name"]!, anfragen = abfragen, blockiert });
         }
         return result;
     }

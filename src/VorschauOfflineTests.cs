@@ -102,24 +102,27 @@ MapSeite(app, Seite.Replace("<main>", "<main><p>OFFLINE-TEST: Geräte und Inhalt
             var badSim = new FamilySim(() => new DateTimeOffset(2026, 11, 4, 16, 0, 0, TimeSpan.FromHours(1)));
             MapFamily(app, badSim);
             MapRelay(app, relay);
+            // Die Fakes liefern dieselben Felder, die die Seite von den echten Routen liest.
             app.MapGet("/api/vorschau/geraete", () => Results.Json(new
             {
-                source = "live",
-                message = "Fake-Testdaten",
-                devices = new[] { "Test-Lorrevio", "Test-Mia", "Test-Jonas", "Test-Reserve" }
-                    .Select(name => new { deviceName = name, os = "Windows (Fake)", status = "SUCCESS", timestamp = "Testzeit", jiraTickets = "No" })
+                status = "live",
+                hinweis = "Fake-Testdaten",
+                abgerufen = "Testzeit",
+                geraete = new[] { "Test-Lorrevio", "Test-Mia", "Test-Jonas", "Test-Reserve" }
+                    .Select(name => new { name, agentMeldung = "SUCCESS", system = "Windows (Fake)", zuletzt = "Testzeit", neustart = "No" })
             }));
             app.MapGet("/api/vorschau/inhalte", () => Results.Json(new
             {
-                source = "live",
-                message = "fake-kein-schreibzugriff",
-                kind = "fake",
-                backend = "FAKE",
-                kinder = new[] { "Test-Mia", "Test-Jonas" },
-                paketKategorien = new { aktiv = true, fortgeschritten = true, streng = true, sicher = true },
-                katalog = new[] { new { kategorie = "Fake-Apps", apps = new[] { new { id = "tiktok", name = "TikTok", blockiert = false }, new { id = "snapchat", name = "Snapchat", blockiert = false }, new { id = "youtube", name = "YouTube", blockiert = false } } } },
-                webverkehr = 0,
-                webgeraete = new[] { "Test-Mia", "Test-Jonas" }.Select(name => new { name, webmonat = 10, webwoche = 2 })
+                status = "live",
+                hinweis = "fake-kein-schreibzugriff",
+                token = "fake",
+                revision = "fake",
+                server = "FAKE",
+                geraete = new[] { "Test-Mia", "Test-Jonas" },
+                schutz = new { erwachsene = true, sichereSuche = true, youtubeEingeschraenkt = true, kinderschutz = true },
+                gruppen = new[] { new { name = "Fake-Apps", apps = new[] { new { id = "tiktok", name = "TikTok", gesperrt = false }, new { id = "snapchat", name = "Snapchat", gesperrt = false }, new { id = "youtube", name = "YouTube", gesperrt = false } } } },
+                weitereGesperrt = 0,
+                aktivitaet = new[] { "Test-Mia", "Test-Jonas" }.Select(name => new { name, anfragen = 10, blockiert = 2 })
             }));
 
             await app.StartAsync();

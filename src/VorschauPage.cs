@@ -341,7 +341,7 @@ internal static class VorschauPage {
      if(!confirm(`„${x.domain}“ wieder sperren?\nGilt sofort am Kinderfilter für ALLE Kinder, nicht nur für das Kind, das gefragt hat.`))return;
      document.querySelectorAll('[data-websperren]').forEach(b=>b.disabled=true);
      const r=await fetch('/api/vorschau/websites/sperren',{method:'POST',headers:{'X-Vorschau':'1','X-Token':W.token,'Content-Type':'application/json'},body:JSON.stringify({freigabeId:x.id,domain:x.domain,revision:W.revision,bestaetigung:true})});
-     const j=await r.json().catch(()=>({}));toast(r.ok&&j.verifiziert?j.nachricht:(j.fehler||'Nicht bestätigt. Bitte neu laden.'));await webFreigaben()}
+     const j=await r.json().catch(()=>({}));toast(r.ok&&j.verifiziert?j.hinweis:(j.hinweis||'Nicht bestätigt. Bitte neu laden.'));await webFreigaben()}
     async function devices(){const el=$('#devs');try{const r=await fetch('/api/vorschau/geraete');let j=await r.json();
      if(j.status==='nicht-eingerichtet'||j.status==='fehler'){set(el,h('p',{class:'bad'},j.hinweis));return}
      let warn=null;if(j.status==='veraltet'){warn=h('p',{class:'bad'},j.hinweis+' Letzter Stand:');j=j.vorher}

@@ -55,8 +55,8 @@ public static class WaechterCli
         RelayPolicyChannel? relay = null;
         try
         {
-            var z = new RelayKanalStore(dataDir).Laden();
-            if (z.DeviceId is not null && z.RelayUrl is not null && !z.Widerrufen)
+            var z = File.Exists(Path.Combine(dataDir, "relay-kanal.json")) ? new RelayKanalStore(dataDir).Laden() : null;
+            if (z is { DeviceId: not null, RelayUrl: not null, Widerrufen: false })
             {
                 relay = RelayPolicyChannel.Oeffnen(new RelayKanalOptionen(
                         RelayEndpoint.Pruefen(z.RelayUrl, args.Contains("--relay-test-loopback")), dataDir, kind, Log: Log),

@@ -99,7 +99,7 @@ public static partial class WaechterDienstTests
         fap("S-1-12-1-111-222-333-444", @"C:\Users\Azure", true);
         // The stored path contains an environment variable; the expander passed to Lesen turns it
         // into NeuesProfil, which is what the check compares against.
-        fap(NeuSid, @"%SystemDrive%\Users\Maren", true);
+        fap(NeuSid, @"%SystemDrive%\Users\Olga", true);
         f.Ordner.Add(NeuesProfil);
         // Entry without a ProfileImagePath value; it must be skipped instead of throwing.
         f.Reg[ProfilListe.ProfilSchluessel + "\\S-1-5-21-1111111111-2222222222-3333333333-1007"] =

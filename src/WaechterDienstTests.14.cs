@@ -222,7 +222,7 @@ public static partial class WaechterDienstTests
             f.DateiExistiert(fremdesLnk) && f.DateiExistiert(fremdesUrl) && f.Dateien[fremdesUrl].Contains("example.org"));
         Check("SY12 Deinstallation: Protokoll nennt die Schritte fuer Symbole, Website-Verknuepfung und Eltern-Konten und sagt, was im Kinderkonto bleibt",
             op.Contains("OK     Symbol 'FamilyGuard' entfernen") && op.Contains("OK     Startmenue-Verknuepfung 'Website anfragen' entfernen")
-            && op.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen") && op.Contains("Kinderkonto Vinzent"));
+            && op.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen") && op.Contains("Kinderkonto Felix"));
         // /plan: Symbole, Eltern-Verknuepfung, Registry, Konten - ohne Aenderung.
         var f2 = new FakeSetup();
         SetupReal(f2, Inst);

@@ -330,7 +330,7 @@ public static partial class WaechterDienstTests
 
     /// <summary>40 Takte Dienstkern mit laufendem Spiel in Sitzung 3: liefert die Helfer-Aktionen je Takt und die
     /// vom Dienst selbst beendeten Prozesse.</summary>
-    internal static List<(int t, HelferAktion a)> HelferLauf(bool? fenster, out List<(int Pid, int Zeitpunkt)> dienstBeendet)
+    internal static List<(int t, HelferAktion a)> HelferLauf(bool? fenster, out List<(int Zeitpunkt, int Pid)> dienstBeendet)
     {
         var uhr = new Uhr { Wall = L("2026-11-04 15:00") };
         var sitzungen = new FakeSitzungen { Liste = [new WtsSitzung(3, KindSid, true, false)] };
@@ -344,7 +344,7 @@ public static partial class WaechterDienstTests
             SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app
         };
         var aktionen = new List<(int t, HelferAktion a)>();
-        dienstBeendet = new List<(int Pid, int Zeitpunkt)>();
+        dienstBeendet = new List<(int Zeitpunkt, int Pid)>();
         // The 40 ticks each advance the clock by one Waechter.Takt before the report, so actions
         // are recorded against the previous tick (takt - 1) and service kills against the current
         // one.

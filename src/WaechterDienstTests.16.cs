@@ -413,12 +413,13 @@ public static partial class WaechterDienstTests
         public TimeSpan Monotonic => TimeSpan.FromHours(1);
         public int OwnSessionId => 3;
         /// <summary>
-        /// Liste starts with the child's report of session 3; Foreground returns the first
+        /// Liste starts with four processes of session 3; Foreground returns the first
         /// process, so Liste must not be empty.
         /// </summary>
-        public List<WaechterProzess> Liste = KindMeldung(3).Prozesse;
+        public List<WaechterProzess> Liste = [new(100, Spiel, 3), new(5, "explorer.exe", 3),
+            new(50, "VELVERIO-Waechter-Setup.exe", 3), new(101, "vv-testspiel-a.exe", 3)];
         public List<int> Kills = new();
-        public int OwnPid { get; set; }
+        public int OwnPid { get; set; } = 50;
 
         public WaechterProzess? Foreground() => Liste[0];
         public TimeSpan Idle() => TimeSpan.FromSeconds(7);
@@ -559,10 +560,10 @@ public static partial class WaechterDienstTests
 
         /// <summary>
         /// Without a Quelle, the processes come from KindMeldung and are narrowed to the session
-        /// asked for.
+        /// asked for; a Quelle returning null stands for an unreadable list.
         /// </summary>
         public IReadOnlyList<WaechterProzess> Sitzung(int sitzung)
-            => Quelle?.Invoke(sitzung) ?? KindMeldung(sitzung).Prozesse
+            => Quelle != null ? Quelle(sitzung) : KindMeldung(sitzung).Prozesse
                 .Where(p => p.SessionId == sitzung).ToList();
 
         public bool Beenden(int pid, string erwarteterName, int sitzung)

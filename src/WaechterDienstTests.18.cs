@@ -126,7 +126,7 @@ public static partial class WaechterDienstTests
         Check("Sperrmeldung: Zeit-Sperre fragt nach mehr Zeit, Programm-Sperre nach Freigabe",
             HelferKern.SperrfrageText("Budget").Contains("aufgebraucht")
             && HelferKern.SperrfrageText("Budget").EndsWith("um mehr Zeit bitten?", StringComparison.Ordinal)
-            && HelferKern.SperrfrageText("Program").Contains("freigeben"));
+            && HelferKern.SperrfrageText("Program").Contains("freizugeben"));
     }
 
     private static void KinderkontoGegenfaelle()
@@ -217,16 +217,16 @@ public static partial class WaechterDienstTests
     private static void KinderFensterKontext()
     {
         string wurzel = "http://127.0.0.1:5999/s/" + new string('a', 64) + "/";
-        var vorher = SynchronizationContext.Current;
         var stehend = new StehenderKontext();
-        SynchronizationContext.SetSynchronizationContext(stehend);
-        try
+        string? ergebnis = null;
+        // A thread of its own stands for the window thread whose context never runs posted work.
+        var faden = new Thread(() =>
         {
-            var frage = Task.Run(() => { SynchronizationContext.SetSynchronizationContext(stehend);
-                return KinderFensterStart.OhneFensterKontext(() => KinderEinstieg.DienstWurzel(new AsyncDienst(wurzel + "kind"))); });
-            Check("Kinder-Fenster: die Frage an den Dienst laeuft ohne den Fenster-Kontext und kommt an",
-                frage.Wait(TimeSpan.FromSeconds(10)) && frage.Result == wurzel && stehend.Angenommen == 0);
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(vorher); }
+            SynchronizationContext.SetSynchronizationContext(stehend);
+            ergebnis = KinderFensterStart.OhneFensterKontext(() => KinderEinstieg.DienstWurzel(new AsyncDienst(wurzel + "kind")));
+        }) { IsBackground = true };
+        faden.Start();
+        Check("Kinder-Fenster: die Frage an den Dienst laeuft ohne den Fenster-Kontext und kommt an",
+            faden.Join(TimeSpan.FromSeconds(10)) && ergebnis == wurzel && stehend.Angenommen == 0);
     }
 }

@@ -32,17 +32,21 @@ public static class WaechterPipe
         return sec;
     }
 
-    /// <summary>Nimmt Verbindungen an, bis <paramref name="ct"/> abbricht; jede Verbindung auf eigenem Faden.</summary>
+    /// <summary>Nimmt Verbindungen an, bis <paramref name="ct"/> abbricht; jede Verbindung auf eigenem Faden.
+    /// Zwei Annehmer halten immer eine freie Instanz bereit, auch waehrend eine andere gerade schliesst.</summary>
     public static Task ServerAsync(string name, PipeSecurity sec, string helferExe,
-        Func<int, HelferMeldung, DienstAntwort> handler, CancellationToken ct) =>
-        Task.Factory.StartNew(() =>
+        Func<int, HelferMeldung, DienstAntwort> handler, CancellationToken ct) => Task.Run(async () =>
+    {
+        const int Annehmer = 2;
+        // A blocking WaitForConnection is released on cancel by throwaway clients, one per acceptor.
+        using var weck = ct.Register(() =>
         {
-            // A blocking WaitForConnection is released on cancel by a throwaway client.
-            using var weck = ct.Register(() =>
-            {
+            for (var i = 0; i < Annehmer; i++)
                 try { using var c = new NamedPipeClientStream(".", name, PipeDirection.In); c.Connect(1000); }
                 catch (Exception e) when (e is IOException or TimeoutException or UnauthorizedAccessException) { }
-            });
+        });
+        await Task.WhenAll(Enumerable.Range(0, Annehmer).Select(_ => Task.Factory.StartNew(() =>
+        {
             while (!ct.IsCancellationRequested)
             {
                 var server = NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut,
@@ -54,8 +58,9 @@ public static class WaechterPipe
                 Task.Factory.StartNew(() => Bedienen(server, helferExe, handler),
                     CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
-            ct.ThrowIfCancellationRequested();
-        }, ct, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+        }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)));
+        ct.ThrowIfCancellationRequested();
+    });
 
     private static void Bedienen(NamedPipeServerStream server, string helferExe,
         Func<int, HelferMeldung, DienstAntwort> handler)

@@ -236,6 +236,7 @@ public static partial class WaechterTests
             Regel = new PolicyEnvelope(1, new ScreenTimePolicy
             {
                 Version = 1,
+                TimeZoneId = "Europe/Madrid",
                 School = new DayRules { BudgetMinutes = 20 },
                 Weekend = new DayRules { BudgetMinutes = 20 },
             }),

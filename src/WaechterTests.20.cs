@@ -108,6 +108,7 @@ namespace FenvaRix
             (new[] { "/install", "/quiet", "/kind=Mika", "/update" }, false),
             (new[] { "/install", "/quiet", "/kind=Mika", "/koppeln=ABCD-1234" }, false),
             (new[] { "/install", "/geraet=PC", "/relay=https://x" }, false),
+            (new[] { "/kind=", "/koppeln=", "/geraet=", "/relay=" }, false),
             (new[] { "/uninstall", "/quiet" }, false),
             (new[] { "/INSTALL" }, false),
             (new[] { "--neu-unbekannt" }, false),

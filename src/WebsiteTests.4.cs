@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -238,7 +237,7 @@ public static partial class WebsiteTests
         async Task<WebsiteAnsicht> KindFragt(string adresse, string? notiz)
         {
             using var m = new HttpRequestMessage(HttpMethod.Post, sperrBasis + "web/anfrage")
-            { Content = JsonContent.Create(new { adresse, notiz }) };
+            { Content = new StringContent(JsonSerializer.Serialize(new { adresse, notiz }), System.Text.Encoding.UTF8, "application/json") };
             m.Headers.Add("Origin", kindOrigin);
             m.Headers.Add("X-Waechter", "1");
             using var r = await kindHttp.SendAsync(m, ct);
@@ -274,7 +273,8 @@ public static partial class WebsiteTests
             var stand = JsonNode.Parse(await cockpit.GetStringAsync("api/vorschau/websites", ct))!;
             using var m = new HttpRequestMessage(HttpMethod.Post, "api/vorschau/websites/sperren")
             {
-                Content = JsonContent.Create(new { freigabeId = fid, domain = "wikipedia.org", revision = (string?)stand["revision"], bestaetigung = mitBestaetigung })
+                Content = new StringContent(JsonSerializer.Serialize(new { freigabeId = fid, domain = "wikipedia.org", revision = (string?)stand["revision"], bestaetigung = mitBestaetigung }),
+                    System.Text.Encoding.UTF8, "application/json")
             };
             if (mitToken) m.Headers.Add("X-Token", (string?)stand["token"]);
             if (mitXVorschau) m.Headers.Add("X-Vorschau", "1");

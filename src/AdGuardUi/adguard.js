@@ -1,7 +1,7 @@
 (()=>{const $=s=>document.querySelector(s),m=t=>{$('#m').textContent=t};let listen=null,schutz=null,abgleich=null;
 function el(tag,text){const e=document.createElement(tag);if(text!=null)e.textContent=text;return e}
 function knopf(text,f){const b=el('button',text);b.type='button';b.addEventListener('click',f);return b}
-async function senden(pfad,body){if(!confirm('Änderung wirklich ausführen? Sie gilt am Kinderserver.'))return;
+async function senden(pfad,body){if(!confirm('Änderung wirklich ausführen? Sie gilt am Kinderserver.')){laden();return}
  const r=await fetch(pfad,{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify(Object.assign(body,{bestaetigung:true}))});
  const j=await r.json().catch(()=>({}));m(r.ok?(j.nachricht||'Gespeichert und zurückgelesen.'):(j.fehler||('Fehler '+r.status)));laden()}
 async function holen(pfad){const r=await fetch(pfad,{cache:'no-store'});const j=await r.json().catch(()=>({}));

@@ -22,6 +22,7 @@ var sperre = new object();
 
 var b = WebApplication.CreateSlimBuilder(args);
 b.WebHost.UseUrls($"http://127.0.0.1:{port}");
+b.Logging.ClearProviders();
 var app = b.Build();
 
 IResult Json(JsonNode? n, int status = 200) => Results.Content(n?.ToJsonString() ?? "null", "application/json", Encoding.UTF8, status);
