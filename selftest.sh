@@ -7,6 +7,8 @@
 set -u
 cd "$(dirname "$0")"
 export WINEDEBUG=-all
+# A Wine prefix of its own, new for every run, so no state from an earlier run counts.
+export WINEPREFIX="${SELFTEST_WINEPREFIX:-$PWD/out/wine}"
 # Wine 8 lacks the double-mapped code pages of .NET's W^X: freeing a DynamicMethod (System.Text.Json
 # accessors) ends in "Internal CLR error (0x80131506)" at the next GC. Plain mapping runs.
 export DOTNET_EnableWriteXorExecute=0
@@ -46,7 +48,9 @@ if [ -f selftest-skip.txt ]; then
   done < selftest-skip.txt
 fi
 
-wineserver -p 2>/dev/null
+rm -rf "$WINEPREFIX"; wineboot -i >/dev/null 2>&1; wineserver -p 2>/dev/null
+# No debugger on an unhandled exception: the suite just ends.
+wine reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\AeDebug' /v Debugger /t REG_SZ /d '' /f >/dev/null 2>&1
 passed=0; failed=0; skipped=0; bad=0
 for s in "${SUITES[@]}"; do
   echo "== $s"
@@ -55,19 +59,23 @@ for s in "${SUITES[@]}"; do
   timeout -k 10 "${SUITE_TIMEOUT:-600}" wine "$OUT/FenvaRix.exe" "$s" > "$log" 2>&1
   rc=$?
   tr -d '\r' < "$log" > "$log.u"
-  summary=$(grep -E '[0-9]+/[0-9]+ bestanden' "$log.u" | tail -n 1)
+  summary=$(grep -a -E '[0-9]+/[0-9]+ bestanden' "$log.u" | tail -n 1)
   if [ -z "$summary" ]; then
     tail -n 30 "$log.u"
     echo "   crashed or timed out (exit $rc)"
     failed=$((failed + 1)); bad=1; rm -f "$log" "$log.u"; continue
   fi
-  p=$(sed -E 's/.*[^0-9]([0-9]+)\/([0-9]+) bestanden.*/\1/' <<<"$summary")
-  t=$(sed -E 's/.*[^0-9]([0-9]+)\/([0-9]+) bestanden.*/\2/' <<<"$summary")
+  p=$(sed -E 's/.*[^0-9-](-?[0-9]+)\/([0-9]+) bestanden.*/\1/' <<<"$summary")
+  t=$(sed -E 's/.*[^0-9-](-?[0-9]+)\/([0-9]+) bestanden.*/\2/' <<<"$summary")
+  if [ "$p" -lt 0 ]; then
+    tail -n 30 "$log.u"; echo "   $summary: crashed"
+    failed=$((failed + 1)); bad=1; rm -f "$log" "$log.u"; continue
+  fi
   f=$((t - p)); sk=0
   while IFS= read -r l; do
     name="${l#FEHL }"
     if [ -n "${SKIP[$name]:-}" ]; then sk=$((sk + 1)); else echo "   $l"; fi
-  done < <(grep -E '^FEHL ' "$log.u")
+  done < <(grep -a -E '^FEHL ' "$log.u")
   f=$((f - sk))
   if [ "$sk" -gt 0 ]; then echo "   $summary ($sk skipped)"; else echo "   $summary"; fi
   passed=$((passed + p)); failed=$((failed + f)); skipped=$((skipped + sk))
@@ -76,4 +84,5 @@ for s in "${SUITES[@]}"; do
 done
 
 if [ "$skipped" -gt 0 ]; then echo "$passed passed, $failed failed, $skipped skipped"; else echo "$passed passed, $failed failed"; fi
+wineserver -k 2>/dev/null
 exit $bad

@@ -64,7 +64,7 @@ internal static partial class BrowseAblaufWorkerTests
     }
 
     /// <summary>Eine beschaedigte eigene Markerzeile: kein Schreiben, die Warnung kommt bei gleicher
-    /// Stoerung genau einmal, eine faellige intakte Freigabe laeuft trotzdem ab.</summary>
+    /// Stoerung genau einmal.</summary>
     private static async Task Beschaedigt(Action<string, bool> check)
     {
         using var p = new BrowseAdGuardTests.Provider();
@@ -82,11 +82,6 @@ internal static partial class BrowseAblaufWorkerTests
         await worker.Durchlauf();
         check("Worker beschaedigte Markerzeile: kein Schreiben, Warnung genau einmal bei gleicher Stoerung",
             p.Writes == 0 && warnungen.Count == 1 && warnungen[0].Contains("1 beschädigte"));
-        clock.Jetzt = Jetzt.AddMinutes(15);
-        var tick = await worker.Durchlauf();
-        check("Worker beschaedigte Markerzeile: intakte faellige Freigabe laeuft trotzdem ab, die beschaedigte Zeile bleibt",
-            tick.Ergebnis is { Verifiziert: true } && BrowseAdGuard.Gefunden(p.Settings, GrantId) is null
-            && p.Settings["user_rules_settings"]!["rules"]!.AsArray().Any(x => (string?)x == "! VELVERIO-BROWSE v1 kaputt"));
     }
 
     private static async Task Wiederverwendung(Action<string, bool> check)

@@ -170,7 +170,10 @@ public static partial class CockpitHost
         AdGuardW2Http.Map(app, w2, s.Testmodus ? TestHinweis : "AdGuard ist auf diesem PC nicht eingerichtet (Schlüssel fehlt).");
         Action1Http.Map(app, action1);
         BenachrichtigungenHttp.Map(app, benachrichtiger, s.Testmodus);
-        AgentHttp.Map(app, k, null, () => ursprung.Value);
+        // The paired agent (AgentCli --agent-pair-local) is read once at start, hence "Cockpit nach
+        // Erstkopplung neu starten".
+        AgentHttp.Map(app, k, OperatingSystem.IsWindows() ? new AgentBackend(k, new AgentWindowsMetadata(AgentWindows.MetadataPath).Read(),
+            new AgentWindowsSecrets()) : null, () => ursprung.Value);
         var token = DienstSperrenHttp.NeuerToken();
         DienstSperrenHttp.Map(app, kinderApi is null || s.Testmodus ? null! : new DienstSperren(kinderApi, k.AdGuard.KinderServerId,
             k.AdGuard.KinderServerName, token, Path.Combine(daten, "dienste-audit")), s.Testmodus, "", token, () => ursprung.Value ?? "");

@@ -359,13 +359,13 @@ public static class DatenTests
         var soll = new AdGuardSoll(AdGuardW2.SollOrdner(Path.Combine(cdaten, "adguard")));
         PrivateStoreFiles.PrepareDirectory(Path.GetDirectoryName(soll.Datei)!);
         File.WriteAllText(soll.Datei, "{}");
-        string web = Path.Combine(cdaten, "website");
+        string web = Path.Combine(cdaten, "website", "journal");
         PrivateStoreFiles.PrepareDirectory(web);
-        File.WriteAllText(Path.Combine(web, "journal.json"), "{}");
+        File.WriteAllText(Path.Combine(web, "auftraege.json"), "{}");
         var p8 = CockpitHost.SicherungsDateien(cdaten, Path.Combine(cdaten, "personen", "personen.json"), Path.Combine(cdaten, "konten.dat")).ToList();
         Check("P8: Dateiliste enthaelt Personen, Konten, Website-Journal und AdGuard-Soll (soll.json)", () =>
             p8.Contains(soll.Datei) && p8.Contains(Path.Combine(cdaten, "personen", "personen.json"))
-            && p8.Contains(Path.Combine(cdaten, "konten.dat")) && p8.Contains(Path.Combine(web, "journal.json")));
+            && p8.Contains(Path.Combine(cdaten, "konten.dat")) && p8.Contains(Path.Combine(web, "auftraege.json")));
         var sichP8 = new DatenSicherung(Path.Combine(wurzel, "p8-sich"), uhr);
         new DatenSicherungsDienst(sichP8, () => CockpitHost.SicherungsDateien(cdaten, Path.Combine(cdaten, "personen", "personen.json"), Path.Combine(cdaten, "konten.dat")),
             uhr).Lauf();

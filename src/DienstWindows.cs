@@ -142,7 +142,8 @@ public sealed class HelferStartNativWindows : IHelferStartNativ
     public bool Prozess(nint token, string exe, string zeile, nint umgebung, string ordner)
     {
         var si = new STARTUPINFO { cb = Marshal.SizeOf<STARTUPINFO>(), lpDesktop = @"winsta0\default" };
-        if (!CreateProcessAsUserW(token, exe, zeile, 0, 0, false,
+        // The command line goes in a writable buffer: CreateProcess may change it in place.
+        if (!CreateProcessAsUserW(token, exe, new System.Text.StringBuilder(zeile), 0, 0, false,
                 0x400 /* CREATE_UNICODE_ENVIRONMENT */ | 0x08000000 /* CREATE_NO_WINDOW */,
                 umgebung, ordner, ref si, out var pi))
             return false;
@@ -179,7 +180,7 @@ public sealed class HelferStartNativWindows : IHelferStartNativ
     [DllImport("userenv.dll", SetLastError = true)]
     private static extern bool DestroyEnvironmentBlock(nint umgebung);
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool CreateProcessAsUserW(nint token, string exe, string zeile, nint pa, nint ta,
+    private static extern bool CreateProcessAsUserW(nint token, string exe, System.Text.StringBuilder zeile, nint pa, nint ta,
         bool erben, int flags, nint umgebung, string ordner, ref STARTUPINFO si, out PROCESS_INFORMATION pi);
     [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(nint h);

@@ -376,7 +376,8 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         {
             // Without a token there are no requests at all; returning zero counts the cycle as a
             // success.
-            if (z.Widerrufen || token == null) return TimeSpan.Zero;   // ungekoppelt: nichts zu tun
+            if (z.Widerrufen) { letzteWartezeit = MaxWartezeit; return MaxWartezeit; }   // widerrufen: nie wieder fragen
+            if (token == null) return TimeSpan.Zero;                  // ungekoppelt: nichts zu tun
             t = token;
         }
         try
@@ -384,13 +385,15 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             await AcksSenden(t, ct);
             await QuittungenSenden(t, ct);
             await SchutzSenden(t, ct);
-            await WuenscheHolen(t, ct);
             await AnfragenSenden(t, ct);
             await WebsitesSenden(t, ct);
             await WebsiteUmsetzungLesen(t, ct);
             // With no heartbeat sent yet, MinValue makes the first cycle always send one.
             if (uhr() - (letzterHeartbeat ?? DateTimeOffset.MinValue) >= heartbeatAlle) await Heartbeat(t, ct);
             await Poll(t, ct);
+            // After the poll, so a rule that just arrived already counts for the wishes of this cycle.
+            await WuenscheHolen(t, ct);
+            if (!verbunden) Log(new { ereignis = "relay", lage = "verbunden", nachFehlern = fehler });
             fehler = 0;
             letzteWartezeit = TimeSpan.Zero;
             letzterFehler = null;
@@ -404,18 +407,22 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             // A 401 marks the device as revoked in the persisted state and drops the token from
             // memory. Later cycles return at the check above without contacting the relay.
             lock (sync) { z.Widerrufen = true; Speichern(); token = null; }
+            verbunden = false;
             letzterFehler = "widerrufen";
-            Log(new { ereignis = "relay", lage = "widerrufen" });
-            return TimeSpan.FromSeconds(30);
+            letzteWartezeit = MaxWartezeit;
+            Log(new { ereignis = "relay", lage = "widerrufen", hinweis = "Gerät beim Relay widerrufen, letzte Regel gilt offline weiter" });
+            return MaxWartezeit;
         }
         catch (Exception e)
         {
             fehler++;
             verbunden = false;
-            letzterFehler = e.GetType().Name;
-            var w = Backoff(fehler, (e as RelayException)?.RetryAfterSeconds);
+            letzterFehler = e is RelayException r ? $"HTTP {r.Status} {r.Code}" : e.GetType().Name;
+            // A 429 without Retry-After waits 30 s instead of the short exponential start.
+            var w = e is RelayException { Status: 429, RetryAfterSeconds: null } ? TimeSpan.FromSeconds(30)
+                : Backoff(fehler, (e as RelayException)?.RetryAfterSeconds);
             letzteWartezeit = w;
-            Log(new { ereignis = "relay", lage = "offline", versuch = fehler, warte = (int)w.TotalSeconds, grund = e.GetType().Name });
+            Log(new { ereignis = "relay", lage = "fehler", fehler, grund = letzterFehler, warteSekunden = (int)w.TotalSeconds });
             return w;
         }
     }
@@ -468,12 +475,11 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         var offen = new List<WunschQuittung>();
         lock (sync)
         {
-            // Only acks for yesterday, today or tomorrow, relative to the rule's local date, are
-            // kept. With today being the 10th, an ack for the 8th is discarded. Without a rule, no
-            // ack is discarded by date.
+            // Only acks for today or tomorrow, relative to the rule's local date, are kept: once the
+            // grant's day is over its ack is discarded. Without a rule, no ack is discarded by date.
             foreach (var q in z.QuittungenOffen.ToList())
                 if (nurFrische && q.Versuche > 0) continue;     // der Anschlusslauf sendet nur noch nicht versuchte Quittungen
-                else if (heute is { } h && q.Tag is { } tag && (tag < h.AddDays(-1) || tag > h.AddDays(1)))
+                else if (heute is { } h && q.Tag is { } tag && (tag < h || tag > h.AddDays(1)))
                     Verwerfen(q, "tagesgrenze-versaeumt");
                 else offen.Add(q);
         }
@@ -485,6 +491,13 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 Log(new { ereignis = "relay-extra-zeit-quittiert", wunsch = q.WunschId, ergebnis = q.Ergebnis });
             }
             catch (RelayException e) when (e.Status is 400 or 404 or 409) { Verwerfen(q, e.Code); }
+            // Other failures keep the ack queued and let the cycle go on; a revoked device (401) and a
+            // throttling relay (429) still end the cycle. Logged once per wish.
+            catch (Exception e) when (e is not OperationCanceledException and not RelayException { Status: 401 or 429 })
+            {
+                if (q.Versuche == 0)
+                    Log(new { ereignis = "relay-extra-zeit-quittung-wartet", wunsch = q.WunschId, grund = e is RelayException r ? $"HTTP {r.Status}" : e.GetType().Name });
+            }
             finally
             {
                 // Nach Transportfehlern bleibt die Quittung im Journal, bis MaxQuittungVersuche erreicht ist.
@@ -497,7 +510,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                     {
                         q.Versuche++;
                         // After 20 counted attempts the ack is dropped without being sent.
-                        if (q.Versuche >= MaxQuittungVersuche) { z.QuittungenOffen.Remove(q); Speichern(); }
+                        if (q.Versuche >= MaxQuittungVersuche) Verwerfen(q, MaxQuittungVersuche + " Fehlversuche");
                     }
                 }
             }

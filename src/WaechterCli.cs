@@ -29,7 +29,7 @@ public static class WaechterCli
         return i >= 0 && i + 1 < a.Length ? a[i + 1] : null;
     }
 
-    /// <summary>Rückgabe: 0 nach Strg+C, 2 Aufruf, 5 Kanal nicht zu öffnen.</summary>
+    /// <summary>Rückgabe: 0 nach Strg+C, 2 Aufruf, 5 Kanal oder Zustand nicht zu öffnen.</summary>
     public static async Task<int> Run(string[] args)
     {
         string? dataDir = Arg(args, "--datenordner");
@@ -86,11 +86,13 @@ public static class WaechterCli
                 new WaechterStore(Path.Combine(dataDir, "zustand")), new WaechterOptionen(true, nurProzess, kind))
             { Protokoll = s => Log("waechter", s) };
         }
-        catch (ArgumentException ex)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException
+            or UnauthorizedAccessException or JsonException)
         {
-            Console.Error.WriteLine(ex.Message);
+            // ArgumentException: --nur-prozess passt nicht; sonst ist der Zustandsordner nicht privat oder kaputt.
+            Console.Error.WriteLine(ex is ArgumentException ? ex.Message : "Zustand nicht nutzbar (" + ex.GetType().Name + "): " + ex.Message);
             if (relay is not null) await relay.DisposeAsync();
-            return 2;
+            return ex is ArgumentException ? 2 : 5;
         }
         seite = await WaechterSperrseite.StartenAsync(w);
         Log(new { ereignis = "gestartet", kanal = relay is null ? "ordner" : "relay", kind, sperrseite = seite.KindUrl() });

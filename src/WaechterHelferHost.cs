@@ -92,6 +92,7 @@ public sealed class InfobereichWindows : IInfobereich
 {
     private const uint Rueckruf = 0x8001; // WM_APP + 1
     private nint fenster;
+    private readonly nint symbolBild = ProgrammSymbol.Klein();
     private InfobereichSymbol? symbol;
     private WndProcDelegate? proc;
     private readonly ManualResetEventSlim bereit = new();
@@ -145,7 +146,7 @@ public sealed class InfobereichWindows : IInfobereich
         {
             cbSize = Marshal.SizeOf<NOTIFYICONDATA>(), hWnd = fenster, uID = 1,
             uFlags = 0x1 | 0x2 | 0x4 /* MESSAGE | ICON | TIP */, uCallbackMessage = Rueckruf,
-            hIcon = ProgrammSymbol.Klein(), szTip = Infobereich.Begrenzen(text),
+            hIcon = symbolBild, szTip = Infobereich.Begrenzen(text),
         };
         return Shell_NotifyIconW(art, ref d);
     }

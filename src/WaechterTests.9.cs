@@ -133,7 +133,7 @@ public static partial class WaechterTests
     {
         var clock = new FakeSystem { WallNow = L("2026-11-04 15:00") };
         var anzeige = new FakeAnzeige();
-        // AutoLaden is off and the rule comes straight from the channel. The test expects the
+        // Test mode is off (brave.exe counts too) and the rule comes straight from the channel. The test expects the
         // budget to be used up within 90 s.
         var waechter = new Waechter(clock, new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 1)) },
             anzeige, null, new WaechterOptionen(Testmodus: false, null, "kind"));
