@@ -3,8 +3,8 @@
 // RelayElternClient, RelayPolicyChannel) and the relay self-tests, with only the endpoints they
 // call. It keeps families, parent sessions (vpt_), cockpit service tokens (vct_), pairing codes,
 // devices and their tokens (vdt_), rules with versions and acks, requests and decisions with
-// sequence numbers and long polling, fulfillments, heartbeats, protection reports and extra-time
-// wishes in a JSON file in its data folder, and answers from what it was told.
+// sequence numbers and long polling, fulfillments, heartbeats, protection reports, extra-time
+// wishes and the devices' program lists in a JSON file in its data folder, and answers from what it was told.
 // Start: RelayStandIn --urls http://127.0.0.1:<port> --daten <folder> --admin-hash <sha256 hex of the admin token>
 // Tokens and pairing codes are kept only as SHA-256; its output names no secret.
 using System.Security.Cryptography;
@@ -238,6 +238,21 @@ app.MapPost("/api/v1/device/wuensche/{w}/quittung", async (HttpRequest r, string
     };
 });
 
+// Program list of the device: the programs it reported, each as the parents left it (here: allowed,
+// since no parent endpoint changes them).
+app.MapGet("/api/v1/device/apps", (HttpRequest r) => relay.Geraet(Bearer(r)) is { } g
+    ? Ok(new { apps = relay.Programme(g), at = DateTimeOffset.UtcNow })
+    : Fehler(401, "unauthorized"));
+app.MapPost("/api/v1/device/apps", async (HttpRequest r) =>
+{
+    if (relay.Geraet(Bearer(r)) is not { } g) return Fehler(401, "unauthorized");
+    if (await Rumpf(r) is not { } b || !b.TryGetProperty("apps", out var apps) || apps.ValueKind != JsonValueKind.Array)
+        return Fehler(400, "invalid_request");
+    var pfade = apps.EnumerateArray().Select(a => a.ValueKind == JsonValueKind.Object ? Text(a, "path") : null).ToList();
+    var (neu, abgelehnt) = relay.ProgrammeMelden(g, pfade);
+    return Ok(new { accepted = pfade.Count - abgelehnt, added = neu, rejected = abgelehnt });
+});
+
 Console.WriteLine("Relay-Stand-in hoert auf " + urls);
 app.Run();
 
@@ -286,6 +301,7 @@ sealed class Zustand
     public Dictionary<string, GeraetStand> Geraete { get; set; } = new();
     public Dictionary<string, AnfrageStand> Anfragen { get; set; } = new();
     public Dictionary<string, WunschStand> Wuensche { get; set; } = new();
+    public Dictionary<string, List<string>> Programme { get; set; } = new();
 }
 
 sealed class Relay
@@ -638,6 +654,27 @@ sealed class Relay
         lock (sync)
             return z.Wuensche.Values.Where(w => w.DeviceId == g.Id && w.Stand == "wartet" && !Abgelaufen(w)).OrderBy(w => w.GesetztAm)
                 .Select(w => (object)new { wunschId = w.Id, minuten = w.Minuten, stufe = w.Stufe, gesetztAm = w.GesetztAm, gueltigBis = w.GueltigBis }).ToList();
+    }
+
+    public List<object> Programme(GeraetStand g)
+    {
+        lock (sync)
+            return (z.Programme.TryGetValue(g.Id, out var l) ? l : []).Select((p, i) => (object)new { id = "a_" + (i + 1), path = p, state = "allow" }).ToList();
+    }
+
+    /// <summary>Merkt neue Programmpfade des Geraets (hoechstens 1000, je bis 1024 Zeichen).</summary>
+    public (int Neu, int Abgelehnt) ProgrammeMelden(GeraetStand g, List<string?> pfade)
+    {
+        lock (sync)
+        {
+            if (!z.Programme.TryGetValue(g.Id, out var l)) z.Programme[g.Id] = l = [];
+            int neu = 0, abgelehnt = 0;
+            foreach (var p in pfade)
+                if (p is not { Length: > 0 and <= 1024 } || l.Count >= 1000) abgelehnt++;
+                else if (!l.Contains(p, StringComparer.OrdinalIgnoreCase)) { l.Add(p); neu++; }
+            if (neu > 0) Geaendert(g.FamilyId);
+            return (neu, abgelehnt);
+        }
     }
 
     /// <summary>null: unbekannter Wunsch; false: abgelaufen oder schon quittiert.</summary>
