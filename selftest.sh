@@ -3,10 +3,12 @@
 #   bash selftest.sh                   all suites
 #   bash selftest.sh --selftest-auth   one suite
 # Ends with "N passed, N failed[, N skipped]"; exit 1 if a suite failed or crashed.
-# selftest-skip.txt names checks (or whole suites) that may not count, as "<exact text> :: <reason>".
+# selftest-skip.txt names checks (or whole suites) that may not count, as "<exact text> :: <reason>";
+# a text that ends in "*" names the checks that begin with it (for texts that carry a random folder name).
 set -u
 cd "$(dirname "$0")"
-export WINEDEBUG=-all
+export WINEDEBUG=-all LANG=C.UTF-8
+unset LC_ALL
 # A Wine prefix of its own, new for every run, so no state from an earlier run counts.
 export WINEPREFIX="${SELFTEST_WINEPREFIX:-$PWD/out/wine}"
 # Wine 8 lacks the double-mapped code pages of .NET's W^X: freeing a DynamicMethod (System.Text.Json
@@ -41,12 +43,19 @@ SUITES=(--selftest-release --selftest-auth --selftest-ampel --selftest-betrieb -
 [ $# -gt 0 ] && SUITES=("$@")
 
 declare -A SKIP
+PREFIXES=()
 if [ -f selftest-skip.txt ]; then
   while IFS= read -r line; do
     case "$line" in ''|'#'*) continue ;; esac
-    SKIP["${line%% :: *}"]=1
+    t="${line%% :: *}"
+    case "$t" in *'*') PREFIXES+=("${t%'*'}") ;; *) SKIP["$t"]=1 ;; esac
   done < selftest-skip.txt
 fi
+skipped_check() {
+  [ -n "${SKIP[$1]:-}" ] && return 0
+  local x; for x in "${PREFIXES[@]}"; do [[ "$1" == "$x"* ]] && return 0; done
+  return 1
+}
 
 rm -rf "$WINEPREFIX"; wineboot -i >/dev/null 2>&1; wineserver -p 2>/dev/null
 # No debugger on an unhandled exception: the suite just ends.
@@ -58,7 +67,8 @@ for s in "${SUITES[@]}"; do
   log=$(mktemp)
   timeout -k 10 "${SUITE_TIMEOUT:-600}" wine "$OUT/FenvaRix.exe" "$s" > "$log" 2>&1
   rc=$?
-  tr -d '\r' < "$log" > "$log.u"
+  # The Windows build writes the console in code page 1252.
+  iconv -f WINDOWS-1252 -t UTF-8 < "$log" | tr -d '\r' > "$log.u"
   summary=$(grep -a -E '[0-9]+/[0-9]+ bestanden' "$log.u" | tail -n 1)
   if [ -z "$summary" ]; then
     tail -n 30 "$log.u"
@@ -74,7 +84,7 @@ for s in "${SUITES[@]}"; do
   f=$((t - p)); sk=0
   while IFS= read -r l; do
     name="${l#FEHL }"
-    if [ -n "${SKIP[$name]:-}" ]; then sk=$((sk + 1)); else echo "   $l"; fi
+    if skipped_check "$name"; then sk=$((sk + 1)); else echo "   $l"; fi
   done < <(grep -a -E '^FEHL ' "$log.u")
   f=$((f - sk))
   if [ "$sk" -gt 0 ]; then echo "   $summary ($sk skipped)"; else echo "   $summary"; fi

@@ -495,8 +495,8 @@ public static class ScreenTimeTests
     private static void SpecialSchedules()
     {
         var p = JsonSerializer.Deserialize<ScreenTimePolicy>("""
-            {"timeZoneId":"Europe/Madrid","appCategories":{"minecraft.exe":"Spiele"},
-             "school":{"budgetMinutes":60,"schedule":[{"name":"Schule","start":"08:00:00","end":"20:00:00","allowedCategories":[]}]},
+            {"version":1,"timeZoneId":"Europe/Madrid","appCategories":{"minecraft.exe":"Spiele"},
+             "school":{"budgetMinutes":60,"schedule":[{"name":"Schule","start":"08:00:00","end":"20:00:00","allowedCategories":[]}]},"weekend":{},
              "scheduleOverrides":{"2026-11-04":[{"name":"Ferientag","start":"08:00:00","end":"20:00:00","allowedCategories":["Spiele"]}]}}
             """, ScreenTimeJson.Options)!;
         Check("Heute anderer Plan: Sondertag erlaubt Spiel ohne Tagesbudget zu verändern",

@@ -53,7 +53,7 @@ public sealed class UpdateStatusHalter(string version)
 {
     private const int MaxText = 200;
     private readonly object sync = new();
-    private UpdateStatus? aktuell;
+    private UpdateStatus? aktuell, letztesSetup;
 
     public Func<HelferSchutzStatus>? Helfer { get; init; }
 
@@ -71,11 +71,16 @@ public sealed class UpdateStatusHalter(string version)
         var text = e.Ok
             ? "Setup " + e.Version + " OK" + (string.IsNullOrEmpty(e.Text) ? "" : ", " + e.Text)
             : "Setup " + e.Version + " fehlgeschlagen (Exit " + e.Exit + ")" + (string.IsNullOrEmpty(e.Text) ? "" : ": " + e.Text);
-        lock (sync) aktuell = new UpdateStatus(e.Ok ? "installiert" : "setup-fehlgeschlagen", e.Version, e.Ok, Kurz(text), e.Zeit);
+        lock (sync) aktuell = letztesSetup = new UpdateStatus(e.Ok ? "installiert" : "setup-fehlgeschlagen", e.Version, e.Ok, Kurz(text), e.Zeit);
     }
 
     /// <summary>Klein (Texte gekuerzt), als RelayKanalOptionen.StatusZusatz.</summary>
-    public object Heartbeat() => new { waechterVersion = version, update = Aktuell, helfer = Helfer?.Invoke() };
+    public object Heartbeat()
+    {
+        UpdateStatus? u, l;
+        lock (sync) (u, l) = (aktuell, letztesSetup);
+        return new { waechterVersion = version, update = u, letztesSetup = l, helfer = Helfer?.Invoke() };
+    }
 }
 
 /// <summary>Dienstseite des Updates: Setup-Ergebnis uebernehmen, Update-Ordner aufraeumen, Pruefschleife.</summary>
