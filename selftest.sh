@@ -60,10 +60,10 @@ skipped_check() {
 rm -rf "$WINEPREFIX"; wineboot -i >/dev/null 2>&1; wineserver -p 2>/dev/null
 # No debugger on an unhandled exception: the suite just ends.
 wine reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\AeDebug' /v Debugger /t REG_SZ /d '' /f >/dev/null 2>&1
-passed=0; failed=0; skipped=0; bad=0
+passed=0; failed=0; skipped=0; notrun=0; bad=0
 for s in "${SUITES[@]}"; do
   echo "== $s"
-  if [ -n "${SKIP[$s]:-}" ]; then echo "   not run (selftest-skip.txt)"; continue; fi
+  if [ -n "${SKIP[$s]:-}" ]; then echo "   not run (selftest-skip.txt)"; notrun=$((notrun + 1)); continue; fi
   log=$(mktemp)
   timeout -k 10 "${SUITE_TIMEOUT:-600}" wine "$OUT/FenvaRix.exe" "$s" > "$log" 2>&1
   rc=$?
@@ -93,6 +93,7 @@ for s in "${SUITES[@]}"; do
   rm -f "$log" "$log.u"
 done
 
+[ "$notrun" -gt 0 ] && echo "$notrun suites not run (selftest-skip.txt names them)"
 if [ "$skipped" -gt 0 ]; then echo "$passed passed, $failed failed, $skipped skipped"; else echo "$passed passed, $failed failed"; fi
 wineserver -k 2>/dev/null
 exit $bad
