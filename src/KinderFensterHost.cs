@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using static FenvaRix.Win32Fenster;
 using Microsoft.Web.WebView2.Core;
 
 namespace FenvaRix;
@@ -127,34 +128,11 @@ public static class KinderFensterHost
         web.Navigate(url);
     }
 
-    private delegate nint WndProcDelegate(nint h, uint msg, nint w, nint l);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASS
-    {
-        public uint style;
-        public WndProcDelegate lpfnWndProc;
-        public int cbClsExtra, cbWndExtra;
-        public nint hInstance, hIcon, hCursor, hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-    }
-
     [StructLayout(LayoutKind.Sequential)]
     private struct RECT { public int Links, Oben, Rechts, Unten; }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG { public nint hwnd; public uint message; public nint wParam, lParam; public uint time; public int x, y; }
-
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int MessageBoxW(nint h, string text, string titel, uint typ);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern ushort RegisterClassW(ref WNDCLASS k);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint CreateWindowExW(int exStil, string klasse, string titel, uint stil, int x, int y, int b, int h,
-        nint eltern, nint menue, nint instanz, nint param);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint DefWindowProcW(nint h, uint msg, nint w, nint l);
     [DllImport("user32.dll")]
     private static extern bool DestroyWindow(nint h);
     [DllImport("user32.dll")]
@@ -163,10 +141,4 @@ public static class KinderFensterHost
     private static extern bool GetClientRect(nint h, out RECT r);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern bool PeekMessageW(out MSG m, nint h, uint von, uint bis, uint art);
-    [DllImport("user32.dll")]
-    private static extern bool TranslateMessage(ref MSG m);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint DispatchMessageW(ref MSG m);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? name);
 }

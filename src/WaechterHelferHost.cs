@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using static FenvaRix.Win32Fenster;
 using System.Security.Principal;
 
 namespace FenvaRix;
@@ -155,19 +156,6 @@ public sealed class InfobereichWindows : IInfobereich
     public bool TextSetzen(string text) => Aufruf(1 /* NIM_MODIFY */, text);
     public void Entfernen() => Aufruf(2 /* NIM_DELETE */, "");
 
-    private delegate nint WndProcDelegate(nint h, uint msg, nint w, nint l);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASS
-    {
-        public uint style;
-        public WndProcDelegate lpfnWndProc;
-        public int cbClsExtra, cbWndExtra;
-        public nint hInstance, hIcon, hCursor, hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-    }
-
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct NOTIFYICONDATA
     {
@@ -188,26 +176,12 @@ public sealed class InfobereichWindows : IInfobereich
     [StructLayout(LayoutKind.Sequential)]
     private struct POINT { public int X, Y; }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG { public nint hwnd; public uint message; public nint wParam, lParam; public uint time; public int x, y; }
-
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern bool Shell_NotifyIconW(uint art, ref NOTIFYICONDATA d);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern uint RegisterWindowMessageW(string name);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern ushort RegisterClassW(ref WNDCLASS k);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint CreateWindowExW(int exStil, string klasse, string titel, uint stil, int x, int y, int b, int h,
-        nint eltern, nint menue, nint instanz, nint param);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint DefWindowProcW(nint h, uint msg, nint w, nint l);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int GetMessageW(out MSG m, nint h, uint von, uint bis);
-    [DllImport("user32.dll")]
-    private static extern bool TranslateMessage(ref MSG m);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint DispatchMessageW(ref MSG m);
     [DllImport("user32.dll")]
     private static extern nint CreatePopupMenu();
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -220,6 +194,4 @@ public sealed class InfobereichWindows : IInfobereich
     private static extern bool GetCursorPos(out POINT p);
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint h);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? name);
 }
