@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
-# Builds the Windows build and runs every --selftest-* suite of Main under Wine.
+# Builds the Windows build and runs every --selftest-* suite of Main under Wine, then the suites of the
+# private stores natively on .NET for Linux (Wine keeps no file ACLs; PrivateStoreFiles' branch for other systems).
 #   bash selftest.sh                   all suites
 #   bash selftest.sh --selftest-auth   one suite
-# Ends with "N passed, N failed[, N skipped]"; exit 1 if a suite failed or crashed.
+# Ends with "N passed, N failed[, N skipped]" over both passes; exit 1 if a suite failed or crashed.
 # selftest-skip.txt names checks (or whole suites) that may not count, as "<exact text> :: <reason>";
 # a text that ends in "*" names the checks that begin with it (for texts that carry a random folder name).
 set -u
@@ -57,31 +58,30 @@ skipped_check() {
   return 1
 }
 
-rm -rf "$WINEPREFIX"; wineboot -i >/dev/null 2>&1; wineserver -p 2>/dev/null
-# No debugger on an unhandled exception: the suite just ends.
-wine reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\AeDebug' /v Debugger /t REG_SZ /d '' /f >/dev/null 2>&1
+# run_suite <label> <token> <command...>: runs one suite, prints its summary and its failing checks, counts them.
 passed=0; failed=0; skipped=0; notrun=0; bad=0
-for s in "${SUITES[@]}"; do
-  echo "== $s"
-  if [ -n "${SKIP[$s]:-}" ]; then echo "   not run (selftest-skip.txt)"; notrun=$((notrun + 1)); continue; fi
-  log=$(mktemp)
-  timeout -k 10 "${SUITE_TIMEOUT:-600}" wine "$OUT/FenvaRix.exe" "$s" > "$log" 2>&1
-  rc=$?
-  # The Windows build writes the console in code page 1252.
-  iconv -f WINDOWS-1252 -t UTF-8 < "$log" | tr -d '\r' > "$log.u"
-  summary=$(grep -a -E '[0-9]+/[0-9]+ bestanden' "$log.u" | tail -n 1)
+run_suite() {
+  local label=$1 s=$2; shift 2
+  echo "== $label $s"
+  local log; log=$(mktemp)
+  timeout -k 10 "${SUITE_TIMEOUT:-600}" "$@" "$s" > "$log" 2>&1
+  local rc=$?
+  # The Windows build writes the console in code page 1252; the native build writes UTF-8.
+  if [ "$label" = wine ]; then iconv -f WINDOWS-1252 -t UTF-8 < "$log" | tr -d '\r' > "$log.u"; else cp "$log" "$log.u"; fi
+  local summary; summary=$(grep -a -E '[0-9]+/[0-9]+ bestanden' "$log.u" | tail -n 1)
   if [ -z "$summary" ]; then
     tail -n 30 "$log.u"
     echo "   crashed or timed out (exit $rc)"
-    failed=$((failed + 1)); bad=1; rm -f "$log" "$log.u"; continue
+    failed=$((failed + 1)); bad=1; rm -f "$log" "$log.u"; return
   fi
+  local p t f sk=0 l name
   p=$(sed -E 's/.*[^0-9-](-?[0-9]+)\/([0-9]+) bestanden.*/\1/' <<<"$summary")
   t=$(sed -E 's/.*[^0-9-](-?[0-9]+)\/([0-9]+) bestanden.*/\2/' <<<"$summary")
   if [ "$p" -lt 0 ]; then
     tail -n 30 "$log.u"; echo "   $summary: crashed"
-    failed=$((failed + 1)); bad=1; rm -f "$log" "$log.u"; continue
+    failed=$((failed + 1)); bad=1; rm -f "$log" "$log.u"; return
   fi
-  f=$((t - p)); sk=0
+  f=$((t - p))
   while IFS= read -r l; do
     name="${l#FEHL }"
     if skipped_check "$name"; then sk=$((sk + 1)); else echo "   $l"; fi
@@ -91,9 +91,32 @@ for s in "${SUITES[@]}"; do
   passed=$((passed + p)); failed=$((failed + f)); skipped=$((skipped + sk))
   if [ "$f" -gt 0 ] || { [ "$rc" -ne 0 ] && [ "$sk" -eq 0 ]; }; then bad=1; fi
   rm -f "$log" "$log.u"
-done
+}
 
-[ "$notrun" -gt 0 ] && echo "$notrun suites not run (selftest-skip.txt names them)"
-if [ "$skipped" -gt 0 ]; then echo "$passed passed, $failed failed, $skipped skipped"; else echo "$passed passed, $failed failed"; fi
+echo "=== Pass 1: the Windows build under Wine"
+rm -rf "$WINEPREFIX"; wineboot -i >/dev/null 2>&1; wineserver -p 2>/dev/null
+# No debugger on an unhandled exception: the suite just ends.
+wine reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\AeDebug' /v Debugger /t REG_SZ /d '' /f >/dev/null 2>&1
+for s in "${SUITES[@]}"; do
+  if [ -n "${SKIP[$s]:-}" ]; then echo "== wine $s"; echo "   not run (selftest-skip.txt)"; notrun=$((notrun + 1)); continue; fi
+  run_suite wine "$s" wine "$OUT/FenvaRix.exe"
+done
 wineserver -k 2>/dev/null
+
+# Pass 2: the suites of the private stores, which Wine refuses (no file ACLs), natively; the relay stand-in too.
+NATIVE=()
+for s in --selftest-konten --selftest-product --selftest-personen --selftest-schutzstatus --selftest-waechter \
+  --selftest-relay --selftest-website; do
+  [[ " ${SUITES[*]} " == *" $s "* ]] && NATIVE+=("$s")
+done
+if [ ${#NATIVE[@]} -gt 0 ]; then
+  echo "=== Pass 2: the native build on .NET for Linux"
+  dotnet build FenvaRix.csproj -c Release -o out/linux -nologo -v q -clp:ErrorsOnly || exit 1
+  dotnet build stubs/relay/RelayStandIn.csproj -c Release -o out/stubs-linux/relay -nologo -v q -clp:ErrorsOnly || exit 1
+  export VV_RELAY_DLL="$PWD/out/stubs-linux/relay/RelayStandIn.dll"
+  for s in "${NATIVE[@]}"; do run_suite native "$s" dotnet out/linux/FenvaRix.dll; done
+fi
+
+[ "$notrun" -gt 0 ] && echo "$notrun suites not run under Wine (selftest-skip.txt names them)"
+if [ "$skipped" -gt 0 ]; then echo "$passed passed, $failed failed, $skipped skipped"; else echo "$passed passed, $failed failed"; fi
 exit $bad
