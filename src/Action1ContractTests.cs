@@ -47,18 +47,17 @@ public static class Action1ContractTests
                 && m.Anfragen.Where(a => a.Methode == "GET").All(a => a.Auth == "Bearer fake.access.token.W2C");
         });
 
-        foreach (var orgs in new[] { "[]", """[{"id":"org-1"},{"id":"org-2"}]""" })
-            await Test("Organisation nicht eindeutig (" + orgs + ") -> Fehler, kein Gerätezugriff", async () =>
+        await Test("Organisation nicht eindeutig (zwei) -> Fehler, kein Gerätezugriff", async () =>
+        {
+            var m = new Action1LesenTests.MockAction1
             {
-                var m = new Action1LesenTests.MockAction1
-                {
-                    Sonder = r => r.RequestUri!.AbsolutePath == "/api/3.0/organizations"
-                        ? Action1LesenTests.Json("""{"type":"ResultPage","items":""" + orgs + ""","total_items":"0","next_page":""}""") : null,
-                };
-                using var api = new Action1ReadOnlyApi(Action1Region.Europe, null, "c", "s", m, new Action1LesenTests.Uhr(Jetzt), gueltigkeitsbeginnErlauben: true);
-                try { await api.Inventar(); return false; }
-                catch (InvalidOperationException) { return !m.Anfragen.Any(a => a.Pfad.Contains("/endpoints/")); }
-            });
+                Sonder = r => r.RequestUri!.AbsolutePath == "/api/3.0/organizations"
+                    ? Action1LesenTests.Json("""{"type":"ResultPage","items":[{"id":"org-1"},{"id":"org-2"}],"total_items":"0","next_page":""}""") : null,
+            };
+            using var api = new Action1ReadOnlyApi(Action1Region.Europe, null, "c", "s", m, new Action1LesenTests.Uhr(Jetzt), gueltigkeitsbeginnErlauben: true);
+            try { await api.Inventar(); return false; }
+            catch (InvalidOperationException) { return !m.Anfragen.Any(a => a.Pfad.Contains("/endpoints/")); }
+        });
 
         // Ein JWT mit nbf eine Stunde nach der eigenen Uhr: ohne Erlaubnis abgewiesen, mit Erlaubnis angenommen.
         foreach (var erlaubt in new[] { false, true })

@@ -118,7 +118,8 @@ public sealed class Action1ReadOnlyApi : IDisposable
                 alle.Add(new Action1Schwachstelle(Text(v["cve_id"])!, Text(v["cvss_score"])!, Text(v["cisa_kev"]),
                     Text(v["published_date"])!, Text(v["remediation_status"])!, Text(v["remediation_deadline"])!,
                     (v["software"] as JsonArray)?.OfType<JsonObject>().Select(s => Text(s["product_name"])).OfType<string>().ToList() ?? []));
-            if (alle.Count >= gesamt || items.Count == 0) return alle;
+            if (alle.Count >= gesamt) return alle;
+            if (items.Count == 0) throw new JsonException("Action1: Seite leer vor total_items.");
         }
         throw new JsonException("Action1: zu viele Seiten.");
     }

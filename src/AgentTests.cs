@@ -47,9 +47,8 @@ public static class AgentTests
         string? gestartet = null;
         Task<int> Ausfuehren(string modus, CancellationToken ct) { gestartet = modus; return Task.FromResult(0); }
         bool abgelehnt = await AgentCli.Dispatch([], Ausfuehren, ausgabe.Add, default) == 1
-            && await AgentCli.Dispatch(["--agent-once", "--test"], Ausfuehren, ausgabe.Add, default) == 1
             && await AgentCli.Dispatch(["--agent-sonst"], Ausfuehren, ausgabe.Add, default) == 1;
-        Check("Modus: genau ein bekannter Agentenmodus, sonst 1 ohne Ausführung", abgelehnt && gestartet == null && ausgabe.Count == 3);
+        Check("Modus: genau ein bekannter Agentenmodus, sonst 1 ohne Ausführung", abgelehnt && gestartet == null && ausgabe.Count == 2);
         Check("Modus: --agent-once wird ausgeführt", await AgentCli.Dispatch(["--agent-once"], Ausfuehren, ausgabe.Add, default) == 0 && gestartet == "--agent-once");
         using var stop = new CancellationTokenSource();
         int beendet = await AgentCli.Dispatch(["--agent-run"], (_, ct) => { stop.Cancel(); ct.ThrowIfCancellationRequested(); return Task.FromResult(5); }, ausgabe.Add, stop.Token);

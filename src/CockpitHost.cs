@@ -149,7 +149,7 @@ public static partial class CockpitHost
         VorschauHost.MapRelay(app, relay);
         app.MapGet("/api/status", async (CancellationToken ct) =>
             Results.Json(await status.Ermitteln(ct), CockpitJson.Default.CockpitStatus));
-        app.MapGet("/api/vorschau/geraete", async (CancellationToken ct) => Results.Json(await action1.Lesen(ct)));
+        app.MapGet("/api/vorschau/geraete", async (CancellationToken ct) => Results.Json(GeraeteSeite(await action1.Lesen(ct))));
         if (s.Testmodus)
         {
             app.MapGet("/api/vorschau/inhalte", () => Results.Json(new { status = "nicht-eingerichtet", hinweis = TestHinweis }));
@@ -181,18 +181,44 @@ public static partial class CockpitHost
         return app;
     }
 
+    /// <summary>Die Action1-Geraete in den Feldern, die die Seite liest; ein veralteter Stand steht unter "vorher".</summary>
+    static object GeraeteSeite(Action1Uebersicht u)
+    {
+        var stand = new
+        {
+            status = u.Status,
+            hinweis = u.Hinweis,
+            abgerufen = u.AbgerufenUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
+            geraete = u.Geraete.Select(g => new
+            {
+                name = g.Name, agentMeldung = g.Status == "online" ? "SUCCESS" : g.StatusRoh, system = g.OsName,
+                zuletzt = g.LetzterKontakt, neustart = g.NeustartNoetig,
+                gleichnamig = u.Geraete.Count(x => x.Name == g.Name) > 1, kennung = g.Id
+            })
+        };
+        return u.Status == "veraltet" ? new { status = u.Status, hinweis = u.Hinweis, vorher = stand } : stand;
+    }
+
     /// <summary>
     /// /mehr fuehrt zum Mehr-Reiter; /mehr/index.html ist das bisherige Cockpit aus wwwroot neben der
-    /// exe (im Testmodus mit Testmodus-Banner). Hinter der Anmeldung, ohne eigenen Tabelleneintrag.
+    /// exe (im Testmodus mit Testmodus-Banner), /mehr/personen.html mit /personen.js die Personenverwaltung.
+    /// Hinter der Anmeldung, ohne eigenen Tabelleneintrag.
     /// </summary>
     static void MapMehr(WebApplication app, bool test)
     {
         app.MapGet("/mehr", () => Results.Redirect("/#mehr"));
         app.Use(async (ctx, next) =>
         {
-            if (!HttpMethods.IsGet(ctx.Request.Method) || ctx.Request.Path.Value is not ("/mehr/" or "/mehr/index.html"))
-            { await next(); return; }
-            var html = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "wwwroot", "mehr", "index.html"), ctx.RequestAborted);
+            var datei = ctx.Request.Path.Value switch
+            {
+                "/mehr/" or "/mehr/index.html" => Path.Combine("mehr", "index.html"),
+                "/mehr/personen.html" => "index.html",
+                "/personen.js" => "personen.js",
+                _ => null,
+            };
+            if (!HttpMethods.IsGet(ctx.Request.Method) || datei is null) { await next(); return; }
+            var html = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "wwwroot", datei), ctx.RequestAborted);
+            if (datei == "personen.js") { await Results.Content(html, "text/javascript; charset=utf-8").ExecuteAsync(ctx); return; }
             if (!test)
             {
                 var a = html.IndexOf("<div id=\"testmodus\"", StringComparison.Ordinal);

@@ -149,12 +149,7 @@ public static partial class CockpitRegel
         {
             if (version != 0) return Fehler("Regel des Geräts fehlt, obwohl das Relay eine Version meldet.");
             p = Vorlage();
-            basis = new JsonObject
-            {
-                ["format"] = RelayRegelFormat.Format,
-                ["formatVersion"] = RelayRegelFormat.FormatVersion,
-                ["policy"] = JsonSerializer.SerializeToNode(p, ScreenTimeJson.Options),
-            };
+            basis = JsonSerializer.SerializeToNode(RelayRegelFormat.Verpacken(p), ScreenTimeJson.Options)!.AsObject();
         }
         else
         {

@@ -53,7 +53,7 @@ public sealed class WtsSitzungen : ISitzungen
     private static bool Gesperrt(int sitzung)
     {
         if (!WTSQuerySessionInformationW(0, sitzung, 25 /* WTSSessionInfoEx */, out var p, out var laenge)) return false;
-        try { return laenge >= 12 && Marshal.ReadInt32(p, 8) == 0; }
+        try { return laenge >= 20 && Marshal.ReadInt32(p, 16) == 0; }
         finally { WTSFreeMemory(p); }
     }
 
@@ -147,14 +147,14 @@ public sealed class HelferStartNativWindows : IHelferStartNativ
                 0x400 /* CREATE_UNICODE_ENVIRONMENT */ | 0x08000000 /* CREATE_NO_WINDOW */,
                 umgebung, ordner, ref si, out var pi))
             return false;
-        CloseHandle(pi.hThread);
-        CloseHandle(pi.hProcess);
+        WaechterPipe.CloseHandle(pi.hThread);
+        WaechterPipe.CloseHandle(pi.hProcess);
         return true;
     }
 
     public void UmgebungFreigeben(nint umgebung) { if (umgebung != 0) DestroyEnvironmentBlock(umgebung); }
 
-    public void TokenFreigeben(nint token) { if (token != 0) CloseHandle(token); }
+    public void TokenFreigeben(nint token) { if (token != 0) WaechterPipe.CloseHandle(token); }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct STARTUPINFO
@@ -182,8 +182,6 @@ public sealed class HelferStartNativWindows : IHelferStartNativ
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool CreateProcessAsUserW(nint token, string exe, System.Text.StringBuilder zeile, nint pa, nint ta,
         bool erben, int flags, nint umgebung, string ordner, ref STARTUPINFO si, out PROCESS_INFORMATION pi);
-    [DllImport("kernel32.dll")]
-    private static extern bool CloseHandle(nint h);
 }
 
 /// <summary>Die wache Zeit seit dem Start von Windows (ohne Schlaf/Standby) in 100-ns-Schritten.</summary>

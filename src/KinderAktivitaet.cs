@@ -18,9 +18,6 @@ public sealed record KindAktivitaet(
 /// <summary>Baut die Aktivitaet der Kind-Ansicht aus Regel und Zaehlung (Ledger).</summary>
 public static class KinderAktivitaet
 {
-    private static readonly string[] Wochentage =
-    ["Sonntag", "Montag", "Dienstag", "Mittwoch", "Donnerstag", "Freitag", "Samstag"];
-
     public static KindAktivitaet Woche(ScreenTimePolicy p, ScreenTimeLedger ledger, DateTimeOffset now)
     {
         var heute = p.LocalDate(now);
@@ -35,7 +32,7 @@ public static class KinderAktivitaet
         var max = werte.Max(w => w.Sekunden ?? 0);
         var tage = werte.Select(w => new KindAktivitaetTag(
             w.Datum.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            Wochentage[(int)w.Datum.DayOfWeek],
+            KinderWoche.Wochentage[(int)w.Datum.DayOfWeek],
             w.Datum.ToString("dd.MM.", CultureInfo.InvariantCulture),
             w.Datum == heute,
             w.Sekunden,

@@ -131,8 +131,6 @@ public static class KinderFensterHost
     [StructLayout(LayoutKind.Sequential)]
     private struct RECT { public int Links, Oben, Rechts, Unten; }
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int MessageBoxW(nint h, string text, string titel, uint typ);
     [DllImport("user32.dll")]
     private static extern bool DestroyWindow(nint h);
     [DllImport("user32.dll")]

@@ -28,7 +28,7 @@ public static class KinderWoche
 {
     public const int Tage = 7;
 
-    private static readonly string[] Wochentage =
+    internal static readonly string[] Wochentage =
     ["Sonntag", "Montag", "Dienstag", "Mittwoch", "Donnerstag", "Freitag", "Samstag"];
 
     public static IReadOnlyList<KindPlanTag> Plan(ScreenTimePolicy p, DateTimeOffset now)

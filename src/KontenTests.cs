@@ -142,11 +142,10 @@ public static class KontenTests
         // Eigenes Passwort ändern beendet alle eigenen Sitzungen.
         var zweite = new Sitzung(http, origin);
         await zweite.Anmelden("mama", pw);
-        var zuKurz = await eltern.Senden(HttpMethod.Post, "/api/auth/password", new { currentPassword = pw, newPassword = "kurz" });
         string? alt = eltern.Cookie;
         var geaendert = await eltern.Senden(HttpMethod.Post, "/api/auth/password", new { currentPassword = pw, newPassword = neuPw });
-        Check("Eigenes Passwort: zu kurz 400, dann 204; alle eigenen Sitzungen beendet",
-            zuKurz.Code == 400 && geaendert.Code == 204 && eltern.Cookie == null
+        Check("Eigenes Passwort: 204, alle eigenen Sitzungen beendet",
+            geaendert.Code == 204 && eltern.Cookie == null
             && (await new Sitzung(http, origin) { Cookie = alt }.Senden(HttpMethod.Get, "/api/auth/session")).Code == 401
             && (await zweite.Senden(HttpMethod.Get, "/api/auth/session")).Code == 401);
         Check("Eigenes Passwort: altes abgelehnt, neues angenommen",

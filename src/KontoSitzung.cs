@@ -12,13 +12,12 @@ public sealed record KontoSitzung(KontoKontext Account, string CsrfToken, DateTi
 public sealed record KontoTicket(string Token, KontoSitzung Session);
 
 /// <summary>
-/// Role names: Eltern/Kind for the local accounts, admin/superadmin for the cockpit accounts.
+/// Role names: Eltern/Kind for the local accounts, superadmin for the cockpit's superadmin.
 /// </summary>
 public static class Rolle
 {
     public const string Eltern = "Eltern";
     public const string Kind = "Kind";
-    public const string Admin = "admin";
     public const string Superadmin = "superadmin";
 }
 

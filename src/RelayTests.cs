@@ -39,14 +39,14 @@ public static partial class RelayTests
 
     static async Task MitRelay(string[] args, Action<string, bool> check)
     {
-        string? dll = Arg(args, "--relay-dll") ?? Environment.GetEnvironmentVariable("VV_RELAY_DLL");
+        string? dll = WebsiteTests.Arg(args, "--relay-dll") ?? Environment.GetEnvironmentVariable("VV_RELAY_DLL");
         if (dll is null || !File.Exists(dll))
         {
             check("Relay-DLL vorhanden (--relay-dll): " + (dll ?? "nicht angegeben"), false);
             return;
         }
         string lokal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "hermes", "tools", "dotnet-10.0.403", "dotnet.exe");
-        string dotnet = Arg(args, "--dotnet") ?? Environment.GetEnvironmentVariable("DOTNET_EXE") ?? (File.Exists(lokal) ? lokal : "dotnet");
+        string dotnet = WebsiteTests.Arg(args, "--dotnet") ?? Environment.GetEnvironmentVariable("DOTNET_EXE") ?? (File.Exists(lokal) ? lokal : "dotnet");
         string root = Path.Combine(Path.GetTempPath(), "relay-selbsttest-" + Guid.NewGuid().ToString("N")[..8]);
         StringBuilder log = new();
         List<string> geheimnisse = [];
@@ -64,12 +64,6 @@ public static partial class RelayTests
         {
             try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
-    }
-
-    static string? Arg(string[] args, string name)
-    {
-        int i = Array.IndexOf(args, name);
-        return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
     }
 
     /// <summary>

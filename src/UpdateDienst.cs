@@ -115,7 +115,7 @@ public static class UpdateDienst
     public static void Aufraeumen(string ordner, Action<string> log, DateTimeOffset? teilFrist = null)
     {
         if (!Directory.Exists(ordner)) return;
-        var weg = new List<string> { Path.Combine(ordner, WaechterUpdater.SetupDatei) };
+        var weg = new List<string> { Path.Combine(ordner, WaechterDienstNamen.Exe) };
         weg.AddRange(Directory.EnumerateFiles(ordner, "*.part")
             .Where(f => teilFrist == null || File.GetLastWriteTimeUtc(f) < teilFrist.Value.UtcDateTime));
         if (File.Exists(Path.Combine(ordner, "gesundpruefung.json")))

@@ -101,16 +101,9 @@ public static partial class VorschauHost
 
         public Task<IReadOnlyList<RelayGeraet>> Geraete(CancellationToken ct) => Mit(c => c.Geraete(ct), ct);
         public Task<IReadOnlyList<RelayAnfrage>> Offene(CancellationToken ct) => Mit(c => c.Anfragen("pending", ct), ct);
-        public async Task<IReadOnlyList<RelayAnfrage>> Genehmigte(CancellationToken ct)
-        {
-            await Verbunden(ct);
-            return await website!.Genehmigte(ct);
-        }
-        public async Task Melden(string requestId, string result, string? detail, CancellationToken ct)
-        {
-            await Verbunden(ct);
-            await website!.Melden(requestId, result, detail ?? "", ct);
-        }
+        public Task<IReadOnlyList<RelayAnfrage>> Genehmigte(CancellationToken ct) => Mit(_ => website!.Genehmigte(ct), ct);
+        public Task Melden(string requestId, string result, string? detail, CancellationToken ct) =>
+            Mit(async _ => { await website!.Melden(requestId, result, detail ?? "", ct); return true; }, ct);
         public Task<long?> Aenderungen(long nach, CancellationToken ct) => Mit(c => c.Aenderungen(nach, 25, ct), ct);
         public Task<RelayKopplungscode> Kopplungscode(string? name, CancellationToken ct) => Mit(c => c.KopplungscodeErzeugen(name, ct), ct);
 
@@ -236,8 +229,8 @@ public static partial class VorschauHost
                 var anfragen = alle.Where(a => a.State == "pending" || jetzt - a.CreatedAt < TimeSpan.FromHours(24)).Select(a =>
                 {
                     var inhalt = a.Inhalt();
-                    var domain = a.Type == "website" && a.Payload is { ValueKind: JsonValueKind.Object } w
-                        && w.TryGetProperty("domain", out var d) && d.ValueKind == JsonValueKind.String ? d.GetString() : null;
+                    var web = a.Type == "website" ? WebsiteVertrag.AnfrageLesen(a.Payload) : null;
+                    var freigabe = Freigabe(a);
                     return new
                     {
                         id = a.RequestId,
@@ -248,7 +241,10 @@ public static partial class VorschauHost
                         entscheidbar = a.State == "pending" && inhalt is not null,
                         app = inhalt?.App,
                         notiz = inhalt?.Note,
-                        domain,
+                        freigabe = freigabe is null ? null : new { art = freigabe.Kind.ToString(), minuten = freigabe.Minutes },
+                        domain = web?.Domain,
+                        webNotiz = web?.Note,
+                        webDauer = web is null ? null : WebsiteVertrag.EntscheidungLesen(a.Decision?.Payload, out _)?.Dauer,
                         umsetzung = a.Fulfillment?.Result,
                         umsetzungDetail = a.Fulfillment?.Detail,
                     };
@@ -268,6 +264,14 @@ public static partial class VorschauHost
             { return new { status = "fehler", hinweis = Text(e) }; }
 
             static string Zeit(DateTimeOffset t) => t.ToLocalTime().ToString("dd.MM. HH:mm", CultureInfo.InvariantCulture);
+
+            // Die gewaehrte Zeit einer entschiedenen Zeit-Bitte; eine unlesbare Entscheidung zeigt keine.
+            static ScreenTimeGrant? Freigabe(RelayAnfrage a)
+            {
+                if (a.Type != "more-time" || a.Decision?.Payload is not { ValueKind: JsonValueKind.Object } p) return null;
+                try { return JsonSerializer.Deserialize<AnfrageEntscheidung>(p, ScreenTimeJson.Options)?.Freigabe; }
+                catch (Exception e) when (e is JsonException or NotSupportedException or InvalidOperationException) { return null; }
+            }
         }
     }
 }

@@ -85,12 +85,14 @@ public static class WaechterDienstHost
             kern.SperrseitenUrl = seite.Url;
             kern.WebsiteSeitenUrl = seite.WebUrl;
             kern.KindSeitenUrl = seite.KindUrl;
+            // The background jobs end with the loop, also when it ends by an exception.
+            using var stopp = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var pipe = WaechterPipe.ServerAsync(WaechterDienstNamen.Pipe,
                 WaechterPipe.Sicherheit(WindowsIdentity.GetCurrent().User!, new SecurityIdentifier(konfig.KindSid)),
-                P.Exe, kern.Meldung, ct);
+                P.Exe, kern.Meldung, stopp.Token);
             var programme = ProgrammDienst.Starten(kern.Waechter, Path.Combine(P.Daten, "programme"), admins,
-                () => kanal.Aktuell, Log, ct);
-            var update = UpdateDienst.LaufAsync(P, konfig.KindKonto, status, Log, ct);
+                () => kanal.Aktuell, Log, stopp.Token);
+            var update = UpdateDienst.LaufAsync(P, konfig.KindKonto, status, Log, stopp.Token);
             var gesund = new GesundMelder(P.Update, WaechterDienstNamen.Version, () => DateTimeOffset.Now, Log);
             Log($"Dienst laeuft: Kind {konfig.KindKonto}, Pipe {WaechterDienstNamen.Pipe}, Sperrseite {seite.KindUrl()}, "
                 + (relay == null ? "Kanal Ordner" : "Kanal Relay"));
@@ -121,6 +123,7 @@ public static class WaechterDienstHost
             }
             finally
             {
+                stopp.Cancel();
                 foreach (var t in new[] { pipe, programme, update })
                     try { await t; } catch (Exception e) when (e is OperationCanceledException) { }
                 if (relay != null) await relay.DisposeAsync();

@@ -63,9 +63,6 @@ public static class WaechterHelferHost
         new ErinnerungWindows().Zeigen(HelferKern.Titel, HelferKern.ErinnerungsText("warnung5", "minecraft.exe"));
         return 0;
     }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    internal static extern int MessageBoxW(nint h, string text, string titel, uint typ);
 }
 
 /// <summary>Erinnerungen als Hinweisfenster oben auf dem Bildschirm, je auf eigenem Faden, damit der Helfertakt weiterlaeuft.</summary>
@@ -75,11 +72,11 @@ public sealed class ErinnerungWindows : IErinnerung
     private const uint Stil = 0x40000 /* MB_TOPMOST */ | 0x10000 /* MB_SETFOREGROUND */;
 
     public void Zeigen(string titel, string text) =>
-        new Thread(() => WaechterHelferHost.MessageBoxW(0, text, titel, Stil | 0x40 /* MB_ICONINFORMATION */)).Start();
+        new Thread(() => Win32Fenster.MessageBoxW(0, text, titel, Stil | 0x40 /* MB_ICONINFORMATION */)).Start();
 
     public void Fragen(string titel, string text, Action ja) => new Thread(() =>
     {
-        if (WaechterHelferHost.MessageBoxW(0, text, titel, Stil | 0x4 /* MB_YESNO */ | 0x20 /* MB_ICONQUESTION */) == 6) ja();
+        if (Win32Fenster.MessageBoxW(0, text, titel, Stil | 0x4 /* MB_YESNO */ | 0x20 /* MB_ICONQUESTION */) == 6) ja();
     }).Start();
 }
 

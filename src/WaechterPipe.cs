@@ -139,7 +139,7 @@ public static class WaechterPipe
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool QueryFullProcessImageNameW(nint prozess, int flags, StringBuilder pfad, ref int laenge);
     [DllImport("kernel32.dll")]
-    private static extern bool CloseHandle(nint h);
+    internal static extern bool CloseHandle(nint h);
 }
 
 /// <summary>

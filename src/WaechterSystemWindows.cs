@@ -20,7 +20,7 @@ public sealed class WaechterSystemWindows : IWaechterSystem
     public DateTimeOffset WallNow => DateTimeOffset.Now;
 
     // GetTickCount64 zaehlt auch im Standby weiter; die Wachzeit ohne Schlaf kommt aus der Wach-Uhr.
-    public TimeSpan Monotonic => TimeSpan.FromMilliseconds(Environment.TickCount64);
+    public TimeSpan Monotonic => WachUhr.Verstrichen();
 
     public TimeSpan WachZeit => wach();
 

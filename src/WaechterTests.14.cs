@@ -253,7 +253,7 @@ namespace FenvaRix
                 await using var kanal = RelayPolicyChannel.Oeffnen(
                     new RelayKanalOptionen(relay, root, "kind"), tokens, http);
 
-                var liste = await kanal.HoleProgrammListeAsync(TimeSpan.FromSeconds(5), CancellationToken.None);
+                var liste = await kanal.HoleProgrammListeAsync(TimeSpan.FromSeconds(5));
                 Check("Kanal: GET api/v1/device/apps mit Geraetetoken, Antwort lesbar",
                       stub.Anfragen is [var geholt]
                       && geholt.Weg == "/api/v1/device/apps"
@@ -267,7 +267,7 @@ namespace FenvaRix
                 // The reported body is expected to hold "minecraft.exe" for SSpiel, which means
                 // that only the file name of each path is sent.
                 await kanal.MeldeProgrammeAsync(new[] { "steam.exe", SSpiel },
-                    TimeSpan.FromSeconds(5), CancellationToken.None);
+                    TimeSpan.FromSeconds(5));
                 Check("Kanal: POST api/v1/device/apps meldet nur Pfad = EXE-Name (kein Titel, " +
                       "kein Herausgeber, keine Nutzung)",
                       stub.Anfragen.Count == 2
@@ -283,7 +283,7 @@ namespace FenvaRix
                 await using var kanalFehler = RelayPolicyChannel.Oeffnen(
                     new RelayKanalOptionen(relay, root, "kind"), tokens, httpFehler);
                 bool faellt;
-                try { await kanalFehler.HoleProgrammListeAsync(TimeSpan.FromSeconds(5), CancellationToken.None); faellt = false; }
+                try { await kanalFehler.HoleProgrammListeAsync(TimeSpan.FromSeconds(5)); faellt = false; }
                 catch (RelayException ex) { faellt = ex.Status == 429; }
                 Check("Kanal: HTTP-Fehler kommt als Ausnahme (Abruf behaelt dann die letzte Liste)", faellt);
 
@@ -305,7 +305,7 @@ namespace FenvaRix
                     bool wirft;
                     // The revoked flag has to stop the fetch before anything is sent. The stub
                     // counts zero requests, so even a request that failed would break the check.
-                    try { await kanal3.HoleProgrammListeAsync(TimeSpan.FromSeconds(5), CancellationToken.None); wirft = false; }
+                    try { await kanal3.HoleProgrammListeAsync(TimeSpan.FromSeconds(5)); wirft = false; }
                     catch (IOException) { wirft = true; }
                     Check("Kanal widerrufen: kein Abruf mit altem Token (IOException), letzte Liste bleibt beim Aufrufer",
                         wirft && stub3.Anfragen.Count == 0);

@@ -87,12 +87,12 @@ public static partial class WaechterTests
             anfrage.Status == RequestStatus.Approved && anfrage.GrantId == freigabe.Id);
         channel.Entscheidungen = new List<AnfrageEntscheidung> { gueltig };
         waechter.Tick();
-        // The repeated tick sends the identical decision a second time; 1500 remaining seconds
-        // (10 minutes budget plus 15) mean the 15 minutes were counted once and not added again.
+        // The repeated tick sends the identical decision a second time; 900 remaining seconds
+        // means the 15 minutes were counted once and not added again.
         waechter.Tick();  // Elternkanal wiederholt die gleiche Entscheidung
         Check("Wiederholung der Entscheidung verdoppelt kein Zeitbudget",
             waechter.Zustand.Freigaben.Count == 1
-            && waechter.Status(Spiel).RestSekunden == 1500);
+            && waechter.Status(Spiel).RestSekunden == 900);
 
         // Der Anfragestatus ist nur fuer die angefragte App sichtbar.
         const string datenschutz = "Antwort nur fuer angefragte App sichtbar";

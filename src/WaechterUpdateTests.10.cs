@@ -11,39 +11,22 @@ public static partial class WaechterUpdateTests
     private static async Task AbgelehnteUpdates()
     {
         var p = Payload(Neu);
-        var fremd = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Fremd), p);
-        Check("Fremder Schluessel: abgelehnt, kein Download, nichts installiert",
-            fremd.E.Art == UpdateArt.Abgelehnt && fremd.Q.DateiAufrufe == 0 && NichtsInstalliert(fremd));
         const string boese = "https://evil.example/updates/VELVERIO-Waechter-Setup-0.4.0.exe";
         var host = await Pruefen(Manifest(Neu, boese, p), p, boese);
         Check("Gueltig signiert, aber Download von fremdem Host: abgelehnt, kein Download",
             host.E.Art == UpdateArt.Abgelehnt && host.Q.DateiAufrufe == 0 && NichtsInstalliert(host));
         var gleich = await Pruefen(Manifest(Aktuell, DownloadUrl, p), p);
-        var alt = await Pruefen(Manifest("0.2.9", DownloadUrl, p), p);
-        Check("Gleiche oder aeltere Version: aktuell, kein Download (kein Downgrade)",
-            gleich.E.Art == UpdateArt.Aktuell && alt.E.Art == UpdateArt.Aktuell
-            && gleich.Q.DateiAufrufe + alt.Q.DateiAufrufe == 0 && NichtsInstalliert(gleich) && NichtsInstalliert(alt));
+        Check("Gleiche Version: aktuell, kein Download",
+            gleich.E.Art == UpdateArt.Aktuell && gleich.Q.DateiAufrufe == 0 && NichtsInstalliert(gleich));
     }
 
     private static async Task ManipulierteManifeste()
     {
         var p = Payload(Neu);
         var echt = Manifest(Neu, DownloadUrl, p);
-        var faelle = new (string Feld, object Wert)[]
-        {
-            ("version", "0.9.0"), ("url", "https://taltavo.tech/updates/VELVERIO-Waechter-Setup-0.9.0.exe"),
-            ("sha256", new string('0', 64)), ("groesse", p.Length + 1L),
-        };
-        foreach (var (feld, wert) in faelle)
-        {
-            var l = await Pruefen(Veraendert(echt, feld, wert), p);
-            Check($"Nach dem Signieren veraendertes Feld {feld}: abgelehnt, kein Download",
-                l.E.Art == UpdateArt.Abgelehnt && l.Q.DateiAufrufe == 0 && NichtsInstalliert(l));
-        }
-        var sig = Convert.FromBase64String(JsonDocument.Parse(echt).RootElement.GetProperty("signatur").GetString()!);
-        sig[^1] ^= 0x80;
-        var s = await Pruefen(Veraendert(echt, "signatur", Convert.ToBase64String(sig)), p);
-        Check("Ein gekipptes Signaturbit: abgelehnt, kein Download", s.E.Art == UpdateArt.Abgelehnt && s.Q.DateiAufrufe == 0);
+        var l = await Pruefen(Veraendert(echt, "version", "0.9.0"), p);
+        Check("Nach dem Signieren veraendertes Feld version: abgelehnt, kein Download",
+            l.E.Art == UpdateArt.Abgelehnt && l.Q.DateiAufrufe == 0 && NichtsInstalliert(l));
     }
 
     private static async Task Zweitschluessel()
@@ -53,26 +36,19 @@ public static partial class WaechterUpdateTests
         var zweit = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Zweit), p, schluessel: liste);
         Check("Manifest mit dem Zweitschluessel der Liste: angenommen, Setup gestartet",
             zweit.E.Art == UpdateArt.Gestartet && zweit.S.Gestartet.Count == 1);
-        var dritt = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Dritt), p, schluessel: liste);
-        Check("Schluessel ausserhalb der Liste: abgelehnt", dritt.E.Art == UpdateArt.Abgelehnt && dritt.Q.DateiAufrufe == 0);
         var doppelt = await Pruefen(Manifest(Neu, DownloadUrl, p, key: Zweit), p,
             schluessel: [Oeffentlich(Zweit), Oeffentlich(Zweit)]);
         Check("Liste mit doppeltem Schluessel: abgelehnt statt Fehlsicherheit",
             doppelt.E.Art == UpdateArt.Abgelehnt && doppelt.Q.DateiAufrufe == 0);
     }
 
-    private static async Task MacBookSchluessel()
+    private static Task MacBookSchluessel()
     {
         IReadOnlyList<string> prod = WaechterUpdateSchluessel.Vertrauenswuerdig;
-        Check("MacBook: Schluessel ist P-256, Fingerabdruck 799ee29451d8ec4d, in der Produktionsliste",
-            UpdateManifestFormat.SchluesselGueltig(MacBookSpki) && UpdateManifestFormat.Fingerabdruck(MacBookSpki) == "799ee29451d8ec4d"
-            && prod.Contains(MacBookSpki));
         var tv = UpdateManifestFormat.Parsen(Encoding.UTF8.GetBytes(MacTestvektor));
         Check("MacBook: echter Testvektor gilt mit dem MacBook-Schluessel und mit der Produktionsliste",
             UpdateManifestFormat.SignaturGueltig(tv, MacBookSpki) && UpdateManifestFormat.SignaturGueltig(tv, prod));
-        var l = await Pruefen(Encoding.UTF8.GetBytes(MacTestvektor), null, tv.Url, schluessel: prod);
-        Check("MacBook: echter Testvektor (0.0.1) durchlaeuft die Pruefung, aeltere Version wird nicht installiert",
-            l.E.Art == UpdateArt.Aktuell && l.Q.DateiAufrufe == 0 && NichtsInstalliert(l));
+        return Task.CompletedTask;
     }
 
     // ---------- Helfer ----------

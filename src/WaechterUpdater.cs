@@ -10,7 +10,6 @@ namespace FenvaRix;
 public sealed class WaechterUpdater(UpdateOptionen optionen, IUpdateQuelle quelle, IUpdateSystem system,
     Func<DateTimeOffset> jetzt, Action<string> log)
 {
-    public const string SetupDatei = "VELVERIO-Waechter-Setup.exe";
     public static string Version => WaechterDienstNamen.Version;
     public static string StandardManifestUrl => UpdateKonstanten.StandardManifest;
 
@@ -98,7 +97,7 @@ public sealed class WaechterUpdater(UpdateOptionen optionen, IUpdateQuelle quell
             return Ende(UpdateArt.Fehler, v, $"Download abgebrochen ({e.Message}); Teil-Datei bleibt {n} Byte", true);
         }
 
-        var exe = Path.Combine(ordner, SetupDatei);
+        var exe = Path.Combine(ordner, WaechterDienstNamen.Exe);
         File.Move(teil, exe, overwrite: true);
         versuche.Merken(v, t);
         downloads.Entfernen(v);

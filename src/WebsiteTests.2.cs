@@ -32,7 +32,7 @@ public static partial class WebsiteTests
     /// </summary>
     static int FreierPort() { TcpListener l = new(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
-    static string? Arg(string[] a, string name)
+    internal static string? Arg(string[] a, string name)
     {
         int i = Array.IndexOf(a, name);
         // Returns null when the flag is absent or is the last argument, so a trailing flag with no

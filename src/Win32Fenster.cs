@@ -39,4 +39,7 @@ internal static class Win32Fenster
     internal static extern nint DispatchMessageW(ref MSG m);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     internal static extern nint GetModuleHandleW(string? name);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    internal static extern int MessageBoxW(nint h, string text, string titel, uint typ);
 }

@@ -140,10 +140,10 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
     }
 
     [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
-    private static extern int NetLocalGroupGetMembers(string server, string group, int level, out IntPtr buf, int prefmax, out int read, out int total, IntPtr resume);
+    internal static extern int NetLocalGroupGetMembers(string server, string group, int level, out IntPtr buf, int prefmax, out int read, out int total, IntPtr resume);
 
     [DllImport("netapi32.dll")]
-    private static extern int NetApiBufferFree(IntPtr buf);
+    internal static extern int NetApiBufferFree(IntPtr buf);
 
     // Die Sicherung liegt im Datenbereich des Programms. Maschinell nutzbar ist sie nur bei intakter
     // Seitenmarke UND passendem Windows-Anker in der Registry (und, falls angegeben, passendem

@@ -29,7 +29,7 @@ app.Use(async (ctx, next) =>
     Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss} {ctx.Request.Method} {ctx.Request.Path} -> {ctx.Response.StatusCode}");
 });
 
-IResult Fehler(int status, string code, int? retryAfter = null) => Results.Json(new { error = code }, json, statusCode: status);
+IResult Fehler(int status, string code) => Results.Json(new { error = code }, json, statusCode: status);
 IResult Ok(object o, int status = 200) => Results.Json(o, json, statusCode: status);
 async Task<JsonElement?> Rumpf(HttpRequest r)
 {
@@ -558,8 +558,8 @@ sealed class Relay
             if (a.State != "pending") return (AnfrageSicht(a), false);
             a.State = result;
             a.Decision = new Entscheid { Result = result, Payload = payload, DecidedAt = Jetzt };
+            a.DecisionSeq = z.Seq + 1;
             Geaendert(familyId);
-            a.DecisionSeq = z.Seq;
             return (AnfrageSicht(a), true);
         }
     }
