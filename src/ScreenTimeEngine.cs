@@ -122,7 +122,7 @@ public static class ScreenTimeEngine
         var local = p.ToLocal(now);
         var date = DateOnly.FromDateTime(local.DateTime);
         return DowntimeBegin(p, date, now) is not null
-            || !ScheduleAllows(p, date, TimeOnly.FromDateTime(local.DateTime), null);
+            || !ScheduleAllows(p, date, TimeOnly.FromDateTime(local.DateTime), null, irgendeine: true);
     }
 
     /// <summary>

@@ -139,10 +139,10 @@ public static partial class WaechterTests
         Check("Uebersicht im aktiven Fenster, Tageslimit (1 Min.) aufgebraucht: weiterhin gesperrt, Grund Budget",
             uebersicht is not null && uebersicht.Gesperrt && uebersicht.Grund == BlockReason.Budget);
 
-        // SperreAktiv is true inside an active window even at midday; this records the current
-        // behaviour without changing it.
-        Check("Extra-Zeit SperreAktiv (Ist-Verhalten, gemeldet, nicht geaendert): im aktiven Fenster 12:00 gilt es als 'Sperre' (Eltern-Extra-Zeit wird dann als befristete Freigabe gebaut), ohne Zeitplan tagsueber nicht, in der Schlafenszeit ja",
-            ScreenTimeEngine.SperreAktiv(regel, zeitpunkt) && !ScreenTimeEngine.SperreAktiv(ohneZeitplan, zeitpunkt) &&
+        // An active window that allows a category is no lock, so parents' extra time counts
+        // towards the budget there.
+        Check("Extra-Zeit SperreAktiv: im aktiven Fenster 12:00 mit erlaubter Kategorie keine 'Sperre' (Eltern-Extra-Zeit zaehlt dann zum Budget), ohne Zeitplan tagsueber nicht, in der Schlafenszeit ja",
+            !ScreenTimeEngine.SperreAktiv(regel, zeitpunkt) && !ScreenTimeEngine.SperreAktiv(ohneZeitplan, zeitpunkt) &&
             ScreenTimeEngine.SperreAktiv(ohneZeitplan, L("2026-11-04 21:30")));
     }
 
