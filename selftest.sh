@@ -30,11 +30,6 @@ done
 # an .exe directly, so no DOTNET_EXE is needed).
 export VV_RELAY_DLL="${VV_RELAY_DLL:-$(winepath -w out/stubs/relay/RelayStandIn.exe 2>/dev/null)}"
 
-if grep -q 'Remove="src/Program.2.cs"' FenvaRix.csproj; then
-  echo "Main (src/Program.2.cs) is not in the build yet: build only."
-  exit 0
-fi
-
 SUITES=(--selftest-release --selftest-auth --selftest-ampel --selftest-betrieb --selftest-daten --selftest-log
   --selftest-ui --selftest-schutzstatus --selftest-telegram --selftest-dienstzugang --selftest-update
   --selftest-dienst --selftest-screentime --selftest-relay --selftest-website --selftest-cockpit

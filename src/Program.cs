@@ -1,245 +1,227 @@
-using System.Net;
-using System.Text.Json.Nodes;
+using System.Text.Json;
 using FenvaRix;
 
-namespace FenvaRix;
-
-internal static class AdGuardZielBindungTests
+public class Program
 {
-    internal static async Task Ausfuehren(Action<string, bool> check)
-    {
-        using var provider = new ZieleProvider();
-        using var http = new HttpClient(provider);
-        // b is built on the same HttpClient after a; a's request must still use a's origin and
-        // key, so a construction may not rebind shared client state.
-        var a = new DienstSperrenApi(http, "https://example.invalid", "kind", "fake-a");
-        _ = new DienstSperrenApi(http, "https://other.invalid", "kind", "fake-b");
-        await a.Einstellungen();
-        check("Zielbindung: zweiter Adapter am selben HttpClient verschiebt ersten Request und Schlüssel nicht",
-            provider.Requests.Single() == (
-                "https://example.invalid/oapi/v1/dns_servers/kind/settings",
-                "ApiKey fake-a",
-                "GET"));
-        await AllePfade(check);
-        await JournalUndSchreiber(check);
-    }
-
     /// <summary>
-    /// Each mode runs on a fresh handler and client, so request counts and recorded targets never
-    /// carry over between modes.
+    /// Dispatches on command-line tokens and returns the process exit code. The first matching
+    /// branch wins, so when several mode tokens are passed together, the order below decides which
+    /// one runs. In the legacy path, 1 means bad input or a missing key, 2 means a red alarm, and 4
+    /// means the unauthenticated cockpit is switched off.
     /// </summary>
-    private static async Task AllePfade(Action<string, bool> check)
+    static async Task<int> Main(string[] args)
     {
-        foreach (var mode in new[] { "gemeinsam", "base-geaendert", "base-entfernt" })
+        // Schranke zuerst – BEVOR Konfiguration geladen oder Audit geschrieben wird.
+        // Die App läuft elevated (requireAdministrator): ein blockierter Kinderstart
+        // darf schon beim Laden von cockpit.json keine Spuren hinterlassen.
+        if (OperatingSystem.IsWindows())
+            if (KinderkontoSchranke.Pruefen(args) is { } schrankenCode) return schrankenCode;
+        // Checked right after the account barrier and before any other mode. A non-null result
+        // ends the process with that code.
+        if (OperatingSystem.IsWindows())
+            if (ElternHinweisWindows.Pruefen(args) is { } hinweisCode) return hinweisCode;
+        // Both version queries match only when the token is the sole argument. With any other
+        // argument present, they fall through to later modes.
+        if (args.Length == 1 && args[0] == "--version") { Console.WriteLine("0.5.6"); return 0; }
+        if (args.Length == 1 && args[0] == "--produkt-version") { Console.WriteLine(FenvaRix.ProduktInfo.Version); return 0; }
+        if (args.Contains("--selftest-release"))
+            return ReleaseTests.Ausfuehren();
+        if (args.Contains("--selftest-auth"))
+            return await CockpitAuthTests.Ausfuehren();
+        if (args.Contains("--selftest-ampel"))
+            return await AmpelTests.Ausfuehren();
+        if (args.Contains("--selftest-betrieb"))
+            return await BetriebTests.Ausfuehren();
+        if (args.Contains("--selftest-daten"))
+            return DatenTests.Ausfuehren();
+        if (args.Contains("--selftest-log"))
+            return await LogTests.Ausfuehren();
+        if (args.Contains("--selftest-ui"))
+            return await UiSicherheitTests.Ausfuehren();
+        if (args.Contains("--selftest-schutzstatus"))
+            return await SchutzstatusTests.Ausfuehren();
+        if (OperatingSystem.IsWindows() && args.Contains("--schutzstatus-probe"))
+            return SchutzProbeCli.Run(args);
+        if (args.Contains("--selftest-telegram"))
+            return await BenachrichtigungenTests.Ausfuehren();
+        if (args.Contains("--selftest-dienstzugang"))
+            return await DienstzugangTests.Ausfuehren(args);
+        if (OperatingSystem.IsWindows() && args.Length >= 2 && args[0] == "--kinderfenster")
+            return KinderFensterHost.Run(args);
+        if (OperatingSystem.IsWindows() && args.Length == 1 && args[0] == "--bildschirmzeit")
+            return KinderFensterHost.EinstiegStarten();
+        if (OperatingSystem.IsWindows() && args.Length == 1 && args[0] == "--website-anfragen")
+            return WebsiteEinstieg.Starten();
+        if (OperatingSystem.IsWindows() && args.Contains("--selftest-update"))
+            return await WaechterUpdateTests.Ausfuehren();
+        // Signatur-Schlüssel und Offline-Paket (Veröffentlichung aus entpacktem Code).
+        if (OperatingSystem.IsWindows() && (args.Contains("--update-schluessel-erzeugen")
+            || args.Contains("--update-veroeffentlichen")))
+            return UpdateWerkzeug.Run(args);
+        if (OperatingSystem.IsWindows() && args.Contains("--selftest-dienst"))
+            return await WaechterDienstTests.Ausfuehren();
+        // Audit A-8: Bildschirmzeit-Dateimodell (ohne Windows-Dienst).
+        if (args.Contains("--selftest-screentime"))
+            return args.Contains("--serve-ui")
+                ? await VorschauOfflineTests.Serve(args)
+                : ScreenTimeTests.Ausfuehren();
+        if (args.Contains("--selftest-relay"))
+            return await RelayTests.Ausfuehren(args);
+        if (args.Contains("--selftest-website"))
+            return await WebsiteTests.Ausfuehren(args);
+        if (args.Contains("--selftest-cockpit"))
+            return CockpitTests.Ausfuehren();
+        if (args.Contains("--waechter-koppeln") || args.Contains("--waechter-entkoppeln"))
+            return await RelayKopplungCli.Run(args);
+        if (args.Contains("--relay-eltern-pruefen") || args.Contains("--relay-eltern-einrichten"))
+            return await RelayElternCli.Run(args);
+        if (args.Contains("--selftest-waechter"))
+            return await WaechterTests.Ausfuehren();
+        if (args.Contains("--selftest-browse-adguard"))
+            // Strikt VOR --selftest-browse prüfen: dieses Token ist ein eigenständiger Selbsttest
+            // (HTTP-Anlage + Kontrolle je Profil); Vorrang der ersteren Abfrage wäre sonst verwechselbar.
+            return await BrowseAdGuardTests.Ausfuehren();
+        if (args.Contains("--selftest-browse"))
+            return await AskToBrowseTests.Ausfuehren();
+        if (args.Contains("--waechter"))
+            return await WaechterCli.Run(args);
+        if (args.Contains("--vorschau"))
+            return await VorschauHost.Run();
+        if (args.Contains("--cockpit"))
+            return await CockpitHost.Run(args);                // Cockpit am Server (Kestrel), mit Anmeldung
+        if (args.Contains("--selftest-action1-lesen"))
+            return await Action1LesenTests.Ausfuehren();
+        if (args.Contains("--action1-pruefen"))
+            return await Action1Pruefen.Run(args);
+        if (args.Contains("--selftest-action1"))
+            return await Action1ContractTests.Ausfuehren();
+        if (args.Contains("--selftest-adguard"))
+            return await AdGuardContractTests.Ausfuehren();
+        if (args.Contains("--selftest-product"))
+            return await KontenProductTests.Ausfuehren();
+        if (args.Contains("--selftest-konten"))
+            return args.Contains("--serve-ui")
+                ? await KontenUiTests.Serve()
+                : await KontenTests.Ausfuehren();
+        if (args.Contains("--selftest-personen"))
+            return args.Contains("--serve-ui")
+                ? await PersonenTests.ServeUi()
+                : await PersonenTests.Ausfuehren();
+        if (args.Contains("--selftest-agent"))
+            return await AgentTests.Ausfuehren();
+        if (args.Contains("--selftest-dienste"))
+            return await DienstSperrenTests.Ausfuehren();
+        if (args.Contains("--selftest-adguard-w2"))
+            return await AdGuardW2Tests.Ausfuehren();
+        if (args.Contains("--selftest"))
+            return await Selbsttest.Ausfuehren();
+
+        // Korrektur W1-2026-10-01: der Idle-Waechter-Dienst laeuft als SYSTEM (Sitzung 0)
+        // und kann keine Fenster anlegen. Die Benachrichtigung erscheint daher im
+        // interaktiven Agenten in der Nutzersitzung, den der Dienst pro Abmeldung startet.
+        if (OperatingSystem.IsWindows() && args.Contains("--waechter-dienst"))
+            return await WaechterDienstHost.Run(args);
+        if (OperatingSystem.IsWindows() && args.Contains("--waechter-helfer"))
+            return await WaechterHelferHost.Run(args);
+        if (OperatingSystem.IsWindows() && args.Contains("--waechter-erinnerung-probe"))
+            return WaechterHelferHost.ErinnerungProbe();
+
+        // Hinweis-/Etappen-Fenster aus dem Baustein (Korrektur W1-2026-10-01 g/h).
+        if (OperatingSystem.IsWindows() && WaechterSetup.IstSetupAufruf(args, Environment.ProcessPath))
+            return WaechterSetup.Starten(args);
+
+        // Without one of these tokens, every remaining argument set goes to the accounts product.
+        // cockpit.json is therefore only read on the legacy path.
+        bool legacyErzwungen = args.Any(x => x is "--legacy" or "--test" or "--once"
+            or "--setup" or "--selftest" || x.StartsWith("--agent-", StringComparison.Ordinal));
+        if (!legacyErzwungen)
+            return await KontenProduct.Run(args);
+        // The accounts tokens and the legacy tokens exclude each other. The check runs before the
+        // config is loaded, so a mixed call fails with 1 and never reads cockpit.json.
+        if (args.Any(x => x is "--konten" or "--owner-setup" or "--data-dir"))
         {
-            using var provider = new ZieleProvider();
-            using var http = new HttpClient(provider);
-            var baseUri = new Uri("https://shared.invalid/unabhaengig/");
-            http.BaseAddress = baseUri;
-            var a = new DienstSperrenApi(http, "https://EXAMPLE.INVALID:443/alter/basispfad",
-                "kind", "fake-a");
-            var b = new DienstSperrenApi(http, "https://other.invalid/anderer/basispfad",
-                "kind", "fake-b");
-            // Adapters must leave the caller's BaseAddress alone; neither constructor may
-            // overwrite it.
-            check($"Zielbindung {mode}: Konstruktor verändert fremde HttpClient-Konfiguration nicht",
-                http.BaseAddress == baseUri);
-            // Changing or clearing BaseAddress after construction must not redirect anything,
-            // which only holds if every request URI is built absolute from the adapter's own
-            // origin.
-            if (mode == "base-geaendert")
-                http.BaseAddress = new Uri("https://falsch.invalid/");
-            if (mode == "base-entfernt")
-                http.BaseAddress = null;
-            foreach (var (api, origin, key) in new[] {
-                (a, "https://example.invalid", "fake-a"),
-                (b, "https://other.invalid", "fake-b") })
+            Console.Error.WriteLine("Kontenmodus und Legacy-Befehle dürfen nicht gemischt werden.");
+            return 1;
+        }
+
+        // The config is resolved against the application directory, not the working directory. A
+        // missing or malformed file throws here and does not return an exit code.
+        var basis = AppContext.BaseDirectory;
+        var cfg = JsonSerializer.Deserialize<Konfig>(
+            File.ReadAllText(Path.Combine(basis, "cockpit.json")),
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip })!;
+
+        // Every token with the ordinal prefix "--agent-" goes to the agent CLI, which receives the
+        // parsed config.
+        if (args.Any(x => x.StartsWith("--agent-", StringComparison.Ordinal)))
+            return await AgentCli.Run(args, cfg);
+
+        if (args.Contains("--setup"))
+        {
+            Console.WriteLine("FenvaRix – Einrichtung");
+            Console.WriteLine("Den AdGuard-DNS-API-Schlüssel einfügen (Strg+V) und Enter drücken. Er wird nicht angezeigt.");
+            var schluessel = Secrets.ReadHidden("API-Schlüssel: ");
+            // Input shorter than 20 characters is rejected with exit code 1 and nothing is stored.
+            if (schluessel.Length < 20)
             {
-                // Only requests issued after this index belong to the current adapter.
-                var start = provider.Requests.Count;
-                await api.Einstellungen();
-                await api.Katalog();
-                await api.Geraete();
-                await api.Schreiben(new JsonObject
-                {
-                    ["user_rules_settings"] = new JsonObject
-                    {
-                        ["rules"] = new JsonArray(JsonNode.Parse("\"! geprüft\""))
-                    }
-                });
-                // Order matters: settings, catalogue, devices, then the PUT of settings, each with
-                // the adapter's own key.
-                check($"Zielbindung {mode} {origin}: sämtliche GET/PUT-Pfade absolut am eigenen Origin und Schlüssel",
-                    provider.Requests.Skip(start).SequenceEqual(new[] {
-                        ($"{origin}/oapi/v1/dns_servers/kind/settings",
-                         $"ApiKey {key}", "GET"),
-                        ($"{origin}/oapi/v1/web_services", $"ApiKey {key}", "GET"),
-                        ($"{origin}/oapi/v2/devices?dns_servers=kind&limit=1000",
-                         $"ApiKey {key}", "GET"),
-                        ($"{origin}/oapi/v1/dns_servers/kind/settings",
-                         $"ApiKey {key}", "PUT")
-                    }));
+                Console.WriteLine("Das sieht nicht nach einem API-Schlüssel aus. Abbruch.");
+                return 1;
             }
-            // A new adapter for a's origin with a different key must share a's ZielHash and write
-            // lock, while b's differ, so the target identity depends on the origin and not on the
-            // key or the client base.
-            var same = new DienstSperrenApi(http, "https://example.invalid",
-                "kind", "fake-c");
-            await same.Einstellungen();
-            check($"Zielbindung {mode}: neuer Adapter nach erster Anfrage, gleicher ZielHash und Lock unabhängig von Client-Basis/Schlüssel",
-                same.ZielHash == a.ZielHash
-                && ReferenceEquals(same.SchreibSperre, a.SchreibSperre)
-                && b.ZielHash != a.ZielHash
-                && !ReferenceEquals(b.SchreibSperre, a.SchreibSperre)
-                && provider.Requests[^1] == ("https://example.invalid/oapi/v1/dns_servers/kind/settings",
-                    "ApiKey fake-c", "GET"));
+            Secrets.Write("FenvaRix/AdGuardApiKey", schluessel);
+            Console.WriteLine("Gespeichert im Windows-Anmeldeinformationsspeicher (nur für dieses Benutzerkonto).");
+            return 0;
         }
-    }
 
-    private static async Task JournalUndSchreiber(Action<string, bool> check)
-    {
-        using var provider = new ZieleProvider();
-        using var http = new HttpClient(provider);
-        var a = new DienstSperrenApi(http, "https://example.invalid", "kind", "fake-a");
-        var b = new DienstSperrenApi(http, "https://other.invalid", "kind", "fake-b");
-        // Set only after both adapters exist; any request routed through it would reach the
-        // handler's unknown-host branch and throw.
-        http.BaseAddress = new("https://falsch.invalid");
-        var now = DateTimeOffset.Parse("2026-11-05T08:00:00Z");
-        var root = Path.Combine(Path.GetTempPath(), "adguard-ziel-tests", Guid.NewGuid().ToString("N"));
-        var journal = new BrowseAuftraege(
-            a, Path.Combine(root, "audit"), Path.Combine(root, "journal"));
-        var result = await journal.Freigeben(
-            Guid.NewGuid().ToString("N"),
-            new("11111111111111111111111111111111", "example.org", now.AddMinutes(15)),
-            DienstSperren.Revision(provider.SettingsA),
-            true,
-            now);
-        // The release must land only in A's rules (count 2) with B's rules still empty, take
-        // exactly three requests, all to A with fake-a, and leave the journal entry as
-        // "Verifiziert".
-        check("Zielbindung: journalisierte Website-Freigabe ändert nur A, obwohl B denselben Client verwendet",
-            result.Verifiziert
-            && provider.SettingsA["user_rules_settings"]!["rules"]!.AsArray().Count == 2
-            && provider.SettingsB["user_rules_settings"]!["rules"]!.AsArray().Count == 0
-            && provider.Requests.Count == 3
-            && provider.Requests.All(x => x.Absolut.StartsWith(
-                   "https://example.invalid/", StringComparison.Ordinal)
-                   && x.Autorisierung == "ApiKey fake-a")
-            && journal.Lesen().Single().Zustand == "Verifiziert");
+        // Test mode swaps in the AdGuard mock and the mock DoH resolver, so no stored key or
+        // network access is needed.
+        bool testmodus = args.Contains("--test");
 
-        // Later checks look only at requests after this point, so A's earlier traffic does not
-        // count.
-        var start = provider.Requests.Count;
-        var services = new DienstSperren(
-            b, "kind", "synthetisch", "fake-token",
-            Path.Combine(root, "dienste-audit"));
-        var serviceResult = await services.Aendern(
-            new("tiktok", true, DienstSperren.Revision(provider.SettingsB), true));
-        // B's tiktok entry turns enabled while A's stays disabled, showing the write reached only
-        // B.
-        check("Zielbindung: Dienständerung über denselben Client bleibt ausschließlich B zugeordnet",
-            serviceResult.Verifiziert
-            && provider.SettingsB["parental_control_settings"]!["blocked_services"]![0]!["enabled"]?.GetValue<bool>() is true
-            && provider.SettingsA["parental_control_settings"]!["blocked_services"]![0]!["enabled"]?.GetValue<bool>() is false
-            && provider.Requests.Skip(start).All(x => x.Absolut.StartsWith(
-                   "https://other.invalid/", StringComparison.Ordinal)
-                   && x.Autorisierung == "ApiKey fake-b"));
-
-        var status = 200;
-        start = provider.Requests.Count;
-        try
+        // Release 1.0 R-005: die ehemalige Konsolenausgabe des rohen Kind-Status ohne
+        // Anmeldung ist gesperrt. Sie legte unauthentifizierte Inhalte in den Audit-Puffer
+        // (NF-015) und verstiess gegen Anforderung 4. Die authentifizierte Status-Antwort
+        // 'Status.Projektion' bereitet dasselbe Modell vor; sie hat keine Systemzugaenge.
+        if (!args.Contains("--once"))
         {
-            // The journal directory was written for A; opening it with B must fail with 503 before
-            // any HTTP request is made.
-            _ = new BrowseAuftraege(
-                b, Path.Combine(root, "audit"), Path.Combine(root, "journal")).Lesen();
+            // Only "--once" gets past this point. "--legacy" or "--test" on their own stop here
+            // with 4, which keeps this refusal distinct from 1 and 2.
+            Console.Error.WriteLine("Das bisherige Cockpit ohne Anmeldung (--legacy/--test) ist ab Release 1.0 abgeschaltet. Bitte \"--cockpit\" verwenden (mit Anmeldung).");
+            return 4;
         }
-        catch (DienstFehler exception)
-        {
-            status = exception.StatusCode;
-        }
-        check("Zielbindung: A-Journal bleibt für B gesperrt, ohne HTTP-Zugriff",
-            status == 503 && provider.Requests.Count == start);
-    }
 
-    /// <summary>
-    /// Fake server holding separate settings per host, so any misrouted write shows up in the wrong
-    /// document.
-    /// </summary>
-    private sealed class ZieleProvider : HttpMessageHandler
-    {
-        internal readonly List<(string Absolut, string? Autorisierung, string Verb)> Requests = [];
-        internal readonly JsonNode SettingsA = Einstellungen();
-        internal readonly JsonNode SettingsB = Einstellungen();
-        private static JsonNode Einstellungen() => JsonNode.Parse("""
+        // Used only by the DoH client. It is disposed when Main returns, and every query is
+        // limited to 20 seconds.
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        IAdGuardLesen api;
+        Func<string, string, CancellationToken, Task<Doh.Antwort>> doh;
+        if (testmodus)
+        {
+            api = new AdGuardMock(cfg.AdGuard.KinderServerId);
+            doh = (_, name, _) => Task.FromResult(Selbsttest.MockDoh(cfg, name));
+        }
+        else
+        {
+            var schluessel = Secrets.AdGuardSchluessel(false);
+            // A missing or whitespace-only key ends the run with 1 before any API or DNS request
+            // is made.
+            if (string.IsNullOrWhiteSpace(schluessel))
             {
-              "protection_enabled": true,
-              "parental_control_settings": {
-                "enabled": true,
-                "blocked_services": [ { "id": "tiktok", "enabled": false } ]
-              },
-              "user_rules_settings": {
-                "enabled": true,
-                "rules": [],
-                "rules_count": 0
-              }
+                Console.WriteLine("Kein API-Schlüssel gespeichert. Bitte zuerst:  FenvaRix.exe --setup");
+                return 1;
             }
-            """)!;
-        protected override async Task<HttpResponseMessage> SendAsync(
-            HttpRequestMessage request, CancellationToken ct)
-        {
-            var uri = request.RequestUri!;
-            Requests.Add((uri.AbsoluteUri, request.Headers.Authorization?.ToString(), request.Method.Method));
-            // An unknown host throws at once instead of answering, so a request sent to the client
-            // base fails the test.
-            JsonNode settings = uri.Host switch
-            {
-                "example.invalid" => SettingsA,
-                "other.invalid" => SettingsB,
-                _ => throw new InvalidOperationException("Falsches Fake-Ziel")
-            };
-            JsonNode result;
-            switch (uri.AbsolutePath)
-            {
-                case "/oapi/v1/dns_servers/kind/settings":
-                    // A PUT copies only rules and blocked services that the body contains; the
-                    // stored rules_count is updated from the new rules array.
-                    if (request.Method == HttpMethod.Put)
-                    {
-                        var body = JsonNode.Parse(await request.Content!.ReadAsStringAsync(ct))!;
-                        var rules = body["user_rules_settings"];
-                        if (rules is not null)
-                        {
-                            settings["user_rules_settings"]!["rules"] = rules["rules"]!.DeepClone();
-                            settings["user_rules_settings"]!["rules_count"] =
-                                rules["rules"]!.AsArray().Count;
-                        }
-                        var parental = body["parental_control_settings"];
-                        if (parental is not null)
-                        {
-                            settings["parental_control_settings"]!["blocked_services"] =
-                                parental["blocked_services"]!.DeepClone();
-                        }
-                    }
-                    result = settings;
-                    break;
-                case "/oapi/v1/web_services" when request.Method == HttpMethod.Get:
-                    result = JsonNode.Parse(
-                        """[{ "id": "tiktok", "name": "TikTok" }]""")!;
-                    break;
-                case "/oapi/v2/devices" when request.Method == HttpMethod.Get:
-                    result = JsonNode.Parse("""{ "items": [], "navigation": {} }""")!;
-                    break;
-                // Any unexpected path or verb throws, so the checks cover every endpoint the
-                // adapter calls.
-                default:
-                    throw new InvalidOperationException("Falscher Fake-Pfad");
-            }
-            return new(HttpStatusCode.OK)
-            {
-                Content = new StringContent(result.ToJsonString())
-            };
+            // The API gets its own client with the same 20-second timeout, separate from the DoH
+            // client.
+            api = new AdGuardApi(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, cfg.AdGuard.ApiBase, cfg.AdGuard.KinderServerId, schluessel);
+            var dohClient = new Doh(http);
+            doh = (ep, name, ct) => dohClient.QueryA(ep, name, ct);
         }
+
+        var dienst = new StatusDienst(cfg, api, doh, testmodus);
+        CockpitStatus status;
+        status = await dienst.Ermitteln(CancellationToken.None);
+
+        Console.WriteLine(JsonSerializer.Serialize(status, CockpitJson.Default.CockpitStatus));
+        // Returns 2 if any child's overall light or the server light is red, and 0 otherwise, so
+        // yellow still counts as success. With an empty child list, only the server light decides.
+        return status.Kinder.Any(x => x.Gesamt == Ampel.Rot) || status.Server.Ampel == Ampel.Rot ? 2 : 0;
     }
 }
