@@ -1,132 +1,258 @@
-using System.Net.Http.Json;
-using System.Text;
+using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace FenvaRix;
 
-public sealed record AdGuardMeldung(int HttpStatus, string Art, string Text);
-
-public sealed class AdGuardHttpFehler : HttpRequestException
+/// <summary>AdGuard-Cloud-OAPI, nur lesender Zugriff.</summary>
+public sealed class AdGuardApi : IAdGuardLesen, IAdGuardElternLesen
 {
-    public int Status { get; }
-    public string Form { get; }
-    public string? Code { get; }
-    /// <summary>
-    /// Throttling is recognised either by HTTP 429 or by the error code in the body, so a throttle
-    /// reply sent with another status still counts.
-    /// </summary>
-    public bool Drosselung => Status == 429 || Code == "TOO_MANY_REQUESTS";
+    private readonly HttpClient _http;
+    private readonly string _serverId, _key;
 
     /// <summary>
-    /// The message carries only status and the checked code, never body text, so server wording
-    /// such as a "message" field cannot reach the user.
+    /// Sets BaseAddress on the client it is given, so that HttpClient must not have sent any
+    /// request yet, because HttpClient refuses BaseAddress changes after its first send.
     /// </summary>
-    public AdGuardHttpFehler(int status, string form, string? code)
-        : base($"AdGuard-API meldet HTTP {status}{(code is null ? "" : $" ({code})")}", null, (System.Net.HttpStatusCode)status)
-    {
-        Status = status;
-        Form = form;
-        Code = code;
-    }
+    public AdGuardApi(HttpClient http, string apiBase, string kinderServerId, string apiKey)
+    { _http = http; _http.BaseAddress = new Uri(apiBase); _serverId = kinderServerId; _key = apiKey; }
 
-    /// <summary>
-    /// Sorts the reply body into a form label; an empty, unparsable or non-object body yields
-    /// "leer" or "unbekannt" and never throws.
-    /// </summary>
-    public static AdGuardHttpFehler Aus(int status, string? body)
+    /// <summary>Whitelist aller erlaubten Pfade (nur lesende GET-Aufrufe).</summary>
+    public static bool IstErlaubterPfad(string p) =>
+        p.StartsWith("/oapi/v2/dns_servers?") || p.StartsWith("/oapi/v2/devices?") ||
+        p.StartsWith("/oapi/v1/query_log?");
+
+    private async Task<JsonNode?> Get(string pathAndQuery, CancellationToken ct)
     {
-        if (string.IsNullOrWhiteSpace(body)) return new AdGuardHttpFehler(status, "leer", null);
-        JsonNode? root;
-        try { root = JsonNode.Parse(body); }
-        catch (JsonException) { return new AdGuardHttpFehler(status, "unbekannt", null); }
-        if (root is not JsonObject obj) return new AdGuardHttpFehler(status, "unbekannt", null);
-        if (obj.ContainsKey("error_code"))
+        // The path check runs before anything is sent, so a path outside the read-only whitelist
+        // never reaches the network.
+        if (!IstErlaubterPfad(pathAndQuery))
+            throw new InvalidOperationException("Nicht erlaubter API-Pfad: " + pathAndQuery);
+        using var req = new HttpRequestMessage(HttpMethod.Get, pathAndQuery);
+        req.Headers.Authorization = new AuthenticationHeaderValue("ApiKey", _key);
+        req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        using var res = await _http.SendAsync(req, ct);
+        if (!res.IsSuccessStatusCode)
         {
-            var code = TextWert(obj["error_code"]);
-            // The code is kept only if it is 1 to 64 characters of A-Z or underscore; anything
-            // else becomes null so arbitrary text never enters the message.
-            return new AdGuardHttpFehler(status, "error-response", code is { Length: > 0 and <= 64 } && code.All(static ch => ch is >= 'A' and <= 'Z' || ch == '_') ? code : null);
+            // Non-success responses become an exception, so callers never parse an error body as
+            // data.
+            var ausnahme = await AdGuardHttpFehler.Lesen(res, ct);
+            throw ausnahme;
         }
-        // Only an explicit boolean false counts; a missing, string or true "success" falls through
-        // to the next check.
-        if (obj["success"] is JsonValue value && value.TryGetValue<bool>(out var success) && !success && obj.ContainsKey("error")) return new AdGuardHttpFehler(status, "success-error", null);
-        if (obj.ContainsKey("message") && obj.ContainsKey("status")) return new AdGuardHttpFehler(status, "message-status", null);
-        return new AdGuardHttpFehler(status, "unbekannt", null);
+        string text = await AdGuardAntwort.TextBegrenzt(res.Content, ct);
+        return JsonNode.Parse(text);
     }
 
-    /// <summary>
-    /// Reads at most 8 KiB of an error body; read failures leave the body null, so the HTTP status
-    /// still produces a typed error.
-    /// </summary>
-    internal static async Task<AdGuardHttpFehler> Lesen(HttpResponseMessage res, CancellationToken ct)
+    public async Task<Server?> KinderServer(CancellationToken ct)
     {
-        string? body = null;
+        var liste = await Liste("/oapi/v2/dns_servers?"
+                                + "dns_servers=" + Uri.EscapeDataString(_serverId) + "&limit=10", ct);
+        // The id is checked again locally. SingleOrDefault throws if the list holds the same id
+        // twice, and a missing server yields null rather than another server.
+        var s = liste.SingleOrDefault(x => (string?)x["id"] == _serverId);
+        return s == null ? null : MapServer(s);
+    }
+
+    /// <summary>Durchläuft die Listenseiten über navigation.next.page_cursor; fehlt next, ist die Liste vollständig.
+    /// Seiten- und Wiederholungsgrenze verhindern eine Endlosschleife.</summary>
+    private async Task<List<JsonNode>> Liste(string query, CancellationToken ct)
+    {
+        var result = new List<JsonNode>(); var gesehen = new HashSet<string>(StringComparer.Ordinal);
+        string? cursor = null; int seiten = 0;
+        do
+        {
+            // The cap of 100 pages is checked before each fetch, so at most 100 requests are made
+            // and a longer list fails instead of being cut short silently.
+            if (++seiten > 100) throw new InvalidOperationException("AdGuard-Listen-Seitenlimit erreicht – Liste unvollständig.");
+            var j = await Get(query + (cursor is null ? "" : "&cursor=" + Uri.EscapeDataString(cursor)), ct);
+            // Both items and navigation must be present on every page. A page lacking either
+            // throws rather than passing as the end of the list.
+            if (j?["items"] is not JsonArray items || j["navigation"] is not JsonObject navigation)
+                throw new JsonException("AdGuard-Listenantwort enthält keine items/navigation.");
+            foreach (var i in items) result.Add(i as JsonObject ?? throw new JsonException("AdGuard-Listeneintrag ist kein Objekt."));
+            var next = navigation["next"];
+            // A missing navigation.next is the only normal exit from this loop.
+            if (next is null) return result;
+            var cursorValue = next is JsonObject o && o["page_cursor"] is JsonValue value ? value : null;
+            // When next is present but its cursor is missing, not a string, or blank, this throws.
+            // Otherwise the same query would be refetched without a cursor.
+            if (cursorValue is null || !cursorValue.TryGetValue<string>(out cursor) || string.IsNullOrWhiteSpace(cursor))
+                throw new JsonException("AdGuard-Folgeseite enthält keinen gültigen Cursor.");
+        }
+        while (gesehen.Add(cursor));
+        // Reached only when a cursor repeats. Pages already collected are discarded and an error
+        // is raised.
+        throw new InvalidOperationException("Wiederholter AdGuard-Listen-Cursor – Liste unvollständig.");
+    }
+
+    public static Server MapServer(JsonNode s)
+    {
+        var ps = s["settings"]?["parental_control_settings"];
+        // A blocked service with no enabled flag counts as active, and a missing blocked_services
+        // list gives 0.
+        int aktiv = ps?["blocked_services"]?.AsArray().Count(x => x?["enabled"]?.GetValue<bool>() ?? true) ?? 0;
+        return new Server((string)s["id"]!, (string?)s["name"] ?? "?", (int?)s["devices_count"] ?? 0,
+            (bool?)ps?["enabled"] ?? false,
+            (bool?)ps?["block_adult_websites_enabled"] ?? false,
+            (bool?)ps?["engines_safe_search_enabled"] ?? false,
+            (bool?)ps?["youtube_safe_search_enabled"] ?? false,
+            aktiv,
+            (bool?)s["settings"]?["protection_enabled"] ?? false);
+    }
+
+    public async Task<List<Geraet>> Geraete(CancellationToken ct = default)
+    {
+        var liste = await Liste("/oapi/v2/devices?" + "dns_servers=" + Uri.EscapeDataString(_serverId)
+                                + "&limit=100", ct);
+        // The device list is filtered to our server again locally, so devices the API returns for
+        // other servers are dropped.
+        return liste
+            .Select(d => new Geraet((string)d["id"]!, (string?)d["name"] ?? "?",
+                (string?)d["device_type"] ?? "?", (string?)d["dns_server_id"] ?? ""))
+            .Where(g => g.ServerId == _serverId)
+            .ToList();
+    }
+
+    /// <summary>query_log: immer nach Gerät und zusätzlich auf unseren Server filtern
+    /// (Grenze nicht nur auf der App-Seite ziehen).
+    /// items enthält nur die aktuelle Seite; pages enthält die Navigation.</summary>
+    public async Task<List<LogEintrag>> Protokoll(string geraetId, DateTimeOffset von, DateTimeOffset bis,
+                                                  bool nurGesperrt, CancellationToken ct = default)
+    {
+        string q = $"/oapi/v1/query_log?time_from_millis={von.ToUnixTimeMilliseconds()}"
+                 + $"&time_to_millis={bis.ToUnixTimeMilliseconds()}&dns_servers={Uri.EscapeDataString(_serverId)}"
+                 + $"&devices={Uri.EscapeDataString(geraetId)}&limit=1000";
+        // Both blocked statuses are requested, so the result covers request-side and response-side
+        // blocks.
+        if (nurGesperrt) q += "&statuses=REQUEST_BLOCKED&statuses=RESPONSE_BLOCKED";
+        var ergebnis = new List<LogEintrag>();
+        var eintraege = new HashSet<string>(StringComparer.Ordinal);
+        var gesehen = new HashSet<string>(StringComparer.Ordinal);
+        string? cursor = null; int seitenzahl = 0;
+        do
+        {
+            if (++seitenzahl > 100) throw new InvalidOperationException("Protokoll-Seitenlimit erreicht – Anzahl unbekannt.");
+            var d = await Get(q + (cursor is null ? "" : "&cursor=" + Uri.EscapeDataString(cursor)), ct);
+            if (d?["items"] is not JsonArray) throw new JsonException("Protokollantwort enthält keine items-Liste.");
+            // Without nurGesperrt only the first page is returned, at most 1000 entries by the
+            // limit in q.
+            if (!nurGesperrt)
+            {
+                ergebnis.AddRange(MapLog(d));
+                return ergebnis;
+            }
+            // Entries with an equal DienstSperren.Revision value are kept once, even across pages.
+            foreach (var i in d["items"]!.AsArray())
+                if (i is not null && eintraege.Add(DienstSperren.Revision(i))) ergebnis.Add(MapEintrag(i));
+            var seiten = d["pages"]!.AsArray();
+            // An empty pages array means there is a single page.
+            if (seiten.Count == 0) return ergebnis;
+            // Single throws unless exactly one page is marked current.
+            var aktuelle = seiten.Single(p => (bool)p!["current"]!);
+            var nummer = (int)aktuelle!["page_number"]!;
+            // The next page is the lowest page_number above the current one, not simply the
+            // following array element.
+            var naechste = seiten.Where(p => (int)p!["page_number"]! > nummer).OrderBy(p => (int)p!["page_number"]!).FirstOrDefault();
+            cursor = (string?)naechste?["page_cursor"];
+            if (naechste is not null && string.IsNullOrWhiteSpace(cursor))
+                throw new JsonException("Protokoll-Folgeseite enthält keinen Cursor.");
+            // A repeated cursor throws, so pages cannot be counted twice.
+            if (cursor is not null && !gesehen.Add(cursor)) throw new InvalidOperationException("Wiederholter Protokoll-Cursor – Anzahl unbekannt.");
+        }
+        while (cursor is not null);
+        return ergebnis;
+    }
+
+    public async Task<KindStatus> ElternGeraet(ElternKonfig eltern, CancellationToken ct)
+    {
         try
         {
-            await using var s = await res.Content.ReadAsStreamAsync(ct);
-            var buf = new byte[8 * 1024];
-            var n = 0;
-            int r;
-            while (n < buf.Length && (r = await s.ReadAsync(buf.AsMemory(n), ct)) > 0) n += r;
-            // A cut may split a multi-byte UTF-8 character; the decoder then inserts a replacement
-            // character, and a truncated JSON body lands in the "unbekannt" branch.
-            body = Encoding.UTF8.GetString(buf, 0, n);
+            if (string.IsNullOrWhiteSpace(eltern.ServerId)) throw new InvalidOperationException("Elternserver nicht konfiguriert.");
+            string sid = Uri.EscapeDataString(eltern.ServerId);
+            var servers = await Liste("/oapi/v2/dns_servers?dns_servers=" + sid + "&limit=10", ct);
+            var zielServer = servers.SingleOrDefault(x => (string?)x["id"] == eltern.ServerId)
+                ?? throw new InvalidOperationException("Elternserver nicht gefunden.");
+            var server = MapServer(zielServer);
+            var devices = await Liste("/oapi/v2/devices?dns_servers=" + sid + "&limit=100", ct);
+            // The device name is matched case-insensitively on the parent server. No match, or
+            // more than one, throws.
+            var geraet = devices.SingleOrDefault(x => (string?)x["dns_server_id"] == eltern.ServerId
+                && string.Equals((string?)x["name"], eltern.AdGuardGeraet, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException("Elterngerät am vorgesehenen Server nicht eindeutig gefunden.");
+            string gid = Uri.EscapeDataString((string)geraet["id"]!);
+            // Letzte DNS-Anfrage der vergangenen 24 Stunden.
+            var bis = DateTimeOffset.Now;
+            // limit=1 asks for one entry only. Max below still covers the case where more come
+            // back.
+            var protokoll = await Get("/oapi/v1/query_log?dns_servers=" + sid + "&devices=" + gid
+                + "&time_from_millis=" + bis.AddHours(-24).ToUnixTimeMilliseconds()
+                + "&time_to_millis=" + bis.ToUnixTimeMilliseconds() + "&limit=1", ct);
+            // DefaultIfEmpty turns an empty log into default(DateTimeOffset), which later lines
+            // read as "no data".
+            var zuletzt = MapLog(protokoll!)
+                .Select(x => x.Zeit)
+                .DefaultIfEmpty()
+                .Max();
+            // Example: with 14:05 on 3 March in local time this gives "03.03. 14:05".
+            string? zuletztText = zuletzt == default ? null : zuletzt.ToLocalTime().ToString("dd.MM. HH:mm");
+            var pruefungen = new List<Pruefung> {
+                new("AdGuard-Server", Ampel.Gruen, $"{server.Name} – separate Elternansicht, kein Kinderprofil.", false),
+                new("DNS-Schutz (Konfiguration)", server.Schutz ? Ampel.Gruen : Ampel.Gelb,
+                    server.Schutz ? "Am Server eingeschaltet; Wirkung auf diesem Notebook nicht lokal geprüft."
+                                  : "Am Server ausgeschaltet; keine Kinderregeln automatisch übernommen.", false),
+                new("DNS-Protokoll (Cloud)", zuletzt != default && (bis - zuletzt).TotalMinutes <= 30 ? Ampel.Gruen : Ampel.Gelb,
+                    zuletzt == default ? "Keine Daten in den letzten 24 Stunden; kein Nachweis für offline."
+                      : $"Letzte protokollierte DNS-Anfrage: {zuletztText} Uhr. Kein Windows-Online-Nachweis.", false),
+                new("Geräte-Erreichbarkeit (Windows)", Ampel.Grau, "Nicht über einen Geräte-Agenten verifiziert.", false),
+                new("Windows-Schutz", Ampel.Grau, "Defender, Firewall und Updates sind in dieser Anzeige noch nicht geprüft.", false)
+            };
+            // The overall light is always yellow here, because the Windows checks in the list are
+            // never green.
+            return new KindStatus(eltern.Name, Ampel.Gelb,
+                "Eltern-Gerät auf „" + server.Name + "“ – Windows-Status noch ungeprüft",
+                pruefungen, null, zuletztText);
         }
-        catch (Exception e) when (e is IOException or HttpRequestException or ObjectDisposedException) { }
-        return Aus((int)res.StatusCode, body);
-    }
-
-    internal static string? TextWert(JsonNode? n) => n is JsonValue { } v && v.TryGetValue<string>(out var s) ? s : null;
-}
-
-/// <summary>Obergrenze gegen eine unbegrenzte Antwort.</summary>
-internal static class AdGuardAntwort
-{
-    internal const int MaxBytes = 16 * 1024 * 1024;
-
-    internal static async Task<string> TextBegrenzt(HttpContent inhalt, CancellationToken ct)
-    {
-        // A declared length over the cap is rejected before any byte is read; a missing length
-        // falls through to the counted read.
-        if (inhalt.Headers.ContentLength > MaxBytes) throw new InvalidDataException("Antwort zu groß.");
-        await using var s = await inhalt.ReadAsStreamAsync(ct);
-        using var ms = new MemoryStream();
-        var buf = new byte[80 * 1024];
-        while (true)
+        catch (Exception)
         {
-            var n = await s.ReadAsync(buf, ct);
-            if (n <= 0) break;
-            ms.Write(buf, 0, n);
-            // Checked after every chunk, so memory use stays below the cap plus one 80 KiB buffer
-            // even when the length header is absent or false.
-            if (ms.Length > MaxBytes) throw new InvalidDataException("Antwort zu groß.");
+            // Any failure, including cancellation, becomes a grey status instead of an exception,
+            // and no AdGuard data is shown.
+            return new KindStatus(eltern.Name, Ampel.Grau, "Eltern-Gerät – AdGuard-Daten derzeit nicht bestätigt",
+                new List<Pruefung> { new("AdGuard-Server", Ampel.Grau,
+                    $"Vorgesehen: {eltern.ServerName}. Daten nicht zuverlässig lesbar; keine Schutzänderung vorgenommen.", false) }, null, null);
         }
-        // GetBuffer avoids copying the stream, but only the first Length bytes are valid; a
-        // leading byte-order mark is removed so JSON parsing starts at the first brace.
-        return Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length).TrimStart('\uFEFF');
     }
+
+    public static List<LogEintrag> MapLog(JsonNode j)
+        => (j["items"]?.AsArray() ?? new JsonArray()).Select(i => MapEintrag(i!)).ToList();
+
+    private static LogEintrag MapEintrag(JsonNode i)
+        => new(DateTimeOffset.FromUnixTimeMilliseconds((long?)i["time_millis"] ?? 0),
+               (string?)i["domain"] ?? "",
+               (string?)i["filtering_info"]?["filtering_status"] ?? "UNKNOWN",
+               (string?)i["filtering_info"]?["filtering_category_id"]);
 }
 
-/// <summary>Übersetzt Fehler einer AdGuard-/Kinderschutz-Anzeige in eine anzeigbare Meldung.</summary>
-public static class AdGuardFehlerText
+/// <summary>Test-Doppel mit festen Daten, offline testbar, ohne Netzwerkzugriff.</summary>
+public sealed class AdGuardMock : IAdGuardLesen
 {
-    /// <summary>
-    /// Order matters: throttling must be tested before the general AdGuardHttpFehler case and the
-    /// timeout before HttpRequestException. With abgebrochen set, a cancellation counts as
-    /// "unvollstaendig" rather than a timeout.
-    /// </summary>
-    public static AdGuardMeldung Fuer(Exception e, bool abgebrochen = false) => e switch
+    private string _s;
+    public AdGuardMock(string kinderServerId) { _s = kinderServerId; }
+    public Task<Server?> KinderServer(CancellationToken ct)
+        => Task.FromResult<Server?>(new Server(_s, "Kinderserver", 1, true, true, true, true, 0, true));
+    public Task<List<Geraet>> Geraete(CancellationToken ct)
+        => Task.FromResult(new List<Geraet> { new("mock-jonas", "Jonas", "WINDOWS", _s), new("mock-bratatra", "Bratatra", "WINDOWS", _s) });
+    public Task<List<LogEintrag>> Protokoll(string geraetId, DateTimeOffset von, DateTimeOffset bis,
+                                            bool nurGesperrt, CancellationToken ct)
     {
-        DienstFehler d => new AdGuardMeldung(d.StatusCode, Art(d.StatusCode), d.Message),
-        AdGuardHttpFehler { Drosselung: true } h => new AdGuardMeldung(503, "drosselung", $"AdGuard begrenzt gerade die Anfragen (HTTP {h.Status}{(h.Code is null ? "" : ", " + h.Code)}). Die Werte sind nicht aktuell. Bitte in einigen Minuten neu laden; es wird nichts automatisch wiederholt."),
-        AdGuardHttpFehler { Status: 401 or 403 } h => new AdGuardMeldung(502, "zugriff", $"AdGuard lehnt den Zugriff ab (HTTP {h.Status}). Bitte den API-Schlüssel prüfen lassen."),
-        AdGuardHttpFehler { Status: 404 } => new AdGuardMeldung(502, "nicht-gefunden", "AdGuard kennt den Kinderserver oder das Gerät nicht (HTTP 404). Bitte die Konfiguration prüfen lassen."),
-        AdGuardHttpFehler h => new AdGuardMeldung(502, "anbieter", $"AdGuard meldet HTTP {h.Status}{(h.Code is null ? "" : " (" + h.Code + ")")}. Bitte später erneut laden."),
-        OperationCanceledException or TimeoutException when !abgebrochen => new AdGuardMeldung(504, "zeitueberschreitung", "AdGuard antwortet nicht rechtzeitig (Zeitüberschreitung). Die Werte sind nicht aktuell."),
-        HttpRequestException => new AdGuardMeldung(502, "netz", "AdGuard ist gerade nicht erreichbar. Bitte später erneut laden."),
-        _ => new AdGuardMeldung(502, "unvollstaendig", "Die AdGuard-Antwort war unvollständig oder unerwartet. Es wird nichts Unsicheres angezeigt.")
-    };
-
-    private static string Art(int s) => s switch { 400 => "abgelehnt", 404 => "nicht-gefunden", 409 => "konflikt", 503 => "nicht-verfuegbar", 504 => "zeitueberschreitung", _ => "ungewiss" };
+        var jetzt = DateTimeOffset.Now;
+        var alle = new List<LogEintrag> {
+            new(jetzt.AddMinutes(-3), "www.wikipedia.org", "NONE", null),
+            new(von > jetzt.AddMinutes(-20) && von <= jetzt ? von : jetzt.AddMinutes(-20), "ads.example", "REQUEST_BLOCKED", "ads"),
+            new(jetzt.AddHours(-2), "adult.example", "REQUEST_BLOCKED", "adult")
+        };
+        // Filters by the window like the real API. "NONE" never ends in BLOCKED, so nurGesperrt
+        // drops it.
+        return Task.FromResult(alle.Where(x => x.Zeit >= von && x.Zeit <= bis
+            && (!nurGesperrt || x.Status.EndsWith("BLOCKED"))).ToList());
+    }
 }

@@ -80,7 +80,7 @@ public static partial class CockpitHost
         personenDatei,
         kontenDatei,
         Path.Combine(datenOrdner, "website", "journal", "auftraege.json"),
-        new AdGuardSoll(AdGuardW2.SollOrdner(Path.Combine(datenOrdner, "adguard"))).Datei,
+        new AdGuardSoll(AdGuardVerwaltung.SollOrdner(Path.Combine(datenOrdner, "adguard"))).Datei,
     ];
 
     /// <summary>Baut das Cockpit (nicht gestartet); eine ungueltige Konfiguration wirft <see cref="StartFehler"/>.</summary>
@@ -164,10 +164,10 @@ public static partial class CockpitHost
             else CockpitWebsite.MapAus(app, "Website-Freigaben brauchen AdGuard-Schlüssel und Familienverbindung.");
         }
         CockpitSuperadmin.Map(app, s.Auth, relay, s.Testmodus ? new SpeicherDienstzugang() : new TresorDienstzugang());
-        AdGuardW2? w2 = null;
+        AdGuardVerwaltung? verwaltung = null;
         if (kinderApi is not null)
-            w2 = AdGuardW2.Erstellen(kinderApi, http, k, schluessel!, Path.Combine(daten, "adguard"), uhr, null, sicherung, Warnen);
-        AdGuardW2Http.Map(app, w2, s.Testmodus ? TestHinweis : "AdGuard ist auf diesem PC nicht eingerichtet (Schlüssel fehlt).");
+            verwaltung = AdGuardVerwaltung.Erstellen(kinderApi, http, k, schluessel!, Path.Combine(daten, "adguard"), uhr, null, sicherung, Warnen);
+        AdGuardVerwaltungHttp.Map(app, verwaltung, s.Testmodus ? TestHinweis : "AdGuard ist auf diesem PC nicht eingerichtet (Schlüssel fehlt).");
         Action1Http.Map(app, action1);
         BenachrichtigungenHttp.Map(app, benachrichtiger, s.Testmodus);
         // The paired agent (AgentCli --agent-pair-local) is read once at start, hence "Cockpit nach

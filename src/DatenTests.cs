@@ -356,7 +356,7 @@ public static class DatenTests
         // P8-Nachtrag: soll.json gehört zum Tages-Paket. Dateiliste des Cockpit-Start +
         // Sicherungslauf.
         string cdaten = Path.Combine(wurzel, "cockpit-p8");
-        var soll = new AdGuardSoll(AdGuardW2.SollOrdner(Path.Combine(cdaten, "adguard")));
+        var soll = new AdGuardSoll(AdGuardVerwaltung.SollOrdner(Path.Combine(cdaten, "adguard")));
         PrivateStoreFiles.PrepareDirectory(Path.GetDirectoryName(soll.Datei)!);
         File.WriteAllText(soll.Datei, "{}");
         string web = Path.Combine(cdaten, "website", "journal");

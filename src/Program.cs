@@ -112,7 +112,7 @@ public class Program
         if (args.Contains("--selftest-dienste"))
             return await DienstSperrenTests.Ausfuehren();
         if (args.Contains("--selftest-adguard-w2"))
-            return await AdGuardW2Tests.Ausfuehren();
+            return await AdGuardVerwaltungTests.Ausfuehren();
         if (args.Contains("--selftest"))
             return await Selbsttest.Ausfuehren();
 

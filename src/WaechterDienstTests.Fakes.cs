@@ -79,7 +79,7 @@ public static partial class WaechterDienstTests
     {
         public List<string> Hinweise = new();
 
-        public List<string> Fragen_ = new();
+        public List<string> GestellteFragen = new();
 
         public bool? Antwort = true;
 
@@ -89,7 +89,7 @@ public static partial class WaechterDienstTests
 
         public void Fragen(string titel, string text, Action ja)
         {
-            Fragen_.Add(text);
+            GestellteFragen.Add(text);
             // True runs the callback at once. Null stores it in Offen so a test can accept later.
             // False drops it, which counts as a refusal.
             if (Antwort == true) ja();

@@ -99,7 +99,7 @@ public static partial class WaechterDienstTests
             { new("sperrseite", Spiel, 0, Seite, 0, BlockReason.Budget.ToString()) });
         var ergebnis = mit.Takt();
         Check("sperrseite + eigenes Fenster vorhanden -> Seite dort geoeffnet, keine Frage",
-            fenster.Urls.SequenceEqual(new[] { Seite }) && erinnerung.Fragen_.Count == 0
+            fenster.Urls.SequenceEqual(new[] { Seite }) && erinnerung.GestellteFragen.Count == 0
             && ergebnis.Erledigt.Contains("sperrseite"));
 
         var ohne = new HelferKern(sys, dienst, erinnerung);
@@ -107,8 +107,8 @@ public static partial class WaechterDienstTests
         // Without a child window the helper falls back to a yes/no question. The text names the
         // reason but not the raw ".exe" name, and the window list stays at the single earlier URL.
         Check("sperrseite ohne eigenes Fenster -> Ja/Nein-Frage 'Eltern um mehr Zeit bitten?' mit Grund, ohne .exe",
-            erinnerung.Fragen_.Count == 1 && erinnerung.Fragen_[0].Contains("aufgebraucht")
-            && erinnerung.Fragen_[0].Contains("mehr Zeit") && !erinnerung.Fragen_[0].Contains(".exe")
+            erinnerung.GestellteFragen.Count == 1 && erinnerung.GestellteFragen[0].Contains("aufgebraucht")
+            && erinnerung.GestellteFragen[0].Contains("mehr Zeit") && !erinnerung.GestellteFragen[0].Contains(".exe")
             && fenster.Urls.Count == 1 && ergebnis.Erledigt.Contains("sperrseite-hinweis"));
 
         // Ja -> die Bitte geht selbst als Frage "mehr-zeit:<App>" an den Dienst.
@@ -142,11 +142,11 @@ public static partial class WaechterDienstTests
             { new("sperrseite", Spiel, 0, Seite, 0, BlockReason.Downtime.ToString()) });
         ohne.Takt();
         Check("Grund Schlafenszeit steht im Text",
-            erinnerung.Fragen_.Last().Contains("Schlafenszeit"));
+            erinnerung.GestellteFragen.Last().Contains("Schlafenszeit"));
         dienst.Antwort = new DienstAntwort(true, null, new List<HelferAktion>
             { new("sperrseite", Spiel, 0, Seite, 0, BlockReason.Paused.ToString()) });
         ohne.Takt();
-        Check("Grund Auszeit steht im Text", erinnerung.Fragen_.Last().Contains("Auszeit"));
+        Check("Grund Auszeit steht im Text", erinnerung.GestellteFragen.Last().Contains("Auszeit"));
         // Alter Dienst ohne Grund -> neutraler Text.
         dienst.Antwort = new DienstAntwort(true, null, new List<HelferAktion>
             { new("sperrseite", Spiel, 0, Seite) });
@@ -154,27 +154,27 @@ public static partial class WaechterDienstTests
         // Actions without a reason field still have to produce a neutral question. Removing the
         // optional reason must not drop the prompt.
         Check("Ohne Grund (aelterer Dienst): neutraler Text mit der Frage",
-            erinnerung.Fragen_.Last().Contains("gesperrt") && erinnerung.Fragen_.Last().Contains("mehr Zeit"));
+            erinnerung.GestellteFragen.Last().Contains("gesperrt") && erinnerung.GestellteFragen.Last().Contains("mehr Zeit"));
         dienst.Antwort = new DienstAntwort(true, null, new List<HelferAktion>
             { new("sperrseite", Spiel, 0, "https://boese.example/", 0, BlockReason.Budget.ToString()) });
-        gesendet = erinnerung.Fragen_.Count;
+        gesendet = erinnerung.GestellteFragen.Count;
         var abgelehnt = ohne.Takt();
         // A block page pointing at a foreign address is refused before any window or question, and
         // is reported as "sperrseite-abgelehnt".
         Check("Fremde Adresse bleibt abgelehnt (kein Fenster, keine Frage)",
-            abgelehnt.Erledigt.Contains("sperrseite-abgelehnt") && erinnerung.Fragen_.Count == gesendet);
+            abgelehnt.Erledigt.Contains("sperrseite-abgelehnt") && erinnerung.GestellteFragen.Count == gesendet);
 
         // Eigenes Fenster laesst sich nicht oeffnen -> Ja/Nein-Frage statt gar nichts.
         var zuMach = new WirftFenster();
         var mitFenster = new HelferKern(sys, dienst, erinnerung, zuMach);
         dienst.Antwort = new DienstAntwort(true, null, new List<HelferAktion>
             { new("sperrseite", Spiel, 0, Seite, 0, BlockReason.Budget.ToString()) });
-        gesendet = erinnerung.Fragen_.Count;
+        gesendet = erinnerung.GestellteFragen.Count;
         var hinweis = mitFenster.Takt();
         // When opening the own window throws, the helper must still ask the question. Exactly one
         // attempt is made, and the failure does not end in silence.
         Check("Eigenes Fenster laesst sich nicht oeffnen (Ausnahme): Ja/Nein-Frage statt gar nichts",
-            zuMach.Versuche == 1 && erinnerung.Fragen_.Count == gesendet + 1 && hinweis.Erledigt.Contains("sperrseite-hinweis"));
+            zuMach.Versuche == 1 && erinnerung.GestellteFragen.Count == gesendet + 1 && hinweis.Erledigt.Contains("sperrseite-hinweis"));
 
         // Kinder-Einstieg ueber den Waechter-Dienst: der Dienst liefert die Seitenadresse, der
         // Einstieg oeffnet genau diese Adresse im Kinder-Fenster.

@@ -26,11 +26,11 @@ public static partial class WaechterDienstTests
         // reason alone; "Program" must lead to a release request.
         dienstFake.Antwort = new(true, null, [new("sperrseite", "minecraft.exe", 0, blockUrl, 0, "Program")]);
         HelferTaktErgebnis nachOhneMeldung = helfer.Takt();
-        Check("Ohne Meldung (aelterer Dienst), Grund Program: das Ja/Nein-Fenster fragt nach der FREIGABE, nicht nach mehr Zeit [" + ask.Fragen_.LastOrDefault()?.Replace("\n", "|") + "]",
-            ask.Fragen_.Count == 1 && ask.Fragen_[0].Contains("freizugeben", System.StringComparison.Ordinal)
-                && !ask.Fragen_[0].Contains("mehr Zeit", System.StringComparison.Ordinal)
-                && ask.Fragen_[0].Contains("Eltern haben dieses Programm", System.StringComparison.Ordinal)
-                && !ask.Fragen_[0].Contains(".exe", System.StringComparison.Ordinal)
+        Check("Ohne Meldung (aelterer Dienst), Grund Program: das Ja/Nein-Fenster fragt nach der FREIGABE, nicht nach mehr Zeit [" + ask.GestellteFragen.LastOrDefault()?.Replace("\n", "|") + "]",
+            ask.GestellteFragen.Count == 1 && ask.GestellteFragen[0].Contains("freizugeben", System.StringComparison.Ordinal)
+                && !ask.GestellteFragen[0].Contains("mehr Zeit", System.StringComparison.Ordinal)
+                && ask.GestellteFragen[0].Contains("Eltern haben dieses Programm", System.StringComparison.Ordinal)
+                && !ask.GestellteFragen[0].Contains(".exe", System.StringComparison.Ordinal)
                 && nachOhneMeldung.Erledigt.Contains("sperrseite-hinweis"));
         // The last message sent without a process list is the reply to the yes/no question and
         // must carry the release prefix.
@@ -47,12 +47,12 @@ public static partial class WaechterDienstTests
         foreach (string? grund in new[] { "Budget", "Category", "Schedule", "Downtime", "Paused", null })
         {
             int gesendetVor = dienstFake.Gesendet.Count;
-            int fragenVor = ask.Fragen_.Count;
+            int fragenVor = ask.GestellteFragen.Count;
             dienstFake.Antwort = new(true, null, [new("sperrseite", "minecraft.exe", 0, blockUrl, 0, grund)]);
             helfer.Takt();
             Check($"Ohne Meldung, Grund {grund ?? "(keiner)"}: weiter die Frage nach mehr Zeit und die Bitte 'mehr-zeit:<Programm>'",
-                ask.Fragen_.Count == fragenVor + 1
-                && ask.Fragen_.Last().EndsWith("Möchtest du deine Eltern um mehr Zeit bitten?", System.StringComparison.Ordinal)
+                ask.GestellteFragen.Count == fragenVor + 1
+                && ask.GestellteFragen.Last().EndsWith("Möchtest du deine Eltern um mehr Zeit bitten?", System.StringComparison.Ordinal)
                 && dienstFake.Gesendet.Count == gesendetVor + 2
                 && dienstFake.Gesendet.Last().Frage == "mehr-zeit:minecraft.exe");
         }

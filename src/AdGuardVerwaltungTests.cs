@@ -11,11 +11,11 @@ using Microsoft.Extensions.Logging;
 namespace FenvaRix;
 
 /// <summary>
-/// Selbsttest für AdGuard-Welle 2: KB-Listen/Schalter/Kinderschutz-Läufe, Auswertung, Abgleich,
+/// Selbsttest der AdGuard-Verwaltung: KB-Listen/Schalter/Kinderschutz-Läufe, Auswertung, Abgleich,
 /// Eingaben, Rollen und Routen. Der Anbieter wird über eine gefälschte Antwort-Schicht und eine
 /// Testuhr nachgestellt.
 /// </summary>
-public static class AdGuardW2Tests
+public static class AdGuardVerwaltungTests
 {
     /// <summary>
     /// The parent server id. It must never be read or written, and the Fake and the HTTP test both
@@ -89,7 +89,7 @@ public static class AdGuardW2Tests
             await Teil("Testmodus-Host", () => Testmodus(wurzel));
         }
         finally { try { Directory.Delete(wurzel, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
-        Console.WriteLine($"AdGuard-W2-Selbsttest: {count - failed}/{count} bestanden");
+        Console.WriteLine($"AdGuard-Verwaltung-Selbsttest: {count - failed}/{count} bestanden");
         return failed != 0 ? 1 : 0;
     }
 
@@ -112,7 +112,7 @@ public static class AdGuardW2Tests
     {
         public readonly HttpClient Schreib, Lesen;
         public readonly Fake P = new();
-        public readonly AdGuardW2 W;
+        public readonly AdGuardVerwaltung W;
         /// <summary>
         /// The test clock starts at Start. Expiry times are asserted as exact offsets from it, e.g.
         /// 60 minutes gives Start+60 min.
@@ -127,7 +127,7 @@ public static class AdGuardW2Tests
             Lesen = new HttpClient(P);
             Ordner = Path.Combine(wurzel, Guid.NewGuid().ToString("N"));
             Api = new DienstSperrenApi(Schreib, "https://example.invalid", Kind, "fake-key");
-            W = AdGuardW2.Erstellen(Api, Lesen, K(beta), "fake-key", Ordner, Uhr, TimeSpan.Zero, null, warnung);
+            W = AdGuardVerwaltung.Erstellen(Api, Lesen, K(beta), "fake-key", Ordner, Uhr, TimeSpan.Zero, null, warnung);
             // Expiry is switched on so timed entries are accepted. The Ablauf test builds one
             // environment with it off to check the refusal.
             W.Listen.AblaufAktiv = true;
@@ -894,7 +894,7 @@ public static class AdGuardW2Tests
 
     private static async Task Http(string wurzel)
     {
-        Check("Routen: alle W2-Routen Admin in CockpitRouten", () => new[] { "GET /adguard", "GET /adguard.js", "GET /api/adguard/regeln", "POST /api/adguard/regeln",
+        Check("Routen: alle AdGuard-Routen Admin in CockpitRouten", () => new[] { "GET /adguard", "GET /adguard.js", "GET /api/adguard/regeln", "POST /api/adguard/regeln",
             "GET /api/adguard/kinderschutz", "POST /api/adguard/kinderschutz", "GET /api/adguard/auswertung", "GET /api/adguard/abgleich", "POST /api/adguard/abgleich" }
             .All(k => CockpitRouten.Tabelle.TryGetValue(k, out var x) && x == RoutenRolle.Admin));
         using var u = new Umgebung(wurzel);
@@ -909,7 +909,7 @@ public static class AdGuardW2Tests
             var a = b.Build();
             VorschauHost.Schutz(a, 0, true);
             auth.Erzwingen(a); auth.Map(a);
-            AdGuardW2Http.Map(a, u.W, "aus");
+            AdGuardVerwaltungHttp.Map(a, u.W, "aus");
             return a;
         });
         try
@@ -993,7 +993,7 @@ public static class AdGuardW2Tests
                 var c2 = K(); c2.AdGuard.KinderServerId = Spanien;
                 // A configuration whose child server equals a parent's server must be refused at
                 // creation.
-                try { AdGuardW2.Erstellen(new DienstSperrenApi(u.Schreib, "https://example.invalid", Spanien, "fake-key"), u.Lesen, c2, "fake-key", Path.Combine(wurzel, "x"), u.Uhr, null); return false; }
+                try { AdGuardVerwaltung.Erstellen(new DienstSperrenApi(u.Schreib, "https://example.invalid", Spanien, "fake-key"), u.Lesen, c2, "fake-key", Path.Combine(wurzel, "x"), u.Uhr, null); return false; }
                 catch (InvalidOperationException) { return true; }
             });
             Check("Erstellen verweigert Schreibadapter mit anderem Server als Konfig", () =>
@@ -1001,7 +1001,7 @@ public static class AdGuardW2Tests
                 // The write adapter's server must match the configured child server, otherwise
                 // creation fails.
                 var api = new DienstSperrenApi(u.Schreib, "https://example.invalid", "anderer", "fake-key");
-                try { AdGuardW2.Erstellen(api, u.Lesen, K(), "fake-key", Path.Combine(wurzel, "y"), u.Uhr, null); return false; } catch (InvalidOperationException) { return true; }
+                try { AdGuardVerwaltung.Erstellen(api, u.Lesen, K(), "fake-key", Path.Combine(wurzel, "y"), u.Uhr, null); return false; } catch (InvalidOperationException) { return true; }
             });
         }
         finally { await app.DisposeAsync(); }

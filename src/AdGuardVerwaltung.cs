@@ -1,10 +1,10 @@
 namespace FenvaRix;
 
 /// <summary>
-/// Zusammenbau der Modul-2-Komponenten. Hält die Protokoll-Invarianten an
+/// Zusammenbau der AdGuard-Verwaltung. Hält die Protokoll-Invarianten an
 /// einer Stelle: ein gemeinsamer Schreibkern für alle Komponenten.
 /// </summary>
-public sealed class AdGuardW2
+public sealed class AdGuardVerwaltung
 {
     public required AdGuardListen Listen { get; init; }
     public required AdGuardKinderschutz Kinderschutz { get; init; }
@@ -21,7 +21,7 @@ public sealed class AdGuardW2
     }
 
     /// <param name="mindestAbstand">Sofern nicht angegeben, 0,5 s.</param>
-    public static AdGuardW2 Erstellen(
+    public static AdGuardVerwaltung Erstellen(
         DienstSperrenApi api,
         HttpClient lesen,
         Konfig k,
@@ -57,7 +57,7 @@ public sealed class AdGuardW2
         // components, so they all see one state.
         var soll = new AdGuardSoll(SollOrdner(ordner), sicherung, warnung);
 
-        var w = new AdGuardW2
+        var w = new AdGuardVerwaltung
         {
             Soll = soll,
             Listen = new AdGuardListen(api, kern, k.AdGuard.KinderServerName, geraete, k.AdGuard.ProKindBeta, zeit, soll, warnung),

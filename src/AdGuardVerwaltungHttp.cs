@@ -6,8 +6,8 @@ using Microsoft.AspNetCore.Routing;
 
 namespace FenvaRix;
 
-/// <summary>Die Cockpit-Schnittstelle für die AdGuard-W2-Verwaltung.</summary>
-public static class AdGuardW2Http
+/// <summary>Die Cockpit-Schnittstelle für die AdGuard-Verwaltung.</summary>
+public static class AdGuardVerwaltungHttp
 {
     /// <summary>
     /// Marks a field of the wrong type; only Schreiben catches it, and it maps to 400 rather than
@@ -29,7 +29,7 @@ public static class AdGuardW2Http
 
     private static string Ressource(string name)
     {
-        using var strom = typeof(AdGuardW2Http).Assembly.GetManifestResourceStream(
+        using var strom = typeof(AdGuardVerwaltungHttp).Assembly.GetManifestResourceStream(
             "FenvaRix.AdGuardUi." + name)
             ?? throw new InvalidOperationException("AdGuard-Oberfläche fehlt: " + name);
         using var leser = new StreamReader(strom);
@@ -40,7 +40,7 @@ public static class AdGuardW2Http
     /// Hängt die Seite und ihre Schnittstellen an. Ohne Zugang bleibt sie
     /// sichtbar, die Schnittstellen aber eine saubere 503.
     /// </summary>
-    public static void Map(WebApplication app, AdGuardW2? d, string ausHinweis)
+    public static void Map(WebApplication app, AdGuardVerwaltung? d, string ausHinweis)
     {
         app.MapGet("/adguard", (HttpContext ctx) =>
         {
@@ -135,8 +135,8 @@ public static class AdGuardW2Http
         return Fehler(m.HttpStatus, m.Art, m.Text);
     }
 
-    private static async Task<IResult> Lesen(HttpContext ctx, AdGuardW2? d, string ausHinweis,
-        Func<AdGuardW2, Task<object>> f)
+    private static async Task<IResult> Lesen(HttpContext ctx, AdGuardVerwaltung? d, string ausHinweis,
+        Func<AdGuardVerwaltung, Task<object>> f)
     {
         // Rule and report data change often and must never be served from a cache.
         ctx.Response.Headers.CacheControl = "no-store";
@@ -163,8 +163,8 @@ public static class AdGuardW2Http
 
     // ── Schreiben: Sitzung prüfen, JSON-Pflicht, kleine harte Obergrenze ────
 
-    private static async Task<IResult> Schreiben(HttpContext ctx, AdGuardW2? d, string ausHinweis,
-        string[] erlaubt, string[] pflicht, Func<AdGuardW2, JsonObject, string, Task<object>> f)
+    private static async Task<IResult> Schreiben(HttpContext ctx, AdGuardVerwaltung? d, string ausHinweis,
+        string[] erlaubt, string[] pflicht, Func<AdGuardVerwaltung, JsonObject, string, Task<object>> f)
     {
         ctx.Response.Headers.CacheControl = "no-store";
         // The 503 check comes before the session check, so without a device even logged-out
