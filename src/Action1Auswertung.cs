@@ -169,9 +169,9 @@ public static partial class Action1Auswertung
         }
         // An empty detail list does not turn green when the device summary still counts missing
         // updates. The mismatch is shown as yellow.
-        if (geraet.MissingUpdates is { } null1 && null1.Critical + null1.Other > 0)
+        if (geraet.MissingUpdates is { } zusammenfassung && zusammenfassung.Critical + zusammenfassung.Other > 0)
             return P(Ampel.Gelb,
-                $"Action1-Zusammenfassung meldet {null1.Critical + null1.Other} fehlende Updates ({null1.Critical} kritisch), die Detailliste ist leer – Abweichung, bitte in Action1 prüfen.");
+                $"Action1-Zusammenfassung meldet {zusammenfassung.Critical + zusammenfassung.Other} fehlende Updates ({zusammenfassung.Critical} kritisch), die Detailliste ist leer – Abweichung, bitte in Action1 prüfen.");
         return P(Ampel.Gruen, $"Keine fehlenden Updates (Gerät zuletzt gemeldet {Lokal(stand)}).");
     }
 
@@ -263,21 +263,21 @@ public static partial class Action1Auswertung
 
             roh.Updates.TryGetValue(e.Id, out var updates);
             roh.Schwachstellen.TryGetValue(e.Id, out var schwach);
-            var schicht = Liste(updates, u => u.Items.Select(i => new Action1UpdateSicht(
+            var updateListe = Liste(updates, u => u.Items.Select(i => new Action1UpdateSicht(
                     i.Name, i.KbNumber, i.Vendor,
                     i.Severity ?? "nicht angegeben",
                     Rang(i.Severity) == 0, i.ReleaseDate,
                     i.ApprovalStatus, i.SecurityCve, i.SlaDeadline))
                 .OrderBy(x => Rang(x.Schweregrad)).ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ToList());
-            var schicht2 = Liste(schwach, v => v.Select(w => new Action1SchwachstelleSicht(w.CveId, w.CvssScore,
+            var schwachstellenListe = Liste(schwach, v => v.Select(w => new Action1SchwachstelleSicht(w.CveId, w.CvssScore,
                     w.CisaKev, KritischeSchwachstelle(w), w.PublishedDate, w.RemediationStatus,
                     w.RemediationDeadline, w.Software)).OrderByDescending(x => x.Kritisch).ThenBy(x => x.Cve, StringComparer.Ordinal).ToList());
 
             // Abweichung Zählung <-> Liste: ehrlich ausweisen, nicht ausgleichen.
-            if (updates?.Wert is { } inventar2
-                && e.MissingUpdates is { } z2 && z2.Critical + z2.Other != inventar2.Value.Count)
+            if (updates?.Wert is { } updatesWert
+                && e.MissingUpdates is { } z2 && z2.Critical + z2.Other != updatesWert.Value.Count)
                 hinweise.Add(new("abweichung",
-                    $"Fehlende Updates: Zusammenfassung {z2.Critical + z2.Other}, Detailliste {inventar2.Value.Count} (Action1-Zwischenstand)."));
+                    $"Fehlende Updates: Zusammenfassung {z2.Critical + z2.Other}, Detailliste {updatesWert.Value.Count} (Action1-Zwischenstand)."));
             if (schwach?.Wert is { } schwachstellen
                 && e.Vulnerabilities is { } z4 && z4.Critical + z4.Other != schwachstellen.Value.Count)
                 hinweise.Add(new("abweichung",
@@ -291,10 +291,10 @@ public static partial class Action1Auswertung
                 zuletzt, zuletzt is null ? "unbekannt" : Lokal(zuletzt), status, e.Status, e.RebootRequired, e.AgentVersion,
                 zu,
                 new(e.MissingUpdates?.Critical, e.MissingUpdates?.Other, e.Vulnerabilities?.Critical, e.Vulnerabilities?.Other, e.UpdateStatus, e.VulnerabilityStatus),
-                schicht, schicht2, hinweise, Sicht(pruefung), BlockierteAktionen));
+                updateListe, schwachstellenListe, hinweise, Sicht(pruefung), BlockierteAktionen));
         }
         // Eltern zuerst, danach Kinder, jeweils alphabetisch – keine Rangfolge.
-        var geraete2 = geraete.OrderBy(g => g.Zuordnung is null ? 2 : (g.Zuordnung.Art == "eltern" ? 0 : 1))
+        var sortiert = geraete.OrderBy(g => g.Zuordnung is null ? 2 : (g.Zuordnung.Art == "eltern" ? 0 : 1))
             .ThenBy(g => g.Zuordnung?.Name ?? g.Name, StringComparer.OrdinalIgnoreCase)
             .ThenBy(g => g.Id, StringComparer.Ordinal).ToList();
         var (stand, diagnose) = inventar.Freshness switch
@@ -306,7 +306,7 @@ public static partial class Action1Auswertung
         };
         return new Action1Uebersicht(stand, diagnose, jetzt, inventar.LastSuccessUtc,
             inventar.Freshness == Action1Freshness.Stale ? roh.NichtErreichbarSeit ?? jetzt : null,
-            geraete2, roh.Diagnose);
+            sortiert, roh.Diagnose);
     }
 
     // Liste aus einer unabhängigen Lesung.

@@ -202,12 +202,12 @@ public sealed class Action1Dienst
                 }
             }
         }
-        if (cache is null) return new("Updates (Action1)", Ampel.Grau, nichtEingerichtet ?? "Action1 nicht eingerichtet.", Pflicht: false);
-        if (u is null) return new("Updates (Action1)", Ampel.Grau, "Action1 wird gelesen – Update-Stand noch unbekannt.", Pflicht: false);
+        if (cache is null) return new(Action1Auswertung.KriteriumTitel, Ampel.Grau, nichtEingerichtet ?? "Action1 nicht eingerichtet.", Pflicht: false);
+        if (u is null) return new(Action1Auswertung.KriteriumTitel, Ampel.Grau, "Action1 wird gelesen – Update-Stand noch unbekannt.", Pflicht: false);
         // Staleness is checked before the device lookup, so an old state shows yellow even if the
         // device is found.
         if (jetzt - u.AbgerufenUtc > Action1Auswertung.DatenFrisch)
-            return new("Updates (Action1)", Ampel.Gelb, $"Action1-Stand veraltet ({u.AbgerufenUtc.ToLocalTime():dd.MM. HH:mm}).", Pflicht: false);
+            return new(Action1Auswertung.KriteriumTitel, Ampel.Gelb, $"Action1-Stand veraltet ({u.AbgerufenUtc.ToLocalTime():dd.MM. HH:mm}).", Pflicht: false);
         // The match is on the assignment name, ignoring case; with two devices for one child, the
         // first in device order wins.
         var geraet = u.Geraete.FirstOrDefault(x => x.Zuordnung is not null && x.Zuordnung.Art == "kind"
@@ -216,8 +216,8 @@ public sealed class Action1Dienst
         {
             var grund = u.Status == "nicht-erreichbar" ? u.Hinweis ?? "Action1 nicht erreichbar."
                 : "Kein Action1-Gerät mit der Seriennummer von " + kind.Name + " gefunden (cockpit.json: Action1Seriennummer).";
-            return new("Updates (Action1)", Ampel.Grau, grund, Pflicht: false);
+            return new(Action1Auswertung.KriteriumTitel, Ampel.Grau, grund, Pflicht: false);
         }
-        return new("Updates (Action1)", Action1Auswertung.AmpelAus(geraet.UpdatesAmpel.Ampel), geraet.Name + ": " + geraet.UpdatesAmpel.Text, Pflicht: false);
+        return new(Action1Auswertung.KriteriumTitel, Action1Auswertung.AmpelAus(geraet.UpdatesAmpel.Ampel), geraet.Name + ": " + geraet.UpdatesAmpel.Text, Pflicht: false);
     }
 }

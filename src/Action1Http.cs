@@ -49,8 +49,7 @@ public static class Action1Http
         app.MapGet("/api/action1/geraete", async (HttpContext ctx, CancellationToken ct) =>
         {
             ctx.Response.Headers.CacheControl = "no-store";
-            var u = await dienst.Lesen(ct);
-            return Results.Json(u);
+            return Results.Json(await dienst.Lesen(ct));
         });
     }
 

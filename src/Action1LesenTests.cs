@@ -104,7 +104,7 @@ public static class Action1LesenTests
                 return Json(new JsonObject
                 {
                     ["from"] = "0", ["limit"] = "100", ["total_items"] = items.Count.ToString(),
-                    ["items"] = (JsonNode)items.DeepClone(),
+                    ["items"] = items.DeepClone(),
                 }.ToJsonString());
             }
             return new HttpResponseMessage(HttpStatusCode.NotFound);
@@ -113,7 +113,7 @@ public static class Action1LesenTests
         private static HttpResponseMessage Seite(JsonArray items)
             => Json(new JsonObject
             {
-                ["type"] = "ResultPage", ["items"] = (JsonNode)items.DeepClone(),
+                ["type"] = "ResultPage", ["items"] = items.DeepClone(),
                 ["total_items"] = items.Count.ToString(), ["next_page"] = "", ["prev_page"] = "",
             }.ToJsonString());
     }
@@ -687,9 +687,9 @@ public static class Action1LesenTests
             && dritter.Geraete.All(g => g.UpdatesAmpel.Ampel == "grau"));
         var seit = u.GetUtcNow();
         u.Vor(TimeSpan.FromMinutes(2));
-        var webErneut = await dienst.Lesen();
+        var nochAusgefallen = await dienst.Lesen();
         await Check("Dienst: 'nicht erreichbar seit' bleibt der erste Fehlzeitpunkt", () =>
-            webErneut.NichtErreichbarSeitUtc == seit);
+            nochAusgefallen.NichtErreichbarSeitUtc == seit);
         m.Sonder = null;
         u.Vor(TimeSpan.FromMinutes(11));
         var vierter = await dienst.Lesen();
@@ -777,7 +777,7 @@ public static class Action1LesenTests
         }
         if (par.Aktualisierung is { } tPar) await tPar;
         await Task.Delay(200);
-        await Check("UpdatesPruefung parallel (8 gleichzeitige Aufrufe): genau so viele Action1-Anfragen wie EIN Abruf (P1-4)", () =>
+        await Check("UpdatesPruefung parallel (8 gleichzeitige Aufrufe): genau so viele Action1-Anfragen wie EIN Abruf", () =>
             einzelM.Anfragen.Count > 0 && parM.Anfragen.Count == einzelM.Anfragen.Count);
 
         // erzwungenes Rennen: zweiter Aufruf, während der erste seinen Hintergrundstart ausführt

@@ -2,11 +2,11 @@ namespace FenvaRix;
 
 using System.Text.Json;
 
-/// <summary>Value plus the instant it was decided (PLAN.md D3) — staleness is shown, never hidden.</summary>
+/// <summary>Value plus the instant it was decided — staleness is shown, never hidden.</summary>
 public sealed record Action1Observation<T>(T Value, DateTimeOffset LastSuccessUtc, Action1Freshness Freshness);
 
 /// <summary>
-/// The single read surface for Action 1 inside the Cockpit (PLAN.md D2/D3): short-TTL cache over
+/// The single read surface for Action 1 inside the Cockpit: short-TTL cache over
 /// <see cref="Action1ReadOnlyApi"/>. A failed refresh serves the last good value, labeled Stale.
 /// </summary>
 public sealed class Action1ReadCache
@@ -17,7 +17,7 @@ public sealed class Action1ReadCache
     Action1ReadOnlyApi api;
     TimeProvider clock;
     // Updates are fetched per requested endpoint, not mass-loaded over all endpoints. The cache is
-    // capped in slots so a long-running server cannot keep one entry per host ever seen (PLAN.md D7).
+    // capped in slots so a long-running server cannot keep one entry per host ever seen.
     const int MaxUpdateEntries = 1000;
     readonly object sync = new();
     (IReadOnlyList<Action1Endpoint> Items, DateTimeOffset Utc)? endpoints;
@@ -48,7 +48,7 @@ public sealed class Action1ReadCache
             lock (this.sync) this.endpoints = (items, utc);
             return new(items, utc, Action1Freshness.Live);
         }
-        // Last-good is only an advantage if a failed refresh still returns it, labeled Stale — never re-thrown (PLAN.md D3, PRIN-20).
+        // Last-good is only an advantage if a failed refresh still returns it, labeled Stale — never re-thrown.
         catch (Exception e) when (cached is not null && Degradable(e, ct))
         {
             var held = cached.Value;
@@ -58,7 +58,7 @@ public sealed class Action1ReadCache
         }
     }
 
-    /// <summary>Updates of ONE endpoint (PLAN.md D7), cached per endpoint for <see cref="UpdatesTtl"/>.</summary>
+    /// <summary>Updates of ONE endpoint, cached per endpoint for <see cref="UpdatesTtl"/>.</summary>
     public async Task<Action1Observation<Action1MissingUpdates>> MissingUpdates(string? endpointId, CancellationToken ct)
     {
         (Action1MissingUpdates Updates, DateTimeOffset Utc)? cached = null;
@@ -78,7 +78,7 @@ public sealed class Action1ReadCache
             }
             return new(value, utc, Action1Freshness.Live);
         }
-        // Last-good is served labeled Stale — never re-thrown (PLAN.md D3, PRIN-20).
+        // Last-good is served labeled Stale — never re-thrown.
         catch (Exception e) when (cached is not null && Degradable(e, ct))
         {
             var held = cached.Value;
@@ -107,7 +107,7 @@ public sealed class Action1ReadCache
         }
     }
 
-    /// <summary>Schwachstellen of ONE endpoint — lookup per requested endpoint (PLAN.md D7),
+    /// <summary>Schwachstellen of ONE endpoint — lookup per requested endpoint,
     /// cached per endpoint for <see cref="UpdatesTtl"/>.</summary>
     public async Task<Action1Observation<IReadOnlyList<Action1Schwachstelle>>> Schwachstellen(string endpointId, CancellationToken ct)
     {

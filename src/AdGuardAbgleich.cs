@@ -112,11 +112,11 @@ public sealed class AdGuardAbgleich
         // "fehlt-in-cloud".
         foreach (var e in s.Vorhanden ? s.Eintraege : [])
         {
-            var beim = listen.FirstOrDefault(x => x.Id == e.Id);
+            var inCloud = listen.FirstOrDefault(x => x.Id == e.Id);
             string status;
-            if (beim is not null)
+            if (inCloud is not null)
             {
-                status = beim == e ? "gleich" : "abweichend";
+                status = inCloud == e ? "gleich" : "abweichend";
             }
             else if (e.Bis is { } bis && bis <= jetzt)
             {
@@ -126,7 +126,7 @@ public sealed class AdGuardAbgleich
             {
                 status = "fehlt-in-cloud";
             }
-            zeilen.Add(new AbgleichZeile("liste", e.Id, Titel(e), Text(e), beim is null ? null : Text(beim), status));
+            zeilen.Add(new AbgleichZeile("liste", e.Id, Titel(e), Text(e), inCloud is null ? null : Text(inCloud), status));
         }
 
         // Cloud entries whose Id is not in the target. Without any stored target, every cloud

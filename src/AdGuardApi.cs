@@ -36,11 +36,9 @@ public sealed class AdGuardApi : IAdGuardLesen, IAdGuardElternLesen
         {
             // Non-success responses become an exception, so callers never parse an error body as
             // data.
-            var ausnahme = await AdGuardHttpFehler.Lesen(res, ct);
-            throw ausnahme;
+            throw await AdGuardHttpFehler.Lesen(res, ct);
         }
-        string text = await AdGuardAntwort.TextBegrenzt(res.Content, ct);
-        return JsonNode.Parse(text);
+        return JsonNode.Parse(await AdGuardAntwort.TextBegrenzt(res.Content, ct));
     }
 
     public async Task<Server?> KinderServer(CancellationToken ct)

@@ -176,12 +176,12 @@ public sealed class AdGuardAuswertung
                     ? (z.Anzahl + 1, z.Grund)
                     : (1, (string?)it["filtering_info"]?["filtering_type"] ?? "");
             }
-            var hinweise = log["pages"]?.AsArray().Select(x => x!).ToList() ?? [];
-            var aktuell = hinweise.Where(x => (bool?)x["current"] == true).ToList();
-            if (hinweise.Count > 0 && aktuell.Count != 1)
+            var seitenListe = log["pages"]?.AsArray().Select(x => x!).ToList() ?? [];
+            var aktuell = seitenListe.Where(x => (bool?)x["current"] == true).ToList();
+            if (seitenListe.Count > 0 && aktuell.Count != 1)
                 throw new DienstFehler(502, "AdGuard lieferte keine eindeutige Protokollseite.");
             var weiter = aktuell.Count == 0 ? null
-                : hinweise.FirstOrDefault(x => (int?)x["page_number"] == (int?)aktuell[0]["page_number"] + 1);
+                : seitenListe.FirstOrDefault(x => (int?)x["page_number"] == (int?)aktuell[0]["page_number"] + 1);
             if (weiter is null) { vollstaendig = true; break; }
             cursor = (string?)weiter["page_cursor"];
             if (string.IsNullOrWhiteSpace(cursor) || !cursors.Add(cursor))

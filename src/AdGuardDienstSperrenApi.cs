@@ -41,8 +41,7 @@ public sealed class DienstSperrenApi
         using var req = Request(HttpMethod.Get, path);
         using var res = await http.SendAsync(req, ct);
         if (!res.IsSuccessStatusCode) throw await AdGuardHttpFehler.Lesen(res, ct);
-        var text = await AdGuardAntwort.TextBegrenzt(res.Content, ct);
-        return JsonNode.Parse(text) ?? throw new InvalidDataException();
+        return JsonNode.Parse(await AdGuardAntwort.TextBegrenzt(res.Content, ct)) ?? throw new InvalidDataException();
     }
     private HttpRequestMessage Request(HttpMethod method, string path)
     {

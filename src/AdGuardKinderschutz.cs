@@ -19,8 +19,7 @@ public sealed class AdGuardKinderschutz
 
     public async Task<KinderschutzStand> Lesen(CancellationToken ct = default)
     {
-        var settings = await api.Einstellungen(ct);
-        return Stand(settings, serverName);
+        return Stand(await api.Einstellungen(ct), serverName);
     }
 
     /// <summary>

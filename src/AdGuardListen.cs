@@ -19,14 +19,14 @@ namespace FenvaRix;
 /// </remarks>
 public sealed class AdGuardListen
 {
-    private readonly DienstSperrenApi dsg;
-    private readonly AdGuardSchreibkern dsh;
-    private readonly string dsi;
-    private readonly IReadOnlyList<string> dsj;
-    private readonly bool dsk;
-    private readonly TimeProvider dsl;
-    private readonly AdGuardSoll? dsm;
-    private readonly Action<string>? dsn;
+    private readonly DienstSperrenApi api;
+    private readonly AdGuardSchreibkern kern;
+    private readonly string serverName;
+    private readonly IReadOnlyList<string> kinderGeraete;
+    private readonly bool proKindBeta;
+    private readonly TimeProvider zeit;
+    private readonly AdGuardSoll? soll;
+    private readonly Action<string>? warnung;
 
     /// <summary>Kennzeichnender Anfang jeder Markerzeile.</summary>
     public const string Marker = "! VELVERIO-LISTE v1 ";
@@ -54,14 +54,14 @@ public sealed class AdGuardListen
         AdGuardSoll? soll = null,
         Action<string>? warnung = null)
     {
-        dsg = api;
-        dsh = kern;
-        dsi = serverName;
-        dsj = kinderGeraete;
-        dsk = proKindBeta;
-        dsl = zeit;
-        dsm = soll;
-        dsn = warnung;
+        this.api = api;
+        this.kern = kern;
+        this.serverName = serverName;
+        this.kinderGeraete = kinderGeraete;
+        this.proKindBeta = proKindBeta;
+        this.zeit = zeit;
+        this.soll = soll;
+        this.warnung = warnung;
     }
 
     /// <summary>Bestimmt, ob befristete Einträge automatisch ablaufen.</summary>
@@ -90,8 +90,7 @@ public sealed class AdGuardListen
     /// <summary>Liest die aktuellen AdGuard-Einstellungen und baut daraus den Anzeige-Stand.</summary>
     public async Task<ListenStand> Lesen(CancellationToken ct = default)
     {
-        var einstellungen = await dsg.Einstellungen(ct);
-        return Stand(einstellungen);
+        return Stand(await api.Einstellungen(ct));
     }
 
     private ListenStand Stand(JsonNode settings)
@@ -107,13 +106,13 @@ public sealed class AdGuardListen
         var regeln = BrowseAdGuard.BenutzerRegeln(settings, false);
         var eintraege = Eintraege(settings);
         return new ListenStand(
-            dsi,
+            serverName,
             DienstSperren.Revision(settings),
             (bool)settings["user_rules_settings"]!["enabled"]!,
             regeln.Count - 2 * eintraege.Count,
             eintraege.Where(x => x.Art == ListenArt.Sperre).Select(Zeile).ToList(),
             eintraege.Where(x => x.Art == ListenArt.Freigabe).Select(Zeile).ToList(),
-            new ProKindInfo(dsk, dsj.ToList(), dsk ? BetaHinweis : "Aus. " + BetaHinweis),
+            new ProKindInfo(proKindBeta, kinderGeraete.ToList(), proKindBeta ? BetaHinweis : "Aus. " + BetaHinweis),
             AblaufAktiv && !angehalten, AblaufZustand,
             "beide-kinder",
             "Diese Listen gelten für beide Kinder (ein gemeinsamer Kinderserver)."
@@ -166,17 +165,17 @@ public sealed class AdGuardListen
 
             // Rounded to whole Unix seconds because the marker line stores only seconds; with 90
             // minutes the end is now + 5400 s.
-            bis = DateTimeOffset.FromUnixTimeSeconds(dsl.GetUtcNow().ToUnixTimeSeconds() + minuten * 60L);
+            bis = DateTimeOffset.FromUnixTimeSeconds(zeit.GetUtcNow().ToUnixTimeSeconds() + minuten * 60L);
         }
 
         var kind = string.IsNullOrEmpty(antrag.Kind) ? null : antrag.Kind;
         if (kind != null) {
-            if (!dsk) {
+            if (!proKindBeta) {
                 throw new DienstFehler((int)HttpStatusCode.Conflict,
                     "Pro-Kind-Regeln (Beta, ungeprüft) sind ausgeschaltet. Ohne Kind gilt die Regel für beide Kinder.");
             }
 
-            if (!dsj.Contains(kind, StringComparer.Ordinal)) {
+            if (!kinderGeraete.Contains(kind, StringComparer.Ordinal)) {
                 throw new DienstFehler((int)HttpStatusCode.BadRequest, "Nur die in der Konfiguration eingetragenen Kindergeräte sind wählbar.");
             }
 
@@ -190,7 +189,7 @@ public sealed class AdGuardListen
 
             List<string> geraete;
             try {
-                geraete = await dsg.Geraete(ct);
+                geraete = await api.Geraete(ct);
             } catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) {
                 var meldung = AdGuardFehlerText.Fuer(ex, false);
                 throw new DienstFehler(meldung.HttpStatus, meldung.Text + " Es wurde nichts geändert.");
@@ -210,7 +209,7 @@ public sealed class AdGuardListen
         }
 
         ListenEintrag? vorhanden = null;
-        var (geaendert, nachher) = await dsh.Ausfuehren(antrag.Revision,
+        var (geaendert, nachher) = await kern.Ausfuehren(antrag.Revision,
             new AdGuardAudit(akteur, "hinzufuegen", Beschreibung(eintrag)),
             before => {
                 // Works on a deep copy so a thrown conflict or a "no change" result leaves the
@@ -244,7 +243,7 @@ public sealed class AdGuardListen
 
         // soll.json receives the stored entry, which for a duplicate is the existing one and not
         // the newly built one.
-        dsm?.EintragSetzen(vorhanden ?? eintrag);
+        soll?.EintragSetzen(vorhanden ?? eintrag);
         var gespeichert = vorhanden ?? eintrag;
         return new ListenErgebnis(true, geaendert,
             vorhanden == null
@@ -267,7 +266,7 @@ public sealed class AdGuardListen
             throw new DienstFehler((int)HttpStatusCode.BadRequest, "Die Domain des Eintrags ist zur Bestätigung erforderlich.");
         }
 
-        var (geaendert, nachher) = await dsh.Ausfuehren(antrag.Revision,
+        var (geaendert, nachher) = await kern.Ausfuehren(antrag.Revision,
             new AdGuardAudit(akteur, "entfernen", (art == ListenArt.Sperre ? "Sperre " : "Freigabe ") + domain),
             before => {
                 var kopie = before.DeepClone();
@@ -290,7 +289,7 @@ public sealed class AdGuardListen
                 return (kopie, Payload(regeln));
             }, ct, null);
 
-        dsm?.EintragEntfernen(id);
+        soll?.EintragEntfernen(id);
         return new ListenErgebnis(true, geaendert,
             $"„{domain}“ von der {(art == ListenArt.Sperre ? "Sperrliste" : "Freigabeliste")} entfernt. Vollständig zurückgelesen.",
             Stand(nachher));
@@ -331,10 +330,10 @@ public sealed class AdGuardListen
             return;
         }
 
-        if (!WarnWeg.Sicher(dsn, "Ablauf gestört:" + (kaputt < 0
+        if (!WarnWeg.Sicher(warnung, Benachrichtiger.AblaufGestoert + (kaputt < 0
                 ? " Regeln der Sperr-/Freigabeliste nicht lesbar – befristete Listen-Einträge laufen nicht ab."
                 : $" {kaputt} beschädigte Markerzeile(n) in der Sperr-/Freigabeliste übersprungen – intakte befristete Einträge laufen weiter ab, bitte prüfen."))
-            && dsn != null) {
+            && warnung != null) {
             // If a warning target exists but delivery failed, the reported state is reset to 0 so
             // the next run reports again.
             Interlocked.Exchange(ref gemeldet, 0);
@@ -353,7 +352,7 @@ public sealed class AdGuardListen
 
         try {
             var faellig = new List<string>();
-            var (geaendert, nachher) = await dsh.Ausfuehren(revision,
+            var (geaendert, nachher) = await kern.Ausfuehren(revision,
                 new AdGuardAudit("Ablauf", "ablauf", "abgelaufene befristete Einträge"),
                 before => {
                     // The delegate may run more than once, so the list is cleared each time and
@@ -386,7 +385,7 @@ public sealed class AdGuardListen
             ablaufHinweis = null;
             try {
                 foreach (var id in faellig) {
-                    dsm?.EintragEntfernen(id);
+                    soll?.EintragEntfernen(id);
                 }
             } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) {
                 ablaufHinweis = "AdGuard aktuell, aber soll.json nicht nachgeführt (" + ex.GetType().Name + ") – bitte prüfen.";

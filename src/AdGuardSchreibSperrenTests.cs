@@ -43,9 +43,9 @@ internal static class AdGuardSchreibSperrenTests
             && provider.Writes == 0;
         // Releasing the held GET lets the website flow finish its write and readback.
         provider.Release.TrySetResult();
-        WebsiteErgebnis secondFree = await first;
+        WebsiteErgebnis websiteErgebnis = await first;
         check("Website hält serverweiten Lock: wartende Dienständerung vor jedem Providerzugriff abbrechbar",
-            cancelled && untouched && secondFree.Verifiziert && provider.Writes == 1);
+            cancelled && untouched && websiteErgebnis.Verifiziert && provider.Writes == 1);
 
         // A fresh revision is read from Settings because the website write changed the rules.
         DienstErgebnis afterFree = await dienste.Aendern(
@@ -211,11 +211,11 @@ internal static class AdGuardSchreibSperrenTests
         {
             // The marker belongs to whichever side revokes, so its revocation has something to
             // remove.
-            string widemit = firstKind == "widerruf"
+            string widerrufId = firstKind == "widerruf"
                 ? "11111111111111111111111111111111"
                 : "22222222222222222222222222222222";
             JsonArray rules = p.Settings["user_rules_settings"]!["rules"]!.AsArray();
-            rules.Add("! VELVERIO-BROWSE v1 " + widemit + " " + Jetzt.AddHours(1)
+            rules.Add("! VELVERIO-BROWSE v1 " + widerrufId + " " + Jetzt.AddHours(1)
                 .ToUnixTimeSeconds() + " example.org");
             rules.Add("@@||example.org^$important");
             p.Settings["user_rules_settings"]!["rules_count"] = rules.Count;

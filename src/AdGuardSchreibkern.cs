@@ -47,7 +47,7 @@ public sealed class AdGuardSchreibkern
     /// „nicht-verifiziert", ungewisser Zustand. Bei geändertem Server genau EIN Audit-Abschluss; ein Abschlussfehler nach
     /// „nicht-verifiziert" wird verschluckt.
     /// </summary>
-    internal async Task<(bool changed, System.Text.Json.Nodes.JsonNode snap)> Ausfuehren(string revision, AdGuardAudit audit, Func<System.Text.Json.Nodes.JsonNode, (System.Text.Json.Nodes.JsonNode expected, System.Text.Json.Nodes.JsonObject? api)> plan, CancellationToken ct, System.Action? beiUngewiss = null)
+    internal async Task<(bool geaendert, System.Text.Json.Nodes.JsonNode stand)> Ausfuehren(string revision, AdGuardAudit audit, Func<System.Text.Json.Nodes.JsonNode, (System.Text.Json.Nodes.JsonNode erwartet, System.Text.Json.Nodes.JsonObject? nutzlast)> plan, CancellationToken ct, System.Action? beiUngewiss = null)
     {
         if (!RevisionGueltig(revision)) throw new DienstFehler(400, "Gültige Revision erforderlich. Bitte neu laden.");
         if (audit.Akteur is not { Length: > 0 and <= 64 }) throw new DienstFehler(400, "Unbekannter Akteur.");
@@ -111,8 +111,8 @@ public sealed class AdGuardSchreibkern
             try { Abschluss(auditDatei!, audit, "nicht-verifiziert"); } catch (Exception e2) when (e2 is IOException or UnauthorizedAccessException or InvalidOperationException) { /* keine Falschmeldung */ }
             // The HTTP status and the optional code are appended only when the failure is an
             // AdGuardHttpFehler; otherwise nothing is added.
-            var swift = ex as AdGuardHttpFehler is { } h ? $" AdGuard hat mit HTTP {h.Status}{(h.Code is null ? "" : $" ({h.Code})")} geantwortet." : "";
-            throw new DienstFehler(502, "Änderung nicht verifiziert." + swift + " Der Zustand am Kinderserver ist ungewiss. Bitte neu laden; es gibt keine automatische Wiederholung oder Rücknahme.");
+            var httpHinweis = ex as AdGuardHttpFehler is { } h ? $" AdGuard hat mit HTTP {h.Status}{(h.Code is null ? "" : $" ({h.Code})")} geantwortet." : "";
+            throw new DienstFehler(502, "Änderung nicht verifiziert." + httpHinweis + " Der Zustand am Kinderserver ist ungewiss. Bitte neu laden; es gibt keine automatische Wiederholung oder Rücknahme.");
         }
         finally { api.SchreibSperre.Release(); }
     }

@@ -38,11 +38,11 @@ public sealed class AdGuardVerwaltung
         {
             throw new InvalidOperationException("Konfiguration ungültig: " + string.Join(" ", fehler));
         }
-        var kind = k.AdGuard.KinderServerId;
+        var kinderServerId = k.AdGuard.KinderServerId;
         // The API must be bound to exactly the children's server ID, compared ordinally. It must
         // also match no parent server ID, compared case-insensitively, so writes cannot reach a
         // parent server.
-        if (!string.Equals(api.ServerId, kind, StringComparison.Ordinal)
+        if (!string.Equals(api.ServerId, kinderServerId, StringComparison.Ordinal)
             || k.Eltern.Any(e => string.Equals(e.ServerId, api.ServerId, StringComparison.OrdinalIgnoreCase)))
         {
             throw new InvalidOperationException("Der Schreibadapter ist nicht an den Kinderserver gebunden.");
@@ -52,21 +52,20 @@ public sealed class AdGuardVerwaltung
         var geraete = k.Kinder.Select(x => x.AdGuardGeraet).Where(x => x.Length > 0).Distinct().ToList();
         // One write core is shared by all components, so audit and protocol rules are enforced in
         // a single place.
-        var kern = new AdGuardSchreibkern(api, kind, Path.Combine(ordner, "audit"), zeit);
+        var kern = new AdGuardSchreibkern(api, kinderServerId, Path.Combine(ordner, "audit"), zeit);
         // The same target store instance is handed to the list, child-protection and comparison
         // components, so they all see one state.
         var soll = new AdGuardSoll(SollOrdner(ordner), sicherung, warnung);
 
-        var w = new AdGuardVerwaltung
+        return new AdGuardVerwaltung
         {
             Soll = soll,
             Listen = new AdGuardListen(api, kern, k.AdGuard.KinderServerName, geraete, k.AdGuard.ProKindBeta, zeit, soll, warnung),
             Kinderschutz = new AdGuardKinderschutz(api, kern, k.AdGuard.KinderServerName, soll),
             Abgleich = new AdGuardAbgleich(api, kern, soll, zeit),
             Auswertung = new AdGuardAuswertung(
-                lesen, k.AdGuard.ApiBase, kind, key, geraete, zeit,
+                lesen, k.AdGuard.ApiBase, kinderServerId, key, geraete, zeit,
                 mindestAbstand ?? TimeSpan.FromMilliseconds(500), TimeSpan.FromSeconds(60)),
         };
-        return w;
     }
 }

@@ -17,11 +17,11 @@ namespace FenvaRix;
 /// </summary>
 public static class AdGuardVerwaltungTests
 {
+    private const string KinderServer = "22556fdc";
     /// <summary>
     /// The parent server id. It must never be read or written, and the Fake and the HTTP test both
     /// guard this.
     /// </summary>
-    private const string Kind = "22556fdc";
     private const string Spanien = "dc163d4f";
     private const string Lena = "ebb61ca9";
     private const string Paul = "5b822dba";
@@ -79,9 +79,9 @@ public static class AdGuardVerwaltungTests
             await Teil("Listen", () => Listen(wurzel));
             await Teil("Pro Kind", () => ProKind(wurzel));
             await Teil("Ablauf", () => Ablauf(wurzel));
-            await Teil("Ablauf soll.json gesperrt (Schritt 4 R4)", () => AblaufSollGesperrt(wurzel));
-            await Teil("Ablauf mit beschaedigtem Marker (Schritt 4 A-R26)", () => AblaufBeschaedigt(wurzel));
-            await Teil("Parallel P2-12", () => ParallelAblaufUndSchalter(wurzel));
+            await Teil("Ablauf soll.json gesperrt", () => AblaufSollGesperrt(wurzel));
+            await Teil("Ablauf mit beschaedigtem Marker", () => AblaufBeschaedigt(wurzel));
+            await Teil("Parallel", () => ParallelAblaufUndSchalter(wurzel));
             await Teil("Kinderschutz", () => Kinderschutz(wurzel));
             await Teil("Auswertung", () => Auswertung(wurzel));
             await Teil("Abgleich", () => Abgleich(wurzel));
@@ -100,7 +100,7 @@ public static class AdGuardVerwaltungTests
         Port = 0,
         AdGuard = new AdGuardKonfig
         {
-            KinderServerId = Kind, KinderServerName = "Kinderserver", ApiBase = "https://example.invalid",
+            KinderServerId = KinderServer, KinderServerName = "Kinderserver", ApiBase = "https://example.invalid",
             ProKindBeta = beta,
         },
         Kinder = [new KindKonfig { Name = "Lena", AdGuardGeraet = "Lena" },
@@ -126,7 +126,7 @@ public static class AdGuardVerwaltungTests
             Schreib = new HttpClient(P);
             Lesen = new HttpClient(P);
             Ordner = Path.Combine(wurzel, Guid.NewGuid().ToString("N"));
-            Api = new DienstSperrenApi(Schreib, "https://example.invalid", Kind, "fake-key");
+            Api = new DienstSperrenApi(Schreib, "https://example.invalid", KinderServer, "fake-key");
             W = AdGuardVerwaltung.Erstellen(Api, Lesen, K(beta), "fake-key", Ordner, Uhr, TimeSpan.Zero, null, warnung);
             // Expiry is switched on so timed entries are accepted. The Ablauf test builds one
             // environment with it off to check the refusal.
@@ -234,7 +234,7 @@ public static class AdGuardVerwaltungTests
             }
             if (r.Method != HttpMethod.Get) return new HttpResponseMessage(HttpStatusCode.MethodNotAllowed);
             if (pfad == "/oapi/v2/devices")
-                return Json(200, $$"""{"navigation":{},"items":[{"id":"{{Lena}}","name":"{{(Umbenannt ? "Lena-alt" : "Lena")}}","dns_server_id":"{{Kind}}","device_type":"WINDOWS"},{"id":"{{Paul}}","name":"Paul","dns_server_id":"{{Kind}}","device_type":"WINDOWS"},{"id":"e1e2e300","name":"Lena","dns_server_id":"{{Spanien}}","device_type":"WINDOWS"}]}""");
+                return Json(200, $$"""{"navigation":{},"items":[{"id":"{{Lena}}","name":"{{(Umbenannt ? "Lena-alt" : "Lena")}}","dns_server_id":"{{KinderServer}}","device_type":"WINDOWS"},{"id":"{{Paul}}","name":"Paul","dns_server_id":"{{KinderServer}}","device_type":"WINDOWS"},{"id":"e1e2e300","name":"Lena","dns_server_id":"{{Spanien}}","device_type":"WINDOWS"}]}""");
             if (pfad == "/oapi/v1/stats/time")
             {
                 if (Modus == "stats-429") return new HttpResponseMessage(HttpStatusCode.TooManyRequests);
@@ -250,7 +250,7 @@ public static class AdGuardVerwaltungTests
 
                 string He(long t, string d, string typ = "FILTERS", string? fremdDev = null)
                     => new JsonObject { ["time_millis"] = t, ["time_iso"] = "x", ["domain"] = d, ["device_id"] = fremdDev ?? dev,
-                        ["dns_server_id"] = Kind, ["category_type"] = "OTHERS", ["company_id"] = "x", ["dnssec"] = false,
+                        ["dns_server_id"] = KinderServer, ["category_type"] = "OTHERS", ["company_id"] = "x", ["dnssec"] = false,
                         ["dns_request_type"] = "A", ["filtering_info"] = new JsonObject { ["filtering_status"] = "REQUEST_BLOCKED", ["filtering_type"] = typ } }.ToJsonString();
 
                 // Builds the pages array: an optional previous page, the current page with cursor
@@ -318,7 +318,7 @@ public static class AdGuardVerwaltungTests
         // DienstSperrenApi wirft beim Lesen das strukturierte AdGuardHttpFehler mit gelesener Form.
         using var p = new Fake { Modus = "get-404" };
         using var http = new HttpClient(p);
-        var api = new DienstSperrenApi(http, "https://example.invalid", Kind, "fake-key");
+        var api = new DienstSperrenApi(http, "https://example.invalid", KinderServer, "fake-key");
         AdGuardHttpFehler? f = null;
         try { await api.Einstellungen(); } catch (AdGuardHttpFehler e) { f = e; }
         Check("DienstSperrenApi wirft AdGuardHttpFehler (bleibt HttpRequestException) mit gelesener Form",
@@ -359,7 +359,7 @@ public static class AdGuardVerwaltungTests
                   && PublicSuffix.Text.Split('\n').Length == 7382 && "94ec5df7273926560d91e77c002000ba1a53fec4".Length == 40);
         // Only known fields are kept in the audit snapshot. Every value under the unknown "x" must
         // vanish, however deeply it is nested.
-        Check("Audit-Snapshot (Allowlist, P1-5): unbekannte Felder ohne Wert, bekannte bleiben", () =>
+        Check("Audit-Snapshot (Allowlist): unbekannte Felder ohne Wert, bekannte bleiben", () =>
         {
             var rein = JsonNode.Parse("""{"protection_enabled":true,"user_rules_settings":{"enabled":true,"rules":["||a.example^"]},"x":{"key":"nie-1","pw":["nie-2"],"auth":{"v":"nie-3"}}}""");
             var raus = AdGuardSchreibkern.OhneGeheimnisse(rein).ToJsonString();
@@ -416,7 +416,7 @@ public static class AdGuardVerwaltungTests
         var auditOrdner = Path.Combine(u.Ordner, "audit");
         var auditText = AuditText(auditOrdner);
         Check("Audit: Zeit, Akteur aus Sitzung, Ziel Kinderserver, Ergebnis verifiziert; kein Schluessel",
-            auditText.Contains("\"akteur\":\"Lorrevio\"") && auditText.Contains(Kind) && auditText.Contains("\"ergebnis\":\"verifiziert\"")
+            auditText.Contains("\"akteur\":\"Lorrevio\"") && auditText.Contains(KinderServer) && auditText.Contains("\"ergebnis\":\"verifiziert\"")
             && auditText.Contains("\"zeit\"") && !auditText.Contains("fake-key"));
 
         // Freigabe befristet: Marker trägt Ablauf, Ablaufzeit = jetzt + 60 min
@@ -558,11 +558,11 @@ public static class AdGuardVerwaltungTests
             // The entry expires after 15 minutes. 16 minutes puts it clearly past due.
             u.Uhr.Vor(TimeSpan.FromMinutes(16)); // Ablauf ist fällig
             var worker = new BrowseAblaufWorker(u.Api, Path.Combine(u.Ordner, "w-audit"), Path.Combine(u.Ordner, "w-journal"), u.Uhr, u.W.Listen);
-            var ren = u.Rev();
+            var rev = u.Rev();
             var puts = u.P.Puts;
 
             async Task<int> Lauf() => await Code(() => worker.Durchlauf());
-            async Task<int> Eltern() => await Code(() => u.W.Listen.Aendern(new ListenAenderung("entfernen", "freigabe", "kurz.example", Id: id, Revision: ren, Bestaetigt: true), "Lorrevio", default));
+            async Task<int> Eltern() => await Code(() => u.W.Listen.Aendern(new ListenAenderung("entfernen", "freigabe", "kurz.example", Id: id, Revision: rev, Bestaetigt: true), "Lorrevio", default));
             // Round 0 runs worker and parent concurrently, round 1 worker first, round 2 parent
             // first. Every order must end with one PUT and the entry gone.
             var codes = runde switch
@@ -637,27 +637,27 @@ public static class AdGuardVerwaltungTests
         Exception? raus;
         WebsiteAblaufDurchlauf? d;
         try { d = await worker.Durchlauf(); raus = null; } catch (Exception e) when (e is not OutOfMemoryException) { raus = e; d = null; }
-        Check("A-R26 beschaedigter Marker: keine Ausnahme an Worker/Host (" + (raus?.GetType().Name ?? "keine") + ")", raus == null);
-        Check("A-R26 beschaedigter Marker: intakte faellige Freigabe trotzdem verifiziert entfernt", d?.Ergebnis is { Verifiziert: true } && !u.Regeln().Any(x => (string)x! == "@@||kurz.example^$important"));
-        Check("A-R26 beschaedigte Zeilen bleiben unveraendert (kein Raten, nichts entfernt)", u.Regeln().Count(x => (string)x! == kaputt1 || (string)x! == "@@||anders.example^$important" || (string)x! == kaputt2) == 3);
-        Check("A-R26 Zustand der Listenseite nennt die beschaedigten Marker", u.W.Listen.AblaufZustand.Contains("beschädigt"));
-        Check("A-R26 laute Meldung: genau eine Warnung 'Ablauf gestört' an den Benachrichtigungsweg", warnungen.Count == 1 && warnungen[0].StartsWith("Ablauf gestört", StringComparison.Ordinal));
+        Check("Beschaedigter Marker: keine Ausnahme an Worker/Host (" + (raus?.GetType().Name ?? "keine") + ")", raus == null);
+        Check("Beschaedigter Marker: intakte faellige Freigabe trotzdem verifiziert entfernt", d?.Ergebnis is { Verifiziert: true } && !u.Regeln().Any(x => (string)x! == "@@||kurz.example^$important"));
+        Check("Beschaedigte Zeilen bleiben unveraendert (kein Raten, nichts entfernt)", u.Regeln().Count(x => (string)x! == kaputt1 || (string)x! == "@@||anders.example^$important" || (string)x! == kaputt2) == 3);
+        Check("Zustand der Listenseite nennt die beschaedigten Marker", u.W.Listen.AblaufZustand.Contains("beschädigt"));
+        Check("Laute Meldung: genau eine Warnung 'Ablauf gestört' an den Benachrichtigungsweg", warnungen.Count == 1 && warnungen[0].StartsWith("Ablauf gestört", StringComparison.Ordinal));
         // The same damage is found again. Only a change in the picture should produce another
         // warning.
         await worker.Durchlauf(); // gleiches Bild nächste Minute: kein zweiter Warnungs-Spam
-        Check("A-R26 gleiche Beschaedigung beim naechsten Durchlauf: keine zweite Warnung (kein Spam je Minute)", warnungen.Count == 1);
+        Check("Gleiche Beschaedigung beim naechsten Durchlauf: keine zweite Warnung (kein Spam je Minute)", warnungen.Count == 1);
         var vorher = u.Regeln().ToJsonString();
         var kontrolle = await Code(() => u.W.Listen.Aendern(new ListenAenderung("hinzufuegen", "sperre", "neu.example", Revision: u.Rev(), Bestaetigt: true), "Lorrevio", default));
         // While markers are damaged, list editing must refuse, and the rules must stay byte for
         // byte.
-        Check("A-R26 Kontrolle: Bearbeiten der Listen bleibt bei beschaedigten Markern gesperrt (nichts geaendert)", kontrolle != 200 && u.Regeln().ToJsonString() == vorher);
+        Check("Kontrolle: Bearbeiten der Listen bleibt bei beschaedigten Markern gesperrt (nichts geaendert)", kontrolle != 200 && u.Regeln().ToJsonString() == vorher);
         // Gegenprobe ohne Beschädigung: nichts zu warnen
         var ohne = new List<string>();
         using var intakt = new Umgebung(wurzel, false, ohne.Add);
         await intakt.W.Listen.Aendern(new ListenAenderung("hinzufuegen", "freigabe", "kurz.example", Dauer: 15, Revision: intakt.Rev(), Bestaetigt: true), "Lorrevio", default);
         intakt.Uhr.Vor(TimeSpan.FromMinutes(16));
         await new BrowseAblaufWorker(intakt.Api, Path.Combine(intakt.Ordner, "w-audit"), Path.Combine(intakt.Ordner, "w-journal"), intakt.Uhr, intakt.W.Listen).Durchlauf();
-        Check("A-R26 Kontrolle: ohne Beschaedigung keine Warnung", ohne.Count == 0);
+        Check("Kontrolle: ohne Beschaedigung keine Warnung", ohne.Count == 0);
     }
 
     // --- Ablauf ---

@@ -68,7 +68,7 @@ public static class AgentHttp
             if (!preflightOk) return Message(403);
             // An absent or blank bearer token is refused here before the body is read.
             if (string.IsNullOrWhiteSpace(Token(ctx.Request))) return Message(403);
-            if (!MediaTypeHeaderValue.TryParse(ctx.Request.ContentType, out MediaTypeHeaderValue? ct0) || !string.Equals(ct0.MediaType, "application/json", StringComparison.OrdinalIgnoreCase)) return Message(400);
+            if (!MediaTypeHeaderValue.TryParse(ctx.Request.ContentType, out MediaTypeHeaderValue? medium) || !string.Equals(medium.MediaType, "application/json", StringComparison.OrdinalIgnoreCase)) return Message(400);
             try
             {
                 // 4097 bytes again, so a body longer than 4096 is caught as a 400 without

@@ -160,7 +160,7 @@ public static class AmpelTests
         var gruen = await Bratatra(_ => Task.FromResult<IReadOnlyList<RelayGeraet>>([G("Bratatra", true, TimeSpan.FromMinutes(1))]));
         Check("Status: Server-Schutz + Filtertest + frisches Waechter-Lebenszeichen + frischer Schutzbericht -> GRUEN",
             () => gruen.Gesamt == Ampel.Gruen);
-        Check("Status: gruen nennt den Schutzbericht als Nachweis (W2-A)",
+        Check("Status: gruen nennt den Schutzbericht als Nachweis",
             () => gruen.Zusammenfassung.Contains("Schutzbericht"));
         // There are 8 required criteria in all. Secure Boot / BitLocker must stay a hint and never
         // block green.
@@ -168,9 +168,9 @@ public static class AmpelTests
             () => gruen.Pruefungen.Count(p => p.Pflicht) == 8 &&
                   gruen.Pruefungen.Any(p => p.Titel.Contains("AppLocker") && p.Pflicht && p.Ampel == Ampel.Gruen) &&
                   gruen.Pruefungen.Any(p => p.Titel == "Secure Boot / BitLocker" && !p.Pflicht));
-        // W2-A: Waechtermeldung ohne Schutzbericht -> AppLocker grau "Waechter-Update noetig".
+        // Waechtermeldung ohne Schutzbericht -> AppLocker grau "Waechter-Update noetig".
         var alterWaechter = await Bratatra(_ => Task.FromResult<IReadOnlyList<RelayGeraet>>([G("Bratatra", true, TimeSpan.FromMinutes(1), false, false)]));
-        Check("Status (W2-A): Waechter 0.3.1 ohne Schutzbericht -> Gesamt GRAU mit 'Wächter-Update nötig'",
+        Check("Status: Waechter 0.3.1 ohne Schutzbericht -> Gesamt GRAU mit 'Wächter-Update nötig'",
             () => alterWaechter.Gesamt == Ampel.Grau &&
                   alterWaechter.Pruefungen.Any(p => p.Titel.Contains("AppLocker") && p.Ampel == Ampel.Grau &&
                                                     p.Text.Contains("Wächter-Update nötig")));

@@ -73,10 +73,10 @@ public static partial class AppLockerAuswertung
             {
                 continue; // unbekannte Sammlungen zaehlt keiner
             }
-            var erwartet = sammlung.GetAttribute("EnforcementMode");
+            var modusRoh = sammlung.GetAttribute("EnforcementMode");
             // A missing, unknown or differently cased mode counts as NotConfigured.
-            var modus = erwartet is { Length: > 0 } and ("Enabled" or "AuditOnly" or "NotConfigured")
-                ? erwartet : "NotConfigured";
+            var modus = modusRoh is { Length: > 0 } and ("Enabled" or "AuditOnly" or "NotConfigured")
+                ? modusRoh : "NotConfigured";
             int regeln = 0, marker = 0;
             // Only direct children such as FilePathRule or FileHashRule are counted.
             foreach (var regel in sammlung.ChildNodes.OfType<XmlElement>()

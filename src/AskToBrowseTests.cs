@@ -311,10 +311,10 @@ public static partial class AskToBrowseTests
             && back.Pending("bratatra").Count == 1);
 
         // Eigene Regeln überstehen ebenfalls den Neustart.
-        var backup = new BrowseRuleSync();
-        backup.Owned.Add("@@||youtube.com^");
-        var backX = System.Text.Json.JsonSerializer.Deserialize<BrowseRuleSync>(System.Text.Json.JsonSerializer.Serialize(backup, ScreenTimeJson.Options), ScreenTimeJson.Options)!;
-        Check("Eigene Regeln überstehen Neustart (JSON)", backX.Owned.SequenceEqual(["@@||youtube.com^"]));
+        var original = new BrowseRuleSync();
+        original.Owned.Add("@@||youtube.com^");
+        var zurueckGelesen = System.Text.Json.JsonSerializer.Deserialize<BrowseRuleSync>(System.Text.Json.JsonSerializer.Serialize(original, ScreenTimeJson.Options), ScreenTimeJson.Options)!;
+        Check("Eigene Regeln überstehen Neustart (JSON)", zurueckGelesen.Owned.SequenceEqual(["@@||youtube.com^"]));
     }
 
     private static void Preview()

@@ -21,8 +21,8 @@ public sealed record SperrMeldung(
     public string Dialog()
     {
         List<string> teile = [Satz];
-        string zu = string.Join(' ', new[] { Wieder, Hinweis }.Where(t => !string.IsNullOrEmpty(t)));
-        if (zu.Length > 0) teile.Add(zu);
+        string wiederZeile = string.Join(' ', new[] { Wieder, Hinweis }.Where(t => !string.IsNullOrEmpty(t)));
+        if (wiederZeile.Length > 0) teile.Add(wiederZeile);
         // Any kind other than "programm" gets the more-time question.
         if (Anfrage is not null) teile.Add(Anfrage.Art == SperrAnfrage.Programm ? FrageProgramm : FrageZeit);
         return string.Join("\n\n", teile);

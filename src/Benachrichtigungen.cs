@@ -123,11 +123,11 @@ public sealed class Benachrichtiger
     public Benachrichtiger(string ordner, BenachrichtigungsKonfig konfig, ITelegramSender sender,
                            TimeProvider uhr, ProduktLog? log, TimeZoneInfo? zone = null)
     {
-        var datei = Path.GetFullPath(ordner);
-        Directory.CreateDirectory(Path.GetDirectoryName(datei)!);
-        PrivateStoreFiles.PrepareDirectory(datei, null);
-        zustandDatei      = Path.Combine(datei, "zustand.json");
-        einstellungenDatei = Path.Combine(datei, "einstellungen.json");
+        var ordnerPfad = Path.GetFullPath(ordner);
+        Directory.CreateDirectory(Path.GetDirectoryName(ordnerPfad)!);
+        PrivateStoreFiles.PrepareDirectory(ordnerPfad, null);
+        zustandDatei      = Path.Combine(ordnerPfad, "zustand.json");
+        einstellungenDatei = Path.Combine(ordnerPfad, "einstellungen.json");
         chat              = (konfig.TelegramChatId ?? "").Trim();
         this.sender       = sender;
         this.uhr          = uhr;
@@ -184,7 +184,7 @@ public sealed class Benachrichtiger
             // then debounce, then quiet hours. Red events skip only the quiet-hours check, never
             // the debounce or the switch. One-off events are debounced against Erledigt for as
             // long as the entry lives; recurring ones use Zuletzt for six hours.
-            var gruende = !ChatEingerichtet || !einst.Aktiv ? "aus"
+            var sperrgrund = !ChatEingerichtet || !einst.Aktiv ? "aus"
                 : !einst.An(e.Art)                           ? "schalter-aus"
                 : e.Einmalig && zustand.Erledigt.ContainsKey(k) ? "entprellt"
                 : !e.Einmalig && zustand.Zuletzt.TryGetValue(k, out var frueher) && jetzt - frueher < Entprellung ? "entprellt"
@@ -192,15 +192,15 @@ public sealed class Benachrichtiger
 
             // A one-off event whose type is switched off is still marked as done. Turning the
             // switch back on later will then not replay it within the seven days it is kept.
-            if (gruende == "schalter-aus" && e.Einmalig) { zustand.Erledigt[k] = jetzt; Speichern(); }
+            if (sperrgrund == "schalter-aus" && e.Einmalig) { zustand.Erledigt[k] = jetzt; Speichern(); }
 
             // Only when no reason blocks it does delivery run. Quiet hours or debounce mean no
             // message and no change to the state.
-            var gruend = gruende ?? await Zustellen(e.Text, jetzt, ct);
+            var ergebnis = sperrgrund ?? await Zustellen(e.Text, jetzt, ct);
 
             // State changes only on a real send. A failed, throttled or blocked attempt leaves
             // Zuletzt untouched, so the next report tries again right away.
-            if (gruend == "gesendet")
+            if (ergebnis == "gesendet")
             {
                 zustand.Zuletzt[k] = jetzt;
                 // A recurring event is recorded as open together with its red flag. Erholt later
@@ -209,8 +209,8 @@ public sealed class Benachrichtiger
                 if (e.Einmalig) zustand.Erledigt[k] = jetzt; else zustand.Offen[k] = e.Rot;
                 Speichern();
             }
-            Protokoll(EreignisArten.Id(e.Art), k, gruend);
-            return new(gruend);
+            Protokoll(EreignisArten.Id(e.Art), k, ergebnis);
+            return new(ergebnis);
         }
         finally { sperre.Release(); }
     }
@@ -224,19 +224,19 @@ public sealed class Benachrichtiger
             // Ohne offene Meldung gibt es auch keine Entwarnung.
             if (!zustand.Offen.TryGetValue(k, out var warDringend))
                 return new("kein-problem");
-            var gruend = !ChatEingerichtet || !einst.Aktiv ? "aus"
+            var ergebnis = !ChatEingerichtet || !einst.Aktiv ? "aus"
                 : !einst.An(e.Art)                           ? "schalter-aus"
                 : (!warDringend && Ruhezeit(jetzt))         ? "ruhezeit" : null;
             // When the type is switched off or notifications are off, the open problem is dropped
             // without a message, so no all-clear can come later. Quiet hours leave it open, and it
             // is tried again on the next recovery report.
-            if (gruend is "aus" or "schalter-aus") { zustand.Offen.Remove(k); Speichern(); }
-            gruend ??= await Zustellen(e.Text, jetzt, ct);
-            if (gruend == "gesendet") { zustand.Offen.Remove(k); Speichern(); }
+            if (ergebnis is "aus" or "schalter-aus") { zustand.Offen.Remove(k); Speichern(); }
+            ergebnis ??= await Zustellen(e.Text, jetzt, ct);
+            if (ergebnis == "gesendet") { zustand.Offen.Remove(k); Speichern(); }
             // The " erholt" suffix keeps recovery results apart from the report results of the
             // same key in the duplicate check of Protokoll.
-            Protokoll(EreignisArten.Id(e.Art), k + " erholt", gruend);
-            return new(gruend);
+            Protokoll(EreignisArten.Id(e.Art), k + " erholt", ergebnis);
+            return new(ergebnis);
         }
         finally { sperre.Release(); }
     }
@@ -274,18 +274,18 @@ public sealed class Benachrichtiger
         {
             var jetzt = uhr.GetUtcNow();
             Aufraeumen(jetzt);
-            string gruend;
+            string ergebnis;
             // A test ignores the master switch, the type switches, quiet hours and debounce. Only
             // the chat, the token, the block and the hourly cap stop it.
-            if (!ChatEingerichtet) { gruend = "kein-chat"; }
-            else gruend = await Zustellen(
+            if (!ChatEingerichtet) { ergebnis = "kein-chat"; }
+            else ergebnis = await Zustellen(
                 "Testnachricht vom FamilyGuard Cockpit (ausgelöst von " + Anzeige(wer, "Eltern") +
                 "). Hier kommen nur Hinweise – Entscheidungen bitte im Eltern-Web nach Anmeldung.", jetzt, ct);
-            Log("Testnachricht durch " + wer + ": " + gruend);
+            Log("Testnachricht durch " + wer + ": " + ergebnis);
             // The test goes straight into the history under "test" and skips Protokoll, so every
             // test is recorded even when the result repeats.
-            Merke("test", gruend);
-            return new(gruend);
+            Merke("test", ergebnis);
+            return new(ergebnis);
         }
         finally { sperre.Release(); }
     }

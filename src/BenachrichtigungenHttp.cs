@@ -189,7 +189,7 @@ public static class BenachrichtigungenHttp
     /// </summary>
     private static object Status(Benachrichtiger b, bool test, string? rolle)
     {
-        var eins = b.Einstellungen;
+        var einstellungen = b.Einstellungen;
         return new
         {
             testmodus = test,
@@ -197,15 +197,15 @@ public static class BenachrichtigungenHttp
             chat = b.ChatMaskiert,
             tokenEingerichtet = b.TokenEingerichtet,
             tresorEintrag = TelegramBotSender.TresorEintrag,
-            aktiv = eins.Aktiv,
+            aktiv = einstellungen.Aktiv,
             wirksam = b.Aktiv,
-            domainAnzeigen = eins.DomainAnzeigen,
+            domainAnzeigen = einstellungen.DomainAnzeigen,
             ereignisse = EreignisArten.Schaltbar.Select(a => new
             {
                 id = EreignisArten.Id(a),
                 titel = EreignisArten.Titel(a),
                 beschreibung = EreignisArten.Beschreibung(a),
-                an = eins.An(a)
+                an = einstellungen.An(a)
             }).ToList(),
             ruhezeit = "Ruhezeit 22–7 Uhr: nur rote Hinweise.",
             entprellung = "Gleicher Hinweis höchstens alle 6 Stunden; " +

@@ -391,9 +391,9 @@ public static class BenachrichtigungenTests
             var det = new BenachrichtigungsDetektor(b, konfig, u.Uhr);
             // Only req-1 should count. req-2 is already approved, and req-3 has a type other than
             // "website".
-            var als = new[] { Anfrage("req-1", "tiktok.com"), Anfrage("req-2", "x.com", state: "approved"),
+            var anfragen = new[] { Anfrage("req-1", "tiktok.com"), Anfrage("req-2", "x.com", state: "approved"),
                               Anfrage("req-3", "y.com", typ: "more-time") };
-            await det.Auswerten(new Beobachtung(null, null, als, null), ct);
+            await det.Auswerten(new Beobachtung(null, null, anfragen, null), ct);
             // The same request id seen again must not trigger a second message.
             await det.Auswerten(new Beobachtung(null, null, [Anfrage("req-1", "tiktok.com")], null), ct);
             Check("Detektor Website-Anfrage: neue offene Anfrage genau einmal, exakter Text", () => u.Fake.Aufrufe.Count == 1
@@ -416,15 +416,15 @@ public static class BenachrichtigungenTests
             var b = u.Neu();
             var det = new BenachrichtigungsDetektor(b, konfig, u.Uhr);
             var jetzt = u.Uhr.GetUtcNow();
-            var lauf = new WebsiteFreigabe(Guid.NewGuid().ToString("N"), "roblox.com", jetzt.AddMinutes(30));
-            var kurz = new WebsiteFreigabe(Guid.NewGuid().ToString("N"), "minecraft.net", jetzt.AddHours(5));
-            await det.Auswerten(new Beobachtung(null, null, null, [lauf, kurz]), ct);
+            var baldFaellig = new WebsiteFreigabe(Guid.NewGuid().ToString("N"), "roblox.com", jetzt.AddMinutes(30));
+            var lange = new WebsiteFreigabe(Guid.NewGuid().ToString("N"), "minecraft.net", jetzt.AddHours(5));
+            await det.Auswerten(new Beobachtung(null, null, null, [baldFaellig, lange]), ct);
             Check("Detektor Ablauf: laufende Freigaben -> keine Nachricht", () => u.Fake.Aufrufe.Count == 0);
-            // 31 min moves the clock past the 30 min expiry of 'lauf'. 'kurz' still has hours
+            // 31 min moves the clock past the 30 min expiry of 'baldFaellig'. 'lange' still has hours
             // left.
-            u.Uhr.Vor(TimeSpan.FromMinutes(31));   // 'lauf' ist nun abgelaufen und fehlt in der Liste
-            await det.Auswerten(new Beobachtung(null, null, null, [kurz]), ct);   // kurz noch da
-            await det.Auswerten(new Beobachtung(null, null, null, [kurz]), ct);   // unveraendert: kein zweites Mal
+            u.Uhr.Vor(TimeSpan.FromMinutes(31));   // 'baldFaellig' ist nun abgelaufen und fehlt in der Liste
+            await det.Auswerten(new Beobachtung(null, null, null, [lange]), ct);   // lange noch da
+            await det.Auswerten(new Beobachtung(null, null, null, [lange]), ct);   // unveraendert: kein zweites Mal
             Check("Detektor Ablauf: abgelaufene Freigabe genau einmal gemeldet, ohne Domain",
                 () => u.Fake.Aufrufe.Count == 1 && u.Texte().Contains("abgelaufen") && !u.Texte().Contains("roblox"));
             // Vorzeitig gesperrt/widerrufen: Freigabe verschwindet vor ihrem Ablauf.
@@ -453,18 +453,18 @@ public static class BenachrichtigungenTests
             b.Warnung("irgendeine andere Warnung");
             await b.Leeren();
             Check("Sicherung: andere Warnungen loesen nichts aus", () => u.Fake.Aufrufe.Count == 4);
-            // Schritt 4: ein abgelehntes Freigeben feuert eine rote Nachricht mit eigenem Text.
+            // Ein abgelehntes Freigeben feuert eine rote Nachricht mit eigenem Text.
             b.Warnung("Ablauf gestört: Website-Auftragsjournal voll – Freigeben abgelehnt; 1 beschädigte Markerzeile");
             await b.Leeren();
             // Counts carry on from the earlier steps in this block: four messages so far, so this
             // warning must add exactly the fifth.
-            Check("Schritt 4 A-R33/A-R26: 'Ablauf gestört' -> rote Nachricht mit eigenem Text (nicht die Integritaets-Nachricht)",
+            Check("'Ablauf gestört' -> rote Nachricht mit eigenem Text (nicht die Integritaets-Nachricht)",
                 () => u.Fake.Aufrufe.Count == 5 && u.Texte().Contains("Ablauf befristeter Freigaben gestört"));
             b.Warnung("Ablauf gestört: erneut");
             await b.Leeren();
             // A second "Ablauf gestört" warning within 6 h falls under dedup, so the count stays
             // at five.
-            Check("Schritt 4: 'Ablauf gestört' entprellt (hoechstens alle 6 h)", () => u.Fake.Aufrufe.Count == 5);
+            Check("'Ablauf gestört' entprellt (hoechstens alle 6 h)", () => u.Fake.Aufrufe.Count == 5);
         }
         // Action1-Quelle: ein Mock mit einem kritischen Update bei JONAS-PC
         // -> genau eine Nachricht, ohne KB/CVE-Details.
@@ -475,8 +475,8 @@ public static class BenachrichtigungenTests
             await a1.Lesen(ct);
             var det = new BenachrichtigungsDetektor(u.Neu(), konfig, u.Uhr);
             var quelle = new Action1KritischQuelle(a1);
-            var kritsch = await quelle.Lesen(ct);
-            await det.Auswerten(new Beobachtung(null, null, null, null, kritsch), ct);
+            var kritische = await quelle.Lesen(ct);
+            await det.Auswerten(new Beobachtung(null, null, null, null, kritische), ct);
             Check("Action1-Quelle angebunden: kritisches Update bei JONAS-PC -> genau eine Nachricht, ohne KB/CVE-Details",
                 () => u.Fake.Aufrufe.Count == 1 && u.Texte().Contains("JONAS-PC von Jonas – 1 kritische")
                       && !u.Texte().Contains("CVE-") && !u.Texte().Contains("KB5"));

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace FenvaRix;
 
 /// <summary>
-/// Gruppe 05: wertet einmal pro Durchlauf den <see cref="Beobachtung"/>-
+/// Wertet einmal pro Durchlauf den <see cref="Beobachtung"/>-
 /// Momentzustand aus und stellt alles über <see cref="Benachrichtiger"/> zu.
 /// Je Kind genau EINE Ampel-Nachricht (unabhängig von der Anzahl roter
 /// Prüfungen) – die Details stehen im Eltern-Web.

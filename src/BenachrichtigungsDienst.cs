@@ -6,7 +6,7 @@ using Microsoft.Extensions.Hosting;
 namespace FenvaRix;
 
 /// <summary>
-/// Gruppe 05: wartet nach dem Start eine Minute, holt dann je Durchlauf den
+/// Wartet nach dem Start eine Minute, holt dann je Durchlauf den
 /// <see cref="Beobachtung"/>-Momentzustand (<see cref="IBenachrichtigungsQuellen"/>)
 /// und wertet ihn aus – standardmäßig alle 5 Minuten.
 /// </summary>
@@ -30,8 +30,7 @@ public sealed class BenachrichtigungsDienst : BackgroundService
     {
         // While notifications are inactive, the sources are not read at all and the run reports 0.
         if (!_b.Aktiv) return 0;
-        var o = await _q.Lesen(ct);
-        return await _d.Auswerten(o, ct);
+        return await _d.Auswerten(await _q.Lesen(ct), ct);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stop)

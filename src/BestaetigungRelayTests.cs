@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace FenvaRix;
 
 /// <summary>
-/// Meilenstein B (0.5): Kreuztest der Kette Waechter -> Kanal -> echtes Relay
+/// Kreuztest der Kette Waechter -> Kanal -> echtes Relay
 /// -> Eltern-API gegen den gebauten Relay-Prozess.
 /// (a) Regel mit unbekannten Feldern -> applied mit detail
 ///     'teilweise: unbekannt policy.ferienBis, policy.school.extraHeute'
@@ -119,16 +119,16 @@ public static class BestaetigungRelayTests
             : hb.Max(h => Encoding.UTF8.GetByteCount(h.Inhalt.GetProperty("status").GetRawText()));
         System.Collections.Generic.IReadOnlyList<RelayGeraet> geraete = await eltern.Geraete();
         RelayGeraet d = geraete.Single(d => d.DeviceId == g.DeviceId);
-        JsonElement? f = d.Status.HasValue && d.Status.Value.ValueKind == JsonValueKind.Object
-                         && d.Status.Value.TryGetProperty("waechter", out JsonElement fg) ? fg : (JsonElement?)null;
+        JsonElement? waechterFeld = d.Status.HasValue && d.Status.Value.ValueKind == JsonValueKind.Object
+                         && d.Status.Value.TryGetProperty("waechter", out JsonElement gelesen) ? gelesen : (JsonElement?)null;
         // With no waechter field, default(JsonElement) is passed on and the name and format checks
         // fail instead of throwing.
-        JsonElement e = f ?? default; // strukturelle Pruefungen laufen auch ohne Feld
+        JsonElement waechter = waechterFeld ?? default; // strukturelle Pruefungen laufen auch ohne Feld
         check($"Kreuztest (c): Herzschlag mit faehigkeiten vom echten Relay angenommen (HTTP {string.Join("/", hb.Select(h => h.Status))}), {bytes} Bytes <= 4096", hb.Count >= 1 && hb.All(h => h.Status == 200) && bytes <= 4096);
         check("Kreuztest (c): Relay speichert status.waechter.faehigkeiten = WaechterFaehigkeiten.Liste und regelFormate [1] (Eltern-API, Zusatz vollstaendig)",
-            WaechterFaehigkeitenTests.Namen(e).SequenceEqual(WaechterFaehigkeiten.Liste)
-            && WaechterFaehigkeitenTests.Formate(e).SequenceEqual(new[] { 1 })
-            && WaechterFaehigkeitenTests.Roh(e, "waechterVersion") == "\"99999.99999.99999\""
+            WaechterFaehigkeitenTests.Namen(waechter).SequenceEqual(WaechterFaehigkeiten.Liste)
+            && WaechterFaehigkeitenTests.Formate(waechter).SequenceEqual(new[] { 1 })
+            && WaechterFaehigkeitenTests.Roh(waechter, "waechterVersion") == "\"99999.99999.99999\""
             && d.Online);
 
         // Regel senden, Kanal zweimal takten und die ACKs dieser Version zaehlen
@@ -185,9 +185,9 @@ public static class BestaetigungRelayTests
             q.Item2 == 204 && s is { Length: 500 }
             && q.Item1.Ack is { Version: 4, Result: "applied" }
             && q.Item1.Ack.Detail == s);
-        System.Collections.Generic.IReadOnlyList<RelayGeraet> eg = await eltern.Geraete();
-        RelayGeraet et = eg.Single(d => d.DeviceId == g.DeviceId);
+        System.Collections.Generic.IReadOnlyList<RelayGeraet> geraeteDanach = await eltern.Geraete();
+        RelayGeraet geraetDanach = geraeteDanach.Single(d => d.DeviceId == g.DeviceId);
         check("Kreuztest: Geraeteliste der Eltern zeigt Regel 4 bestaetigt (applied)",
-            et is { RulesVersion: 4, AckedVersion: 4, AckResult: "applied" });
+            geraetDanach is { RulesVersion: 4, AckedVersion: 4, AckResult: "applied" });
     }
 }

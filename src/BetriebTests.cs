@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Builder;
 namespace FenvaRix;
 
 /// <summary>
-/// Selbsttest Meilenstein B 0.4: Healthz-Endpunkt, Port-belegt-Meldung
+/// Selbsttest: Healthz-Endpunkt, Port-belegt-Meldung
 /// ohne unbehandelte Ausnahme, IPv4+IPv6-Bindung mit demselben Port,
 /// fremder Host-Header wird abgewiesen.
 /// </summary>
@@ -89,11 +89,11 @@ public static class BetriebTests
                 d is { Count: 2 } && (string?)d["status"] == "ok" && (string?)d["version"] == ProduktInfo.Version);
             Check("healthz: in der Routentabelle oeffentlich",
                 CockpitRouten.Tabelle.TryGetValue("GET /healthz", out var r) && r == RoutenRolle.Oeffentlich);
-            var (avorschau, bvorschau) = await CockpitAuthTests.Starten(() =>
+            var (vorschauApp, vorschauBasis) = await CockpitAuthTests.Starten(() =>
                 VorschauHost.Erstellen(0, Auth(wurzel, "hv-auth")));
-            await using (avorschau)
+            await using (vorschauApp)
             {
-                var av = await new CockpitAuthTests.Klient(bvorschau).Send("GET", "/healthz");
+                var av = await new CockpitAuthTests.Klient(vorschauBasis).Send("GET", "/healthz");
                 Check("healthz: auch in der Vorschau", av.code == 200);
             }
         }
@@ -146,9 +146,9 @@ public static class BetriebTests
         var fam = await k.Send("GET", "/api/familie");
         Check("[::1]: Personen-Route akzeptiert IPv6-Ursprung", fam.code == 200);
         // fremder Host-Header wird abgewiesen
-        var frem = await k.Send("GET", "/healthz", null, true,
+        var fremd = await k.Send("GET", "/healthz", null, true,
             new Dictionary<string, string> { ["Host"] = "evil.example:" + port });
-        Check("Fremder Host-Header -> 421", frem.code == 421);
+        Check("Fremder Host-Header -> 421", fremd.code == 421);
         await app.StopAsync();
     }
 }

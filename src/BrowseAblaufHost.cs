@@ -7,7 +7,7 @@ public sealed class BrowseAblaufHost : BackgroundService
     private readonly TimeSpan intervall;
     private readonly Action<string>? warnung;
     private int gestartet;
-    private WebsiteAblaufHostStatus status = new("NichtGestartet", 0L, null, null, null, false);
+    private WebsiteAblaufHostStatus status = new(WebsiteAblaufHostZustand.NichtGestartet, 0L, null, null, null, false);
 
     public BrowseAblaufHost(BrowseAblaufWorker worker, TimeProvider zeit, TimeSpan intervall,
         Action<string>? warnung = null)
@@ -53,14 +53,14 @@ public sealed class BrowseAblaufHost : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var massgeblichHatPickGesetzt = false;
+        var durchlaufOffen = false;
         try
         {
             while (true)
             {
                 stoppingToken.ThrowIfCancellationRequested();
-                Melden(Status with { Zustand = "Laeuft" });
-                massgeblichHatPickGesetzt = true;
+                Melden(Status with { Zustand = WebsiteAblaufHostZustand.Laeuft });
+                durchlaufOffen = true;
                 WebsiteAblaufDurchlauf ergebnis = await durchlauf(stoppingToken);
                 stoppingToken.ThrowIfCancellationRequested();
                 // A pass must return either no order and no result, or an order whose result is
@@ -72,9 +72,9 @@ public sealed class BrowseAblaufHost : BackgroundService
                 {
                     throw new InvalidDataException();
                 }
-                massgeblichHatPickGesetzt = false;
+                durchlaufOffen = false;
                 Melden(new WebsiteAblaufHostStatus(
-                    "Wartet",
+                    WebsiteAblaufHostZustand.Wartet,
                     checked(Status.Durchlaeufe + 1),
                     ergebnis.Stichtag,
                     ergebnis.AuftragId,
@@ -89,7 +89,7 @@ public sealed class BrowseAblaufHost : BackgroundService
         {
             // AusgangUngewiss is true when cancellation hit between starting a pass and accepting
             // its result, since that pass may have taken effect without being recorded.
-            Melden(Status with { Zustand = "Gestoppt", AusgangUngewiss = massgeblichHatPickGesetzt });
+            Melden(Status with { Zustand = WebsiteAblaufHostZustand.Gestoppt, AusgangUngewiss = durchlaufOffen });
         }
         catch (Exception fehler)
         {
@@ -98,8 +98,8 @@ public sealed class BrowseAblaufHost : BackgroundService
             var fehlercode = fehler is DienstFehler dienst && dienst.StatusCode is 409 or 502 or 503
                 ? dienst.StatusCode
                 : 503;
-            Melden(Status with { Zustand = "Gesperrt", Fehlercode = fehlercode, AusgangUngewiss = true });
-            WarnWeg.Sicher(warnung, $"Ablauf gestört: automatischer Ablauf befristeter Website-Freigaben angehalten (Fehler {fehlercode}) – bitte im Cockpit prüfen.");
+            Melden(Status with { Zustand = WebsiteAblaufHostZustand.Gesperrt, Fehlercode = fehlercode, AusgangUngewiss = true });
+            WarnWeg.Sicher(warnung, $"{Benachrichtiger.AblaufGestoert} automatischer Ablauf befristeter Website-Freigaben angehalten (Fehler {fehlercode}) – bitte im Cockpit prüfen.");
         }
     }
 }

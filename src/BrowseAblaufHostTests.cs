@@ -49,7 +49,7 @@ internal static class BrowseAblaufHostTests
         await GesperrtLaut(check);
     }
 
-    // A-R33: Ein gesperrter Ablauf ist nie stumm. Genau eine Warnung
+    // Ein gesperrter Ablauf ist nie stumm. Genau eine Warnung
     // je Sperre, der Statustext richtet sich nach dem Fehlercode.
     private static async Task GesperrtLaut(Action<string, bool> check)
     {
@@ -61,9 +61,9 @@ internal static class BrowseAblaufHostTests
         await h.StartAsync(CancellationToken.None);
         var ok = await Bis(() => h.Status.Zustand == "Gesperrt");
         await h.StopAsync(CancellationToken.None);
-        check("A-R33 Host-Halt laut gemeldet: genau eine Warnung 'Ablauf gestört' mit Fehlercode",
+        check("Host-Halt laut gemeldet: genau eine Warnung 'Ablauf gestört' mit Fehlercode",
             ok && warn.Count == 1 && warn[0].StartsWith("Ablauf gestört:", StringComparison.Ordinal) && warn[0].Contains("503"));
-        check("A-R33 Statustext ehrlich je Fehlercode (503 nennt das Journal, 409 den ungewissen Auftrag)",
+        check("Statustext ehrlich je Fehlercode (503 nennt das Journal, 409 den ungewissen Auftrag)",
             CockpitWebsite.AblaufText(h.Status, 0).Contains("Auftragsjournal") && !CockpitWebsite.AblaufText(h.Status, 0).Contains("ungewiss") &&
             CockpitWebsite.AblaufText(new(WebsiteAblaufHostZustand.Gesperrt, 0, null, null, 409, true), 0).Contains("ungewiss"));
         var ohne = new List<string>();
@@ -74,7 +74,7 @@ internal static class BrowseAblaufHostTests
         await k.StartAsync(CancellationToken.None);
         var laeuft = await Bis(() => k.Status.Durchlaeufe >= 1);
         await k.StopAsync(CancellationToken.None);
-        check("A-R33 Kontrolle: Host ohne Fehler meldet nichts", laeuft && ohne.Count == 0);
+        check("Kontrolle: Host ohne Fehler meldet nichts", laeuft && ohne.Count == 0);
     }
 
     private static async Task TaktUndHost(Action<string, bool> check)
@@ -263,12 +263,12 @@ internal static class BrowseAblaufHostTests
     {
         // Each value lies just outside the accepted interval range: infinite, zero, 999 ms below
         // one second, and one tick above five minutes.
-        foreach (var startup in new[] { Timeout.InfiniteTimeSpan, TimeSpan.Zero, TimeSpan.FromMilliseconds(999), TimeSpan.FromMinutes(5).Add(TimeSpan.FromTicks(1)) })
+        foreach (var takt in new[] { Timeout.InfiniteTimeSpan, TimeSpan.Zero, TimeSpan.FromMilliseconds(999), TimeSpan.FromMinutes(5).Add(TimeSpan.FromTicks(1)) })
         {
             var invalid = false;
-            try { using (new BrowseAblaufHost(_ => Task.FromResult(new WebsiteAblaufDurchlauf(Jetzt, new string('0', 64), null, null)), TimeProvider.System, startup)) { } }
+            try { using (new BrowseAblaufHost(_ => Task.FromResult(new WebsiteAblaufDurchlauf(Jetzt, new string('0', 64), null, null)), TimeProvider.System, takt)) { } }
             catch (ArgumentOutOfRangeException) { invalid = true; }
-            check($"Host ungültiger Takt {startup} abgewiesen", invalid);
+            check($"Host ungültiger Takt {takt} abgewiesen", invalid);
         }
         // The token is cancelled before StartAsync, so the start must throw, run nothing, and
         // leave the instance startable afterwards.

@@ -199,13 +199,13 @@ public static class BrowseAdGuardTests
             // Counters are reset after the preparation grant, so the checks below count only the
             // revocation attempt.
             p.Reads = p.Writes = 0;
-            var rules = p.Settings["user_rules_settings"]!;
+            var bereich = p.Settings["user_rules_settings"]!;
             // Index 3 is the grant's exception rule; removing it leaves a marker without its rule,
             // which must be rejected.
-            if (mode == "orphan") rules["rules"]!.AsArray().RemoveAt(3);
-            if (mode == "duplicate") { var a = rules["rules"]!.AsArray(); a.Add(a[2]!.DeepClone()); a.Add(a[3]!.DeepClone()); }
-            rules["rules_count"] = rules["rules"]!.AsArray().Count;
-            if (mode == "count") rules["rules_count"] = 999; if (mode == "unknown-field") rules["future"] = true;
+            if (mode == "orphan") bereich["rules"]!.AsArray().RemoveAt(3);
+            if (mode == "duplicate") { var a = bereich["rules"]!.AsArray(); a.Add(a[2]!.DeepClone()); a.Add(a[3]!.DeepClone()); }
+            bereich["rules_count"] = bereich["rules"]!.AsArray().Count;
+            if (mode == "count") bereich["rules_count"] = 999; if (mode == "unknown-field") bereich["future"] = true;
             // A plain file at the audit path makes creating the audit directory fail, so the
             // writer must stop before any PUT.
             if (mode == "audit-failure") { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, "not-a-directory"); }
