@@ -40,7 +40,7 @@ internal static class BrowseAuftraegeTests
     {
         // Each case builds a journal of up to 1000 rows and then runs the automatic expiry once.
         foreach(var fall in new[]{"alt-und-neu","alle-neu","ungewiss","reserve"}){
-        // R33: 1000 dauerhaft ungewisse Eintraege blockieren den automatischen Freigabe-Ablauf.
+        // 1000 dauerhaft ungewisse Eintraege blockieren den automatischen Freigabe-Ablauf.
         // Bereinigung entfernt nur belegbar erledigte Eintraege (Verifiziert), Ungewiss bleibt;
         // Regel: 30 Tage, bei reinem Freigabe-Ablauf zusaetzlich 900/1000.
         using var p = new BrowseAdGuardTests.Provider(); using var http = new HttpClient(p);
@@ -79,7 +79,7 @@ internal static class BrowseAuftraegeTests
         File.WriteAllText(datei,dok.ToJsonString());
         // Baseline for provider writes. The cases expect either exactly one more PUT or none.
         var writes=p.Writes;
-        // R36-A: Neu-ID je Fall (vor und im Fehlerzweig gueltig); Ausloeser ist AutomatischerAblauf, nicht Freigeben.
+        // Neu-ID je Fall (vor und im Fehlerzweig gueltig); Ausloeser ist AutomatischerAblauf, nicht Freigeben.
         var neuId=Guid.NewGuid().ToString("N"); int code=200; string text="";
         WebsiteErgebnis? erg=null; try{erg=await new BrowseAuftraege(api,audit,root).AutomatischerAblauf(neuId,DienstSperren.Revision(p.Settings),stichtag);}
         catch(DienstFehler e){code=e.StatusCode;text=e.Message;}
@@ -87,28 +87,28 @@ internal static class BrowseAuftraegeTests
         // instead of aborting the remaining checks.
         var nachher=Array.Empty<WebsiteAuftrag>(); try{nachher=new BrowseAuftraege(api,audit,root).Lesen();}catch(DienstFehler e){text+=" Lesen "+e.StatusCode;}
         switch(fall){
-            case "alt-und-neu": check("A-R33 Journal mit 1000 erledigten Eintraegen: automatischer Ablauf laeuft weiter (verifiziert), abgelaufene Freigabe entfernt",code==200&&erg!=null&&erg.Verifiziert&&BrowseAdGuard.Befristete(p.Settings).Count==0&&p.Writes==writes+1);
-                check("A-R33 Bereinigung: erledigte Eintraege aelter als 30 Tage entfernt, juengere bleiben, Journal < 1000",nachher.Length>0&&nachher.Length<1000&&nachher.All(x=>x.Zeitpunkt>=stichtag.AddDays(-30))&&nachher.Length==502&&nachher[^1].Id==neuId&&nachher[^1].Zustand=="Verifiziert");
+            case "alt-und-neu": check("Journal mit 1000 erledigten Eintraegen: automatischer Ablauf laeuft weiter (verifiziert), abgelaufene Freigabe entfernt",code==200&&erg!=null&&erg.Verifiziert&&BrowseAdGuard.Befristete(p.Settings).Count==0&&p.Writes==writes+1);
+                check("Bereinigung: erledigte Eintraege aelter als 30 Tage entfernt, juengere bleiben, Journal < 1000",nachher.Length>0&&nachher.Length<1000&&nachher.All(x=>x.Zeitpunkt>=stichtag.AddDays(-30))&&nachher.Length==502&&nachher[^1].Id==neuId&&nachher[^1].Zustand=="Verifiziert");
                 break;
-            case "alle-neu": check("A-R33 1000 juengere erledigte Eintraege: Ablauf laeuft, aelteste bis auf 900 entfernt, neueste bleiben",code==200&&nachher.Length==900&&nachher.Any(x=>x.Id==neueste)&&nachher[^1].Id==neuId);
-                check("A-R33 Freigeben mit laufendem Bis bleibt (Wiederholschutz): gleiche Auftrags-ID weiter abgelehnt",nachher.Any(x=>x.Id==geschuetzt)&&await Code(()=>new BrowseAuftraege(api,audit,root).Freigeben(geschuetzt!,new WebsiteFreigabe(Guid.NewGuid().ToString("N"),"example.org",stichtag.AddMinutes(30)),DienstSperren.Revision(p.Settings),true,stichtag))==409);
+            case "alle-neu": check("1000 juengere erledigte Eintraege: Ablauf laeuft, aelteste bis auf 900 entfernt, neueste bleiben",code==200&&nachher.Length==900&&nachher.Any(x=>x.Id==neueste)&&nachher[^1].Id==neuId);
+                check("Freigeben mit laufendem Bis bleibt (Wiederholschutz): gleiche Auftrags-ID weiter abgelehnt",nachher.Any(x=>x.Id==geschuetzt)&&await Code(()=>new BrowseAuftraege(api,audit,root).Freigeben(geschuetzt!,new WebsiteFreigabe(Guid.NewGuid().ToString("N"),"example.org",stichtag.AddMinutes(30)),DienstSperren.Revision(p.Settings),true,stichtag))==409);
                 break;
             case "ungewiss":
                 // 409 with an unchanged write count shows the expiry stopped before any provider
                 // access.
-                check("A-R33 Gegenprobe 1000 x Ungewiss: automatischer Ablauf bleibt gesperrt (409, aufklaeren), nichts entfernt",code==409&&nachher.Length==1000&&p.Writes==writes);
+                check("Gegenprobe 1000 x Ungewiss: automatischer Ablauf bleibt gesperrt (409, aufklaeren), nichts entfernt",code==409&&nachher.Length==1000&&p.Writes==writes);
                 var (u,uTxt)=await CodeText(()=>new BrowseAuftraege(api,audit,root).Freigeben(Guid.NewGuid().ToString("N"),new WebsiteFreigabe(Guid.NewGuid().ToString("N"),"example.org",stichtag.AddMinutes(30)),DienstSperren.Revision(p.Settings),true,stichtag));
                 // 999 confirms that none of the uncertain rows were dropped while the new grant
                 // was refused.
-                check("A-R33 Gegenprobe 1000 x Ungewiss: neue Freigabe abgelehnt mit eigenem Text (Journal voll), kein PUT, Ungewiss nie entfernt",u==503&&uTxt.Contains("Auftragsjournal voll")&&p.Writes==writes&&new BrowseAuftraege(api,audit,root).Lesen().Count(x=>x.Zustand=="Ungewiss")==999); break;
+                check("Gegenprobe 1000 x Ungewiss: neue Freigabe abgelehnt mit eigenem Text (Journal voll), kein PUT, Ungewiss nie entfernt",u==503&&uTxt.Contains("Auftragsjournal voll")&&p.Writes==writes&&new BrowseAuftraege(api,audit,root).Lesen().Count(x=>x.Zustand=="Ungewiss")==999); break;
             case "reserve":
                 // 901 rows after the run: the reserve still admits the automatic expiry, which is
                 // the direction that removes access.
-                check("A-R33 Reserve: 900 nicht bereinigbare Eintraege (laufende Freigaben) -> automatischer Ablauf hat weiter Platz (verifiziert)",code==200&&erg!=null&&erg.Verifiziert&&nachher.Length==901);
+                check("Reserve: 900 nicht bereinigbare Eintraege (laufende Freigaben) -> automatischer Ablauf hat weiter Platz (verifiziert)",code==200&&erg!=null&&erg.Verifiziert&&nachher.Length==901);
                 var (w,wTxt)=await CodeText(()=>new BrowseAuftraege(api,audit,root).Freigeben(Guid.NewGuid().ToString("N"),new WebsiteFreigabe(Guid.NewGuid().ToString("N"),"example.org",stichtag.AddMinutes(30)),DienstSperren.Revision(p.Settings),true,stichtag));
                 // writes+1 counts only the expiry's PUT. The refused new grant must not reach the
                 // provider.
-                check("A-R33 Reserve: neue Freigabe (unsichere Richtung) ab 900 nicht bereinigbaren Eintraegen abgelehnt, Journal voll, kein PUT",w==503&&wTxt.Contains("voll")&&p.Writes==writes+1); break;
+                check("Reserve: neue Freigabe (unsichere Richtung) ab 900 nicht bereinigbaren Eintraegen abgelehnt, Journal voll, kein PUT",w==503&&wTxt.Contains("voll")&&p.Writes==writes+1); break;
         }
         }
     }

@@ -50,8 +50,8 @@ internal static class BrowseElternFreigabeTests
 
     private static async Task Schutz(Action<string, bool> check, string root, KontenStore store, KontoKontext owner)
     {
-        KontoKontext child = store.AddAccount(owner.AccountId, "browse-child", Token(), "Kind");
-        KontoKontext foreign = store.CreateFamily("browse-foreign", Token());
+        KontoKontext child = store.AddAccount(owner.AccountId, "browse-child", ZufallsPasswort(), "Kind");
+        KontoKontext foreign = store.CreateFamily("browse-foreign", ZufallsPasswort());
         foreach (string attack in new[] { "anonymous", "child", "foreign", "csrf", "other-csrf", "domain", "wildcard", "url", "duration" })
         {
             using Fall f = new(root, store, owner);
@@ -171,8 +171,8 @@ internal static class BrowseElternFreigabeTests
         }
         foreach (string attack in new[] { "logout", "expiry", "password", "cancellation" })
         {
-            string hash = Token();
-            KontoKontext account = store.CreateFamily("race-" + Guid.NewGuid().ToString("N"), hash);
+            string passwort = ZufallsPasswort();
+            KontoKontext account = store.CreateFamily("race-" + Guid.NewGuid().ToString("N"), passwort);
             using Fall f = new(root, store, account);
             TaskCompletionSource entered = new(TaskCreationOptions.RunContinuationsAsynchronously), release = new(TaskCreationOptions.RunContinuationsAsynchronously);
             // Holds the request inside the HTTP pipeline so the session can be changed while the
@@ -188,7 +188,7 @@ internal static class BrowseElternFreigabeTests
                 if (attack == "expiry") f.Clock.Weiter(TimeSpan.FromMinutes(30));
                 // The password is changed through a separate session instance on the same store;
                 // this must still void the ticket held by the waiting prepare.
-                if (attack == "password") { KontenSessions s = new(store, f.Clock); s.ChangePassword(s.Issue(account.AccountId).Token, hash, Token()); }
+                if (attack == "password") { KontenSessions s = new(store, f.Clock); s.ChangePassword(s.Issue(account.AccountId).Token, passwort, ZufallsPasswort()); }
                 if (attack == "cancellation") cts.Cancel();
                 release.TrySetResult();
                 int result = await task;
@@ -203,7 +203,7 @@ internal static class BrowseElternFreigabeTests
         }
     }
 
-    internal static string Token() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+    internal static string ZufallsPasswort() => Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
 
     /// <summary>
     /// Wall time and monotonic ticks move separately here, so the service can be checked for how it

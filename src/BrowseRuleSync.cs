@@ -48,8 +48,7 @@ public sealed class BrowseRuleSync
 
         // Besitz wird vor dem Schreiben vermerkt, damit neue Regeln auch nach einem
         // Fehler beim Schreiben im nächsten Durchlauf als eigene gelten.
-        var ownedNow = Owned.Distinct().Concat(toAdd).Distinct().ToList();
-        Owned = ownedNow;
+        Owned = Owned.Distinct().Concat(toAdd).Distinct().ToList();
 
         var merged = current.Where(r => !toRemove.Contains(r)).Concat(toAdd).ToList();
         await writer.WriteRules(merged, ct);

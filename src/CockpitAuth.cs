@@ -101,8 +101,7 @@ public sealed partial class CockpitAuth
             // 16 random bytes as uppercase hex give a 32-character code, well within the
             // 64-character input limit used in Einrichten.
             var code = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
-            var bytes = Encoding.ASCII.GetBytes(code + Environment.NewLine);
-            s.Write(bytes);
+            s.Write(Encoding.ASCII.GetBytes(code + Environment.NewLine));
             s.Flush(flushToDisk: true);
         }
     }
@@ -364,8 +363,7 @@ public sealed partial class CockpitAuth
         using (sync.EnterScope()) { var k = Finden(name)!; konto = k.Name; rolle = k.Rolle; }
         var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
         var csrf = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-        var uhr = this.uhr.GetUtcNow();
-        var s = new Sitzung(konto, rolle, csrf, uhr);
+        var s = new Sitzung(konto, rolle, csrf, uhr.GetUtcNow());
         // Sessions are stored under the SHA-256 of the token. The raw token exists only in the
         // cookie.
         sitzungen[Schluessel(token)] = s;

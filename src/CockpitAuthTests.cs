@@ -99,7 +99,7 @@ public static class CockpitAuthTests
         return failed == 0 ? 0 : 1;
     }
 
-    /// <summary>E4: ohne gesetzte Testoption 600000; Testinstanz legt 1000 an; umgekehrt verweigert das Produkt.</summary>
+    /// <summary>Ohne gesetzte Testoption 600000; Testinstanz legt 1000 an; umgekehrt verweigert das Produkt.</summary>
     private static void TestIterationen(string ordner)
     {
         var uhr = new TestUhr(DateTimeOffset.Parse("2026-11-06T12:00:00Z"));
@@ -107,14 +107,14 @@ public static class CockpitAuthTests
         // of 600000, a number sets the test value used in the HTTP tests to keep hashing fast.
         var produkt = new CockpitAuth(Path.Combine(ordner, "produkt"), uhr, null, null, null, null);
         produkt.Einrichten(File.ReadAllText(produkt.EinrichtungscodePfad).Trim(), "Otto", PwSuper);
-        Check("E4 Produkt: ohne Testoption PBKDF2 mit 600000 Iterationen (Konstante und angelegtes Konto)", () =>
+        Check("Produkt: ohne Testoption PBKDF2 mit 600000 Iterationen (Konstante und angelegtes Konto)", () =>
             produkt.Iterationen("Otto") == 600_000);
         var test = new CockpitAuth(Path.Combine(ordner, "test"), uhr, null, null, null, 1000);
         test.Einrichten(File.ReadAllText(test.EinrichtungscodePfad).Trim(), "Otto", PwSuper);
-        Check("E4 Testoption: Konto mit niedriger Iterationszahl, Anmeldung pruefbar", () =>
+        Check("Testoption: Konto mit niedriger Iterationszahl, Anmeldung pruefbar", () =>
             test.Iterationen("Otto") == 1000
             && test.Pruefen("Otto", PwSuper) && !test.Pruefen("Otto", PwAdmin));
-        Check("E4 Produktinstanz lehnt Kontendatei mit Test-Iterationen ab (InvalidDataException)", () =>
+        Check("Produktinstanz lehnt Kontendatei mit Test-Iterationen ab (InvalidDataException)", () =>
         {
             // Reopening the test store without the iteration override must throw, so an account
             // file written with 1000 iterations is never accepted by a normal instance.
@@ -123,7 +123,7 @@ public static class CockpitAuthTests
         });
     }
 
-    // --- P1-12/P1-13: Tabellenkoepfe und geordnete Ueberschriften auf der Konten-Seite -------------------
+    // --- Tabellenkoepfe und geordnete Ueberschriften auf der Konten-Seite --------------------------------
 
     private static void KontenSeiteBarrierefrei()
     {
@@ -133,7 +133,7 @@ public static class CockpitAuthTests
         // The group captures the header row only; the tbody must follow the thead directly apart
         // from whitespace.
         var kopf = Regex.Match(h, @"<table[^>]*>\s*<thead><tr>(.*?)</tr></thead>\s*<tbody[^>]*>");
-        Check("Konten-Seite: Tabelle hat thead mit th scope=col fuer Name, Rolle, Aktion und ein eigenes tbody (P1-12)", () =>
+        Check("Konten-Seite: Tabelle hat thead mit th scope=col fuer Name, Rolle, Aktion und ein eigenes tbody", () =>
             kopf.Success && new[] { "Name", "Rolle", "Aktion" }.All(s =>
                 kopf.Groups[1].Value.Contains($"<th scope=\"col\">{s}</th>", StringComparison.Ordinal)));
         // Die Zeilen werden per Skript replaceChildren im tbody gezeichnet (nicht ins thead).
@@ -141,11 +141,11 @@ public static class CockpitAuthTests
             "(()=>{const $=s=>document.querySelector(s),m=t=>{$('#m').textContent=t};\nasync function laden(){const r=await fetch('/api/auth/konten',{cache:'no-store'});if(!r.ok){m('Nur Superadmin');return}const l=await r.json();const t=$('#liste tbody');t.replaceChildren();\n for(const k of l){const tr=document.createElement('tr');const a=document.createElement('td');a.textContent=k.name;const b=document.createElement('td');b.textContent=k.rolle;\n  const c=document.createElement('td');const x=document.createElement('button');x.type='button';x.textContent='Loeschen';x.style.width='auto';x.style.marginTop='0';\n  x.addEventListener('click',async()=>{const e=prompt('Eigenes Passwort zur Bestaetigung');if(!e)return;const r=await fetch('/api/auth/konten',{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify({aktion:'loeschen',name:k.name,eigenesPasswort:e})});const j=await r.json().catch(()=>({}));m(r.ok?'Geloescht':(j.fehler||r.status));laden()});\n  c.appendChild(x);tr.append(a,b,c);t.appendChild(tr)}}\n$('#neu').addEventListener('submit',async ev=>{ev.preventDefault();const r=await fetch('/api/auth/konten',{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify({aktion:'anlegen',name:$('#n').value,rolle:$('#r').value,passwort:$('#p').value,eigenesPasswort:$('#e').value})});\n $('#p').value=$('#e').value='';const j=await r.json().catch(()=>({}));m(r.status===201?'Angelegt':(j.fehler||r.status));laden()});\nladen();})();"
                 .Contains("#liste tbody", StringComparison.Ordinal));
         var ebenen = Regex.Matches(h, @"<h([1-6])[ >]").Select(m => int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
-        Check("Konten-Seite: Ueberschriften lueckenlos (h1 -> h2, kein Sprung auf h3) (P1-13)", () =>
+        Check("Konten-Seite: Ueberschriften lueckenlos (h1 -> h2, kein Sprung auf h3)", () =>
             ebenen.Count >= 2 && ebenen[0] == 1 && ebenen.Zip(ebenen.Skip(1)).All(p => p.Second <= p.First + 1));
     }
 
-    // --- P1-9: zwei gleichzeitige Herabstufungen lassen genau einen Superadmin zurueck ---------------------
+    // --- zwei gleichzeitige Herabstufungen lassen genau einen Superadmin zurueck ---------------------------
 
     private static void SuperadminNebenlaeufig(string ordner)
     {
@@ -157,15 +157,15 @@ public static class CockpitAuthTests
         // possible; without it the first task would usually finish before the second begins and
         // the race is not exercised.
         var start = new ManualResetEventSlim();
-        var a = Task.Run(() => { start.Wait(); return auth.Aendern("rolle", "Otto", "admin", null).Item1; });
-        var b = Task.Run(() => { start.Wait(); return auth.Aendern("rolle", "Greta", "admin", null).Item1; });
+        var a = Task.Run(() => { start.Wait(); return auth.Aendern("rolle", "Otto", "admin", null).Code; });
+        var b = Task.Run(() => { start.Wait(); return auth.Aendern("rolle", "Greta", "admin", null).Code; });
         start.Set();
         // Reading Result blocks until both finish; exactly one of the two demotions may succeed,
         // the loser gets 409 because it would remove the last superadmin.
         var werte = new[] { a.Result, b.Result };
         Check("Superadmin parallel: zwei gleichzeitige Herabstufungen -> genau eine 204, eine 409, ein Superadmin bleibt",
             werte.Count(x => x == 204) == 1 && werte.Count(x => x == 409) == 1
-            && auth.Liste().Count(k => k.Item2 == "superadmin") == 1);
+            && auth.Liste().Count(k => k.Rolle == "superadmin") == 1);
         // Zwei Instanzen auf derselben Datei (Cockpit und Vorschau): die zweite sieht den gemeldeten Stand nach.
         auth.Aendern("rolle", "Otto", "superadmin", null);
         auth.Aendern("rolle", "Greta", "superadmin", null);
@@ -173,11 +173,11 @@ public static class CockpitAuthTests
         // check shows it rereads the stored state before changing, otherwise it would also allow
         // its demotion and leave none.
         var anderePerson = new CockpitAuth(ordner, uhr, null, null, null, null);
-        int e1 = auth.Aendern("rolle", "Otto", "admin", null).Item1;
-        int e2 = anderePerson.Aendern("rolle", "Greta", "admin", null).Item1;
+        int e1 = auth.Aendern("rolle", "Otto", "admin", null).Code;
+        int e2 = anderePerson.Aendern("rolle", "Greta", "admin", null).Code;
         Check("Superadmin zwei Instanzen (Cockpit + Vorschau) auf derselben Datei: zweite Herabstufung -> 409, Datei behaelt einen Superadmin",
             e1 == 204 && e2 == 409
-            && new CockpitAuth(ordner, uhr, null, null, null, null).Liste().Count(k => k.Item2 == "superadmin") == 1);
+            && new CockpitAuth(ordner, uhr, null, null, null, null).Liste().Count(k => k.Rolle == "superadmin") == 1);
     }
 
     private static void Speicher(string ordner)
@@ -257,7 +257,7 @@ public static class CockpitAuthTests
         var start = await anonym.Send("GET", "/");
         // Location must be exactly "/login", a relative path, not an absolute URL.
         Check("Ohne Login: GET / -> 302 /login", () => start.code == 302
-            && start.Item3.Headers.Location?.OriginalString == "/login");
+            && start.antwort.Headers.Location?.OriginalString == "/login");
         Check("Ohne Login: GET /mehr/index.html -> 302 /login", async () =>
             (await anonym.Send("GET", "/mehr/index.html")).code == 302);
         foreach (var p in new[] { "/api/status", "/api/vorschau/zeit", "/api/vorschau/relay", "/api/vorschau/geraete",
@@ -285,7 +285,7 @@ public static class CockpitAuthTests
         Check("Login unbekanntes Konto (Kind) -> 401",
             await lorrevio.Anmelden("Paul", PwAdmin) == 401);
         var ok = await lorrevio.Send("POST", "/api/auth/anmelden", new { name = "Lorrevio", passwort = PwAdmin }, csrf: false);
-        var cookie = ok.Item3.Headers.TryGetValues("Set-Cookie", out var cs)
+        var cookie = ok.antwort.Headers.TryGetValues("Set-Cookie", out var cs)
             ? cs.FirstOrDefault(x => x.StartsWith("FGSitzung=")) ?? "" : "";
         Check("Login ok: Cookie HttpOnly, SameSite=Strict, Path=/", () =>
             ok.code == 200 && cookie.Contains("httponly", StringComparison.OrdinalIgnoreCase)
@@ -335,57 +335,57 @@ public static class CockpitAuthTests
             (await lorrevio.Send("POST", "/api/vorschau/relay/kopplungscode")).code == 403
             && (await lorrevio.Send("POST", "/api/vorschau/relay/widerruf/abc")).code == 403);
 
-        using var guenter = new Klient(basis);
-        await guenter.Anmelden("otto", PwSuper); // Name in Kleinschreibung
-        await RoutenMatrixTests.Pruefen(basis, lorrevio, guenter, Check);
+        using var otto = new Klient(basis);
+        await otto.Anmelden("otto", PwSuper); // Name in Kleinschreibung
+        await RoutenMatrixTests.Pruefen(basis, lorrevio, otto, Check);
         Check("Superadmin: Kontenliste -> 200 ohne Hashes", async () =>
         {
-            var (c, _, r) = await guenter.Send("GET", "/api/auth/konten");
+            var (c, _, r) = await otto.Send("GET", "/api/auth/konten");
             var body = await r.Content.ReadAsStringAsync();
             return c == 200 && body.Contains("Lorrevio") && !body.Contains("salt") && !body.Contains("hash");
         });
         Check("Superadmin: Kopplungscode erreicht den Handler (Relay im Test aus, kein 401/403)", async () =>
         {
-            var (c, _, _) = await guenter.Send("POST", "/api/vorschau/relay/kopplungscode");
+            var (c, _, _) = await otto.Send("POST", "/api/vorschau/relay/kopplungscode");
             // Relay is off here, so the handler may fail in other ways; only 401 and 403 would
             // show that authorization blocked a superadmin.
             return c is not (401 or 403);
         });
-        Check("Superadmin: Konto mit Rolle 'kind' anlegen -> 400", async () => (await guenter.Send("POST", "/api/auth/konten",
+        Check("Superadmin: Konto mit Rolle 'kind' anlegen -> 400", async () => (await otto.Send("POST", "/api/auth/konten",
             new { aktion = "anlegen", name = "Mia", rolle = "kind", passwort = PwAdmin, eigenesPasswort = PwSuper })).code == 400);
-        Check("Superadmin: Anlegen ohne eigenes Passwort -> 403", async () => (await guenter.Send("POST", "/api/auth/konten",
+        Check("Superadmin: Anlegen ohne eigenes Passwort -> 403", async () => (await otto.Send("POST", "/api/auth/konten",
             new { aktion = "anlegen", name = "Greta", rolle = "admin", passwort = PwAdmin, eigenesPasswort = "falsch-falsch-falsch" })).code == 403);
         Check("Superadmin: Admin Greta anlegen -> 201", async () =>
-            (await guenter.Send("POST", "/api/auth/konten",
+            (await otto.Send("POST", "/api/auth/konten",
                 new { aktion = "anlegen", name = "Greta", rolle = "admin", passwort = PwAdmin, eigenesPasswort = PwSuper })).code == 201
             && auth.Rolle("greta") == "admin");
         // Otto is the only superadmin at this point since Greta was created as admin, so deleting
         // him must give 409.
         Check("Superadmin: letzten Superadmin loeschen -> 409", async () =>
-            (await guenter.Send("POST", "/api/auth/konten",
+            (await otto.Send("POST", "/api/auth/konten",
                 new { aktion = "loeschen", name = "Otto", rolle = (string?)null, passwort = (string?)null, eigenesPasswort = PwSuper })).code == 409);
 
         // Abmelden; Cookie danach ungueltig.
-        var bAlterCookie = lorrevio.Cookie;
+        var alterCookie = lorrevio.Cookie;
         Check("Abmelden -> 204", (await lorrevio.Send("POST", "/api/auth/abmelden")).code == 204);
         Check("Nach Abmelden: alter Cookie -> 401",
-            (await new Klient(basis) { Cookie = bAlterCookie }.Send("GET", "/api/status")).code == 401);
+            (await new Klient(basis) { Cookie = alterCookie }.Send("GET", "/api/status")).code == 401);
 
-        // Sitzungsablauf: 29 Minuten leerlaufen lassen -> noch gueltig; 31 -> weg (P1-7: 30-Minuten-Leerlauf).
-        using (var silvia = new Klient(basis))
+        // Sitzungsablauf: 29 Minuten leerlaufen lassen -> noch gueltig; 31 -> weg (30-Minuten-Leerlauf).
+        using (var greta = new Klient(basis))
         {
-            await silvia.Anmelden("Greta", PwAdmin);
+            await greta.Anmelden("Greta", PwAdmin);
             uhr.Vor(TimeSpan.FromMinutes(29));
             Check("Sitzung: 29 min Leerlauf -> noch gueltig",
-                (await silvia.Send("GET", "/api/status")).code == 200);
+                (await greta.Send("GET", "/api/status")).code == 200);
             // Time has now moved 29 + 31 = 60 minutes, but the request at 29 minutes refreshed the
             // idle stamp, so the gap since the last use is 31 minutes, just past the 30-minute
             // limit.
             uhr.Vor(TimeSpan.FromMinutes(31));
             Check("Sitzung: 31 min Leerlauf -> 401",
-                (await silvia.Send("GET", "/api/status")).code == 401);
+                (await greta.Send("GET", "/api/status")).code == 401);
         }
-        // Absoluter Sitzungsablauf: rund 12,1 Stunden (25 Schritte von 29 Minuten, P1-7) -> weg, obwohl dauernd
+        // Absoluter Sitzungsablauf: rund 12,1 Stunden (25 Schritte von 29 Minuten) -> weg, obwohl dauernd
         // aktiv.
         using (var dauer = new Klient(basis))
         {
@@ -410,7 +410,7 @@ public static class CockpitAuthTests
             var mitRichtig = await angreifer.Send("POST", "/api/auth/anmelden",
                 new { name = "Greta", passwort = PwAdmin }, csrf: false);
             Check("Bremse: nach 5 Fehlversuchen auch richtiges Passwort -> 429 mit Retry-After", () =>
-                mitRichtig.code == 429 && mitRichtig.Item3.Headers.RetryAfter is not null);
+                mitRichtig.code == 429 && mitRichtig.antwort.Headers.RetryAfter is not null);
             Check("Bremse: anderes Konto nicht betroffen",
                 await new Klient(basis).Anmelden("Otto", PwSuper) == 200);
             // 16 minutes must exceed the lockout window; if the lock lasts longer this check fails
@@ -419,11 +419,11 @@ public static class CockpitAuthTests
             Check("Bremse: nach Ablauf wieder moeglich (keine Dauersperre)",
                 await new Klient(basis).Anmelden("Greta", PwAdmin) == 200);
             // Erfundene Namen (20 Fehlversuche): die globale Drossel greift; ein Konto,
-            // das selbst 0 eigene Fehlversuche hat, bleibt mit dem richtigen Passwort erreichbar (P1-2).
+            // das selbst 0 eigene Fehlversuche hat, bleibt mit dem richtigen Passwort erreichbar.
             uhr.Vor(TimeSpan.FromMinutes(2));
             for (var i = 0; i < 20; i++)
                 await new Klient(basis).Anmelden("Erfunden" + i, "falsch-falsch-falsch");
-            Check("Bremse global: 20 Fehlversuche mit erfundenen Namen sperren ein unbeteiligtes Konto mit richtigem Passwort nicht aus (P1-2)",
+            Check("Bremse global: 20 Fehlversuche mit erfundenen Namen sperren ein unbeteiligtes Konto mit richtigem Passwort nicht aus",
                 await new Klient(basis).Anmelden("Otto", PwSuper) == 200);
             var erfundenNochmal = await new Klient(basis).Send("POST", "/api/auth/anmelden",
                 new { name = "Erfunden99", passwort = "falsch-falsch-falsch" }, csrf: false);
@@ -521,11 +521,11 @@ public static class CockpitAuthTests
         app.MapGet("/api/nicht-gelistet", () => "geheim"); // bewusst ohne Routeneintrag
         await app.StartAsync();
         var basis = app.Urls.First(u => u.StartsWith("http://127.0.0.1:"));
-        using var guenter = new Klient(basis);
-        await guenter.Anmelden("Otto", PwSuper);
+        using var otto = new Klient(basis);
+        await otto.Anmelden("Otto", PwSuper);
         Check("Fail closed: ungelisteter Endpunkt -> 403 trotz Superadmin", async () =>
         {
-            var (code, body, _) = await guenter.Send("GET", "/api/nicht-gelistet");
+            var (code, body, _) = await otto.Send("GET", "/api/nicht-gelistet");
             return code == 403 && !body.Contains("geheim");
         });
     }
@@ -596,7 +596,7 @@ public static class CockpitAuthTests
         }
 
         /// <summary>Basiszeile (Methode, Pfad), Cookie bei Bedarf, CSRF und Origin bei Bedarf.</summary>
-        public async Task<(int code, string body, HttpResponseMessage)> Send(string method, string pfad,
+        public async Task<(int code, string body, HttpResponseMessage antwort)> Send(string method, string pfad,
             object? json = null, bool csrf = true, Dictionary<string, string>? kopf = null, bool origin = true)
         {
             var req = new HttpRequestMessage(new HttpMethod(method), Basis + pfad);

@@ -151,7 +151,7 @@ internal static class CockpitSuperadmin
                 uebergang = zugang["uebergang"]?.GetValue<bool>() ?? false,
                 ungueltig = zugang["ungueltig"]?.GetValue<bool>() ?? false,
                 hinweis = (string?)zugang["hinweis"],
-                ziel = "VISINCLOUD.Relay.Cockpit",
+                ziel = RelayDienstzugang.TresorZiel,
                 relay = relay.Basis?.Host,
             });
         });

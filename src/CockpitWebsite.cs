@@ -15,10 +15,10 @@ using Microsoft.Extensions.Primitives;
 namespace FenvaRix;
 
 /// <summary>
-/// Die betreiberseitige Vorschau für „eine genau benannte Website für beide Kinder“ (ADR-019).
+/// Die betreiberseitige Vorschau für „eine genau benannte Website für beide Kinder“.
 /// Bewusst neben, nicht in der Suchgerät-Kette: die fail-closed-Kette drückt ja gerade alle
-/// Websites weg, eine reine Freigabekette ginge am eigenen Zweck vorbei. Eigener Gerät-Token
-/// (ADR-018, CAS-169). Der Filter bleibt die harte Grenze.
+/// Websites weg, eine reine Freigabekette ginge am eigenen Zweck vorbei. Eigener Gerät-Token.
+/// Der Filter bleibt die harte Grenze.
 /// </summary>
 public sealed class CockpitWebsite
 {
@@ -93,7 +93,7 @@ public sealed class CockpitWebsite
 
     /// <summary>
     /// Wird die Vorschau gar nicht erst eingerichtet, dient dieselbe Adresse eine ehrliche
-    /// Erklärung (ADR-019) – „nicht eingerichtet“, nicht „noch nicht gebaut“.
+    /// Erklärung – „nicht eingerichtet“, nicht „noch nicht gebaut“.
     /// </summary>
     public static void MapAus(WebApplication app, string hinweis)
     {
@@ -107,7 +107,7 @@ public sealed class CockpitWebsite
         TimeZoneInfo.ConvertTime(t, Madrid).ToString("dd.MM. HH:mm");
 
     /// <summary>
-    /// Ehrlich und ohne Fachsprache (ADR-019): Zielbild, was der Filter gerade am Computerschalter
+    /// Ehrlich und ohne Fachsprache: Zielbild, was der Filter gerade am Computerschalter
     /// markiert hat, wann zuletzt abgeglichen wurde – und nie eine Zahl, die gleich falsch ist.
     /// </summary>
     private string UmsetzungText()
@@ -182,7 +182,7 @@ public sealed class CockpitWebsite
         }
     }
 
-    /// <summary>Nur nach dauerhaft zu einer ausdrücklichen Bestätigung (CAS-195, ADR-019).</summary>
+    /// <summary>Nur nach dauerhaft zu einer ausdrücklichen Bestätigung.</summary>
     private sealed record SperrBody(string? FreigabeId, string? Domain, string? Revision, bool Bestaetigung);
 
     private async Task<IResult> Sperren(HttpContext ctx, CancellationToken ct)

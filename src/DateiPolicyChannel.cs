@@ -10,24 +10,24 @@ public sealed class DateiPolicyChannel : IPolicyChannel
     public DateiPolicyChannel(string ordner)
         => this.ordner = ordner;
 
-    private string P(string name) => Path.Combine(ordner, name);
+    private string Pfad(string name) => Path.Combine(ordner, name);
 
     public PolicyEnvelope? HoleRegel()
     {
-        if (!File.Exists(P("regel.json"))) return null;
-        var regel = JsonSerializer.Deserialize<ScreenTimePolicy>(File.ReadAllText(P("regel.json")), ScreenTimeJson.Options)
+        if (!File.Exists(Pfad("regel.json"))) return null;
+        var regel = JsonSerializer.Deserialize<ScreenTimePolicy>(File.ReadAllText(Pfad("regel.json")), ScreenTimeJson.Options)
             ?? throw new JsonException("leer");
         return new PolicyEnvelope(regel.Version, regel);
     }
 
     public IReadOnlyList<ScreenTimeGrant> HoleFreigaben()
-        => File.Exists(P("freigaben.json"))
-            ? JsonSerializer.Deserialize<List<ScreenTimeGrant>>(File.ReadAllText(P("freigaben.json")), ScreenTimeJson.Options) ?? throw new JsonException("Freigaben fehlen")
+        => File.Exists(Pfad("freigaben.json"))
+            ? JsonSerializer.Deserialize<List<ScreenTimeGrant>>(File.ReadAllText(Pfad("freigaben.json")), ScreenTimeJson.Options) ?? throw new JsonException("Freigaben fehlen")
             : [];
 
     public IReadOnlyList<AnfrageEntscheidung> HoleEntscheidungen()
-        => File.Exists(P(AnfrageEntscheidung.Datei))
-            ? JsonSerializer.Deserialize<List<AnfrageEntscheidung>>(File.ReadAllText(P(AnfrageEntscheidung.Datei)), ScreenTimeJson.Options) ?? throw new JsonException("Entscheidungen fehlen")
+        => File.Exists(Pfad(AnfrageEntscheidung.Datei))
+            ? JsonSerializer.Deserialize<List<AnfrageEntscheidung>>(File.ReadAllText(Pfad(AnfrageEntscheidung.Datei)), ScreenTimeJson.Options) ?? throw new JsonException("Entscheidungen fehlen")
             : [];
 
     public void BestaetigeRegel(int version) => Schreiben("bestaetigung.json", new { version });
@@ -36,8 +36,8 @@ public sealed class DateiPolicyChannel : IPolicyChannel
 
     public void MeldeAnfrage(ScreenTimeRequest anfrage)
     {
-        var liste = File.Exists(P("anfragen.json"))
-            ? JsonSerializer.Deserialize<List<ScreenTimeRequest>>(File.ReadAllText(P("anfragen.json")), ScreenTimeJson.Options) ?? []
+        var liste = File.Exists(Pfad("anfragen.json"))
+            ? JsonSerializer.Deserialize<List<ScreenTimeRequest>>(File.ReadAllText(Pfad("anfragen.json")), ScreenTimeJson.Options) ?? []
             : [];
         liste.RemoveAll(x => x.Id == anfrage.Id);
         liste.Add(anfrage);
@@ -46,8 +46,8 @@ public sealed class DateiPolicyChannel : IPolicyChannel
 
     private void Schreiben<T>(string name, T value)
     {
-        var ziel = P(name);
-        var tmp = P(name + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        var ziel = Pfad(name);
+        var tmp = Pfad(name + "." + Guid.NewGuid().ToString("N") + ".tmp");
         File.WriteAllText(tmp, JsonSerializer.Serialize(value, ScreenTimeJson.Options));
         File.Move(tmp, ziel, overwrite: true);
     }

@@ -7,11 +7,11 @@ namespace FenvaRix;
 
 /// <summary>
 /// Mitgelaufene Sicherung der Daten-Dateien – bewusst nicht Lernverlauf-speziell, sondern für jede
-/// Datei, die wir besitzen und die nur lokal lebt (CAS-168, ADR-017 beschreibt die Regel für die
-/// Lernverlaufs-Datei ausdrücklich als Vorlage für andere Dateien dieser Art).
+/// Datei, die wir besitzen und die nur lokal lebt (die Regel für die Lernverlaufs-Datei gilt
+/// ausdrücklich als Vorlage für andere Dateien dieser Art).
 ///
-/// Wir sichern, die Eltern stellen zurück – nie automatisch (ADR-017, Arbeitsauftrag-Abschnitt 8
-/// „Wiederherstellung ist Elternsache und nichts anderes“). Sichtbar: die Sicherung nimmt einen
+/// Wir sichern, die Eltern stellen zurück – nie automatisch
+/// („Wiederherstellung ist Elternsache und nichts anderes“). Sichtbar: die Sicherung nimmt einen
 /// fertigen Stand, nie ein Zwischenergebnis; ein Rücknehmen kann man selbst wieder zurücknehmen,
 /// weil die beschädigte Datei ausdrücklich als „.kaputt-…“ aufbewahrt wird.
 ///
@@ -130,7 +130,7 @@ public sealed class DatenSicherung
         }
     }
 
-    /// <summary>„Verschieben von von auf nach“ – der Migrations-Pfad (CAS-168, ADR-017).</summary>
+    /// <summary>„Verschieben von von auf nach“ – der Migrations-Pfad.</summary>
     public string? VorMigration(string datei, int von, int nach) =>
         Sichern(datei, $"vor-migration-{von}-{nach}");
 
@@ -145,7 +145,7 @@ public sealed class DatenSicherung
 
     /// <summary>
     /// Für den Geräte-Spiegel (DienstSpiegel) – kein Anspruch auf alle denkbaren Ursachen, eine
-    /// nicht mehr lesbare Datei wird als vollständige gewertet und wie unter ADR-017 beiseitegelegt.
+    /// nicht mehr lesbare Datei wird als vollständige gewertet und beiseitegelegt.
     /// </summary>
     internal bool Wiederherstellen(string datei, Func<byte[], bool> gueltig, Action<string>? warnung = null)
     {
@@ -174,7 +174,7 @@ public sealed class DatenSicherung
                 {
                     continue;
                 }
-                var zuletzt = Path.GetDirectoryName(Path.GetFullPath(datei))!;
+                var zielOrdner = Path.GetDirectoryName(Path.GetFullPath(datei))!;
                 var kaputt = datei + ".kaputt-" + uhr.GetUtcNow().UtcDateTime.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
                 // The current file is moved aside, not deleted, so the restore can itself be
                 // undone.
@@ -184,7 +184,7 @@ public sealed class DatenSicherung
                 }
                 // Written to a temp file in the target folder first, so datei is replaced by a
                 // move and never seen half-written.
-                var kopie = Path.Combine(zuletzt, "wiederherstellen-" + Guid.NewGuid().ToString("N") + ".tmp");
+                var kopie = Path.Combine(zielOrdner, "wiederherstellen-" + Guid.NewGuid().ToString("N") + ".tmp");
                 using (var f = PrivateStoreFiles.OpenPrivate(kopie, FileMode.CreateNew))
                 {
                     f.Write(inhalt);
@@ -202,9 +202,9 @@ public sealed class DatenSicherung
 
 /// <summary>
 /// Hält die tägliche Sicherung der Eltern-Daten von einer Stelle aus lebendig – ohne die
-/// Solo/Eltern-Trennung anzutasten (ADR-010) und ohne an irgendeiner Stelle die Filter zu berühren.
+/// Solo/Eltern-Trennung anzutasten und ohne an irgendeiner Stelle die Filter zu berühren.
 /// Jede Sicherung ist einzeln abgegrenzt: ist eine Sicherung beschädigt, bricht sie nur ab, alle
-/// übrigen laufen weiter (ADR-017).
+/// übrigen laufen weiter.
 /// </summary>
 public sealed class DatenSicherungsDienst(
     DatenSicherung sicherung,

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Hosting;
 
 namespace FenvaRix;
 
-/// <summary>Selbsttest der Daten-Grundlagen (P8): eigene Sicherung, Aufbewahrung, Rückfall bei
+/// <summary>Selbsttest der Daten-Grundlagen: eigene Sicherung, Aufbewahrung, Rückfall bei
 /// kaputten Daten, Tagessicherung per Dienst, Migrations-Sicherung.</summary>
 public static class DatenTests
 {
@@ -108,7 +108,7 @@ public static class DatenTests
         File.WriteAllText(datei, """{"a":1}""");
         var sicherung = new DatenSicherung(Path.Combine(wurzel, "g-sich"), uhr);
 
-        // 1. Kopie mit gleichem Inhalt und Prüfsumme.
+        // Kopie mit gleichem Inhalt und Prüfsumme.
         string? kopie = sicherung.Sichern(datei, "taeglich");
         Check("Sichern: Kopie mit gleichem Inhalt und SHA-256-Datei", () =>
             kopie is not null && File.ReadAllText(kopie) == """{"a":1}""" && File.Exists(kopie + ".sha256"));
@@ -117,7 +117,7 @@ public static class DatenTests
         Check("Sichern: fehlende Quelle -> keine Sicherung, keine Ausnahme", () =>
             sicherung.Sichern(Path.Combine(daten, "gibtsnicht.json"), "taeglich") is null);
 
-        // 3/4. Taeglichkeit.
+        // Taeglichkeit.
         Check("Taeglich: direkt nach Sicherung nicht faellig, nach 23 h nicht, nach 25 h faellig", () =>
         {
             bool a = sicherung.TaeglichFaellig(datei);
@@ -127,7 +127,7 @@ public static class DatenTests
             return !a && !b && sicherung.TaeglichFaellig(datei);
         });
 
-        // 5. Aufbewahrung: hoechstens 14 je Datei, die juengsten bleiben.
+        // Aufbewahrung: hoechstens 14 je Datei, die juengsten bleiben.
         for (int i = 0; i < 20; i++)
         {
             uhr.Vor(TimeSpan.FromMinutes(1));
@@ -142,7 +142,7 @@ public static class DatenTests
         Check("Aufbewahrung: SHA-Dateien der geloeschten Sicherungen mit entfernt", () =>
             Directory.GetFiles(Path.GetDirectoryName(liste[0])!, "*.sha256").Length == 14);
 
-        // 7. Migrations-Sicherung.
+        // Migrations-Sicherung.
         uhr.Vor(TimeSpan.FromMinutes(1));
         string? vm = sicherung.VorMigration(datei, 1, 2);
         Check("Vor Migration: eigene Sicherung mit Grund vor-migration-1-2", () =>
@@ -154,7 +154,7 @@ public static class DatenTests
         });
     }
 
-    /// <summary>Grenzen/Sicherheit (P8): Grund-Format, Lage der Kopien unter dem Sicherungsziel,
+    /// <summary>Grenzen/Sicherheit: Grund-Format, Lage der Kopien unter dem Sicherungsziel,
     /// nicht beschreibbares Ziel.</summary>
     private static void SicherungGrenzen(string wurzel)
     {
@@ -197,10 +197,10 @@ public static class DatenTests
         // A plain file at the target path makes any folder creation under it fail, giving an
         // unwritable target without touching permissions.
         File.WriteAllText(blockiert, "keine Ablage");
-        var sb = new DatenSicherung(blockiert, uhr);
+        var blockierteSicherung = new DatenSicherung(blockiert, uhr);
         Check("Sichern: Ziel nicht beschreibbar (Datei statt Ordner) -> IOException/UnauthorizedAccess, Quelle unveraendert", () =>
         {
-            try { sb.Sichern(datei, "taeglich"); return false; }
+            try { blockierteSicherung.Sichern(datei, "taeglich"); return false; }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             { return File.ReadAllText(datei) == """{"a":1}"""; }
         });
@@ -209,7 +209,7 @@ public static class DatenTests
         {
             // The service turns the exception into exactly one warning naming the file instead of
             // letting it escape.
-            new DatenSicherungsDienst(sb, () => [datei], uhr, warnungen.Add).Lauf();
+            new DatenSicherungsDienst(blockierteSicherung, () => [datei], uhr, warnungen.Add).Lauf();
             return warnungen.Count == 1 && warnungen[0].Contains("probe.json");
         });
     }
@@ -353,7 +353,7 @@ public static class DatenTests
         Check("Dienst: nach 25 h neue Tagessicherung", () =>
             sicherung.Sicherungen(datei).Count == 2);
 
-        // P8-Nachtrag: soll.json gehört zum Tages-Paket. Dateiliste des Cockpit-Start +
+        // soll.json gehört zum Tages-Paket. Dateiliste des Cockpit-Start +
         // Sicherungslauf.
         string cdaten = Path.Combine(wurzel, "cockpit-p8");
         var soll = new AdGuardSoll(AdGuardVerwaltung.SollOrdner(Path.Combine(cdaten, "adguard")));
@@ -362,18 +362,18 @@ public static class DatenTests
         string web = Path.Combine(cdaten, "website", "journal");
         PrivateStoreFiles.PrepareDirectory(web);
         File.WriteAllText(Path.Combine(web, "auftraege.json"), "{}");
-        var p8 = CockpitHost.SicherungsDateien(cdaten, Path.Combine(cdaten, "personen", "personen.json"), Path.Combine(cdaten, "konten.dat")).ToList();
-        Check("P8: Dateiliste enthaelt Personen, Konten, Website-Journal und AdGuard-Soll (soll.json)", () =>
-            p8.Contains(soll.Datei) && p8.Contains(Path.Combine(cdaten, "personen", "personen.json"))
-            && p8.Contains(Path.Combine(cdaten, "konten.dat")) && p8.Contains(Path.Combine(web, "auftraege.json")));
-        var sichP8 = new DatenSicherung(Path.Combine(wurzel, "p8-sich"), uhr);
-        new DatenSicherungsDienst(sichP8, () => CockpitHost.SicherungsDateien(cdaten, Path.Combine(cdaten, "personen", "personen.json"), Path.Combine(cdaten, "konten.dat")),
+        var sicherungsDateien = CockpitHost.SicherungsDateien(cdaten, Path.Combine(cdaten, "personen", "personen.json"), Path.Combine(cdaten, "konten.dat")).ToList();
+        Check("Dateiliste enthaelt Personen, Konten, Website-Journal und AdGuard-Soll (soll.json)", () =>
+            sicherungsDateien.Contains(soll.Datei) && sicherungsDateien.Contains(Path.Combine(cdaten, "personen", "personen.json"))
+            && sicherungsDateien.Contains(Path.Combine(cdaten, "konten.dat")) && sicherungsDateien.Contains(Path.Combine(web, "auftraege.json")));
+        var cockpitSicherung = new DatenSicherung(Path.Combine(wurzel, "p8-sich"), uhr);
+        new DatenSicherungsDienst(cockpitSicherung, () => CockpitHost.SicherungsDateien(cdaten, Path.Combine(cdaten, "personen", "personen.json"), Path.Combine(cdaten, "konten.dat")),
             uhr).Lauf();
-        Check("P8: Tageslauf sichert soll.json (AdGuard-Soll) mit", () =>
-            sichP8.Sicherungen(soll.Datei).Count == 1);
+        Check("Tageslauf sichert soll.json (AdGuard-Soll) mit", () =>
+            cockpitSicherung.Sicherungen(soll.Datei).Count == 1);
 
         // Soll-Lesesicht: eine kaputte Datei ohne gute Sicherung darf NIE wie „keine Listen“/
-        // „alles aus“ gelesen werden (P8).
+        // „alles aus“ gelesen werden.
         string sollOrdner = Path.Combine(wurzel, "soll-rueckfall");
         var sollSich = new DatenSicherung(Path.Combine(wurzel, "soll-sich"), uhr);
         var warnungen = new List<string>();

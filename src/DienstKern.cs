@@ -166,9 +166,9 @@ public sealed partial class DienstKern
 
             // Entries claiming another session or carrying an invalid name are dropped silently.
             var prozesse = m.Prozesse.Where(p => p.SessionId == clientSitzung && NameOk(p.Name)).ToList();
-            var vg = m.Vordergrund is { } v && v.SessionId == clientSitzung && NameOk(v.Name) ? v : null;
+            var vordergrund = m.Vordergrund is { } v && v.SessionId == clientSitzung && NameOk(v.Name) ? v : null;
             // Idle time is clamped to 0..86400 seconds, at most one day.
-            letzte = new Schnappschuss(clientSitzung, m.Pid, vg,
+            letzte = new Schnappschuss(clientSitzung, m.Pid, vordergrund,
                 TimeSpan.FromSeconds(Math.Clamp(m.LeerlaufSekunden, 0, 86400)), prozesse,
                 wach(), wall());
 
@@ -215,24 +215,24 @@ public sealed partial class DienstKern
             return new DienstAntwort(true, null,
                 new List<HelferAktion>(1) { new HelferAktion("freigabe", app) });
         }
-        if (frage == "infobereich")
+        if (frage == Infobereich.Frage)
             return new DienstAntwort(true, null,
                 new List<HelferAktion>(1) { Infobereich.Aktion(Waechter.InfobereichStand()) });
-        if (frage == "kind-seite")
+        if (frage == KinderEinstieg.Frage)
         {
             var adresse = KindSeitenUrl();
             if (!KinderEinstieg.AdresseGueltig(adresse))
                 return new DienstAntwort(false, FehlerKeineSeite, new List<HelferAktion>());
             return new DienstAntwort(true, null,
-                new List<HelferAktion>(1) { new HelferAktion("kind-seite", "", Url: adresse) });
+                new List<HelferAktion>(1) { new HelferAktion(KinderEinstieg.Frage, "", Url: adresse) });
         }
-        if (frage != "website-seite")
+        if (frage != WebsiteEinstieg.Frage)
             return new DienstAntwort(false, "Frage unbekannt", new List<HelferAktion>());
         var websiteAdresse = WebsiteSeitenUrl();
         if (!WebsiteEinstieg.AdresseGueltig(websiteAdresse))
             return new DienstAntwort(false, FehlerKeineSeite, new List<HelferAktion>());
         return new DienstAntwort(true, null,
-            new List<HelferAktion>(1) { new HelferAktion("website-seite", "", Url: websiteAdresse) });
+            new List<HelferAktion>(1) { new HelferAktion(WebsiteEinstieg.Frage, "", Url: websiteAdresse) });
     }
 
     /// <summary>
@@ -367,12 +367,12 @@ public sealed partial class DienstKern
     private Schnappschuss OhneHelfer(int sitzung,
         IReadOnlyList<WaechterProzess>? echt, TimeSpan jetzt)
     {
-        var klammer = echt?.Where(p => p != null && p.SessionId == sitzung && NameOk(p.Name)).ToList()
-                      ?? new List<WaechterProzess>();
+        var prozesse = echt?.Where(p => p != null && p.SessionId == sitzung && NameOk(p.Name)).ToList()
+                       ?? new List<WaechterProzess>();
         // Without a helper, the placeholder LueckenApp is the foreground program with pid 0 and
         // zero idle time, so the whole span is booked on it. The own pid -1 matches no process.
         return new Schnappschuss(sitzung, -1, new WaechterProzess(0, LueckenApp, sitzung),
-            default, klammer, jetzt, wall());
+            default, prozesse, jetzt, wall());
     }
 
     private static Schnappschuss Geprueft(Schnappschuss m, IReadOnlyList<WaechterProzess>? echt)

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace FenvaRix;
 
-/// <summary>Der Waechter-Dienst als Geräteseite (D49, D50): öffnet den Relay-Kanal, sobald eine Kopplung besteht. Nur der Dienst darf die Netzverbindung aufbauen (F15).</summary>
+/// <summary>Der Waechter-Dienst als Geräteseite: öffnet den Relay-Kanal, sobald eine Kopplung besteht. Nur der Dienst darf die Netzverbindung aufbauen.</summary>
 public sealed class DienstRelayAnbindung(
     WaechterPfade pfade, IGeraeteTokenSpeicher tokens, Func<DateTimeOffset> jetzt, Action<string> log,
     IReadOnlyCollection<System.Security.Principal.SecurityIdentifier>? zusatz = null,
@@ -18,7 +18,7 @@ public sealed class DienstRelayAnbindung(
                                                                         RelayPolicyChannel.Koppeln(relayUrl, daten, code, name, tokenSpeicher,
                                                                             ct: cts, zusatz: zusatz));
 
-    /// <summary>Öffnet den bestehenden Kanal, sofern gekoppelt und noch nicht widerrufen. Ohne Kopplung oder ohne Relay-Zustand null — die Ausgabe bleibt leer (R11, D49).</summary>
+    /// <summary>Öffnet den bestehenden Kanal, sofern gekoppelt und noch nicht widerrufen. Ohne Kopplung oder ohne Relay-Zustand null — die Ausgabe bleibt leer.</summary>
     public RelayPolicyChannel? Oeffnen(string kindId, Action<object>? kanalLog = null)
     {
         if (!Directory.Exists(RelayDaten))
@@ -45,7 +45,7 @@ public sealed class DienstRelayAnbindung(
                     Log: kanalLog, Zusatz: zusatz, StatusZusatz: statusZusatz), tokens: tokens);
     }
 
-    /// <summary>Arbeitet einen abgelegten Auftrag (D141) in Admin-Rechten ab. Die Datei wird in jedem Fall gelöscht — auch ungültige Aufträge lässt der Dienst nicht liegen (D141.18); Ergebnis wie gehabt (D66).</summary>
+    /// <summary>Arbeitet einen abgelegten Auftrag in Admin-Rechten ab. Die Datei wird in jedem Fall gelöscht — auch ungültige Aufträge lässt der Dienst nicht liegen; Ergebnis wie gehabt.</summary>
     public async Task<RelayPolicyChannel?> AuftragAbarbeiten(string kindId, Action<object>? kanalLog = null, CancellationToken ct = default)
     {
         var datei = WaechterKopplung.AuftragDatei(pfade);
@@ -83,7 +83,7 @@ public sealed class DienstRelayAnbindung(
             log("Kopplungsauftrag ungueltig - verworfen");
             return null;
         }
-        // Veraltete Aufträge werden verworfen — kein nachgelieferter Code gilt stundenlang (D141.19)
+        // Veraltete Aufträge werden verworfen — kein nachgelieferter Code gilt stundenlang
         var alter = jetzt() - auftrag.Erstellt;
         // Up to 5 minutes in the future is allowed for clock skew. For example, a job created 6
         // minutes ahead of this PC's clock is rejected.

@@ -53,8 +53,7 @@ public static class DienstSperrenHttp
 
             try
             {
-                var status = await dienst.Lesen(ct);
-                return Results.Json(status, DienstSperrenJson.Default.DiensteStatus);
+                return Results.Json(await dienst.Lesen(ct), DienstSperrenJson.Default.DiensteStatus);
             }
             catch
             {
@@ -108,8 +107,7 @@ public static class DienstSperrenHttp
             {
                 // A DienstFehler carries its own status and message; any other failure is reported
                 // as 502 without retry or rollback.
-                var ergebnis = await dienst.Aendern(aenderung, ct);
-                return Results.Json(ergebnis, DienstSperrenJson.Default.DienstErgebnis);
+                return Results.Json(await dienst.Aendern(aenderung, ct), DienstSperrenJson.Default.DienstErgebnis);
             }
             catch (DienstFehler ex)
             {

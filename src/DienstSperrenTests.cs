@@ -33,11 +33,11 @@ public static class DienstSperrenTests
     static async Task Lesen()
     {
         using Provider h = new(); using HttpClient http = new(h);
-        DienstSperren api = new(new DienstSperrenApi(http, "https://example.invalid", "kind", "fake-key"), "kind", "Kinderserver", "test-token", AuditPfad());
-        DiensteStatus s = await api.Lesen(default);
+        DienstSperren dienst = new(new DienstSperrenApi(http, "https://example.invalid", "kind", "fake-key"), "kind", "Kinderserver", "test-token", AuditPfad());
+        DiensteStatus s = await dienst.Lesen(default);
         // The device list spans two pages, and the second page is reached through a cursor.
         // Lorrevio belongs to server spanien, so it must be filtered out, leaving Anna and Felix.
-        Check("Echte HTTP-Lesepfade, konfigurierte Serverbindung und alle Geräte inklusive Folgeseite", s.ServerId == "kind" && s.ServerName == "Kinderserver" && s.BetroffeneGeraete.SequenceEqual(new[]{"Anna","Felix"}) && h.Requests.All(x=>x.Item1=="GET"));
+        Check("Echte HTTP-Lesepfade, konfigurierte Serverbindung und alle Geräte inklusive Folgeseite", s.ServerId == "kind" && s.ServerName == "Kinderserver" && s.BetroffeneGeraete.SequenceEqual(new[]{"Anna","Felix"}) && h.Requests.All(x=>x.Methode=="GET"));
         // A revision of 64 characters fits a 256-bit hash written as hex.
         Check("Katalog und Sperrflags mit CSRF-Token", s.Dienste.Count==2 && !s.Dienste.Single(x => x.Id == "tiktok").Gesperrt && s.Dienste.Single(x => x.Id == "youtube").Gesperrt && s.CsrfToken=="test-token" && s.Revision.Length == 64);
         // The revision must hash a canonical form. Otherwise the same upstream state, serialized
@@ -48,11 +48,11 @@ public static class DienstSperrenTests
     static async Task Schreiben()
     {
         using Provider h = new(); using HttpClient http = new(h);
-        string path = AuditPfad(); DienstSperren api = new(new DienstSperrenApi(http, "https://example.invalid", "kind", "fake-key"), "kind", "Kinderserver", "test-token", path);
+        string path = AuditPfad(); DienstSperren dienst = new(new DienstSperrenApi(http, "https://example.invalid", "kind", "fake-key"), "kind", "Kinderserver", "test-token", path);
         JsonNode before = h.Settings.DeepClone();
-        DiensteStatus start = await api.Lesen(default);
-        DienstErgebnis e = await api.Aendern(new("tiktok", true, start.Revision, true), default);
-        Check("Ein bestätigter echter PUT mit frischer Vollzustands-Verifikation", e.Verifiziert && e.Status.Dienste.Single(x=>x.Id=="tiktok").Gesperrt && h.Requests.Count(x=>x.Item1=="PUT") == 1);
+        DiensteStatus start = await dienst.Lesen(default);
+        DienstErgebnis e = await dienst.Aendern(new("tiktok", true, start.Revision, true), default);
+        Check("Ein bestätigter echter PUT mit frischer Vollzustands-Verifikation", e.Verifiziert && e.Status.Dienste.Single(x=>x.Id=="tiktok").Gesperrt && h.Requests.Count(x=>x.Methode=="PUT") == 1);
         // The expected after-state is the original plus only the tiktok flag. Index 0 is tiktok in
         // the fake settings. Any other difference means the write touched foreign settings.
         before["parental_control_settings"]!["blocked_services"]!.AsArray()[0]!["enabled"]=true;
@@ -65,10 +65,10 @@ public static class DienstSperrenTests
         // Exactly two files are expected: the pre-write snapshot and the audit entry. Neither may
         // contain the CSRF token or the API key.
         Check("Privater Vorher-Snapshot plus Audit ohne Token/Schlüssel", files.Length==2 && text.Contains("vorher") && !text.Contains("test-token") && !text.Contains("fake-key"));
-        DienstErgebnis noop = await api.Aendern(new("tiktok", true, e.Status.Revision, true), default);
-        Check("No-op verifiziert ohne weiteren PUT", noop.Verifiziert && h.Requests.Count(x=>x.Item1=="PUT")==1);
-        DienstErgebnis unblock = await api.Aendern(new("tiktok", false, noop.Status.Revision, true), default);
-        Check("Entsperren ändert genau ein Flag", unblock.Verifiziert && !unblock.Status.Dienste.Single(x=>x.Id=="tiktok").Gesperrt && h.Requests.Count(x=>x.Item1=="PUT")==2);
+        DienstErgebnis noop = await dienst.Aendern(new("tiktok", true, e.Status.Revision, true), default);
+        Check("No-op verifiziert ohne weiteren PUT", noop.Verifiziert && h.Requests.Count(x=>x.Methode=="PUT")==1);
+        DienstErgebnis unblock = await dienst.Aendern(new("tiktok", false, noop.Status.Revision, true), default);
+        Check("Entsperren ändert genau ein Flag", unblock.Verifiziert && !unblock.Status.Dienste.Single(x=>x.Id=="tiktok").Gesperrt && h.Requests.Count(x=>x.Methode=="PUT")==2);
     }
     static async Task SchutzUndFehler()
     {
@@ -79,8 +79,8 @@ public static class DienstSperrenTests
         };
         for(int i=0;i<modes.Length;i++){
             string mode=modes[i]; using Provider h=new(); using HttpClient http=new(h);
-            string path=AuditPfad(); DienstSperren api=new(new DienstSperrenApi(http,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",path);
-            DiensteStatus start=await api.Lesen(default);
+            string path=AuditPfad(); DienstSperren dienst=new(new DienstSperrenApi(http,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",path);
+            DiensteStatus start=await dienst.Lesen(default);
             DienstAenderung a=new("tiktok",true,start.Revision,true);
             int expected=502;
             if(mode=="id"){a=a with{DienstId="invalid/../id"};expected=400;}
@@ -108,8 +108,8 @@ public static class DienstSperrenTests
             // PUT, because the put flag gates them. The thrown exception text contains fake-key,
             // so the later check proves the key never reaches the error message.
             bool put=false;h.Override=r=>{if(mode=="get-failure")return new(HttpStatusCode.ServiceUnavailable);if(r.Method==HttpMethod.Put){put=true;if(mode=="put-failure")return new(HttpStatusCode.BadRequest);if(mode=="put-network")throw new HttpRequestException("sensitive upstream detail fake-key");if(mode=="mismatch")return new(HttpStatusCode.OK);}else if(put&&r.RequestUri!.AbsolutePath.EndsWith("/settings")){if(mode=="readback-failure")return new(HttpStatusCode.BadGateway);if(mode=="extra-change")h.Settings["protection_enabled"]=false;}return null;};
-            int code=200;string message="";try{await api.Aendern(a,default);}catch(DienstFehler ex){code=ex.StatusCode;message=ex.Message;}catch{code=-1;}
-            int puts=h.Requests.Count(x=>x.Item1=="PUT");
+            int code=200;string message="";try{await dienst.Aendern(a,default);}catch(DienstFehler ex){code=ex.StatusCode;message=ex.Message;}catch{code=-1;}
+            int puts=h.Requests.Count(x=>x.Methode=="PUT");
             // Refusals before the write must leave the PUT count at zero. This covers 400, 409, a
             // failed first GET, an unwritable audit path and malformed service lists. Every other
             // failure must show exactly one PUT, which proves there was no retry and no rollback
@@ -119,7 +119,7 @@ public static class DienstSperrenTests
         // Echte GET/PUT-Overlap: gleicher Ausgangsstand → genau ein Schreiben.
         using Provider ph=new(); using HttpClient client=new(ph);DienstSperren parallel=new(new DienstSperrenApi(client,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",AuditPfad());
         DiensteStatus ps = await parallel.Lesen(default);
-        async Task<int> parallel_()
+        async Task<int> ParallelAendern()
         {
             try { await parallel.Aendern(new("tiktok",true,ps.Revision,true),default); return 200; }
             catch(DienstFehler ex) { return ex.StatusCode; }
@@ -128,8 +128,8 @@ public static class DienstSperrenTests
         // Both calls start from the same revision. The one that enters second must see the state
         // already changed and refuse with 409, so the sorted results are exactly 200 and 409 with
         // a single PUT.
-        int[] results=await Task.WhenAll(parallel_(), parallel_());
-        Check("Semaphore: gleicher Ausgangsstand erlaubt nur einen Schreibvorgang", results.Order().SequenceEqual(new[]{200,409}) && ph.Requests.Count(x=>x.Item1=="PUT")==1);
+        int[] results=await Task.WhenAll(ParallelAendern(), ParallelAendern());
+        Check("Semaphore: gleicher Ausgangsstand erlaubt nur einen Schreibvorgang", results.Order().SequenceEqual(new[]{200,409}) && ph.Requests.Count(x=>x.Methode=="PUT")==1);
     }
     static async Task HttpGrenze()
     {
@@ -140,14 +140,14 @@ public static class DienstSperrenTests
         foreach(bool test in new[]{false,true})
         {
             string origin="";
-            using Provider h=new();using HttpClient http=new(h);DienstSperren api=new(new DienstSperrenApi(http,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",AuditPfad());
+            using Provider h=new();using HttpClient http=new(h);DienstSperren dienst=new(new DienstSperrenApi(http,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",AuditPfad());
             WebApplicationBuilder builder=WebApplication.CreateSlimBuilder();builder.WebHost.UseUrls("http://127.0.0.1:0");builder.Logging.ClearProviders();await using WebApplication app=builder.Build();
             try
             {
                 app.Use(async(c,next)=>{c.Response.Headers.CacheControl="no-store";await next();});
                 // In test mode no API object is passed. Both GET and POST must answer 503 and
                 // never reach the fake provider.
-                DienstSperrenHttp.Map(app, test ? null : api, test,"http://127.0.0.1:0","test-token",()=>origin);
+                DienstSperrenHttp.Map(app, test ? null : dienst, test,"http://127.0.0.1:0","test-token",()=>origin);
                 await app.StartAsync();
                 // The origin is only known after binding port 0. It is read lazily through the
                 // lambda, so the configured origin with port 0 is never used for the comparison.
@@ -184,7 +184,7 @@ public static class DienstSperrenTests
                 using HttpRequestMessage fremd=new(HttpMethod.Get,"/api/dienste");fremd.Headers.Add("Origin","http://evil.example");using HttpResponseMessage fr=await client.SendAsync(fremd);
                 // The test sends an exactly valid POST once, in the good case. That POST must be
                 // the only PUT to reach the provider.
-                Check("Fremdorigin-GET erhält keinen Token",fr.StatusCode==HttpStatusCode.Forbidden);Check("Nur ein explizit bestätigter HTTP-Schreibvorgang",h.Requests.Count(x=>x.Item1=="PUT")==1);
+                Check("Fremdorigin-GET erhält keinen Token",fr.StatusCode==HttpStatusCode.Forbidden);Check("Nur ein explizit bestätigter HTTP-Schreibvorgang",h.Requests.Count(x=>x.Methode=="PUT")==1);
             }
             finally
             {
@@ -197,8 +197,8 @@ public static class DienstSperrenTests
     {
         using Provider h=new(); using HttpClient client=new(h);string path=AuditPfad();
         h.Settings["future_credentials"]=new JsonObject{["api_key"]="never-persist-this",["csrfToken"]="never-persist-token"};
-        DienstSperren api=new(new DienstSperrenApi(client,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",path);
-        await api.Aendern(new("tiktok",true,DienstSperren.Revision(h.Settings),true),default);
+        DienstSperren dienst=new(new DienstSperrenApi(client,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",path);
+        await dienst.Aendern(new("tiktok",true,DienstSperren.Revision(h.Settings),true),default);
         string allFiles=string.Join("",Directory.GetFiles(path).Select(File.ReadAllText));
         // The snapshot must drop credential-like fields even under unknown keys. The upstream
         // value is checked as well, so the fake settings are shown to be unmodified rather than
@@ -209,8 +209,8 @@ public static class DienstSperrenTests
         {
             string path2=AuditPfad();
             h2.Settings["neues_feld"]=new JsonObject{["key"]="nie-im-audit-1",["pw"]="nie-im-audit-2",["auth"]="nie-im-audit-3",["sig"]=new JsonArray("nie-im-audit-4")};
-            DienstSperren api2=new(new DienstSperrenApi(client2,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",path2);
-            await api2.Aendern(new("tiktok",true,DienstSperren.Revision(h2.Settings),true),default);
+            DienstSperren dienst2=new(new DienstSperrenApi(client2,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",path2);
+            await dienst2.Aendern(new("tiktok",true,DienstSperren.Revision(h2.Settings),true),default);
             string auditJetzt=string.Join("",Directory.GetFiles(path2).Select(File.ReadAllText));
             // Unknown fields keep their name but lose their values, whatever their sub-key names.
             // Known fields such as blocked_services stay readable.
@@ -228,12 +228,12 @@ public static class DienstSperrenTests
             h3.Override=r=>{if(r.RequestUri!.AbsolutePath!="/oapi/v2/devices"){return null;}
                 string json=mode=="missing-navigation" ? "{\"items\":[]}" : mode=="missing-cursor" ? "{\"items\":[],\"navigation\":{\"next\":{\"page_number\":2}}}" : "{\"items\":[],\"navigation\":{\"next\":{\"page_number\":2,\"page_cursor\":\"loop\"}}}";
                 return Provider.Answer(JsonNode.Parse(json)!);};
-            DienstSperren api3=new(new DienstSperrenApi(http3,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",AuditPfad());
+            DienstSperren dienst3=new(new DienstSperrenApi(http3,"https://example.invalid","kind","fake-key"),"kind","Kinderserver","test-token",AuditPfad());
             bool refused=false;
-            try { await api3.Lesen(default); }
+            try { await dienst3.Lesen(default); }
             catch { refused = true; }
             Check("Geräteliste " + mode + ": keine unvollständige Erfolgsliste",
-                refused && h3.Requests.Count < 10 && h3.Requests.All(x=>x.Item1=="GET"));
+                refused && h3.Requests.Count < 10 && h3.Requests.All(x=>x.Methode=="GET"));
         }
         // Two calls to the token source must differ, so it does not return a constant. 64
         // characters fits 256 bits written as hex.

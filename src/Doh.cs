@@ -30,8 +30,7 @@ namespace FenvaRix
             using var res = await _http.SendAsync(req, ct);
             res.EnsureSuccessStatusCode();
 
-            var data = await res.Content.ReadAsByteArrayAsync(ct);
-            return Parse(data);
+            return Parse(await res.Content.ReadAsByteArrayAsync(ct));
         }
 
         /// <summary>Wire-DNS-Frage (RFC 1035): ID=0, RD=1, QDCOUNT=1, A IN.</summary>
@@ -74,8 +73,8 @@ namespace FenvaRix
             // skipped unread.
             for (int i = 0; i < qd; i++) p = SkipName(d, p) + 4;
 
-            var ipe = new List<string>();
-            var cne = new List<string>();
+            var ips = new List<string>();
+            var cnames = new List<string>();
             for (int i = 0; i < an; i++)
             {
                 p = SkipName(d, p);
@@ -84,11 +83,11 @@ namespace FenvaRix
                 // offset 8, and the record data starts 10 bytes in.
                 int rdlen = d[p + 8] << 8 | d[p + 9];
                 p += 10;
-                if (typ == 1 && rdlen == 4) ipe.Add(new System.Net.IPAddress(d.AsSpan(p, 4)).ToString());
-                else if (typ == 5) cne.Add(ReadName(d, p));
+                if (typ == 1 && rdlen == 4) ips.Add(new System.Net.IPAddress(d.AsSpan(p, 4)).ToString());
+                else if (typ == 5) cnames.Add(ReadName(d, p));
                 p += rdlen;
             }
-            return new Antwort(rCode, ipe, cne);
+            return new Antwort(rCode, ips, cnames);
         }
 
         private static int SkipName(byte[] d, int off)

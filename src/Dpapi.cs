@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 
 namespace FenvaRix;
 
-/// <summary>DPAPI ohne externe Abhängigkeit (D20.3). Der Maschinenumfang liegt hier zentral, die Verzeichnissondierung in PrivateStoreFiles.</summary>
+/// <summary>DPAPI ohne externe Abhängigkeit. Der Maschinenumfang liegt hier zentral, die Verzeichnissondierung in PrivateStoreFiles.</summary>
 [SupportedOSPlatform("windows")]
 internal static class Dpapi
 {
@@ -46,12 +46,12 @@ internal static class Dpapi
         var ent = GCHandle.Alloc(entropie, GCHandleType.Pinned);
         try
         {
-            var din = new DATA_BLOB { cbData = daten.Length, pbData = ein.AddrOfPinnedObject() };
-            var ein_blob = new DATA_BLOB { cbData = entropie.Length, pbData = ent.AddrOfPinnedObject() };
+            var eingabeBlob = new DATA_BLOB { cbData = daten.Length, pbData = ein.AddrOfPinnedObject() };
+            var entropieBlob = new DATA_BLOB { cbData = entropie.Length, pbData = ent.AddrOfPinnedObject() };
             bool ok = schuetzen
-                ? CryptProtectData(ref din, "VELVERIO Waechter", ref ein_blob, nint.Zero, nint.Zero,
+                ? CryptProtectData(ref eingabeBlob, "VELVERIO Waechter", ref entropieBlob, nint.Zero, nint.Zero,
                     UiForbidden | (maschine ? LocalMachine : 0), out var raus)
-                : CryptUnprotectData(ref din, nint.Zero, ref ein_blob, nint.Zero, nint.Zero, UiForbidden, out raus);
+                : CryptUnprotectData(ref eingabeBlob, nint.Zero, ref entropieBlob, nint.Zero, nint.Zero, UiForbidden, out raus);
             // GetLastWin32Error is read straight away so no later call can overwrite the error
             // code.
             if (!ok)

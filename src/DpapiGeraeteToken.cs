@@ -5,17 +5,17 @@ using System.Text.Json;
 
 namespace FenvaRix;
 
-/// <summary>Gerätetoken dienstweit auf diesem PC. DPAPI-Maschinenumfang (CRYPTPROTECT_LOCAL_MACHINE + fester Zusatzschlüssel) — Benutzerprofilteile genügen nicht, das SYSTEM-Konto hat kein interaktives Profil (D140.15); die Datei liegt im PrivateStore. Verliert das Token die Gegenstelle, stellt nur eine neue Kopplung ein neues aus (D140.19/D176).</summary>
+/// <summary>Gerätetoken dienstweit auf diesem PC. DPAPI-Maschinenumfang (CRYPTPROTECT_LOCAL_MACHINE + fester Zusatzschlüssel) — Benutzerprofilteile genügen nicht, das SYSTEM-Konto hat kein interaktives Profil; die Datei liegt im PrivateStore. Verliert das Token die Gegenstelle, stellt nur eine neue Kopplung ein neues aus.</summary>
 [SupportedOSPlatform("windows")]
 public sealed class DpapiGeraeteToken(string datei, IReadOnlyCollection<SecurityIdentifier>? zusatz = null) : IGeraeteTokenSpeicher
 {
-    /// <summary>Fester öffentlicher Zusatzschlüssel: er schützt nicht gegen Angreifer, die den PrivateStore lesen können — dieser Schutz ist das NTFS-Recht (D140.9). Er trennt den Kanal von DPAPI-Fremdanwendungen.</summary>
+    /// <summary>Fester öffentlicher Zusatzschlüssel: er schützt nicht gegen Angreifer, die den PrivateStore lesen können — dieser Schutz ist das NTFS-Recht. Er trennt den Kanal von DPAPI-Fremdanwendungen.</summary>
     private static readonly byte[] Entropie = Encoding.UTF8.GetBytes("VELVERIO.Waechter.Relay.Geraet.v1");
 
     private string datei = datei;
     private IReadOnlyCollection<SecurityIdentifier>? zusatz = zusatz;
 
-    /// <summary>Dienstweit unter ProgramData — Benutzerkontexte müssen das Token weder lesen noch abändern (D140.10).</summary>
+    /// <summary>Dienstweit unter ProgramData — Benutzerkontexte müssen das Token weder lesen noch abändern.</summary>
     public string Datei => datei;
     public string Beschreibung => "DPAPI-Datei " + datei;
 
@@ -32,7 +32,7 @@ public sealed class DpapiGeraeteToken(string datei, IReadOnlyCollection<Security
         // 8192-byte cap bounds what gets read and decrypted.
         if (blob.Length > 8192 || blob.Length == 0)
         {
-            // Lesegrenze wie bei Beleg/Identität: kein Riesenblob durch manipulierten Rest (N4)
+            // Lesegrenze wie bei Beleg/Identität: kein Riesenblob durch manipulierten Rest
             throw new InvalidDataException("Tokendatei ungueltig");
         }
         // Decryption needs no machine flag because the blob itself records its scope. A wrong
@@ -56,10 +56,10 @@ public sealed class DpapiGeraeteToken(string datei, IReadOnlyCollection<Security
 
     public void Schreiben(string deviceId, string token)
     {
-        var name = Path.GetDirectoryName(Path.GetFullPath(datei))!;
+        var ordner = Path.GetDirectoryName(Path.GetFullPath(datei))!;
         // The directory must exist with its restricted permissions before the temporary file is
         // created inside it.
-        PrivateStoreFiles.PrepareDirectory(name, zusatz);
+        PrivateStoreFiles.PrepareDirectory(ordner, zusatz);
         var klartext = JsonSerializer.SerializeToUtf8Bytes(new Inhalt(deviceId, token), ScreenTimeJson.Options);
         byte[] blob;
         // The plaintext is cleared even if encryption fails, so the token does not stay in the
@@ -67,7 +67,7 @@ public sealed class DpapiGeraeteToken(string datei, IReadOnlyCollection<Security
         try { blob = Dpapi.Verschluesseln(klartext, Entropie); }
         finally { Array.Clear(klartext); }
         // A unique name together with CreateNew means a leftover or planted file is never reused.
-        var tmp = Path.Combine(name, "geraet." + Guid.NewGuid().ToString("N") + ".tmp");
+        var tmp = Path.Combine(ordner, "geraet." + Guid.NewGuid().ToString("N") + ".tmp");
         try
         {
             using (var stream = PrivateStoreFiles.OpenPrivate(tmp, FileMode.CreateNew, zusatz))

@@ -22,32 +22,32 @@ public static class RelayEntscheidung
     {
         // This clamps to the request time, so a fast or skewed local clock never dates the
         // decision before the request.
-        var entscheidung = jetzt < a.CreatedAt ? a.CreatedAt : jetzt;
+        var entscheidungsZeit = jetzt < a.CreatedAt ? a.CreatedAt : jetzt;
         if (option == "nein")
-            return new(a.LocalId, a.KindId, RequestStatus.Denied, entscheidung, Von, null);
+            return new(a.LocalId, a.KindId, RequestStatus.Denied, entscheidungsZeit, Von, null);
         // "30" maps to 0 unless the target proved it can handle it, so it ends in the
         // unknown-choice exception rather than a silent grant.
         var minuten = option switch { "15" => 15, "60" => 60, "30" when zielKann30 => 30, _ => 0 };
         // Program blocks are approved without any grant object; only "tag" or a valid minute
         // option qualifies.
         if (a.Reason == BlockReason.Program && (minuten > 0 || option == "tag"))
-            return new(a.LocalId, a.KindId, RequestStatus.Approved, entscheidung, Von, null);
+            return new(a.LocalId, a.KindId, RequestStatus.Approved, entscheidungsZeit, Von, null);
         // A policy is built only to carry the child's time zone into the grant helpers; the
         // child's zone counts, not this machine's.
-        var zeitzone = new ScreenTimePolicy { TimeZoneId = a.TimeZoneId };
-        zeitzone.Zone();
+        var zonenRegel = new ScreenTimePolicy { TimeZoneId = a.TimeZoneId };
+        zonenRegel.Zone();
         // Budget and category reasons add minutes for the child's local day, while other reasons allow a span
         // starting at the decision time.
-        var schlaf = a.Reason is BlockReason.Budget or BlockReason.Category;
+        var alsZusatzMinuten = a.Reason is BlockReason.Budget or BlockReason.Category;
         var gewaehrt = option switch
         {
-            "tag" => ScreenTimeGrant.UnlimitedToday(zeitzone, entscheidung, Von),
-            _ when minuten > 0 => schlaf
-                ? ScreenTimeGrant.ExtraMinutes(zeitzone, entscheidung, minuten, Von)
-                : ScreenTimeGrant.AllowFor(entscheidung, minuten, Von),
+            "tag" => ScreenTimeGrant.UnlimitedToday(zonenRegel, entscheidungsZeit, Von),
+            _ when minuten > 0 => alsZusatzMinuten
+                ? ScreenTimeGrant.ExtraMinutes(zonenRegel, entscheidungsZeit, minuten, Von)
+                : ScreenTimeGrant.AllowFor(entscheidungsZeit, minuten, Von),
             _ => throw new ArgumentException("Unbekannte Auswahl", nameof(option)),
         };
-        return new(a.LocalId, a.KindId, RequestStatus.Approved, entscheidung, Von, gewaehrt);
+        return new(a.LocalId, a.KindId, RequestStatus.Approved, entscheidungsZeit, Von, gewaehrt);
     }
 
     /// <summary>Liest aus dem Gerätestatus, ob das Gerät die Fähigkeit «extra-zeit-30» meldet —

@@ -50,38 +50,38 @@ public static partial class ExtraZeitRelayTests
         System.Action<string, bool> check, List<string> geheimnisse)
     {
         // The relay process is disposed in the finally below, even when pairing or a check throws.
-        var tr = await WebsiteTests.RelayStarten(dotnet, dll, root, relayLog);
-        RelayTests.LokalerRelay? prozess = tr.Prozess;
+        var relayStart = await WebsiteTests.RelayStarten(dotnet, dll, root, relayLog);
+        RelayTests.LokalerRelay? prozess = relayStart.Prozess;
         try
         {
-            geheimnisse.Add(tr.Passwort);
-            using var http = RelayEndpoint.NeuerClient(tr.Basis);
-            var eltern = await Eltern.Anmelden(http, tr.Familie, tr.Passwort, geheimnisse, CancellationToken.None);
-            using var client = new RelayElternClient(tr.Basis);
-            await client.Anmelden(tr.Familie, tr.Passwort, "Kreuztest Extra-Zeit (Kopplung)", CancellationToken.None);
-            var e = await client.KopplungscodeErzeugen("Kreuztest-PC", CancellationToken.None);
+            geheimnisse.Add(relayStart.Passwort);
+            using var http = RelayEndpoint.NeuerClient(relayStart.Basis);
+            var eltern = await Eltern.Anmelden(http, relayStart.Familie, relayStart.Passwort, geheimnisse, CancellationToken.None);
+            using var client = new RelayElternClient(relayStart.Basis);
+            await client.Anmelden(relayStart.Familie, relayStart.Passwort, "Kreuztest Extra-Zeit (Kopplung)", CancellationToken.None);
+            var kopplungscode = await client.KopplungscodeErzeugen("Kreuztest-PC", CancellationToken.None);
             // The pairing code is stored without dashes so a copy written in compact form is found
             // by the secret check as well.
-            geheimnisse.Add(e.Code.Replace("-", ""));
+            geheimnisse.Add(kopplungscode.Code.Replace("-", ""));
             var daten = System.IO.Path.Combine(root, "waechter");
-            var tok = new SpeicherGeraeteToken();
-            var g = await RelayPolicyChannel.Koppeln(tr.Basis, daten, e.Code, "Kreuztest-PC", tok);
+            var tokenSpeicher = new SpeicherGeraeteToken();
+            var kopplung = await RelayPolicyChannel.Koppeln(relayStart.Basis, daten, kopplungscode.Code, "Kreuztest-PC", tokenSpeicher);
             // The device token comes from the in-memory token store filled by pairing; it must
             // appear nowhere in the written channel state.
-            geheimnisse.Add(tok.Lesen()!.Value.Item2); // der Geraete-Token selbst
+            geheimnisse.Add(tokenSpeicher.Lesen()!.Value.Token); // der Geraete-Token selbst
             // Regel v1 an das Geraet schicken.
-            await client.RegelnSendenRoh(g.DeviceId, 1, JsonDocument.Parse(WaechterFaehigkeitenTests.Regel(1)).RootElement.Clone(), CancellationToken.None);
+            await client.RegelnSendenRoh(kopplung.DeviceId, 1, JsonDocument.Parse(WaechterFaehigkeitenTests.Regel(1)).RootElement.Clone(), CancellationToken.None);
             // Der Kanal holt die Regel, der Herzschlag meldet extra-zeit.
             var log = new List<string>();
             // Opened after rule v1 was sent, so the first cycle fetches the rule and the heartbeat
             // reports the capability.
-            var kanal = RelayPolicyChannel.Oeffnen(KindKanal(tr.Basis, daten, log), tok, null);
+            var kanal = RelayPolicyChannel.Oeffnen(KindKanal(relayStart.Basis, daten, log), tokenSpeicher, null);
             await kanal.EinZyklusAsync();
             check("Kreuztest Extra-Zeit: Kanal verbunden, Regel v1 angekommen, Herzschlag meldet Faehigkeit extra-zeit",
                 kanal.Status.Lage == RelayKanalLage.Verbunden && kanal.HoleRegel() is { Version: 1 }
-                && (await client.Geraete()).Any(d => d.DeviceId == g.DeviceId) && WaechterFaehigkeiten.Hat("extra-zeit"));
+                && (await client.Geraete()).Any(d => d.DeviceId == kopplung.DeviceId) && WaechterFaehigkeiten.Hat("extra-zeit"));
             // (a) erfolgreicher Wunsch: 201, genau ein Freigaben-Eintrag mit By = wunschId, Karte umgesetzt.
-            var (s1, ersterWunsch) = await eltern.ZeitWunsch(new { geraetId = g.DeviceId, minuten = 15, clientWunschId = "kreuz-a" }, CancellationToken.None);
+            var (s1, ersterWunsch) = await eltern.ZeitWunsch(new { geraetId = kopplung.DeviceId, minuten = 15, clientWunschId = "kreuz-a" }, CancellationToken.None);
             // An empty id makes the IstId check fail instead of throwing, and matches no grant.
             var id1 = ExtraZeitRelayTests.Text(ersterWunsch, "wunschId") ?? "";
             check($"Kreuztest Extra-Zeit (a): Eltern setzen 15 Minuten -> 201, stand wartet, wunschId w_ ({s1}, {ExtraZeitRelayTests.Text(ersterWunsch, "stand")})",
@@ -99,14 +99,14 @@ public static partial class ExtraZeitRelayTests
                 && umgesetzt is { } untxt && untxt.TryGetProperty("quittung", out var quittung)
                 && ExtraZeitRelayTests.Text(quittung, "ergebnis") == "umgesetzt");
             // (b) gleicher Wunsch erneut, gleiche clientWunschId: 200 derselbe Eintrag, keine zweite Aufgabe, kein zweiter Grant.
-            var (s2, wieder) = await eltern.ZeitWunsch(new { geraetId = g.DeviceId, minuten = 15, clientWunschId = "kreuz-a" }, CancellationToken.None);
+            var (s2, wieder) = await eltern.ZeitWunsch(new { geraetId = kopplung.DeviceId, minuten = 15, clientWunschId = "kreuz-a" }, CancellationToken.None);
             // The extra cycle proves a repeated clientWunschId brings neither a second task nor a
             // second grant.
             await kanal.EinZyklusAsync();
             check($"Kreuztest Extra-Zeit (b): zweiter Tipp mit gleicher clientWunschId -> 200 derselbe Wunsch, weiterhin genau ein Grant ({s2}, {kanal.HoleFreigaben().Count})",
                 s2 == 200 && ExtraZeitRelayTests.Text(wieder, "wunschId") == id1 && kanal.HoleFreigaben().Count == 1);
             // (c) tagesweiter Wunsch: 201, Grant Minutes = Rest bis lokale Mitternacht (einschliesslich Eltern-Karte umgesetzt).
-            var (s3, tagesWunsch) = await eltern.ZeitWunsch(new { geraetId = g.DeviceId, stufe = "tag", clientWunschId = "kreuz-c" }, CancellationToken.None);
+            var (s3, tagesWunsch) = await eltern.ZeitWunsch(new { geraetId = kopplung.DeviceId, stufe = "tag", clientWunschId = "kreuz-c" }, CancellationToken.None);
             var id3 = ExtraZeitRelayTests.Text(tagesWunsch, "wunschId") ?? "";
             await kanal.EinZyklusAsync();
             var tagesGrant = kanal.HoleFreigaben().FirstOrDefault(x => x.By == id3);
@@ -128,7 +128,7 @@ public static partial class ExtraZeitRelayTests
             // (d) abgelaufener Wunsch (gueltigBis kurz in der Vergangenheit): der Kanal sieht ihn nach dem Ablauf nicht
             //     und setzt keine Freigabe; die Karte steht auf abgelaufen.
             var (s4, ablaufWunsch) = await eltern.ZeitWunsch(
-                new { geraetId = g.DeviceId, minuten = 30, gueltigBis = DateTimeOffset.UtcNow.AddSeconds(2), clientWunschId = "kreuz-d" },
+                new { geraetId = kopplung.DeviceId, minuten = 30, gueltigBis = DateTimeOffset.UtcNow.AddSeconds(2), clientWunschId = "kreuz-d" },
                 CancellationToken.None);
             var id4 = ExtraZeitRelayTests.Text(ablaufWunsch, "wunschId") ?? "";
             // Waits past the two-second validity so the relay has already expired the wish when
@@ -141,7 +141,7 @@ public static partial class ExtraZeitRelayTests
                 && ExtraZeitRelayTests.Text(await eltern.Wunsch(id4, CancellationToken.None), "stand") == "abgelaufen");
             // (e) Ein Wunsch, den der Kanal schon quittiert hat, kommt nach dem Neustart erneut: nur quittiert, noch genau ein Grant fuer ihn.
             //     Vorher wird er frisch eingetragen, damit er im Lauf dieser Pruefung auch sicher noch ausgeliefert wird.
-            var (s5, bleibt) = await eltern.ZeitWunsch(new { geraetId = g.DeviceId, minuten = 60, clientWunschId = "kreuz-e" }, CancellationToken.None);
+            var (s5, bleibt) = await eltern.ZeitWunsch(new { geraetId = kopplung.DeviceId, minuten = 60, clientWunschId = "kreuz-e" }, CancellationToken.None);
             var id5 = ExtraZeitRelayTests.Text(bleibt, "wunschId") ?? "";
             // The first channel is disposed before its state file is edited, so it cannot write
             // over the change.
@@ -154,7 +154,7 @@ public static partial class ExtraZeitRelayTests
             altStand.ErledigteWunschIds.Add(id5);
             altStand.ZeitFreigaben.Add(ScreenTimeGrant.ExtraMinutes(policy, DateTimeOffset.UtcNow, 60, id5));
             speicher.Speichern(altStand);
-            var kanal2 = RelayPolicyChannel.Oeffnen(KindKanal(tr.Basis, daten, log), tok, null);
+            var kanal2 = RelayPolicyChannel.Oeffnen(KindKanal(relayStart.Basis, daten, log), tokenSpeicher, null);
             await kanal2.EinZyklusAsync();
             var nachNeustart = kanal2.HoleFreigaben();
             check($"Kreuztest Extra-Zeit (e): Wunsch beim Neustart erneut geliefert -> nur quittiert, genau ein Grant fuer ihn "
@@ -180,16 +180,16 @@ public static partial class ExtraZeitRelayTests
                 School = new DayRules { BudgetMinutes = 45, Downtime = new List<TimeWindow> { sperrzeit } },
                 Weekend = new DayRules { BudgetMinutes = 45, Downtime = new List<TimeWindow> { sperrzeit } },
             };
-            await client.RegelnSenden(g.DeviceId, regel2, CancellationToken.None);
+            await client.RegelnSenden(kopplung.DeviceId, regel2, CancellationToken.None);
             // A fresh channel picks up rule v2 in its first cycle, before the wish is placed.
-            var kanal3 = RelayPolicyChannel.Oeffnen(KindKanal(tr.Basis, daten, log), tok, null);
+            var kanal3 = RelayPolicyChannel.Oeffnen(KindKanal(relayStart.Basis, daten, log), tokenSpeicher, null);
             await kanal3.EinZyklusAsync();
-            var (s6, sperrzeitWunsch) = await eltern.ZeitWunsch(new { geraetId = g.DeviceId, minuten = 15, clientWunschId = "kreuz-f" }, CancellationToken.None);
+            var (s6, sperrzeitWunsch) = await eltern.ZeitWunsch(new { geraetId = kopplung.DeviceId, minuten = 15, clientWunschId = "kreuz-f" }, CancellationToken.None);
             var id6 = ExtraZeitRelayTests.Text(sperrzeitWunsch, "wunschId") ?? "";
             await kanal3.EinZyklusAsync();
             var sperrzeitGrant = kanal3.HoleFreigaben().FirstOrDefault(x => x.By == id6);
             var sperrzeitKarte = await eltern.Wunsch(id6, CancellationToken.None);
-            check($"Kreuztest Extra-Zeit (f)/B4: Sperrzeit laeuft (Regel v{kanal3.HoleRegel()?.Version}) -> 15 Min als befristete"
+            check($"Kreuztest Extra-Zeit (f): Sperrzeit laeuft (Regel v{kanal3.HoleRegel()?.Version}) -> 15 Min als befristete"
                   + $" Freigabe AllowUntil +15, Eltern-Karte umgesetzt mit detail sperrzeit:15 ({sperrzeitGrant?.Kind}, {ExtraZeitRelayTests.Text(sperrzeitKarte, "stand")})",
                 s6 == 201 && kanal3.HoleRegel()?.Version == 2 && sperrzeitGrant is { Kind: GrantKind.AllowUntil, Minutes: 15 }
                 && sperrzeitGrant.Until == sperrzeitGrant.From.Value.AddMinutes(15)

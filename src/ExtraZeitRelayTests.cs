@@ -11,7 +11,7 @@ public static partial class ExtraZeitRelayTests
     /// Upper bound for each single relay request in these tests; a stalled relay fails one step
     /// instead of hanging the whole run.
     /// </summary>
-    private static readonly TimeSpan Zeit = TimeSpan.FromSeconds(20);
+    private static readonly TimeSpan Zeitlimit = TimeSpan.FromSeconds(20);
 
     /// <summary>
     /// Parent web client holding one bearer session; it talks to the parent endpoints directly
@@ -31,7 +31,7 @@ public static partial class ExtraZeitRelayTests
 
         public static async Task<Eltern> Anmelden(HttpClient http, string familie, string passwort, List<string> geheimnisse, CancellationToken ct)
         {
-            var login = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/parent/login", null, new { familyId = familie, password = passwort, label = "Kreuztest Extra-Zeit (Eltern-Web)" }, Zeit, ct);
+            var login = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/parent/login", null, new { familyId = familie, password = passwort, label = "Kreuztest Extra-Zeit (Eltern-Web)" }, Zeitlimit, ct);
             // A login answer without a string "token" ends the chain with JsonException, which
             // Lauf reports as a failed check.
             var token = ExtraZeitRelayTests.Text(login.Json, "token") ?? throw new JsonException("Sitzung fehlt");
@@ -49,7 +49,7 @@ public static partial class ExtraZeitRelayTests
         {
             try
             {
-                var antwort = await RelayEndpoint.Senden(_http, HttpMethod.Post, "api/v1/parent/wuensche/zeit", _token, body, Zeit, ct);
+                var antwort = await RelayEndpoint.Senden(_http, HttpMethod.Post, "api/v1/parent/wuensche/zeit", _token, body, Zeitlimit, ct);
                 return (antwort.Status, antwort.Json);
             }
             catch (RelayException ex)
@@ -64,7 +64,7 @@ public static partial class ExtraZeitRelayTests
         /// </summary>
         public async Task<JsonElement?> Wunsch(string wunschId, CancellationToken ct)
         {
-            var liste = await RelayEndpoint.Senden(_http, HttpMethod.Get, "api/v1/parent/wuensche", _token, null, Zeit, ct);
+            var liste = await RelayEndpoint.Senden(_http, HttpMethod.Get, "api/v1/parent/wuensche", _token, null, Zeitlimit, ct);
             if (liste.Json is not { ValueKind: JsonValueKind.Object } obj || !obj.TryGetProperty("wuensche", out var arr) || arr.ValueKind != JsonValueKind.Array)
             {
                 return null;

@@ -17,7 +17,7 @@ namespace FenvaRix;
 public static class ExtraZeitTests
 {
     /// <summary>
-    /// Shared rule payload built by WaechterFaehigkeitenTests.Regel. The E3 and E10 expectations
+    /// Shared rule payload built by WaechterFaehigkeitenTests.Regel. The stufe-tag and Sperrzeit expectations
     /// (local midnight at 23:00 UTC, a blocked period at 21:30) depend on what it encodes.
     /// </summary>
     private static readonly string Regel =
@@ -111,7 +111,7 @@ public static class ExtraZeitTests
 
     private static void Aufraeumen(string root) => WaechterFaehigkeitenTests.Aufraeumen(root);
 
-    // ---------------------------------------------------------------- Abholen und Grant (E1)
+    // ---------------------------------------------------------------- Abholen und Grant
 
     private static async Task AbholenUndGrant(Action<string, bool> check)
     {
@@ -129,13 +129,13 @@ public static class ExtraZeitTests
             await using var kanal = Kanal(root, relay, log, () => jetzt);
 
             var pause = await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Extra-Zeit E1: ein Zyklus holt die Wuensche (GET {relay.Anzahl("GET", PfadWuensche)}), " +
+            check($"Extra-Zeit: ein Zyklus holt die Wuensche (GET {relay.Anzahl("GET", PfadWuensche)}), " +
                   $"Herzschlag und Poll laufen weiter, keine Pause ({pause.TotalSeconds}s, Lage {kanal.Status.Lage})",
                 relay.Anzahl("GET", PfadWuensche) == 1 && relay.Anzahl("POST", PfadHerzschlag) == 1 &&
                 relay.Anzahl("GET", PfadPoll) == 1 && pause == TimeSpan.Zero &&
                 kanal.Status.Lage == RelayKanalLage.Verbunden);
             var freigaben = kanal.HoleFreigaben();
-            check($"Extra-Zeit E1: genau ein ExtraMinutes-Grant mit 15 Minuten, By = wunschId, " +
+            check($"Extra-Zeit: genau ein ExtraMinutes-Grant mit 15 Minuten, By = wunschId, " +
                   $"Tag = lokales Datum, From = jetzt, Until leer ({freigaben.Count})",
                 freigaben.Count == 1 && freigaben[0] is
                 {
@@ -144,18 +144,18 @@ public static class ExtraZeitTests
                     By: "w_0123456789abcdef0123ab01",
                     Until: null,
                 } g && g.Day == new DateOnly(2026, 11, 16) && g.From == jetzt);
-            check("Extra-Zeit E1: Grant besteht die Freigabe-Pruefung des Waechters (GueltigeFreigabe)",
+            check("Extra-Zeit: Grant besteht die Freigabe-Pruefung des Waechters (GueltigeFreigabe)",
                 freigaben.Count == 1 && Waechter.GueltigeFreigabe(freigaben[0]));
             var quittungen = relay.Quittungen("w_0123456789abcdef0123ab01");
-            check("Extra-Zeit E1: genau eine Quittung 'umgesetzt' mit Minuten im detail " +
+            check("Extra-Zeit: genau eine Quittung 'umgesetzt' mit Minuten im detail " +
                   "(" + string.Join("|", quittungen) + ")",
                 quittungen.Count == 1 && quittungen[0].Contains("\"ergebnis\":\"umgesetzt\"") &&
                 quittungen[0].Contains("15"));
-            check("Extra-Zeit E1: wunschId im Kanalstand gemerkt (erledigteWunschIds), Grant im " +
+            check("Extra-Zeit: wunschId im Kanalstand gemerkt (erledigteWunschIds), Grant im " +
                   "Kanalstand, kein Token im Stand",
                 Stand(root).Contains("erledigteWunschIds") &&
                 Erledigt(root, "w_0123456789abcdef0123ab01") >= 2 && KeinTokenImStand(root));
-            check("Extra-Zeit E1: Logeintrag relay-extra-zeit mit Minuten, ohne Elternname",
+            check("Extra-Zeit: Logeintrag relay-extra-zeit mit Minuten, ohne Elternname",
                 log.Any(l => l.Contains("relay-extra-zeit") && l.Contains("15")) &&
                 !log.Any(l => l.Contains("ottilie", StringComparison.OrdinalIgnoreCase)));
             // The channel is disposed before the second one opens on the same root, so both never
@@ -165,9 +165,9 @@ public static class ExtraZeitTests
 
             // Nach einem Neustart liefert der Kanal den Grant aus dem gespeicherten Stand,
             // ohne einen zweiten zu bauen.
-            await using var kanal2 = Kanal2(root, relay, log, () => jetzt.AddMinutes(5));
+            await using var kanal2 = KanalOhneNeuenStand(root, relay, log, () => jetzt.AddMinutes(5));
             await kanal2.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E1: nach Neustart liefert der Kanal denselben Grant aus dem gespeicherten " +
+            check("Extra-Zeit: nach Neustart liefert der Kanal denselben Grant aus dem gespeicherten " +
                   "Stand (kein zweiter)",
                 kanal2.HoleFreigaben() is { Count: 1 } r && r[0] is
                 {
@@ -182,7 +182,7 @@ public static class ExtraZeitTests
     /// Same as Kanal, but without rewriting the state file, so whatever the previous channel saved
     /// is loaded unchanged.
     /// </summary>
-    private static RelayPolicyChannel Kanal2(string root, WunschRelay relay, List<string> log,
+    private static RelayPolicyChannel KanalOhneNeuenStand(string root, WunschRelay relay, List<string> log,
         Func<DateTimeOffset> uhr)
     {
         var speicher = new SpeicherGeraeteToken();
@@ -200,7 +200,7 @@ public static class ExtraZeitTests
         return RelayPolicyChannel.Oeffnen(optionen, speicher, client);
     }
 
-    // ---------------------------------------------------------------- doppelte Wünsche (E2)
+    // ---------------------------------------------------------------- doppelte Wünsche
 
     private static async Task DoppelterWunsch(Action<string, bool> check)
     {
@@ -220,12 +220,12 @@ public static class ExtraZeitTests
             await kanal.EinZyklusAsync(CancellationToken.None);
             await kanal.EinZyklusAsync(CancellationToken.None);
             var freigaben = kanal.HoleFreigaben();
-            check($"Extra-Zeit E2: derselbe Wunsch dreimal geliefert -> trotzdem genau ein Grant " +
+            check($"Extra-Zeit: derselbe Wunsch dreimal geliefert -> trotzdem genau ein Grant " +
                   $"({freigaben.Count}) mit 60 Minuten (Doppeltippen wie Apple)",
                 freigaben.Count == 1 && freigaben[0].Minutes == 60);
             // Each delivery is acknowledged again (three times in all), but the grant log entry
             // appears only once, so deduplication happens before the grant is built.
-            check($"Extra-Zeit E2: jede Lieferung wird (erneut) quittiert, Grant nicht erneut gebaut " +
+            check($"Extra-Zeit: jede Lieferung wird (erneut) quittiert, Grant nicht erneut gebaut " +
                   $"({relay.Quittungen("w_0123456789abcdef0123ab02").Count} Quittungen)",
                 relay.Quittungen("w_0123456789abcdef0123ab02").Count == 3 &&
                 log.Count(l => l.Contains("\"ereignis\":\"relay-extra-zeit\"")) == 1);
@@ -233,7 +233,7 @@ public static class ExtraZeitTests
         finally { Aufraeumen(root); }
     }
 
-    // ---------------------------------------------------------------- stufe tag (E3)
+    // ---------------------------------------------------------------- stufe tag
 
     private static async Task StufeTag(Action<string, bool> check)
     {
@@ -250,7 +250,7 @@ public static class ExtraZeitTests
             {
                 await kanal.EinZyklusAsync(CancellationToken.None);
                 var freigaben = kanal.HoleFreigaben();
-                check("Extra-Zeit E3: stufe tag um 21:30 Madrid -> Grant 150 Minuten bis Mitternacht " +
+                check("Extra-Zeit: stufe tag um 21:30 Madrid -> Grant 150 Minuten bis Mitternacht " +
                       $"({(freigaben.Count == 1 ? freigaben[0].Minutes : -1)})",
                     freigaben.Count == 1 && freigaben[0] is
                     {
@@ -263,7 +263,7 @@ public static class ExtraZeitTests
                     } && von == jetzt &&
                         bis == new DateTimeOffset(2026, 11, 16, 23, 0, 0, TimeSpan.Zero));
                 var quittungenE3 = relay.Quittungen("w_0123456789abcdef0123ab03");
-                check("Extra-Zeit E3: Quittung umgesetzt nennt die berechneten Minuten",
+                check("Extra-Zeit: Quittung umgesetzt nennt die berechneten Minuten",
                     quittungenE3 is { Count: 1 } && quittungenE3[0].Contains("\"ergebnis\":\"umgesetzt\"") &&
                     quittungenE3[0].Contains("sperrzeit:150"));
             }
@@ -283,7 +283,7 @@ public static class ExtraZeitTests
             var log = new List<string>();
             await using var kanal2 = Kanal(root2, relay, log, () => spaet);
             await kanal2.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E3b: stufe tag um 23:59:30 -> kein Grant, Quittung fehlgeschlagen mit Grund " +
+            check("Extra-Zeit: stufe tag um 23:59:30 -> kein Grant, Quittung fehlgeschlagen mit Grund " +
                   "'tag ist vorbei', Wunsch gemerkt",
                 kanal2.HoleFreigaben().Count == 0 &&
                 relay.Quittungen("w_0123456789abcdef0123ab13") is { Count: 1 } q1 &&
@@ -293,7 +293,7 @@ public static class ExtraZeitTests
         finally { Aufraeumen(root2); }
     }
 
-    // ---------------------------------------------------------------- abgelaufener Wunsch (E4)
+    // ---------------------------------------------------------------- abgelaufener Wunsch
 
     private static async Task Abgelaufen(Action<string, bool> check)
     {
@@ -313,14 +313,14 @@ public static class ExtraZeitTests
             await using var kanal = Kanal(root, relay, log, () => jetzt);
             await kanal.EinZyklusAsync(CancellationToken.None);
             var freigaben = kanal.HoleFreigaben();
-            check("Extra-Zeit E4: Wunsch mit gueltigBis <= eigene Uhr: kein Grant, keine Quittung " +
+            check("Extra-Zeit: Wunsch mit gueltigBis <= eigene Uhr: kein Grant, keine Quittung " +
                   $"(Server zeigt 'abgelaufen'); der noch gueltige bekommt Grant ({freigaben.Count})",
                 freigaben.Count == 1 && freigaben[0].By == "w_0123456789abcdef0123ab05" &&
                 relay.Quittungen("w_0123456789abcdef0123ab04").Count == 0 &&
                 relay.Quittungen("w_0123456789abcdef0123ab05").Count == 1);
             // Expired wishes are not remembered. The same id, delivered again with a later
             // gueltigBis, would still be granted.
-            check("Extra-Zeit E4: abgelaufener Wunsch nicht in erledigteWunschIds (kommt er spaeter " +
+            check("Extra-Zeit: abgelaufener Wunsch nicht in erledigteWunschIds (kommt er spaeter " +
                   "erneut gueltig, zaehlt er)",
                 Erledigt(root, "w_0123456789abcdef0123ab04") == 0 &&
                 log.Any(l => l.Contains("relay-extra-zeit-abgelaufen")));
@@ -328,7 +328,7 @@ public static class ExtraZeitTests
         finally { Aufraeumen(root); }
     }
 
-    // ---------------------------------------------------------------- unplausible Minuten (E5)
+    // ---------------------------------------------------------------- unplausible Minuten
 
     private static async Task UngueltigeMinuten(Action<string, bool> check)
     {
@@ -349,7 +349,7 @@ public static class ExtraZeitTests
             var log = new List<string>();
             await using var kanal = Kanal(root, relay, log, () => jetzt);
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Extra-Zeit E5: 0 / 721 / keine Minuten und keine Stufe / unbekannte Stufe -> " +
+            check($"Extra-Zeit: 0 / 721 / keine Minuten und keine Stufe / unbekannte Stufe -> " +
                   $"kein Grant ({kanal.HoleFreigaben().Count}), je eine Quittung 'fehlgeschlagen'",
                 kanal.HoleFreigaben().Count == 0 &&
                 new[] { "w_0123456789abcdef0123ab06", "w_0123456789abcdef0123ab07",
@@ -357,7 +357,7 @@ public static class ExtraZeitTests
                     .All(id => relay.Quittungen(id) is { Count: 1 } q &&
                                q[0].Contains("\"ergebnis\":\"fehlgeschlagen\"")));
             var status = kanal.Status;
-            check("Extra-Zeit E5: Wunsch ohne Kennung wird ignoriert (keine Quittung, kein Absturz), " +
+            check("Extra-Zeit: Wunsch ohne Kennung wird ignoriert (keine Quittung, kein Absturz), " +
                   "Kanal bleibt verbunden",
                 relay.AlleQuittungen().Count == 4 && status is
                 {
@@ -366,14 +366,14 @@ public static class ExtraZeitTests
                 });
             // A failed wish is remembered in the same way as a granted one, so it is never retried
             // with the same error.
-            check("Extra-Zeit E5: fehlgeschlagene Wuensche sind trotzdem gemerkt (kein zweiter Versuch " +
+            check("Extra-Zeit: fehlgeschlagene Wuensche sind trotzdem gemerkt (kein zweiter Versuch " +
                   "mit gleichem Fehler)",
                 Erledigt(root, "w_0123456789abcdef0123ab06") == 1);
         }
         finally { Aufraeumen(root); }
     }
 
-    // ---------------------------------------------------------------- Quittung scheitert (E6 / B1)
+    // ---------------------------------------------------------------- Quittung scheitert
 
     private static async Task QuittungWiederholen(Action<string, bool> check)
     {
@@ -390,31 +390,31 @@ public static class ExtraZeitTests
             var log = new List<string>();
             await using var kanal = Kanal(root, relay, log, () => jetzt);
 
-            // B1: ein Fehler beim Quittieren ist keine Trennung. Der Zyklus läuft im selben Durchlauf
+            // Ein Fehler beim Quittieren ist keine Trennung. Der Zyklus läuft im selben Durchlauf
             // bis zum Herzschlag und zu den Freigaben durch, der Grant steht, die Quittung bleibt offen
             // und wird im naechsten Durchlauf erneut versucht; das Log sagt es genau einmal.
             var pause = await kanal.EinZyklusAsync(CancellationToken.None);
             // The pending acknowledgement is read from disk rather than from memory, which shows
             // it would survive a restart.
-            var kannStand = new RelayKanalStore(root, null).Laden();
-            check("Extra-Zeit E6/B1: Quittung scheitert (500): Grant steht, Quittung bleibt offen, Zyklus " +
+            var kanalStand = new RelayKanalStore(root, null).Laden();
+            check("Extra-Zeit: Quittung scheitert (500): Grant steht, Quittung bleibt offen, Zyklus " +
                   $"laeuft trotzdem durch (Herzschlag {relay.Anzahl("POST", PfadHerzschlag)}, Poll " +
                   $"{relay.Anzahl("GET", PfadPoll)}, Pause {pause.TotalSeconds}s, Lage {kanal.Status.Lage}," +
                   $" Fehler {kanal.Status.Fehler})",
-                kannStand.ZeitFreigaben.Count == 1 && kannStand.QuittungenOffen is { Count: 1 } qo &&
+                kanalStand.ZeitFreigaben.Count == 1 && kanalStand.QuittungenOffen is { Count: 1 } qo &&
                 qo[0] is { WunschId: "w_0123456789abcdef0123ab10", Ergebnis: "umgesetzt" } &&
                 relay.Quittungen("w_0123456789abcdef0123ab10").Count == 1 &&
                 pause == TimeSpan.Zero && relay.Anzahl("POST", PfadHerzschlag) == 1 &&
                 relay.Anzahl("GET", PfadPoll) == 1 &&
                 kanal.Status is { Lage: RelayKanalLage.Verbunden, Fehler: 0 });
-            check("Extra-Zeit E6/B1: Herzschlag und Freigaben weiter erreichbar (HoleFreigaben liefert den " +
+            check("Extra-Zeit: Herzschlag und Freigaben weiter erreichbar (HoleFreigaben liefert den " +
                   "Grant), Log relay-extra-zeit-quittung-wartet genau einmal",
                 kanal.HoleFreigaben().Count == 1 &&
                 log.Count(l => l.Contains("relay-extra-zeit-quittung-wartet")) == 1);
             // The retry happens even though the relay still delivers the wish. The log entry is
             // not repeated, so it is written once per wish, not once per attempt.
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E6/B1: zweiter Zyklus mit weiter 500: erneut versucht " +
+            check("Extra-Zeit: zweiter Zyklus mit weiter 500: erneut versucht " +
                   $"({relay.Quittungen("w_0123456789abcdef0123ab10").Count}), Log nicht noch einmal",
                 relay.Quittungen("w_0123456789abcdef0123ab10").Count == 2 &&
                 log.Count(l => l.Contains("relay-extra-zeit-quittung-wartet")) == 1);
@@ -422,7 +422,7 @@ public static class ExtraZeitTests
             // Wird die Quittung dann angenommen, ist die Versuchsserie des Wunsches beendet
             relay.QuittungAntwort = HttpStatusCode.NoContent;
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E6: naechster Zyklus wiederholt die Quittung " +
+            check("Extra-Zeit: naechster Zyklus wiederholt die Quittung " +
                   $"({relay.Quittungen("w_0123456789abcdef0123ab10").Count}), Grant weiterhin genau einer, " +
                   "Kanal wieder verbunden",
                 relay.Quittungen("w_0123456789abcdef0123ab10").Count == 3 &&
@@ -431,7 +431,7 @@ public static class ExtraZeitTests
 
             // Eine erledigte Quittung wird nicht erneut geschickt
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E6: nach 204 keine weitere Quittung",
+            check("Extra-Zeit: nach 204 keine weitere Quittung",
                 relay.Quittungen("w_0123456789abcdef0123ab10").Count == 3);
 
             // 409 expired ist erledigt; die eigene Uhr (15:00) liegt vor gueltigBis (23:00), der
@@ -443,7 +443,7 @@ public static class ExtraZeitTests
             relay.QuittungAntwort = HttpStatusCode.Conflict;
             await kanal.EinZyklusAsync(CancellationToken.None);
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E6: 409 expired -> Quittung einmal versucht, dann verworfen, nicht wiederholt " +
+            check("Extra-Zeit: 409 expired -> Quittung einmal versucht, dann verworfen, nicht wiederholt " +
                   $"({relay.Quittungen("w_0123456789abcdef0123ab11").Count}); Grant bleibt " +
                   "(eigene Uhr war < gueltigBis)",
                 relay.Quittungen("w_0123456789abcdef0123ab11").Count == 1 &&
@@ -460,7 +460,7 @@ public static class ExtraZeitTests
             await kanal.EinZyklusAsync(CancellationToken.None);
             relay.Wuensche.Clear();
             for (var i = 0; i < 24; i++) await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Extra-Zeit E6/B1: dauerhaft 500 -> genau 20 Versuche " +
+            check($"Extra-Zeit: dauerhaft 500 -> genau 20 Versuche " +
                   $"({relay.Quittungen("w_0123456789abcdef0123ab12").Count}), dann verworfen mit Grund im " +
                   "Log, nichts mehr offen, Grant bleibt, Kanal verbunden",
                 relay.Quittungen("w_0123456789abcdef0123ab12").Count == 20 &&
@@ -478,7 +478,7 @@ public static class ExtraZeitTests
             // backs off, the error count rises, and the acknowledgement stays pending.
             relay.QuittungAntwort = HttpStatusCode.TooManyRequests;
             var pause429 = await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Extra-Zeit E6/B1: 429 auf die Quittung bricht den Zyklus ab wie bisher " +
+            check($"Extra-Zeit: 429 auf die Quittung bricht den Zyklus ab wie bisher " +
                   $"(Pause {pause429.TotalSeconds}s, Fehler {kanal.Status.Fehler}), Quittung bleibt offen",
                 pause429 > TimeSpan.Zero && kanal.Status.Fehler == 1 &&
                 new RelayKanalStore(root, null).Laden().QuittungenOffen.Count == 1);
@@ -489,23 +489,23 @@ public static class ExtraZeitTests
         }
         finally { Aufraeumen(root); }
 
-        // B1: nach dem Tagesende des Grants wird die offene Quittung verworfen
+        // Nach dem Tagesende des Grants wird die offene Quittung verworfen
         var root2 = Ordner("quittung-tag");
         try
         {
-            var uhr = new DateTimeOffset(2026, 11, 16, 15, 0, 0, TimeSpan.Zero);
+            var jetzt = new DateTimeOffset(2026, 11, 16, 15, 0, 0, TimeSpan.Zero);
             var relay = new WunschRelay { QuittungAntwort = HttpStatusCode.InternalServerError };
             relay.RegelSetzen(1, Regel);
-            relay.Wuensche.Add(Wunsch("w_0123456789abcdef0123ab14", 15, null, uhr, uhr.AddHours(8)));
+            relay.Wuensche.Add(Wunsch("w_0123456789abcdef0123ab14", 15, null, jetzt, jetzt.AddHours(8)));
             var log = new List<string>();
-            await using var kanal = Kanal(root2, relay, log, () => uhr);
+            await using var kanal = Kanal(root2, relay, log, () => jetzt);
             await kanal.EinZyklusAsync(CancellationToken.None);
             relay.Wuensche.Clear();
             // Moving the clock to the next morning lets the grant's day pass. The pending
             // acknowledgement is then dropped without another attempt, so the count stays at 1.
-            uhr = new DateTimeOffset(2026, 11, 17, 7, 0, 0, TimeSpan.Zero);
+            jetzt = new DateTimeOffset(2026, 11, 17, 7, 0, 0, TimeSpan.Zero);
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E6/B1: offene Quittung nach dem Tagesende des Grants verworfen " +
+            check("Extra-Zeit: offene Quittung nach dem Tagesende des Grants verworfen " +
                   $"({relay.Quittungen("w_0123456789abcdef0123ab14").Count} Versuche), Grund im Log, " +
                   "nichts offen",
                 relay.Quittungen("w_0123456789abcdef0123ab14").Count == 1 &&
@@ -517,7 +517,7 @@ public static class ExtraZeitTests
         finally { Aufraeumen(root2); }
     }
 
-    // ---------------------------------------------------------------- ohne Zeitzone (E9 / B2)
+    // ---------------------------------------------------------------- ohne Zeitzone
 
     private static async Task OhneRegel(Action<string, bool> check)
     {
@@ -534,7 +534,7 @@ public static class ExtraZeitTests
             await using var kanal = Kanal(root, relay, log, () => jetzt);
             await kanal.EinZyklusAsync(CancellationToken.None);
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E9/B2: ohne Regel (Zeitzone unbekannt) wird kein Wunsch verarbeitet: kein " +
+            check("Extra-Zeit: ohne Regel (Zeitzone unbekannt) wird kein Wunsch verarbeitet: kein " +
                   $"Grant, keine Quittung ({relay.AlleQuittungen().Count}), nicht gemerkt, Hinweis " +
                   "relay-extra-zeit-ohne-regel genau einmal, Kanal verbunden",
                 kanal.HoleFreigaben().Count == 0 && relay.AlleQuittungen().Count == 0 &&
@@ -545,7 +545,7 @@ public static class ExtraZeitTests
             // Sobald die Regel da ist, wird der noch offene Wunsch verarbeitet
             relay.RegelSetzen(1, Regel);
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E9/B2: sobald die Regel da ist, wird der Wunsch im selben Zyklus verarbeitet " +
+            check("Extra-Zeit: sobald die Regel da ist, wird der Wunsch im selben Zyklus verarbeitet " +
                   "(Grant 15, Quittung umgesetzt, Tag nach Regel-Zeitzone)",
                 kanal.HoleFreigaben() is { Count: 1 } h && h[0] is
                 {
@@ -557,7 +557,7 @@ public static class ExtraZeitTests
         finally { Aufraeumen(root); }
     }
 
-    // ---------------------------------------------------------------- Sperrzeit (E10 / B4)
+    // ---------------------------------------------------------------- Sperrzeit
 
     private static async Task Sperrzeit(Action<string, bool> check)
     {
@@ -576,7 +576,7 @@ public static class ExtraZeitTests
             await using var kanal = Kanal(root, relay, log, () => nacht);
             await kanal.EinZyklusAsync(CancellationToken.None);
             var f20 = kanal.HoleFreigaben();
-            check("Extra-Zeit E10/B4: 15 Min waehrend der Sperrzeit -> befristete Freigabe AllowUntil, " +
+            check("Extra-Zeit: 15 Min waehrend der Sperrzeit -> befristete Freigabe AllowUntil, " +
                   "From = jetzt, Until = +15 Min, By = wunschId (" +
                   (f20.Count != 1 ? (object)f20.Count : f20[0].Kind) + ")",
                 f20 is [{
@@ -587,7 +587,7 @@ public static class ExtraZeitTests
                     Until: var bis,
                 }] && von == nacht && bis == nacht.AddMinutes(15) &&
                 Waechter.GueltigeFreigabe(f20[0]));
-            check("Extra-Zeit E10/B4: Quittung umgesetzt, detail beginnt mit sperrzeit:15",
+            check("Extra-Zeit: Quittung umgesetzt, detail beginnt mit sperrzeit:15",
                 relay.Quittungen("w_0123456789abcdef0123ab20") is { Count: 1 } q1 &&
                 q1[0].Contains("\"ergebnis\":\"umgesetzt\"") &&
                 q1[0].Contains("\"detail\":\"sperrzeit:15"));
@@ -596,7 +596,7 @@ public static class ExtraZeitTests
             relay.Wuensche.Add(Wunsch("w_0123456789abcdef0123ab21", null, "tag", nacht, nacht.AddHours(2)));
             await kanal.EinZyklusAsync(CancellationToken.None);
             var f21 = kanal.HoleFreigaben().FirstOrDefault(x => x.By == "w_0123456789abcdef0123ab21");
-            check("Extra-Zeit E10/B4: stufe tag in der Sperrzeit -> AllowUntil bis lokale Mitternacht " +
+            check("Extra-Zeit: stufe tag in der Sperrzeit -> AllowUntil bis lokale Mitternacht " +
                   $"(90 Min), nicht in den naechsten Tag ({f21?.Minutes})",
                 f21 is { Kind: GrantKind.AllowUntil, Minutes: 90 } &&
                 f21.Until == new DateTimeOffset(2026, 11, 16, 23, 0, 0, TimeSpan.Zero) &&
@@ -607,12 +607,12 @@ public static class ExtraZeitTests
             var spaet = new DateTimeOffset(2026, 11, 16, 22, 50, 0, TimeSpan.Zero);
             relay.Wuensche.Clear();
             relay.Wuensche.Add(Wunsch("w_0123456789abcdef0123ab22", 15, null, spaet, spaet.AddHours(1)));
-            // Kanal2 reopens the same root and keeps the two grants already stored, which is why
+            // KanalOhneNeuenStand reopens the same root and keeps the two grants already stored, which is why
             // the later count is 3.
-            await using var kanal2 = Kanal2(root, relay, log, () => spaet);
+            await using var kanal2 = KanalOhneNeuenStand(root, relay, log, () => spaet);
             await kanal2.EinZyklusAsync(CancellationToken.None);
             var f22 = kanal2.HoleFreigaben().FirstOrDefault(x => x.By == "w_0123456789abcdef0123ab22");
-            check("Extra-Zeit E10/B4: 15 Min um 23:50 in der Sperrzeit -> Freigabe endet um Mitternacht " +
+            check("Extra-Zeit: 15 Min um 23:50 in der Sperrzeit -> Freigabe endet um Mitternacht " +
                   $"(10 Min) ({f22?.Minutes})",
                 f22 is { Kind: GrantKind.AllowUntil, Minutes: 10 } &&
                 f22.Until == new DateTimeOffset(2026, 11, 16, 23, 0, 0, TimeSpan.Zero));
@@ -623,7 +623,7 @@ public static class ExtraZeitTests
             relay.Wuensche.Add(Wunsch("w_0123456789abcdef0123ab22", 15, null, spaet, spaet.AddHours(1)));
             await kanal2.EinZyklusAsync(CancellationToken.None);
             await kanal2.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E10/B4: derselbe Wunsch erneut geliefert -> kein zweiter Grant " +
+            check("Extra-Zeit: derselbe Wunsch erneut geliefert -> kein zweiter Grant " +
                   "(weiterhin genau 3), nur erneut quittiert",
                 kanal2.HoleFreigaben() is { Count: 3 } &&
                 kanal2.HoleFreigaben().Count(x => x.By == "w_0123456789abcdef0123ab22") == 1 &&
@@ -644,7 +644,7 @@ public static class ExtraZeitTests
             var log = new List<string>();
             await using var kanal = Kanal(root2, relay, log, () => tag);
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check("Extra-Zeit E10/B4: ohne Sperrzeit unveraendert ExtraMinutes, Quittung detail budget:60",
+            check("Extra-Zeit: ohne Sperrzeit unveraendert ExtraMinutes, Quittung detail budget:60",
                 kanal.HoleFreigaben() is [{ Kind: GrantKind.ExtraMinutes, Minutes: 60 }] &&
                 relay.Quittungen("w_0123456789abcdef0123ab23") is { Count: 1 } q3 &&
                 q3[0].Contains("\"detail\":\"budget:60"));
@@ -652,7 +652,7 @@ public static class ExtraZeitTests
         finally { Aufraeumen(root2); }
     }
 
-    // ---------------------------------------------------------------- Relay ohne Endpunkt (E7 / B3)
+    // ---------------------------------------------------------------- Relay ohne Endpunkt
 
     private static async Task RelayOhneEndpunkt(Action<string, bool> check)
     {
@@ -669,14 +669,14 @@ public static class ExtraZeitTests
             var pause = await kanal.EinZyklusAsync(CancellationToken.None);
             await kanal.EinZyklusAsync(CancellationToken.None);
 
-            // B3: 404 ist kein Fehler — Herzschlag und Poll laufen, der Endpunkt wird im naechsten
+            // 404 ist kein Fehler — Herzschlag und Poll laufen, der Endpunkt wird im naechsten
             // Durchlauf nicht sofort wieder gefragt
-            check("Extra-Zeit E7: GET wuensche 404 -> kein Fehler, Herzschlag und Poll laufen, " +
+            check("Extra-Zeit: GET wuensche 404 -> kein Fehler, Herzschlag und Poll laufen, " +
                   $"Pause 0 ({pause.TotalSeconds}s, Fehler {kanal.Status.Fehler})",
                 pause == TimeSpan.Zero &&
                 kanal.Status is { Lage: RelayKanalLage.Verbunden, Fehler: 0 } &&
                 relay.Anzahl("POST", PfadHerzschlag) == 2);
-            check("Extra-Zeit E7: nach 404 wird der Endpunkt im naechsten Zyklus nicht sofort wieder " +
+            check("Extra-Zeit: nach 404 wird der Endpunkt im naechsten Zyklus nicht sofort wieder " +
                   $"gefragt ({relay.Anzahl("GET", PfadWuensche)} GET), Hinweis einmal im Log",
                 relay.Anzahl("GET", PfadWuensche) == 1 &&
                 log.Count(l => l.Contains("relay-extra-zeit-nicht-unterstuetzt")) == 1);
@@ -684,13 +684,13 @@ public static class ExtraZeitTests
         finally { Aufraeumen(root); }
     }
 
-    // ---------------------------------------------------------------- Faehigkeit (E8)
+    // ---------------------------------------------------------------- Faehigkeit
 
     private static void Faehigkeit(Action<string, bool> check)
     {
-        // Checked last so that it runs only after E1 to E7 have been reported.
-        check("Extra-Zeit E8: Faehigkeit 'extra-zeit' steht in WaechterFaehigkeiten.Liste (erst mit " +
-              "gruenen E1-E7)",
+        // Checked last so that it runs only after all other cases have been reported.
+        check("Extra-Zeit: Faehigkeit 'extra-zeit' steht in WaechterFaehigkeiten.Liste (erst mit " +
+              "gruenen uebrigen Faellen)",
             WaechterFaehigkeiten.Hat("extra-zeit"));
     }
 
@@ -719,7 +719,7 @@ public static class ExtraZeitTests
         public HttpStatusCode WuenscheAntwort { get; set; } = HttpStatusCode.OK;
 
         /// <summary>Ob eine angenommene Quittung den Wunsch aus der nächsten Lieferung entfernt (Normalfall);
-        /// im E2-Fall aus, damit dieselbe Liste mehrfach geliefert wird.</summary>
+        /// im Fall doppelter Wünsche aus, damit dieselbe Liste mehrfach geliefert wird.</summary>
         public bool QuittungEntfernt { get; set; } = true;
 
         /// <summary>
@@ -798,8 +798,8 @@ public static class ExtraZeitTests
                 // The wish list is only served on GET. A POST to the same path falls through to
                 // the later cases and ends in the default 404.
                 case PfadWuensche when request.Method == HttpMethod.Get:
-                    // Any status other than 200 is answered with a not_found body. E7 uses this
-                    // with 404 to imitate a relay that lacks the endpoint.
+                    // Any status other than 200 is answered with a not_found body. The relay-without-endpoint
+                    // case uses this with 404 to imitate a relay that lacks the endpoint.
                     if (WuenscheAntwort != HttpStatusCode.OK)
                         return Json(WuenscheAntwort, "{\"error\":\"not_found\"}");
                     string wuenscheJson;

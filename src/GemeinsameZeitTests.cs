@@ -51,11 +51,11 @@ public static class GemeinsameZeitTests
 
     private static ScreenTimeLedger Genutzt(ScreenTimePolicy p, int minuten, string? app)
     {
-        var cl = new ScreenTimeLedger();
+        var ledger = new ScreenTimeLedger();
         // Records exactly the given minutes of use ending at Jetzt, so the tests can predict the
         // remaining time down to the second.
-        cl.Add(p, Jetzt.AddMinutes(-minuten), Jetzt, app, null);
-        return cl;
+        ledger.Add(p, Jetzt.AddMinutes(-minuten), Jetzt, app, null);
+        return ledger;
     }
 
     public static void Ausfuehren(Action<string, bool> check)

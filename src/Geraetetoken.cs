@@ -11,9 +11,9 @@ public sealed class TresorGeraeteToken : IGeraeteTokenSpeicher {
     /// </summary>
     public const string Praefix = "VELVERIO.Relay.Geraet.";
 
-    private readonly string enc;
+    private readonly string ziel;
 
-    public TresorGeraeteToken(string ziel) => enc = ziel;
+    public TresorGeraeteToken(string ziel) => this.ziel = ziel;
 
     /// <summary>Die Tresor-Gegenstelle des Ordners.</summary>
     public static string ZielFuer(string datenordner) {
@@ -27,18 +27,17 @@ public sealed class TresorGeraeteToken : IGeraeteTokenSpeicher {
         return Praefix + hash;
     }
 
-    public string Ziel => enc;
-    public string Beschreibung => "Windows-Tresor " + enc;
+    public string Ziel => ziel;
+    public string Beschreibung => "Windows-Tresor " + ziel;
     /// <summary>
     /// Null when the vault holds no entry for this target.
     /// </summary>
     public (string DeviceId, string Token)? Lesen() {
-        var x = Secrets.ReadWithUser(enc);
-        return x is { } v ? (v.Item1, v.Item2) : null;
+        return Secrets.ReadWithUser(ziel) is { } v ? (v.Item1, v.Item2) : null;
     }
     public void Schreiben(string deviceId, string token) =>
-        Secrets.Write(enc, deviceId, token);
-    public bool Loeschen() => Secrets.Delete(enc);
+        Secrets.Write(ziel, deviceId, token);
+    public bool Loeschen() => Secrets.Delete(ziel);
 }
 
 /// <summary>Das Geraetetoken im Speicher, fuer Tests; beruehrt den Windows-Tresor

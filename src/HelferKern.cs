@@ -104,7 +104,7 @@ public sealed class HelferKern
         {
             // The request travels as a prefixed app name, for example "freigabe:game.exe" or
             // "mehr-zeit:game.exe".
-            var praefix = art == "programm" ? "freigabe:" : "mehr-zeit:";
+            var praefix = art == "programm" ? DienstKern.FreigabeFrage : DienstKern.MehrZeitFrage;
             var antwort = dienst.Senden(new HelferMeldung(
                 sys.OwnPid, null, 0, null, praefix + ScreenTimePolicy.NormalizeApp(app)));
             // An answer that is null or not accepted gets the error text, so the child never hears

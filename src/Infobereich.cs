@@ -154,7 +154,7 @@ public sealed class InfobereichTakt(
             var a = r.DienstErreichbar ? dienst.Senden(Infobereich.Anfrage()) : null;
 
             // Sitzung eines fremden Kontos: kein Symbol.
-            if (a is not null && !a.Angenommen && a.Fehler == "Sitzung gehoert nicht zum Kinderkonto")
+            if (a is not null && !a.Angenommen && a.Fehler == DienstKern.FehlerNichtKind)
             { verbergen(); return; }
 
             // With the service unreachable, a is null and the text reads "keine Verbindung zum

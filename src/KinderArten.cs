@@ -5,8 +5,7 @@ namespace FenvaRix;
 // Ein Kind sieht je Art dasselbe, was jedes Programm dieser Art haette: ein Programm zu der Art
 // einrichten und dieselbe Rechnung wie bei der Durchsetzung laufen lassen (Zuordnung, Restzeit,
 // Schule, Limit). Erlaubnisse, Pausen und Sonderfreigaben der Eltern wirken somit wie auf den
-// Programmen. KindArt liefert nur den Fakt, die Anzeigeschicht entscheidet ueber die Darstellung
-// (technik.md Logbuch 43).
+// Programmen. KindArt liefert nur den Fakt, die Anzeigeschicht entscheidet ueber die Darstellung.
 public sealed record KindArt(string Name, string Zustand, long? RestSekunden = null, WiederFrei? WiederFrei = null);
 
 // Reine Lese-Funktion: Regel und Nutzung bleiben unveraendert.

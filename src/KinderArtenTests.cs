@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace FenvaRix;
 
-// Probenfassung KinderArten (das Logbuch 43: Art-Zeilen, Identitaet mit dem Programm, Regeln des
+// Probenfassung KinderArten (Art-Zeilen, Identitaet mit dem Programm, Regeln des
 // Abends, Zuordnung, Limit, Restzeit, Schulzeit, leerer Tag, Unveraendert).
 public static class KinderArtenTests
 {
@@ -104,9 +104,8 @@ public static class KinderArtenTests
     public static void Ausfuehren(Action<string, bool> check)
     {
         ScreenTimeLedger leer = new();
-        // The name says 20, but 16:00 to 17:00 books 60 minutes, which uses up the 60-minute
-        // Spiele limit.
-        ScreenTimeLedger spiele20 = Buch(("minecraft.exe", "2026-11-04 16:00", "2026-11-04 17:00"));
+        // 16:00 to 17:00 books 60 minutes, which uses up the 60-minute Spiele limit.
+        ScreenTimeLedger spieleAufgebraucht = Buch(("minecraft.exe", "2026-11-04 16:00", "2026-11-04 17:00"));
         ScreenTimeLedger spiele35 = Buch(("minecraft.exe", "2026-11-04 16:00", "2026-11-04 16:35"));
         // Two hours of Lernen in the morning use up the 120-minute school-day budget.
         ScreenTimeLedger tagLimit = Buch(("lernapp.exe", "2026-11-04 09:00", "2026-11-04 11:00"));
@@ -129,7 +128,7 @@ public static class KinderArtenTests
                 "Lernen:erlaubt,Spiele:erlaubt-limit"),
             ("Freizeit 17:00, Spiele 35 von 60 Min genutzt", P(), spiele35, [], "2026-11-04 17:00", 0,
                 "Lernen:erlaubt,Spiele:erlaubt-limit"),
-            ("Freizeit 17:00, Spiele-Limit aufgebraucht", P(), spiele20, [], "2026-11-04 17:00", 0,
+            ("Freizeit 17:00, Spiele-Limit aufgebraucht", P(), spieleAufgebraucht, [], "2026-11-04 17:00", 0,
                 "Lernen:erlaubt,Spiele:aufgebraucht"),
             ("Lernzeit 15:30: Spiele gerade nicht erlaubt (wieder ab 16:00)", P(), leer, [], "2026-11-04 15:30", 0,
                 "Lernen:erlaubt,Spiele:nicht-erlaubt"),
@@ -143,7 +142,7 @@ public static class KinderArtenTests
                 "Lernen:gesperrt,Spiele:gesperrt"),
             ("Pause der Eltern 17:00: alles gesperrt", P(), leer, [pause], "2026-11-04 17:00", 0,
                 "Lernen:gesperrt,Spiele:gesperrt"),
-            ("Ganzer Tag frei, Spiele-Limit eigentlich aufgebraucht: Spiele erlaubt (ohne Restzeit)", P(), spiele20,
+            ("Ganzer Tag frei, Spiele-Limit eigentlich aufgebraucht: Spiele erlaubt (ohne Restzeit)", P(), spieleAufgebraucht,
                 [tag], "2026-11-04 17:00", 0, "Lernen:erlaubt,Spiele:erlaubt"),
             ("Art-Limit 0 Min (Lernen): sofort aufgebraucht", lern0, leer, [], "2026-11-04 17:00", 0,
                 "Lernen:aufgebraucht,Spiele:erlaubt-limit"),
@@ -180,7 +179,7 @@ public static class KinderArtenTests
         check("Arten: eine nur zugeordnete Art ohne Regel (Soziale Medien) wird nicht aufgelistet",
             KinderArten.Eingerichtet(P(), new DateOnly(2026, 11, 4)).SequenceEqual(["Lernen", "Spiele"]));
 
-        // Ueber Mitternacht (technik.md Logbuch 30): eine Schulzeit 22-02 mit Spiele gilt morgens um 01:00
+        // Ueber Mitternacht: eine Schulzeit 22-02 mit Spiele gilt morgens um 01:00
         // noch - das Fenster vom Vorabend zaehlt.
         ScreenTimePolicy nacht = P(schlaf: false);
         nacht.School.Schedule = [F("Nacht", 22, 0, 2, 0, "Spiele")];

@@ -145,7 +145,7 @@ public static class PersonenTests
                     if (kind != "missing-origin") req.Headers.Add("Origin", kind == "origin" ? "https://evil.invalid" : origin);
                     if (kind == "fetch-site") req.Headers.Add("Sec-Fetch-Site", "cross-site");
                     if (kind == "host") req.Headers.Host = "evil.invalid";
-                    var value = (JsonNode)good.DeepClone();
+                    var value = good.DeepClone();
                     switch (kind) {
                         case "family": value["localFamilyId"] = Guid.NewGuid().ToString(); break;
                         case "binding": value["cloudBindingName"] = "Lorrevio"; break;

@@ -16,7 +16,7 @@ public static partial class WaechterDienstTests
         var (e1, _) = SetupReal(fs, Inst);
         KindUnberuehrtPruefen("/install", fs, kindVorher, e1, 0);
 
-        Check("RF2 /install allein legt dem Kind keine Symbole an (das tut nur der Helfer), entfernt aber auch nichts: "
+        Check("/install allein legt dem Kind keine Symbole an (das tut nur der Helfer), entfernt aber auch nichts: "
                 + "Eltern-.url und alte .lnk im Kindprofil bleiben stehen",
             fs.DateiExistiert(ElternUrl(true, KindProfil))
             && fs.DateiExistiert(ElternUrl(false, KindProfil))
@@ -30,7 +30,7 @@ public static partial class WaechterDienstTests
         // reinstall.
         ff.Dateien[ff.EigeneExe] = "EXE-V2";
         string ffVorher = KindZustand(ff);
-        // The operations are cleared after install and helper setup, so the snapshot check in faq
+        // The operations are cleared after install and helper setup, so the snapshot check in KindUnberuehrtPruefen
         // only covers operations from the update itself.
         ff.Ops.Clear();
         var (e3, u3) = SetupReal(ff, Upd);
@@ -41,7 +41,7 @@ public static partial class WaechterDienstTests
         HelferSitzung(fg, RP);
         KindProfilBelasten(fg);
         fg.Dateien[fg.EigeneExe] = "EXE-V2";
-        // Makes the service start fail during /update so that the fallback path runs. faq then
+        // Makes the service start fail during /update so that the fallback path runs. KindUnberuehrtPruefen then
         // expects exit code 24 and still requires the child profile to be unchanged after the
         // rollback.
         fg.Fehler.Add("DienstStarten");
@@ -58,7 +58,7 @@ public static partial class WaechterDienstTests
         fd.Ops.Clear();
         var (e5, u5) = SetupReal(fd, new[] { "/uninstall", "/quiet" });
         KindUnberuehrtPruefen("/uninstall", fd, fdVorher, e5, 0);
-        Check("RF2 /uninstall: das Protokoll sagt ehrlich, dass die Verknuepfungen im Kindprofil bleiben "
+        Check("/uninstall: das Protokoll sagt ehrlich, dass die Verknuepfungen im Kindprofil bleiben "
                 + "(nur der Helfer mit dem Token des Kindes raeumt dort auf)",
             u5.Contains("Kinderkonto Felix") && u5.Contains("bleiben") && u5.Contains("nie angefasst"));
 
@@ -71,7 +71,7 @@ public static partial class WaechterDienstTests
         // go only because the helper session above created the child counterparts first.
         PflegeMit(fk, new List<string>()).Pflegen(KindSid, "Bratatra", false);
         KindUnberuehrtPruefen("Dienst-Pflege (SYSTEM)", fk, fkVorher, 0, 0);
-        Check("RF2 Dienst-Pflege: die Altlast fuer alle Benutzer wird entfernt (Gegenstueck des Kindes ist da), "
+        Check("Dienst-Pflege: die Altlast fuer alle Benutzer wird entfernt (Gegenstueck des Kindes ist da), "
                 + "das Kindprofil bleibt trotzdem unberuehrt",
             !fk.DateiExistiert(AlleStart("FamilyGuard.lnk", NeuerOrdner))
             && !fk.DateiExistiert(AlleDesktop("FamilyGuard.lnk")));
@@ -85,13 +85,13 @@ public static partial class WaechterDienstTests
         var (e6, _) = SetupReal(fu, Inst);
         PflegeMit(fu, new List<string>()).Pflegen(KindSid, "Bratatra", false);
         KindUnberuehrtPruefen("fehlender Desktop (umgeleitet)", fu, fuVorher, e6, 0);
-        Check("RF2 Fehlender Desktop des Kindes wird nie angelegt (weder als Ordner noch mit Datei)",
+        Check("Fehlender Desktop des Kindes wird nie angelegt (weder als Ordner noch mit Datei)",
             !fu.Ordner.Contains(SymbolOrte.Desktop(KindProfil))
             && !fu.Ops.Contains("OrdnerAnlegen|" + SymbolOrte.Desktop(KindProfil)));
 
         FakeSetup fj = new FakeSetup();
         KindProfilBelasten(fj);
-        // Desktop and start menu as junctions or symlinks: faq still requires no change, so writes
+        // Desktop and start menu as junctions or symlinks: KindUnberuehrtPruefen still requires no change, so writes
         // through a link into the child profile count as changes too.
         fj.Links.Add(SymbolOrte.Desktop(KindProfil));
         fj.Links.Add(SymbolOrte.StartmenueProgramme(KindProfil));
@@ -110,7 +110,7 @@ public static partial class WaechterDienstTests
         // first logon.
         fn.Wettlauf.Add(KindProfil);
         var (e8, u8) = SetupReal(fn, Inst);
-        Check("RF2 Kind noch ohne Profil: nichts angelegt, Protokoll sagt, dass der Helfer die Symbole "
+        Check("Kind noch ohne Profil: nichts angelegt, Protokoll sagt, dass der Helfer die Symbole "
                 + "bei der ersten Anmeldung anlegt",
             e8 == 0 && KindOps(fn).Length == 0 && u8.Contains("Profil noch nicht vorhanden"));
 
@@ -120,7 +120,7 @@ public static partial class WaechterDienstTests
         // without the race guard. The helper is the only place that writes into the child profile.
         fh.Wettlauf.Clear();
         int angelegt = HelferSitzung(fh, RP);
-        Check("RF2 Helfer (Kind-Token): legt fehlende Symbole an, aktualisiert den alten Pfad unserer EXE, "
+        Check("Helfer (Kind-Token): legt fehlende Symbole an, aktualisiert den alten Pfad unserer EXE, "
                 + "entfernt die Eltern-Verknuepfung im Kindprofil, laesst Fremdes",
             angelegt >= 1
             && fh.Verknuepfungen[KindLnk("FamilyGuard.lnk", true, KindProfil)].Ziel == RP.Exe
@@ -142,7 +142,7 @@ public static partial class WaechterDienstTests
         };
         Func<string, IReadOnlyList<GruppenMitglied>?> einfach = g =>
             direkt.TryGetValue(g, out var m) ? m : null;
-        Check("RF5 Administratorvertrauen: direktes Mitglied der Administratoren (S-1-5-32-544) ist vertraut, ein Standardkonto nicht",
+        Check("Administratorvertrauen: direktes Mitglied der Administratoren (S-1-5-32-544) ist vertraut, ein Standardkonto nicht",
             AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1001", einfach)
             && !AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1003", einfach)
             && !AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1004", einfach));
@@ -163,7 +163,7 @@ public static partial class WaechterDienstTests
         };
         Func<string, IReadOnlyList<GruppenMitglied>?> rekursiv = g =>
             verschachtelt.TryGetValue(g, out var m) ? m : null;
-        Check("RF5 Administratorvertrauen: Mitgliedschaft ueber verschachtelte lokale Gruppen (Rekursion) zaehlt",
+        Check("Administratorvertrauen: Mitgliedschaft ueber verschachtelte lokale Gruppen (Rekursion) zaehlt",
             AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1002", rekursiv)
             && AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1003", rekursiv)
             && !AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1004", rekursiv));
@@ -188,7 +188,7 @@ public static partial class WaechterDienstTests
         // The lookup is counted so that a cycle which only returns false after many repeated
         // lookups still fails. At most three lookups (544, 555, 1100) means each group is resolved
         // once and revisited groups are skipped.
-        Check("RF5 Administratorvertrauen: Gruppenzyklus endet (kein Dauerlauf), Ergebnis nicht vertraut",
+        Check("Administratorvertrauen: Gruppenzyklus endet (kein Dauerlauf), Ergebnis nicht vertraut",
             !AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1003", zyklisch)
             && aufrufe <= 3);
 
@@ -208,13 +208,13 @@ public static partial class WaechterDienstTests
         tief["S-1-5-32-1012"] = new[] { new GruppenMitglied("S-1-5-21-1-2-3-1003") };
         Func<string, IReadOnlyList<GruppenMitglied>?> tiefFunktion = g =>
             tief.TryGetValue(g, out var m) ? m : null;
-        Check("RF5 Administratorvertrauen: zu tiefe Verschachtelung (> 6 Stufen) = nicht vertraut (fail-closed)",
+        Check("Administratorvertrauen: zu tiefe Verschachtelung (> 6 Stufen) = nicht vertraut (fail-closed)",
             !AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1003", tiefFunktion));
 
         // The lookup returning null and the lookup throwing (Win32Exception with code 5, or
         // UnauthorizedAccessException) must both count as "not trusted". Any new failure path in
         // the membership query has to fail closed the same way.
-        Check("RF5 Administratorvertrauen: Administratoren nicht lesbar (null) oder Ausnahme = nicht vertraut",
+        Check("Administratorvertrauen: Administratoren nicht lesbar (null) oder Ausnahme = nicht vertraut",
             !AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1001", _ => null)
             && !AdminVertrauen.IstMitglied("S-1-5-21-1-2-3-1001",
                 _ => throw new System.ComponentModel.Win32Exception(5))
@@ -223,7 +223,7 @@ public static partial class WaechterDienstTests
 
         // Passing the group SID S-1-5-32-544 as a user id must fail. The last case lowercases a
         // valid SID and must still match, so the comparison has to stay case-insensitive.
-        Check("RF5 Administratorvertrauen: nur Benutzer-SIDs (keine Gruppe, kein Name, leer, null), SID-Vergleich ohne Gross-/Kleinschreibung",
+        Check("Administratorvertrauen: nur Benutzer-SIDs (keine Gruppe, kein Name, leer, null), SID-Vergleich ohne Gross-/Kleinschreibung",
             !AdminVertrauen.IstMitglied("S-1-5-32-544", einfach)   // als Id: SID der GRUPPE, nie gleich einer Benutzer-SID
             && !AdminVertrauen.IstMitglied("lorrevio", _ => new[] { new GruppenMitglied("lorrevio") })
             && !AdminVertrauen.IstMitglied("", _ => new[] { new GruppenMitglied("") })
@@ -233,7 +233,7 @@ public static partial class WaechterDienstTests
 
     // ==================================================================
     /// <summary>
-    /// RF5: Alle privilegierten Aktionen nur im FamilyGuard-Administratorkonto - nicht
+    /// Alle privilegierten Aktionen nur im FamilyGuard-Administratorkonto - nicht
     /// im Namen "Lorrevio", im Kindprofil oder in einem Standardkonto. Gemeinsam mit den
     /// Unit-Tests des Administratorvertrauens.
     /// </summary>
@@ -248,8 +248,8 @@ public static partial class WaechterDienstTests
         fs.Wettlauf.Add(NeuesProfil);
         string kindLnk = KindLnk("FamilyGuard.lnk", true, NeuesProfil);
         LnkAblegen(fs, kindLnk, "--bildschirmzeit");
-        string ub = ElternUrl(false, NeuesProfil);      // unbestimmtes Element im Standardprofil
-        fs.Dateien[ub] = ElternWeb.UrlDatei(RP.ElternIcon);
+        string unbestimmt = ElternUrl(false, NeuesProfil);      // unbestimmtes Element im Standardprofil
+        fs.Dateien[unbestimmt] = ElternWeb.UrlDatei(RP.ElternIcon);
 
         // Snapshot of every file under the standard profile as sorted "path=content" lines.
         // Comparing before and after catches content changes that no recorded operation reveals.
@@ -257,7 +257,7 @@ public static partial class WaechterDienstTests
             .Where(k => k.Key.StartsWith(NeuesProfil, StringComparison.OrdinalIgnoreCase))
             .OrderBy(k => k.Key, StringComparer.Ordinal).Select(k => k.Key + "=" + k.Value));
         var (e, u) = SetupReal(fs, Inst);
-        Check("RF5 Standardkonto (nicht administratorvertraut): "
+        Check("Standardkonto (nicht administratorvertraut): "
                 + "/install aendert dort nichts (keine Operation, Dateien gleich, auch nichts ueber einen Link), "
                 + "Protokoll nennt den Grund",
             e == 0
@@ -268,7 +268,7 @@ public static partial class WaechterDienstTests
             && neuesVor == string.Join("\n", fs.Dateien
                 .Where(k => k.Key.StartsWith(NeuesProfil, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(k => k.Key, StringComparer.Ordinal).Select(k => k.Key + "=" + k.Value)));
-        Check("RF5 ... das vertraute Eltern-Konto (Lorrevio, Administrator) bekommt seine Verknuepfungen trotzdem",
+        Check("... das vertraute Eltern-Konto (Lorrevio, Administrator) bekommt seine Verknuepfungen trotzdem",
             fs.DateiExistiert(ElternUrl(true, ElternProfil)) && fs.DateiExistiert(ElternUrl(false, ElternProfil)));
 
         fs.Ops.Clear();
@@ -276,12 +276,12 @@ public static partial class WaechterDienstTests
         // Maintenance and uninstall run back to back without clearing the operations in between,
         // so the check below covers both for the standard account.
         var (e3, _) = SetupReal(fs, new[] { "/uninstall", "/quiet" });
-        Check("RF5 Dienst-Pflege und /uninstall: im Standardkonto weder geschrieben noch geloescht "
+        Check("Dienst-Pflege und /uninstall: im Standardkonto weder geschrieben noch geloescht "
                 + "(auch die eigene Altkopie bleibt), im vertrauten Konto wird aufgeraeumt",
             e3 == 0
             && OpsUnter(fs, NeuesProfil).Length == 0
             && fs.DateiExistiert(kindLnk)
-            && fs.DateiExistiert(ub) && !fs.DateiExistiert(ElternUrl(true, ElternProfil)));
+            && fs.DateiExistiert(unbestimmt) && !fs.DateiExistiert(ElternUrl(true, ElternProfil)));
 
         // --- Name "Lorrevio", kein Administrator ------------------------------
         FakeSetup fm = new FakeSetup();
@@ -290,7 +290,7 @@ public static partial class WaechterDienstTests
         // icon file is written either.
         fm.AdminSids.Clear();
         var (e2, u2) = SetupReal(fm, Inst);
-        Check("RF5 Konto namens 'Lorrevio', aber kein Administrator: nichts geschrieben "
+        Check("Konto namens 'Lorrevio', aber kein Administrator: nichts geschrieben "
                 + "(der Name beweist nichts); ohne vertrautes Profil auch keine Symboldatei",
             e2 == 0
             && OpsUnter(fm, ElternProfil).Length == 0
@@ -304,7 +304,7 @@ public static partial class WaechterDienstTests
         fa.AdminSids.Clear();
         fa.AdminSids.Add("S-1-5-21-1111111111-2222222222-3333333333-1010");
         SetupReal(fa, Inst);
-        Check("RF5 Anderer Name, echter Administrator (SID): vertraut, bekommt die Verknuepfungen; "
+        Check("Anderer Name, echter Administrator (SID): vertraut, bekommt die Verknuepfungen; "
                 + "das Standardkonto 'Lorrevio' daneben nicht",
             fa.DateiExistiert(ElternUrl(true, "C:\\Users\\Mama"))
             && fa.DateiExistiert(ElternUrl(false, "C:\\Users\\Mama"))
@@ -316,7 +316,7 @@ public static partial class WaechterDienstTests
         // exit 0 and reports the reason instead of aborting.
         fe.AdminPruefungFehler = true;
         var (e6, u6) = SetupReal(fe, Inst);
-        Check("RF5 Administratorpruefung scheitert (Ausnahme): kein Profil gilt als vertraut, "
+        Check("Administratorpruefung scheitert (Ausnahme): kein Profil gilt als vertraut, "
                 + "nichts geschrieben, Installation Exit 0 mit Hinweis",
             e6 == 0
             && OpsUnter(fe, ElternProfil).Length == 0
@@ -328,7 +328,7 @@ public static partial class WaechterDienstTests
         fr.ProfilAnlegen(NeuSid, NeuesProfil);          // Kindprofil + Standardkonto vorhanden
         KindProfilBelasten(fr);                         // eigenes .url, alte .lnk gehoeren dem Kindprofil
         fr.Wettlauf.Clear();
-        fr.Dateien[ub] = ElternWeb.UrlDatei(RP.ElternIcon);   // unbestimmtes Element im Standardkonto
+        fr.Dateien[unbestimmt] = ElternWeb.UrlDatei(RP.ElternIcon);   // unbestimmtes Element im Standardkonto
         var pr = PflegeMit(fr, new List<string>());
         var frErgebnis = pr.Pflegen(KindSid, "Bratatra", true);
         string ubKind = ElternUrl(true, KindProfil);            // gehoert dem Kindprofil
@@ -337,18 +337,18 @@ public static partial class WaechterDienstTests
         // account, next to one path in the administrator profile. Zurueck must filter by profile
         // trust and must not rely on the list containing only paths it created itself.
         frErgebnis.ElternNeu.Add(ubKind);
-        frErgebnis.ElternNeu.Add(ub);
+        frErgebnis.ElternNeu.Add(unbestimmt);
         frErgebnis.KindNeu.Add(KindLnk("Website anfragen.lnk", false, KindProfil));
         frErgebnis.ElternNeu.Add(ubLorrevio);
         fr.Ops.Clear();
         // The recorded operations are cleared just before the rollback, so KindOps and OpsUnter
         // below see only what Zurueck did.
         pr.Zurueck(frErgebnis);
-        Check("RF5 Rueckfall (SymbolPflege.Zurueck): nur Pfade in vertrauten Profilen werden entfernt - "
+        Check("Rueckfall (SymbolPflege.Zurueck): nur Pfade in vertrauten Profilen werden entfernt - "
                 + "Kindprofil und Standardkonto bleiben, auch wenn sie in der Liste stehen",
             KindOps(fr).Length == 0
             && OpsUnter(fr, NeuesProfil).Length == 0
-            && fr.DateiExistiert(ubKind) && fr.DateiExistiert(ub)
+            && fr.DateiExistiert(ubKind) && fr.DateiExistiert(unbestimmt)
             && !fr.DateiExistiert(ubLorrevio));
     }
 
@@ -366,11 +366,11 @@ public static partial class WaechterDienstTests
         // Sets up an OneDrive desktop on D: while the classic child desktop is missing. The helper
         // below places the desktop icon there, and that counts as the counterpart for the public
         // desktop link.
-        string odW = "D:\\OneDrive\\Desktop";
+        string oneDriveDesktop = "D:\\OneDrive\\Desktop";
         fg.Ordner.Add("D:\\OneDrive");
-        fg.Ordner.Add(odW);
+        fg.Ordner.Add(oneDriveDesktop);
         var (e1, _) = SetupReal(fg, Inst);
-        Check("RF4 Setup allein: ohne Kindsymbole bleibt die oeffentliche Altlast "
+        Check("Setup allein: ohne Kindsymbole bleibt die oeffentliche Altlast "
                 + "(das Kind verliert keinen Eintrag), im Kindprofil geschah nichts",
             e1 == 0
             && fg.DateiExistiert(AlleDesktop("FamilyGuard.lnk"))
@@ -379,10 +379,10 @@ public static partial class WaechterDienstTests
             && KindOps(fg).Length == 0);
 
         // 2) Nach der Helfer-Sitzung raeumt der Dienst die oeffentliche Altlast ab.
-        int e2n = HelferSitzung(fg, RP, odW, SymbolOrte.StartmenueProgramme(KindProfil), null);
+        int e2n = HelferSitzung(fg, RP, oneDriveDesktop, SymbolOrte.StartmenueProgramme(KindProfil), null);
         fg.Ops.Clear();
         PflegeMit(fg, new List<string>()).Pflegen(KindSid, "Bratatra", false);
-        Check("RF4 OneDrive-Desktop + fehlender klassischer Desktop: nach der Kindpflege (Helfer) raeumt der Dienst "
+        Check("OneDrive-Desktop + fehlender klassischer Desktop: nach der Kindpflege (Helfer) raeumt der Dienst "
                 + "das oeffentliche Symbol ab - es bleibt nicht fuer immer",
             e2n == 3
             && !fg.DateiExistiert(AlleDesktop("FamilyGuard.lnk"))
@@ -397,7 +397,7 @@ public static partial class WaechterDienstTests
         var meldungen = new List<string>();
         PflegeMit(fn, meldungen)
             .Pflegen(KindSid, "Bratatra", false);
-        Check("RF4 Kein Kindsymbol (Startmenue des Kindes leer): die oeffentlichen Verknuepfungen bleiben, "
+        Check("Kein Kindsymbol (Startmenue des Kindes leer): die oeffentlichen Verknuepfungen bleiben, "
                 + "das Protokoll nennt das fehlende Gegenstueck",
             fn.DateiExistiert(AlleDesktop("FamilyGuard.lnk")) && fn.DateiExistiert(AlleStart("FamilyGuard.lnk", NeuerOrdner))
             && meldungen.Any(x => x.Contains("Gegenstueck")));
@@ -411,7 +411,7 @@ public static partial class WaechterDienstTests
         fj.Links.Add(SymbolOrte.StartmenueProgramme(KindProfil));
         fj.Ops.Clear();
         PflegeMit(fj, new List<string>()).Pflegen(KindSid, "Bratatra", false);
-        Check("RF4 Das Startmenue des Kindes ist ein Link: gilt nicht als Nachweis, die oeffentlichen "
+        Check("Das Startmenue des Kindes ist ein Link: gilt nicht als Nachweis, die oeffentlichen "
                 + "Startmenue-Eintraege bleiben (das Desktop-Symbol hat seinen klassischen Kind-Desktop als Gegenstueck)",
             fj.DateiExistiert(AlleStart("FamilyGuard.lnk", NeuerOrdner)) && fj.DateiExistiert(AlleStart("Website anfragen.lnk", NeuerOrdner))
             && !fj.DateiExistiert(AlleDesktop("FamilyGuard.lnk")));
@@ -425,7 +425,7 @@ public static partial class WaechterDienstTests
         // link, so only the matching public link may stay.
         fp.Dateien.Remove(KWeb); fp.Verknuepfungen.Remove(KWeb);
         PflegeMit(fp, new List<string>()).Pflegen(KindSid, "Bratatra", false);
-        Check("RF4 Jede oeffentliche Verknuepfung braucht ihr eigenes Gegenstueck: ohne 'Website anfragen' des "
+        Check("Jede oeffentliche Verknuepfung braucht ihr eigenes Gegenstueck: ohne 'Website anfragen' des "
                 + "Kindes bleibt nur die oeffentliche 'Website anfragen', FamilyGuard (Desktop + Startmenue) geht",
             fp.DateiExistiert(AlleStart("Website anfragen.lnk", NeuerOrdner))
             && !fp.DateiExistiert(AlleStart("FamilyGuard.lnk", NeuerOrdner)) && !fp.DateiExistiert(AlleDesktop("FamilyGuard.lnk")));
@@ -436,15 +436,15 @@ public static partial class WaechterDienstTests
         // desktop link alone, never for the start menu entries.
         LnkAblegen(fq, KindLnk("FamilyGuard.lnk", true, KindProfil), "--bildschirmzeit");
         PflegeMit(fq, new List<string>()).Pflegen(KindSid, "Bratatra", false);
-        Check("RF4 Klassischer Kind-Desktop mit dem Symbol gilt weiter als Gegenstueck - "
+        Check("Klassischer Kind-Desktop mit dem Symbol gilt weiter als Gegenstueck - "
                 + "nur fuer das oeffentliche Desktop-Symbol, die Startmenue-Eintraege brauchen ihr eigenes",
             !fq.DateiExistiert(AlleDesktop("FamilyGuard.lnk")) && fq.DateiExistiert(AlleStart("FamilyGuard.lnk", NeuerOrdner)));
     }
 
     // ==================================================================
     /// <summary>
-    /// RF6 ("/plan prueft den Ist-Zustand
-    /// der Kinder-Verknuepfungen einzeln") und "/uninstall zeigt jeden Schritt einzeln".
+    /// "/plan prueft den Ist-Zustand
+    /// der Kinder-Verknuepfungen einzeln" und "/uninstall zeigt jeden Schritt einzeln".
     /// </summary>
     private static void PlanUndDeinstallation()
     {
@@ -453,7 +453,7 @@ public static partial class WaechterDienstTests
         // /plan must only read: zero recorded operations, and each child link is reported on its
         // own line.
         var (e1, u1) = SetupReal(fl, new[] { "/plan", "/kind=Bratatra" });
-        Check("RF6 /plan prueft den Ist-Zustand der Kinder-Verknuepfungen einzeln (nur gelesen): "
+        Check("/plan prueft den Ist-Zustand der Kinder-Verknuepfungen einzeln (nur gelesen): "
                 + "Startmenue 'Website anfragen' und 'FamilyGuard', Desktop-Symbol - frisch: nicht vorhanden",
             e1 == 0 && fl.Ops.Count == 0
             && u1.Contains("Startmenue-Verknuepfung " + KWeb + ": nicht vorhanden")
@@ -467,14 +467,14 @@ public static partial class WaechterDienstTests
         // /plan without /kind takes the child from the configuration written by the earlier
         // install.
         string plan2 = SetupReal(fv, new[] { "/plan" }).Item2;
-        Check("RF6 /plan auf installiertem System (auch ohne /kind: das Kind steht in der Konfiguration): "
+        Check("/plan auf installiertem System (auch ohne /kind: das Kind steht in der Konfiguration): "
                 + "die Kinder-Verknuepfungen sind 'vorhanden', nichts geaendert",
             fv.Ops.Count == 0
             && plan2.Contains("Startmenue-Verknuepfung " + KWeb + ": vorhanden")
             && plan2.Contains("Startmenue-Verknuepfung " + KStart + ": vorhanden")
             && plan2.Contains("Desktop-Symbol " + KDesk + ": vorhanden"));
 
-        Check("RF6 /plan nennt als Deinstall-Schritt 4a die Verknuepfungen "
+        Check("/plan nennt als Deinstall-Schritt 4a die Verknuepfungen "
                 + "und sagt, dass das Profil des Kindes nie angefasst wird",
             plan2.Contains("4a. Startmenue-Verknuepfung") && plan2.Contains("Profil des Kindes")
             && plan2.Contains("nie"));
@@ -484,7 +484,7 @@ public static partial class WaechterDienstTests
         fl.Ordner.Add(NeuesProfil);
         fl.ProfilAnlegen(NeuSid, NeuesProfil);
         string plan3 = SetupReal(fl, new[] { "/plan", "/kind=Bratatra" }).Item2;
-        Check("RF6 /plan nennt je Profil die Rolle: Kinderkonto (nur der Helfer), Administrator (Eltern-Verknuepfung), "
+        Check("/plan nennt je Profil die Rolle: Kinderkonto (nur der Helfer), Administrator (Eltern-Verknuepfung), "
                 + "Standardkonto (unveraendert)",
             plan3.Contains(KindProfil) && plan3.Contains("Helfer")
             && plan3.Contains("C:\\Users\\Lorrevio: Eltern-Konto")
@@ -497,14 +497,14 @@ public static partial class WaechterDienstTests
         HelferSitzung(fm, RP);
         fm.Ops.Clear();
         var (e3, u3) = SetupReal(fm, new[] { "/uninstall", "/quiet" });
-        Check("RF6 /uninstall: eigene Schritte 'Symbol FamilyGuard entfernen', "
+        Check("/uninstall: eigene Schritte 'Symbol FamilyGuard entfernen', "
                 + "'Startmenue-Verknuepfung Website anfragen entfernen' "
                 + "und 'Eltern-Verknuepfung entfernen' stehen einzeln als OK im Protokoll",
             e3 == 0
             && u3.Contains("OK     Symbol 'FamilyGuard' entfernen")
             && u3.Contains("OK     Startmenue-Verknuepfung 'Website anfragen' entfernen")
             && u3.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen"));
-        Check("RF6 /uninstall: Eltern-Verknuepfung im Administratorprofil weg, "
+        Check("/uninstall: Eltern-Verknuepfung im Administratorprofil weg, "
                 + "Kinder-Verknuepfungen im Kindprofil bleiben",
             !fm.DateiExistiert(ElternUrl(true, ElternProfil)) && fm.DateiExistiert(KDesk)
             && fm.DateiExistiert(KStart) && fm.DateiExistiert(KWeb));
@@ -517,7 +517,7 @@ public static partial class WaechterDienstTests
         fd.Dateien.Remove(RP.Konfig);
         fd.Ops.Clear();
         var (e6, u6) = SetupReal(fd, new[] { "/uninstall", "/quiet" });
-        Check("RF6 /uninstall ohne lesbare Konfiguration (Kind-SID unbekannt): "
+        Check("/uninstall ohne lesbare Konfiguration (Kind-SID unbekannt): "
                 + "fail-closed, in keinem Benutzerprofil etwas angefasst, Protokoll nennt den Grund, Exit 0",
             e6 == 0
             && OpsUnter(fd, ElternProfil).Length == 0
@@ -525,15 +525,15 @@ public static partial class WaechterDienstTests
             && u6.Contains("Kind-SID unbekannt"));
 
         // Scratch-Wache: alles ausserhalb des Scratch scheitert hart.
-        ScratchStartmenue rs = new ScratchStartmenue(new FakeSetup(), new WindowsSetupSystem(null), Scratch("wache"));
-        bool dl = false;
-        try { rs.DateiLoeschen(ElternUrl(true, ElternProfil)); }
-        catch (System.InvalidOperationException) { dl = true; }
-        Check("RF6 Scratch-Wache: DateiLoeschen ausserhalb des Scratch scheitert hart "
-                + "(InvalidOperationException) statt still im Fake zu verschwinden", dl);
-        bool vl = false;
-        try { rs.VerknuepfungAnlegen(new SetupVerknuepfung(KStart, RP.Exe, "", "", "", RP.Exe)); }
-        catch (System.InvalidOperationException) { vl = true; }
-        Check("RF6 Scratch-Wache: auch VerknuepfungAnlegen ausserhalb des Scratch scheitert hart", vl);
+        ScratchStartmenue wache = new ScratchStartmenue(new FakeSetup(), new WindowsSetupSystem(null), Scratch("wache"));
+        bool loeschenScheitert = false;
+        try { wache.DateiLoeschen(ElternUrl(true, ElternProfil)); }
+        catch (System.InvalidOperationException) { loeschenScheitert = true; }
+        Check("Scratch-Wache: DateiLoeschen ausserhalb des Scratch scheitert hart "
+                + "(InvalidOperationException) statt still im Fake zu verschwinden", loeschenScheitert);
+        bool anlegenScheitert = false;
+        try { wache.VerknuepfungAnlegen(new SetupVerknuepfung(KStart, RP.Exe, "", "", "", RP.Exe)); }
+        catch (System.InvalidOperationException) { anlegenScheitert = true; }
+        Check("Scratch-Wache: auch VerknuepfungAnlegen ausserhalb des Scratch scheitert hart", anlegenScheitert);
     }
 }
