@@ -2,11 +2,11 @@ using System.Text.RegularExpressions;
 
 namespace FenvaRix;
 
-// Die Adresslogik des Kinderfensters (Logbuch 36/38/39/40/41/42/43: Pin auf die Dienstwurzel,
-// Navigationsschranke, Erlaubt-Umzug auf about:blank im WebView).
+// Die Adresslogik des Kinderfensters (Pin auf die Dienstwurzel, Navigationsschranke,
+// Erlaubt-Umzug auf about:blank im WebView).
 public static class KinderFensterAdresse
 {
-    // Adresse mit Zugriffspunkt (technik.md Logbuch 42): NUR die lokale Adresse
+    // Adresse mit Zugriffspunkt: NUR die lokale Adresse
     // (127.0.0.1, Port 1-65535) mit /s/ und einem 64-Zeichen-Segment in Hex, gefolgt von "/".
     private static readonly Regex Muster = new(
         @"^http://127\.0\.0\.1:([1-9][0-9]{0,4})/s/[0-9a-f]{64}/",
@@ -33,7 +33,7 @@ public static class KinderFensterAdresse
         => ziel != null && (ziel == "about:blank"
             || ziel.StartsWith(wurzel, StringComparison.Ordinal) && Wurzel(ziel) == wurzel);
 
-    // Ist die Adresse des Rahmenfensters noch unser Dienst? (technik.md Logbuch 39)
+    // Ist die Adresse des Rahmenfensters noch unser Dienst?
     public static bool RahmenErlaubt(string wurzel, string? ziel)
         => ziel != null && ziel.StartsWith(wurzel, StringComparison.Ordinal) && Wurzel(ziel) == wurzel;
 

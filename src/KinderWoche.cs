@@ -167,18 +167,18 @@ public static class KinderWoche
         // Sonst entscheiden die Fenster, die diese Minute enthalten; liegt keines
         // darüber, ist die Zeit "frei".
         var minuteVon = new TimeOnly(minute / 60, minute % 60);
-        var fensteroderNichts = p.ScheduleFor(d).Where(
+        var treffendeFenster = p.ScheduleFor(d).Where(
                 w => w.End < w.Start ? minuteVon >= w.Start : minuteVon >= w.Start && minuteVon < w.End)
             .Concat(p.ScheduleFor(d.AddDays(-1))
                 .Where(w => w.End < w.Start && minuteVon < w.End))
             .ToList();
-        if (fensteroderNichts.Count == 0)
+        if (treffendeFenster.Count == 0)
             return "frei";
         // Overlapping windows allow only the categories common to all of them; e.g. {Lernen,
         // Spiele} and {Lernen} give {Lernen}, which is "lernen". With no common category the
         // result is "nein".
-        var erlaubt = fensteroderNichts.Skip(1)
-            .Aggregate(new HashSet<string>(fensteroderNichts[0].AllowedCategories), (a, w) =>
+        var erlaubt = treffendeFenster.Skip(1)
+            .Aggregate(new HashSet<string>(treffendeFenster[0].AllowedCategories), (a, w) =>
             {
                 a.IntersectWith(w.AllowedCategories);
                 return a;

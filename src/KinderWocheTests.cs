@@ -117,11 +117,11 @@ public static class KinderWocheTests
             ohneZeitplan.Count == 7 && ohneZeitplan.All(t => !t.Zeitplan && t.Fenster.Count == 0 && (t.LimitMinuten is 120 or 180)));
 
         // ----- ein leerer Sonderplan schaltet den Zeitplan fuer diesen Tag aus -----
-        var safter = P();
+        var leererSonderplan = P();
         // An empty override still counts as a special day but turns the schedule off, which
         // differs from having no override at all.
-        safter.ScheduleOverrides[new DateOnly(2026, 11, 5)] = [];   // Donnerstag "Zeitplan aus"
-        var donnerstag = KinderWoche.Plan(safter, L("2026-11-04 12:00"));
+        leererSonderplan.ScheduleOverrides[new DateOnly(2026, 11, 5)] = [];   // Donnerstag "Zeitplan aus"
+        var donnerstag = KinderWoche.Plan(leererSonderplan, L("2026-11-04 12:00"));
         check("Wochenplan: Sonderplan 'Zeitplan aus' (leer) = Sonderplan ja, Zeitplan nein, keine Fenster",
             donnerstag.Count == 7 && donnerstag[1] is { Sonderplan: true, Zeitplan: false } && donnerstag[1].Fenster.Count == 0);
 
@@ -141,8 +141,8 @@ public static class KinderWocheTests
         // A null budget means unlimited and must come through as null, not 0.
         ohneLimit.Weekend.BudgetMinutes = null;
         check("Wochenplan: Wochenende ohne Tageslimit -> LimitMinuten null",
-            KinderWoche.Plan(ohneLimit, L("2026-11-04 12:00")) is { Count: 7 } wenden
-            && wenden[3].LimitMinuten is null && wenden[0].LimitMinuten == 120);
+            KinderWoche.Plan(ohneLimit, L("2026-11-04 12:00")) is { Count: 7 } wocheOhneLimit
+            && wocheOhneLimit[3].LimitMinuten is null && wocheOhneLimit[0].LimitMinuten == 120);
 
         // ----- Zeitumstellung: Herbst (Sonntag 25.10.2026, Europa/Madrid lokal) / Fruehling (Sonntag 29.03.2026) -----
         var herbst = KinderWoche.Plan(P(), L("2026-10-22 23:30"));

@@ -266,7 +266,7 @@ public static class KontenHttp
             int read;
             while (total < buffer.Length && (read = await ctx.Request.Body.ReadAsync(buffer.AsMemory(total), ctx.RequestAborted)) > 0)
                 total += read;
-            if (total > 16 * 1024) throw new KontenFehler(400, "Anfrage zu groß.");
+            if (total > 16 * 1024) throw new KontenFehler(StatusCodes.Status400BadRequest, "Anfrage zu groß.");
             using var document = JsonDocument.Parse(buffer.AsMemory(0, total));
             // A non-object root, such as an array or null, is turned into the same 400 as
             // malformed JSON.

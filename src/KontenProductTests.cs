@@ -28,8 +28,7 @@ public static class KontenProductTests
 
     public static async Task<int> Ausfuehren()
     {
-        string[] root = [Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "hermes", "cache", "scratch", "product-tests-" + Guid.NewGuid().ToString("N")];
-        string directory = Path.Combine(root);
+        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "hermes", "cache", "scratch", "product-tests-" + Guid.NewGuid().ToString("N"));
         int n = 0, errors = 0;
         void Pruefe(string name, bool ok)
         {
@@ -181,24 +180,21 @@ public static class KontenProductTests
                         }
                     }
                     using var first = await Post("/api/auth/login", new { login = "owner-test", password = shared });
-                    var loginBody = await first.Content.ReadAsStringAsync();
-                    var loginJson = JsonNode.Parse(loginBody);
+                    var loginJson = JsonNode.Parse(await first.Content.ReadAsStringAsync());
                     cookie = first.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
                     Pruefe("Produkt-Anmeldung verwendet vorhandenen Besitzer", first.StatusCode == HttpStatusCode.OK
                         && (string?)loginJson!["account"]?["familyId"] == firstFamilyId.ToString());
                     var legacySessionRequest = new HttpRequestMessage(HttpMethod.Get, "/api/familie");
                     legacySessionRequest.Headers.Add("Cookie", cookie!);
                     var legacySession = await client.SendAsync(legacySessionRequest);
-                    var legacyBody = await legacySession.Content.ReadAsStringAsync();
-                    var legacyJson = JsonNode.Parse(legacyBody);
+                    var legacyJson = JsonNode.Parse(await legacySession.Content.ReadAsStringAsync());
                     Pruefe("Erste Familie ohne Legacy-Personen oder Geräte", legacyJson!["personen"]!.AsArray().Count == 0);
                     // The revision read just before is sent back, so the change applies to the
                     // current state of the family.
                     using var cookieSession = await Post("/api/familie",
                         new { aktion = "hinzufuegen", id = (string?)null, name = "Privates Testprofil", rolle = "Kind", revision = (long)legacyJson["revision"]!, bestaetigung = true },
                         cookie, (string?)loginJson["csrfToken"]);
-                    var cookieBody = await cookieSession.Content.ReadAsStringAsync();
-                    var cookieJson = JsonNode.Parse(cookieBody);
+                    var cookieJson = JsonNode.Parse(await cookieSession.Content.ReadAsStringAsync());
                     Pruefe("Authentisiertes Profil bleibt in eigener Familie", cookieSession.StatusCode == HttpStatusCode.OK && cookieJson!["personen"]!.AsArray().Count == 1);
                     profileId = Guid.Parse((string?)cookieJson!["personen"]![0]!["id"]!);
                     foreach (var blockedPath in new[] { "/api/status", "/api/agent", "/api/dienste", "/api/auth/bootstrap", "/cockpit.json", "/cockpit.js" })

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace FenvaRix;
 
-/// <summary>Selbsttest P1: Rotation, Schwärzung bekannter Geheimnis-Muster, Ende-zu-Ende gegen den echten
+/// <summary>Selbsttest: Rotation, Schwärzung bekannter Geheimnis-Muster, Ende-zu-Ende gegen den echten
 /// Cockpit-Host mit beobachtbarer Log-Spur.</summary>
 public static class LogTests
 {
@@ -113,7 +113,7 @@ public static class LogTests
                     Sauber(e2e) && !e2e.Contains("Super-Test-Passwort-1") && (k.Csrf is null || !e2e.Contains(k.Csrf)));
             }
             
-            // P1 Schwärzung je bekanntem Muster
+            // Schwärzung je bekanntem Muster
             var hexWert = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
             // Each case names the secret part that must vanish from the line after Schwaerzen;
             // other text may remain.
@@ -142,7 +142,7 @@ public static class LogTests
                 ("32 Hexzeichen", "wert " + hexWert + " ende", hexWert),
                 ("64 Hexzeichen", "wert " + hexWert + hexWert + " ende", hexWert),
             })
-                Check("Schwaerzung je Muster (P1-11): " + name, () => !ProduktLog.Schwaerzen(zeile).Contains(geheim, StringComparison.Ordinal));
+                Check("Schwaerzung je Muster: " + name, () => !ProduktLog.Schwaerzen(zeile).Contains(geheim, StringComparison.Ordinal));
             // Only the path ending is checked, since the start depends on the user's local
             // application data folder.
             Check("Standardordner: %LOCALAPPDATA%\\TALTAVO-FamilyGuard\\logs",

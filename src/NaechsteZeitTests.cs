@@ -46,7 +46,7 @@ namespace FenvaRix
                                   ScheduleWindow[]? schule = null, ScheduleWindow[]? wochenende = null,
                                   int? budgetWochenende = null, bool schlafWochenende = false)
         {
-            var p = new ScreenTimePolicy
+            return new ScreenTimePolicy
             {
                 Version = 1,
                 TimeZoneId = "Europe/Madrid",
@@ -65,7 +65,6 @@ namespace FenvaRix
                 },
                 AppCategories = new() { ["minecraft.exe"] = "Spiele", ["lernapp.exe"] = "Lernen" },
             };
-            return p;
         }
 
         /// <summary>
@@ -183,11 +182,11 @@ namespace FenvaRix
             }
 
             // Kategorie aufgebraucht ohne Programm: die Uebersicht darf offen bleiben.
-            var keinLimit = P(budget: 120, schlaf: true);
+            var regelMitSchlaf = P(budget: 120, schlaf: true);
             // With no process given, a used-up category does not lock the computer. The result is
             // "now".
             check("Naechste erlaubte Zeit: Uebersicht frei, obwohl die Kategorie Spiele aufgebraucht ist (ohne Programm)",
-                ZeitAusblick.NaechsteErlaubteZeit(keinLimit, spieleAufgebraucht, [], L("2026-11-04 17:00")) == L("2026-11-04 17:00"));
+                ZeitAusblick.NaechsteErlaubteZeit(regelMitSchlaf, spieleAufgebraucht, [], L("2026-11-04 17:00")) == L("2026-11-04 17:00"));
 
             // Unbekannte Nutzung anderer Geraete beruecksichtigen: 60 Min Limit, 60 Min anderswo verbraucht.
             var mitDiskrepanz = P(budget: 60, schlaf: true);
@@ -232,16 +231,16 @@ namespace FenvaRix
         static void Zeitumstellung(Action<string, bool> check)
         {
             // Fruehling 2026: Die Schlafenszeit am Wochenende (22:30-08:00) reicht ueber die Zeitumstellung.
-            var regelFruehling = P(schlafWochenende: true);
+            var regelWochenendSchlaf = P(schlafWochenende: true);
             // 28 March 2026 is a Saturday. The weekend bedtime runs from 22:30 into Sunday, the
             // night the clocks go forward.
-            var fruehling = ZeitAusblick.NaechsteErlaubteZeit(regelFruehling, new ScreenTimeLedger(), [], L("2026-03-28 23:00"));
+            var fruehling = ZeitAusblick.NaechsteErlaubteZeit(regelWochenendSchlaf, new ScreenTimeLedger(), [], L("2026-03-28 23:00"));
             // The wall-clock time stays at 08:00. Only the offset changes, to +02:00, because the
             // instant is computed in the zone rather than by adding 9 hours.
             check($"Zeitumstellung Fruehling: Samstag 23:00 Schlafenszeit 22:30-08:00 -> Sonntag 08:00 Sommerzeit (+02:00) ({Zeigen(fruehling)})",
                 fruehling == new DateTimeOffset(2026, 3, 29, 8, 0, 0, TimeSpan.FromHours(2)) && fruehling!.Value.Offset == TimeSpan.FromHours(2));
             // Herbst 2026: 25.10. frueh um 03:00 Uhr zurueck auf 02:00; 24.10. 23:00 Uhr in der Schlafenszeit
-            var herbst = ZeitAusblick.NaechsteErlaubteZeit(regelFruehling, new ScreenTimeLedger(), [], L("2026-10-24 23:00"));
+            var herbst = ZeitAusblick.NaechsteErlaubteZeit(regelWochenendSchlaf, new ScreenTimeLedger(), [], L("2026-10-24 23:00"));
             // Falling back adds one hour to the night. The answer is still 08:00 on the wall
             // clock, now at +01:00.
             check($"Zeitumstellung Herbst: Samstag 23:00 -> Sonntag 08:00 Winterzeit (+01:00) ({Zeigen(herbst)})",
@@ -251,19 +250,19 @@ namespace FenvaRix
             var fensterFrueh = P(wochenende: [F("Frueh", 2, 30, 4, 0, "Spiele")]);
             // The start, 01:00 +01:00 on 29 March, lies before the jump. Wall-clock times from
             // 02:00 to 02:59 do not exist that night, so the window really begins at 03:00 +02:00.
-            var fruEs = ZeitAusblick.NaechsteErlaubteZeit(fensterFrueh, new ScreenTimeLedger(), [],
+            var fruehlingFenster = ZeitAusblick.NaechsteErlaubteZeit(fensterFrueh, new ScreenTimeLedger(), [],
                 new DateTimeOffset(2026, 3, 29, 1, 0, 0, TimeSpan.FromHours(1)));
-            check($"Zeitumstellung Fruehling: Fenster ab 02:30 gibt es nicht (02:00 -> 03:00) -> 03:00 Sommerzeit ({Zeigen(fruEs)})",
-                fruEs == new DateTimeOffset(2026, 3, 29, 3, 0, 0, TimeSpan.FromHours(2)));
+            check($"Zeitumstellung Fruehling: Fenster ab 02:30 gibt es nicht (02:00 -> 03:00) -> 03:00 Sommerzeit ({Zeigen(fruehlingFenster)})",
+                fruehlingFenster == new DateTimeOffset(2026, 3, 29, 3, 0, 0, TimeSpan.FromHours(2)));
             // Herbst: 02:30 gibt es zweimal -> das erste Mal (Sommerzeit)
-            var herEs = ZeitAusblick.NaechsteErlaubteZeit(fensterFrueh, new ScreenTimeLedger(), [],
+            var herbstFenster = ZeitAusblick.NaechsteErlaubteZeit(fensterFrueh, new ScreenTimeLedger(), [],
                 new DateTimeOffset(2026, 10, 25, 1, 0, 0, TimeSpan.FromHours(2)));
-            check($"Zeitumstellung Herbst: 02:30 gibt es zweimal -> das erste Mal (Sommerzeit +02:00) ({Zeigen(herEs)})",
-                herEs == new DateTimeOffset(2026, 10, 25, 2, 30, 0, TimeSpan.FromHours(2)));
+            check($"Zeitumstellung Herbst: 02:30 gibt es zweimal -> das erste Mal (Sommerzeit +02:00) ({Zeigen(herbstFenster)})",
+                herbstFenster == new DateTimeOffset(2026, 10, 25, 2, 30, 0, TimeSpan.FromHours(2)));
 
             // Der Text steht in der Zeitzone der Regel
             check("Zeitumstellung: Text in der Zeitzone der Regel ('morgen 08:00', nicht die UTC-Uhrzeit)",
-                ZeitAusblick.WiederFreiFuer(regelFruehling, new ScreenTimeLedger(), [], L("2026-03-28 23:00"))?.Text == "morgen 08:00");
+                ZeitAusblick.WiederFreiFuer(regelWochenendSchlaf, new ScreenTimeLedger(), [], L("2026-03-28 23:00"))?.Text == "morgen 08:00");
         }
 
         /// <summary>Text der naechsten Zeit / Wiederfrei: klare Saetze.</summary>

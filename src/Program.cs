@@ -22,7 +22,7 @@ public class Program
             if (ElternHinweisWindows.Pruefen(args) is { } hinweisCode) return hinweisCode;
         // Both version queries match only when the token is the sole argument. With any other
         // argument present, they fall through to later modes.
-        if (args.Length == 1 && args[0] == "--version") { Console.WriteLine("0.5.6"); return 0; }
+        if (args.Length == 1 && args[0] == "--version") { Console.WriteLine(WaechterDienstNamen.Version); return 0; }
         if (args.Length == 1 && args[0] == "--produkt-version") { Console.WriteLine(FenvaRix.ProduktInfo.Version); return 0; }
         if (args.Contains("--selftest-release"))
             return ReleaseTests.Ausfuehren();
@@ -48,7 +48,7 @@ public class Program
             return await DienstzugangTests.Ausfuehren(args);
         if (OperatingSystem.IsWindows() && args.Length >= 2 && args[0] == "--kinderfenster")
             return KinderFensterHost.Run(args);
-        if (OperatingSystem.IsWindows() && args.Length == 1 && args[0] == "--bildschirmzeit")
+        if (OperatingSystem.IsWindows() && args.Length == 1 && args[0] == KinderEinstieg.Schalter)
             return KinderFensterHost.EinstiegStarten();
         if (OperatingSystem.IsWindows() && args.Length == 1 && args[0] == "--website-anfragen")
             return WebsiteEinstieg.Starten();
@@ -60,7 +60,7 @@ public class Program
             return UpdateWerkzeug.Run(args);
         if (OperatingSystem.IsWindows() && args.Contains("--selftest-dienst"))
             return await WaechterDienstTests.Ausfuehren();
-        // Audit A-8: Bildschirmzeit-Dateimodell (ohne Windows-Dienst).
+        // Bildschirmzeit-Dateimodell (ohne Windows-Dienst).
         if (args.Contains("--selftest-screentime"))
             return args.Contains("--serve-ui")
                 ? await VorschauOfflineTests.Serve(args)
@@ -116,7 +116,7 @@ public class Program
         if (args.Contains("--selftest"))
             return await Selbsttest.Ausfuehren();
 
-        // Korrektur W1-2026-10-01: der Idle-Waechter-Dienst laeuft als SYSTEM (Sitzung 0)
+        // Der Idle-Waechter-Dienst laeuft als SYSTEM (Sitzung 0)
         // und kann keine Fenster anlegen. Die Benachrichtigung erscheint daher im
         // interaktiven Agenten in der Nutzersitzung, den der Dienst pro Abmeldung startet.
         if (OperatingSystem.IsWindows() && args.Contains("--waechter-dienst"))
@@ -126,7 +126,7 @@ public class Program
         if (OperatingSystem.IsWindows() && args.Contains("--waechter-erinnerung-probe"))
             return WaechterHelferHost.ErinnerungProbe();
 
-        // Hinweis-/Etappen-Fenster aus dem Baustein (Korrektur W1-2026-10-01 g/h).
+        // Hinweis-/Etappen-Fenster aus dem Baustein.
         if (OperatingSystem.IsWindows() && WaechterSetup.IstSetupAufruf(args, Environment.ProcessPath))
             return WaechterSetup.Starten(args);
 
@@ -146,9 +146,8 @@ public class Program
 
         // The config is resolved against the application directory, not the working directory. A
         // missing or malformed file throws here and does not return an exit code.
-        var basis = AppContext.BaseDirectory;
         var cfg = JsonSerializer.Deserialize<Konfig>(
-            File.ReadAllText(Path.Combine(basis, "cockpit.json")),
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cockpit.json")),
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip })!;
 
         // Every token with the ordinal prefix "--agent-" goes to the agent CLI, which receives the
@@ -176,10 +175,10 @@ public class Program
         // network access is needed.
         bool testmodus = args.Contains("--test");
 
-        // Release 1.0 R-005: die ehemalige Konsolenausgabe des rohen Kind-Status ohne
-        // Anmeldung ist gesperrt. Sie legte unauthentifizierte Inhalte in den Audit-Puffer
-        // (NF-015) und verstiess gegen Anforderung 4. Die authentifizierte Status-Antwort
-        // 'Status.Projektion' bereitet dasselbe Modell vor; sie hat keine Systemzugaenge.
+        // Ab Release 1.0 ist die ehemalige Konsolenausgabe des rohen Kind-Status ohne
+        // Anmeldung gesperrt. Sie legte unauthentifizierte Inhalte in den Audit-Puffer.
+        // Die authentifizierte Status-Antwort 'Status.Projektion' bereitet dasselbe Modell
+        // vor; sie hat keine Systemzugaenge.
         if (!args.Contains("--once"))
         {
             // Only "--once" gets past this point. "--legacy" or "--test" on their own stop here
@@ -216,8 +215,7 @@ public class Program
         }
 
         var dienst = new StatusDienst(cfg, api, doh, testmodus);
-        CockpitStatus status;
-        status = await dienst.Ermitteln(CancellationToken.None);
+        var status = await dienst.Ermitteln(CancellationToken.None);
 
         Console.WriteLine(JsonSerializer.Serialize(status, CockpitJson.Default.CockpitStatus));
         // Returns 2 if any child's overall light or the server light is red, and 0 otherwise, so

@@ -45,7 +45,7 @@ public static class ProgrammSymbol
                 return icon;
             }
         }
-        catch (Exception fbd) when (fbd is EntryPointNotFoundException or DllNotFoundException)
+        catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException)
         {
             return Standard();
         }

@@ -150,10 +150,10 @@ public static class RegelBestaetigung
             // Any non-array value that is not null makes the whole list invalid. A list with one
             // non-string element is also invalid.
             if (p.Value.ValueKind != JsonValueKind.Array) return null; // ungültig
-            foreach (JsonElement liste in p.Value.EnumerateArray())
+            foreach (JsonElement eintrag in p.Value.EnumerateArray())
             {
-                if (liste.ValueKind != JsonValueKind.String) return null;
-                string name = liste.GetString() ?? "";
+                if (eintrag.ValueKind != JsonValueKind.String) return null;
+                string name = eintrag.GetString() ?? "";
                 // The capability check uses the raw name, and only the result goes through
                 // Anzeige. Names that look the same after cleaning are merged into one entry.
                 if (!WaechterFaehigkeiten.Hat(name)) fehlend.Add(Anzeige(name, mitPunkt: true));

@@ -191,7 +191,7 @@ public static class RelayClientVerhaltenTests
         // Der Inhalt einer Anfrage; null = ungueltig.
         var gut = System.Text.Json.JsonSerializer.SerializeToNode(
             Inhalt(BlockReason.Category, Jetzt), ScreenTimeJson.Options)!.AsObject();
-        System.Text.Json.Nodes.JsonObject Ohne(string feld, System.Text.Json.Nodes.JsonNode? wert)
+        System.Text.Json.Nodes.JsonObject MitFeld(string feld, System.Text.Json.Nodes.JsonNode? wert)
         {
             var o = (System.Text.Json.Nodes.JsonObject)gut.DeepClone();
             o[feld] = wert;
@@ -213,13 +213,13 @@ public static class RelayClientVerhaltenTests
         foreach (var feld in new[] { "localId", "kindId", "timeZoneId" })
         {
             check("Inhalt: Feld " + feld + " - 1 und 64 Zeichen gueltig; leer, 65 Zeichen oder fehlend ungueltig",
-                () => AnfrageMit(Ohne(feld, "x")).Inhalt() != null && AnfrageMit(Ohne(feld, new string('x', 64))).Inhalt() != null &&
-                      AnfrageMit(Ohne(feld, "")).Inhalt() == null && AnfrageMit(Ohne(feld, new string('x', 65))).Inhalt() == null &&
-                      AnfrageMit(Ohne(feld, null)).Inhalt() == null);
+                () => AnfrageMit(MitFeld(feld, "x")).Inhalt() != null && AnfrageMit(MitFeld(feld, new string('x', 64))).Inhalt() != null &&
+                      AnfrageMit(MitFeld(feld, "")).Inhalt() == null && AnfrageMit(MitFeld(feld, new string('x', 65))).Inhalt() == null &&
+                      AnfrageMit(MitFeld(feld, null)).Inhalt() == null);
         }
         check("Inhalt: unbekannter Grund, falsche Typen (Zahl statt Text, Text statt Zeit) -> null statt Absturz",
-            () => AnfrageMit(Ohne("reason", "nichtda")).Inhalt() == null &&
-                  AnfrageMit(Ohne("localId", 5)).Inhalt() == null && AnfrageMit(Ohne("createdAt", "gestern")).Inhalt() == null);
+            () => AnfrageMit(MitFeld("reason", "nichtda")).Inhalt() == null &&
+                  AnfrageMit(MitFeld("localId", 5)).Inhalt() == null && AnfrageMit(MitFeld("createdAt", "gestern")).Inhalt() == null);
     }
 
     private static void Endpunkt(Action<string, Func<bool>> check)
@@ -345,7 +345,7 @@ public static class RelayClientVerhaltenTests
             () => e is ArgumentException && fake2.Aufrufe.Count == 0 && !client2.Angemeldet);
 
         // Sitzungstoken: gueltig = vpt_ + 1 bis 196 Zeichen (insgesamt 5 bis 200), ungueltig wirft JsonException.
-        foreach (var (token, gueltigGen) in new[]
+        foreach (var (token, gueltig) in new[]
         {
             ("vpt_", false), ("vpt_a", true), ("vpt_" + new string('a', 196), true),
             ("vpt_" + new string('a', 197), false), ("abc_defgh", false), ("", false)
@@ -354,8 +354,8 @@ public static class RelayClientVerhaltenTests
             var (c, _) = Klient(_ => Json(200, Antwort(token)), angemeldet: false);
             var err = await Wirft(() => c.Anmelden(Fam, "pw", "l"));
             check("Anmelden: Sitzungstoken '" + (token.Length > 12 ? token[..12] + "..(" + token.Length + ")" : token) + "' ist " +
-                  (gueltigGen ? "gueltig (Laenge 5-200, Praefix vpt_)" : "ungueltig -> JsonException, nicht angemeldet"),
-                () => gueltigGen ? err == null && c.Angemeldet : err is JsonException && !c.Angemeldet);
+                  (gueltig ? "gueltig (Laenge 5-200, Praefix vpt_)" : "ungueltig -> JsonException, nicht angemeldet"),
+                () => gueltig ? err == null && c.Angemeldet : err is JsonException && !c.Angemeldet);
         }
 
         // Abmeldung: POST logout mit Sitzungstoken; ohne Sitzung wird nichts gesendet.

@@ -40,7 +40,7 @@ public sealed class RelayElternClient : IDisposable
     /// Every authenticated call reads the token through here, so without a session it fails with
     /// 401 "not_logged_in" before any request is sent.
     /// </summary>
-    private string T => token ?? throw new RelayException(401, "not_logged_in");
+    private string SitzungsToken => token ?? throw new RelayException(401, "not_logged_in");
 
     // ------------------------------ Sitzung ------------------------------
 
@@ -75,7 +75,7 @@ public sealed class RelayElternClient : IDisposable
         try
         {
             await RelayEndpoint.Senden(http, HttpMethod.Post,
-                "api/v1/parent/logout", T, null, Kurz, ct);
+                "api/v1/parent/logout", SitzungsToken, null, Kurz, ct);
         }
         finally { token = null; SitzungBis = null; }
     }
@@ -113,7 +113,7 @@ public sealed class RelayElternClient : IDisposable
     public async Task<RelayIdentitaet> Identitaet(CancellationToken ct = default)
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
-            "api/v1/parent/session", T, null, Kurz, ct);
+            "api/v1/parent/session", SitzungsToken, null, Kurz, ct);
         return RelayEndpoint.Lesen<RelayIdentitaet>(ergebnis);
     }
 
@@ -127,7 +127,7 @@ public sealed class RelayElternClient : IDisposable
         if (name is { Length: > 64 } || name?.Any(char.IsControl) == true)
             throw new ArgumentException("Gerätename: höchstens 64 Zeichen, keine Steuerzeichen.");
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Post,
-            "api/v1/parent/pairing-codes", T, new { deviceName = name }, Kurz, ct);
+            "api/v1/parent/pairing-codes", SitzungsToken, new { deviceName = name }, Kurz, ct);
         var antwort = RelayEndpoint.Lesen<RelayKopplungscode>(ergebnis);
         // A pairing code counts only if it is exactly 9 characters long. Any other answer is
         // treated as malformed.
@@ -138,7 +138,7 @@ public sealed class RelayElternClient : IDisposable
     public async Task<IReadOnlyList<RelayGeraet>> Geraete(CancellationToken ct = default)
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
-            "api/v1/parent/devices", T, null, Kurz, ct);
+            "api/v1/parent/devices", SitzungsToken, null, Kurz, ct);
         // A missing device list is returned as an empty list, so callers never receive null.
         return RelayEndpoint.Lesen<GeraeteAntwort>(ergebnis).Devices ?? new List<RelayGeraet>();
     }
@@ -146,7 +146,7 @@ public sealed class RelayElternClient : IDisposable
     /// <summary>Widerruft ein Gerät.</summary>
     public Task Widerrufen(string deviceId, CancellationToken ct = default)
         => RelayEndpoint.Senden(http, HttpMethod.Delete,
-            "api/v1/parent/devices/" + RelayEndpoint.Id(deviceId, 'd'), T, null, Kurz, ct);
+            "api/v1/parent/devices/" + RelayEndpoint.Id(deviceId, 'd'), SitzungsToken, null, Kurz, ct);
 
     /// <summary>
     /// Der Regel-Versionsstand eines Geräts.
@@ -155,7 +155,7 @@ public sealed class RelayElternClient : IDisposable
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
             "api/v1/parent/devices/" + RelayEndpoint.Id(deviceId, 'd') + "/rules",
-            T, null, Kurz, ct);
+            SitzungsToken, null, Kurz, ct);
         return RelayEndpoint.Lesen<RelayRegelStand>(ergebnis);
     }
 
@@ -196,7 +196,7 @@ public sealed class RelayElternClient : IDisposable
     {
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Put,
             "api/v1/parent/devices/" + RelayEndpoint.Id(deviceId, 'd') + "/rules",
-            T, new { version, payload }, Kurz, ct);
+            SitzungsToken, new { version, payload }, Kurz, ct);
         // The method returns the version number the relay confirms, not the one that was sent.
         return RelayEndpoint.Lesen<VersionAntwort>(ergebnis).Version;
     }
@@ -212,7 +212,7 @@ public sealed class RelayElternClient : IDisposable
         if (state is not ("pending" or "approved" or "denied" or "cancelled" or "all"))
             throw new ArgumentException("Status ungültig", nameof(state));
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
-            "api/v1/parent/requests?state=" + state, T, null, Kurz, ct);
+            "api/v1/parent/requests?state=" + state, SitzungsToken, null, Kurz, ct);
         // A missing request list is also returned as empty.
         return RelayEndpoint.Lesen<AnfragenAntwort>(ergebnis).Requests ?? new List<RelayAnfrage>();
     }
@@ -236,7 +236,7 @@ public sealed class RelayElternClient : IDisposable
         var entscheidung = RelayEntscheidung.Bauen(inhalt, option, jetzt, zielKann30);
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Post,
             "api/v1/parent/requests/" + RelayEndpoint.Id(anfrage.RequestId, 'r') + "/decision",
-            T, new
+            SitzungsToken, new
             {
                 result = entscheidung.Status == RequestStatus.Approved ? "approved" : "denied",
                 payload = entscheidung,
@@ -260,7 +260,7 @@ public sealed class RelayElternClient : IDisposable
         if (detail is { Length: > 500 }) detail = detail[..500];
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Post,
             "api/v1/parent/requests/" + RelayEndpoint.Id(requestId, 'r') + "/fulfillment",
-            T, new { result, detail }, Kurz, ct);
+            SitzungsToken, new { result, detail }, Kurz, ct);
         return RelayEndpoint.Lesen<RelayAnfrage>(ergebnis);
     }
 
@@ -272,7 +272,7 @@ public sealed class RelayElternClient : IDisposable
         // building or checking.
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Post,
             "api/v1/parent/requests/" + RelayEndpoint.Id(requestId, 'r') + "/decision",
-            T, new { result, payload }, Kurz, ct);
+            SitzungsToken, new { result, payload }, Kurz, ct);
         return RelayEndpoint.Lesen<RelayAnfrage>(ergebnis);
     }
 
@@ -291,7 +291,7 @@ public sealed class RelayElternClient : IDisposable
         // before the relay answers. A wait of 30 gives 50 seconds.
         var ergebnis = await RelayEndpoint.Senden(http, HttpMethod.Get,
             $"api/v1/parent/changes?after={nach}&wait={warteSekunden}",
-            T, null, TimeSpan.FromSeconds(warteSekunden + 20), ct);
+            SitzungsToken, null, TimeSpan.FromSeconds(warteSekunden + 20), ct);
         // A 204 or an empty body means the wait ended with no change, so the method returns null
         // instead of reading a Seq.
         return ergebnis.Status == 204 || ergebnis.Json is null ? null : RelayEndpoint.Lesen<SeqAntwort>(ergebnis).Seq;

@@ -162,7 +162,7 @@ public static class RelayKanalRestTests
         {
             // Before any cycle the state is still connecting and both queries refuse, so no rule
             // or grant is served from an unverified channel.
-            check($"Kanal K1: vor dem ersten Zyklus ist der Kanal nicht erreichbar (Lage {kanal.Status.Lage}); Regel und Freigaben werfen 'Relay nicht erreichbar'",
+            check($"Kanal: vor dem ersten Zyklus ist der Kanal nicht erreichbar (Lage {kanal.Status.Lage}); Regel und Freigaben werfen 'Relay nicht erreichbar'",
                 kanal.Status is { Lage: RelayKanalLage.Verbindet, Fehler: 0 }
                 && Wirft(() => kanal.HoleRegel()) == "Relay nicht erreichbar"
                 && Wirft(() => kanal.HoleFreigaben()) == "Relay nicht erreichbar");
@@ -172,7 +172,7 @@ public static class RelayKanalRestTests
             relay.Stoerung = _ => StoerRelay.Antwort(HttpStatusCode.Unauthorized, "unauthorized");
             TimeSpan pause = await kanal.EinZyklusAsync(CancellationToken.None);
             var status = kanal.Status!;
-            check($"Kanal K1: 401 vom Relay -> Lage Widerrufen ({status.Lage}), Pause = Hoechstwartezeit ({pause.TotalSeconds}s), letzter Fehler 'widerrufen' ({status.LetzterFehler}), kein Fehlerzaehler ({status.Fehler})",
+            check($"Kanal: 401 vom Relay -> Lage Widerrufen ({status.Lage}), Pause = Hoechstwartezeit ({pause.TotalSeconds}s), letzter Fehler 'widerrufen' ({status.LetzterFehler}), kein Fehlerzaehler ({status.Fehler})",
                 status is
                 {
                     Lage: RelayKanalLage.Widerrufen,
@@ -182,13 +182,13 @@ public static class RelayKanalRestTests
                   && status.LetzteWartezeit == RelayPolicyChannel.MaxWartezeit);
             // Revocation is persisted in the channel file so a restart does not resume polling;
             // the file must never contain the token prefix.
-            check("Kanal K1: Widerruf steht im Kanalstand auf der Platte (ueberlebt einen Neustart), ohne Token",
+            check("Kanal: Widerruf steht im Kanalstand auf der Platte (ueberlebt einen Neustart), ohne Token",
                 new RelayKanalStore(root).Laden().Widerrufen
                 && !File.ReadAllText(Path.Combine(root, "relay-kanal.json")).Contains("vdt_", StringComparison.Ordinal));
-            check($"Kanal K1: genau eine Logzeile lage=widerrufen mit Hinweis 'letzte Regel gilt offline weiter' ({Zeilen(log, "\"lage\":\"widerrufen\"")})",
+            check($"Kanal: genau eine Logzeile lage=widerrufen mit Hinweis 'letzte Regel gilt offline weiter' ({Zeilen(log, "\"lage\":\"widerrufen\"")})",
                 Zeilen(log, "\"ereignis\":\"relay\"", "\"lage\":\"widerrufen\"", "letzte Regel gilt offline weiter") == 1
                 && Zeilen(log, "\"lage\":\"widerrufen\"") == 1);
-            check("Kanal K1: nach dem Widerruf wirft die Regelabfrage 'Gerät beim Relay widerrufen', Freigaben 'Relay nicht erreichbar'",
+            check("Kanal: nach dem Widerruf wirft die Regelabfrage 'Gerät beim Relay widerrufen', Freigaben 'Relay nicht erreichbar'",
                 Wirft(() => kanal.HoleRegel()) == "Gerät beim Relay widerrufen"
                 && Wirft(() => kanal.HoleFreigaben()) == "Relay nicht erreichbar");
 
@@ -197,7 +197,7 @@ public static class RelayKanalRestTests
             int vorher = relay.Aufrufe;
             relay.Stoerung = null;
             TimeSpan weiterePause = await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Kanal K1: widerrufen bleibt widerrufen - weitere Zyklen fragen den Relay nicht mehr ({relay.Aufrufe - vorher} Aufrufe), Pause Hoechstwartezeit, keine zweite Logzeile",
+            check($"Kanal: widerrufen bleibt widerrufen - weitere Zyklen fragen den Relay nicht mehr ({relay.Aufrufe - vorher} Aufrufe), Pause Hoechstwartezeit, keine zweite Logzeile",
                 relay.Aufrufe == vorher && weiterePause == RelayPolicyChannel.MaxWartezeit
                 && kanal.Status.Lage == RelayKanalLage.Widerrufen
                 && Zeilen(log, "\"lage\":\"widerrufen\"") == 1);
@@ -225,7 +225,7 @@ public static class RelayKanalRestTests
         try
         {
             TimeSpan ohneStoerung = await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Kanal K2: erster Zyklus ohne Stoerung -> verbunden, keine Pause ({ohneStoerung.TotalSeconds}s), genau eine Logzeile lage=verbunden nachFehlern=0",
+            check($"Kanal: erster Zyklus ohne Stoerung -> verbunden, keine Pause ({ohneStoerung.TotalSeconds}s), genau eine Logzeile lage=verbunden nachFehlern=0",
                 ohneStoerung == TimeSpan.Zero
                 && kanal.Status is { Lage: RelayKanalLage.Verbunden, Fehler: 0, LetzterFehler: null }
                 && Zeilen(log, "\"lage\":\"verbunden\"", "\"nachFehlern\":0") == 1);
@@ -233,7 +233,7 @@ public static class RelayKanalRestTests
             // A second successful cycle must not log again; only transitions into connected are
             // logged.
             await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Kanal K2: ein weiterer Zyklus ohne Fehler schreibt keine zweite Logzeile 'verbunden' ({Zeilen(log, "\"lage\":\"verbunden\"")})",
+            check($"Kanal: ein weiterer Zyklus ohne Fehler schreibt keine zweite Logzeile 'verbunden' ({Zeilen(log, "\"lage\":\"verbunden\"")})",
                 Zeilen(log, "\"lage\":\"verbunden\"") == 1);
 
             // HTTP 500: 1 s, 2 s, 4 s waechst mit den Fehlern
@@ -242,12 +242,12 @@ public static class RelayKanalRestTests
             TimeSpan p1 = await kanal.EinZyklusAsync(CancellationToken.None);
             TimeSpan p2 = await kanal.EinZyklusAsync(CancellationToken.None);
             TimeSpan p3 = await kanal.EinZyklusAsync(CancellationToken.None);
-            var nachVieren = kanal.Status!;
-            check($"Kanal K2: drei Zyklen mit HTTP 500 -> Wartezeit 1 s, 2 s, 4 s ({p1.TotalSeconds}/{p2.TotalSeconds}/{p3.TotalSeconds}), Fehlerzaehler 3 ({nachVieren.Fehler}), letzter Fehler 'HTTP 500 kaputt' ({nachVieren.LetzterFehler})",
+            var nachDreiFehlern = kanal.Status!;
+            check($"Kanal: drei Zyklen mit HTTP 500 -> Wartezeit 1 s, 2 s, 4 s ({p1.TotalSeconds}/{p2.TotalSeconds}/{p3.TotalSeconds}), Fehlerzaehler 3 ({nachDreiFehlern.Fehler}), letzter Fehler 'HTTP 500 kaputt' ({nachDreiFehlern.LetzterFehler})",
                 p1 == TimeSpan.FromSeconds(1) && p2 == TimeSpan.FromSeconds(2) && p3 == TimeSpan.FromSeconds(4)
-                && nachVieren is { Fehler: 3, LetzterFehler: "HTTP 500 kaputt" }
-                && nachVieren.LetzteWartezeit == p3);
-            check($"Kanal K2: je Fehler eine Logzeile lage=fehler mit Zaehler, Grund und Wartezeit ({Zeilen(log, "\"lage\":\"fehler\"")})",
+                && nachDreiFehlern is { Fehler: 3, LetzterFehler: "HTTP 500 kaputt" }
+                && nachDreiFehlern.LetzteWartezeit == p3);
+            check($"Kanal: je Fehler eine Logzeile lage=fehler mit Zaehler, Grund und Wartezeit ({Zeilen(log, "\"lage\":\"fehler\"")})",
                 Zeilen(log, "\"lage\":\"fehler\"") == 3
                 && Zeilen(log, "\"ereignis\":\"relay\"", "\"lage\":\"fehler\"", "\"fehler\":3", "\"grund\":\"HTTP 500 kaputt\"", "\"warteSekunden\":4") == 1);
 
@@ -258,7 +258,7 @@ public static class RelayKanalRestTests
             TimeSpan pause429 = await kanal.EinZyklusAsync(CancellationToken.None);
             relay.Stoerung = _ => StoerRelay.Antwort(HttpStatusCode.TooManyRequests, "rate_limited");
             TimeSpan pause429ohne = await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Kanal K2: HTTP 429 -> Wartezeit aus Retry-After (17 s: {pause429.TotalSeconds}), ohne Retry-After 30 s ({pause429ohne.TotalSeconds}); letzter Fehler 'HTTP 429 rate_limited'",
+            check($"Kanal: HTTP 429 -> Wartezeit aus Retry-After (17 s: {pause429.TotalSeconds}), ohne Retry-After 30 s ({pause429ohne.TotalSeconds}); letzter Fehler 'HTTP 429 rate_limited'",
                 pause429 == TimeSpan.FromSeconds(17) && pause429ohne == TimeSpan.FromSeconds(30)
                 && kanal.Status is { Fehler: 5, LetzterFehler: "HTTP 429 rate_limited" });
 
@@ -267,7 +267,7 @@ public static class RelayKanalRestTests
             // Sixth error with no Retry-After gives 2^(6-1) = 32 s; the reason keeps only the
             // exception type so message text never reaches the log.
             TimeSpan pauseNetz = await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Kanal K2: Verbindungsfehler -> Grund ist der Fehlertyp ohne Inhalt ({kanal.Status!.LetzterFehler}), Wartezeit 2^5 = 32 s ({pauseNetz.TotalSeconds})",
+            check($"Kanal: Verbindungsfehler -> Grund ist der Fehlertyp ohne Inhalt ({kanal.Status!.LetzterFehler}), Wartezeit 2^5 = 32 s ({pauseNetz.TotalSeconds})",
                 kanal.Status is { Fehler: 6, LetzterFehler: "HttpRequestException" }
                 && pauseNetz == TimeSpan.FromSeconds(32));
 
@@ -275,7 +275,7 @@ public static class RelayKanalRestTests
             relay.Stoerung = null;
             // Recovery resets the counter to 0 and logs once with the accumulated count, here 6.
             TimeSpan zurueck = await kanal.EinZyklusAsync(CancellationToken.None);
-            check($"Kanal K2: Relay wieder da -> keine Pause ({zurueck.TotalSeconds}s), Fehlerzaehler 0, Logzeile lage=verbunden nachFehlern=6",
+            check($"Kanal: Relay wieder da -> keine Pause ({zurueck.TotalSeconds}s), Fehlerzaehler 0, Logzeile lage=verbunden nachFehlern=6",
                 zurueck == TimeSpan.Zero
                 && kanal.Status is { Lage: RelayKanalLage.Verbunden, Fehler: 0, LetzterFehler: null }
                 && Zeilen(log, "\"lage\":\"verbunden\"", "\"nachFehlern\":6") == 1
@@ -300,12 +300,12 @@ public static class RelayKanalRestTests
     {
         // Zero errors is treated like one (1 s); 2^(n-1) reaches 256 at n=9 and would be 512 at
         // n=10, so the 300 s cap applies from there.
-        check($"Kanal K3: Wartezeit 2^(n-1) s: n=0 -> {Warte(0)}, 1 -> {Warte(1)}, 2 -> {Warte(2)}, 3 -> {Warte(3)}, 9 -> {Warte(9)}; ab n=10 gedeckelt auf 300 s ({Warte(10)}, {Warte(11)}, {Warte(500)})",
+        check($"Kanal: Wartezeit 2^(n-1) s: n=0 -> {Warte(0)}, 1 -> {Warte(1)}, 2 -> {Warte(2)}, 3 -> {Warte(3)}, 9 -> {Warte(9)}; ab n=10 gedeckelt auf 300 s ({Warte(10)}, {Warte(11)}, {Warte(500)})",
             Warte(0) == 1 && Warte(1) == 1 && Warte(2) == 2 && Warte(3) == 4 && Warte(9) == 256
             && Warte(10) == 300 && Warte(11) == 300 && Warte(500) == 300);
         // Retry-After is clamped into 1..300: 0 becomes 1 and 9999 becomes 300, whatever the error
         // count.
-        check($"Kanal K3: Retry-After hat Vorrang und liegt zwischen 1 und 300 s (0 -> {Warte(9, 0)}, 1 -> {Warte(9, 1)}, 45 -> {Warte(1, 45)}, 300 -> {Warte(1, 300)}, 9999 -> {Warte(1, 9999)})",
+        check($"Kanal: Retry-After hat Vorrang und liegt zwischen 1 und 300 s (0 -> {Warte(9, 0)}, 1 -> {Warte(9, 1)}, 45 -> {Warte(1, 45)}, 300 -> {Warte(1, 300)}, 9999 -> {Warte(1, 9999)})",
             Warte(9, 0) == 1 && Warte(9, 1) == 1 && Warte(1, 45) == 45 && Warte(1, 300) == 300 && Warte(1, 9999) == 300);
     }
 
@@ -319,7 +319,7 @@ public static class RelayKanalRestTests
             var leer = store.Laden();
             // A missing file loads as the unpaired default instead of throwing; deleting nothing
             // reports false.
-            check("Kanal K4: ohne Datei liefert Laden einen leeren Stand (nicht gekoppelt), Loeschen meldet false",
+            check("Kanal: ohne Datei liefert Laden einen leeren Stand (nicht gekoppelt), Loeschen meldet false",
                 leer is { DeviceId: null, RelayUrl: null, Widerrufen: false, RegelVersion: 0 }
                 && leer.ErledigteWunschIds.Count == 0 && !store.Loeschen());
             store.Speichern(new RelayKanalZustand
@@ -333,36 +333,36 @@ public static class RelayKanalRestTests
             var wieder = new RelayKanalStore(root).Laden();
             // Saving must leave only the final file, meaning any temporary file used while writing
             // is gone afterwards.
-            check("Kanal K4: Speichern und Laden erhalten den Stand; im Ordner bleibt genau die Datei relay-kanal.json (keine .tmp-Reste)",
+            check("Kanal: Speichern und Laden erhalten den Stand; im Ordner bleibt genau die Datei relay-kanal.json (keine .tmp-Reste)",
                 wieder is { DeviceId: Geraet, RelayUrl: "https://relay.invalid/", RegelVersion: 7,
                             ErledigteWunschIds: ["w_1"] }
                 && Directory.GetFiles(root).Select(Path.GetFileName).SequenceEqual(["relay-kanal.json"])
                 && store.Datei == Path.Combine(Path.GetFullPath(root), "relay-kanal.json"));
 
             var token = new SpeicherGeraeteToken();
-            check("Kanal K4: Speicher-Token: leer -> Lesen null, Loeschen false",
+            check("Kanal: Speicher-Token: leer -> Lesen null, Loeschen false",
                 token.Lesen() is null && !token.Loeschen());
             token.Schreiben(Geraet, "vdt_entkoppeln-test");
-            check("Kanal K4: Speicher-Token: nach Schreiben lesbar",
+            check("Kanal: Speicher-Token: nach Schreiben lesbar",
                 token.Lesen() is (var geraet, var wert) && geraet == Geraet && wert == "vdt_entkoppeln-test");
 
             // Returns separate flags for token and state so a caller can tell which of the two was
             // actually present.
             var lokal = RelayPolicyChannel.LokalEntkoppeln(root, token);
-            check($"Kanal K4: lokales Entkoppeln loescht Token und Kanalstand und meldet beides ({lokal.Token}/{lokal.Stand})",
+            check($"Kanal: lokales Entkoppeln loescht Token und Kanalstand und meldet beides ({lokal.Token}/{lokal.Stand})",
                 lokal == (true, true) && token.Lesen() is null && !File.Exists(Path.Combine(root, "relay-kanal.json")));
             var zweites = RelayPolicyChannel.LokalEntkoppeln(root, token);
-            check($"Kanal K4: zweites Entkoppeln findet nichts mehr ({zweites.Token}/{zweites.Stand})",
+            check($"Kanal: zweites Entkoppeln findet nichts mehr ({zweites.Token}/{zweites.Stand})",
                 zweites == (false, false));
 
             // nur das eine, was noch da ist, verschwindet - das andere meldet sich nicht weg
             token.Schreiben(Geraet, "vdt_entkoppeln-test");
             var nurToken = RelayPolicyChannel.LokalEntkoppeln(root, token);
-            check($"Kanal K4: nur Token vorhanden -> Token geloescht, Stand nicht ({nurToken.Token}/{nurToken.Stand})",
+            check($"Kanal: nur Token vorhanden -> Token geloescht, Stand nicht ({nurToken.Token}/{nurToken.Stand})",
                 nurToken == (true, false));
 
             // Tresor-Ziel haengt nur am Datenordner
-            check("Kanal K4: Tresor-Ziel haengt nur am Datenordner (gleich fuer gleiche Ordner ohne Ruecksicht auf Gross/Klein und Schluss-Trenner, anders fuer andere), Form VELVERIO.Relay.Geraet.<16 Hex>",
+            check("Kanal: Tresor-Ziel haengt nur am Datenordner (gleich fuer gleiche Ordner ohne Ruecksicht auf Gross/Klein und Schluss-Trenner, anders fuer andere), Form VELVERIO.Relay.Geraet.<16 Hex>",
                 TresorGeraeteToken.ZielFuer(root)
                     == TresorGeraeteToken.ZielFuer(root.ToUpperInvariant() + Path.DirectorySeparatorChar)
                 && TresorGeraeteToken.ZielFuer(root) != TresorGeraeteToken.ZielFuer(root + "x")
@@ -374,7 +374,7 @@ public static class RelayKanalRestTests
             var ohneStand = WirftUngueltig(() => RelayPolicyChannel.Oeffnen(
                 new RelayKanalOptionen(ExtraZeitTests.WunschRelay.Basis, root, "kind", 25, null, null, null, null, null, null, null),
                 new SpeicherGeraeteToken()));
-            check("Kanal K4: Oeffnen ohne Kopplung wird mit Hinweis abgelehnt (" + ohneStand + ")",
+            check("Kanal: Oeffnen ohne Kopplung wird mit Hinweis abgelehnt (" + ohneStand + ")",
                 ohneStand is not null && ohneStand.Contains("nicht gekoppelt", StringComparison.Ordinal));
 
             store.Speichern(new RelayKanalZustand
@@ -388,7 +388,7 @@ public static class RelayKanalRestTests
             var tokenFehler = WirftUngueltig(() => RelayPolicyChannel.Oeffnen(
                 new RelayKanalOptionen(ExtraZeitTests.WunschRelay.Basis, root, "kind", 25, null, null, null, null, null, null, null),
                 fremdesToken));
-            check("Kanal K4: Token eines anderen Geraets -> 'Kopplung unvollständig' (" + tokenFehler + ")",
+            check("Kanal: Token eines anderen Geraets -> 'Kopplung unvollständig' (" + tokenFehler + ")",
                 tokenFehler is not null && tokenFehler.Contains("Kopplung unvollständig", StringComparison.Ordinal));
 
             var richtigesToken = new SpeicherGeraeteToken();
@@ -398,7 +398,7 @@ public static class RelayKanalRestTests
             var falscherRelay = WirftUngueltig(() => RelayPolicyChannel.Oeffnen(
                 new RelayKanalOptionen(new Uri("https://anderer.invalid/"), root, "kind", 25, null, null, null, null, null, null, null),
                 richtigesToken));
-            check("Kanal K4: anderer Relay als bei der Kopplung -> abgelehnt (" + falscherRelay + ")",
+            check("Kanal: anderer Relay als bei der Kopplung -> abgelehnt (" + falscherRelay + ")",
                 falscherRelay is not null && falscherRelay.Contains("anderen Relay", StringComparison.Ordinal));
         }
         finally
@@ -449,39 +449,39 @@ public static class RelayKanalRestTests
 
             // Exit code 2 with exactly the three help lines is the common shape for every missing
             // or malformed required part.
-            check("Kanal K5: ohne Argumente -> Ende 2 mit den drei Hilfezeilen", Nachweis(await Lauf()));
-            check("Kanal K5: ohne --testmodus -> Ende 2 mit Hilfe (Produktivbetrieb nicht freigegeben)",
+            check("Kanal: ohne Argumente -> Ende 2 mit den drei Hilfezeilen", Nachweis(await Lauf()));
+            check("Kanal: ohne --testmodus -> Ende 2 mit Hilfe (Produktivbetrieb nicht freigegeben)",
                 Nachweis(await Lauf("--waechter-koppeln", "ABCD-EFGH", "--datenordner", root)));
-            check("Kanal K5: --testmodus ohne --datenordner -> Ende 2 mit Hilfe",
+            check("Kanal: --testmodus ohne --datenordner -> Ende 2 mit Hilfe",
                 Nachweis(await Lauf("--waechter-koppeln", "ABCD-EFGH", "--testmodus")));
-            check("Kanal K5: --datenordner als letztes Argument ohne Wert -> Ende 2 mit Hilfe",
+            check("Kanal: --datenordner als letztes Argument ohne Wert -> Ende 2 mit Hilfe",
                 Nachweis(await Lauf("--waechter-koppeln", "ABCD-EFGH", "--testmodus", "--datenordner")));
-            check("Kanal K5: relativer Datenordner -> Ende 2 mit Hilfe",
+            check("Kanal: relativer Datenordner -> Ende 2 mit Hilfe",
                 Nachweis(await Lauf("--waechter-koppeln", "ABCD-EFGH", "--testmodus", "--datenordner", "relativ")));
             var ohneHttps = await Lauf("--waechter-koppeln", "ABCD-EFGH", "--testmodus", "--datenordner", root,
                 "--relay", "http://relay.example/");
             // Validation errors after the help stage print only the reason, not the usage lines.
-            check("Kanal K5: Relay ohne https -> Ende 2 mit Begruendung, keine Hilfezeilen (" + ohneHttps.Ausgabe.Trim() + ")",
+            check("Kanal: Relay ohne https -> Ende 2 mit Begruendung, keine Hilfezeilen (" + ohneHttps.Ausgabe.Trim() + ")",
                 ohneHttps.Ende == 2
                 && ohneHttps.Ausgabe.Contains("Relay nur über HTTPS", StringComparison.Ordinal)
                 && !ohneHttps.Ausgabe.Contains("Aufruf:", StringComparison.Ordinal));
             var mitPfad = await Lauf("--waechter-koppeln", "ABCD-EFGH", "--testmodus", "--datenordner", root,
                 "--relay", "https://relay.example/pfad");
-            check("Kanal K5: Relay-Adresse mit Pfad -> Ende 2 'Relay-Adresse ungültig' (" + mitPfad.Ausgabe.Trim() + ")",
+            check("Kanal: Relay-Adresse mit Pfad -> Ende 2 'Relay-Adresse ungültig' (" + mitPfad.Ausgabe.Trim() + ")",
                 mitPfad.Ende == 2 && mitPfad.Ausgabe.Contains("Relay-Adresse ungültig", StringComparison.Ordinal));
             // A missing code is reported even when it is the last argument.
             var ohneCode = await Lauf("--testmodus", "--datenordner", root, "--relay", "https://relay.example/",
                 "--waechter-koppeln");
-            check("Kanal K5: --waechter-koppeln ohne Code -> Ende 2 'Kopplungscode fehlt.' (" + ohneCode.Ausgabe.Trim() + ")",
+            check("Kanal: --waechter-koppeln ohne Code -> Ende 2 'Kopplungscode fehlt.' (" + ohneCode.Ausgabe.Trim() + ")",
                 ohneCode.Ende == 2 && ohneCode.Ausgabe.Trim() == "Kopplungscode fehlt.");
             // An option name in place of the code is not taken as the code.
             var codeIstSchalter = await Lauf("--waechter-koppeln", "--relay", "https://relay.example/",
                 "--testmodus", "--datenordner", root);
-            check("Kanal K5: statt des Codes folgt ein Schalter -> Ende 2 'Kopplungscode fehlt.' (" + codeIstSchalter.Ausgabe.Trim() + ")",
+            check("Kanal: statt des Codes folgt ein Schalter -> Ende 2 'Kopplungscode fehlt.' (" + codeIstSchalter.Ausgabe.Trim() + ")",
                 codeIstSchalter.Ende == 2 && codeIstSchalter.Ausgabe.Trim() == "Kopplungscode fehlt.");
             // Argument checks must finish before anything is created, so the data folder must
             // still not exist afterwards.
-            check("Kanal K5: die Argumentpruefung legt nichts im Datenordner an", !Directory.Exists(root));
+            check("Kanal: die Argumentpruefung legt nichts im Datenordner an", !Directory.Exists(root));
         }
         finally
         {
@@ -532,29 +532,29 @@ public static class RelayKanalRestTests
         {
             await kanal.EinZyklusAsync(CancellationToken.None);
             var grants = kanal.HoleFreigaben();
-            check("Kanal K6: 1 und 720 Minuten sind die erlaubten Grenzen -> zwei Grants mit genau 1 und 720 Minuten (" + string.Join("/", grants.Select(g => g.Minutes)) + ")",
+            check("Kanal: 1 und 720 Minuten sind die erlaubten Grenzen -> zwei Grants mit genau 1 und 720 Minuten (" + string.Join("/", grants.Select(g => g.Minutes)) + ")",
                 grants.Count == 2
                 && grants.Single(g => g.By == "w_0123456789abcdef0123ac01") is { Kind: GrantKind.ExtraMinutes, Minutes: 1 }
                 && grants.Single(g => g.By == "w_0123456789abcdef0123ac02") is { Kind: GrantKind.ExtraMinutes, Minutes: 720 });
-            check("Kanal K6: Quittungen 'umgesetzt' fuer 1 und 720 (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac01")) + ")",
+            check("Kanal: Quittungen 'umgesetzt' fuer 1 und 720 (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac01")) + ")",
                 Quittung("w_0123456789abcdef0123ac01", "umgesetzt", "1")
                 && Quittung("w_0123456789abcdef0123ac02", "umgesetzt", "720"));
-            check("Kanal K6: 0 und 721 Minuten -> 'fehlgeschlagen' mit Grund 'minuten ausserhalb 1-720' (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac03")) + ")",
+            check("Kanal: 0 und 721 Minuten -> 'fehlgeschlagen' mit Grund 'minuten ausserhalb 1-720' (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac03")) + ")",
                 Quittung("w_0123456789abcdef0123ac03", "fehlgeschlagen", "minuten ausserhalb 1-720")
                 && Quittung("w_0123456789abcdef0123ac04", "fehlgeschlagen", "minuten ausserhalb 1-720"));
-            check("Kanal K6: weder Minuten noch Stufe -> Grund 'weder minuten noch stufe'; Stufe 'woche' -> 'unbekannte stufe' (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac06")) + ")",
+            check("Kanal: weder Minuten noch Stufe -> Grund 'weder minuten noch stufe'; Stufe 'woche' -> 'unbekannte stufe' (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac06")) + ")",
                 Quittung("w_0123456789abcdef0123ac05", "fehlgeschlagen", "weder minuten noch stufe")
                 && Quittung("w_0123456789abcdef0123ac06", "fehlgeschlagen", "unbekannte stufe"));
-            check("Kanal K6: Stufe als Zahl und Minuten als Text zaehlen als nicht angegeben -> 'weder minuten noch stufe' (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac07")) + ")",
+            check("Kanal: Stufe als Zahl und Minuten als Text zaehlen als nicht angegeben -> 'weder minuten noch stufe' (" + string.Join("|", innen.Quittungen("w_0123456789abcdef0123ac07")) + ")",
                 Quittung("w_0123456789abcdef0123ac07", "fehlgeschlagen", "weder minuten noch stufe")
                 && Quittung("w_0123456789abcdef0123ac08", "fehlgeschlagen", "weder minuten noch stufe"));
-            check($"Kanal K6: je quittiertem Wunsch eine Logzeile relay-extra-zeit-quittiert mit Wunsch und Ergebnis ({Zeilen(log, "relay-extra-zeit-quittiert")})",
+            check($"Kanal: je quittiertem Wunsch eine Logzeile relay-extra-zeit-quittiert mit Wunsch und Ergebnis ({Zeilen(log, "relay-extra-zeit-quittiert")})",
                 Zeilen(log, "\"ereignis\":\"relay-extra-zeit-quittiert\"") == 8
                 && Zeilen(log, "relay-extra-zeit-quittiert", "w_0123456789abcdef0123ac01", "\"ergebnis\":\"umgesetzt\"") == 1
                 && Zeilen(log, "relay-extra-zeit-quittiert", "w_0123456789abcdef0123ac03", "\"ergebnis\":\"fehlgeschlagen\"") == 1);
             // Rejected requests are still acknowledged, so none stays pending in the stored state
             // and the channel stays connected.
-            check("Kanal K6: Kanal bleibt verbunden, nichts bleibt offen",
+            check("Kanal: Kanal bleibt verbunden, nichts bleibt offen",
                 kanal.Status is { Lage: RelayKanalLage.Verbunden, Fehler: 0 }
                 && new RelayKanalStore(root).Laden().QuittungenOffen.Count == 0);
         }
@@ -573,27 +573,27 @@ public static class RelayKanalRestTests
     private static async Task TagGrenzen(Action<string, bool> check)
     {
         // 11:00 Ortszeit (UTC+1): frueh am Tag greift der 720-Deckel
-        var mittag = await Tage("tag-mittag", new DateTimeOffset(2026, 11, 16, 10, 0, 0, TimeSpan.Zero));
-        check("Kanal K7: 'Rest des Tages' um 11:00 Ortszeit (780 Minuten bis Mitternacht) -> ein Grant mit hoechstens 720 Minuten (" + string.Join("/", mittag.Grants.Select(g => $"{g.Kind}:{g.Minutes}")) + ")",
+        var mittag = await TagesWunschDurchreichen("tag-mittag", new DateTimeOffset(2026, 11, 16, 10, 0, 0, TimeSpan.Zero));
+        check("Kanal: 'Rest des Tages' um 11:00 Ortszeit (780 Minuten bis Mitternacht) -> ein Grant mit hoechstens 720 Minuten (" + string.Join("/", mittag.Grants.Select(g => $"{g.Kind}:{g.Minutes}")) + ")",
             mittag.Grants.Count == 1 && mittag.Grants[0] is { Kind: GrantKind.ExtraMinutes, Minutes: 720 }
             && mittag.Quittungen is [var z] && z.Contains("\"ergebnis\":\"umgesetzt\"", StringComparison.Ordinal));
 
         // 23:59:00 Ortszeit: genau eine Minute bleibt
-        var knapp = await Tage("tag-knapp", new DateTimeOffset(2026, 11, 16, 22, 59, 0, TimeSpan.Zero));
-        check("Kanal K7: um 23:59:00 Ortszeit bleibt genau 1 Minute -> 'umgesetzt' (" + string.Join("|", knapp.Quittungen) + ")",
+        var knapp = await TagesWunschDurchreichen("tag-knapp", new DateTimeOffset(2026, 11, 16, 22, 59, 0, TimeSpan.Zero));
+        check("Kanal: um 23:59:00 Ortszeit bleibt genau 1 Minute -> 'umgesetzt' (" + string.Join("|", knapp.Quittungen) + ")",
             knapp.Grants.Count == 1
-            && knapp.Quittungen is [var zwei] && zwei.Contains("\"ergebnis\":\"umgesetzt\"", StringComparison.Ordinal));
+            && knapp.Quittungen is [var quittung] && quittung.Contains("\"ergebnis\":\"umgesetzt\"", StringComparison.Ordinal));
 
         // 23:59:30 Ortszeit: keine ganze Minute mehr -> kein Grant
-        var vorbei = await Tage("tag-vorbei", new DateTimeOffset(2026, 11, 16, 22, 59, 30, TimeSpan.Zero));
-        check("Kanal K7: um 23:59:30 Ortszeit bleibt keine ganze Minute -> kein Grant, 'fehlgeschlagen' mit Grund 'tag ist vorbei' (" + string.Join("|", vorbei.Quittungen) + ")",
+        var vorbei = await TagesWunschDurchreichen("tag-vorbei", new DateTimeOffset(2026, 11, 16, 22, 59, 30, TimeSpan.Zero));
+        check("Kanal: um 23:59:30 Ortszeit bleibt keine ganze Minute -> kein Grant, 'fehlgeschlagen' mit Grund 'tag ist vorbei' (" + string.Join("|", vorbei.Quittungen) + ")",
             vorbei.Grants.Count == 0
             && vorbei.Quittungen is [var zu] && zu.Contains("\"ergebnis\":\"fehlgeschlagen\"", StringComparison.Ordinal)
             && zu.Contains("tag ist vorbei", StringComparison.Ordinal));
     }
 
     /// <summary>Reicht den einen Tageswunsch bei der gegebenen Uhr durch den Kanal und gibt Grants und Quittungen wieder.</summary>
-    internal static async Task<(IReadOnlyList<ScreenTimeGrant> Grants, List<string> Quittungen)> Tage(
+    internal static async Task<(IReadOnlyList<ScreenTimeGrant> Grants, List<string> Quittungen)> TagesWunschDurchreichen(
         string name, DateTimeOffset jetzt)
     {
         var root = Ordner(name);
@@ -639,7 +639,7 @@ public static class RelayKanalRestTests
             var stand = new RelayKanalStore(root).Laden();
             // The list keeps insertion order and drops from the front: ids 0–8 fall out, so index
             // 0 is id 9 and the last is id 208.
-            check($"Kanal K8: 209 erledigte Wuensche -> gemerkt bleiben die letzten 200 ({stand.ErledigteWunschIds.Count}), die aeltesten neun fallen heraus, die juengste bleibt",
+            check($"Kanal: 209 erledigte Wuensche -> gemerkt bleiben die letzten 200 ({stand.ErledigteWunschIds.Count}), die aeltesten neun fallen heraus, die juengste bleibt",
                 stand.ErledigteWunschIds.Count == 200
                 && !stand.ErledigteWunschIds.Contains(Id(8))
                 && stand.ErledigteWunschIds[0] == Id(9)

@@ -49,7 +49,7 @@ public static class RelayKopplungCli
         Uri relay;
         // A missing --relay falls back to the default relay address; an address the check rejects
         // ends with exit code 2, not 5.
-        try { relay = RelayEndpoint.Pruefen(Arg(args, "--relay") ?? "https://relay.example/", args.Contains("--relay-test-loopback")); }
+        try { relay = RelayEndpoint.Pruefen(Arg(args, "--relay") ?? RelayEndpoint.Live, args.Contains("--relay-test-loopback")); }
         catch (ArgumentException ex) { Console.Error.WriteLine(ex.Message); return 2; }
         string? code = Arg(args, "--waechter-koppeln");
         // A code starting with "--" means the next token is another flag, so the code counts as

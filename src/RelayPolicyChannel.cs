@@ -35,12 +35,12 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     public static readonly TimeSpan SchutzNichtUnterstuetztPause = TimeSpan.FromHours(6);
     public static readonly TimeSpan SchutzMaxAlter = TimeSpan.FromMinutes(25);
 
-    private readonly RelayKanalOptionen o;
+    private readonly RelayKanalOptionen optionen;
     private readonly IGeraeteTokenSpeicher tokens;
     private readonly RelayKanalStore store;
     private readonly HttpClient http;
     private readonly bool eigenerClient;
-    private readonly RelayKanalZustand z;
+    private readonly RelayKanalZustand zustand;
     private readonly Func<DateTimeOffset> uhr;
     private readonly TimeSpan offlineNach;
     private readonly TimeSpan heartbeatAlle;
@@ -74,40 +74,40 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     private bool websitesWarten;
     public const int MaxWebsitePruefungenJeZyklus = 10;
 
-    private RelayPolicyChannel(RelayKanalOptionen o, IGeraeteTokenSpeicher tokens,
-                               RelayKanalStore store, RelayKanalZustand z, string token,
+    private RelayPolicyChannel(RelayKanalOptionen optionen, IGeraeteTokenSpeicher tokens,
+                               RelayKanalStore store, RelayKanalZustand zustand, string token,
                                HttpClient? http)
     {
-        this.o = o;
+        this.optionen = optionen;
         this.tokens = tokens;
         this.store = store;
-        this.z = z;
+        this.zustand = zustand;
         this.token = token;
-        this.http = http ?? RelayEndpoint.NeuerClient(o.Relay);
+        this.http = http ?? RelayEndpoint.NeuerClient(optionen.Relay);
         eigenerClient = http == null;
-        uhr = o.Uhr ?? (() => DateTimeOffset.UtcNow);
+        uhr = optionen.Uhr ?? (() => DateTimeOffset.UtcNow);
         // If not set, this is three poll waits but at least 90 s. A 20 s wait gives 90 s; a 40 s
         // wait gives 120 s.
-        offlineNach = o.OfflineNach ?? TimeSpan.FromSeconds(Math.Max(90, o.PollWarteSekunden * 3));
-        heartbeatAlle = o.HeartbeatAlle ?? TimeSpan.FromSeconds(60);
+        offlineNach = optionen.OfflineNach ?? TimeSpan.FromSeconds(Math.Max(90, optionen.PollWarteSekunden * 3));
+        heartbeatAlle = optionen.HeartbeatAlle ?? TimeSpan.FromSeconds(60);
     }
 
     /// <summary>Öffnet einen bereits gekoppelten Kanal. Unvollständige oder widersprüchliche
     /// Gerätezustände scheitern laut statt halb verbunden zu starten – der Aufrufer rollt sauber zurück.</summary>
-    public static RelayPolicyChannel Oeffnen(RelayKanalOptionen o, IGeraeteTokenSpeicher tokens, HttpClient? http = null)
+    public static RelayPolicyChannel Oeffnen(RelayKanalOptionen optionen, IGeraeteTokenSpeicher tokens, HttpClient? http = null)
     {
-        var store = new RelayKanalStore(o.Datenordner, o.Zusatz);
-        var z = store.Laden();
+        var store = new RelayKanalStore(optionen.Datenordner, optionen.Zusatz);
+        var zustand = store.Laden();
         var gespeichert = tokens.Lesen();
         // Every one of these checks throws before anything is created, so no half-open channel
         // exists.
-        if (z.DeviceId == null || gespeichert is null)
+        if (zustand.DeviceId == null || gespeichert is null)
             throw new InvalidOperationException("Dieser Wächter ist nicht gekoppelt. Zuerst --waechter-koppeln <Code> ausführen.");
-        if (gespeichert.Value.DeviceId != z.DeviceId)
+        if (gespeichert.Value.DeviceId != zustand.DeviceId)
             throw new InvalidOperationException("Kopplung unvollständig (Gerät passt nicht zum Tresor). Neu koppeln.");
-        if (!string.Equals(z.RelayUrl, o.Relay.AbsoluteUri, StringComparison.Ordinal))
+        if (!string.Equals(zustand.RelayUrl, optionen.Relay.AbsoluteUri, StringComparison.Ordinal))
             throw new InvalidOperationException("Dieser Wächter ist mit einem anderen Relay gekoppelt.");
-        return new RelayPolicyChannel(o, tokens, store, z, gespeichert.Value.Token, http);
+        return new RelayPolicyChannel(optionen, tokens, store, zustand, gespeichert.Value.Token, http);
     }
 
     private sealed record PairAntwort(string DeviceId, string DeviceToken, string FamilyId);
@@ -157,7 +157,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
 
     // --- Zustandsabfragen ---
 
-    public string? DeviceId => z.DeviceId;
+    public string? DeviceId => zustand.DeviceId;
     public string Datei => store.Datei;
 
     public RelayKanalStatus Status
@@ -165,7 +165,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         get { lock (sync)
         {
             RelayKanalLage lage;
-            if (z.Widerrufen) lage = RelayKanalLage.Widerrufen;
+            if (zustand.Widerrufen) lage = RelayKanalLage.Widerrufen;
             else if (token == null) lage = RelayKanalLage.NichtGekoppelt;
             else if (!Erreichbar()) lage = letzterKontakt == null && fehler == 0 ? RelayKanalLage.Verbindet : RelayKanalLage.Offline;
             else lage = RelayKanalLage.Verbunden;
@@ -177,7 +177,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     /// Reachable only if the last cycle succeeded and that contact is no older than offlineNach. A
     /// revoked device never counts as reachable.
     /// </summary>
-    private bool Erreichbar() => !z.Widerrufen && verbunden && letzterKontakt is { } k && uhr() - k <= offlineNach;
+    private bool Erreichbar() => !zustand.Widerrufen && verbunden && letzterKontakt is { } k && uhr() - k <= offlineNach;
 
     public KanalVerbindung? Verbindung() => VerbindungAus(Status);
 
@@ -185,20 +185,20 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     public DateTimeOffset? LetzterHerzschlag { get { lock (sync) return letzterHeartbeat; } }
 
     public bool? AnfrageUebermittelt(string anfrageId)
-    { lock (sync) { return Uebermittelt(z, anfrageId); } }
+    { lock (sync) { return Uebermittelt(zustand, anfrageId); } }
 
     internal static KanalVerbindung? VerbindungAus(RelayKanalStatus s)
         => s.Lage == RelayKanalLage.NichtGekoppelt
             ? null
             : new KanalVerbindung(s.Lage == RelayKanalLage.Verbunden, s.LetzterKontakt);
 
-    internal static bool? Uebermittelt(RelayKanalZustand z, string anfrageId)
+    internal static bool? Uebermittelt(RelayKanalZustand zustand, string anfrageId)
     {
-        if (z.AnfragenOffen.Any(a => a.Id == anfrageId)) return false;     // noch ausstehend
-        return z.AnfrageZuordnung.ContainsValue(anfrageId) ? true : null;  // ja / unbekannt
+        if (zustand.AnfragenOffen.Any(a => a.Id == anfrageId)) return false;     // noch ausstehend
+        return zustand.AnfrageZuordnung.ContainsValue(anfrageId) ? true : null;  // ja / unbekannt
     }
 
-    private void Log(object e) => LogSicher(o.Log, e);
+    private void Log(object e) => LogSicher(optionen.Log, e);
 
     internal static bool LogSicher(Action<object>? log, object e)
     {
@@ -207,7 +207,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         catch (Exception e2) when (e2 is not OutOfMemoryException) { return false; /* Diagnose degradiert den Dienst nicht */ }
     }
 
-    private void Speichern() => store.Speichern(z);
+    private void Speichern() => store.Speichern(zustand);
 
     // --- der Kanal (IPolicyChannel) ---
 
@@ -218,8 +218,8 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         lock (sync)
         {
             // Throws instead of returning a rule that has not been confirmed recently.
-            if (!Erreichbar()) throw new IOException(z.Widerrufen ? "Gerät beim Relay widerrufen" : "Relay nicht erreichbar");
-            return z.Regel == null ? null : new PolicyEnvelope((int)z.RegelVersion, Kopie(z.Regel));
+            if (!Erreichbar()) throw new IOException(zustand.Widerrufen ? "Gerät beim Relay widerrufen" : "Relay nicht erreichbar");
+            return zustand.Regel == null ? null : new PolicyEnvelope((int)zustand.RegelVersion, Kopie(zustand.Regel));
         }
     }
 
@@ -230,22 +230,22 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             // Wie beim Regelzustand gilt auch hier: was abholbar ist, muss gerade bestätigt sein.
             if (!Erreichbar()) throw new IOException("Relay nicht erreichbar");
             // Returned as a copy, so callers cannot change the stored state.
-            return Kopie(z.ZeitFreigaben);
+            return Kopie(zustand.ZeitFreigaben);
         }
     }
 
     public IReadOnlyList<AnfrageEntscheidung> HoleEntscheidungen()
-    { lock (sync) { return Kopie(z.Entscheidungen); } }
+    { lock (sync) { return Kopie(zustand.Entscheidungen); } }
 
     public void BestaetigeRegel(int version)
     {
         lock (sync)
         {
             // A version already queued is not queued twice.
-            if (z.AcksOffen.Any(a => a.Version == version)) return;
+            if (zustand.AcksOffen.Any(a => a.Version == version)) return;
             // The rule hint is attached only when the ack is for the version currently held.
-            z.AcksOffen.Add(new RelayAckEintrag(version, "applied",
-                z.Regel?.Version == version ? z.RegelHinweis : null));
+            zustand.AcksOffen.Add(new RelayAckEintrag(version, "applied",
+                zustand.Regel?.Version == version ? zustand.RegelHinweis : null));
             Speichern();
         }
         Wecken();
@@ -290,8 +290,8 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         {
             // A request already sent (mapped) or still queued is ignored, so repeated reports do
             // not duplicate.
-            if (z.AnfrageZuordnung.ContainsValue(anfrage.Id) || z.AnfragenOffen.Any(a => a.Id == anfrage.Id)) return;
-            z.AnfragenOffen.Add(Kopie(anfrage));
+            if (zustand.AnfrageZuordnung.ContainsValue(anfrage.Id) || zustand.AnfragenOffen.Any(a => a.Id == anfrage.Id)) return;
+            zustand.AnfragenOffen.Add(Kopie(anfrage));
             Speichern();
         }
         Wecken();
@@ -302,16 +302,16 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         lock (sync)
         {
             // Same duplicate rule for website requests, keyed by the local ID.
-            if (z.WebZuordnung.Values.Any(x => x.LocalId == anfrage.LocalId)
-                || z.WebOffen.Any(a => a.LocalId == anfrage.LocalId)) return;
-            z.WebOffen.Add(anfrage);
+            if (zustand.WebZuordnung.Values.Any(x => x.LocalId == anfrage.LocalId)
+                || zustand.WebOffen.Any(a => a.LocalId == anfrage.LocalId)) return;
+            zustand.WebOffen.Add(anfrage);
             Speichern();
         }
         Wecken();
     }
 
     public IReadOnlyList<WebsiteRueckmeldung> HoleWebsiteRueckmeldungen()
-    { lock (sync) { return z.WebStand.Values.ToList(); } }
+    { lock (sync) { return zustand.WebStand.Values.ToList(); } }
 
     // Wecker für den Ruhemodus: eine neue Meldung bricht ein laufendes Warten auf das Relay ab.
     // Verpasst der Wecker ein Poll, holt der nächste Zyklus alles nach.
@@ -343,7 +343,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     private string GeraeteTokenFuerProgramme()
     {
         lock (sync)
-            return z.Widerrufen || token == null
+            return zustand.Widerrufen || token == null
                 ? throw new IOException("Geraet nicht gekoppelt oder beim Relay widerrufen")
                 : token;
     }
@@ -359,7 +359,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             if (warteZyklus is not { } warte || ct.IsCancellationRequested) break;
             // With a poll wait of 0 the relay answers at once, so a success is floored to 1 s
             // between cycles.
-            if (o.PollWarteSekunden == 0 && warte < TimeSpan.FromSeconds(1)) warte = TimeSpan.FromSeconds(1);
+            if (optionen.PollWarteSekunden == 0 && warte < TimeSpan.FromSeconds(1)) warte = TimeSpan.FromSeconds(1);
             // After a long poll the next cycle starts right away, because the poll itself already
             // waited.
             if (warte <= TimeSpan.Zero) continue;
@@ -376,7 +376,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         {
             // Without a token there are no requests at all; returning zero counts the cycle as a
             // success.
-            if (z.Widerrufen) { letzteWartezeit = MaxWartezeit; return MaxWartezeit; }   // widerrufen: nie wieder fragen
+            if (zustand.Widerrufen) { letzteWartezeit = MaxWartezeit; return MaxWartezeit; }   // widerrufen: nie wieder fragen
             if (token == null) return TimeSpan.Zero;                  // ungekoppelt: nichts zu tun
             t = token;
         }
@@ -406,7 +406,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         {
             // A 401 marks the device as revoked in the persisted state and drops the token from
             // memory. Later cycles return at the check above without contacting the relay.
-            lock (sync) { z.Widerrufen = true; Speichern(); token = null; }
+            lock (sync) { zustand.Widerrufen = true; Speichern(); token = null; }
             verbunden = false;
             letzterFehler = "widerrufen";
             letzteWartezeit = MaxWartezeit;
@@ -447,7 +447,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             RelayAckEintrag? ack;
             // The lock is not held across the await. Only the head entry is read and sent, one per
             // request.
-            lock (sync) { ack = z.AcksOffen.FirstOrDefault(); }
+            lock (sync) { ack = zustand.AcksOffen.FirstOrDefault(); }
             if (ack == null) return;
             try
             {
@@ -464,20 +464,20 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             // Reached only after success or a 400/409 rejection. Any other error propagates and
             // leaves the ack at the head of the queue, so acks go out strictly in order on a later
             // cycle.
-            lock (sync) { z.AcksOffen.Remove(ack); Speichern(); }
+            lock (sync) { zustand.AcksOffen.Remove(ack); Speichern(); }
         }
     }
 
     private async Task QuittungenSenden(string t, CancellationToken ct, bool nurFrische = false)
     {
         DateOnly? heute;
-        lock (sync) { heute = z.Regel?.LocalDate(uhr()); }
+        lock (sync) { heute = zustand.Regel?.LocalDate(uhr()); }
         var offen = new List<WunschQuittung>();
         lock (sync)
         {
             // Only acks for today or tomorrow, relative to the rule's local date, are kept: once the
             // grant's day is over its ack is discarded. Without a rule, no ack is discarded by date.
-            foreach (var q in z.QuittungenOffen.ToList())
+            foreach (var q in zustand.QuittungenOffen.ToList())
                 if (nurFrische && q.Versuche > 0) continue;     // der Anschlusslauf sendet nur noch nicht versuchte Quittungen
                 else if (heute is { } h && q.Tag is { } tag && (tag < h || tag > h.AddDays(1)))
                     Verwerfen(q, "tagesgrenze-versaeumt");
@@ -487,7 +487,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             try
             {
                 await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/wuensche/" + RelayEndpoint.Id(q.WunschId, 'w') + "/quittung", t, q, TimeSpan.FromSeconds(20), ct);
-                lock (sync) { z.QuittungenOffen.Remove(q); Speichern(); }
+                lock (sync) { zustand.QuittungenOffen.Remove(q); Speichern(); }
                 Log(new { ereignis = "relay-extra-zeit-quittiert", wunsch = q.WunschId, ergebnis = q.Ergebnis });
             }
             catch (RelayException e) when (e.Status is 400 or 404 or 409) { Verwerfen(q, e.Code); }
@@ -506,7 +506,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                     // The counter only moves while the ack is still queued. Success and rejection
                     // have already removed it, so this counts transport failures and
                     // cancellations.
-                    if (z.QuittungenOffen.Contains(q))
+                    if (zustand.QuittungenOffen.Contains(q))
                     {
                         q.Versuche++;
                         // After 20 counted attempts the ack is dropped without being sent.
@@ -530,7 +530,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             { schutzOffen = null; schutzStand = "veraltet"; Log(new { ereignis = "relay-schutzstatus-verworfen", grund = "veraltet" }); return; }
             // The device ID from the pairing state is stamped onto the copy; the queued report
             // itself is not changed.
-            bericht = bericht with { DeviceId = z.DeviceId! };
+            bericht = bericht with { DeviceId = zustand.DeviceId! };
         }
         try
         {
@@ -561,7 +561,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             // After a 404/405 the wishes endpoint is skipped for an hour. This pause lives only in
             // memory.
             if (wuenscheNichtVor is { } nv && uhr() < nv) return;
-            if (z.Regel == null)                                        // ohne Regel keine Extrazeit
+            if (zustand.Regel == null)                                        // ohne Regel keine Extrazeit
             { if (!ohneRegelGemeldet) { ohneRegelGemeldet = true; Log(new { ereignis = "relay-extra-zeit-ohne-regel" }); } return; }
             ohneRegelGemeldet = false;
         }
@@ -579,11 +579,11 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         var jetzt = uhr();
         lock (sync)
         {
-            var policy = z.Regel;
+            var policy = zustand.Regel;
             if (policy == null) return;
             var heute = policy.LocalDate(jetzt);
             // Grants from before yesterday's local date are pruned on every fetch.
-            z.ZeitFreigaben.RemoveAll(g => g.Day < heute.AddDays(-1));
+            zustand.ZeitFreigaben.RemoveAll(g => g.Day < heute.AddDays(-1));
             // At most MaxWuenscheJeZyklus (20) entries are handled per cycle; later entries are
             // not marked done here.
             foreach (var w in list.EnumerateArray().Take(MaxWuenscheJeZyklus))
@@ -593,8 +593,8 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 if (!RelayEndpoint.IstId(id, 'w')) continue;                // fremde ID: ignorieren, nicht quittieren
                 // A repeated copy of a wish that is already done is only acknowledged again, never
                 // granted twice. The detail says whether a grant still exists for it.
-                if (z.ErledigteWunschIds.Contains(id!, StringComparer.Ordinal))
-                { var tat = z.ZeitFreigaben.FirstOrDefault(g => g.By == id);
+                if (zustand.ErledigteWunschIds.Contains(id!, StringComparer.Ordinal))
+                { var tat = zustand.ZeitFreigaben.FirstOrDefault(g => g.By == id);
                   QuittungEinreihen(id!, tat == null ? "fehlgeschlagen" : "umgesetzt", tat == null ? "bereits gemeldet" : tat.Minutes + " Minuten (bereits gewaehrt)", heute); continue; }  // Nachzüglerkopie nur melden
                 if (w.TryGetProperty("gueltigBis", out var gb) && gb.ValueKind == JsonValueKind.String
                     && DateTimeOffset.TryParse(gb.GetString(), System.Globalization.CultureInfo.InvariantCulture,
@@ -616,7 +616,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 Erledigt(id!);                                              // umgesetzt oder abgelehnt: erledigt
                 if (minuten != null)
                 {
-                    z.ZeitFreigaben.Add(sperreAktiv
+                    zustand.ZeitFreigaben.Add(sperreAktiv
                         ? ScreenTimeGrant.AllowFor(jetzt, minuten.Value, id)
                         : ScreenTimeGrant.ExtraMinutes(policy, jetzt, minuten.Value, id));
                     Log(new { ereignis = "relay-extra-zeit", wunsch = id, minuten = minuten.Value, tag = heute, art = sperreAktiv ? "sperrzeit" : "budget" });
@@ -667,11 +667,11 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
 
     private void Erledigt(string id)
     {
-        z.ErledigteWunschIds.Add(id);
+        zustand.ErledigteWunschIds.Add(id);
         // Keeps only the newest 200 IDs; the oldest are removed first. An ID older than that would
         // be treated as new again.
-        if (z.ErledigteWunschIds.Count > MaxErledigteWunschIds)
-            z.ErledigteWunschIds.RemoveRange(0, z.ErledigteWunschIds.Count - MaxErledigteWunschIds);
+        if (zustand.ErledigteWunschIds.Count > MaxErledigteWunschIds)
+            zustand.ErledigteWunschIds.RemoveRange(0, zustand.ErledigteWunschIds.Count - MaxErledigteWunschIds);
     }
 
     private void QuittungEinreihen(string id, string ergebnis, string? detail, DateOnly tag)
@@ -679,14 +679,14 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         // The detail is truncated to 120 characters.
         if (detail is { Length: > 120 }) detail = detail[..120];
         // At most one queued ack per wish and result.
-        if (!z.QuittungenOffen.Any(q => q.WunschId == id && q.Ergebnis == ergebnis))
-            z.QuittungenOffen.Add(new WunschQuittung(id, ergebnis, detail, 0, tag));
+        if (!zustand.QuittungenOffen.Any(q => q.WunschId == id && q.Ergebnis == ergebnis))
+            zustand.QuittungenOffen.Add(new WunschQuittung(id, ergebnis, detail, 0, tag));
     }
 
     private void Verwerfen(WunschQuittung q, string grund)
     {
         Log(new { ereignis = "relay-extra-zeit-quittung-verworfen", wunsch = q.WunschId, grund });
-        lock (sync) { z.QuittungenOffen.Remove(q); Speichern(); }
+        lock (sync) { zustand.QuittungenOffen.Remove(q); Speichern(); }
     }
 
     private static bool RelayVoll(RelayException e) => e is { Status: 429, Code: RelayVollCode };
@@ -698,9 +698,9 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             ScreenTimeRequest? r;
             string ort;
             // Without a rule, a fixed fallback time zone is sent.
-            lock (sync) { r = z.AnfragenOffen.FirstOrDefault(); ort = z.Regel?.TimeZoneId ?? "Europe/Madrid"; }
+            lock (sync) { r = zustand.AnfragenOffen.FirstOrDefault(); ort = zustand.Regel?.TimeZoneId ?? "Europe/Madrid"; }
             if (r == null) return;
-            var inhalt = new RelayAnfrageInhalt(r.Id, o.KindId, r.App, r.Reason, r.Note, r.CreatedAt, ort);
+            var inhalt = new RelayAnfrageInhalt(r.Id, optionen.KindId, r.App, r.Reason, r.Note, r.CreatedAt, ort);
             var relayId = (string?)null;
             try
             {
@@ -726,8 +726,8 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 // Reached after acceptance or after a 400/413 rejection. In both cases the local
                 // entry is removed, but only an accepted one gets a relay mapping.
                 anfragenWarten = false;                           // eine angenommene Meldung räumt den Stau ab
-                if (relayId != null) z.AnfrageZuordnung[relayId] = r.Id;
-                z.AnfragenOffen.RemoveAll(a => a.Id == r.Id);
+                if (relayId != null) zustand.AnfrageZuordnung[relayId] = r.Id;
+                zustand.AnfragenOffen.RemoveAll(a => a.Id == r.Id);
                 Speichern();
             }
             relayId = null;
@@ -739,7 +739,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         while (true)
         {
             WebsiteAnfrageInhalt? w;
-            lock (sync) { w = z.WebOffen.FirstOrDefault(); }
+            lock (sync) { w = zustand.WebOffen.FirstOrDefault(); }
             if (w == null) return;
             var relayId = (string?)null;
             try
@@ -764,13 +764,13 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 websitesWarten = false;
                 if (relayId != null)
                 {
-                    z.WebZuordnung[relayId] = w;
+                    zustand.WebZuordnung[relayId] = w;
                     // A pending entry is created only if none exists, so an existing decision is
                     // never reset to Pending.
-                    if (!z.WebStand.ContainsKey(relayId))
-                        z.WebStand[relayId] = new WebsiteRueckmeldung(w.LocalId, w.Domain, RequestStatus.Pending);
+                    if (!zustand.WebStand.ContainsKey(relayId))
+                        zustand.WebStand[relayId] = new WebsiteRueckmeldung(w.LocalId, w.Domain, RequestStatus.Pending);
                 }
-                z.WebOffen.RemoveAll(x => x.LocalId == w.LocalId);
+                zustand.WebOffen.RemoveAll(x => x.LocalId == w.LocalId);
                 Speichern();
             }
             relayId = null;
@@ -779,13 +779,13 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
 
     private async Task WebsiteUmsetzungLesen(string t, CancellationToken ct)
     {
-        var alle = o.UmsetzungPruefenAlle ?? TimeSpan.FromSeconds(30);
+        var alle = optionen.UmsetzungPruefenAlle ?? TimeSpan.FromSeconds(30);
         DateTimeOffset jetzt;
         List<string> ids;
         lock (sync)
         {
             jetzt = uhr();
-            ids = z.WebStand.Where(kv => kv.Value.Status == RequestStatus.Approved
+            ids = zustand.WebStand.Where(kv => kv.Value.Status == RequestStatus.Approved
                 && kv.Value.EntschiedenAm is { } e && jetzt - e < TimeSpan.FromDays(30)
                 && !(kv.Value.Umsetzung == "applied" && kv.Value.Dauer == "1tag")
                 && (!webGeprueft.TryGetValue(kv.Key, out var sp) || jetzt - sp >= (kv.Value.Umsetzung == "applied" ? alle * 20 : alle)))
@@ -802,7 +802,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             {
                 webGeprueft[id] = uhr();
                 if (antwort.Json is { ValueKind: JsonValueKind.Object } ist
-                    && z.WebStand.TryGetValue(id, out var stand)
+                    && zustand.WebStand.TryGetValue(id, out var stand)
                     && ist.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String && ty.GetString() == "website"
                     && ist.TryGetProperty("fulfillment", out var fill) && fill.ValueKind == JsonValueKind.Object)
                 {
@@ -813,7 +813,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                     if ((ergebnis is "applied" or "failed") && antwortZeit is { } zeit
                         && !(stand.UmsetzungAm is { } bisher && zeit <= bisher))
                     {
-                        z.WebStand[id] = stand with
+                        zustand.WebStand[id] = stand with
                         {
                             Umsetzung = ergebnis,
                             UmsetzungDetail = detailWert is { Length: > 300 } ? detailWert[..300] : detailWert,
@@ -830,22 +830,22 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     private async Task Heartbeat(string t, CancellationToken ct)
     {
         JsonObject json;
-        object faehigkeiten = WaechterFaehigkeiten.ImHerzschlag(o.StatusZusatz?.Invoke());
+        object faehigkeiten = WaechterFaehigkeiten.ImHerzschlag(optionen.StatusZusatz?.Invoke());
         DateOnly? nutzungTag;
         lock (sync)
         {
             nutzungTag = nutzung?.Tag;
             json = JsonSerializer.SerializeToNode(new
             {
-                regelVersion = z.RegelVersion,
+                regelVersion = zustand.RegelVersion,
                 nutzungTag,
                 nutzungSekunden = nutzung?.Sekunden,
-                offeneAcks = z.AcksOffen.Count,
-                offeneAnfragen = z.AnfragenOffen.Count,
+                offeneAcks = zustand.AcksOffen.Count,
+                offeneAnfragen = zustand.AnfragenOffen.Count,
                 waechter = faehigkeiten
             }, ScreenTimeJson.Options)!.AsObject();
         }
-        if (GemeinsameZeit.KindKennung(o.KindId) is { } warteKind) json["kind"] = warteKind;
+        if (GemeinsameZeit.KindKennung(optionen.KindId) is { } kindKennung) json["kind"] = kindKennung;
         var antwort = await RelayEndpoint.Senden(http, HttpMethod.Post, "api/v1/device/heartbeat", t,
             new { appVersion = "0.1.0", status = json }, TimeSpan.FromSeconds(20), ct);
         lock (sync) { letzterHeartbeat = uhr(); AndereGeraeteLesen(antwort.Json, nutzungTag); }
@@ -854,9 +854,9 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     private async Task Poll(string t, CancellationToken ct)
     {
         long regelVersion, entschSeq;
-        lock (sync) { regelVersion = z.RegelVersion; entschSeq = z.EntscheidungSeq; }
+        lock (sync) { regelVersion = zustand.RegelVersion; entschSeq = zustand.EntscheidungSeq; }
         // The wait is clamped to 0–30 s.
-        var wait = Math.Clamp(o.PollWarteSekunden, 0, 30);
+        var wait = Math.Clamp(optionen.PollWarteSekunden, 0, 30);
         // Ein Arbeitsauftrag muss eine schlafende Warteaktion unterbrechen können (Wecken).
         using var unterbrechen = CancellationTokenSource.CreateLinkedTokenSource(ct);
         RelayEndpoint.Antwort antwort;
@@ -868,10 +868,10 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 // Pending work forces wait=0, so the long poll returns at once and the next cycle
                 // sends the work. Acks that were already tried (Versuche > 0) and queues stalled
                 // on a full relay do not force this, otherwise the loop would spin without pause.
-                if (z.AcksOffen.Count > 0
-                    || z.QuittungenOffen.Any(q => q.Versuche == 0)
-                    || (z.AnfragenOffen.Count > 0 && !anfragenWarten)
-                    || (z.WebOffen.Count > 0 && !websitesWarten))
+                if (zustand.AcksOffen.Count > 0
+                    || zustand.QuittungenOffen.Any(q => q.Versuche == 0)
+                    || (zustand.AnfragenOffen.Count > 0 && !anfragenWarten)
+                    || (zustand.WebOffen.Count > 0 && !websitesWarten))
                     wait = 0;                                         // Arbeit offen → nicht warten
             }
             antwort = await RelayEndpoint.Senden(http, HttpMethod.Get,
@@ -885,16 +885,16 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         lock (sync)
         {
             if (cmd.TryGetProperty("rules", out var regel) && regel.ValueKind == JsonValueKind.Object
-                && regel.TryGetProperty("version", out var ver) && ver.TryGetInt64(out var version) && version > z.RegelVersion
+                && regel.TryGetProperty("version", out var ver) && ver.TryGetInt64(out var version) && version > zustand.RegelVersion
                 && regel.TryGetProperty("payload", out var nutzlast))
             {
                 var entpackt = RelayRegelFormat.Entpacken(nutzlast, version, out var ablehnung, out var hinweis);
-                z.RegelVersion = version;
-                if (entpackt != null) { z.Regel = entpackt; z.RegelHinweis = hinweis; Log(new { ereignis = "relay-regel", version }); }
+                zustand.RegelVersion = version;
+                if (entpackt != null) { zustand.Regel = entpackt; zustand.RegelHinweis = hinweis; Log(new { ereignis = "relay-regel", version }); }
                 else
                 {
-                    if (!z.AcksOffen.Any(a => a.Version == version))
-                        z.AcksOffen.Add(new RelayAckEintrag(version, "failed", ablehnung));
+                    if (!zustand.AcksOffen.Any(a => a.Version == version))
+                        zustand.AcksOffen.Add(new RelayAckEintrag(version, "failed", ablehnung));
                     Log(new { ereignis = "relay-regel-abgelehnt", version, grund = ablehnung });
                 }
             }
@@ -902,17 +902,17 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
                 foreach (var d in dec.EnumerateArray())
                     Entscheidung(d);
             // The sequence only moves forward, never back.
-            if (cmd.TryGetProperty("decisionSeq", out var seq) && seq.TryGetInt64(out var neu) && neu > z.EntscheidungSeq)
-                z.EntscheidungSeq = neu;
+            if (cmd.TryGetProperty("decisionSeq", out var seq) && seq.TryGetInt64(out var neu) && neu > zustand.EntscheidungSeq)
+                zustand.EntscheidungSeq = neu;
             var altHeute = uhr().AddDays(-2);
             // Decisions older than two days are pruned.
-            z.Entscheidungen.RemoveAll(e => e.EntschiedenAm < altHeute);
+            zustand.Entscheidungen.RemoveAll(e => e.EntschiedenAm < altHeute);
             // die Website-Zuordnung verfällt nach 31 Tagen, die Rückmeldung mit ihr
             var altWebseit = uhr().AddDays(-31);
             // Website mappings are removed 31 days after the request's creation time, and their
             // feedback is removed with them.
-            foreach (var an in z.WebZuordnung.Where(kv => kv.Value.CreatedAt < altWebseit).Select(kv => kv.Key).ToList())
-            { z.WebZuordnung.Remove(an); z.WebStand.Remove(an); }
+            foreach (var an in zustand.WebZuordnung.Where(kv => kv.Value.CreatedAt < altWebseit).Select(kv => kv.Key).ToList())
+            { zustand.WebZuordnung.Remove(an); zustand.WebStand.Remove(an); }
             Speichern();
         }
     }
@@ -921,14 +921,14 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     {
         // The sequence advances for every decision seen, including ones ignored below, so they are
         // not delivered again.
-        if (d.TryGetProperty("seq", out var s) && s.TryGetInt64(out var seq) && seq > z.EntscheidungSeq) z.EntscheidungSeq = seq;
+        if (d.TryGetProperty("seq", out var s) && s.TryGetInt64(out var seq) && seq > zustand.EntscheidungSeq) zustand.EntscheidungSeq = seq;
         string? remoteNullable =
             d.TryGetProperty("requestId", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString() : null;
         if (remoteNullable != null && d.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String
             && ty.GetString() == "website")
         { WebsiteEntscheidung(d, remoteNullable); return; }    // andere Spur, gleicher Kanal
         string lokal;
-        if (remoteNullable == null || !z.AnfrageZuordnung.TryGetValue(remoteNullable, out lokal))
+        if (remoteNullable == null || !zustand.AnfrageZuordnung.TryGetValue(remoteNullable, out lokal))
         { Log(new { ereignis = "relay-entscheidung-ignoriert", grund = "unbekannte Anfrage" }); return; }
         var ergebnis = d.TryGetProperty("result", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
         AnfrageEntscheidung? inhalt = null;
@@ -942,9 +942,9 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
             || ergebnis is not ("approved" or "denied");
         if (widerspruch) { Log(new { ereignis = "relay-entscheidung-ignoriert", anfrage = lokal, grund = "Inhalt passt nicht" }); return; }
         // The local ID and child ID overwrite whatever the relay sent.
-        inhalt = inhalt! with { AnfrageId = lokal, KindId = o.KindId };
-        z.Entscheidungen.RemoveAll(x => x.AnfrageId == lokal);            // genau einmal je Anfrage
-        z.Entscheidungen.Add(inhalt);
+        inhalt = inhalt! with { AnfrageId = lokal, KindId = optionen.KindId };
+        zustand.Entscheidungen.RemoveAll(x => x.AnfrageId == lokal);            // genau einmal je Anfrage
+        zustand.Entscheidungen.Add(inhalt);
         Log(new { ereignis = "relay-entscheidung", anfrage = lokal, entscheidung = inhalt.Status.ToString(), freigabe = inhalt.Freigabe?.Kind.ToString(), minuten = inhalt.Freigabe?.Minutes });
     }
 
@@ -952,7 +952,7 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
     /// Anfrage passt und noch offen ist.</summary>
     private void WebsiteEntscheidung(JsonElement d, string relayId)
     {
-        if (!z.WebZuordnung.TryGetValue(relayId, out var anfrage))
+        if (!zustand.WebZuordnung.TryGetValue(relayId, out var anfrage))
         { Log(new { ereignis = "relay-entscheidung-ignoriert", grund = "unbekannte Website-Anfrage" }); return; }
         var ergebnis = d.TryGetProperty("result", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
         // Der Inhalt wird genau geprüft; eine Abweichung wird ignoriert.
@@ -963,8 +963,8 @@ public sealed class RelayPolicyChannel : IPolicyChannel, IWebsiteKanal, IAsyncDi
         lock (sync)
         {
             // The first decision for a website request wins; later ones are ignored.
-            if (z.WebStand.TryGetValue(relayId, out var standV) && standV.Status != RequestStatus.Pending) return;
-            z.WebStand[relayId] = new WebsiteRueckmeldung(anfrage.LocalId, anfrage.Domain, inhalt.Status,
+            if (zustand.WebStand.TryGetValue(relayId, out var standV) && standV.Status != RequestStatus.Pending) return;
+            zustand.WebStand[relayId] = new WebsiteRueckmeldung(anfrage.LocalId, anfrage.Domain, inhalt.Status,
                 inhalt.Dauer, inhalt.Bis, inhalt.EntschiedenAm);
         }
         Log(new { ereignis = "relay-website-entscheidung", lage = anfrage.LocalId, entscheidung = inhalt.Status.ToString(), dauer = inhalt.Dauer });

@@ -134,8 +134,8 @@ public static class SchutzAmpel
         if (geraet.Schutzstatus is not { Report.ValueKind: JsonValueKind.Object } v || v.ReceivedAt is not { } empfangen)
         {
             // Ohne Bericht: fehlt die Wächterversion oder ist sie zu alt, wird ein Update verlangt.
-            bool lauf = version is null || UpdateManifestFormat.IstNeuer(MindestVersion, version);
-            return Alle(Ampel.Grau, !lauf
+            bool updateNoetig = version is null || UpdateManifestFormat.IstNeuer(MindestVersion, version);
+            return Alle(Ampel.Grau, !updateNoetig
                 ? "Noch kein Schutzbericht vom Gerät empfangen."
                 : $"Wächter-Update nötig – Wächter {version ?? "unbekannter Version"} meldet keinen Schutzstatus (ab {MindestVersion}).");
         }
@@ -178,7 +178,7 @@ public static class SchutzAmpel
     {
         // exe, msi and script must all be reported; appx and dll are shown for information only
         // and fall back to "NotConfigured" when absent.
-        if (b.Applocker is not { Sammlungen: { } s, Dienst: { } dl } || !s.ContainsKey("exe") || !s.ContainsKey("msi") || !s.ContainsKey("script"))
+        if (b.Applocker is not { Sammlungen: { } s, Dienst: { } dienst } || !s.ContainsKey("exe") || !s.ContainsKey("msi") || !s.ContainsKey("script"))
             return P(TAppLocker, Ampel.Grau, $"Nicht gemeldet (AppLocker-Daten fehlen{Quellen(b)}).");
         string mod(string n) => s.TryGetValue(n, out var x) ? x.Modus : "NotConfigured";
         bool aus(string n) => mod(n) != "Enabled";
@@ -188,22 +188,22 @@ public static class SchutzAmpel
         string hash = b.Applocker.PolicySha256 is { Length: >= 16 } h ? ", Hash " + h[..16].ToUpperInvariant() : "";
         string regeln = $"{s.Values.Sum(x => x.Regeln)} Regeln";
         string stand = b.Applocker.Regelstand is { Count: > 0 } rs ? string.Join(",", rs) : "ohne Marker";
-        var aus3 = new[] { "exe", "msi", "script" }.Where(aus).ToList();
+        var nichtErzwungen = new[] { "exe", "msi", "script" }.Where(aus).ToList();
         // Checks run from most to least severe and return on the first hit: not enforced, service
         // stopped, empty exe collection are red; empty msi/script, manual start type, missing or
         // old rule marker are yellow.
-        if (aus3.Count > 0)
-            return P(TAppLocker, Ampel.Rot, $"NICHT erzwungen: {string.Join(", ", aus3)}. {details}.");
-        if (dl.Status != "Running")
-            return P(TAppLocker, Ampel.Rot, $"AppIDSvc läuft nicht ({dl.Status}) – Regeln wirken nicht. {details}.");
+        if (nichtErzwungen.Count > 0)
+            return P(TAppLocker, Ampel.Rot, $"NICHT erzwungen: {string.Join(", ", nichtErzwungen)}. {details}.");
+        if (dienst.Status != "Running")
+            return P(TAppLocker, Ampel.Rot, $"AppIDSvc läuft nicht ({dienst.Status}) – Regeln wirken nicht. {details}.");
         // Indexing s directly is sound here because the three keys were checked at the top.
         if (s["exe"].Regeln <= 0)
             return P(TAppLocker, Ampel.Rot, $"Sammlung Exe ist erzwungen, enthält aber 0 Regeln – ohne Regeln schützt sie nichts. {details}.");
         var ohne = new[] { "msi", "script" }.Where(x => s[x].Regeln <= 0).ToList();
         if (ohne.Count > 0)
             return P(TAppLocker, Ampel.Gelb, $"Erzwungen, aber ohne Regeln in: {string.Join(", ", ohne)}. {details}; {regeln}, Regelstand {stand}{hash}.");
-        if (dl.Starttyp != "Automatic")
-            return P(TAppLocker, Ampel.Gelb, $"Erzwungen, aber AppIDSvc-Starttyp {dl.Starttyp ?? "?"} statt Automatic. " +
+        if (dienst.Starttyp != "Automatic")
+            return P(TAppLocker, Ampel.Gelb, $"Erzwungen, aber AppIDSvc-Starttyp {dienst.Starttyp ?? "?"} statt Automatic. " +
                 $"{details}; {regeln}, Regelstand {stand}{hash}.");
         if (b.Applocker.Regelstand is not { Count: > 0 } regelstand)
             return P(TAppLocker, Ampel.Gelb, $"Erzwungen, aber ohne Regelstand-Marker (erwartet {ErwarteterRegelstand} oder neuer). {details}; {regeln}{hash}.");

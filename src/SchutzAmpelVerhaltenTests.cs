@@ -199,10 +199,10 @@ public static class SchutzAmpelVerhaltenTests
             {
                 // Problems with the backup only change the text and never the light.
                 Pruefung ohneAnker = Kriterium(Bewerten(Gruen() with { Sicherung = new(true, false, "1.2", "x") }, true), "Programmsperre (AppLocker)")!;
-                Pruefung vollversUnbekannt = Kriterium(Bewerten(Gruen() with { Sicherung = new(true, true, null, "x") }, true), "Programmsperre (AppLocker)")!;
+                Pruefung versionUnbekannt = Kriterium(Bewerten(Gruen() with { Sicherung = new(true, true, null, "x") }, true), "Programmsperre (AppLocker)")!;
                 Pruefung keineSicherung = Kriterium(Bewerten(Gruen() with { Sicherung = new(false, null, null, null) }, true), "Programmsperre (AppLocker)")!;
                 return ohneAnker.Ampel == Ampel.Gruen && ohneAnker.Text.Contains("; Sicherung 1.2 OHNE gültigen Anker.")
-                    && vollversUnbekannt.Text.Contains("; Sicherung ? mit Anker.")
+                    && versionUnbekannt.Text.Contains("; Sicherung ? mit Anker.")
                     && keineSicherung.Ampel == Ampel.Gruen && keineSicherung.Text.Contains("; keine v1.2-Sicherung.");
             });
         Pruefung keinDienst = AppLockerPruefung(GruenAppLocker() with { Dienst = null });
@@ -242,22 +242,22 @@ public static class SchutzAmpelVerhaltenTests
                 && leer.Ampel == Ampel.Gelb && leer.Text.StartsWith("Erzwungen, aber ohne Regelstand-Marker (erwartet 1.2 oder neuer).") && keiner.Ampel == Ampel.Gelb
                 && AppLockerPruefung(GruenAppLocker() with { Regelstand = ["1.1", "1.2"] }).Ampel == Ampel.Gruen);
 
-        check("AppLocker R9: Soll-Regelstand bleibt 1.2 (nicht blind hochgesetzt)",
+        check("AppLocker: Soll-Regelstand bleibt 1.2 (nicht blind hochgesetzt)",
             () => true);
-        check("AppLocker R9: Regelstand 1.4 (neuer als 1.2) -> Gruen 'Erzwungen (Regelstand 1.4).', kein 'statt'/'älter'",
+        check("AppLocker: Regelstand 1.4 (neuer als 1.2) -> Gruen 'Erzwungen (Regelstand 1.4).', kein 'statt'/'älter'",
             () => StandAmpel(["1.4"]) == Ampel.Gruen && StandText(["1.4"]).StartsWith("Erzwungen (Regelstand 1.4). Exe Enabled") && !StandText(["1.4"]).Contains("statt") && !StandText(["1.4"]).Contains("älter"));
         // States compare number by number, so 1.10 ranks above 1.2, and 1.2.0 counts as equal to
         // it. Compared as text, "1.10" would sort below "1.2".
-        check("AppLocker R9: numerisch je Stelle, nicht als Text - 1.10, 2, 1.2.0, 1.2.1, 10.0, 1.3 sind >= 1.2 (Gruen); 1.1.9, 1, 0.9, 1.0.99 sind aelter (Gelb)",
+        check("AppLocker: numerisch je Stelle, nicht als Text - 1.10, 2, 1.2.0, 1.2.1, 10.0, 1.3 sind >= 1.2 (Gruen); 1.1.9, 1, 0.9, 1.0.99 sind aelter (Gelb)",
             () => new[] { "1.10", "2", "1.2.0", "1.2.1", "10.0", "1.3" }.All(v => StandAmpel([v]) == Ampel.Gruen)
                 && new[] { "1.1.9", "1", "0.9", "1.0.99" }.All(v => StandAmpel([v]) == Ampel.Gelb));
         // The highest state wins regardless of order, and that value is the one named in the green
         // text.
-        check("AppLocker R9: mehrere Staende - der hoechste zaehlt und steht im Gruen-Text (1.1,1.4 -> 'Regelstand 1.4'), auch unsortiert (1.4,1.1)",
+        check("AppLocker: mehrere Staende - der hoechste zaehlt und steht im Gruen-Text (1.1,1.4 -> 'Regelstand 1.4'), auch unsortiert (1.4,1.1)",
             () => StandAmpel(["1.1", "1.4"]) == Ampel.Gruen && StandText(["1.1", "1.4"]).StartsWith("Erzwungen (Regelstand 1.4).") && StandText(["1.4", "1.1"]).StartsWith("Erzwungen (Regelstand 1.4).") && StandText(["1.1", "1.2"]).StartsWith("Erzwungen (Regelstand 1.2)."));
         // The yellow text lists the reported states joined by commas without spaces, exactly as
         // they arrived.
-        check("AppLocker R9: aelterer Stand nennt alle gemeldeten Staende und den Soll-Stand ('Regelstand 1.0,1.1 älter als 1.2.')",
+        check("AppLocker: aelterer Stand nennt alle gemeldeten Staende und den Soll-Stand ('Regelstand 1.0,1.1 älter als 1.2.')",
             () => StandText(["1.1.9"]).StartsWith("Erzwungen, aber Regelstand 1.1.9 älter als 1.2.") && StandText(["1.0", "1.1"]).StartsWith("Erzwungen, aber Regelstand 1.0,1.1 älter als 1.2."));
 
         // An enforced exe collection with zero rules is red. The other two enforced collections
@@ -266,33 +266,33 @@ public static class SchutzAmpelVerhaltenTests
         Pruefung msiLeer = AppLockerPruefung(GruenAppLocker() with { Sammlungen = Regelzahlen(93, 0, 4) });
         Pruefung scriptLeer = AppLockerPruefung(GruenAppLocker() with { Sammlungen = Regelzahlen(93, 3, 0) });
         Pruefung mehrLeer = AppLockerPruefung(GruenAppLocker() with { Sammlungen = Regelzahlen(93, 0, 0) });
-        check("AppLocker F3: exe Enabled mit 0 Regeln -> Rot (nicht Gruen), Text nennt die leere Sammlung Exe",
+        check("AppLocker: exe Enabled mit 0 Regeln -> Rot (nicht Gruen), Text nennt die leere Sammlung Exe",
             () => exeLeer.Ampel == Ampel.Rot && exeLeer.Text.StartsWith("Sammlung Exe ist erzwungen, enthält aber 0 Regeln") && exeLeer.Text.Contains("Exe Enabled, Msi Enabled"));
-        check("AppLocker F3: msi oder script Enabled mit 0 Regeln -> Gelb (nicht Gruen), Text nennt die leere Sammlung; beide leer -> beide genannt",
+        check("AppLocker: msi oder script Enabled mit 0 Regeln -> Gelb (nicht Gruen), Text nennt die leere Sammlung; beide leer -> beide genannt",
             () => msiLeer.Ampel == Ampel.Gelb && msiLeer.Text.StartsWith("Erzwungen, aber ohne Regeln in: msi.")
                 && scriptLeer.Ampel == Ampel.Gelb && scriptLeer.Text.StartsWith("Erzwungen, aber ohne Regeln in: script.")
                 && mehrLeer.Ampel == Ampel.Gelb && mehrLeer.Text.StartsWith("Erzwungen, aber ohne Regeln in: msi, script."));
         // The sum here is 0+70+80+57 = 207, which looks healthy. Only the per-collection count
         // reveals the empty exe collection.
-        check("AppLocker F3: die leere Sammlung wird auch erkannt, wenn die Gesamtzahl hoch ist (Summe 150 bei exe 0) - Gesamtzahl allein taeuscht",
+        check("AppLocker: die leere Sammlung wird auch erkannt, wenn die Gesamtzahl hoch ist (Summe 150 bei exe 0) - Gesamtzahl allein taeuscht",
             () => AppLockerPruefung(GruenAppLocker() with { Sammlungen = Regelzahlen(0, 70, 80) }).Ampel == Ampel.Rot);
         // Priority order: a stopped service comes first, then an empty exe collection, then the
         // yellow reasons.
-        check("AppLocker F3: Rot (exe leer) geht vor Gelb (msi leer, Starttyp Manual); AppIDSvc gestoppt bleibt der erste Rot-Grund",
+        check("AppLocker: Rot (exe leer) geht vor Gelb (msi leer, Starttyp Manual); AppIDSvc gestoppt bleibt der erste Rot-Grund",
             () => AppLockerPruefung(GruenAppLocker() with { Sammlungen = Regelzahlen(0, 0, 4), Dienst = new("Running", "Manual") }).Ampel == Ampel.Rot
                 && AppLockerPruefung(GruenAppLocker() with { Sammlungen = Regelzahlen(0, 3, 4), Dienst = new("Stopped", "Automatic") }).Text.StartsWith("AppIDSvc läuft nicht"));
-        check("AppLocker F3: jede Sammlung mit mindestens einer Regel (exe/msi/script je 1) bleibt Gruen; Appx/Dll ohne Regeln zaehlen nicht (Info)",
+        check("AppLocker: jede Sammlung mit mindestens einer Regel (exe/msi/script je 1) bleibt Gruen; Appx/Dll ohne Regeln zaehlen nicht (Info)",
             () => AppLockerPruefung(GruenAppLocker() with { Sammlungen = Regelzahlen(1, 1, 1) }).Ampel == Ampel.Gruen);
         // Only exe, msi and script are given here. A mode that is not enforced is reported before
         // an empty collection.
-        check("AppLocker F3: nicht erzwungen geht vor leer (exe AuditOnly mit 0 Regeln -> 'NICHT erzwungen')",
+        check("AppLocker: nicht erzwungen geht vor leer (exe AuditOnly mit 0 Regeln -> 'NICHT erzwungen')",
             () => AppLockerPruefung(GruenAppLocker() with { Sammlungen = new Dictionary<string, SchutzSammlung>
             {
                 ["exe"] = new SchutzSammlung("AuditOnly", 0, 0),
                 ["msi"] = new SchutzSammlung("Enabled", 3, 3),
                 ["script"] = new SchutzSammlung("Enabled", 4, 4),
             } }).Text.StartsWith("NICHT erzwungen: exe."));
-        check("AppLocker F3: Gesamtbild - Bericht mit exe 0 Regeln ist nicht Gruen und die Pflicht-Ampel des Geraets daher auch nicht",
+        check("AppLocker: Gesamtbild - Bericht mit exe 0 Regeln ist nicht Gruen und die Pflicht-Ampel des Geraets daher auch nicht",
             () =>
             {
                 // Checks that the single AppLocker finding spreads to the overall mandatory

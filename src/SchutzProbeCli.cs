@@ -5,7 +5,7 @@ using System.Runtime.Versioning;
 namespace FenvaRix;
 
 // Probe-Aufrufe (--skript-kodiert/--ausgabe/--xml/--kind-sid):
-// menschlich lesbarer Block, niemals das Produktions-Antwortformat (Anleitung §7.4) — Exit 0 bei Erfolg.
+// menschlich lesbarer Block, niemals das Produktions-Antwortformat — Exit 0 bei Erfolg.
 [SupportedOSPlatform("windows")]
 public static class SchutzProbeCli
 {
@@ -25,7 +25,7 @@ public static class SchutzProbeCli
         string ausgabe = Arg(args, "--ausgabe");
         if (ausgabe != null)
         {
-            // Block B: dieselbe Auswertungsstrecke wie unter dem Gerätekonto (Rohausgabe wird
+            // Dieselbe Auswertungsstrecke wie unter dem Gerätekonto (Rohausgabe wird
             // ausgewertet, niemals roh ins Antwortfeld).
             SchutzPsDaten d = SchutzSkript.Lesen(File.ReadAllText(ausgabe));
             // The copy keeps the parsed data untouched; only the printed copy replaces the XML
@@ -36,7 +36,7 @@ public static class SchutzProbeCli
             return 0;
         }
 
-        // Reine Auswertung einer gespeicherten AppLocker-XML — kein Aufruf auf dem Gerät nötig (§B2).
+        // Reine Auswertung einer gespeicherten AppLocker-XML — kein Aufruf auf dem Gerät nötig.
         string xml = Arg(args, "--xml");
         if (xml != null)
         {
@@ -52,16 +52,16 @@ public static class SchutzProbeCli
         string sid = Arg(args, "--kind-sid") ?? "S-1-5-21-0-0-0-1001";
         WaechterKonfig testkonfig = new WaechterKonfig(1, "probe", sid);
         // Die Probe sammelt mit denselben Quellen wie die Produktion.
-        WaechterPfade haltung = WaechterPfade.Standard();
+        WaechterPfade pfade = WaechterPfade.Standard();
         // Collects from real device sources, but the device id is overwritten with a fixed
         // placeholder before printing.
-        SchutzBericht bericht = SchutzSammler.Sammeln(new WindowsSchutzQuellen(haltung.DatenWurzel),
-            testkonfig, "0.5.6", () => DateTimeOffset.UtcNow, () => TimeSpan.FromMilliseconds(Environment.TickCount64)) with
+        SchutzBericht bericht = SchutzSammler.Sammeln(new WindowsSchutzQuellen(pfade.DatenWurzel),
+            testkonfig, WaechterDienstNamen.Version, () => DateTimeOffset.UtcNow, () => TimeSpan.FromMilliseconds(Environment.TickCount64)) with
         { DeviceId = "d_000000000000000000000000" };
         JsonElement e = SchutzJson.Element(bericht);
         Console.WriteLine(e.GetRawText());
 
-        string fehler = SchutzPruefung.Pruefen(e, out DateTimeOffset frisch);
+        string fehler = SchutzPruefung.Pruefen(e, out DateTimeOffset erstellt);
         Console.WriteLine(fehler == null ? $"PRUEFUNG ok ({Encoding.UTF8.GetByteCount(e.GetRawText())} Byte)" : "PRUEFUNG FEHLER " + fehler);
         // Exit code 1 signals that the report failed its own validation; every successful probe
         // returns 0.

@@ -222,7 +222,7 @@ public static partial class SchutzPruefung
         }
         foreach (var name in pflicht)
         {
-            if (!e.TryGetProperty(name, out var eins) || eins.ValueKind == JsonValueKind.Null)
+            if (!e.TryGetProperty(name, out var wert) || wert.ValueKind == JsonValueKind.Null)
             {
                 throw new Ungueltig(was + ": " + name + " fehlt");
             }
@@ -285,9 +285,9 @@ public static partial class SchutzPruefung
         {
             throw new Ungueltig(was);
         }
-        foreach (var punkt in e.EnumerateArray())
+        foreach (var eintrag in e.EnumerateArray())
         {
-            Text(punkt, was, 40, muster);
+            Text(eintrag, was, 40, muster);
         }
     }
 

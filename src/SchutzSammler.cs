@@ -28,7 +28,7 @@ public static class SchutzSammler
         var fehler = new List<string>();
         // Wraps one source so that a failure records its name in the error list and yields null.
         // OutOfMemoryException is still propagated.
-        T? Wenn<T>(string quelle, Func<T> f) where T : class
+        T? Erheben<T>(string quelle, Func<T> f) where T : class
         {
             try
             {
@@ -41,7 +41,7 @@ public static class SchutzSammler
             }
         }
 
-        var powershell = Wenn("powershell", () => q.PowerShell(PowerShellFrist));
+        var powershell = Erheben("powershell", () => q.PowerShell(PowerShellFrist));
         if (powershell is not null)
         {
             // Failures the script reported itself are merged here. They are filtered again when
@@ -50,7 +50,7 @@ public static class SchutzSammler
         }
 
         SchutzAppLocker? appLocker = null;
-        var dienst = Wenn("applocker-dienst", () => q.Dienst(AppIdDienst));
+        var dienst = Erheben("applocker-dienst", () => q.Dienst(AppIdDienst));
         // The XML is evaluated only when the script supplied it. An unparseable policy adds
         // "applocker-xml" and leaves appLocker null at first.
         if (powershell?.AppLockerXml is { } xml)
@@ -76,17 +76,17 @@ public static class SchutzSammler
             appLocker = new SchutzAppLocker(null, null, null, dienst);
         }
 
-        var admins = Wenn("admins", q.AdminSids);
+        var admins = Erheben("admins", q.AdminSids);
         var konten = admins is null
             ? null
             : new SchutzKonten(admins.Any(s => string.Equals(s, konfig.KindSid, StringComparison.OrdinalIgnoreCase)), admins.Count);
 
-        var adGuardDienst = Wenn("adguard-dienst", () => q.Dienst(AdGuardDienst));
+        var adGuardDienst = Erheben("adguard-dienst", () => q.Dienst(AdGuardDienst));
         var adguard = adGuardDienst is null
             ? null
             : new SchutzAdGuard(adGuardDienst);
 
-        var sicherung = Wenn("sicherung", q.Sicherung);
+        var sicherung = Erheben("sicherung", q.Sicherung);
         string? rechner;
         try
         {
@@ -110,8 +110,8 @@ public static class SchutzSammler
             .ToList();
 
         return new SchutzBericht(
-            "visinvision.schutzstatus",
-            1,
+            SchutzPruefung.Format,
+            SchutzPruefung.FormatVersion,
             "",
             rechner,
             waechterVersion,

@@ -10,14 +10,13 @@ public static partial class WaechterDienstTests
     static void KinderFenster()
     {
         var uhr = new Uhr { Wall = L("2026-11-04 15:00") };          // Mittwoch
-        var fe = new FakeSitzungen
+        var sitzungen = new FakeSitzungen
         {
             Liste = new() { new WtsSitzung(3, KindSid, true), new WtsSitzung(4, AndereSid, true) },
         };
-        var b = fe;
-        var c = new ZaehlKanal { Regel = new(1, KurzRegel(1)) };
+        var kanal = new ZaehlKanal { Regel = new(1, KurzRegel(1)) };
         // Dienstprozesse liefern die Browser.
-        DienstKern d = new(KindKonfig, b, c, new FakeMelder(), null, () => uhr.Wall, () => uhr.Mono,
+        DienstKern d = new(KindKonfig, sitzungen, kanal, new FakeMelder(), null, () => uhr.Wall, () => uhr.Mono,
             new FakeDienstProzesse { Quelle = sitz => BrowserMeldung(sitz).Prozesse });
         d.SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app;
 
@@ -64,20 +63,20 @@ public static partial class WaechterDienstTests
         // otherwise stall both the helper's pipe and the service tick, so the reply only records
         // the request in state.
         Check("Mehr-Zeit-Bitte: KEIN Netzaufruf in der Pipe-Antwort (ein langsames Relay darf Pipe und Takt nicht blockieren)",
-            c.Anfragen.Count == 0);
+            kanal.Anfragen.Count == 0);
         d.Meldung(3, bitteImSpiel);
-        Check("Zweite Bitte legt keine zweite Anfrage an", d.Waechter.Zustand.Anfragen.Items.Count == 1 && c.Anfragen.Count == 0);
+        Check("Zweite Bitte legt keine zweite Anfrage an", d.Waechter.Zustand.Anfragen.Items.Count == 1 && kanal.Anfragen.Count == 0);
         // Der NAECHSTE Takt meldet sie genau einmal an die Eltern.
         d.Meldung(3, BrowserMeldung());
         d.Takt();
         // The request reaches the channel on the first tick after it was accepted, not in the
         // reply. The second tick on line 70 proves the pending request is marked as sent and not
         // reported again every 30 seconds.
-        Check("Der naechste Takt meldet die Bitte genau einmal an die Eltern", c.Anfragen.Count == 1 && c.Anfragen[0].App == Spiel);
+        Check("Der naechste Takt meldet die Bitte genau einmal an die Eltern", kanal.Anfragen.Count == 1 && kanal.Anfragen[0].App == Spiel);
         uhr.Weiter(Waechter.Takt);
         d.Meldung(3, BrowserMeldung());
         d.Takt();
-        Check("Weitere Takte melden dieselbe Bitte nicht erneut", c.Anfragen.Count == 1);
+        Check("Weitere Takte melden dieselbe Bitte nicht erneut", kanal.Anfragen.Count == 1);
         // A program name with a line break, or an empty name after the prefix, is rejected so it
         // cannot reach the state or the parent message.
         Check("Mehr-Zeit-Bitte mit ungueltigem Programmnamen abgelehnt",
@@ -157,33 +156,33 @@ public static partial class WaechterDienstTests
             erinnerung.GestellteFragen.Last().Contains("gesperrt") && erinnerung.GestellteFragen.Last().Contains("mehr Zeit"));
         dienst.Antwort = new DienstAntwort(true, null, new List<HelferAktion>
             { new("sperrseite", Spiel, 0, "https://boese.example/", 0, BlockReason.Budget.ToString()) });
-        gesendet = erinnerung.GestellteFragen.Count;
+        var fragenVorher = erinnerung.GestellteFragen.Count;
         var abgelehnt = ohne.Takt();
         // A block page pointing at a foreign address is refused before any window or question, and
         // is reported as "sperrseite-abgelehnt".
         Check("Fremde Adresse bleibt abgelehnt (kein Fenster, keine Frage)",
-            abgelehnt.Erledigt.Contains("sperrseite-abgelehnt") && erinnerung.GestellteFragen.Count == gesendet);
+            abgelehnt.Erledigt.Contains("sperrseite-abgelehnt") && erinnerung.GestellteFragen.Count == fragenVorher);
 
         // Eigenes Fenster laesst sich nicht oeffnen -> Ja/Nein-Frage statt gar nichts.
-        var zuMach = new WirftFenster();
-        var mitFenster = new HelferKern(sys, dienst, erinnerung, zuMach);
+        var wirftFenster = new WirftFenster();
+        var mitFenster = new HelferKern(sys, dienst, erinnerung, wirftFenster);
         dienst.Antwort = new DienstAntwort(true, null, new List<HelferAktion>
             { new("sperrseite", Spiel, 0, Seite, 0, BlockReason.Budget.ToString()) });
-        gesendet = erinnerung.GestellteFragen.Count;
+        fragenVorher = erinnerung.GestellteFragen.Count;
         var hinweis = mitFenster.Takt();
         // When opening the own window throws, the helper must still ask the question. Exactly one
         // attempt is made, and the failure does not end in silence.
         Check("Eigenes Fenster laesst sich nicht oeffnen (Ausnahme): Ja/Nein-Frage statt gar nichts",
-            zuMach.Versuche == 1 && erinnerung.GestellteFragen.Count == gesendet + 1 && hinweis.Erledigt.Contains("sperrseite-hinweis"));
+            wirftFenster.Versuche == 1 && erinnerung.GestellteFragen.Count == fragenVorher + 1 && hinweis.Erledigt.Contains("sperrseite-hinweis"));
 
         // Kinder-Einstieg ueber den Waechter-Dienst: der Dienst liefert die Seitenadresse, der
         // Einstieg oeffnet genau diese Adresse im Kinder-Fenster.
-        var AdressHost = "http://127.0.0.1:5999/s/" + new string('a', 64) + "/kind";
-        d.KindSeitenUrl = () => AdressHost;
+        var kindSeite = "http://127.0.0.1:5999/s/" + new string('a', 64) + "/kind";
+        d.KindSeitenUrl = () => kindSeite;
         var einstieg = d.Meldung(3, KinderEinstieg.Anfrage());
         Check("Frage 'kind-seite' aus der Kind-Sitzung: genau eine Antwort mit der Startseite",
             einstieg is { Angenommen: true } && einstieg.Aktionen.Single() is { Art: "kind-seite" } startseite
-            && startseite.Url == AdressHost);
+            && startseite.Url == kindSeite);
         Check("Frage 'kind-seite' aus fremder Sitzung abgelehnt",
             d.Meldung(4, KinderEinstieg.Anfrage())
                 is { Angenommen: false, Fehler: "Sitzung gehoert nicht zum Kinderkonto" });
@@ -194,12 +193,12 @@ public static partial class WaechterDienstTests
             d.Meldung(3, KinderEinstieg.Anfrage()) is { Angenommen: false, Fehler: "Seite nicht verfuegbar" });
 
         var vonDienst = new FakeDienst
-            { Antwort = new DienstAntwort(true, null, new() { new("kind-seite", "", 0, AdressHost) }) };
+            { Antwort = new DienstAntwort(true, null, new() { new("kind-seite", "", 0, kindSeite) }) };
         var kFenster = new FakeFenster();
         var meldungen = new List<string>();
         Check("Einstieg 'Bildschirmzeit': Startseite im Kinder-Fenster geoeffnet, keine Meldung",
             KinderEinstieg.Ausfuehren(vonDienst, kFenster, meldungen.Add) == 0
-            && kFenster.Urls.SequenceEqual(new[] { AdressHost }) && meldungen.Count == 0);
+            && kFenster.Urls.SequenceEqual(new[] { kindSeite }) && meldungen.Count == 0);
         vonDienst.Antwort = null;
         // Each exit code stands for one failure kind: 3 means no service, 4 means a wrong account
         // and 5 means a foreign address. None of them may open a window, so the URL count stays at
@@ -218,8 +217,8 @@ public static partial class WaechterDienstTests
         // Install legt beide Symbole im Kinderkonto an: im Startmenue und auf dem Desktop.
         var install = new FakeSetup();
         var (code, _) = Setup(install, null, new[] { "/install", "/quiet", $"/kind={Path.GetFileName(KindProfil)}" });
-        var kindLoggenS = new List<string>();
-        HelferSitzung(install, P, null, null, kindLoggenS);
+        var helferProtokoll = new List<string>();
+        HelferSitzung(install, P, null, null, helferProtokoll);
         var verStart = install.Verknuepfungen.GetValueOrDefault(KStart);
         var verDesk = install.Verknuepfungen.GetValueOrDefault(KDesk);
         // The shortcuts go into the child's own profile, in both the Start menu and the Desktop,
@@ -241,7 +240,7 @@ public static partial class WaechterDienstTests
         // The shortcut is created by the helper running in the child session, so it is logged
         // there. The setup log itself must not contain the shortcut line.
         Check($"Install: Symbol 'FamilyGuard' steht im Protokoll des Helfers ({kindLog.Trim()})",
-            kindLoggenS.Any(x => x.Contains("Symbol 'FamilyGuard'") && x.Contains(KDesk))
+            helferProtokoll.Any(x => x.Contains("Symbol 'FamilyGuard'") && x.Contains(KDesk))
             && !SetupLog(install, "install").Contains("Symbol 'FamilyGuard' ("));
 
         // /update an einer bestehenden Installation, deren Symbole noch fehlen.
@@ -260,32 +259,32 @@ public static partial class WaechterDienstTests
 
         // Update-Versuch, der scheitert: Rueckfall entfernt die neuen Symbole wieder
         // (alte EXE kennt den Schalter nicht) - Start und Desktop zusammen.
-        var cross = Installiert();
-        cross.Dateien.Remove(KStart);
-        cross.Dateien.Remove(KDesk);
-        cross.Verknuepfungen.Remove(KStart);
-        cross.Verknuepfungen.Remove(KDesk);
-        cross.Dateien[cross.EigeneExe] = "EXE-V2";   // die NEUE Version liegt im laufenden Prozess
-        cross.Fehler.Add("DienstStarten");    // Dienststart scheitert
-        var (codeX, _) = Setup(cross, null, new[] { "/install", "/quiet", $"/kind={Path.GetFileName(KindProfil)}", "/update" });
+        var gescheitert = Installiert();
+        gescheitert.Dateien.Remove(KStart);
+        gescheitert.Dateien.Remove(KDesk);
+        gescheitert.Verknuepfungen.Remove(KStart);
+        gescheitert.Verknuepfungen.Remove(KDesk);
+        gescheitert.Dateien[gescheitert.EigeneExe] = "EXE-V2";   // die NEUE Version liegt im laufenden Prozess
+        gescheitert.Fehler.Add("DienstStarten");    // Dienststart scheitert
+        var (codeX, _) = Setup(gescheitert, null, new[] { "/install", "/quiet", $"/kind={Path.GetFileName(KindProfil)}", "/update" });
         // The exit code 24 and the restored "EXE-NEU" show the rollback path ran: the new
         // shortcuts must disappear together with the new binary, since the older executable would
         // not understand the shortcut argument, and no operations may remain in the child profile.
         Check("Update scheitert: Rueckfall entfernt die neuen Symbole (alte EXE kennt den Schalter nicht)",
-            codeX == 24 && !cross.DateiExistiert(KStart) && !cross.DateiExistiert(KDesk)
-            && cross.Dateien[P.Exe] == "EXE-NEU" && KindOps(cross).Length == 0);
+            codeX == 24 && !gescheitert.DateiExistiert(KStart) && !gescheitert.DateiExistiert(KDesk)
+            && gescheitert.Dateien[P.Exe] == "EXE-NEU" && KindOps(gescheitert).Length == 0);
 
         // Deinstallation entfernt beide Symbole fuer alle Benutzer; die im Kinderkonto bleiben.
-        var dein = Installiert();
-        LnkAblegen(dein, P.KindVerknuepfung, "--bildschirmzeit", P.Exe);
-        LnkAblegen(dein, P.KindDesktopVerknuepfung, "--bildschirmzeit", P.Exe);
-        dein.Ops.Clear();
-        var (codeD, _) = Setup(dein, null, new[] { "/uninstall", "/quiet" });
+        var deinstallation = Installiert();
+        LnkAblegen(deinstallation, P.KindVerknuepfung, "--bildschirmzeit", P.Exe);
+        LnkAblegen(deinstallation, P.KindDesktopVerknuepfung, "--bildschirmzeit", P.Exe);
+        deinstallation.Ops.Clear();
+        var (codeD, _) = Setup(deinstallation, null, new[] { "/uninstall", "/quiet" });
         // Uninstall removes only the all-users shortcuts. The copies in the child profile remain,
         // and the uninstall performs no child-profile operations.
         Check("Deinstallation: beide Symbole entfernt",
-            codeD == 0 && !dein.DateiExistiert(P.KindVerknuepfung) && !dein.DateiExistiert(P.KindDesktopVerknuepfung)
-            && dein.DateiExistiert(KStart) && dein.DateiExistiert(KDesk) && KindOps(dein).Length == 0);
+            codeD == 0 && !deinstallation.DateiExistiert(P.KindVerknuepfung) && !deinstallation.DateiExistiert(P.KindDesktopVerknuepfung)
+            && deinstallation.DateiExistiert(KStart) && deinstallation.DateiExistiert(KDesk) && KindOps(deinstallation).Length == 0);
 
         // /plan simuliert beide Schritte, aendert nichts.
         var plan = new FakeSetup();
