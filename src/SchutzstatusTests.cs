@@ -159,7 +159,7 @@ public static class SchutzstatusTests
     /// Single throws if a title is missing or appears twice. Check catches the exception and
     /// reports the case as a failure.
     /// </summary>
-    private static Pruefung K(List<Pruefung> l, string titel) => l.Single(p => p.Titel == titel);
+    private static Pruefung NachTitel(List<Pruefung> l, string titel) => l.Single(p => p.Titel == titel);
 
     public static async Task<int> Ausfuehren()
     {
@@ -436,7 +436,7 @@ public static class SchutzstatusTests
 
         // A fixed age of one minute keeps these single-criterion cases inside the freshness
         // window.
-        Ampel AmpelVon(SchutzBericht b, string titel) => K(Bewerte(b, TimeSpan.FromMinutes(1)), titel).Ampel;
+        Ampel AmpelVon(SchutzBericht b, string titel) => NachTitel(Bewerte(b, TimeSpan.FromMinutes(1)), titel).Ampel;
 
         SchutzBericht g = Gruen(id, jetzt.AddMinutes(-1));
         List<Pruefung> gruen = Bewerte(g, TimeSpan.FromMinutes(1));
@@ -446,12 +446,12 @@ public static class SchutzstatusTests
             gruen.Count == 6
             && gruen.All(p => p.Ampel == Ampel.Gruen)
             && gruen.Count(p => p.Pflicht) == 5
-            && !K(gruen, "Secure Boot / BitLocker").Pflicht);
+            && !NachTitel(gruen, "Secure Boot / BitLocker").Pflicht);
         Check("Ampel: jedes Kriterium mit Zeitstempel (receivedAt) und 'Stand' im Text", () =>
             gruen.All(p => p.Zeit is { } z && jetzt - z < TimeSpan.FromMinutes(2) && p.Text.Contains("Stand")));
         Check("Ampel: Text nennt Hash-Praefix und Regelstand", () =>
-            K(gruen, "Programmsperre (AppLocker)").Text.Contains("AAAAAAAAAAAAAAAA")
-            && K(gruen, "Programmsperre (AppLocker)").Text.Contains("1.2"));
+            NachTitel(gruen, "Programmsperre (AppLocker)").Text.Contains("AAAAAAAAAAAAAAAA")
+            && NachTitel(gruen, "Programmsperre (AppLocker)").Text.Contains("1.2"));
         SchutzAppLocker al = g.Applocker!;
         Check("Ampel: Exe AuditOnly -> AppLocker ROT (nicht erzwungen)", () =>
             AmpelVon(g with
@@ -515,7 +515,7 @@ public static class SchutzstatusTests
                 QuellenFehler = ["powershell"],
             }, TimeSpan.FromMinutes(1));
             return alle.All(p => p.Ampel == Ampel.Grau)
-                && K(alle, "Defender (Echtzeit + Manipulationsschutz)").Text.Contains("powershell");
+                && NachTitel(alle, "Defender (Echtzeit + Manipulationsschutz)").Text.Contains("powershell");
         });
         Check("Ampel: Teilfeld fehlt (Defender nur Echtzeit) -> GRAU", () =>
             AmpelVon(g with { Defender = new(true, null) }, "Defender (Echtzeit + Manipulationsschutz)") == Ampel.Grau);
@@ -526,7 +526,7 @@ public static class SchutzstatusTests
         Check("Ampel: Bericht aelter 45 Min. -> alle GRAU 'kein frischer Bericht'", () =>
             alt.All(p => p.Ampel == Ampel.Grau && p.Text.Contains("Kein frischer Bericht")));
         Check("Ampel: veralteter ROT-Befund wird nicht als aktuell gezeigt (grau)", () =>
-            K(Bewerte(g with { Konten = new(true, 3) }, TimeSpan.FromMinutes(50)), "Kind ist Standardbenutzer").Ampel == Ampel.Grau);
+            NachTitel(Bewerte(g with { Konten = new(true, 3) }, TimeSpan.FromMinutes(50)), "Kind ist Standardbenutzer").Ampel == Ampel.Grau);
         Check("Ampel: 44 Min. alt -> noch bewertet", () =>
             Bewerte(g, TimeSpan.FromMinutes(44)).All(p => p.Ampel == Ampel.Gruen));
 
@@ -536,7 +536,7 @@ public static class SchutzstatusTests
         // A recent red result stays visible even when the device is offline. Offline only
         // suppresses green.
         Check("Ampel: offline + Kind Admin (Bericht 5 Min.) -> ROT bleibt sichtbar", () =>
-            K(Bewerte(g with { Konten = new(true, 3) }, TimeSpan.FromMinutes(5), online: false), "Kind ist Standardbenutzer").Ampel == Ampel.Rot);
+            NachTitel(Bewerte(g with { Konten = new(true, 3) }, TimeSpan.FromMinutes(5), online: false), "Kind ist Standardbenutzer").Ampel == Ampel.Rot);
 
         // The report id comes from a different name than the device, so the report must be
         // rejected as not belonging to this device.
@@ -668,9 +668,9 @@ public static class SchutzstatusTests
         DateTimeOffset uhr = jetzt;
         (RelayPolicyChannel k2, FakeRelay f2, string o2, List<string> log2) = await Kanal(404, () => uhr);
         k2.MeldeSchutzstatus(Gruen("", jetzt));
-        TimeSpan naetig = await k2.EinZyklusAsync(CancellationToken.None);
+        TimeSpan wartezeit = await k2.EinZyklusAsync(CancellationToken.None);
         Check("Kanal (alter Relay 404): Zyklus laeuft weiter (Heartbeat + Poll, kein Fehler/Backoff)", () =>
-            naetig == TimeSpan.Zero && k2.Status.Lage == RelayKanalLage.Verbunden
+            wartezeit == TimeSpan.Zero && k2.Status.Lage == RelayKanalLage.Verbunden
             && f2.Aufrufe.Any(a => a.Pfad == "/api/v1/device/poll") && k2.SchutzStand == "nicht-unterstuetzt");
         Check("Kanal (alter Relay 404): einmal protokolliert", () => log2.Count(l => l.Contains("relay-schutzstatus-nicht-unterstuetzt")) == 1);
         k2.MeldeSchutzstatus(Gruen("", jetzt));
@@ -689,11 +689,11 @@ public static class SchutzstatusTests
         // 400: Bericht verworfen und mit Code protokolliert, kein zweiter Versuch, Kanal bleibt verbunden.
         (RelayPolicyChannel k3, FakeRelay f3, string o3, List<string> log3) = await Kanal(400, () => jetzt);
         k3.MeldeSchutzstatus(Gruen("", jetzt));
-        TimeSpan naetig3 = await k3.EinZyklusAsync(CancellationToken.None);
+        TimeSpan wartezeit3 = await k3.EinZyklusAsync(CancellationToken.None);
         // A second cycle after a 400 must not resend the rejected report.
         await k3.EinZyklusAsync(CancellationToken.None);
         Check("Kanal: 400 (abgewiesen) -> verworfen, protokolliert mit Code, Kanal bleibt verbunden", () =>
-            naetig3 == TimeSpan.Zero && k3.SchutzStand == "abgewiesen:invalid_report"
+            wartezeit3 == TimeSpan.Zero && k3.SchutzStand == "abgewiesen:invalid_report"
             && f3.Aufrufe.Count(a => a.Pfad == "/api/v1/device/schutzstatus") == 1
             && log3.Any(l => l.Contains("relay-schutzstatus-abgewiesen") && l.Contains("invalid_report")));
         await k3.DisposeAsync();

@@ -137,9 +137,9 @@ public sealed class ScreenTimePolicy
             if (w.End > w.Start) zeitfenster.Add((w.Start.Ticks, w.End.Ticks));
             else
             {
-                // 864000000000 ticks is 24 h, e.g. 22:00–02:00 becomes 22:00–24:00 plus
+                // The first piece ends at 24 h, e.g. 22:00–02:00 becomes 22:00–24:00 plus
                 // 00:00–02:00.
-                zeitfenster.Add((w.Start.Ticks, 864000000000L));
+                zeitfenster.Add((w.Start.Ticks, TimeSpan.TicksPerDay));
                 // A window ending exactly at 00:00 needs no second piece at the start of the day.
                 if (w.End.Ticks > 0) zeitfenster.Add((0, w.End.Ticks));
             }

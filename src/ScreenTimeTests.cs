@@ -399,50 +399,50 @@ public static class ScreenTimeTests
     private static void Rules()
     {
         var p = Policy();
-        var now0 = new ScreenTimeLedger();
-        var noG = new List<ScreenTimeGrant>();
+        var leer = new ScreenTimeLedger();
+        var keineFreigaben = new List<ScreenTimeGrant>();
         // 2026-11-04 is a Wednesday and 2026-11-07 a Saturday.
         Check("Mittwoch ist Schultag, Samstag Wochenende", p.KindOf(new DateOnly(2026, 11, 4)) == DayKind.School && p.KindOf(new DateOnly(2026, 11, 7)) == DayKind.Weekend);
 
-        var d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-04 15:00"), "chrome.exe");
+        var d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-04 15:00"), "chrome.exe");
         Check("Frisch: erlaubt, 120 Min. übrig", d.State == UsageState.Allowed && d.RemainingSeconds == 7200);
 
-        var m = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-04 15:00"), "minecraft.exe");
+        var m = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-04 15:00"), "minecraft.exe");
         // The 60 min games limit is smaller than the 120 min budget, so it decides the remaining
         // time.
         Check("Kategorie Spiele: Limit 60 Min. greift zuerst", m.RemainingSeconds == 3600);
 
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-04 20:50"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-04 20:50"), "chrome.exe");
         // From 20:50 to downtime at 21:00 is 600 s, less than the budget.
         Check("Auszeit naht: Restzeit bis 21:00 = 10 Min.", d.State == UsageState.Allowed && d.RemainingSeconds == 600);
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-04 20:57"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-04 20:57"), "chrome.exe");
         // 3 min before downtime gives the five-minute warning. 30 s before (next check) gives the
         // one-minute warning.
         Check("Warnung 5 Min. vor Auszeit", d.Warning == UsageWarning.FiveMinutes);
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-04 20:59:30"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-04 20:59:30"), "chrome.exe");
         Check("Warnung 1 Min. vor Auszeit", d.Warning == UsageWarning.OneMinute);
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-04 23:00"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-04 23:00"), "chrome.exe");
         // Downtime 21:00-07:00 wraps past midnight. 23:00 the same evening and 06:59 the next
         // morning both fall inside it.
         Check("Auszeit über Mitternacht: 23:00 gesperrt", d.State == UsageState.Blocked && d.Reason == BlockReason.Downtime);
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-05 06:59"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-05 06:59"), "chrome.exe");
         Check("Auszeit über Mitternacht: 06:59 gesperrt", d.State == UsageState.Blocked && d.Reason == BlockReason.Downtime);
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-05 07:00"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-05 07:00"), "chrome.exe");
         Check("07:00 wieder frei", d.State == UsageState.Allowed);
 
         // The mixed-case name matches the lower-case always-allowed entry.
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-04 23:00"), "Calc.EXE");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-04 23:00"), "Calc.EXE");
         Check("Immer erlaubt gilt auch in der Auszeit (Groß/Klein egal)", d.State == UsageState.AlwaysAllowed);
 
-        d = ScreenTimeEngine.Evaluate(p, now0, noG, L("2026-11-07 22:00"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(p, leer, keineFreigaben, L("2026-11-07 22:00"), "chrome.exe");
         // On a weekend, downtime starts at 22:30, so 22:00 leaves 1800 s.
         Check("Samstag 22:00: Wochenend-Auszeit erst ab 22:30", d.State == UsageState.Allowed && d.RemainingSeconds == 1800);
 
         var pNoBudget = Policy(school: null);
-        d = ScreenTimeEngine.Evaluate(pNoBudget, now0, noG, L("2026-11-04 15:00"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(pNoBudget, leer, keineFreigaben, L("2026-11-04 15:00"), "chrome.exe");
         // With no budget, only downtime limits the time: 15:00 to 21:00 is 21600 s.
         Check("Kein Budget gesetzt: nur Auszeit begrenzt", d.State == UsageState.Allowed && d.RemainingSeconds == 21600);
-        d = ScreenTimeEngine.Evaluate(Policy(school: 0), now0, noG, L("2026-11-04 15:00"), "chrome.exe");
+        d = ScreenTimeEngine.Evaluate(Policy(school: 0), leer, keineFreigaben, L("2026-11-04 15:00"), "chrome.exe");
         // A budget of 0 blocks at once with reason Budget, unlike null.
         Check("Budget 0: sofort gesperrt", d.State == UsageState.Blocked && d.Reason == BlockReason.Budget);
 

@@ -432,10 +432,10 @@ public static class SperrMeldungTests
     private static void Konsistenz(Action<string, bool> check)
     {
         // Pruefzeitpunkte je Tag, mit den Grenzen der Fenster und Schlafenszeiten.
-        var priefung = new[] { "00:00", "00:01", "06:59", "07:00", "07:30", "08:00", "10:00", "12:00",
+        var zeitpunkte = new[] { "00:00", "00:01", "06:59", "07:00", "07:30", "08:00", "10:00", "12:00",
             "14:59", "15:00", "15:30", "16:00", "17:00", "19:59", "20:00", "21:29", "21:30", "22:29",
             "22:30", "23:59" };
-        var (h, j, k, l) = (0, 0, 0, 0);
+        var (faelle, gesperrt, mitZeit, mitHinweis) = (0, 0, 0, 0);
         var fehler = new Dictionary<string, List<string>>();
         void Fehl(string regel, string text)
         {
@@ -458,7 +458,7 @@ public static class SperrMeldungTests
         {
             foreach (var tag in tage)
             {
-                foreach (var uhr in priefung)
+                foreach (var uhr in zeitpunkte)
                 {
                     var t = L(tag.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " " + uhr);
                     var tagS = tag.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -472,7 +472,7 @@ public static class SperrMeldungTests
                     {
                         foreach (var app in programme)
                         {
-                            h++;
+                            faelle++;
                             var kontext = $"{name} / {nutzung} / {app} / {tagS} {uhr}";
                             var u = ScreenTimeEngine.Evaluate(p, led, Array.Empty<ScreenTimeGrant>(), t, app);
                             var m = SperrMeldungen.Aus(p, led, Array.Empty<ScreenTimeGrant>(), t, app, u);
@@ -483,7 +483,7 @@ public static class SperrMeldungTests
                                 continue;
                             }
                             if (m is null) continue;
-                            j++;
+                            gesperrt++;
                             // P2: der Grund nennt dieselbe Sperre wie die Durchsetzung.
                             if (m.Grund != u.Reason)
                                 Fehl("P2 Grund wie die Durchsetzung", $"{kontext} ({u.Reason}/{m.Grund})");
@@ -496,7 +496,7 @@ public static class SperrMeldungTests
                                 Fehl("P6 kindgerechte Sprache", $"{kontext} enthaelt '{v}'");
                             if (m.WiederAb is { } wieder)
                             {
-                                k++;
+                                mitZeit++;
                                 // P3: zur genannten Zeit erlaubt; eine Minute vorher gesperrt.
                                 if (ScreenTimeEngine.Evaluate(p, led, Array.Empty<ScreenTimeGrant>(), wieder, app).State == UsageState.Blocked)
                                     Fehl("P3a Durchsetzung sperrt zur genannten Zeit nicht mehr", $"{kontext} ({wieder:u})");
@@ -521,11 +521,11 @@ public static class SperrMeldungTests
                             // ein Probe-Programm ermittelbar ist, tatsaechlich erlaubt ist.
                             if (m.WiederAb is { } bbWieder && m.Wieder is not null && m.Wieder.Contains("Bildschirmzeit", StringComparison.Ordinal))
                             {
-                                var unerfueltt = ArtApp.Where(a => KinderArten.Eingerichtet(p, p.LocalDate(bbWieder)).Contains(a.Key))
+                                var unerfuellt = ArtApp.Where(a => KinderArten.Eingerichtet(p, p.LocalDate(bbWieder)).Contains(a.Key))
                                     .Where(a => !Frei(p, led, bbWieder, a.Value)).Select(a => a.Key).ToList();
-                                if (unerfueltt.Count > 0)
+                                if (unerfuellt.Count > 0)
                                     Fehl("P9 'Bildschirmzeit' nur, wenn zur genannten Zeit jede Art erlaubt ist",
-                                        $"{kontext} ('{m.Wieder}', zu: {string.Join(',', unerfueltt)})");
+                                        $"{kontext} ('{m.Wieder}', zu: {string.Join(',', unerfuellt)})");
                             }
                             // P7: der Hinweis erscheint genau dann (im Fenster, Zeitplan-Sperre, ein Probe-Programm
                             // einer Art frei), und nennt genau die jetzt erlaubten.
@@ -544,7 +544,7 @@ public static class SperrMeldungTests
                                     $"{kontext} ('{m.Hinweis}')");
                             else if (m.Hinweis is not null)
                             {
-                                l++;
+                                mitHinweis++;
                                 foreach (var e in freieArten)
                                     if (m.Hinweis.Contains(e.Sag, StringComparison.Ordinal) != e.Drin)
                                         Fehl("P7b Hinweis nennt genau die jetzt erlaubten Arten",
@@ -556,10 +556,10 @@ public static class SperrMeldungTests
             }
         }
         // Die Abdeckung kommt aus diesem Test.
-        check($"Sperrmeldung Raster: {h} Faelle (4 Regeln x 3 Nutzungen x 6 Programme x {tage.Length} Tage x " +
-              $"{priefung.Length} Zeitpunkte, inkl. 23:59/00:00, Wochenende, Sonderplan, " +
-              $"Zeitumstellung 28.03./31.10.2027), davon {j} gesperrt, {k} mit Zeit, {l} mit Hinweis",
-            h > 20000 && j > 3000 && k > 1500 && l > 100);
+        check($"Sperrmeldung Raster: {faelle} Faelle (4 Regeln x 3 Nutzungen x 6 Programme x {tage.Length} Tage x " +
+              $"{zeitpunkte.Length} Zeitpunkte, inkl. 23:59/00:00, Wochenende, Sonderplan, " +
+              $"Zeitumstellung 28.03./31.10.2027), davon {gesperrt} gesperrt, {mitZeit} mit Zeit, {mitHinweis} mit Hinweis",
+            faelle > 20000 && gesperrt > 3000 && mitZeit > 1500 && mitHinweis > 100);
         foreach (var regel in new[]
         {
             "P1 Meldung genau dann, wenn gesperrt", "P2 Grund wie die Durchsetzung",

@@ -254,12 +254,12 @@ public static class SperrMeldungen
 
         // An app name means the block concerns one particular program. Without one, screen time in
         // general is blocked.
-        var imFenster = app is not null;
-        var kat = imFenster ? p.CategoryOf(app!) : null;
+        var programmBezug = app is not null;
+        var kat = programmBezug ? p.CategoryOf(app!) : null;
 
         WiederFrei? wieder = null;
         // Without a program, the return always counts as general.
-        var allgemein = !imFenster;
+        var allgemein = !programmBezug;
 
         // A program ban has no return time, so no lookup is made for it.
         if (d.Reason != BlockReason.Program)
@@ -270,7 +270,7 @@ public static class SperrMeldungen
 
             // Kommt das Programm genau dann wieder, wenn die Bildschirmzeit allgemein
             // wieder da ist, gilt die Freigabe allgemein.
-            if (imFenster)
+            if (programmBezug)
                 allgemein = wieder?.Zeit is { } w
                          && ZeitAusblick.NaechsteErlaubteZeit(p, ledger, grants, now, null, andereSekunden) is { } n
                          && n == w;
@@ -297,7 +297,7 @@ public static class SperrMeldungen
         List<string> weiter;
         // This matches the window case in Erstellen. The list is only built for schedule blocks
         // that concern a program.
-        if (d.Reason == BlockReason.Schedule && imFenster)
+        if (d.Reason == BlockReason.Schedule && programmBezug)
             weiter = [.. KinderArten.Lage(p, ledger, grants, now, andereSekunden)
                               .Where(a => a.Zustand is "erlaubt" or "erlaubt-limit")
                               .Select(a => a.Name)];
@@ -307,7 +307,7 @@ public static class SperrMeldungen
         var kontext = new SperrKontext(
             Grund: d.Reason,
             Kategorie: kat,
-            ProgrammBezug: imFenster,
+            ProgrammBezug: programmBezug,
             Wieder: wieder,
             WiederAllgemein: allgemein,
             FensterAktiv: ZeitAusblick.AktuellesFenster(p, now) is not null,

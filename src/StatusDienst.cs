@@ -202,14 +202,14 @@ public sealed class StatusDienst
         // bei Grün dahinter der ehrliche Hinweis „Nicht geprüft: …",
         // bei Grau selbst die offenen Pflichtprüfungen.
         var grauTitel = p.Where(x => x.Ampel == Ampel.Grau).Select(x => x.Titel).ToList();
-        var ag = ampel switch
+        var zusammenfassung = ampel switch
         {
             Ampel.Rot => "ACHTUNG – verifizierter Fehler: " + string.Join(", ", p.Where(x => x.Ampel == Ampel.Rot).Select(x => x.Titel)),
             Ampel.Gelb => "Warnung: " + string.Join(", ", p.Where(x => x.Ampel == Ampel.Gelb).Select(x => x.Titel)),
             Ampel.Gruen => "Geschützt nachgewiesen (Kinderserver, Filtertest, Wächter-Lebenszeichen, Schutzbericht des PCs)." + (grauTitel.Count > 0 ? " Nicht geprüft: " + string.Join(", ", grauTitel) + "." : ""),
             _ => "Unbekannt – nicht nachgewiesen: " + string.Join(", ", p.Where(x => x.Pflicht && x.Ampel != Ampel.Gruen).Select(x => x.Titel))
         };
-        return new KindStatus(kind.Name, ampel, ag, p, sperren, zuletzt);
+        return new KindStatus(kind.Name, ampel, zusammenfassung, p, sperren, zuletzt);
     }
 
 

@@ -115,17 +115,14 @@ public static class StatusDienstVerhaltenTests
         // Gesperrt mit erwarteter IP: nur Gruen, wenn die Antwort diese IP enthaelt;
         // sonst Rot mit Domain, Art und Antwort.
         var mit = await WebPruefung("gesperrt", "94.140.14.35", A(0, "94.140.14.35"));
-        var gruenMit = mit;
         var fehl = await WebPruefung("gesperrt", "94.140.14.35", A(0, "1.2.3.4"));
-        var rotFehl = fehl;
         check("Filtertest gesperrt mit erwarteter IP: Gruen nur, wenn die Antwort diese IP enthaelt; sonst Rot mit Domain, Art und Antwort", () =>
-            gruenMit.Ampel == Ampel.Gruen && gruenMit.Pflicht
-            && rotFehl.Ampel == Ampel.Rot && rotFehl.Text == "FEHLER am Cloud-Endpunkt: t.example (gesperrt) → 1.2.3.4");
+            mit.Ampel == Ampel.Gruen && mit.Pflicht
+            && fehl.Ampel == Ampel.Rot && fehl.Text == "FEHLER am Cloud-Endpunkt: t.example (gesperrt) → 1.2.3.4");
 
         var ohneIp = await WebPruefung("gesperrt", "94.140.14.35", A(0, []));
-        var keineRot = ohneIp;
         check("Filtertest: Antwort ohne IP wird im Fehlertext als 'keine Antwort' genannt", () =>
-            keineRot.Ampel == Ampel.Rot && keineRot.Text.EndsWith("(gesperrt) → keine Antwort"));
+            ohneIp.Ampel == Ampel.Rot && ohneIp.Text.EndsWith("(gesperrt) → keine Antwort"));
 
         // Gesperrt *ohne* erwartete IP: Fehlercode, keine IP oder nur 0.0.0.0 sind Gruen;
         // jede echte IP bei rcode 0 ist Rot.
@@ -138,29 +135,24 @@ public static class StatusDienstVerhaltenTests
             (A(5, "1.2.3.4"), Ampel.Gruen, "Fehlercode trotz IP"),
             (A(0, "1.2.3.4"), Ampel.Rot, "echte IP"),
         ];
-        // Each iteration copies the result into its own local, so each deferred check sees its own
-        // case.
+        // Each iteration has its own local, so each deferred check sees its own case.
         foreach (var (antwort, erwartet, fall) in gesperrtOhne)
         {
             // Passing null as the expected IP makes the blocked rule depend on the rcode and the
             // IPs alone.
             var ohne = await WebPruefung("gesperrt", null, antwort);
-            var o = ohne;
-            check($"Filtertest gesperrt ohne erwartete IP ({fall}) -> {erwartet}", () => o.Ampel == erwartet);
+            check($"Filtertest gesperrt ohne erwartete IP ({fall}) -> {erwartet}", () => ohne.Ampel == erwartet);
         }
 
         // SafeSearch: nur Gruen mit erwarteter IP in der Antwort; ohne konfigurierte IP nie Gruen.
         var ss = await WebPruefung("safesearch", "216.239.38.120", A(0, "216.239.38.120"));
-        var ssGruen = ss;
         var ssFalsch = await WebPruefung("safesearch", "216.239.38.120", A(0, "1.2.3.4"));
-        var ssRot = ssFalsch;
         // The answer has the usual SafeSearch IP, yet with no expected IP configured the result
         // must still be red.
         var ssKeineIp = await WebPruefung("safesearch", null, A(0, "216.239.38.120"));
-        var ssOhne = ssKeineIp;
         check("Filtertest SafeSearch: Gruen nur mit erwarteter IP in der Antwort; ohne konfigurierte IP nie (Rot, Art im Text)", () =>
-            ssGruen.Ampel == Ampel.Gruen && ssRot.Ampel == Ampel.Rot && ssOhne.Ampel == Ampel.Rot
-            && ssRot.Text.Contains("t.example (safesearch) → 1.2.3.4"));
+            ss.Ampel == Ampel.Gruen && ssFalsch.Ampel == Ampel.Rot && ssKeineIp.Ampel == Ampel.Rot
+            && ssFalsch.Text.Contains("t.example (safesearch) → 1.2.3.4"));
 
         // Erlaubt: keine IP, 0.0.0.0, Fehlercode oder die AdGuard-Sperr-IP 94.140.14.35 sind Rot.
         (Doh.Antwort, Ampel erwartet, string fall)[] erlaubter =
@@ -174,14 +166,12 @@ public static class StatusDienstVerhaltenTests
         foreach (var (antwort, erwartet, fall) in erlaubter)
         {
             var erl = await WebPruefung("erlaubt", null, antwort);
-            var er = erl;
-            check($"Filtertest erlaubt ({fall}) -> {erwartet}", () => er.Ampel == erwartet);
+            check($"Filtertest erlaubt ({fall}) -> {erwartet}", () => erl.Ampel == erwartet);
         }
 
         // An allowed domain with no answer IP must name the kind "erlaubt" in the error text.
         var erlKeine = await WebPruefung("erlaubt", null, A(0, []));
-        var ek = erlKeine;
-        check("Filtertest erlaubt: Fehlertext nennt die Art 'erlaubt'", () => ek.Text == "FEHLER am Cloud-Endpunkt: t.example (erlaubt) → keine Antwort");
+        check("Filtertest erlaubt: Fehlertext nennt die Art 'erlaubt'", () => erlKeine.Text == "FEHLER am Cloud-Endpunkt: t.example (erlaubt) → keine Antwort");
 
         // Alle konfigurierten Domains (3 gesperrt, 1 Safe Search, 2 erlaubt) werden am
         // Geraete-Endpunkt abgefragt.
@@ -194,12 +184,11 @@ public static class StatusDienstVerhaltenTests
             ft.SafeSearch = [new() { Domain = "s1.example", ErwarteteIp = "5.5.5.5" }];
             ft.Erlaubt = [new() { Domain = "e1.example" }, new() { Domain = "e2.example" }];
         });
-        var ks = await Kind(tests, new FakeAdGuard(Gut), (ep, d, _) =>
+        var alle = await Kind(tests, new FakeAdGuard(Gut), (ep, d, _) =>
         {
             aufrufe.Add((ep, d));
             return Task.FromResult(d.StartsWith('g') ? A(3) : d.StartsWith('s') ? A(0, "5.5.5.5") : A(0, "9.9.9.9"));
         });
-        var alle = ks;
         check("Filtertest: 3 gesperrte + 1 SafeSearch + 2 erlaubte Domains werden alle am Geraete-Endpunkt abgefragt (Reihenfolge gesperrt, SafeSearch, erlaubt); Text '6/6'", () =>
             Web(alle).Ampel == Ampel.Gruen
             && Web(alle).Text.StartsWith("6/6 konfigurierte Tests am Cloud-Endpunkt bestanden.")
@@ -208,13 +197,12 @@ public static class StatusDienstVerhaltenTests
 
         // Mehrere Fehlschlaege werden mit "; " getrennt aufgelistet, nur die fehlgeschlagenen.
         // Die Kind-Zusammenfassung nennt den Titel.
-        var fehlT = await Kind(K(ft =>
+        var zwei = await Kind(K(ft =>
         {
             ft.Gesperrt = [new() { Domain = "g1.example" }];
             ft.SafeSearch = [new() { Domain = "s1.example", ErwarteteIp = "5.5.5.5" }];
             ft.Erlaubt = [new() { Domain = "e1.example" }];
         }), new FakeAdGuard(Gut), (_, _, _) => Task.FromResult(A(0, "9.9.9.9")));
-        var zwei = fehlT;
         check("Filtertest: mehrere Fehlschlaege stehen mit '; ' getrennt im Text, nur die fehlgeschlagenen", () =>
             Web(zwei).Ampel == Ampel.Rot
             && Web(zwei).Text == "FEHLER am Cloud-Endpunkt: g1.example (gesperrt) → 9.9.9.9; s1.example (safesearch) → 9.9.9.9"
@@ -224,13 +212,12 @@ public static class StatusDienstVerhaltenTests
         // K(null) keeps the default lists, which are empty according to the defaults check in
         // Konfiguration.
         var keinTest = await Kind(K(null), new FakeAdGuard(Gut), (_, _, _) => Task.FromResult(A(0)));
-        var keine = keinTest;
         check("Filtertest: keine Tests konfiguriert -> Grau (Pflicht) mit 'Unbekannt – keine Filtertests konfiguriert', Gesamt Grau", () =>
         {
-            var p = Web(keine);
+            var p = Web(keinTest);
             return p is not null && p.Ampel == Ampel.Grau && p.Pflicht
                 && p.Text.StartsWith("Unbekannt – keine Filtertests konfiguriert")
-                && keine.Gesamt == Ampel.Grau;
+                && keinTest.Gesamt == Ampel.Grau;
         });
 
         var log = new List<(string Quelle, string Text)>();
@@ -238,11 +225,10 @@ public static class StatusDienstVerhaltenTests
         var wirft = await Kind(K(ft => ft.Gesperrt.Add(new TestDomain { Domain = "x.example" })),
             new FakeAdGuard(Gut), (_, _, _) => throw new HttpRequestException("geheimer Hostname intern.example"),
             protokoll: (q, t) => log.Add((q, t)));
-        var fehl2 = wirft;
         check("Filtertest: Abfrage wirft -> Rot mit Fehlercode DNS-01, keine Ausnahmedetails in der UI, Details im Log (Quelle 'status')", () =>
-            Web(fehl2).Ampel == Ampel.Rot
-            && Web(fehl2).Text == "FEHLER am Cloud-Endpunkt: x.example: Abfrage fehlgeschlagen (Fehlercode DNS-01, Details im Cockpit-Log)."
-            && !Web(fehl2).Text.Contains("intern.example")
+            Web(wirft).Ampel == Ampel.Rot
+            && Web(wirft).Text == "FEHLER am Cloud-Endpunkt: x.example: Abfrage fehlgeschlagen (Fehlercode DNS-01, Details im Cockpit-Log)."
+            && !Web(wirft).Text.Contains("intern.example")
             && log.Contains(("status", "[DNS-01] Abfrage fehlgeschlagen: HttpRequestException: geheimer Hostname intern.example")));
     }
 
@@ -481,8 +467,7 @@ public static class StatusDienstVerhaltenTests
 
         // With the blocked-only filter nothing is returned; otherwise only the test domain shows
         // up. So there is no non-test query in 24 hours, though the log is not empty.
-        var keine = await Kind(k, new FakeAdGuard(Gut, g => g ? [] : [new(DateTimeOffset.Now.AddMinutes(-1), noiseDomain, "NONE", null)]), DohProtokoll, relay: online);
-        var keineOn = keine;
+        var keineOn = await Kind(k, new FakeAdGuard(Gut, g => g ? [] : [new(DateTimeOffset.Now.AddMinutes(-1), noiseDomain, "NONE", null)]), DohProtokoll, relay: online);
         // With an offline heartbeat or no relay, the absence of requests gives only grey. Yellow
         // needs a green heartbeat.
         var keineOff = await Kind(k, new FakeAdGuard(Gut, _ => []), DohProtokoll, relay: offline);

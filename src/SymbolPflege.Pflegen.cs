@@ -13,27 +13,27 @@ public sealed partial class SymbolPflege
         var erg = new Ergebnis();
         if (kindSid is null)
         {
-            fgj("WARNUNG Kind-SID unbekannt (Konfiguration fehlt oder ist unlesbar) - in keinem Benutzerprofil etwas angefasst (fail-closed)");
+            log("WARNUNG Kind-SID unbekannt (Konfiguration fehlt oder ist unlesbar) - in keinem Benutzerprofil etwas angefasst (fail-closed)");
             return erg;
         }
         var (kind, admins) = Einteilen(ProfileLesen(), kindSid, erg);
         if (kind is null)
         {
             erg.KindProfilFehlt = true;
-            fgj($"       Kinderkonto {kindName}: Profil noch nicht vorhanden - der Helfer legt die Symbole bei der ersten Anmeldung an");
+            log($"       Kinderkonto {kindName}: Profil noch nicht vorhanden - der Helfer legt die Symbole bei der ersten Anmeldung an");
         }
         else
         {
-            fgj($"       Kinderkonto {kindName}: Profil {kind.Pfad} wird von Setup und Dienst nie angefasst");
+            log($"       Kinderkonto {kindName}: Profil {kind.Pfad} wird von Setup und Dienst nie angefasst");
         }
         // The icon file is only needed where a parent shortcut points at it.
         if (wahlfrei && admins.Count > 0)
         {
-            var neu = !fgg.DateiExistiert(fgh.ElternIcon);
+            var neu = !sys.DateiExistiert(pfade.ElternIcon);
             using var quelle = typeof(SymbolPflege).Assembly.GetManifestResourceStream("FenvaRix." + SymbolOrte.ElternIconDatei)!;
             using var bytes = new MemoryStream();
             quelle.CopyTo(bytes);
-            erg.ElternIconNeu = fgi("Eltern-Symbol " + fgh.ElternIcon, () => fgg.DateiSchreibenBytes(fgh.ElternIcon, bytes.ToArray())) && neu;
+            erg.ElternIconNeu = komfort("Eltern-Symbol " + pfade.ElternIcon, () => sys.DateiSchreibenBytes(pfade.ElternIcon, bytes.ToArray())) && neu;
         }
         foreach (var p in admins)
             ElternProfilPflegen(p, erg);

@@ -44,58 +44,55 @@ public sealed partial class SymbolPflege
     public Ergebnis Entfernen(string? kindSid, string kindName, Art art)
     {
         Ergebnis e = new();
-        IReadOnlyList<BenutzerProfil> profile = ProfileLesen();
-        (BenutzerProfil? kind, List<BenutzerProfil> andere) einteilen = Einteilen(profile, kindSid, e);
-        BenutzerProfil? kindProfil = einteilen.kind;
-        List<BenutzerProfil> zielProfile = einteilen.andere;
+        var (kindProfil, zielProfile) = Einteilen(ProfileLesen(), kindSid, e);
         if (art == Art.Symbol)
         {
             // Das Profil des Kindes bleibt unangetastet (fail-closed bei unbekannter SID).
             if (kindSid is null)
             {
-                fgj("WARNUNG Kind-SID unbekannt (Konfiguration fehlt oder ist unlesbar) - in keinem Benutzerprofil etwas angefasst (fail-closed)");
+                log("WARNUNG Kind-SID unbekannt (Konfiguration fehlt oder ist unlesbar) - in keinem Benutzerprofil etwas angefasst (fail-closed)");
             }
             else if (kindProfil is null)
             {
-                fgj("       Kinderkonto " + kindName + ": Profil nicht vorhanden - dort ist nichts zu entfernen");
+                log("       Kinderkonto " + kindName + ": Profil nicht vorhanden - dort ist nichts zu entfernen");
             }
             else
             {
-                fgj($"       Kinderkonto {kindName}: Verknuepfungen im Profil {kindProfil.Pfad} bleiben bestehen (zeigen nach der Deinstallation ins Leere) - das Profil des Kindes wird von Setup und Dienst nie angefasst, nur der Helfer mit dem Token des Kindes raeumt dort auf");
+                log($"       Kinderkonto {kindName}: Verknuepfungen im Profil {kindProfil.Pfad} bleiben bestehen (zeigen nach der Deinstallation ins Leere) - das Profil des Kindes wird von Setup und Dienst nie angefasst, nur der Helfer mit dem Token des Kindes raeumt dort auf");
             }
         }
         // Each profile is checked in three places: the desktop (per-user) and the two start-menu
         // folders, which take the SCM flag.
         foreach (BenutzerProfil p in zielProfile)
         {
-            string kto = KontoName(p);
-            string desk = SymbolOrte.Desktop(p.Pfad);
-            string smalt = SymbolOrte.StartmenueOrdner(p.Pfad);
+            string konto = KontoName(p);
+            string desktop = SymbolOrte.Desktop(p.Pfad);
+            string startmenue = SymbolOrte.StartmenueOrdner(p.Pfad);
             string alt = SymbolOrte.AlterStartmenueOrdner(p.Pfad);
-            foreach ((string Ordner, bool Scm) ziel in new (string, bool)[] { (desk, false), (smalt, true), (alt, true) })
+            foreach ((string Ordner, bool Scm) ziel in new (string, bool)[] { (desktop, false), (startmenue, true), (alt, true) })
             {
                 if (art == Art.Symbol)
                 {
                     EntfernenWennEigene(Path.Combine(ziel.Ordner, "FamilyGuard.lnk"), ziel.Scm,
-                        "Konto " + kto, e, p.Pfad);
+                        "Konto " + konto, e, p.Pfad);
                 }
                 else if (art == Art.Website)
                 {
                     EntfernenWennEigene(Path.Combine(ziel.Ordner, "Website anfragen.lnk"), ziel.Scm,
-                        "Konto " + kto, e, p.Pfad);
+                        "Konto " + konto, e, p.Pfad);
                 }
                 else
                 {
                     // Parents' links are .url files and go through UrlEntfernen, not the .lnk
                     // check.
-                    UrlEntfernen(Path.Combine(ziel.Ordner, "FamilyGuard Eltern.url"), kto, p.Pfad);
+                    UrlEntfernen(Path.Combine(ziel.Ordner, SymbolOrte.ElternDatei), konto, p.Pfad);
                 }
             }
             // Only the parents' kind clears the start-menu folders, and only after the links in
             // them are gone. Clearing them earlier would find them still in use.
             if (art == Art.Eltern)
             {
-                OrdnerAufraeumen(smalt, e);
+                OrdnerAufraeumen(startmenue, e);
                 OrdnerAufraeumen(alt, e);
             }
         }
@@ -103,23 +100,23 @@ public sealed partial class SymbolPflege
         // check, with no profile path.
         if (art == Art.Symbol)
         {
-            foreach (string pfad in new[] { fgh.KindDesktopVerknuepfung, fgh.KindVerknuepfung,
-                Path.Combine(fgh.AlterStartmenueOrdner, "FamilyGuard.lnk") })
+            foreach (string pfad in new[] { pfade.KindDesktopVerknuepfung, pfade.KindVerknuepfung,
+                Path.Combine(pfade.AlterStartmenueOrdner, "FamilyGuard.lnk") })
             {
                 EntfernenWennEigene(pfad, true, "Benutzer: alle", e, null);
             }
         }
         if (art == Art.Website)
         {
-            foreach (string pfad in new[] { fgh.WebsiteVerknuepfung,
-                Path.Combine(fgh.AlterStartmenueOrdner, "Website anfragen.lnk") })
+            foreach (string pfad in new[] { pfade.WebsiteVerknuepfung,
+                Path.Combine(pfade.AlterStartmenueOrdner, "Website anfragen.lnk") })
             {
                 EntfernenWennEigene(pfad, true, "Benutzer: alle", e, null);
             }
         }
         if (art == Art.Eltern)
         {
-            foreach (string ordner in new[] { fgh.StartmenueOrdner, fgh.AlterStartmenueOrdner })
+            foreach (string ordner in new[] { pfade.StartmenueOrdner, pfade.AlterStartmenueOrdner })
             {
                 OrdnerAufraeumen(ordner, e);
             }

@@ -11,26 +11,26 @@ namespace FenvaRix
   public sealed partial class SymbolPflege
     {
 
-      private ISetupSystem fgg;
-      private WaechterPfade fgh;
+      private ISetupSystem sys;
+      private WaechterPfade pfade;
 
-      private Func<string, Action, bool> fgi;
-      private Action<string> fgj;
+      private Func<string, Action, bool> komfort;
+      private Action<string> log;
 
       public SymbolPflege(ISetupSystem sys, WaechterPfade pfade, Func<string, Action, bool> komfort, Action<string> log)
       {
 
-        fgg = sys;
-        fgh = pfade;
-        fgi = komfort;
-        fgj = log;
+        this.sys = sys;
+        this.pfade = pfade;
+        this.komfort = komfort;
+        this.log = log;
       }
 
 
 
       private string ExeName
       {
-        get => "VELVERIO-Waechter-Setup.exe";
+        get => WaechterDienstNamen.Exe;
       }
 
 
@@ -58,7 +58,7 @@ namespace FenvaRix
       internal bool Eigene(string pfad, bool nameGenuegt)
       {
         string? ziel;
-        try { ziel = fgg.VerknuepfungZiel(pfad); }
+        try { ziel = sys.VerknuepfungZiel(pfad); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidCastException or COMException) { ziel = null; }
         return ziel != null
             ? SymbolOrte.DateiName(ziel).Equals(ExeName, StringComparison.OrdinalIgnoreCase)
@@ -73,11 +73,11 @@ namespace FenvaRix
       {
         try
         {
-          if (!fgg.DateiExistiert(pfad))
+          if (!sys.DateiExistiert(pfad))
           {
             return (UrlZustand.Fehlt, null);
           }
-          string inhalt = fgg.DateiLesenBegrenzt(pfad, 4096);
+          string inhalt = sys.DateiLesenBegrenzt(pfad, 4096);
           return ElternWeb.IstUnsere(inhalt) ? (UrlZustand.Unsere, inhalt) : (UrlZustand.Fremd, null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -94,22 +94,22 @@ namespace FenvaRix
       /// </summary>
       private bool OrdnerOk(string ordner, string wurzel, string ziel)
       {
-        if (wurzel != null && fgg.LinkImPfad(wurzel, ordner))
+        if (wurzel != null && sys.LinkImPfad(wurzel, ordner))
         {
-          fgj("WARNUNG Link im Pfad - nichts geschrieben: " + ziel);
+          log("WARNUNG Link im Pfad - nichts geschrieben: " + ziel);
           return false;
         }
-        if (fgg.OrdnerExistiert(ordner))
+        if (sys.OrdnerExistiert(ordner))
         {
           return true;
         }
         string? eltern = Path.GetDirectoryName(ordner);
         bool startmenue = SymbolOrte.DateiName(ordner).Equals("Taltavo KI Solution", StringComparison.OrdinalIgnoreCase);
-        if (startmenue && eltern != null && fgg.OrdnerExistiert(eltern))
+        if (startmenue && eltern != null && sys.OrdnerExistiert(eltern))
         {
           return true;   // der letzte Ordner wird beim Anlegen erstellt
         }
-        fgj("       Ordner nicht vorhanden (Profil umgeleitet oder unvollstaendig) - uebersprungen: " + ziel);
+        log("       Ordner nicht vorhanden (Profil umgeleitet oder unvollstaendig) - uebersprungen: " + ziel);
         return false;
       }
 
@@ -121,11 +121,11 @@ namespace FenvaRix
       {
         try
         {
-          return fgg.AdminVertraut(p.Sid);
+          return sys.AdminVertraut(p.Sid);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-          fgj($"WARNUNG Administratorpruefung fuer {p.Pfad} nicht moeglich ({ex.GetType().Name}) - nicht vertraut");
+          log($"WARNUNG Administratorpruefung fuer {p.Pfad} nicht moeglich ({ex.GetType().Name}) - nicht vertraut");
           return false;
         }
       }
@@ -154,7 +154,7 @@ namespace FenvaRix
           erg.Gesperrt.Add(p.Pfad);
           if (kindSid != null)
           {
-            fgj($"       Konto {KontoName(p)}: nicht administratorvertraut - Profil {p.Pfad} bleibt unveraendert (keine Eltern-Verknuepfung durch Setup und Dienst)");
+            log($"       Konto {KontoName(p)}: nicht administratorvertraut - Profil {p.Pfad} bleibt unveraendert (keine Eltern-Verknuepfung durch Setup und Dienst)");
           }
         }
         return (kind, admins);
@@ -166,10 +166,10 @@ namespace FenvaRix
       /// </summary>
       private IReadOnlyList<BenutzerProfil> ProfileLesen()
       {
-        try { return ProfilListe.Lesen(fgg, null); }
+        try { return ProfilListe.Lesen(sys, null); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Security.SecurityException)
         {
-          fgj("WARNUNG Benutzerprofile nicht lesbar: " + ex.GetType().Name + ": " + ex.Message);
+          log("WARNUNG Benutzerprofile nicht lesbar: " + ex.GetType().Name + ": " + ex.Message);
           return Array.Empty<BenutzerProfil>();
         }
       }
@@ -182,26 +182,26 @@ namespace FenvaRix
         {
           return false;
         }
-        bool vorhanden = fgg.DateiExistiert(v.Pfad);
+        bool vorhanden = sys.DateiExistiert(v.Pfad);
         if (vorhanden)
         {
           string? bisher;
-          try { bisher = fgg.VerknuepfungZiel(v.Pfad); }
+          try { bisher = sys.VerknuepfungZiel(v.Pfad); }
           catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidCastException or COMException) { bisher = null; }
           if (bisher == null || PfadGleich(bisher, v.Ziel) || !SymbolOrte.DateiName(bisher).Equals(ExeName, StringComparison.OrdinalIgnoreCase))
           {
             return false;
           }
-          fgj($"       {v.Pfad} zeigt auf {bisher} - wird auf {v.Ziel} aktualisiert");
+          log($"       {v.Pfad} zeigt auf {bisher} - wird auf {v.Ziel} aktualisiert");
         }
-        bool ok = fgi($"{text}: {v.Pfad} -> \"{v.Ziel}\" {v.Argumente}", () =>
+        bool ok = komfort($"{text}: {v.Pfad} -> \"{v.Ziel}\" {v.Argumente}", () =>
         {
           string ordner = Path.GetDirectoryName(v.Pfad);
-          if (!fgg.OrdnerExistiert(ordner))
+          if (!sys.OrdnerExistiert(ordner))
           {
-            fgg.OrdnerAnlegen(ordner);
+            sys.OrdnerAnlegen(ordner);
           }
-          fgg.VerknuepfungAnlegen(v);
+          sys.VerknuepfungAnlegen(v);
         });
         // Only newly created paths are recorded, so the undo step never deletes a shortcut that
         // existed before the run.
@@ -217,18 +217,18 @@ namespace FenvaRix
       {
         var erg = new Ergebnis();
         string startmenueNeu = Path.Combine(programme, "Taltavo KI Solution");
-        foreach (SetupVerknuepfung v in SymbolOrte.KindSymbole(fgh, desktop, startmenueNeu))
+        foreach (SetupVerknuepfung v in SymbolOrte.KindSymbole(pfade, desktop, startmenueNeu))
         {
           bool website = v.Argumente == "--website-anfragen";
           Sicherstellen(v, website ? "Startmenue-Verknuepfung 'Website anfragen' (Kinderkonto)" : "Symbol 'FamilyGuard' (Kinderkonto)", website, erg);
         }
-        string[] ziele = [desktop, System.IO.Path.Combine(programme, "Taltavo KI Solution")];
+        string[] ziele = [desktop, startmenueNeu];
         // Parent links may not sit in the child account. Only files that pass the content check as
         // our own are deleted.
-        foreach (string kinderurl in ziele.Select(o => System.IO.Path.Combine(o, "FamilyGuard Eltern.url")))
+        foreach (string kinderurl in ziele.Select(o => System.IO.Path.Combine(o, SymbolOrte.ElternDatei)))
         {
           if (EigeneUrl(kinderurl))
-            fgi("Eltern-Verknuepfung im Kinderkonto entfernt: " + kinderurl, () => fgg.DateiLoeschen(kinderurl));
+            komfort("Eltern-Verknuepfung im Kinderkonto entfernt: " + kinderurl, () => sys.DateiLoeschen(kinderurl));
         }
         return (erg.KindNeu.Count + erg.WebsiteNeu.Count);
       }
@@ -257,12 +257,12 @@ namespace FenvaRix
             // Eltern-Verknuepfung auf dem Desktop und im Startmenue
             string[] urlZiele =
             [
-              System.IO.Path.Combine(desktop, "FamilyGuard Eltern.url"),
-              System.IO.Path.Combine(startmenue, "FamilyGuard Eltern.url"),
+              System.IO.Path.Combine(desktop, SymbolOrte.ElternDatei),
+              System.IO.Path.Combine(startmenue, SymbolOrte.ElternDatei),
             ];
             foreach (string url in urlZiele)
             {
-              string inhalt = ElternWeb.UrlDatei(fgh.ElternIcon);
+              string inhalt = ElternWeb.UrlDatei(pfade.ElternIcon);
               (UrlZustand zustand, string bestehend) = UrlPruefen(url);
               if (zustand == UrlZustand.Fremd)
               {
@@ -281,14 +281,14 @@ namespace FenvaRix
               // Only files that did not exist before go into ElternNeu. Overwritten files of ours
               // are not deleted on undo.
               bool vorhanden = zustand != UrlZustand.Fehlt;
-              bool ok = fgi($"Eltern-Verknuepfung 'FamilyGuard Eltern' ({konto}): {url} -> {ElternWeb.Adresse}", () =>
+              bool ok = komfort($"Eltern-Verknuepfung 'FamilyGuard Eltern' ({konto}): {url} -> {ElternWeb.Adresse}", () =>
               {
                 string ordner = System.IO.Path.GetDirectoryName(url);
-                if (!fgg.OrdnerExistiert(ordner))
+                if (!sys.OrdnerExistiert(ordner))
                 {
-                  fgg.OrdnerAnlegen(ordner);
+                  sys.OrdnerAnlegen(ordner);
                 }
-                fgg.DateiSchreiben(url, inhalt);
+                sys.DateiSchreiben(url, inhalt);
               });
               if (ok && !vorhanden)
               {
@@ -299,15 +299,15 @@ namespace FenvaRix
 
           private void EntfernenWennEigene(string pfad, bool nameGenuegt, string grund, Ergebnis erg, string wurzel = null)
           {
-            if (!fgg.DateiExistiert(pfad))
+            if (!sys.DateiExistiert(pfad))
             {
               return;
             }
             // Checks the link before the ownership check, so a shortcut reached through a linked
             // folder is never opened.
-            if (wurzel != null && fgg.LinkImPfad(wurzel, Path.GetDirectoryName(pfad)))
+            if (wurzel != null && sys.LinkImPfad(wurzel, Path.GetDirectoryName(pfad)))
             {
-              fgj("WARNUNG Link im Pfad - nichts geloescht: " + pfad);
+              log("WARNUNG Link im Pfad - nichts geloescht: " + pfad);
               return;
             }
             if (!Eigene(pfad, nameGenuegt))
@@ -316,33 +316,33 @@ namespace FenvaRix
             }
             // The arguments of the restored entry come from the file name. This record is what
             // lets Zurueck recreate the deleted shortcut.
-            var r = new SetupVerknuepfung(pfad, fgh.Exe, pfad.EndsWith("Website anfragen.lnk", StringComparison.OrdinalIgnoreCase) ? "--website-anfragen" : "--bildschirmzeit", fgh.ProgrammOrdner, "", fgh.Exe);
-            if (fgi($"alte Verknuepfung entfernt ({grund}): {pfad}", () => fgg.DateiLoeschen(pfad)))
+            var r = new SetupVerknuepfung(pfad, pfade.Exe, pfad.EndsWith("Website anfragen.lnk", StringComparison.OrdinalIgnoreCase) ? "--website-anfragen" : "--bildschirmzeit", pfade.ProgrammOrdner, "", pfade.Exe);
+            if (komfort($"alte Verknuepfung entfernt ({grund}): {pfad}", () => sys.DateiLoeschen(pfad)))
             {
-              erg.AltEntfernt.Add(r with { Pfad = pfad });
+              erg.AltEntfernt.Add(r);
             }
           }
 
           private void UrlEntfernen(string pfad, string name, string wurzel)
           {
-            if (wurzel != null && fgg.LinkImPfad(wurzel, Path.GetDirectoryName(pfad)))
+            if (wurzel != null && sys.LinkImPfad(wurzel, Path.GetDirectoryName(pfad)))
             {
-              fgj("WARNUNG Link im Pfad - nichts geloescht: " + pfad);
+              log("WARNUNG Link im Pfad - nichts geloescht: " + pfad);
               return;
             }
             if (EigeneUrl(pfad))
             {
-              fgi($"Eltern-Verknuepfung entfernt ({name}): {pfad}", () => fgg.DateiLoeschen(pfad));
+              komfort($"Eltern-Verknuepfung entfernt ({name}): {pfad}", () => sys.DateiLoeschen(pfad));
             }
           }
 
           private void OrdnerAufraeumen(string ordner, Ergebnis erg)
           {
-            if (!fgg.OrdnerExistiert(ordner) || !fgg.OrdnerLeer(ordner))
+            if (!sys.OrdnerExistiert(ordner) || !sys.OrdnerLeer(ordner))
             {
               return;
             }
-            if (fgi($"leerer Ordner entfernt: {ordner}", () => fgg.OrdnerLoeschen(ordner)))
+            if (komfort($"leerer Ordner entfernt: {ordner}", () => sys.OrdnerLoeschen(ordner)))
             {
               erg.AltOrdnerEntfernt.Add(ordner);
             }
@@ -353,7 +353,7 @@ namespace FenvaRix
           {
             // A file reached through a linked folder does not count as present.
             bool Da(string ordner) =>
-                !fgg.LinkImPfad(kind.Pfad, ordner) && fgg.DateiExistiert(System.IO.Path.Combine(ordner, datei));
+                !sys.LinkImPfad(kind.Pfad, ordner) && sys.DateiExistiert(System.IO.Path.Combine(ordner, datei));
             return Da(SymbolOrte.StartmenueOrdner(kind.Pfad)) || (desktop && Da(SymbolOrte.Desktop(kind.Pfad)));
           }
 
@@ -364,19 +364,19 @@ namespace FenvaRix
           private void AlleBenutzerBereinigen(BenutzerProfil kind, Ergebnis erg)
           {
             HashSet<string> kindZiele = kind == null ? new HashSet<string>() :
-                SymbolOrte.KindSymbole(fgh, kind.Pfad)
+                SymbolOrte.KindSymbole(pfade, kind.Pfad)
                     .Select(v => v.Pfad).ToHashSet(StringComparer.OrdinalIgnoreCase);
             (string Ordner, string Datei, bool Desktop)[] alle =
             {
-                (fgh.KindDesktopVerknuepfung, "FamilyGuard.lnk", true),
-                (fgh.KindVerknuepfung, "FamilyGuard.lnk", false),
-                (fgh.WebsiteVerknuepfung, "Website anfragen.lnk", false),
-                (Path.Combine(fgh.AlterStartmenueOrdner, "FamilyGuard.lnk"), "FamilyGuard.lnk", false),
-                (Path.Combine(fgh.AlterStartmenueOrdner, "Website anfragen.lnk"), "Website anfragen.lnk", false),
+                (pfade.KindDesktopVerknuepfung, "FamilyGuard.lnk", true),
+                (pfade.KindVerknuepfung, "FamilyGuard.lnk", false),
+                (pfade.WebsiteVerknuepfung, "Website anfragen.lnk", false),
+                (Path.Combine(pfade.AlterStartmenueOrdner, "FamilyGuard.lnk"), "FamilyGuard.lnk", false),
+                (Path.Combine(pfade.AlterStartmenueOrdner, "Website anfragen.lnk"), "Website anfragen.lnk", false),
             };
             foreach ((string pfad, string datei, bool desktop) in alle)
             {
-              if (kindZiele.Contains(pfad) || !fgg.DateiExistiert(pfad))
+              if (kindZiele.Contains(pfad) || !sys.DateiExistiert(pfad))
               {
                 continue;
               }
@@ -384,14 +384,14 @@ namespace FenvaRix
               // sonst bleiben sie (der Helfer legt das Gegenstueck an), und der Hinweis erklaert warum.
               if (kind != null && !KindHat(kind, datei, desktop))
               {
-                fgj($"       alte Verknuepfung fuer alle Benutzer bleibt (das Gegenstueck im Kinderkonto fehlt, der Helfer legt es an: {System.IO.Path.Combine(SymbolOrte.StartmenueOrdner(kind.Pfad), datei)}): {pfad}");
+                log($"       alte Verknuepfung fuer alle Benutzer bleibt (das Gegenstueck im Kinderkonto fehlt, der Helfer legt es an: {System.IO.Path.Combine(SymbolOrte.StartmenueOrdner(kind.Pfad), datei)}): {pfad}");
                 continue;
               }
               EntfernenWennEigene(pfad, true, "Benutzer: alle", erg);
             }
             // A shared folder is removed only if none of the child's targets lies inside it. It
             // must also be empty.
-            foreach (string ordner in new[] { fgh.StartmenueOrdner, fgh.AlterStartmenueOrdner })
+            foreach (string ordner in new[] { pfade.StartmenueOrdner, pfade.AlterStartmenueOrdner })
             {
               if (!kindZiele.Any(b => b.StartsWith(ordner, StringComparison.OrdinalIgnoreCase)))
               {
@@ -408,21 +408,21 @@ namespace FenvaRix
           public void Zurueck(Ergebnis e) {
             // Paths in the child's profile or in untrusted profiles are never touched, even if listed.
             foreach (string pfad in e.KindNeu.Concat(e.WebsiteNeu).Concat(e.ElternNeu)
-                         .Where(o => !fgg.OrdnerExistiert(o) && !e.Gesperrt.Any(g => UnterOderGleich(o, g))))
+                         .Where(o => !sys.OrdnerExistiert(o) && !e.Gesperrt.Any(g => UnterOderGleich(o, g))))
             {
-              fgi("neue Verknuepfung entfernt: " + pfad, () => fgg.DateiLoeschen(pfad));
+              komfort("neue Verknuepfung entfernt: " + pfad, () => sys.DateiLoeschen(pfad));
             }
             if (e.ElternIconNeu)
             {
-              fgi("neues Eltern-Symbol entfernt: " + fgh.ElternIcon, () => fgg.DateiLoeschen(fgh.ElternIcon));
+              komfort("neues Eltern-Symbol entfernt: " + pfade.ElternIcon, () => sys.DateiLoeschen(pfade.ElternIcon));
             }
-            foreach (string ordner in e.AltOrdnerEntfernt.Where(o => !fgg.OrdnerExistiert(o)))
+            foreach (string ordner in e.AltOrdnerEntfernt.Where(o => !sys.OrdnerExistiert(o)))
             {
-              fgi("alter Ordner wieder angelegt: " + ordner, () => fgg.OrdnerAnlegen(ordner));
+              komfort("alter Ordner wieder angelegt: " + ordner, () => sys.OrdnerAnlegen(ordner));
             }
-            foreach (SetupVerknuepfung? v in e.AltEntfernt.Where(v => !fgg.DateiExistiert(v.Pfad)))
+            foreach (SetupVerknuepfung? v in e.AltEntfernt.Where(v => !sys.DateiExistiert(v.Pfad)))
             {
-              fgi("alte Verknuepfung wiederhergestellt: " + v.Pfad, () => fgg.VerknuepfungAnlegen(v));
+              komfort("alte Verknuepfung wiederhergestellt: " + v.Pfad, () => sys.VerknuepfungAnlegen(v));
             }
           }
 

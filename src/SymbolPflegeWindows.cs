@@ -63,11 +63,11 @@ public static class SymbolPflegeWindows
     /// </summary>
     public static int Helfer(WaechterPfade pfade, Action<string> log)
     {
-        string konto = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+        string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         string startmenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-        return konto.Length == 0 || startmenu.Length == 0
+        return desktop.Length == 0 || startmenu.Length == 0
             ? 0
             : new SymbolPflege(new WindowsSetupSystem(null), pfade, Komfort(log), log)
-                .KindSicherstellen(konto, startmenu);
+                .KindSicherstellen(desktop, startmenu);
     }
 }

@@ -32,9 +32,9 @@ public static partial class UiSicherheitTests
         string wurzel = CockpitAuthTests.NeuerOrdner("ui");
         try
         {
-            await S5(wurzel);
-            await S6(wurzel);
-            S8();
+            await CspUndSkripte(wurzel);
+            await KeineAusnahmetexte(wurzel);
+            SecretsUmgebung();
             VorschauFehlerDringend();
         }
         finally
@@ -55,10 +55,10 @@ public static partial class UiSicherheitTests
     private static string? Direktive(string csp, string name) => csp.Split(';').Select(x => x.Trim())
         .FirstOrDefault(x => x.StartsWith(name + " ", StringComparison.Ordinal) || x == name);
 
-    // S5: CSP ohne unsafe-inline/unsafe-eval, Hauptseite ohne Inline-Skript,
+    // CSP ohne unsafe-inline/unsafe-eval, Hauptseite ohne Inline-Skript,
     // app.js ohne HTML-Einfuegung, Login-Seite/sitzung.js geschuetzt
     // (Cockpit und Vorschau - beide Oberflaechen, beide CSP).
-    private static async Task S5(string wurzel)
+    private static async Task CspUndSkripte(string wurzel)
     {
         // Cockpit and preview get separate auth stores, so each host sees its own set-up user and
         // session.
@@ -80,57 +80,57 @@ public static partial class UiSicherheitTests
             // The anonymous request must come before any sign-in. app.js is only served to a
             // signed-in session.
             var (ohne, _, _) = await anonym.Send("GET", "/app.js");
-            Check("S5: /app.js ohne Anmeldung -> 401", ohne == 401);
+            Check("/app.js ohne Anmeldung -> 401", ohne == 401);
         }
 
         foreach (var (name, url) in new[] { ("Cockpit", basis), ("Vorschau", vBasis) })
         {
             using var k = new CockpitAuthTests.Klient(url);
             await k.Anmelden("Testnutzer", Pw);
-            var (status, html, rolle) = await k.Send("GET", "/");
+            var (status, html, antwort) = await k.Send("GET", "/");
             // Several CSP headers are joined with ';' so Direktive can search them as one policy;
             // a missing header gives "" and the checks fail.
-            var csp = rolle.Headers.TryGetValues("Content-Security-Policy", out var werte) ? string.Join(";", werte) : "";
+            var csp = antwort.Headers.TryGetValues("Content-Security-Policy", out var werte) ? string.Join(";", werte) : "";
             // Falls back to default-src because browsers use it when script-src is absent.
             var skript = Direktive(csp, "script-src") ?? Direktive(csp, "default-src") ?? "";
-            Check($"S5 {name}: CSP script-src 'self' ohne 'unsafe-inline'/'unsafe-eval' ({skript})",
+            Check($"{name}: CSP script-src 'self' ohne 'unsafe-inline'/'unsafe-eval' ({skript})",
                 status == 200 && skript.Contains("'self'") && !skript.Contains("'unsafe-inline'") && !skript.Contains("'unsafe-eval'"));
-            Check($"S5 {name}: CSP object-src/base-uri gesperrt, frame-ancestors 'none'",
+            Check($"{name}: CSP object-src/base-uri gesperrt, frame-ancestors 'none'",
                 Direktive(csp, "object-src") == "object-src 'none'" && Direktive(csp, "base-uri") == "base-uri 'none'" && Direktive(csp, "frame-ancestors") == "frame-ancestors 'none'");
             // Counts script tags without a src attribute, which are inline scripts. The two
             // external tags are then required explicitly.
             var skripte = Regex.Matches(html, "<script(?![^>]*\\bsrc=)[^>]*>", RegexOptions.IgnoreCase).Count;
-            Check($"S5 {name}: Hauptseite ohne Inline-Skript ({skripte})",
+            Check($"{name}: Hauptseite ohne Inline-Skript ({skripte})",
                 skripte == 0 && html.Contains("<script src=\"/sitzung.js\"></script>") && html.Contains("<script src=\"/app.js\"></script>"));
             // Auch Inline-Event-Handler an irgendeinem HTML-Element unterlaufen
             // die CSP genauso wie Inline-Skript.
             var inline = Regex.Matches(html, "<[^>]*\\son[a-z]+\\s*=", RegexOptions.IgnoreCase).Count;
-            Check($"S5 {name}: Hauptseite ohne Inline-Event-Handler (on...=) ({inline})", inline == 0);
+            Check($"{name}: Hauptseite ohne Inline-Event-Handler (on...=) ({inline})", inline == 0);
             if (name == "Cockpit")
             {
                 // CLS: der Testmodus-Banner ist in /mehr/index.html schon fester Bestandteil
                 // des ausgelieferten HTML, die CSP behaelt script-src.
-                var (mStatus, mHtml, mRolle) = await k.Send("GET", "/mehr/index.html");
+                var (mStatus, mHtml, mAntwort) = await k.Send("GET", "/mehr/index.html");
                 // Only checks that script-src is still present on this page. The strict script-src
                 // rule is tested on the main page.
-                var mCsp = mRolle.Headers.TryGetValues("Content-Security-Policy", out var mWerte) ? string.Join(";", mWerte) : "";
+                var mCsp = mAntwort.Headers.TryGetValues("Content-Security-Policy", out var mWerte) ? string.Join(";", mWerte) : "";
                 Check("CLS /mehr/: Testmodus-Banner schon im ausgelieferten HTML sichtbar (kein d-none), CSP bleibt",
                     mStatus == 200 && mHtml.Contains("id=\"testmodus\" class=\"test-banner\" role", StringComparison.Ordinal) && mCsp.Contains("script-src", StringComparison.Ordinal));
             }
-            var (js, jsq, jsr) = await k.Send("GET", "/app.js");
-            var typ = jsr.Content.Headers.ContentType?.MediaType ?? "";
+            var (js, jsText, jsAntwort) = await k.Send("GET", "/app.js");
+            var typ = jsAntwort.Content.Headers.ContentType?.MediaType ?? "";
             // The length threshold guards against an empty or stub response that would pass the
             // string checks below trivially.
-            Check($"S5 {name}: /app.js nach Anmeldung als JavaScript", js == 200 && typ == "text/javascript" && jsq.Length > 10000);
+            Check($"{name}: /app.js nach Anmeldung als JavaScript", js == 200 && typ == "text/javascript" && jsText.Length > 10000);
             // Sinks that turn strings into markup or code. Any of them would need
             // 'unsafe-inline'/'unsafe-eval' or would allow HTML injection.
             var falsch = new[] { "innerHTML", "outerHTML", "insertAdjacentHTML", "document.write", "eval(", "new Function", "setTimeout('", "setTimeout(\"" }
-                .Where(x => jsq.Contains(x, StringComparison.Ordinal)).ToList();
-            Check($"S5 {name}: /app.js ohne HTML-Einfuegung/eval" + (falsch.Count > 0 ? ": " + string.Join(", ", falsch) : ""), falsch.Count == 0);
+                .Where(x => jsText.Contains(x, StringComparison.Ordinal)).ToList();
+            Check($"{name}: /app.js ohne HTML-Einfuegung/eval" + (falsch.Count > 0 ? ": " + string.Join(", ", falsch) : ""), falsch.Count == 0);
             // Also matches escaped quotes (\") so handler attributes built inside JS string
             // literals are found.
-            var inlineJs = Regex.Matches(jsq, "\\bon[a-z]+\\s*=\\s*\\\\?[\"']", RegexOptions.IgnoreCase).Count;
-            Check($"S5 {name}: /app.js baut keine Inline-Handler-Attribute ({inlineJs})", inlineJs == 0);
+            var inlineJs = Regex.Matches(jsText, "\\bon[a-z]+\\s*=\\s*\\\\?[\"']", RegexOptions.IgnoreCase).Count;
+            Check($"{name}: /app.js baut keine Inline-Handler-Attribute ({inlineJs})", inlineJs == 0);
             // Uses the same signed-in client; the body must contain the CSRF header name and the
             // logout route, and no innerHTML.
             async Task<bool> SitzungsPruefung()
@@ -138,13 +138,13 @@ public static partial class UiSicherheitTests
                 var (s, body, _) = await k.Send("GET", "/sitzung.js");
                 return s == 200 && body.Contains("X-CSRF-Token") && body.Contains("/api/auth/abmelden") && !body.Contains("innerHTML");
             }
-            Check($"S5 {name}: /sitzung.js nach Anmeldung (CSRF-Anhang, Abmelden)", SitzungsPruefung);
+            Check($"{name}: /sitzung.js nach Anmeldung (CSRF-Anhang, Abmelden)", SitzungsPruefung);
         }
     }
 
-    // S6: kein roher Ausnahmetext/Ausnahmetyp in Mitteilung oder status-JSON;
+    // Kein roher Ausnahmetext/Ausnahmetyp in Mitteilung oder status-JSON;
     // Detail nur im Log.
-    private static async Task S6(string wurzel)
+    private static async Task KeineAusnahmetexte(string wurzel)
     {
         // A 1 MiB log, presumably with 5 rotated files; the test reads every *.log file in the
         // folder.
@@ -156,42 +156,42 @@ public static partial class UiSicherheitTests
         // The server read fails here, so the summary must turn grey and show code AG-01.
         var status = await new StatusDienst(k, new KaputtesAdGuard(serverKaputt: true), Kaputt, true, null, (q, m) => log.Schreiben(q, m)).Ermitteln();
         string Text(CockpitStatus b) => b.Server.Text ?? "";
-        Check("S6: AdGuard nicht erreichbar -> Text mit Fehlercode AG-01, ohne Ausnahmetext",
+        Check("AdGuard nicht erreichbar -> Text mit Fehlercode AG-01, ohne Ausnahmetext",
             () => Text(status).Contains("Fehlercode AG-01") && !Text(status).Contains("GEHEIM") && !Text(status).Contains("HttpRequestException") && status.Server.Ampel == Ampel.Grau);
         // Server read works but the device log throws, so per-child checks produce DNS-01, AG-02
         // and AG-03.
         var b = await new StatusDienst(k, new KaputtesAdGuard(serverKaputt: false), Kaputt, true, null, (q, m) => log.Schreiben(q, m)).Ermitteln();
         var texte = string.Join(" | ", b.Kinder.SelectMany(x => x.Pruefungen).Select(p => p.Text ?? "")
             .Concat(b.Kinder.Select(x => x.Zusammenfassung ?? "")));
-        Check("S6: Filtertest-Abfrage fehlgeschlagen -> Fehlercode DNS-01 statt Ausnahmetext",
+        Check("Filtertest-Abfrage fehlgeschlagen -> Fehlercode DNS-01 statt Ausnahmetext",
             () => texte.Contains("Fehlercode DNS-01") && !texte.Contains("GEHEIM"));
-        Check("S6: Protokoll nicht lesbar -> Fehlercodes AG-02/AG-03 statt Ausnahmetext",
+        Check("Protokoll nicht lesbar -> Fehlercodes AG-02/AG-03 statt Ausnahmetext",
             () => texte.Contains("Fehlercode AG-02") && texte.Contains("Fehlercode AG-03") && !texte.Contains("InvalidOperationException"));
         // Both results are serialized with the same source-generated context the API uses, so the
         // check sees the real wire form.
         var json = JsonSerializer.Serialize(b, CockpitJson.Default.CockpitStatus) + JsonSerializer.Serialize(status, CockpitJson.Default.CockpitStatus);
-        Check("S6: /api/status-JSON ohne Ausnahmetext und Ausnahmetyp", () => !json.Contains("GEHEIM") && !json.Contains("Exception"));
+        Check("/api/status-JSON ohne Ausnahmetext und Ausnahmetyp", () => !json.Contains("GEHEIM") && !json.Contains("Exception"));
         var datei = Directory.GetFiles(Path.Combine(wurzel, "s6-log"), "*.log").Select(File.ReadAllText).FirstOrDefault() ?? "";
-        Check("S6: Details stehen im Log (Code + Ausnahmetyp)", () => datei.Contains("AG-01") && datei.Contains("HttpRequestException") && datei.Contains("DNS-01") && datei.Contains("AG-02"));
+        Check("Details stehen im Log (Code + Ausnahmetyp)", () => datei.Contains("AG-01") && datei.Contains("HttpRequestException") && datei.Contains("DNS-01") && datei.Contains("AG-02"));
         // The secret suffix of Geheim must be redacted even though the exception type is logged.
-        Check("S6: Log schwaerzt Secrets im Ausnahmetext (kein Bearer-Wert)", () => !datei.Contains("abcdefghijklmnopqrstuvwxyz0123456789"));
+        Check("Log schwaerzt Secrets im Ausnahmetext (kein Bearer-Wert)", () => !datei.Contains("abcdefghijklmnopqrstuvwxyz0123456789"));
     }
 
-    // S8: Umgebungsvariable ist im Produktmodus verboten; der Name bleibt dokumentiert.
-    private static void S8()
+    // Umgebungsvariable ist im Produktmodus verboten; der Name bleibt dokumentiert.
+    private static void SecretsUmgebung()
     {
         // The delegates stand in for the vault and the environment variable. In product mode the
         // environment value must be ignored even when set.
-        Check("S8: Produktmodus ignoriert Umgebungsvariable (kein Tresoreintrag -> kein Schluessel)",
+        Check("Produktmodus ignoriert Umgebungsvariable (kein Tresoreintrag -> kein Schluessel)",
             () => Secrets.AdGuardSchluessel(false, () => null, () => "env-schluessel-123456789") is null);
-        Check("S8: Produktmodus nutzt den Credential Manager",
+        Check("Produktmodus nutzt den Credential Manager",
             () => Secrets.AdGuardSchluessel(false, () => "tresor-schluessel", () => "env-schluessel") == "tresor-schluessel");
-        Check("S8: Testmodus darf die Umgebungsvariable als Rueckfall nutzen",
+        Check("Testmodus darf die Umgebungsvariable als Rueckfall nutzen",
             () => Secrets.AdGuardSchluessel(true, () => null, () => "env-schluessel") == "env-schluessel");
-        Check("S8: Testmodus bevorzugt trotzdem den Tresor",
+        Check("Testmodus bevorzugt trotzdem den Tresor",
             () => Secrets.AdGuardSchluessel(true, () => "tresor-schluessel", () => "env-schluessel") == "tresor-schluessel");
         // Placeholder that always passes; it only records the rule in the output.
-        Check("S8: Name der Umgebungsvariable unveraendert dokumentiert", () => true);
+        Check("Name der Umgebungsvariable unveraendert dokumentiert", () => true);
     }
 
     /// <summary>

@@ -20,11 +20,11 @@ public static partial class UiSicherheitTests
             adguardHtml = reader.ReadToEnd();
         var weisseFlaechen = new[]
         {
-            ("Login/Konten", CocoonLogin.LoginPage + CocoonLogin.KontenPage),
-            ("Superadmin", CocoonLogin.SuperadminPage),
-            ("Benachrichtigungen", CocoonLogin.BenachrichtigungenPage),
-            ("Vorschau/Cockpit", CocoonLogin.VorschauPage),
-            ("Waechter-Sperrseite", Diagnostics.Waechter.Sperrseite),
+            ("Login/Konten", KontrastSeiten.LoginPage + KontrastSeiten.KontenPage),
+            ("Superadmin", KontrastSeiten.SuperadminPage),
+            ("Benachrichtigungen", KontrastSeiten.BenachrichtigungenPage),
+            ("Vorschau/Cockpit", KontrastSeiten.VorschauPage),
+            ("Waechter-Sperrseite", KontrastSperrseiten.Waechter.Sperrseite),
             ("AdGuard", adguardHtml)
         };
         // Only six-digit hex values are matched, so shorthand colours like #fff are not checked.
@@ -45,7 +45,7 @@ public static partial class UiSicherheitTests
         // Avatar-Kreise mit weisser Initiale: die festen Kinderfarben (colors) und die
         // generierte Palette (farbe(n)) müssen AA 4.5:1 halten.
         var avatarRegex = new Regex(@"const colors=\{([^}]*)\}|function farbe\(n\)\{const c=\[([^\]]*)\]");
-        var avatarFarben = avatarRegex.Matches(CocoonLogin.VorschauPage)
+        var avatarFarben = avatarRegex.Matches(KontrastSeiten.VorschauPage)
             .SelectMany(m => new Regex("#[0-9a-fA-F]{6}").Matches(m.Value).Select(x => x.Value))
             .Distinct().ToList();
         // At least six distinct colours must be found, so a changed script that the regex no

@@ -58,7 +58,7 @@ public static partial class UiSicherheitTests
             [data-rule] input[name=kategorieName]{display:block;width:100%;font:inherit;border:1px solid var(--line);background:var(--bg);color:var(--ink);border-radius:8px;padding:8px}
             [data-rule] .row{padding-top:14px}
             @media(max-width:450px){[data-rule] .item,#demoTools .item{flex-wrap:wrap}#demoTools .item .l{flex:1 1 100%}}
-            /* CLS (Gate Schritt 2: / 0.08-0.191): Inhalt unter #kids erst zeigen, wenn die Kinderkarten stehen (neu erscheinende Inhalte verschieben nichts) */
+            /* CLS: Inhalt unter #kids erst zeigen, wenn die Kinderkarten stehen (neu erscheinende Inhalte verschieben nichts) */
             #kids:empty~*,#kids:has(>[data-laedt])~*{visibility:hidden}
             </style></head><body><main>
             <h1>Familie</h1><p class="sub" id="clock">…</p>
@@ -104,7 +104,7 @@ public static partial class UiSicherheitTests
         // latest message.
         var app = """
             'use strict';
-            // FamilyGuard Cockpit/Vorschau – Oberfläche. S5 (Welle 2): keine HTML-Einfügung aus Markup-Strings, Werte nur als Text oder
+            // FamilyGuard Cockpit/Vorschau – Oberfläche. Keine HTML-Einfügung aus Markup-Strings, Werte nur als Text oder
             // Attribut, Ereignisse per addEventListener, IDs in Selektoren per CSS.escape und in URLs per encodeURIComponent.
             // Ausgeliefert als /app.js (CSP script-src 'self', kein 'unsafe-inline').
             const colors={emma:'#cc0044',leon:'#0062cc'};let S=null,I=null;

@@ -1,7 +1,7 @@
 namespace FenvaRix;
 
 /// <summary>Die ausgelieferten Oberflaechen, wie die Kontrastpruefung sie liest.</summary>
-internal static class CocoonLogin
+internal static class KontrastSeiten
 {
     internal const string LoginPage = CockpitAuth.LoginSeite;
     internal const string KontenPage = CockpitAuth.KontenSeite;
@@ -11,7 +11,7 @@ internal static class CocoonLogin
 }
 
 /// <summary>Die Sperrseite des Waechters (Markup und Stil) fuer die Kontrastpruefung.</summary>
-internal static class Diagnostics
+internal static class KontrastSperrseiten
 {
     internal static class Waechter
     {

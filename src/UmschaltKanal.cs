@@ -1,6 +1,6 @@
 namespace FenvaRix;
 
-/// <summary>Policykanal, dessen Quelle im Lauf wechselt — Repair erhöht die Geräteausgabe auf dem laufenden Dienst (A31, N3). Liest jede Methode die aktuelle Quelle des Zeitpunkts.</summary>
+/// <summary>Policykanal, dessen Quelle im Lauf wechselt — Repair erhöht die Geräteausgabe auf dem laufenden Dienst. Liest jede Methode die aktuelle Quelle des Zeitpunkts.</summary>
 public sealed class UmschaltKanal(IPolicyChannel start) : IPolicyChannel, IWebsiteKanal
 {
     /// <summary>

@@ -38,7 +38,7 @@ public static class UpdateManifestFormat
         var ms = new MemoryStream();
         // The fixed prefix separates these signed bytes from any other message the same key might
         // sign; changing it invalidates every existing signature.
-        ms.Write(Encoding.ASCII.GetBytes("VELVERIO-Waechter-Update-v1\n"));
+        ms.Write(Encoding.ASCII.GetBytes(UpdateKonstanten.Domaene));
         using (var w = new Utf8JsonWriter(ms))
         {
             w.WriteStartObject();
@@ -76,7 +76,7 @@ public static class UpdateManifestFormat
 
     public static UpdateManifest Parsen(byte[] roh)
     {
-        if (roh.Length == 0 || roh.Length > 8192)
+        if (roh.Length == 0 || roh.Length > UpdateKonstanten.MaxManifestBytes)
             throw new UpdateAbgelehnt("Manifest leer oder groesser als 8 KB");
         JsonDocument doc;
         try
@@ -128,7 +128,7 @@ public static class UpdateManifestFormat
             var ge = r.GetProperty(Felder[3]);
             // Only whole numbers in 1..536870912 (512 MiB) pass; 1.5 or 1e3 fail TryGetInt64.
             if (ge.ValueKind != JsonValueKind.Number || !ge.TryGetInt64(out var groesse) ||
-                groesse < 1 || groesse > 536870912L)
+                groesse < 1 || groesse > UpdateKonstanten.MaxGroesse)
                 throw new UpdateAbgelehnt("Manifest: Groesse ungueltig");
             string sig = Text(Felder[4]);
             // P1363 format: r and s concatenated, 32 bytes each for P-256.
@@ -146,24 +146,24 @@ public static class UpdateManifestFormat
     private static ECDsa OeffentlichLaden(string spki)
     {
         var daten = Convert.FromBase64String(spki);
-        var sig = ECDsa.Create();
+        var schluessel = ECDsa.Create();
         try
         {
-            sig.ImportSubjectPublicKeyInfo(daten, out var n);
-            var kurve = sig.ExportParameters(false).Curve;
+            schluessel.ImportSubjectPublicKeyInfo(daten, out var n);
+            var kurve = schluessel.ExportParameters(false).Curve;
             // The curve name differs by platform, so the OID and the known friendly names are all
             // accepted.
             bool p256 = kurve.IsNamed && (kurve.Oid.Value == P256Oid ||
                 kurve.Oid.FriendlyName is "nistP256" or "ECDSA_P256" or "secp256r1");
             // Trailing bytes after the SPKI, other sizes or other curves all count as an invalid
             // key.
-            if (n != daten.Length || sig.KeySize != 256 || !p256)
+            if (n != daten.Length || schluessel.KeySize != 256 || !p256)
                 throw new CryptographicException("nur ECDSA P-256");
-            return sig;
+            return schluessel;
         }
         catch
         {
-            sig.Dispose();
+            schluessel.Dispose();
             throw;
         }
     }
@@ -180,8 +180,8 @@ public static class UpdateManifestFormat
         if (s == null || s.Length != 64) return false;
         try
         {
-            using var sig = OeffentlichLaden(spki);
-            return sig.VerifyData(m.SignierteBytes(), m.Signatur, HashAlgorithmName.SHA256,
+            using var schluessel = OeffentlichLaden(spki);
+            return schluessel.VerifyData(m.SignierteBytes(), m.Signatur, HashAlgorithmName.SHA256,
                 DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
         catch (Exception e) when (e is CryptographicException or FormatException or ArgumentException)
@@ -200,9 +200,9 @@ public static class UpdateManifestFormat
             string normiert;
             try
             {
-                using var sig = OeffentlichLaden(liste[i]);
+                using var schluessel = OeffentlichLaden(liste[i]);
                 // Comparing the re-exported SPKI catches duplicates that differ only in encoding.
-                normiert = Convert.ToBase64String(sig.ExportSubjectPublicKeyInfo());
+                normiert = Convert.ToBase64String(schluessel.ExportSubjectPublicKeyInfo());
             }
             catch (Exception e) when (e is CryptographicException or FormatException or ArgumentException)
             {

@@ -10,7 +10,7 @@ public sealed record UpdateOptionen(Uri ManifestUrl, string ErlaubterHost,
 {
     /// <summary>Produktions-Optionen; vertrauenswuerdige Schluessel = gesamte eingebettete Liste.</summary>
     public static UpdateOptionen Produktion(Uri manifest, string kind)
-        => new(manifest, UpdateKonstanten.Host, WaechterUpdateSchluessel.Vertrauenswuerdig, "0.5.6", kind);
+        => new(manifest, UpdateKonstanten.Host, WaechterUpdateSchluessel.Vertrauenswuerdig, WaechterDienstNamen.Version, kind);
     /// <summary>Erster vertrauenswuerdiger Schluessel, sonst Leerstring.</summary>
     public string OeffentlicherSchluessel => VertrauenswuerdigeSchluessel is { Count: >= 1 } ? VertrauenswuerdigeSchluessel[0] : "";
 }

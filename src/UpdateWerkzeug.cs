@@ -131,8 +131,7 @@ Exit: 0 OK, 2 Parameter, 3 Schluessel existiert schon/fehlt/unlesbar, 4 Setup me
             var ecdsa = ECDsa.Create();
             try
             {
-                int gelesen;
-                ecdsa.ImportPkcs8PrivateKey(pkcs8, out gelesen);
+                ecdsa.ImportPkcs8PrivateKey(pkcs8, out _);
                 // Only P-256 is accepted; another curve or size is disposed of and rejected.
                 if (ecdsa.KeySize != 256) throw new CryptographicException("kein P-256-Schluessel");
                 return ecdsa;
@@ -173,8 +172,7 @@ Exit: 0 OK, 2 Parameter, 3 Schluessel existiert schon/fehlt/unlesbar, 4 Setup me
             long groesse; byte[] hash;
             // Size and hash come from one open stream, so both describe the same bytes.
             using (var f = File.OpenRead(setup)) { groesse = f.Length; hash = SHA256.HashData(f); }
-            // 512L keeps the product in long: 512*1024*1024 = 536870912 bytes.
-            if (groesse < 1 || groesse > 512L * 1024 * 1024)
+            if (groesse < 1 || groesse > UpdateKonstanten.MaxGroesse)
             { aus.WriteLine("FEHLER: Setup-Groesse ausserhalb 1 Byte bis 512 MB. (Exit 6)"); return 6; }
             string hex = Convert.ToHexStringLower(hash);
             var manifest = UpdateManifestFormat.Signieren(privat, version, url, hex, groesse);

@@ -70,21 +70,21 @@ internal sealed class VorschauInhalte
             string token = Token, name = zustand.ServerName, version = zustand.Revision;
             List<string>? geraete = zustand.BetroffeneGeraete;
             // Missing or non-boolean flags count as off.
-            bool auszeit = (bool?)pc["enabled"] == true, plaene = (bool?)pc["block_adult_websites_enabled"] == true;
+            bool kinderschutz = (bool?)pc["enabled"] == true, erwachsene = (bool?)pc["block_adult_websites_enabled"] == true;
             bool suche = (bool?)pc["engines_safe_search_enabled"] == true, ytSuche = (bool?)pc["youtube_safe_search_enabled"] == true;
-            var schutz = new { kinderschutz = auszeit, erwachsene = plaene, sichereSuche = suche, youtubeEingeschraenkt = ytSuche };
+            var schutz = new { kinderschutz, erwachsene, sichereSuche = suche, youtubeEingeschraenkt = ytSuche };
             var gruppen = Gruppen.Select(g => new
             {
                 name = g.Name,
                 apps = g.Ids.Where(byId.ContainsKey).Select(id => new { id, name = byId[id].Name, gesperrt = byId[id].Gesperrt }).ToList()
             }).ToList();
             // Blocked services outside all groups, which this page cannot toggle.
-            int zweitlagig = zustand.Dienste.Count(d => d.Gesperrt && !Gruppen.Any(g => g.Ids.Contains(d.Id)));
+            int weitereGesperrt = zustand.Dienste.Count(d => d.Gesperrt && !Gruppen.Any(g => g.Ids.Contains(d.Id)));
             List<object> aktivitaet = await Aktivitaet(ct);
             return new
             {
                 status = "live", geltung = Geltung, token, server = name, revision = version,
-                geraete, schutz, gruppen, weitereGesperrt = zweitlagig, aktivitaet
+                geraete, schutz, gruppen, weitereGesperrt, aktivitaet
             };
         }
         catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or TaskCanceledException or InvalidDataException

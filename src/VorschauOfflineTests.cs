@@ -27,12 +27,12 @@ internal static class VorschauOfflineTests
         var relayModus = "aus";
         if (args.Contains("--relay-stdin"))
         {
-            var zugang = Console.In.ReadLine();
-            RelayTestZugang? text = null;
+            var zeile = Console.In.ReadLine();
+            RelayTestZugang? zugang = null;
             try
             {
-                text = zugang is null ? null : System.Text.Json.JsonSerializer.Deserialize<RelayTestZugang>(
-                    zugang,
+                zugang = zeile is null ? null : System.Text.Json.JsonSerializer.Deserialize<RelayTestZugang>(
+                    zeile,
                     ScreenTimeJson.Options);
             }
             catch (System.Text.Json.JsonException)
@@ -41,15 +41,15 @@ internal static class VorschauOfflineTests
             }
             // Missing input, invalid JSON or any null field ends the run with exit code 2, before
             // a host or account directory exists.
-            if (text?.Url is null || text.FamilyId is null || text.Password is null)
+            if (zugang?.Url is null || zugang.FamilyId is null || zugang.Password is null)
             {
                 Console.Error.WriteLine("Relay-Testzugang fehlt.");
                 return 2;
             }
-            var endpoint = RelayEndpoint.Pruefen(text.Url, loopbackTestErlaubt: true);
+            var endpoint = RelayEndpoint.Pruefen(zugang.Url, loopbackTestErlaubt: true);
             // The credentials are captured once and stay in memory only; the relay reads them
             // through the delegate.
-            var familie = (text.FamilyId, text.Password);
+            var familie = (zugang.FamilyId, zugang.Password);
             relay = new FamilyRelay(endpoint, () => familie, "Testzugang (nur Speicher)");
             relayModus = "lokal";
         }
@@ -99,8 +99,8 @@ internal static class VorschauOfflineTests
             auth.Map(app);
 MapSeite(app, Seite.Replace("<main>", "<main><p>OFFLINE-TEST: Geräte und Inhalte sind Fakes. Keine Gerätewirkung.</p>"));
             // The simulation clock is fixed, so simulated screen time is the same on every run.
-            var badSim = new FamilySim(() => new DateTimeOffset(2026, 11, 4, 16, 0, 0, TimeSpan.FromHours(1)));
-            MapFamily(app, badSim);
+            var sim = new FamilySim(() => new DateTimeOffset(2026, 11, 4, 16, 0, 0, TimeSpan.FromHours(1)));
+            MapFamily(app, sim);
             MapRelay(app, relay);
             // Die Fakes liefern dieselben Felder, die die Seite von den echten Routen liest.
             app.MapGet("/api/vorschau/geraete", () => Results.Json(new

@@ -451,13 +451,13 @@ public sealed class Waechter : ISperrseitenAktionen
             // choice.
             if (g is null || string.IsNullOrWhiteSpace(g.Id) || g.Id.Length > 128 || g.By != d.Von || g.From != d.EntschiedenAm)
             { Verworfen(d, r, "Zeit-Freigabe fehlt oder passt nicht zur Entscheidung"); return; }
-            var halbEs = r.Reason is BlockReason.Budget or BlockReason.Category;
+            var budgetGrund = r.Reason is BlockReason.Budget or BlockReason.Category;
             // Keine Freigabe beliebiger Art übernehmen, nur die festen Auswahlen, die die
             // Kind-Bitte anbietet (15/30/60 Min., Heute-Freigabe ohne Ende).
             bool hatAuswahl = g.Kind switch
             {
-                GrantKind.ExtraMinutes => halbEs && g.Minutes is 15 or 30 or 60 && g.Until is null && g.Day == Zustand.Regel.LocalDate(d.EntschiedenAm),
-                GrantKind.AllowUntil => !halbEs && g.Minutes is 15 or 30 or 60 && g.Until == d.EntschiedenAm.AddMinutes(g.Minutes),
+                GrantKind.ExtraMinutes => budgetGrund && g.Minutes is 15 or 30 or 60 && g.Until is null && g.Day == Zustand.Regel.LocalDate(d.EntschiedenAm),
+                GrantKind.AllowUntil => !budgetGrund && g.Minutes is 15 or 30 or 60 && g.Until == d.EntschiedenAm.AddMinutes(g.Minutes),
                 GrantKind.UnlimitedToday => g.Minutes == 0 && g.Until is null && g.Day == Zustand.Regel.LocalDate(d.EntschiedenAm),
                 _ => false,
             };
@@ -750,8 +750,8 @@ public sealed class Waechter : ISperrseitenAktionen
             var t = WebsiteJetzt;
             // An open, or still valid, request for the same domain is returned instead of adding a
             // second one. Expired, denied and failed ones allow a new request.
-            var neu = Zustand.Websites.LastOrDefault(r => r.KindId == opt.KindId && r.Domain == domain && WebsiteNochGueltig(r, t));
-            if (neu is not null) return WebsiteAnsichtFuer(neu, t);
+            var vorhanden = Zustand.Websites.LastOrDefault(r => r.KindId == opt.KindId && r.Domain == domain && WebsiteNochGueltig(r, t));
+            if (vorhanden is not null) return WebsiteAnsichtFuer(vorhanden, t);
             if (Zustand.Websites.Count(r => r.KindId == opt.KindId && r.Status == RequestStatus.Pending) >= MaxWebsiteOffen)
                 throw new InvalidOperationException("Du hast schon 5 offene Website-Anfragen. Warte bitte auf deine Eltern.");
             notiz = string.IsNullOrWhiteSpace(notiz) ? null : notiz.Trim();
@@ -953,11 +953,11 @@ public sealed class Waechter : ISperrseitenAktionen
         {
             var name = ScreenTimePolicy.NormalizeApp(p.Name);
             TimeSpan? t = null;
-            foreach (var (apps, ts) in sanftGebeten.Values)
-                if (apps == name && jetzt >= ts && jetzt - ts < SanftGrenze)
-                    t = t is { } schon && ts >= schon ? schon : ts;
-            if (t is { } nichts)
-            { sanftGebeten[p.Pid] = (name, nichts); SanftFragen(p); continue; }
+            foreach (var (gebetenName, gebetenAm) in sanftGebeten.Values)
+                if (gebetenName == name && jetzt >= gebetenAm && jetzt - gebetenAm < SanftGrenze)
+                    t = t is { } schon && gebetenAm >= schon ? schon : gebetenAm;
+            if (t is { } frueheste)
+            { sanftGebeten[p.Pid] = (name, frueheste); SanftFragen(p); continue; }
             if (sys.Kill(p.Pid, p.Name)) beendet.Add(name);
         }
         sanftNeben.Clear();

@@ -125,9 +125,9 @@ public static partial class WaechterDienstTests
         var installUninstall = Setup(kollision, null, "/install", "/uninstall", "/quiet", "/kind=Bratatra");
         // An empty argument list shows the help without a reason. The check also requires that
         // "FEHLER" appears nowhere, so an added reason line for this case would fail it.
-        var ohneKind = Setup(kollision, null, []);
+        var ohneSchalter = Setup(kollision, null, []);
         Check("Pareto Setup: /install zusammen mit /uninstall bzw. gar kein Schalter -> nur die Hilfe (kein FEHLER-Grund), Exit 2",
-            installUninstall.Code == 2 && ohneKind.Code == 2
+            installUninstall.Code == 2 && ohneSchalter.Code == 2
             && installUninstall.Ausgabe.Contains("""
                 FamilyGuard Setup (Bildschirmzeit, elterliche Kontrolle) - Taltavo KI Solution
                   /install /quiet /kind=<Konto>   installieren bzw. aktualisieren (Adminrechte noetig);
@@ -151,7 +151,7 @@ public static partial class WaechterDienstTests
                   26 Update nicht moeglich (keine Installation / anderes Kind), 27 Update zurueckgestellt (keine Gesundmeldung, Server erreichbar),
                   30 Deinstallation unvollstaendig
                 """)
-            && ohneKind.Ausgabe.Contains("""
+            && ohneSchalter.Ausgabe.Contains("""
                 FamilyGuard Setup (Bildschirmzeit, elterliche Kontrolle) - Taltavo KI Solution
                   /install /quiet /kind=<Konto>   installieren bzw. aktualisieren (Adminrechte noetig);
                                                   "FamilyGuard" (Desktop, Startmenue) und "Website anfragen" (Startmenue) legt NUR im Kinderkonto der Helfer mit dem
@@ -174,7 +174,7 @@ public static partial class WaechterDienstTests
                   26 Update nicht moeglich (keine Installation / anderes Kind), 27 Update zurueckgestellt (keine Gesundmeldung, Server erreichbar),
                   30 Deinstallation unvollstaendig
                 """)
-            && !installUninstall.Ausgabe.Contains("FEHLER") && !ohneKind.Ausgabe.Contains("FEHLER")
+            && !installUninstall.Ausgabe.Contains("FEHLER") && !ohneSchalter.Ausgabe.Contains("FEHLER")
             && kollision.Ops.Count == 0);
 
         // Adminrechte fehlen: Exit 3 mit Klartext, ohne eine einzige Aenderung.
@@ -201,12 +201,12 @@ public static partial class WaechterDienstTests
             && neinAdmin.Ops.Count == 0);
         // The three declined runs share the admin fake. Each later "Ops.Count == 0" therefore also
         // covers the runs before it.
-        var fragePlan = new FrageProtokoll(false);
+        var frageUninstall = new FrageProtokoll(false);
         // /uninstall needs no /kind, so this call is complete, and exit 4 can only mean the
         // declined confirmation.
-        var planAbbruch = Setup(neinAdmin, fragePlan, "/uninstall").Code;
+        var uninstallAbbruch = Setup(neinAdmin, frageUninstall, "/uninstall").Code;
         Check("Pareto Setup: Rueckfrage bei /uninstall fragt nach dem vollstaendigen Entfernen; 'Nein' -> Exit 4, nichts geaendert",
-            planAbbruch == 4 && fragePlan.Texte is [var planTxt] && planTxt.Contains("vollstaendig entfernen")
+            uninstallAbbruch == 4 && frageUninstall.Texte is [var uninstallTxt] && uninstallTxt.Contains("vollstaendig entfernen")
             && neinAdmin.Ops.Count == 0);
         var fragekl = new FrageProtokoll(false);
         // Coupling on its own also asks for confirmation. The question text must name joining the

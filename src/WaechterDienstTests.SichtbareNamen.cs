@@ -56,8 +56,8 @@ public static partial class WaechterDienstTests
         var g = Stand053();
         var (coGe, auGe) = Setup(g, null, "/install", "/quiet", "/kind=Bratatra", "/update");
         HelferSitzung(g, P);
-        var flsch = new List<string>();
-        DienstPflege(g, P, flsch);
+        var pflegeLog = new List<string>();
+        DienstPflege(g, P, pflegeLog);
         // The update must write the new publisher and version into the existing key instead of
         // creating a second one.
         Check("Namen 0.5.4 Update von 0.5.3: Exit 0, genau EIN Apps-Eintrag unter dem bisherigen Schluessel, DisplayName 'FamilyGuard', Publisher neu, Version neu, Action1-Muster erkennt ihn",
@@ -92,8 +92,8 @@ public static partial class WaechterDienstTests
         // may contain a warning.
         Check("Namen 0.5.4 Update von 0.5.3: Desktop-Symbol 'FamilyGuard' nur noch im Profil des Kindes (genau eines, das oeffentliche ist weg), Protokoll nennt das Abraeumen des alten Ordners",
             g.DateiExistiert(KDesk) && !g.DateiExistiert(P.KindDesktopVerknuepfung)
-            && flsch.Any(x => x.StartsWith("OK     ") && x.Contains(AltStart))
-            && !flsch.Any(x => x.StartsWith("WARNUNG")) && !auGe.Contains("WARNUNG"));
+            && pflegeLog.Any(x => x.StartsWith("OK     ") && x.Contains(AltStart))
+            && !pflegeLog.Any(x => x.StartsWith("WARNUNG")) && !auGe.Contains("WARNUNG"));
         // Weiteres Update: 0.5.4 auf 0.5.4 - keine doppelten Ordner, der
         // alte Reststand bleibt weg, der Dienst laeuft.
         g.Dateien[g.EigeneExe] = "EXE-V055";
@@ -187,7 +187,7 @@ public static partial class WaechterDienstTests
             && !DateiUnter(g, NeuStart) && g.Ordner.Contains(KOrdner) && UninstallEintraege(g) == 0
             && !g.DateiExistiert(P.KindDesktopVerknuepfung) && g.DateiExistiert(KDesk));
         // Deinstallation einer 0.5.3-Installation durch die 0.5.4-EXE
-        // (Action1 bringt die neue Version, vgl. Szene 18): der alte
+        // (Action1 bringt die neue Version): der alte
         // Ordner mit den Verknuepfungen und dem Produktnamen geht, kein
         // 0.5.4-Ordner entsteht neu.
         var ae = Stand053();
@@ -232,13 +232,13 @@ public static partial class WaechterDienstTests
             && !auP.Contains($"{AltName} Waechter Setup")
             && !auP.Contains($"{AltName} Waechter ist"));
         // Rueckfragen (ohne /quiet) nennen den neuen Anzeigenamen.
-        var by = new MerkFrage();
+        var fragen = new MerkFrage();
         // One MerkFrage collects the questions of both runs in order. The sequence check depends
         // on install coming before uninstall.
-        Setup(new FakeSetup(), by, "/install", "/kind=Bratatra");
-        Setup(Installiert(), by, "/uninstall");
+        Setup(new FakeSetup(), fragen, "/install", "/kind=Bratatra");
+        Setup(Installiert(), fragen, "/uninstall");
         Check("Namen 0.5.4 Rueckfragen ohne /quiet nennen FamilyGuard (Fenstertitel: MessageBox mit 'FamilyGuard')",
-            by.Texte.SequenceEqual(new[]
+            fragen.Texte.SequenceEqual(new[]
             {
                 "FamilyGuard fuer das Kinderkonto 'Bratatra' installieren?",
                 "FamilyGuard vollstaendig entfernen?",
@@ -314,7 +314,7 @@ public static partial class WaechterDienstTests
             // Actions are stored with t - 1 and the service's kills with t. The two lists are
             // numbered one loop pass apart, and the final check compares them with that offset
             // built in.
-            var aufTrennen = new List<(int Takt, HelferAktion a)>();
+            var aktionen = new List<(int Takt, HelferAktion a)>();
             var beendetVor = new List<(int, int)>();  // (Takt, PID)
             // 40 passes are far more than the 2-tick grace period, so a late 'beenden' would still
             // be recorded.
@@ -331,7 +331,7 @@ public static partial class WaechterDienstTests
                         new WaechterProzess(101, Spiel, 3, false),
                         new WaechterProzess(50, "VELVERIO-Waechter-Setup.exe", 3, null),
                     ], null)).Aktionen)
-                    aufTrennen.Add((t - 1, a));
+                    aktionen.Add((t - 1, a));
                 // Only kills added during this Takt call are credited to this pass, so kills from
                 // earlier passes are not counted twice.
                 var vorher = system.Beendet.Count;
@@ -339,8 +339,8 @@ public static partial class WaechterDienstTests
                 for (int k = vorher; k < system.Beendet.Count; k++)
                     beendetVor.Add((t, system.Beendet[k].Pid));
             }
-            var bitte = aufTrennen.FirstOrDefault(x => x.a.Art == "schliessen" && x.a.Pid == 100);
-            var hartNeben = aufTrennen.Where(
+            var bitte = aktionen.FirstOrDefault(x => x.a.Art == "schliessen" && x.a.Pid == 100);
+            var hartNeben = aktionen.Where(
                 x => x.a.Art == "beenden" && x.a.Pid == 101).ToList();
             // Both PIDs must be ended in the same pass, two ticks after the request. The
             // windowless side process gets no earlier 'beenden'.
