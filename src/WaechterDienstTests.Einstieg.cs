@@ -266,15 +266,15 @@ public static partial class WaechterDienstTests
         kern.Takt();
         kern.Meldung(3, KindMeldung(3));
         kern.Takt();
-        var alNutzung = Genutzt(kern);
+        var nutzungVorher = Genutzt(kern);
         for (var i = 0; i < 3; i++)
         {
             uhr.Weiter(Waechter.Takt);
             kern.Meldung(3, WebsiteEinstieg.Anfrage());
             kern.Takt();
         }
-        Check($"Fragen zwischen Helfer-Meldungen: Nutzung wird weiter gezaehlt ({Genutzt(kern) - alNutzung} s), Status ok",
-            Genutzt(kern) - alNutzung >= 10 && melder.Liste.Last().Zustand == "ok");
+        Check($"Fragen zwischen Helfer-Meldungen: Nutzung wird weiter gezaehlt ({Genutzt(kern) - nutzungVorher} s), Status ok",
+            Genutzt(kern) - nutzungVorher >= 10 && melder.Liste.Last().Zustand == "ok");
         // Nur Fragen und kein Helfer: Helfer-fehlt nach der Frist.
         for (var i = 0; i < 8; i++)
         {

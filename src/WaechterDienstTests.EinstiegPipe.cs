@@ -8,7 +8,7 @@ namespace FenvaRix;
 /// <summary>Harness-Fälle: Dienstkern mit Fakes (Client-Sitzung, Regel-Abruf, ausführende App, Beenden) plus echte Named-Pipe.</summary>
 public static partial class WaechterDienstTests
 {
-    // --- 6.5: Einstieg "Website anfragen" (Helfer fragt den Dienst statt Browser-Prozessliste) ---
+    // --- Einstieg "Website anfragen" (Helfer fragt den Dienst statt Browser-Prozessliste) ---
 
     static void EinstiegSchalter()
     {
@@ -44,11 +44,11 @@ public static partial class WaechterDienstTests
             && !WebsiteEinstieg.AdresseGueltig(GueltigeWebUrl + "\n"));
 
         // Erfolg: Dienst nennt die Seitenadresse -> nur diese exakte Adresse wird geoeffnet
-        var oe = WebsiteEinstiegLauf(new DienstAntwort(true, null, [new HelferAktion("website-seite", "", 0, GueltigeWebUrl, 0)]));
+        var erfolg = WebsiteEinstiegLauf(new DienstAntwort(true, null, [new HelferAktion("website-seite", "", 0, GueltigeWebUrl, 0)]));
         Check("Dienst nennt die Adresse: Seite genau damit geoeffnet, Exit 0, keine Meldung",
-            oe.Code == 0 && oe.Browser.Urls.SequenceEqual([GueltigeWebUrl]) && oe.Meldungen.Count == 0);
+            erfolg.Code == 0 && erfolg.Browser.Urls.SequenceEqual([GueltigeWebUrl]) && erfolg.Meldungen.Count == 0);
         Check("Gesendet wird genau eine Frage 'website-seite'",
-            oe.Dienst.Gesendet.Count == 1 && oe.Dienst.Gesendet[0] is { Frage: "website-seite", Prozesse: null });
+            erfolg.Dienst.Gesendet.Count == 1 && erfolg.Dienst.Gesendet[0] is { Frage: "website-seite", Prozesse: null });
 
         // Dienst nicht erreichbar
         var k1 = WebsiteEinstiegLauf(null);
@@ -204,7 +204,7 @@ public static partial class WaechterDienstTests
             endete && p.ExitCode == 3 && ausgabe.Result.Contains("FamilyGuard") && ausgabe.Result.Contains("Website anfragen"));
     }
 
-    // --- 3.1: Helfer-Faelschungsschutz durch den Dienst ---
+    // --- Helfer-Faelschungsschutz durch den Dienst ---
     // Der Dienst muss selbst erkennen, dass das gesperrte Spiel noch laeuft,
     // und es selbst beenden - und nur dann.
     static (DienstKern d, Uhr uhr, FakeMelder m, FakeDienstProzesse dp) FaelschungsKern(int budget, FakeDienstProzesse dp)
@@ -212,10 +212,10 @@ public static partial class WaechterDienstTests
         var uhr = new Uhr { Wall = L("2026-11-04 15:00") };
         var sitzungen = new FakeSitzungen { Liste = [new WtsSitzung(3, KindSid, true, false), new WtsSitzung(4, AndereSid, true, false)] };
         var melder = new FakeMelder();
-        var konfig = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(budget)) };
-        var d = new DienstKern(KindKonfig, sitzungen, konfig, melder,
+        var kanal = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(budget)) };
+        var d = new DienstKern(KindKonfig, sitzungen, kanal, melder,
             store: null, wall: () => uhr.Wall, mono: () => uhr.Mono, dienstProzesse: dp)
-        { SperrseitenUrl = ah => "http://127.0.0.1:5999/s/abc/?app=" + ah };
+        { SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app };
         return (d, uhr, melder, dp);
     }
 
@@ -227,7 +227,7 @@ public static partial class WaechterDienstTests
         Laufen(f1.d, f1.uhr, TimeSpan.FromMinutes(2), kind: true, sitzung: 3);
         // Either an end order is already issued or at least 60 seconds are booked against the
         // 1-minute budget; both mean the game is blocked before the lying starts.
-        Check("3.1 Vorbedingung: Spiel nach 2 Min. gesperrt (Beenden-Auftrag an den echten Helfer)",
+        Check("Vorbedingung: Spiel nach 2 Min. gesperrt (Beenden-Auftrag an den echten Helfer)",
             f1.d.Meldung(3, KindMeldung(3)).Aktionen.Any(a => a.Art == "beenden" && a.Pid == 100)
             || Genutzt(f1.d) >= 60);
         // Helper PID 4711 and an empty process list: the service has to find the blocked game (PID
@@ -245,12 +245,12 @@ public static partial class WaechterDienstTests
             ausgefuehrt.AddRange(f1.d.Meldung(3, luegen).Aktionen);
             f1.d.Takt();
         }
-        Check("3.1: gefaelschte leere Prozessliste - Dienst sieht das laufende gesperrte Spiel selbst (Beenden-Auftrag PID 100)",
+        Check("Gefaelschte leere Prozessliste - Dienst sieht das laufende gesperrte Spiel selbst (Beenden-Auftrag PID 100)",
             ausgefuehrt.Any(a => a.Art == "beenden" && a.Pid == 100 && a.App == Spiel));
-        Check("3.1: 'Helfer' fuehrt den Auftrag nicht aus - Dienst beendet das gesperrte Spiel selbst (PID, Name, Sitzung 3)",
+        Check("'Helfer' fuehrt den Auftrag nicht aus - Dienst beendet das gesperrte Spiel selbst (PID, Name, Sitzung 3)",
             f1.dp.Beendet.Contains((100, Spiel, 3)));
         // Count > 0 keeps All() from passing on an empty list.
-        Check("3.1: Dienst beendet selbst nur das gesperrte Spiel (nie Schutzliste, Immer erlaubt, Helfer, fremde Sitzung)",
+        Check("Dienst beendet selbst nur das gesperrte Spiel (nie Schutzliste, Immer erlaubt, Helfer, fremde Sitzung)",
             f1.dp.Beendet.Count > 0 && f1.dp.Beendet.All(b => b == (100, Spiel, 3)));
 
         // 2) Helfer meldet die gesperrte App selbst als Helfer-Prozess: PID nicht gueltig (an der PID laeuft
@@ -267,7 +267,7 @@ public static partial class WaechterDienstTests
             f2.d.Meldung(3, pidfaelschung);
             f2.d.Takt();
         }
-        Check("3.1: Meldung mit PID der gesperrten App als Helfer-PID - Spiel wird trotzdem beendet (PID nur gueltig, wenn dort die Helfer-EXE laeuft)",
+        Check("Meldung mit PID der gesperrten App als Helfer-PID - Spiel wird trotzdem beendet (PID nur gueltig, wenn dort die Helfer-EXE laeuft)",
             f2.dp.Beendet.Contains((100, Spiel, 3)));
 
         // 3) Budget nicht aufgebraucht (Gegenprobe): der Dienst greift nicht ein.
@@ -275,7 +275,7 @@ public static partial class WaechterDienstTests
         Laufen(f3.d, f3.uhr, TimeSpan.FromMinutes(2), kind: true, sitzung: 3);
         // Same setup as case 1 but with a 60-minute budget, so any end here would be a false
         // positive.
-        Check("3.1 Gegenprobe: Spiel innerhalb des Budgets - Dienst beendet nichts", f3.dp.Beendet.Count == 0);
+        Check("Gegenprobe: Spiel innerhalb des Budgets - Dienst beendet nichts", f3.dp.Beendet.Count == 0);
 
         // 4) Die Dienst-Prozessliste ist nicht lesbar:
         //    Status 'prozesse-ungeprueft' (nicht 'ok'); die Zeit zaehlt als unueberwacht.
@@ -283,20 +283,20 @@ public static partial class WaechterDienstTests
         Laufen(f4.d, f4.uhr, TimeSpan.FromSeconds(30), kind: true, sitzung: 3);
         // Thirty seconds must already add unmonitored time, so the state switches without a long
         // delay.
-        Check($"3.1: Dienst-Prozessliste nicht lesbar - Status 'prozesse-ungeprueft' statt 'ok', unueberwacht zaehlt ({f4.m.Liste.LastOrDefault()?.UnueberwachtSekundenHeute} s)",
+        Check($"Dienst-Prozessliste nicht lesbar - Status 'prozesse-ungeprueft' statt 'ok', unueberwacht zaehlt ({f4.m.Liste.LastOrDefault()?.UnueberwachtSekundenHeute} s)",
             f4.m.Liste.LastOrDefault() is { Zustand: "prozesse-ungeprueft", UnueberwachtSekundenHeute: > 0 });
 
         // 5) Gegenprobe: ehrlicher Helfer, Dienst-Prozessliste lesbar -> Status 'ok' (unveraendert).
         var f5 = FaelschungsKern(budget: 60, new FakeDienstProzesse());
         Laufen(f5.d, f5.uhr, TimeSpan.FromSeconds(30), kind: true, sitzung: 3);
-        Check("3.1 Gegenprobe: ehrlicher Helfer mit lesbarer Dienst-Prozessliste bleibt 'ok'",
+        Check("Gegenprobe: ehrlicher Helfer mit lesbarer Dienst-Prozessliste bleibt 'ok'",
             f5.m.Liste.LastOrDefault()?.Zustand == "ok");
 
         // This switch check is read from the running test EXE's runtime config, so it is skipped
         // when no own EXE is available.
-        if (OhneEigeneExe.Aus("3.1: Startup-Hooks abgeschaltet (Laufzeitschalter der EXE)")) return;
+        if (OhneEigeneExe.Aus("Startup-Hooks abgeschaltet (Laufzeitschalter der EXE)")) return;
         // The switch must exist and be false; a missing switch counts as a failure, not as "off".
-        Check("3.1: Startup-Hooks abgeschaltet (DOTNET_STARTUP_HOOKS laedt keinen fremden Code in die Helfer-EXE)",
+        Check("Startup-Hooks abgeschaltet (DOTNET_STARTUP_HOOKS laedt keinen fremden Code in die Helfer-EXE)",
             AppContext.TryGetSwitch("System.StartupHookProvider.IsSupported", out var hooks) && !hooks);
     }
 

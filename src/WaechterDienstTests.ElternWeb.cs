@@ -32,22 +32,22 @@ public static partial class WaechterDienstTests
                 catch (System.IO.IOException ex) { protokoll.Add("WARNUNG " + name + ": " + ex.Message); return false; } },
             protokoll.Add);
 
-    /// <summary>RF1: eine eigene Eltern-Verknuepfung mit der alten Adresse ist keine Nutzeraenderung - Pflege und
+    /// <summary>Eine eigene Eltern-Verknuepfung mit der alten Adresse ist keine Nutzeraenderung - Pflege und
     /// /install stellen sie auf den Einstieg /login um. Fremde Adressen (andere Unterseiten, andere Parameter,
     /// andere Hosts, Host-Tricks, http) bleiben unveraendert.</summary>
     private static void ElternWebLogin()
     {
-        Check("RF1 Eltern-Web: Ziel ist der bestaetigte Einstieg https://taltavo.tech/login (nicht die Marketingseite '/')",
+        Check("Eltern-Web: Ziel ist der bestaetigte Einstieg https://taltavo.tech/login (nicht die Marketingseite '/')",
             ElternWeb.Adresse == ElternLogin);
         string datei = ElternWeb.UrlDatei(RP.ElternIcon);
-        Check("RF1 .url-Datei: genau eine URL-Zeile mit /login, Eltern-Symbol aus dem Programmordner, keine Legacy-Adresse",
+        Check(".url-Datei: genau eine URL-Zeile mit /login, Eltern-Symbol aus dem Programmordner, keine Legacy-Adresse",
             datei.Contains("\r\nURL=https://taltavo.tech/login\r\n")
             && !datei.Contains("URL=https://taltavo.tech/\r\n")
             && datei.Contains("IconFile=" + RP.ElternIcon)
             && datei.Split("URL=").Length == 2); // genau eine URL-Zeile (zwei Teile)
         // Eigene Legacy-Verknuepfungen sind als URL erkennbar und werden migriert (wie die aktuelle Adresse;
         // der Symbolpfad ist fuer die Herkunftserkennung egal).
-        Check("RF1 Eigene Legacy-URL '/' wird als eigene, migrierbare Herkunft erkannt (wie die aktuelle Adresse; Symbolpfad egal)",
+        Check("Eigene Legacy-URL '/' wird als eigene, migrierbare Herkunft erkannt (wie die aktuelle Adresse; Symbolpfad egal)",
             ElternWeb.IstUnsere(InternetVerknuepfung(ElternAlt)) && ElternWeb.IstUnsere(InternetVerknuepfung(ElternLogin))
             && ElternWeb.IstUnsere(InternetVerknuepfung(ElternAlt, @"C:\Alt\FamilyGuard-Eltern.ico")));
         // Fremde URLs bleiben fremd: keine anderen Unterseiten oder Parameter, keine PWA-Startadresse (?source=pwa),
@@ -59,11 +59,11 @@ public static partial class WaechterDienstTests
             "https://evil.example/https://taltavo.tech/", "https://taltavo.tech@evil.example/",
             "https://example.org/", "file:///C:/Windows/System32/cmd.exe",
         ];
-        Check("RF1 Fremde URLs bleiben fremd: andere Unterseiten, Parameter, PWA-Startadresse, http, Host-Tricks, andere Hosts, Befehle",
+        Check("Fremde URLs bleiben fremd: andere Unterseiten, Parameter, PWA-Startadresse, http, Host-Tricks, andere Hosts, Befehle",
             fremd.All(u => !ElternWeb.IstUnsere(InternetVerknuepfung(u))));
         // A second URL line or a different section header makes the file foreign even if one line
         // matches, so a crafted file cannot pass as ours by also containing our address.
-        Check("RF1 Zwei URL-Zeilen (eine davon unsere) oder fremder Kopf: nicht unsere",
+        Check("Zwei URL-Zeilen (eine davon unsere) oder fremder Kopf: nicht unsere",
             !ElternWeb.IstUnsere("[InternetShortcut]\r\nURL=https://taltavo.tech/\r\nURL=https://example.org/\r\n")
             && !ElternWeb.IstUnsere("[Fremd]\r\nURL=https://taltavo.tech/\r\n"));
 
@@ -79,7 +79,7 @@ public static partial class WaechterDienstTests
         // Ops is cleared after seeding so only writes made by the upkeep itself are counted.
         f.Ops.Clear();
         var pflege = PflegeMit(f, protokoll).Pflegen(KindSid, "Felix", wahlfrei: false);
-        Check("RF1 Pflege migriert die Legacy-Datei '/' auf /login (Desktop und Startmenue), ohne sie als 'neu' fuer den Rueckfall zu zaehlen",
+        Check("Pflege migriert die Legacy-Datei '/' auf /login (Desktop und Startmenue), ohne sie als 'neu' fuer den Rueckfall zu zaehlen",
             f.Dateien[desk] == ElternWeb.UrlDatei(RP.ElternIcon) && f.Dateien[start] == ElternWeb.UrlDatei(RP.ElternIcon)
             && f.Dateien[desk].Contains(ElternLogin)
             && f.Ops.Contains("DateiSchreiben|" + desk) && f.Ops.Contains("DateiSchreiben|" + start)
@@ -94,7 +94,7 @@ public static partial class WaechterDienstTests
         g.Dateien[ElternUrl(false, ElternProfil)] = InternetVerknuepfung("https://taltavo.tech/?source=pwa");
         g.Ops.Clear();
         PflegeMit(g, protokoll2).Pflegen(KindSid, "Felix", wahlfrei: false);
-        Check("RF1 Fremde Verknuepfungen (andere /login-Adresse, PWA-Startadresse) werden nie angefasst",
+        Check("Fremde Verknuepfungen (andere /login-Adresse, PWA-Startadresse) werden nie angefasst",
             g.Dateien[ElternUrl(true, ElternProfil)] == fremdeAdr
             && g.Dateien[ElternUrl(false, ElternProfil)].Contains("source=pwa")
             && !g.Ops.Any(x => x.StartsWith("DateiSchreiben|") && x.EndsWith(".url", StringComparison.Ordinal)));
@@ -106,17 +106,17 @@ public static partial class WaechterDienstTests
         // Item1 of the setup run is its exit code; 0 means the install over legacy files
         // succeeded.
         int codeI = SetupReal(h, Inst).Item1;
-        Check("RF1 /install ueber die Legacy-Datei: Exit 0, beide Dateien zeigen auf /login",
+        Check("/install ueber die Legacy-Datei: Exit 0, beide Dateien zeigen auf /login",
             codeI == 0 && h.Dateien[ElternUrl(true, ElternProfil)].Contains("URL=https://taltavo.tech/login\r\n")
             && h.Dateien[ElternUrl(false, ElternProfil)].Contains("URL=https://taltavo.tech/login\r\n"));
 
         // Ehrliche Texte: Hilfe und /plan nennen ein geoeffnetes Eltern-Web; von einer App (PWA) ist nicht die Rede.
         string hilfe = SetupReal(new FakeSetup(), ["/plan", "/kind=Felix"]).Item2;
-        Check("RF1 Ehrliche Texte: Hilfe und /plan nennen eine Browser-Verknuepfung und behaupten keine App/PWA",
+        Check("Ehrliche Texte: Hilfe und /plan nennen eine Browser-Verknuepfung und behaupten keine App/PWA",
             WaechterSetup.Hilfe.Contains("Browser-Verknuepfung") && hilfe.Contains("Browser-Verknuepfung")
             && !WaechterSetup.Hilfe.Contains("PWA") && !hilfe.Contains("PWA")
             && ElternWeb.Beschreibung.Contains("Browser") && !ElternWeb.Beschreibung.Contains("PWA"));
-        Check("RF1 /plan nennt als Ziel die /login-Adresse", hilfe.Contains(ElternLogin) && !hilfe.Contains("Ziel https://taltavo.tech/ "));
+        Check("/plan nennt als Ziel die /login-Adresse", hilfe.Contains(ElternLogin) && !hilfe.Contains("Ziel https://taltavo.tech/ "));
     }
 
     /// <summary>Legt einen symbolischen Verweis an; false, wenn das ohne die noetigen Rechte nicht geht.</summary>
@@ -147,30 +147,30 @@ public static partial class WaechterDienstTests
         { return false; }
     }
 
-    /// <summary>RF3: begrenztes Lesen von .url-Dateien - im Speicher, im echten Dateisystem, im Dienst, im Helfer
+    /// <summary>Begrenztes Lesen von .url-Dateien - im Speicher, im echten Dateisystem, im Dienst, im Helfer
     /// und bei der Deinstallation.</summary>
     private static void BegrenztesLesenUndVertrauen()
     {
         string guten = InternetVerknuepfung(ElternLogin, RP.ElternIcon);
-        Check("RF3 Begrenztes Lesen: Inhalt unter dem Limit kommt vollstaendig zurueck",
+        Check("Begrenztes Lesen: Inhalt unter dem Limit kommt vollstaendig zurueck",
             BegrenztesLesen.Text(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(guten)), 4096) == guten);
-        Check("RF3 Begrenztes Lesen: genau 4096 Bytes werden gelesen, 4097 nicht (null)",
+        Check("Begrenztes Lesen: genau 4096 Bytes werden gelesen, 4097 nicht (null)",
             BegrenztesLesen.Text(new MemoryStream(new byte[4096]), 4096) is { Length: 4096 }
             && BegrenztesLesen.Text(new MemoryStream(new byte[4097]), 4096) == null);
         var wachsend = new WachsenderStrom(10, 1024 * 1024);
         // The stream reports a length of 10 but delivers 1 MiB, so a length check alone would
         // pass; the reader must stop after limit plus one bytes and return null, which Geliefert
         // bounds at 4097.
-        Check("RF3 Datei waechst NACH der Groessenpruefung (meldet 10 Bytes, liefert 1 MiB): null, und es werden hoechstens Limit+1 Bytes gelesen (nicht ungegrenzt)",
+        Check("Datei waechst NACH der Groessenpruefung (meldet 10 Bytes, liefert 1 MiB): null, und es werden hoechstens Limit+1 Bytes gelesen (nicht ungegrenzt)",
             BegrenztesLesen.Text(wachsend, 4096) == null && wachsend.Geliefert <= 4097);
         // Ungueltiges UTF-8: wirft nicht - Lesungen werden zu Text, der nie "unsere" ist.
-        string? leseung = null;
+        string? gelesen = null;
         bool wurfLesen = false;
         // Invalid UTF-8 must not throw; the catch only records a throw so the check can fail with
         // a message instead of aborting the test run.
-        try { leseung = BegrenztesLesen.Text(new MemoryStream([0xFF, 0xFE, 0x41]), 4096); }
+        try { gelesen = BegrenztesLesen.Text(new MemoryStream([0xFF, 0xFE, 0x41]), 4096); }
         catch (Exception ex) when (ex is System.Text.DecoderFallbackException || ex is ArgumentException) { wurfLesen = true; }
-        Check("RF3 Kein gueltiges UTF-8: wirft nicht (wird zu Text, der nie 'unsere' ist)", !wurfLesen && leseung != null && !ElternWeb.IstUnsere(leseung));
+        Check("Kein gueltiges UTF-8: wirft nicht (wird zu Text, der nie 'unsere' ist)", !wurfLesen && gelesen != null && !ElternWeb.IstUnsere(gelesen));
 
         // Echtes Dateisystem (kein FakeSetup): begrenztes Lesen eigener Dateien.
         string wurzel = Scratch("begrenzt");
@@ -183,7 +183,7 @@ public static partial class WaechterDienstTests
         File.WriteAllBytes(eins, new byte[4097]);
         string gross = Path.Combine(wurzel, "gross.url");
         File.WriteAllBytes(gross, new byte[8 * 1024 * 1024]); // 8 MiB Echtdaten
-        Check("RF3 Echt (Scratch): kleine Datei gelesen, 4096 Bytes gelesen, 4097 und 8 MiB = null, fehlende Datei und Ordner = null",
+        Check("Echt (Scratch): kleine Datei gelesen, 4096 Bytes gelesen, 4097 und 8 MiB = null, fehlende Datei und Ordner = null",
             sys.DateiLesenBegrenzt(klein, 4096) == guten
             && sys.DateiLesenBegrenzt(exakt, 4096) is { Length: 4096 }
             && sys.DateiLesenBegrenzt(eins, 4096) == null
@@ -195,14 +195,14 @@ public static partial class WaechterDienstTests
         // Even though the link target is small and well formed, the link is refused, so a link
         // cannot redirect the read to another file.
         if (VerweisAnlegen(verweis, klein))
-            Check("RF3 Echt (Scratch): ein Link (Symlink/Reparse-Punkt) wird nicht gelesen (null), auch wenn das Ziel klein ist",
+            Check("Echt (Scratch): ein Link (Symlink/Reparse-Punkt) wird nicht gelesen (null), auch wenn das Ziel klein ist",
                 sys.DateiLesenBegrenzt(verweis, 4096) == null);
 
         // Dienst/Helfer: eine uebergrosse Datei ist fremd; die eigene Datei daneben bleibt.
         string gross2 = InternetVerknuepfung(ElternLogin, RP.ElternIcon) + new string('x', 5000);
         // This precondition makes the oversized-file cases meaningful: the first 4096 bytes look
         // exactly like our shortcut, so only the size limit can mark the file as foreign.
-        Check("RF3 Test-Voraussetzung: die uebergrosse Datei sieht bis zum Limit wie unsere aus",
+        Check("Test-Voraussetzung: die uebergrosse Datei sieht bis zum Limit wie unsere aus",
             gross2.StartsWith(guten, StringComparison.Ordinal) && System.Text.Encoding.UTF8.GetByteCount(gross2) > 4096);
         var fG = new FakeSetup();
         var protG = new List<string>();
@@ -213,11 +213,11 @@ public static partial class WaechterDienstTests
         PflegeMit(fG, protG).Pflegen(KindSid, "Felix", wahlfrei: false);
         // An oversized file is neither overwritten nor deleted, because its origin cannot be
         // checked within the limit.
-        Check("RF3 Pflege (Dienst): uebergrosse .url gilt als fremd - weder ueberschrieben noch geloescht; die richtige daneben bleibt unberuehrt",
+        Check("Pflege (Dienst): uebergrosse .url gilt als fremd - weder ueberschrieben noch geloescht; die richtige daneben bleibt unberuehrt",
             fG.Dateien.GetValueOrDefault(deG) == gross2 && !fG.Ops.Contains("DateiSchreiben|" + deG)
             && !fG.Ops.Contains("DateiLoeschen|" + deG) && fG.Dateien[stG] == ElternWeb.UrlDatei(RP.ElternIcon));
         // Das Dienst-Lesen ist ueberall begrenzt: kein DateiLesen-Aufruf auf .url-Pfaden im Dienstlauf.
-        Check("RF3 Der Dienst liest keine .url mit dem unbegrenzten DateiLesen (auch nicht beim zweiten Vergleichslesen)",
+        Check("Der Dienst liest keine .url mit dem unbegrenzten DateiLesen (auch nicht beim zweiten Vergleichslesen)",
             !fG.UnbegrenztGelesen.Any(x => x.EndsWith(".url", StringComparison.OrdinalIgnoreCase)));
         // Helfer (Kind-Token): dasselbe Bild - die uebergrosse Datei auf dem Kinderdesktop ist fremd.
         var fH = new FakeSetup();
@@ -230,7 +230,7 @@ public static partial class WaechterDienstTests
         fH.Dateien[uebergrossKind] = gross2;
         fH.Ops.Clear();
         PflegeMit(fH, new List<string>()).KindSicherstellen(deskK, startK);
-        Check("RF3 Helfer (Kind-Token): uebergrosse .url auf dem Desktop des Kindes bleibt unveraendert (fremd), kein ungegrenztes Lesen",
+        Check("Helfer (Kind-Token): uebergrosse .url auf dem Desktop des Kindes bleibt unveraendert (fremd), kein ungegrenztes Lesen",
             fH.Dateien.GetValueOrDefault(uebergrossKind) == gross2 && !fH.Ops.Contains("DateiLoeschen|" + uebergrossKind)
             && !fH.UnbegrenztGelesen.Any(x => x.EndsWith(".url", StringComparison.OrdinalIgnoreCase)));
         // Deinstallation: die uebergrosse .url bleibt (fremd), die eigene wird entfernt.
@@ -241,7 +241,7 @@ public static partial class WaechterDienstTests
         fD.Dateien[deG] = gross2;
         fD.Dateien[stG] = ElternWeb.UrlDatei(RP.ElternIcon);
         int codeU = SetupReal(fD, ["/uninstall", "/quiet"]).Item1;
-        Check("RF3 Deinstallation: uebergrosse .url bleibt (fremd), die eigene daneben wird entfernt",
+        Check("Deinstallation: uebergrosse .url bleibt (fremd), die eigene daneben wird entfernt",
             codeU == 0 && fD.Dateien.GetValueOrDefault(deG) == gross2 && !fD.DateiExistiert(stG));
     }
 
@@ -253,10 +253,10 @@ public static partial class WaechterDienstTests
         sys.DateiSchreiben(ziel, "ERSTER");
         // Exactly one file may remain in the folder, so no temporary or '.neu' file is left behind
         // after the replace.
-        Check("RF5 DateiSchreiben: schreibt, ersetzt atomar und laesst keine .neu-/Temp-Datei zurueck",
+        Check("DateiSchreiben: schreibt, ersetzt atomar und laesst keine .neu-/Temp-Datei zurueck",
             File.ReadAllText(ziel) == "ERSTER" && Directory.GetFiles(wurzel).Select(Path.GetFileName).SequenceEqual(["FamilyGuard Eltern.url"]));
         sys.DateiSchreibenBytes(ziel, [1, 2, 3]);
-        Check("RF5 DateiSchreibenBytes: ebenso", File.ReadAllBytes(ziel).AsSpan().SequenceEqual(new byte[] { 1, 2, 3 })
+        Check("DateiSchreibenBytes: ebenso", File.ReadAllBytes(ziel).AsSpan().SequenceEqual(new byte[] { 1, 2, 3 })
             && Directory.GetFiles(wurzel).Length == 1);
         // Vorhandener Symlink auf dem deterministischen '<url>.neu': das Opfer darf nicht beschrieben werden;
         // der Inhalt landet am eigentlichen Ziel.
@@ -268,7 +268,7 @@ public static partial class WaechterDienstTests
         if (VerweisAnlegen(ziel2 + ".neu", opfer))
         {
             sys.DateiSchreiben(ziel2, "NEU");
-            Check("RF5 Ein vorhandener Symlink auf dem vorhersagbaren '<url>.neu' wird nie verfolgt: Opfer unveraendert, Ziel geschrieben",
+            Check("Ein vorhandener Symlink auf dem vorhersagbaren '<url>.neu' wird nie verfolgt: Opfer unveraendert, Ziel geschrieben",
                 File.ReadAllText(opfer) == "ORIGINAL" && File.ReadAllText(ziel2) == "NEU");
         }
         string ziel3 = Path.Combine(wurzel, "z3.url");
@@ -280,7 +280,7 @@ public static partial class WaechterDienstTests
         if (HartVerweis(ziel3 + ".neu", opfer3))
         {
             sys.DateiSchreibenBytes(ziel3, System.Text.Encoding.UTF8.GetBytes("NEU3"));
-            Check("RF5 Ein vorhandener Hardlink auf '<url>.neu' wird nie ueberschrieben (Bytes-Variante): Opfer unveraendert",
+            Check("Ein vorhandener Hardlink auf '<url>.neu' wird nie ueberschrieben (Bytes-Variante): Opfer unveraendert",
                 File.ReadAllText(opfer3) == "ORIGINAL3" && File.ReadAllText(ziel3) == "NEU3");
             // ... ebenso in der Text-Variante.
             string ziel4 = Path.Combine(wurzel, "z4.url");
@@ -288,7 +288,7 @@ public static partial class WaechterDienstTests
             File.WriteAllText(opfer4, "ORIGINAL4");
             HartVerweis(ziel4 + ".neu", opfer4);
             sys.DateiSchreiben(ziel4, "NEU4");
-            Check("RF5 ... und in der Text-Variante", File.ReadAllText(opfer4) == "ORIGINAL4" && File.ReadAllText(ziel4) == "NEU4");
+            Check("... und in der Text-Variante", File.ReadAllText(opfer4) == "ORIGINAL4" && File.ReadAllText(ziel4) == "NEU4");
         }
         // Ist das Ziel selbst ein Link, wird der Link ersetzt - nie sein Ziel beschrieben.
         string opfer5 = Path.Combine(wurzel, "opfer5.txt");
@@ -299,7 +299,7 @@ public static partial class WaechterDienstTests
         if (VerweisAnlegen(ziel5, opfer5))
         {
             sys.DateiSchreiben(ziel5, "NEU5");
-            Check("RF5 Ist das Ziel selbst ein Symlink, wird der Link ersetzt, nicht sein Ziel beschrieben: Opfer unveraendert",
+            Check("Ist das Ziel selbst ein Symlink, wird der Link ersetzt, nicht sein Ziel beschrieben: Opfer unveraendert",
                 File.ReadAllText(opfer5) == "ORIGINAL5" && File.ReadAllText(ziel5) == "NEU5");
         }
     }

@@ -16,12 +16,12 @@ public static partial class WaechterDienstTests
     /// <summary>Die Teile eines Helferschutz-Laufs: Kern, Uhr, die Fakes und
     /// die Schalter für den Helfer.</summary>
     private sealed record HelferschutzLauf(
-        DienstKern K,
-        Uhr U,
-        FakeSitzungen S,
-        FakeMelder M,
-        FakeDienstProzesse D,
-        FakeStarter St,
+        DienstKern Kern,
+        Uhr Uhr,
+        FakeSitzungen Sitzungen,
+        FakeMelder Melder,
+        FakeDienstProzesse Prozesse,
+        FakeStarter Starter,
         Func<bool> HelferDa,
         Action<bool> HelferSetzen);
 
@@ -328,7 +328,7 @@ public static partial class WaechterDienstTests
 
     /// <summary>Die Teile eines Laufs ohne Helferantwort: Kern, Uhr, Melder und
     /// der Schalter für den Helfer.</summary>
-    private sealed record StandbyLauf(DienstKern K, Uhr U, FakeMelder M, Action<bool> HelferSetzen);
+    private sealed record StandbyLauf(DienstKern Kern, Uhr Uhr, FakeMelder Melder, Action<bool> HelferSetzen);
 
     /// <summary>Eine Bestaetigung, die jeden Text merkt und fest vorgegeben
     /// antwortet.</summary>

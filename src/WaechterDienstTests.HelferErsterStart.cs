@@ -39,8 +39,8 @@ public static partial class WaechterDienstTests
         {
             SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app,
         };
-        // Only overrides ErsterStartNach when given. HE1 relies on the untouched default being
-        // HelferStartFrist.
+        // Only overrides ErsterStartNach when given. The check without a value relies on the
+        // untouched default being HelferStartFrist.
         if (ersterStart is { } erster)
         {
             k.ErsterStartNach = erster;
@@ -53,65 +53,65 @@ public static partial class WaechterDienstTests
         // The first start must come at least one tick in, no later than 10 s, and before the gap
         // counting at HelferStartFrist. Otherwise a fresh login would be reported as a gap before
         // any start was tried.
-        Check($"HE1 Konstanten: erster Start {DienstKern.HelferErsterStart.TotalSeconds} s liegt vor der Luecken-Zaehlung ({DienstKern.HelferStartFrist.TotalSeconds} s) und ist mindestens ein Takt",
+        Check($"Konstanten: erster Start {DienstKern.HelferErsterStart.TotalSeconds} s liegt vor der Luecken-Zaehlung ({DienstKern.HelferStartFrist.TotalSeconds} s) und ist mindestens ein Takt",
             DienstKern.HelferErsterStart >= Waechter.Takt && DienstKern.HelferErsterStart < DienstKern.HelferStartFrist && DienstKern.HelferErsterStart <= TimeSpan.FromSeconds(10));
         var ohne = ErstStartKern(null);
-        Check("HE1 ohne Angabe bleibt das bisherige Verhalten (erster Start erst nach HelferStartFrist)", ohne.K.ErsterStartNach == DienstKern.HelferStartFrist);
+        Check("Ohne Angabe bleibt das bisherige Verhalten (erster Start erst nach HelferStartFrist)", ohne.Kern.ErsterStartNach == DienstKern.HelferStartFrist);
 
         var lauf = ErstStartKern(DienstKern.HelferErsterStart);
         // At 4 s the first-start delay has not passed yet, so there are no calls and the state
         // stays 'verzug'.
         OhneHelfer(lauf, TimeSpan.FromSeconds(4));
-        Check($"HE2 Anmeldung: nach 4 s noch kein Start (erst nach {DienstKern.HelferErsterStart.TotalSeconds} s), Zustand 'verzug' - kein Ereignis ({lauf.St.Aufrufe.Count} Aufrufe)",
-            lauf.St.Aufrufe.Count == 0 && lauf.K.HelferSchutz is { Zustand: "verzug", Luecken: 0 });
+        Check($"Anmeldung: nach 4 s noch kein Start (erst nach {DienstKern.HelferErsterStart.TotalSeconds} s), Zustand 'verzug' - kein Ereignis ({lauf.Starter.Aufrufe.Count} Aufrufe)",
+            lauf.Starter.Aufrufe.Count == 0 && lauf.Kern.HelferSchutz is { Zustand: "verzug", Luecken: 0 });
         OhneHelfer(lauf, TimeSpan.FromSeconds(11));
         // Item2 is read from the fake monotonic clock. The five hours subtracted are taken as its
         // starting point, so the difference is the time since the run began.
-        Check($"HE2 Anmeldung: Helfer wird nach {DienstKern.HelferErsterStart.TotalSeconds} s ({lauf.St.Aufrufe.Count} Aufruf, Sitzung {(lauf.St.Aufrufe.Count > 0 ? lauf.St.Aufrufe[0].Item1 : -1)}) in der Sitzung des Kindes gestartet, nicht in einer anderen",
-            lauf.St.Aufrufe.Count == 1 && lauf.St.Aufrufe[0].Item1 == 3 && lauf.St.Aufrufe[0].Item2 - TimeSpan.FromHours(5) >= DienstKern.HelferErsterStart);
-        Check("HE2 Anmeldung: der Start zaehlt als Neustart, aber noch nicht als Luecke (Ereignis erst nach 60 s)",
-            lauf.K.HelferSchutz is { Luecken: 0, NeustartsHeute: 1 });
+        Check($"Anmeldung: Helfer wird nach {DienstKern.HelferErsterStart.TotalSeconds} s ({lauf.Starter.Aufrufe.Count} Aufruf, Sitzung {(lauf.Starter.Aufrufe.Count > 0 ? lauf.Starter.Aufrufe[0].Item1 : -1)}) in der Sitzung des Kindes gestartet, nicht in einer anderen",
+            lauf.Starter.Aufrufe.Count == 1 && lauf.Starter.Aufrufe[0].Item1 == 3 && lauf.Starter.Aufrufe[0].Item2 - TimeSpan.FromHours(5) >= DienstKern.HelferErsterStart);
+        Check("Anmeldung: der Start zaehlt als Neustart, aber noch nicht als Luecke (Ereignis erst nach 60 s)",
+            lauf.Kern.HelferSchutz is { Luecken: 0, NeustartsHeute: 1 });
 
         // From here on the helper shows up in the listing, as if it had reported in after the
         // single start.
         lauf.HelferSetzen(true);
-        Laufen(lauf.K, lauf.U, TimeSpan.FromSeconds(90), true, 3);
-        Check($"HE3 Helfer meldet sich nach dem Start: Zustand ok, kein Ereignis, genau ein Start ({lauf.St.Aufrufe.Count}), Status 'ok'",
-            lauf.K.HelferSchutz is { Zustand: "ok", Luecken: 0, FehltSeit: null } && lauf.St.Aufrufe.Count == 1 && lauf.M.Liste.Last().Zustand == "ok");
+        Laufen(lauf.Kern, lauf.Uhr, TimeSpan.FromSeconds(90), true, 3);
+        Check($"Helfer meldet sich nach dem Start: Zustand ok, kein Ereignis, genau ein Start ({lauf.Starter.Aufrufe.Count}), Status 'ok'",
+            lauf.Kern.HelferSchutz is { Zustand: "ok", Luecken: 0, FehltSeit: null } && lauf.Starter.Aufrufe.Count == 1 && lauf.Melder.Liste.Last().Zustand == "ok");
 
         var scheitert = ErstStartKern(DienstKern.HelferErsterStart);
         // Every start attempt fails from now on.
-        scheitert.St.Ergebnis = false;
+        scheitert.Starter.Ergebnis = false;
         OhneHelfer(scheitert, TimeSpan.FromSeconds(40));
         // Pairs each attempt with the next one to get the gaps between them. DefaultIfEmpty keeps
         // Min from throwing when there are fewer than two attempts. For example, attempts at 10 s
         // and 40 s give one gap of 30 s.
-        var abstand = scheitert.St.Aufrufe
-            .Zip(scheitert.St.Aufrufe.Skip(1), (x, y) => y.Item2 - x.Item2)
+        var abstand = scheitert.Starter.Aufrufe
+            .Zip(scheitert.Starter.Aufrufe.Skip(1), (x, y) => y.Item2 - x.Item2)
             .DefaultIfEmpty(TimeSpan.Zero)
             .Min();
         // Exactly two attempts in 40 s, and NeustartsHeute stays 0, so failed starts never count
         // as restarts.
-        Check($"HE4 Start scheitert: Wiederholung mit Abstand >= {DienstKern.HelferNeustartAbstand.TotalSeconds} s ({scheitert.St.Aufrufe.Count} Versuche in 40 s, kleinster Abstand {abstand.TotalSeconds} s), keine heisse Schleife",
-            scheitert.St.Aufrufe.Count == 2 && abstand >= DienstKern.HelferNeustartAbstand && scheitert.K.HelferSchutz.NeustartsHeute == 0);
+        Check($"Start scheitert: Wiederholung mit Abstand >= {DienstKern.HelferNeustartAbstand.TotalSeconds} s ({scheitert.Starter.Aufrufe.Count} Versuche in 40 s, kleinster Abstand {abstand.TotalSeconds} s), keine heisse Schleife",
+            scheitert.Starter.Aufrufe.Count == 2 && abstand >= DienstKern.HelferNeustartAbstand && scheitert.Kern.HelferSchutz.NeustartsHeute == 0);
 
         var luecke = ErstStartKern(DienstKern.HelferErsterStart);
         OhneHelfer(luecke, TimeSpan.FromSeconds(55));
-        Check($"HE5 55 s ohne Helfer: noch kein Ereignis ({luecke.K.HelferSchutz.Luecken})", luecke.K.HelferSchutz.Luecken == 0);
+        Check($"55 s ohne Helfer: noch kein Ereignis ({luecke.Kern.HelferSchutz.Luecken})", luecke.Kern.HelferSchutz.Luecken == 0);
         // 55 + 15 = 70 s without the helper crosses the 60 s limit once, which gives exactly one
         // event.
         OhneHelfer(luecke, TimeSpan.FromSeconds(15));
-        Check($"HE5 70 s ohne Helfer: genau ein Ereignis (Luecken {luecke.K.HelferSchutz.Luecken}), Zustand {luecke.K.HelferSchutz.Zustand}",
-            luecke.K.HelferSchutz is { Luecken: 1, Zustand: "fehlt" });
+        Check($"70 s ohne Helfer: genau ein Ereignis (Luecken {luecke.Kern.HelferSchutz.Luecken}), Zustand {luecke.Kern.HelferSchutz.Zustand}",
+            luecke.Kern.HelferSchutz is { Luecken: 1, Zustand: "fehlt" });
 
         // The helper is present from the start, so the restart comes from the ended-helper delay
         // and not from the first-start path.
         var beendet = ErstStartKern(DienstKern.HelferErsterStart, true);
-        Laufen(beendet.K, beendet.U, TimeSpan.FromSeconds(30), true, 3);
+        Laufen(beendet.Kern, beendet.Uhr, TimeSpan.FromSeconds(30), true, 3);
         beendet.HelferSetzen(false);
         OhneHelfer(beendet, TimeSpan.FromSeconds(15));
-        Check($"HE6 Helfer beendet: Neustart nach dem Verzug von {DienstKern.HelferNeustartVerzug.TotalSeconds} s wie bisher ({beendet.St.Aufrufe.Count} Aufrufe)",
-            beendet.St.Aufrufe.Count >= 1 && beendet.St.Aufrufe.All(x => x.Item1 == 3));
+        Check($"Helfer beendet: Neustart nach dem Verzug von {DienstKern.HelferNeustartVerzug.TotalSeconds} s wie bisher ({beendet.Starter.Aufrufe.Count} Aufrufe)",
+            beendet.Starter.Aufrufe.Count >= 1 && beendet.Starter.Aufrufe.All(x => x.Item1 == 3));
     }
 
     private static void NichtKindNieGezaehlt()
@@ -124,9 +124,9 @@ public static partial class WaechterDienstTests
             new WtsSitzung(4, AndereSid, true, false),
         }, 1);
         // Usage before the run; it must not move while only the admin is present.
-        long vorher = Genutzt(admin.K);
-        var antwort = admin.K.Meldung(4, KindMeldung(4));
-        Check("NK1 Meldung aus dem Admin-Konto wird abgelehnt ('" + antwort.Fehler + "'), ohne Auftraege",
+        long vorher = Genutzt(admin.Kern);
+        var antwort = admin.Kern.Meldung(4, KindMeldung(4));
+        Check("Meldung aus dem Admin-Konto wird abgelehnt ('" + antwort.Fehler + "'), ohne Auftraege",
             antwort is { Angenommen: false, Fehler: "Sitzung gehoert nicht zum Kinderkonto", Aktionen.Count: 0 });
 
         var zustaende = new List<string>();
@@ -135,25 +135,25 @@ public static partial class WaechterDienstTests
         // from session 4 that must yield no jobs.
         for (int i = 0; i < 40; i++)
         {
-            admin.U.Weiter(Waechter.Takt);
-            zustaende.Add(admin.K.Takt().Zustand);
-            auftraege += admin.K.Meldung(4, KindMeldung(4)).Aktionen.Count;
+            admin.Uhr.Weiter(Waechter.Takt);
+            zustaende.Add(admin.Kern.Takt().Zustand);
+            auftraege += admin.Kern.Meldung(4, KindMeldung(4)).Aktionen.Count;
         }
-        Check("NK2 nur ein Admin angemeldet (200 s): Zustand immer 'kind-nicht-angemeldet' (" + string.Join(",", zustaende.Distinct()) + ")",
+        Check("Nur ein Admin angemeldet (200 s): Zustand immer 'kind-nicht-angemeldet' (" + string.Join(",", zustaende.Distinct()) + ")",
             zustaende.All(z => z == "kind-nicht-angemeldet"));
-        Check($"NK3 Admin wird nie gezaehlt (genutzt {Genutzt(admin.K) - vorher} s), nie gesperrt (kein Beenden, kein Sperrfenster, {auftraege} Auftraege), nie als Luecke gemeldet",
-            Genutzt(admin.K) == vorher && auftraege == 0 && admin.D.Beendet.Count == 0 && admin.K.HelferSchutz is { Zustand: "kein-kind", Luecken: 0 });
-        Check($"NK4 fuer ein Admin-Konto wird nie ein Helfer gestartet ({admin.St.Aufrufe.Count} Starts)", admin.St.Aufrufe.Count == 0);
+        Check($"Admin wird nie gezaehlt (genutzt {Genutzt(admin.Kern) - vorher} s), nie gesperrt (kein Beenden, kein Sperrfenster, {auftraege} Auftraege), nie als Luecke gemeldet",
+            Genutzt(admin.Kern) == vorher && auftraege == 0 && admin.Prozesse.Beendet.Count == 0 && admin.Kern.HelferSchutz is { Zustand: "kein-kind", Luecken: 0 });
+        Check($"Fuer ein Admin-Konto wird nie ein Helfer gestartet ({admin.Starter.Aufrufe.Count} Starts)", admin.Starter.Aufrufe.Count == 0);
 
         // Default sessions, so child 3 and admin 4 are both signed in. A budget of 1 forces
         // blocking.
         var beide = ErstStartKern(DienstKern.HelferErsterStart, true, null, 1);
-        Laufen(beide.K, beide.U, TimeSpan.FromSeconds(40), true, 3);
+        Laufen(beide.Kern, beide.Uhr, TimeSpan.FromSeconds(40), true, 3);
         // Clears the kills from the first 40 s, so only those from the later phase are checked
         // against session 3.
-        beide.D.Beendet.Clear();
-        Laufen(beide.K, beide.U, TimeSpan.FromSeconds(40), true, 3);
-        Check("NK5 Kind und Admin gleichzeitig: beendet wird nur in der Sitzung des Kindes", beide.D.Beendet.All(x => x.Item3 == 3));
+        beide.Prozesse.Beendet.Clear();
+        Laufen(beide.Kern, beide.Uhr, TimeSpan.FromSeconds(40), true, 3);
+        Check("Kind und Admin gleichzeitig: beendet wird nur in der Sitzung des Kindes", beide.Prozesse.Beendet.All(x => x.Item3 == 3));
 
         // The child session is marked locked by the last flag.
         var gesperrt = ErstStartKern(DienstKern.HelferErsterStart, false, new List<WtsSitzung>
@@ -162,8 +162,8 @@ public static partial class WaechterDienstTests
             new WtsSitzung(4, AndereSid, true, false),
         }, 10);
         OhneHelfer(gesperrt, TimeSpan.FromSeconds(60));
-        Check($"NK6 gesperrte Kindersitzung: kein Helfer-Start, kein Ereignis ({gesperrt.St.Aufrufe.Count} Starts)",
-            gesperrt.St.Aufrufe.Count == 0 && gesperrt.K.HelferSchutz.Luecken == 0);
+        Check($"Gesperrte Kindersitzung: kein Helfer-Start, kein Ereignis ({gesperrt.Starter.Aufrufe.Count} Starts)",
+            gesperrt.Starter.Aufrufe.Count == 0 && gesperrt.Kern.HelferSchutz.Luecken == 0);
     }
 
     private static void InfobereichDienst()

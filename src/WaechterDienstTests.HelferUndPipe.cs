@@ -26,9 +26,9 @@ public static partial class WaechterDienstTests
         // Takt: Meldung an den Dienst → Auftrag → genau eine der fünf Aktionen.
         FakeHelferSys sys = new();
         FakeDienst dienst = new();
-        FakeErinnerung fenster = new();
+        FakeErinnerung erinnerung = new();
         FakeFenster browser = new();
-        HelferKern kern = new(sys, dienst, fenster, browser, null);
+        HelferKern kern = new(sys, dienst, erinnerung, browser, null);
 
         dienst.Antwort = new DienstAntwort(true, null, new List<HelferAktion>());
         var takt = kern.Takt();
@@ -43,13 +43,13 @@ public static partial class WaechterDienstTests
             new() { new HelferAktion("warnung5", Spiel, 300, null, 0, null, null) });
         kern.Takt();
         Check("warnung5 -> Erinnerungsfenster 'Noch 5 Minuten' mit App-Namen ohne .exe",
-            fenster.Liste.Count == 1 && fenster.Liste[0].Item2.Contains("5 Minuten")
-            && fenster.Liste[0].Item2.Contains("minecraft") && !fenster.Liste[0].Item2.Contains(".exe"));
+            erinnerung.Liste.Count == 1 && erinnerung.Liste[0].Item2.Contains("5 Minuten")
+            && erinnerung.Liste[0].Item2.Contains("minecraft") && !erinnerung.Liste[0].Item2.Contains(".exe"));
         dienst.Antwort = new DienstAntwort(true, null,
             new() { new HelferAktion("warnung1", Spiel, 60, null, 0, null, null) });
         kern.Takt();
         Check("warnung1 -> Erinnerungsfenster 'Noch 1 Minute'",
-            fenster.Liste.Count == 2 && fenster.Liste[1].Item2.Contains("1 Minute"));
+            erinnerung.Liste.Count == 2 && erinnerung.Liste[1].Item2.Contains("1 Minute"));
 
         dienst.Antwort = new DienstAntwort(true, null,
             new() { new HelferAktion("sperrseite", Spiel, 0, "http://127.0.0.1:5999/s/abc/?app=minecraft.exe", 0, null, null) });
@@ -63,14 +63,14 @@ public static partial class WaechterDienstTests
         // foreign https URL added nothing after the loopback URL.
         Check("sperrseite mit fremder URL wird nicht geoeffnet", browser.Urls.Count == 1);
         // Kein Browserfenster vorhanden: Hinweisfenster statt Sperrseite.
-        HelferKern ohneBrowser = new(sys, dienst, fenster, null, null);
+        HelferKern ohneBrowser = new(sys, dienst, erinnerung, null, null);
         dienst.Antwort = new DienstAntwort(true, null,
             new() { new HelferAktion("sperrseite", Spiel, 0, "http://127.0.0.1:5999/s/abc/?app=minecraft.exe", 0, null, null) });
         ohneBrowser.Takt();
         // The window list is shared across helper instances, so the notice shows up as its third
         // entry after the two warnings.
         Check("Kein Browser vorhanden: Hinweisfenster 'Zeit ist um' statt Sperrseite",
-            fenster.Liste.Count == 3 && fenster.Liste[2].Item2.Contains("Zeit"));
+            erinnerung.Liste.Count == 3 && erinnerung.Liste[2].Item2.Contains("Zeit"));
 
         // beenden: eigene PID + passender Name.
         dienst.Antwort = new DienstAntwort(true, null,
@@ -94,7 +94,7 @@ public static partial class WaechterDienstTests
         Check("Nie beendet: Schutzliste, sich selbst, unbekannte PID, Name passt nicht zur PID", sys.Kills.Count == 1);
 
         FakeHelferSys selbst = new() { OwnPid = 100 };
-        HelferKern kernSelbst = new(selbst, dienst, fenster, browser, null);
+        HelferKern kernSelbst = new(selbst, dienst, erinnerung, browser, null);
         dienst.Antwort = new DienstAntwort(true, null,
             new() { new HelferAktion("beenden", Spiel, 0, null, 100, null, null) });
         kernSelbst.Takt();
@@ -103,7 +103,7 @@ public static partial class WaechterDienstTests
         Check("Helfer beendet nie sich selbst, auch wenn Name und PID sonst passen", selbst.Kills.Count == 0);
 
         // --testmodus: nur die technische Testspiel-Kennung darf beendet werden.
-        HelferKern tm = new(sys, dienst, fenster, browser, name => name.StartsWith("vv-testspiel-", StringComparison.Ordinal));
+        HelferKern tm = new(sys, dienst, erinnerung, browser, name => name.StartsWith("vv-testspiel-", StringComparison.Ordinal));
         dienst.Antwort = new DienstAntwort(true, null, new()
         {
             new HelferAktion("beenden", Spiel, 0, null, 100, null, null),       // kein Testspiel
@@ -134,7 +134,7 @@ public static partial class WaechterDienstTests
         // Cap arithmetic: the fake window list already holds 3 entries (warnung5, warnung1, the
         // no-browser notice), so at most 64 more from this reply gives 67, and the 200 sent
         // actions are trimmed to 64 done items.
-        Check("Hoechstens 64 Auftraege je Antwort", fenster.Liste.Count <= 67 && viele.Erledigt.Count <= 64);
+        Check("Hoechstens 64 Auftraege je Antwort", erinnerung.Liste.Count <= 67 && viele.Erledigt.Count <= 64);
     }
 
     // --- Pipe-Server/-Client: Rundreise, ACL, Ablehnung, Ersatzantwort ---
@@ -177,7 +177,7 @@ public static partial class WaechterDienstTests
             cts.Token);
         // The session check accepts only the test's own session, standing in for the service's
         // session during the round trip.
-        var gut = new PipeDienstVerbindung(name, seher: s => s == eigeneSitzung, TimeSpan.FromSeconds(5));
+        var gut = new PipeDienstVerbindung(name, sitzungErlaubt: s => s == eigeneSitzung, TimeSpan.FromSeconds(5));
         var antwort = await Task.Run(() => gut.Senden(KindMeldung()));
         Check("Pipe-Rundreise: Antwort mit Auftrag, Server sieht die echte Client-Sitzung",
             antwort is { Angenommen: true } && antwort.Aktionen.Single().App == Spiel
@@ -185,7 +185,7 @@ public static partial class WaechterDienstTests
 
         // Unechter Dienst (Pipe-Besitzer hat eine andere Sitzung als erwartet) → Helfer meldet sich
         // nicht an und führt keinen Dienst-Auftrag aus. Der Pipe-Besitzer darf nichts sehen.
-        var falsch = new PipeDienstVerbindung(name, seher: s => s == 0, TimeSpan.FromSeconds(5));
+        var falsch = new PipeDienstVerbindung(name, sitzungErlaubt: s => s == 0, TimeSpan.FromSeconds(5));
         // The check rejects the real owner's session, so Senden must return null and the handler
         // count must stay at 1.
         var antwortFalsch = await Task.Run(() => falsch.Senden(KindMeldung()));
@@ -206,7 +206,7 @@ public static partial class WaechterDienstTests
             var n = 0;
             // A closed pipe or a missing reply within 5 seconds leaves n at 0, which still counts
             // as a rejection.
-            try { var zeit = roh.ReadAsync(buf); n = await zeit.AsTask().WaitAsync(TimeSpan.FromSeconds(5)); }
+            try { n = await roh.ReadAsync(buf).AsTask().WaitAsync(TimeSpan.FromSeconds(5)); }
             catch (Exception ex) when (ex is IOException or TimeoutException) { }
             var rohAntwort = Encoding.UTF8.GetString(buf, 0, n);
             Check("Ueberlange Nachricht: abgelehnt, Handler nicht aufgerufen",
@@ -219,11 +219,9 @@ public static partial class WaechterDienstTests
             await roh.ConnectAsync(5000);
             // The newline ends the message so the server parses it at once instead of waiting for
             // more input.
-            var schreiben = roh.WriteAsync(Encoding.UTF8.GetBytes("{kein json\n").AsMemory());
-            await schreiben;
+            await roh.WriteAsync(Encoding.UTF8.GetBytes("{kein json\n").AsMemory());
             var buf = new byte[4096];
-            var zeit = roh.ReadAsync(buf);
-            var n = await zeit.AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+            var n = await roh.ReadAsync(buf).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
             var rohAntwort = Encoding.UTF8.GetString(buf, 0, n);
             Check("Ungueltiges JSON: Antwort angenommen=false",
                 rohAntwort.Contains("\"angenommen\":false") && gesehen.Count == 1);
@@ -242,7 +240,7 @@ public static partial class WaechterDienstTests
 
         // Helfer ohne Dienst: null, innerhalb der Frist, ohne Ausnahme.
         var ohneDienst = new PipeDienstVerbindung("VELVERIO-Waechter-test-gibtsnicht-" + Guid.NewGuid().ToString("N"),
-            seher: _ => true, TimeSpan.FromSeconds(1));
+            sitzungErlaubt: _ => true, TimeSpan.FromSeconds(1));
         var sw = Stopwatch.StartNew();
         Check("Kein Dienst: Helfer bekommt null innerhalb der Frist",
             ohneDienst.Senden(KindMeldung(3)) is null && sw.Elapsed < TimeSpan.FromSeconds(5));

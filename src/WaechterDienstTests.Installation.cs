@@ -154,7 +154,7 @@ public static partial class WaechterDienstTests
         s5.Fehler.Add("DatenOrdnerSchuetzen");
         Check("Datenordner/Startregel scheitert: Exit 23, kein Dienst", Setup(s5, null, "/install", "/quiet", "/kind=Bratatra").Code == 23 && s5.DienstDef == null);
 
-        // 0.5.5 (A-C1): /install über einen LAUFENDEN Dienst. Scheitert die Installation, wird der
+        // /install über einen LAUFENDEN Dienst. Scheitert die Installation, wird der
         // Dienst nicht gestoppt zurückgelassen: er wird wieder gestartet, der Versuch protokolliert
         // (OK bzw. FEHLER), und der Exit-Code des ursprünglichen Installationsfehlers bleibt.
         var lf1 = new WaechterDienstTests.FakeSetup();
@@ -165,7 +165,7 @@ public static partial class WaechterDienstTests
         // Ops is cleared so the order checks cover only the failed second run.
         lf1.Ops.Clear();
         var (codeLf1, logLf1) = Setup(lf1, null, "/install", "/quiet", "/kind=Bratatra");
-        Check("A-C1 /install ueber laufenden Dienst, Kopieren scheitert: Exit 20, Dienst wieder gestartet und protokolliert",
+        Check("/install ueber laufenden Dienst, Kopieren scheitert: Exit 20, Dienst wieder gestartet und protokolliert",
             codeLf1 == 20 && lf1.DienstLaeuft
             && lf1.Index("DienstStoppen") >= 0 && lf1.Index("DienstStarten") > lf1.Index("DienstStoppen")
             && logLf1.Contains("OK     Dienst wieder gestartet"));
@@ -174,7 +174,7 @@ public static partial class WaechterDienstTests
         lf2.Fehler.Add("DienstEinrichten");
         lf2.Ops.Clear();
         var codeLf2 = Setup(lf2, null, "/install", "/quiet", "/kind=Bratatra").Code;
-        Check("A-C1 /install ueber laufenden Dienst, Dienst einrichten scheitert: Exit 21, Dienst laeuft wieder",
+        Check("/install ueber laufenden Dienst, Dienst einrichten scheitert: Exit 21, Dienst laeuft wieder",
             codeLf2 == 21 && lf2.DienstLaeuft);
         // Kontrolle zum Test daneben: lief der Dienst vorher NICHT, bleibt er auch im Fehlerfall gestoppt
         // (Zustand wie vorher) - es wird nichts gestartet, das vorher nicht lief.
@@ -186,7 +186,7 @@ public static partial class WaechterDienstTests
         lf3.Fehler.Add("DateiKopieren");
         lf3.Ops.Clear();
         var codeLf3 = Setup(lf3, null, "/install", "/quiet", "/kind=Bratatra").Code;
-        Check("A-C1 Kontrolle: Dienst lief vorher NICHT -> nach Fehler auch nicht gestartet (Zustand wie vorher), Exit 20",
+        Check("Kontrolle: Dienst lief vorher NICHT -> nach Fehler auch nicht gestartet (Zustand wie vorher), Exit 20",
             codeLf3 == 20 && !lf3.DienstLaeuft && lf3.Index("DienstStarten") < 0);
         // Scheitert auch der Wiederanlauf, wird das protokolliert - der ursprüngliche Code bleibt.
         var lf4 = new WaechterDienstTests.FakeSetup();
@@ -197,7 +197,7 @@ public static partial class WaechterDienstTests
         var (codeLf4, logLf4) = Setup(lf4, null, "/install", "/quiet", "/kind=Bratatra");
         // If the restart fails too, it is logged and the overall result is FEHLER. The exit code
         // still reports the first failure, 20.
-        Check("A-C1 Wiederanlauf scheitert selbst: Exit bleibt 20, FEHLER 'Dienst wieder gestartet' protokolliert",
+        Check("Wiederanlauf scheitert selbst: Exit bleibt 20, FEHLER 'Dienst wieder gestartet' protokolliert",
             codeLf4 == 20 && logLf4.Contains("FEHLER Dienst wieder gestartet") && logLf4.Contains("ERGEBNIS: FEHLER"));
     }
 
@@ -238,7 +238,7 @@ public static partial class WaechterDienstTests
     }
 
     /// <summary>
-    /// A-R32: Ein Ausfall beim Lesen des Zustands (ACL-/IO-Fehler) wird nicht wie "noch nie geschrieben"
+    /// Ein Ausfall beim Lesen des Zustands (ACL-/IO-Fehler) wird nicht wie "noch nie geschrieben"
     /// behandelt: keine Ausnahme, protokolliert, nach 60 s neu versucht; ein Stopp beendet ohne Ausnahme.
     /// Außerdem endet der Dienstprozess mit Exit 1, wenn die Dienstschleife unerwartet wirft oder ohne
     /// Stopp-Anforderung endet; ein regulärer Stopp setzt keinen Exit-Code.
@@ -249,38 +249,38 @@ public static partial class WaechterDienstTests
         var z1 = new WaechterDienstTests.LeseVersuche();
         // The fake's lists and counter are reset before each scenario, because the same object z1
         // is reused.
-        z1.log = new List<string>(); z1.warte = new List<TimeSpan>(); z1.n = 0;
+        z1.log = new List<string>(); z1.warte = new List<TimeSpan>(); z1.versuche = 0;
         var (wert1, fehler1) = Oeffnen(z1.AclFehlerLesen);
         // Three attempts with two 60 s waits in between mean that each failed attempt waits
         // exactly once and logs exactly once before the next try.
-        Check("A-R32 Zustand wirft ACL-/IO-Fehler (CheckPrivate): keine Ausnahme, 60 s warten, neu versuchen, je Versuch ein Logeintrag",
-            wert1 == "kern" && fehler1 == null && z1.n == 3
+        Check("Zustand wirft ACL-/IO-Fehler (CheckPrivate): keine Ausnahme, 60 s warten, neu versuchen, je Versuch ein Logeintrag",
+            wert1 == "kern" && fehler1 == null && z1.versuche == 3
             && z1.warte.Count == 2 && z1.warte.All(x => x == TimeSpan.FromSeconds(60))
             && z1.log.Count(x => x.Contains("UnauthorizedAccessException")) == 2);
         // (2) Defekter Zustand, auch das Beiseitelegen scheitert: keine Ausnahme, protokolliert, nach 60 s neu.
-        z1.log.Clear(); z1.warte.Clear(); z1.n = 0;
+        z1.log.Clear(); z1.warte.Clear(); z1.versuche = 0;
         var (wert2, fehler2) = Oeffnen(z1.BeiseitelegenScheitert);
-        Check("A-R32 defekter Zustand, Beiseitelegen scheitert (IOException): keine Ausnahme, protokolliert, nach 60 s neu",
+        Check("Defekter Zustand, Beiseitelegen scheitert (IOException): keine Ausnahme, protokolliert, nach 60 s neu",
             wert2 == "kern" && fehler2 == null && z1.warte.Count == 1
             && z1.log.Any(x => x.Contains("beiseitelegen") && x.Contains("IOException")));
         // Kontrolle: lässt sich der defekte Zustand beiseitelegen, folgt sofort ein neuer Versuch ohne Wartezeit.
-        z1.log.Clear(); z1.warte.Clear(); z1.n = 0; z1.gelegt = false;
+        z1.log.Clear(); z1.warte.Clear(); z1.versuche = 0; z1.gelegt = false;
         var (wert3, fehler3) = Oeffnen(z1.BeiseitegelegtLesen);
-        // Only when the broken state could be set aside does the next attempt follow at once. z1.n
-        // == 2 means the failure and the successful read.
-        Check("A-R32 Kontrolle: defekter Zustand beiseitegelegt -> sofort neu, ohne Wartezeit (wie bisher)",
-            wert3 == "kern" && fehler3 == null && z1.gelegt && z1.n == 2 && z1.warte.Count == 0
+        // Only when the broken state could be set aside does the next attempt follow at once.
+        // z1.versuche == 2 means the failure and the successful read.
+        Check("Kontrolle: defekter Zustand beiseitegelegt -> sofort neu, ohne Wartezeit (wie bisher)",
+            wert3 == "kern" && fehler3 == null && z1.gelegt && z1.versuche == 2 && z1.warte.Count == 0
             && z1.log.Any(x => x.Contains("beiseitegelegt")));
         // (3) Der Zustand bleibt defekt: keine heiße Schleife, ein Stopp beendet ohne Ausnahme mit null.
-        z1.log.Clear(); z1.warte.Clear(); z1.n = 0;
+        z1.log.Clear(); z1.warte.Clear(); z1.versuche = 0;
         // StoppVersuch cancels through its own CancellationTokenSource. The finally block disposes
         // it even when the check throws.
         var z2 = new WaechterDienstTests.StoppVersuch { Versuche = z1, cts = new CancellationTokenSource() };
         try
         {
             var (wert4, fehler4) = Oeffnen(z2.DefektBisStopp);
-            Check("A-R32 Zustand bleibt defekt: keine heisse Schleife (je Wartezeit hoechstens 2 Versuche), Stopp beendet ohne Ausnahme mit null",
-                wert4 == null && fehler4 == null && z1.warte.Count == 3 && z1.n <= 2 * z1.warte.Count);
+            Check("Zustand bleibt defekt: keine heisse Schleife (je Wartezeit hoechstens 2 Versuche), Stopp beendet ohne Ausnahme mit null",
+                wert4 == null && fehler4 == null && z1.warte.Count == 3 && z1.versuche <= 2 * z1.warte.Count);
         }
         finally { z2.cts?.Dispose(); }
 
@@ -289,13 +289,13 @@ public static partial class WaechterDienstTests
         var (exit1, log1, fehler5) = Rahmen(_ => throw new InvalidOperationException("unerwartet"), CancellationToken.None);
         // The service control manager only restarts the service after a non-zero exit. That is why
         // an unexpected exception has to end the process with 1.
-        Check("A-R32 Dienstschleife wirft unerwartet: Prozess-Ende mit Exit 1 (SCM-Wiederherstellung greift nur bei Exit != 0), Log nennt den Typ",
+        Check("Dienstschleife wirft unerwartet: Prozess-Ende mit Exit 1 (SCM-Wiederherstellung greift nur bei Exit != 0), Log nennt den Typ",
             exit1 == 1 && log1.Any(x => x.Contains("InvalidOperationException")));
         // Endet die Schleife ohne Stopp-Anforderung, ist das ebenfalls ein Fehler: Exit 1.
         var (exit2, log2, fehler6) = Rahmen(_ => Task.CompletedTask, CancellationToken.None);
         // A loop that completes without a stop request would leave a running process that enforces
         // nothing. It is treated as a failure.
-        Check("A-R32 Dienstschleife endet ohne Stopp-Anforderung: ebenfalls Exit 1 (sonst Zombie-Dienst ohne Durchsetzung)",
+        Check("Dienstschleife endet ohne Stopp-Anforderung: ebenfalls Exit 1 (sonst Zombie-Dienst ohne Durchsetzung)",
             exit2 == 1 && log2.Count > 0);
         // Regulärer Stopp: Abbruch, auch mit Folgefehler, setzt keinen Exit-Code.
         using (var cts = new CancellationTokenSource())
@@ -305,7 +305,7 @@ public static partial class WaechterDienstTests
             cts.Cancel();
             var (exit3, _, _) = Rahmen(t => { t.ThrowIfCancellationRequested(); return Task.CompletedTask; }, cts.Token);
             var (exit4, _, f8) = Rahmen(_ => throw new IOException("beim Beenden"), cts.Token);
-            Check("A-R32 Kontrolle: regulaerer Stopp (Abbruch, auch mit Folgefehler beim Beenden) -> kein Prozess-Ende",
+            Check("Kontrolle: regulaerer Stopp (Abbruch, auch mit Folgefehler beim Beenden) -> kein Prozess-Ende",
                 exit3 == null && exit4 == null && f8 == null);
         }
     }
@@ -362,8 +362,8 @@ public static partial class WaechterDienstTests
         // running.
         Check("Deinstallation ohne /quiet, Abbruch -> Exit 4, nichts entfernt", Setup(bleibt, new WaechterDienstTests.FakeFrage(false), "/uninstall").Code == 4
             && bleibt.Ops.Count == 0 && bleibt.DienstLaeuft);
-        var nichtZiel = new WaechterDienstTests.FakeSetup { IstAdmin = false };
-        Check("Deinstallation ohne Adminrechte -> Exit 3", Setup(nichtZiel, null, "/uninstall", "/quiet").Code == 3 && nichtZiel.Ops.Count == 0);
+        var ohneAdmin = new WaechterDienstTests.FakeSetup { IstAdmin = false };
+        Check("Deinstallation ohne Adminrechte -> Exit 3", Setup(ohneAdmin, null, "/uninstall", "/quiet").Code == 3 && ohneAdmin.Ops.Count == 0);
     }
 
     /// <summary>Eine kurze Regel: gleiches Budget an Schul- und Wochenendtagen, der Rechner ist immer erlaubt.</summary>

@@ -53,9 +53,9 @@ public static partial class WaechterDienstTests
             // rejection happened before any step ran. The rejected forms are too short, contain a
             // digit 1, have too many groups, or are empty.
             var a = Installiert();
-            var (ex, _) = Setup(a, null, code, "/quiet");
+            var (exit, _) = Setup(a, null, code, "/quiet");
             Check($"Falsches Codeformat ({code}): Exit 2, nichts geaendert",
-                ex == 2 && !a.Ops.Any());
+                exit == 2 && !a.Ops.Any());
         }
         var http = Installiert();
         // The relay must be https. An http relay is turned away during argument checking with exit

@@ -6,7 +6,7 @@ namespace FenvaRix;
 
 /// <summary>
 /// Waechter-Dienst-Tests: Dienstkern (DienstKern) und Dienstschicht (WaechterPipe) mit
-/// Fake-Hebeln, inklusive echtem Named-Pipe-Transport; Abnahme 3.1. Kein Sendversuch,
+/// Fake-Hebeln, inklusive echtem Named-Pipe-Transport. Kein Sendversuch,
 /// kein Dienst, keine Netzwerk-Portbindung, keine Kindsitzung.
 /// Aufruf: FenvaRix waechter-dienst-tests
 /// </summary>
@@ -17,16 +17,16 @@ public static partial class WaechterDienstTests
         // Neben der Admin-Pruefung zaehlt die Identitaet des Absenders (ProcessPath).
         // Fremder Pfad -> abgelehnt; der echte Helferpfad wird weiter unten ueber den
         // echten Transport geprueft.
-        Check("3.1 Absender: gleiche EXE (Gross/Klein egal) erlaubt",
+        Check("Absender: gleiche EXE (Gross/Klein egal) erlaubt",
             HelferAbsender.Erlaubt(@"c:\program files\velverio\fenvarix.exe", @"C:\Program Files\VELVERIO\FenvaRix.exe"));
-        Check("3.1 Absender: andere EXE (eigenes Programm im Benutzerordner, gleicher Dateiname) abgelehnt",
+        Check("Absender: andere EXE (eigenes Programm im Benutzerordner, gleicher Dateiname) abgelehnt",
             !HelferAbsender.Erlaubt(@"C:\Users\testnutzer\Downloads\FenvaRix.exe", @"C:\Program Files\VELVERIO\FenvaRix.exe"));
-        Check("3.1 Absender: unbekannt (null/leer) abgelehnt, fail-closed",
+        Check("Absender: unbekannt (null/leer) abgelehnt, fail-closed",
             !HelferAbsender.Erlaubt(null, @"C:\Program Files\VELVERIO\FenvaRix.exe")
             && !HelferAbsender.Erlaubt("", @"C:\Program Files\VELVERIO\FenvaRix.exe")
             && !HelferAbsender.Erlaubt(@"C:\Program Files\VELVERIO\FenvaRix.exe", "")
             && !HelferAbsender.Erlaubt(@"C:\Program Files\VELVERIO\FenvaRix.exe", null));
-        Check("3.1 Absender: relativer Pfad abgelehnt", !HelferAbsender.Erlaubt("FenvaRix.exe", "FenvaRix.exe"));
+        Check("Absender: relativer Pfad abgelehnt", !HelferAbsender.Erlaubt("FenvaRix.exe", "FenvaRix.exe"));
 
         // DienstProzesseWindows: nur die eigene Sitzung, EXE-Namen nie mit Pfad.
         var prozesse = new DienstProzesseWindows();
@@ -34,27 +34,27 @@ public static partial class WaechterDienstTests
         IReadOnlyList<WaechterProzess>? liste = prozesse.Sitzung(eigene.SessionId);
         // The service reports names with ".exe" appended, while Process.ProcessName has no
         // extension.
-        Check("3.1 Dienst-Prozessliste (Windows): eigene Sitzung enthaelt diesen Prozess mit EXE-Namen", liste != null && liste.Any(p => p.Pid == eigene.Id && p.Name == eigene.ProcessName + ".exe" && p.SessionId == eigene.SessionId));
-        Check("3.1 Dienst-Prozessliste (Windows): nie Prozesse anderer Sitzungen", liste != null && liste.All(p => p.SessionId == eigene.SessionId));
+        Check("Dienst-Prozessliste (Windows): eigene Sitzung enthaelt diesen Prozess mit EXE-Namen", liste != null && liste.Any(p => p.Pid == eigene.Id && p.Name == eigene.ProcessName + ".exe" && p.SessionId == eigene.SessionId));
+        Check("Dienst-Prozessliste (Windows): nie Prozesse anderer Sitzungen", liste != null && liste.All(p => p.SessionId == eigene.SessionId));
 
         // Beenden: nur passender Name in passender Sitzung, nie der eigene Prozess.
         // Echter Kill auf einen harmlosen Testprozess.
         var psi = new ProcessStartInfo("cmd.exe", "/c ping -n 30 127.0.0.1") { CreateNoWindow = true, UseShellExecute = false };
         // The ping keeps cmd.exe alive for about 30 seconds, long enough for the rejected attempts
         // to show the process still running.
-        using (Process haerter = Process.Start(psi)!)
+        using (Process testProzess = Process.Start(psi)!)
         {
-            Check("3.1 Dienst-Beenden (Windows): falscher Name -> abgelehnt, Prozess laeuft weiter",
-                !prozesse.Beenden(haerter.Id, Spiel, eigene.SessionId) && !haerter.HasExited);
-            Check("3.1 Dienst-Beenden (Windows): falsche Sitzung -> abgelehnt",
-                !prozesse.Beenden(haerter.Id, "cmd.exe", eigene.SessionId + 1) && !haerter.HasExited);
-            Check("3.1 Dienst-Beenden (Windows): nie der eigene Prozess",
+            Check("Dienst-Beenden (Windows): falscher Name -> abgelehnt, Prozess laeuft weiter",
+                !prozesse.Beenden(testProzess.Id, Spiel, eigene.SessionId) && !testProzess.HasExited);
+            Check("Dienst-Beenden (Windows): falsche Sitzung -> abgelehnt",
+                !prozesse.Beenden(testProzess.Id, "cmd.exe", eigene.SessionId + 1) && !testProzess.HasExited);
+            Check("Dienst-Beenden (Windows): nie der eigene Prozess",
                 !prozesse.Beenden(eigene.Id, eigene.ProcessName + ".exe", eigene.SessionId));
-            Check("3.1 Dienst-Beenden (Windows): passender Prozess wird beendet", prozesse.Beenden(haerter.Id, "cmd.exe", eigene.SessionId) && haerter.HasExited);
+            Check("Dienst-Beenden (Windows): passender Prozess wird beendet", prozesse.Beenden(testProzess.Id, "cmd.exe", eigene.SessionId) && testProzess.HasExited);
             // Cleans up if the end check failed, so the helper process does not outlive the test.
-            if (!haerter.HasExited) haerter.Kill();
+            if (!testProzess.HasExited) testProzess.Kill();
         }
-        Check("3.1 Dienst-Beenden (Windows): PID existiert nicht -> false",
+        Check("Dienst-Beenden (Windows): PID existiert nicht -> false",
             !prozesse.Beenden(2147483640, "cmd.exe", eigene.SessionId));
 
         // Echter Transport: je Fall ein Server, eine Verbindung. Gegenprobe: mit dem echten
@@ -85,16 +85,16 @@ public static partial class WaechterDienstTests
             // the server task on the same context; the 5-second connection timeout bounds it.
             DienstAntwort? antwort = await Task.Run(() => verbindung.Senden(KindMeldung(sitzung)));
             if (erwartet)
-                Check("3.1 echte Pipe Gegenprobe: die Helfer-EXE selbst wird angenommen",
+                Check("Echte Pipe Gegenprobe: die Helfer-EXE selbst wird angenommen",
                     antwort is { Angenommen: true } && gesehen == 1);
             else
-                Check("3.1 echte Pipe: Programm, das nicht die Helfer-EXE ist, wird abgelehnt (Handler nie aufgerufen)",
+                Check("Echte Pipe: Programm, das nicht die Helfer-EXE ist, wird abgelehnt (Handler nie aufgerufen)",
                     antwort is { Angenommen: false, Fehler: "Absender ist nicht der Waechter-Helfer" } && gesehen == 0);
             cts.Cancel();
             // Bounded wait so a server that ignores cancellation fails this check instead of
             // hanging the test run; WhenAny returns the delay task in that case.
             Task ende = await Task.WhenAny(server, Task.Delay(TimeSpan.FromSeconds(10)));
-            Check("3.1 echte Pipe: Server endet nach Abbruch", ende == server);
+            Check("Echte Pipe: Server endet nach Abbruch", ende == server);
         }
     }
 
@@ -120,17 +120,17 @@ public static partial class WaechterDienstTests
             ohne.Count(a => a.App == HerstellerHelfer) == 1);
         Check("Dienst fensterlos: Spiel mit Fenster und gleicher PID - Sperrseite einmal (wie bisher)",
             ohne.Count(a => a.App == Spiel) == 1);
-        List<HelferAktion> derAngegebene = AktionenJeTakt((sitz, pid) => new HelferMeldung(50,
+        List<HelferAktion> fremdePid = AktionenJeTakt((sitz, pid) => new HelferMeldung(50,
             new WaechterProzess(100, Spiel, sitz),
             0L,
             new List<WaechterProzess> { new(100, Spiel, sitz, true), new(50, "VELVERIO-Waechter-Setup.exe", sitz), new(999, HerstellerHelfer, sitz, false) }));
-        List<HelferAktion> derAngegebeneAus = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(derAngegebene, a => a.Art == "sperrseite"));
+        List<HelferAktion> fremdePidSperrseiten = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(fremdePid, a => a.Art == "sperrseite"));
         // PID 999 is not in the service's own process list, so its HatFenster=false must be
         // ignored and the lock page must keep repeating for each new helper PID.
         Check("Dienst fensterlos: Angabe nur fuer PIDs der eigenen Liste - fremde PID 999 zaehlt nicht, Sperrseite wie bisher wiederholt",
-            derAngegebeneAus.Count(a => a.App == HerstellerHelfer) >= 3);
+            fremdePidSperrseiten.Count(a => a.App == HerstellerHelfer) >= 3);
         Check("Dienst fensterlos: ... Beenden auch hier jedes Mal",
-            derAngegebene.Count(a => a.Art == "beenden" && a.App == HerstellerHelfer) >= 20);
+            fremdePid.Count(a => a.Art == "beenden" && a.App == HerstellerHelfer) >= 20);
         List<HelferAktion> ohneAngaben = AktionenJeTakt((sitz, pid) => new HelferMeldung(50,
             new WaechterProzess(100, Spiel, sitz),
             0L,
@@ -148,12 +148,12 @@ public static partial class WaechterDienstTests
             new List<WaechterProzess> { new(100, Spiel, sitz, true), new(50, "VELVERIO-Waechter-Setup.exe", sitz), new(999, "fremd.exe", sitz, true), new(pid, HerstellerHelfer, sitz, false) }));
         // A windowed entry for an unknown PID must produce neither an end order nor a lock page;
         // only processes the service itself sees may trigger actions.
-        Check("Dienst fensterlos Z1: fremde PID 999 mit HatFenster=true aus der Meldung erzeugt keinen Prozess - kein Beenden-Auftrag, keine Sperrseite fuer fremd.exe",
+        Check("Dienst fensterlos: fremde PID 999 mit HatFenster=true aus der Meldung erzeugt keinen Prozess - kein Beenden-Auftrag, keine Sperrseite fuer fremd.exe",
             !eingeschmuggelt.Any(a => a.Pid == 999) && !eingeschmuggelt.Any(a => a.App == "fremd.exe"));
-        Check("Dienst fensterlos Z1: ... der echte fensterlose Helfer bleibt bei genau einer Sperrseite",
+        Check("Dienst fensterlos: ... der echte fensterlose Helfer bleibt bei genau einer Sperrseite",
             eingeschmuggelt.Count(a => a.Art == "sperrseite" && a.App == HerstellerHelfer) == 1);
 
-        // Z2: 300 zusaetzliche Meldeprozesse mit hatFenster bleiben per JSON-Zeile unter der
+        // 300 zusaetzliche Meldeprozesse mit hatFenster bleiben per JSON-Zeile unter der
         // Haelfte von MaxBytes; die Angabe ueberlebt die Zeile.
         List<WaechterProzess> viele = System.Linq.Enumerable.Range(1000, 300)
             .Select(i => new WaechterProzess(i, "prozess" + i + ".exe", 3, i % 2 == 0)).ToList();
@@ -166,16 +166,16 @@ public static partial class WaechterDienstTests
         int bytes = System.Text.Encoding.UTF8.GetByteCount(zeile);
         // Half of MaxBytes leaves headroom for longer names or more processes before a real report
         // hits the limit.
-        Check($"Dienst fensterlos Z2: Meldung mit 302 Prozessen inkl. hatFenster = {bytes} B, hoechstens die Haelfte von MaxBytes {ScreenTimeJson.MaxBytes}",
+        Check($"Dienst fensterlos: Meldung mit 302 Prozessen inkl. hatFenster = {bytes} B, hoechstens die Haelfte von MaxBytes {ScreenTimeJson.MaxBytes}",
             bytes < ScreenTimeJson.MaxBytes / 2);
         var u = new Uhr { Wall = L("2026-11-04 15:00") };
-        var lauf = new FakeSitzungen { Liste = new List<WtsSitzung> { new(3, KindSid, true) } };
-        var dienst = new DienstKern(KindKonfig, lauf, new ZaehlKanal { Regel = new PolicyEnvelope(1, KurzRegel(60)) }, new FakeMelder(),
+        var sitzungen = new FakeSitzungen { Liste = new List<WtsSitzung> { new(3, KindSid, true) } };
+        var dienst = new DienstKern(KindKonfig, sitzungen, new ZaehlKanal { Regel = new PolicyEnvelope(1, KurzRegel(60)) }, new FakeMelder(),
             null, () => u.Wall, () => u.Mono, new FakeDienstProzesse { Quelle = sz => viele.Where(p => p.SessionId == sz).ToList() }, null, null, null);
         DienstAntwort grossAntwort = dienst.Meldung(3, gross);
-        Check("Dienst fensterlos Z2: grosse Meldung wird angenommen", grossAntwort.Angenommen && grossAntwort.Fehler == null);
+        Check("Dienst fensterlos: grosse Meldung wird angenommen", grossAntwort.Angenommen && grossAntwort.Fehler == null);
         HelferMeldung? echt = JsonSerializer.Deserialize<HelferMeldung>(zeile, ScreenTimeJson.Options);
-        Check("Dienst fensterlos Z2: hatFenster ueberlebt die JSON-Zeile (true/false/null je Prozess)",
+        Check("Dienst fensterlos: hatFenster ueberlebt die JSON-Zeile (true/false/null je Prozess)",
             echt is { Prozesse.Count: 302 }
             && echt.Prozesse.First(p => p.Pid == 1000).HatFenster == true
             && echt.Prozesse.First(p => p.Pid == 1001).HatFenster == false
@@ -185,7 +185,7 @@ public static partial class WaechterDienstTests
         HelferMeldung? ohneAlt = JsonSerializer.Deserialize<HelferMeldung>(
             "{\"pid\":50,\"vordergrund\":null,\"leerlaufSekunden\":0,\"prozesse\":[{\"pid\":100,\"name\":\"minecraft.exe\",\"sessionId\":3}]}",
             ScreenTimeJson.Options);
-        Check("Dienst fensterlos Z2: Zeile eines alten Helfers ohne hatFenster -> HatFenster null (fail-safe)",
+        Check("Dienst fensterlos: Zeile eines alten Helfers ohne hatFenster -> HatFenster null (fail-safe)",
             ohneAlt is { } && ohneAlt.Prozesse.Single().HatFenster is null);
     }
 
@@ -197,10 +197,10 @@ public static partial class WaechterDienstTests
     /// Helfer-PID 50 in der Prozessquelle des Dienstes steht; der Setter im Lauf aendert
     /// das nachtraeglich.
     /// </summary>
-    private static HelferschutzLauf HelferschutzKern(int grace = 10, bool helfer = true)
+    private static HelferschutzLauf HelferschutzKern(int budget = 10, bool helfer = true)
     {
         var u = new Uhr { Wall = L("2026-11-04 15:00") };
-        var lauf = new FakeSitzungen
+        var sitzungen = new FakeSitzungen
         {
             Liste = new List<WtsSitzung>
             {
@@ -210,7 +210,7 @@ public static partial class WaechterDienstTests
             }
         };
         var melder = new FakeMelder();
-        var kanal = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(grace)) };
+        var kanal = new FakeKanal { Regel = new PolicyEnvelope(1, KurzRegel(budget)) };
         var dienstProzesse = new FakeDienstProzesse
         {
             // PID 50 zaehlt nur, solange der Helfer "da" ist — so spielt der Filter den
@@ -218,12 +218,12 @@ public static partial class WaechterDienstTests
             Quelle = sz => KindMeldung(sz).Prozesse.Where(p => p.SessionId == sz && (helfer || p.Pid != 50)).ToList()
         };
         var starter = new FakeStarter { Mono = () => u.Mono };
-        var dienst = new DienstKern(KindKonfig, lauf, kanal, melder, null, () => u.Wall, () => u.Mono,
+        var dienst = new DienstKern(KindKonfig, sitzungen, kanal, melder, null, () => u.Wall, () => u.Mono,
             dienstProzesse, null, starter, null)
         {
             SperrseitenUrl = app => "http://127.0.0.1:5999/s/abc/?app=" + app
         };
-        return new HelferschutzLauf(dienst, u, lauf, melder, dienstProzesse, starter, () => helfer, b => helfer = b);
+        return new HelferschutzLauf(dienst, u, sitzungen, melder, dienstProzesse, starter, () => helfer, b => helfer = b);
     }
 
     /// <summary>
@@ -237,8 +237,8 @@ public static partial class WaechterDienstTests
         // and zero yields an empty list.
         for (var t = TimeSpan.Zero; t < dauer; t += Waechter.Takt)
         {
-            l.U.Weiter(Waechter.Takt);
-            zustaende.Add(l.K.Takt().Zustand);
+            l.Uhr.Weiter(Waechter.Takt);
+            zustaende.Add(l.Kern.Takt().Zustand);
         }
         return zustaende;
     }

@@ -82,19 +82,19 @@ public static partial class WaechterDienstTests
     {
         public List<string> log = new();
         public List<TimeSpan> warte = new();
-        public int n;
+        public int versuche;
         public bool gelegt;
 
         public Task Warten(TimeSpan d, CancellationToken ct) { warte.Add(d); return Task.CompletedTask; }
 
         public async Task<string> AclFehlerLesen() => (await DienstStart.ZustandOeffnen(
-            () => ++n < 3 ? throw new UnauthorizedAccessException("ACL") : "kern", () => gelegt = true, log.Add, Warten, CancellationToken.None))!;
+            () => ++versuche < 3 ? throw new UnauthorizedAccessException("ACL") : "kern", () => gelegt = true, log.Add, Warten, CancellationToken.None))!;
 
         public async Task<string> BeiseitelegenScheitert() => (await DienstStart.ZustandOeffnen(
-            () => ++n < 2 ? throw new JsonException("defekt") : "kern", () => throw new IOException("gesperrt"), log.Add, Warten, CancellationToken.None))!;
+            () => ++versuche < 2 ? throw new JsonException("defekt") : "kern", () => throw new IOException("gesperrt"), log.Add, Warten, CancellationToken.None))!;
 
         public async Task<string> BeiseitegelegtLesen() => (await DienstStart.ZustandOeffnen(
-            () => { n++; return gelegt ? "kern" : throw new JsonException("defekt"); },
+            () => { versuche++; return gelegt ? "kern" : throw new JsonException("defekt"); },
             () => gelegt = true, log.Add, Warten, CancellationToken.None))!;
     }
 
@@ -105,7 +105,7 @@ public static partial class WaechterDienstTests
         public CancellationTokenSource? cts;
 
         public async Task<string> DefektBisStopp() => (await DienstStart.ZustandOeffnen<string>(
-            () => { Versuche.n++; throw new JsonException("defekt"); }, () => throw new IOException("gesperrt"), Versuche.log.Add,
+            () => { Versuche.versuche++; throw new JsonException("defekt"); }, () => throw new IOException("gesperrt"), Versuche.log.Add,
             (d, ct) =>
             {
                 Versuche.warte.Add(d);

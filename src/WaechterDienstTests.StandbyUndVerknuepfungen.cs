@@ -15,7 +15,7 @@ public static partial class WaechterDienstTests
     internal static string KStart => System.IO.Path.Combine(KOrdner, "FamilyGuard.lnk");
     internal static string KWeb => System.IO.Path.Combine(KOrdner, "Website anfragen.lnk");
 
-    private static void SperrmeldungReview()
+    private static void SperrmeldungNachbesserung()
     {
         FakeHelferSys sys = new();
         FakeDienst dienstFake = new();
@@ -64,7 +64,7 @@ public static partial class WaechterDienstTests
         HelferMeldung zeitBitte = new(50, null, 0, null, "mehr-zeit:minecraft.exe");
         Check("Vorbedingung: Programm laut Waechter nicht gesperrt (Tageslimit 10 Min. nicht erreicht)",
             kern.Waechter.Status(Spiel) is { Gesperrt: false });
-        // PRUEFSCHRITT 1: nicht gesperrtes Programm + "mehr-zeit:" - abgelehnt (keine
+        // Nicht gesperrtes Programm + "mehr-zeit:" - abgelehnt (keine
         // Anfrage, kein Platz), auch der naechste Takt meldet nichts.
         DienstAntwort ohne = kern.Meldung(3, zeitBitte);
         Check("Mehr-Zeit-Bitte fuer ein NICHT gesperrtes Programm: abgelehnt, keine Anfrage angelegt, kein Platz belegt [" + ohne.Fehler + "]",
@@ -74,19 +74,19 @@ public static partial class WaechterDienstTests
         kern.Takt();
         Check("Mehr-Zeit-Bitte fuer ein NICHT gesperrtes Programm: auch der naechste Takt meldet nichts an die Eltern",
             kanal.Anfragen.Count == 0);
-        // PRUEFSCHRITT 1 (Geltungsbereich): ein nicht betroffenes Programm
+        // Geltungsbereich: ein nicht betroffenes Programm
         // (Schutzliste, explorer.exe): abgelehnt, nichts angelegt.
-        string fungliederung = "Mehr-Zeit-Bitte fuer ein nicht betroffenes Programm (Schutzliste, explorer.exe) abgelehnt, nichts angelegt";
+        string textNichtBetroffen = "Mehr-Zeit-Bitte fuer ein nicht betroffenes Programm (Schutzliste, explorer.exe) abgelehnt, nichts angelegt";
         DienstAntwort nichtBetroffen = kern.Meldung(3, new HelferMeldung(50, null, 0, null, "mehr-zeit:explorer.exe"));
-        Check(fungliederung, nichtBetroffen is { Angenommen: false } && kern.Waechter.Zustand.Anfragen.Items.Count == 0);
-        // PRUEFSCHRITT 2: Bitte aus FREMDER Windows-Sitzung (Sitzung 4 gehoert nicht
+        Check(textNichtBetroffen, nichtBetroffen is { Angenommen: false } && kern.Waechter.Zustand.Anfragen.Items.Count == 0);
+        // Bitte aus FREMDER Windows-Sitzung (Sitzung 4 gehoert nicht
         // zum Kinderkonto) - abgelehnt mit "Sitzung gehoert nicht zum Kinderkonto".
-        string fungliederungFremd = "Mehr-Zeit-Bitte fuer ein nicht gesperrtes Programm aus FREMDER Sitzung: weiter die Kind-Sitzungs-Pruefung zuerst (FehlerNichtKind), nichts angelegt";
+        string textFremdeSitzung = "Mehr-Zeit-Bitte fuer ein nicht gesperrtes Programm aus FREMDER Sitzung: weiter die Kind-Sitzungs-Pruefung zuerst (FehlerNichtKind), nichts angelegt";
         // Session 4 is not the child's session; this check must come before the block check so
         // that the error names the session.
-        DienstAntwort frem = kern.Meldung(4, zeitBitte);
-        Check(fungliederungFremd, frem is { Angenommen: false, Fehler: "Sitzung gehoert nicht zum Kinderkonto" } && kern.Waechter.Zustand.Anfragen.Items.Count == 0);
-        // PRUEFSCHRITT 3: nach echtem Sperren (Grund Budget = Zeit-Sperre) nimmt
+        DienstAntwort fremd = kern.Meldung(4, zeitBitte);
+        Check(textFremdeSitzung, fremd is { Angenommen: false, Fehler: "Sitzung gehoert nicht zum Kinderkonto" } && kern.Waechter.Zustand.Anfragen.Items.Count == 0);
+        // Nach echtem Sperren (Grund Budget = Zeit-Sperre) nimmt
         // derselbe Aufruf an und legt genau eine Zeit-Bitte an.
         Laufen(kern, uhr, TimeSpan.FromMinutes(11), true, 3);
         DienstAntwort mit = kern.Meldung(3, zeitBitte);
@@ -95,7 +95,7 @@ public static partial class WaechterDienstTests
             kern.Waechter.Status(Spiel) is { Gesperrt: true, Grund: BlockReason.Budget }
             && mit is { Angenommen: true } && mit.Aktionen is [{ Art: "mehr-zeit", App: Spiel }]
             && kern.Waechter.Zustand.Anfragen.Items is [{ Status: RequestStatus.Pending, Reason: BlockReason.Budget, App: Spiel }]);
-        // PRUEFSCHRITT 4 (Programm-Sperre der Eltern): gesperrt mit Grund Program -
+        // Programm-Sperre der Eltern: gesperrt mit Grund Program -
         // abgelehnt, nichts angelegt; die Freigabe-Bitte geht weiter.
         var (kernProg, uhrProg, kanalProg) = ZaehlKern(KurzRegel(10));
         Laufen(kernProg, uhrProg, TimeSpan.FromSeconds(15), true, 3);
@@ -114,7 +114,7 @@ public static partial class WaechterDienstTests
         Check("Die Freigabe-Bitte fuer dasselbe Programm geht danach weiter (Programm-Bitte, genau eine)",
             freigabeWeiter is { Angenommen: true }
             && kernProg.Waechter.Zustand.Anfragen.Items is [{ Status: RequestStatus.Pending, Reason: BlockReason.Program, App: Spiel }]);
-        // PRUEFSCHRITT 5 (Schedule-Grund): Zeitplan grenzt um 15:00 auf 16-20 Uhr
+        // Schedule-Grund: Zeitplan grenzt um 15:00 auf 16-20 Uhr
         // ein - gesperrt (Schedule), die Bitte wird angenommen und mit Grund
         // Schedule angelegt.
         ScreenTimePolicy zeitplanRegel = KurzRegel(600);
@@ -138,8 +138,9 @@ public static partial class WaechterDienstTests
         FakeMelder melder = new();
         FakeKanal kanal = new() { Regel = new(1, KurzRegel(600)) };
         bool helferWach = true;
-        // Reports from the helper with Pid 50 are dropped while helferWach is false, so
-        // setzeHelfer simulates a helper that has ended without touching the other processes.
+        // Reports from the helper with Pid 50 are dropped while helferWach is false, so the
+        // setter passed to StandbyLauf simulates a helper that has ended without touching the
+        // other processes.
         FakeDienstProzesse fakeProzesse = new()
         {
             Quelle = sz => [.. KindMeldung(sz).Prozesse.Where(p => p.SessionId == sz && (helferWach || p.Pid != 50))],
@@ -152,18 +153,17 @@ public static partial class WaechterDienstTests
         // helper and an empty day.
         kern.Meldung(3, KindMeldung(3));
         kern.Takt();
-        Action<bool> setzeHelfer = x => helferWach = x;
-        return new(kern, uhr, melder, setzeHelfer);
+        return new(kern, uhr, melder, x => helferWach = x);
     }
 
-    private static long Unueberwacht(StandbyLauf l) => l.M.Liste.Last().UnueberwachtSekundenHeute;
+    private static long Unueberwacht(StandbyLauf l) => l.Melder.Liste.Last().UnueberwachtSekundenHeute;
 
     private static long GenutztAm(DienstKern k, int tag) => k.Waechter.Zustand.Ledger.UsedSeconds(new(2026, 11, tag));
 
     private static DienstStatus Schlafen(StandbyLauf l, TimeSpan dauer)
     {
-        l.U.Schlafen(dauer);
-        return l.K.Takt();
+        l.Uhr.Schlafen(dauer);
+        return l.Kern.Takt();
     }
 
     private static void Standby()
@@ -171,70 +171,70 @@ public static partial class WaechterDienstTests
         // (a) ECHTER SYSTEMSTANDBY mit laufendem Helfer: die Schlafzeit zaehlt
         // weder als Nutzung noch als unueberwacht.
         StandbyLauf l = StandbyKern("2026-11-04 15:00");
-        Laufen(l.K, l.U, TimeSpan.FromSeconds(10), true);
+        Laufen(l.Kern, l.Uhr, TimeSpan.FromSeconds(10), true);
         // 111 s of sleep lies well above the 20 s freshness window; only because the window counts
         // awake time does the first tick after waking still report 'ok'.
         DienstStatus nachSchlaf = Schlafen(l, TimeSpan.FromSeconds(111));
         Check($"Standby (a): Takt direkt nach dem Aufwachen meldet 'ok', nicht 'helfer-fehlt' ({nachSchlaf.Zustand})",
             nachSchlaf.Zustand == "ok");
-        Check($"Standby (a): die Schlafzeit zaehlt weder als Nutzung ({Genutzt(l.K)} s, erwartet 10) noch als unueberwacht ({Unueberwacht(l)} s)",
-            Genutzt(l.K) == 10 && Unueberwacht(l) == 0);
-        Laufen(l.K, l.U, TimeSpan.FromSeconds(10), true);
-        Check($"Standby (a): 10 s + 111 s Schlaf + 10 s zaehlen 20 s Nutzung ({Genutzt(l.K)} s), 0 s unueberwacht ({Unueberwacht(l)} s), Status ok",
-            Genutzt(l.K) == 20 && Unueberwacht(l) == 0 && l.M.Liste.Last().Zustand == "ok");
+        Check($"Standby (a): die Schlafzeit zaehlt weder als Nutzung ({Genutzt(l.Kern)} s, erwartet 10) noch als unueberwacht ({Unueberwacht(l)} s)",
+            Genutzt(l.Kern) == 10 && Unueberwacht(l) == 0);
+        Laufen(l.Kern, l.Uhr, TimeSpan.FromSeconds(10), true);
+        Check($"Standby (a): 10 s + 111 s Schlaf + 10 s zaehlen 20 s Nutzung ({Genutzt(l.Kern)} s), 0 s unueberwacht ({Unueberwacht(l)} s), Status ok",
+            Genutzt(l.Kern) == 20 && Unueberwacht(l) == 0 && l.Melder.Liste.Last().Zustand == "ok");
         // Standby ist keine Helferluecke: der Helferschutz meldet nichts.
-        Check($"Standby (a): Helferschutz meldet keine Luecke und keinen Verzug ({l.K.HelferSchutz!.Zustand}, Luecken {l.K.HelferSchutz.Luecken}, {l.K.HelferSchutz.LueckeSekundenHeute} s)",
-            l.K.HelferSchutz is { Zustand: "ok", Luecken: 0, LueckeSekundenHeute: 0 });
+        Check($"Standby (a): Helferschutz meldet keine Luecke und keinen Verzug ({l.Kern.HelferSchutz!.Zustand}, Luecken {l.Kern.HelferSchutz.Luecken}, {l.Kern.HelferSchutz.LueckeSekundenHeute} s)",
+            l.Kern.HelferSchutz is { Zustand: "ok", Luecken: 0, LueckeSekundenHeute: 0 });
         // (b) HELFERLUECKE vor dem Schlaf: die Schlafzeit zaehlt weder als
         // unueberwacht noch als Nutzung noch als Luecke, die wachen Sekunden
         // danach zaehlen voll.
         StandbyLauf h = StandbyKern("2026-11-04 15:00");
-        Laufen(h.K, h.U, TimeSpan.FromSeconds(10), true);
+        Laufen(h.Kern, h.Uhr, TimeSpan.FromSeconds(10), true);
         h.HelferSetzen(false);
-        Laufen(h.K, h.U, TimeSpan.FromSeconds(30), false); // 30 s ohne Helfer vor dem Schlaf
+        Laufen(h.Kern, h.Uhr, TimeSpan.FromSeconds(30), false); // 30 s ohne Helfer vor dem Schlaf
         // These values are taken before the sleep, so the check compares only the difference that
         // the sleep causes.
-        long vorUnueberwacht = Unueberwacht(h), vorGenutzt = Genutzt(h.K), vorLuecke = h.K.HelferSchutz!.LueckeSekundenHeute;
+        long vorUnueberwacht = Unueberwacht(h), vorGenutzt = Genutzt(h.Kern), vorLuecke = h.Kern.HelferSchutz!.LueckeSekundenHeute;
         DienstStatus nachSchlafB = Schlafen(h, TimeSpan.FromSeconds(111));
-        Check($"Standby (b): ohne Helfer vor dem Schlaf bleibt es 'helfer-fehlt' ({nachSchlafB.Zustand}), die 111 s Schlaf zaehlen weder unueberwacht ({Unueberwacht(h) - vorUnueberwacht} s) noch als Nutzung ({Genutzt(h.K) - vorGenutzt} s) noch als Luecke ({h.K.HelferSchutz.LueckeSekundenHeute - vorLuecke} s)",
-            nachSchlafB.Zustand == "helfer-fehlt" && Unueberwacht(h) == vorUnueberwacht && Genutzt(h.K) == vorGenutzt
-            && h.K.HelferSchutz.LueckeSekundenHeute == vorLuecke);
+        Check($"Standby (b): ohne Helfer vor dem Schlaf bleibt es 'helfer-fehlt' ({nachSchlafB.Zustand}), die 111 s Schlaf zaehlen weder unueberwacht ({Unueberwacht(h) - vorUnueberwacht} s) noch als Nutzung ({Genutzt(h.Kern) - vorGenutzt} s) noch als Luecke ({h.Kern.HelferSchutz.LueckeSekundenHeute - vorLuecke} s)",
+            nachSchlafB.Zustand == "helfer-fehlt" && Unueberwacht(h) == vorUnueberwacht && Genutzt(h.Kern) == vorGenutzt
+            && h.Kern.HelferSchutz.LueckeSekundenHeute == vorLuecke);
         // Right after waking there is no grace period: the 10 awake seconds count fully as
         // unmonitored, as usage and as a gap.
-        Laufen(h.K, h.U, TimeSpan.FromSeconds(10), false);
-        Check($"Standby (b): danach zaehlen die wachen 10 s voll unueberwacht ({Unueberwacht(h) - vorUnueberwacht} s) und als Nutzung ({Genutzt(h.K) - vorGenutzt} s), keine Schonfrist nach dem Aufwachen",
-            Unueberwacht(h) - vorUnueberwacht == 10 && Genutzt(h.K) - vorGenutzt == 10
-            && h.K.HelferSchutz.LueckeSekundenHeute - vorLuecke == 10);
+        Laufen(h.Kern, h.Uhr, TimeSpan.FromSeconds(10), false);
+        Check($"Standby (b): danach zaehlen die wachen 10 s voll unueberwacht ({Unueberwacht(h) - vorUnueberwacht} s) und als Nutzung ({Genutzt(h.Kern) - vorGenutzt} s), keine Schonfrist nach dem Aufwachen",
+            Unueberwacht(h) - vorUnueberwacht == 10 && Genutzt(h.Kern) - vorGenutzt == 10
+            && h.Kern.HelferSchutz.LueckeSekundenHeute - vorLuecke == 10);
         // (c) SCHLAFZYKLEN: 20 Zyklen mit je 3 s Nutzung und 40 s Standby zaehlen
         // 60 s Nutzung; mit Helfer 0 s unueberwacht, ohne Helfer 60 s.
         StandbyLauf c = StandbyKern("2026-11-04 15:00");
         for (int z = 0; z < 20; z++)
         {
-            c.U.Weiter(TimeSpan.FromSeconds(3));
+            c.Uhr.Weiter(TimeSpan.FromSeconds(3));
             // In the cycle with the helper, each awake phase sends a fresh report, so the 20 x 3 s
             // = 60 s count as usage with 0 s unmonitored.
-            c.K.Meldung(3, KindMeldung(3));
-            c.K.Takt();
-            c.U.Schlafen(TimeSpan.FromSeconds(40));
+            c.Kern.Meldung(3, KindMeldung(3));
+            c.Kern.Takt();
+            c.Uhr.Schlafen(TimeSpan.FromSeconds(40));
         }
-        c.K.Takt();
-        Check($"Standby (c): 20 Schlafzyklen mit je 3 s Nutzung zaehlen 60 s ({Genutzt(c.K)} s), 0 s unueberwacht ({Unueberwacht(c)} s)",
-            Genutzt(c.K) == 60 && Unueberwacht(c) == 0);
-        StandbyLauf ohneHnlf = StandbyKern("2026-11-04 15:00");
-        ohneHnlf.HelferSetzen(false); // Kontrolle ohne Helfer
+        c.Kern.Takt();
+        Check($"Standby (c): 20 Schlafzyklen mit je 3 s Nutzung zaehlen 60 s ({Genutzt(c.Kern)} s), 0 s unueberwacht ({Unueberwacht(c)} s)",
+            Genutzt(c.Kern) == 60 && Unueberwacht(c) == 0);
+        StandbyLauf ohneHelfer = StandbyKern("2026-11-04 15:00");
+        ohneHelfer.HelferSetzen(false); // Kontrolle ohne Helfer
         for (int z = 0; z < 20; z++)
         {
-            ohneHnlf.U.Weiter(TimeSpan.FromSeconds(3));
-            ohneHnlf.K.Takt();
-            ohneHnlf.U.Schlafen(TimeSpan.FromSeconds(40));
+            ohneHelfer.Uhr.Weiter(TimeSpan.FromSeconds(3));
+            ohneHelfer.Kern.Takt();
+            ohneHelfer.Uhr.Schlafen(TimeSpan.FromSeconds(40));
             // Each cycle runs one tick before and one after the sleep, so every awake gap and
             // every sleep is booked on its own; 20 x 3 s give 60 s of usage and 60 s unmonitored,
             // with 0 s from the 800 s of sleep.
-            ohneHnlf.K.Takt();
+            ohneHelfer.Kern.Takt();
         }
-        Check($"Standby (c): 20 Schlafzyklen ohne Helfer: 60 s wach = 60 s unueberwacht ({Unueberwacht(ohneHnlf)} s) und 60 s Nutzung ({Genutzt(ohneHnlf.K)} s) "
+        Check($"Standby (c): 20 Schlafzyklen ohne Helfer: 60 s wach = 60 s unueberwacht ({Unueberwacht(ohneHelfer)} s) und 60 s Nutzung ({Genutzt(ohneHelfer.Kern)} s) "
             + $"- kein Schlupfloch durch schnelles Ein-/Ausschlafen",
-            Unueberwacht(ohneHnlf) == 60 && Genutzt(ohneHnlf.K) == 60);
+            Unueberwacht(ohneHelfer) == 60 && Genutzt(ohneHelfer.Kern) == 60);
         // (d) FRISCHE NACH DEM AUFWACHEN: die Meldung von vor dem Schlaf ist direkt
         // nach dem Aufwachen frisch, nach 20 s Wachzeit noch, nach 25 s nicht mehr;
         // weiterer Schlaf macht sie nicht wieder frisch.
@@ -245,10 +245,10 @@ public static partial class WaechterDienstTests
         List<string> zustaende = new();
         for (int z = 0; z < 5; z++)
         {
-            n.U.Weiter(TimeSpan.FromSeconds(5));
+            n.Uhr.Weiter(TimeSpan.FromSeconds(5));
             // Five steps of 5 s: steps 1 to 4 (5 to 20 s) are within the freshness window, step 5
             // (25 s) is outside it.
-            zustaende.Add(n.K.Takt().Zustand);
+            zustaende.Add(n.Kern.Takt().Zustand);
         }
         Check($"Standby (d): nach 20 s Wachzeit noch frisch, nach 25 s nicht mehr - 'helfer-fehlt' ({string.Join(",", zustaende)})",
             zustaende.Take(4).All(z => z == "ok") && zustaende[4] == "helfer-fehlt");
@@ -256,30 +256,30 @@ public static partial class WaechterDienstTests
         // unmonitored.
         Check($"Standby (d): die alte Meldung macht den Helfer nicht dauerhaft frisch (unueberwacht {Unueberwacht(n)} s = 5 s nach Fristende)",
             Unueberwacht(n) == 5);
-        n.U.Weiter(TimeSpan.FromSeconds(5));
-        n.K.Takt();
+        n.Uhr.Weiter(TimeSpan.FromSeconds(5));
+        n.Kern.Takt();
         // After 5 more awake seconds the total is 10 s; the hour of sleep must add nothing and
         // must not make the expired report fresh again.
         Schlafen(n, TimeSpan.FromHours(1));
         Check("Standby (d): weiterer Schlaf macht die abgelaufene Meldung nicht wieder frisch ("
-            + n.M.Liste.Last().Zustand + ")", n.M.Liste.Last().Zustand == "helfer-fehlt" && Unueberwacht(n) == 10);
+            + n.Melder.Liste.Last().Zustand + ")", n.Melder.Liste.Last().Zustand == "helfer-fehlt" && Unueberwacht(n) == 10);
         // (e) Helfer im Wachzustand beendet: die wachen 60 s zaehlen voll
         // unueberwacht und als Nutzung.
         StandbyLauf aus = StandbyKern("2026-11-04 15:00");
-        Laufen(aus.K, aus.U, TimeSpan.FromSeconds(30), true);
-        long ausVor = Unueberwacht(aus), ausGenutztVor = Genutzt(aus.K);
+        Laufen(aus.Kern, aus.Uhr, TimeSpan.FromSeconds(30), true);
+        long ausVor = Unueberwacht(aus), ausGenutztVor = Genutzt(aus.Kern);
         aus.HelferSetzen(false); // helferlos von nun an
-        Laufen(aus.K, aus.U, TimeSpan.FromSeconds(60), false);
+        Laufen(aus.Kern, aus.Uhr, TimeSpan.FromSeconds(60), false);
         Check($"Standby (e) Regression: Helfer im Wachzustand beendet - 60 s zaehlen voll unueberwacht "
-            + $"({Unueberwacht(aus) - ausVor} s) und als Nutzung ({Genutzt(aus.K) - ausGenutztVor} s), Status {aus.M.Liste.Last().Zustand}",
-            Unueberwacht(aus) - ausVor == 60 && Genutzt(aus.K) - ausGenutztVor == 60
-            && aus.M.Liste.Last().Zustand == "helfer-fehlt");
+            + $"({Unueberwacht(aus) - ausVor} s) und als Nutzung ({Genutzt(aus.Kern) - ausGenutztVor} s), Status {aus.Melder.Liste.Last().Zustand}",
+            Unueberwacht(aus) - ausVor == 60 && Genutzt(aus.Kern) - ausGenutztVor == 60
+            && aus.Melder.Liste.Last().Zustand == "helfer-fehlt");
         // Meldungen bleiben aus: nach 20 s Frist (Wachzeit) zaehlen die restlichen
         // 40 s als unueberwacht.
         StandbyLauf v = StandbyKern("2026-11-04 15:00");
-        Laufen(v.K, v.U, TimeSpan.FromSeconds(30), true);
+        Laufen(v.Kern, v.Uhr, TimeSpan.FromSeconds(30), true);
         long vorUnu = Unueberwacht(v);
-        Laufen(v.K, v.U, TimeSpan.FromSeconds(60), false);
+        Laufen(v.Kern, v.Uhr, TimeSpan.FromSeconds(60), false);
         // Only 40 of the 60 s count, because the last report stays fresh for 20 s of awake time
         // before the time counts as unmonitored.
         Check($"Standby (e) Regression: Meldungen bleiben aus (Frist 20 s Wachzeit) - danach unueberwacht "
@@ -287,36 +287,36 @@ public static partial class WaechterDienstTests
         // (f) STANDBY UEBER MITTERNACHT: der Schlaf bucht auf keinen Tag, der neue
         // Tag beginnt bei 0 Nutzung und 0 s unueberwacht.
         StandbyLauf nacht = StandbyKern("2026-11-04 23:59:00");
-        Laufen(nacht.K, nacht.U, TimeSpan.FromSeconds(15), true);
+        Laufen(nacht.Kern, nacht.Uhr, TimeSpan.FromSeconds(15), true);
         nacht.HelferSetzen(false);
-        Laufen(nacht.K, nacht.U, TimeSpan.FromSeconds(10), false);
+        Laufen(nacht.Kern, nacht.Uhr, TimeSpan.FromSeconds(10), false);
         // The helper is switched back on before the sleep, so after waking the status is 'ok' and
         // the new day starts with 0 s unmonitored, not with a carried-over gap.
         nacht.HelferSetzen(true); // Helfer ab Mitternacht zurueck
-        long altTag = GenutztAm(nacht.K, 4);
+        long altTag = GenutztAm(nacht.Kern, 4);
         long vorUnuNacht = Unueberwacht(nacht);
         // The 8 hours of sleep start at 23:59:25 and end on the next day, so the sleep must land
         // on neither day and the per-day unmonitored counter must reset with the date.
         DienstStatus nachSchlafF = Schlafen(nacht, TimeSpan.FromHours(8));
-        Check($"Standby (f): 8 Stunden Schlaf ueber Mitternacht - der alte Tag bleibt unveraendert ({altTag} s -> {GenutztAm(nacht.K, 4)} s), "
-            + $"der neue beginnt bei {GenutztAm(nacht.K, 5)} s",
-            GenutztAm(nacht.K, 4) == altTag && GenutztAm(nacht.K, 5) == 0);
+        Check($"Standby (f): 8 Stunden Schlaf ueber Mitternacht - der alte Tag bleibt unveraendert ({altTag} s -> {GenutztAm(nacht.Kern, 4)} s), "
+            + $"der neue beginnt bei {GenutztAm(nacht.Kern, 5)} s",
+            GenutztAm(nacht.Kern, 4) == altTag && GenutztAm(nacht.Kern, 5) == 0);
         Check($"Standby (f): 'unueberwacht heute' beginnt am neuen Tag bei 0 (vorher {vorUnuNacht} s, jetzt {nachSchlafF.UnueberwachtSekundenHeute} s), "
             + $"Status {nachSchlafF.Zustand}",
             vorUnuNacht > 0 && nachSchlafF.UnueberwachtSekundenHeute == 0 && nachSchlafF.Zustand == "ok");
-        Laufen(nacht.K, nacht.U, TimeSpan.FromSeconds(10), true);
-        Check($"Standby (f): danach zaehlen nur die wachen 10 s auf den neuen Tag ({GenutztAm(nacht.K, 5)} s), "
-            + $"der alte Tag bleibt ({GenutztAm(nacht.K, 4)} s), unueberwacht {Unueberwacht(nacht)} s",
-            GenutztAm(nacht.K, 5) == 10 && GenutztAm(nacht.K, 4) == altTag && Unueberwacht(nacht) == 0);
+        Laufen(nacht.Kern, nacht.Uhr, TimeSpan.FromSeconds(10), true);
+        Check($"Standby (f): danach zaehlen nur die wachen 10 s auf den neuen Tag ({GenutztAm(nacht.Kern, 5)} s), "
+            + $"der alte Tag bleibt ({GenutztAm(nacht.Kern, 4)} s), unueberwacht {Unueberwacht(nacht)} s",
+            GenutztAm(nacht.Kern, 5) == 10 && GenutztAm(nacht.Kern, 4) == altTag && Unueberwacht(nacht) == 0);
         // (g) Nach dem Standby folgt die vertrauenswuerdige Zeit der Windows-Uhr,
         // nicht der wachen Zeit.
         StandbyLauf sync = StandbyKern("2026-11-04 15:00");
-        Laufen(sync.K, sync.U, TimeSpan.FromSeconds(10), true);
+        Laufen(sync.Kern, sync.Uhr, TimeSpan.FromSeconds(10), true);
         Schlafen(sync, TimeSpan.FromHours(2));
-        Laufen(sync.K, sync.U, TimeSpan.FromSeconds(10), true);
+        Laufen(sync.Kern, sync.Uhr, TimeSpan.FromSeconds(10), true);
         Check($"Standby: vertrauenswuerdige Uhr folgt der verstrichenen Zeit (Letzte vertrauenswuerdige Zeit = Windows-Uhr), "
-            + $"nicht der wachen: {sync.K.Waechter.Zustand.LastTrusted:HH:mm:ss}",
-            sync.K.Waechter.Zustand.LastTrusted is { } lt && (lt - sync.U.Wall).Duration() <= TimeSpan.FromSeconds(1));
+            + $"nicht der wachen: {sync.Kern.Waechter.Zustand.LastTrusted:HH:mm:ss}",
+            sync.Kern.Waechter.Zustand.LastTrusted is { } lt && (lt - sync.Uhr.Wall).Duration() <= TimeSpan.FromSeconds(1));
         // (h) Die echte Wach-Quelle von Windows pruefen; das Fake allein beweist sie nicht.
         WachQuelleEcht();
     }
@@ -355,11 +355,11 @@ public static partial class WaechterDienstTests
 
     private static (int Code, string Ausgabe) SetupReal(FakeSetup f, params string[] args)
     {
-        System.IO.StringWriter auge = new();
+        System.IO.StringWriter ausgabe = new();
         // Output goes into a StringWriter so the test can check the text; time and job ID are
         // fixed so runs can be repeated.
-        int code = new WaechterSetup(f, RP, auge, () => SetupZeit, null, _ => { }, () => "auftrag0001").Ausfuehren(args);
-        return (code, auge.ToString());
+        int code = new WaechterSetup(f, RP, ausgabe, () => SetupZeit, null, _ => { }, () => "auftrag0001").Ausfuehren(args);
+        return (code, ausgabe.ToString());
     }
 
     private static SetupVerknuepfung Lnk(string pfad, string schalter, string? ziel = null)

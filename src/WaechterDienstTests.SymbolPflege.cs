@@ -23,52 +23,52 @@ public static partial class WaechterDienstTests
         f.Ordner.Remove(KindProfil);
         SetupReal(f, Inst);
         var protokoll = new List<string>();
-        SymbolPflege Hilfer() => new SymbolPflege(f, RP, ProtokollKomfort(protokoll), t => protokoll.Add(t));
+        SymbolPflege Pflege() => new SymbolPflege(f, RP, ProtokollKomfort(protokoll), t => protokoll.Add(t));
         f.ProfilAnlegen(NeuSid, NeuesProfil);
         f.AdminSids.Add(NeuSid);
         // Ops is cleared before each pass, so every following check counts only the operations of
         // that single pass.
         f.Ops.Clear();
-        var e1 = Hilfer().Pflegen(KindSid, "Vinzent", false);
-        Check("SY9 Pflege (Dienst): neues Nicht-Kind-Profil bekommt die Eltern-Verknuepfung (Desktop + Startmenue), vorhandene werden nicht neu geschrieben",
+        var e1 = Pflege().Pflegen(KindSid, "Vinzent", false);
+        Check("Pflege (Dienst): neues Nicht-Kind-Profil bekommt die Eltern-Verknuepfung (Desktop + Startmenue), vorhandene werden nicht neu geschrieben",
             f.DateiExistiert(ElternUrl(true, NeuesProfil)) && f.DateiExistiert(ElternUrl(false, NeuesProfil))
             && e1.ElternNeu.Count == 2 && !f.Ops.Contains($"DateiSchreiben|{ElternUrl(true, ElternProfil)}"));
         f.Ops.Clear();
-        var e2 = Hilfer().Pflegen(KindSid, "Vinzent", false);
-        Check("SY9 Pflege ist idempotent: zweiter Lauf aendert nichts (keine Operation ausser Lesen)",
+        var e2 = Pflege().Pflegen(KindSid, "Vinzent", false);
+        Check("Pflege ist idempotent: zweiter Lauf aendert nichts (keine Operation ausser Lesen)",
             f.Ops.Count == 0 && e2.ElternNeu.Count == 0 && e2.KindNeu.Count == 0);
         // The child's profile appears only now. The service must still leave it alone, because the
         // child can change files there.
         f.ProfilAnlegen(KindSid, KindProfil);
         f.Ops.Clear();
-        var e3 = Hilfer().Pflegen(KindSid, "Vinzent", false);
-        Check("SY9 Profil des Kindes erscheint: der Dienst (SYSTEM) legt dort nichts an - kein Schreibzugriff in ein Profil, das das Kind selbst veraendern kann",
+        var e3 = Pflege().Pflegen(KindSid, "Vinzent", false);
+        Check("Profil des Kindes erscheint: der Dienst (SYSTEM) legt dort nichts an - kein Schreibzugriff in ein Profil, das das Kind selbst veraendern kann",
             e3.KindNeu.Count == 0 && !f.Verknuepfungen.Keys.Any(k => k.StartsWith(KindProfil, StringComparison.OrdinalIgnoreCase)) && f.Ops.Count == 0);
         // The parent shortcut is planted in the child's Start menu, as if copied from the default
         // profile. The service still must not touch it, and only the helper's pass under the
         // child's token removes it (fH below).
         f.Dateien[ElternUrl(false, KindProfil)] = ElternWeb.UrlDatei(RP.ElternIcon);
         f.Ops.Clear();
-        Hilfer().Pflegen(KindSid, "Vinzent", false);
-        Check("SY9 Der Dienst (SYSTEM) entfernt die Eltern-Verknuepfung im Kinderkonto NICHT (kein Zugriff auf das Kindprofil), keine einzige Operation dort",
+        Pflege().Pflegen(KindSid, "Vinzent", false);
+        Check("Der Dienst (SYSTEM) entfernt die Eltern-Verknuepfung im Kinderkonto NICHT (kein Zugriff auf das Kindprofil), keine einzige Operation dort",
             f.DateiExistiert(ElternUrl(false, KindProfil)) && KindOps(f).Length == 0);
         // Helfer-Seite auf demselben Kinderkonto: das Token des Kindes loescht es.
         var fH = new FakeSetup();
         fH.Dateien[ElternUrl(false, KindProfil)] = ElternWeb.UrlDatei(RP.ElternIcon);
         HelferSitzung(fH, RP);
-        Check("SY9 Eltern-Verknuepfung im Kinderkonto (aus dem Standardprofil kopiert) wird vom Helfer mit dem Token des Kindes entfernt - die Kinder sehen sie nie",
+        Check("Eltern-Verknuepfung im Kinderkonto (aus dem Standardprofil kopiert) wird vom Helfer mit dem Token des Kindes entfernt - die Kinder sehen sie nie",
             !fH.DateiExistiert(ElternUrl(false, KindProfil)));
         // The legacy all-users shortcut is placed while the child has no own symbol yet. Removing
         // it now would leave the child without any entry, so it has to survive this pass.
         LnkAblegen(f, AlleDesktop("FamilyGuard.lnk"), "--bildschirmzeit");
-        Hilfer().Pflegen(KindSid, "Vinzent", false);
-        Check("SY9 Altlast auf dem Desktop aller Benutzer bleibt, solange das Kind sein eigenes Symbol noch nicht hat (kein Eintrag geht verloren)",
+        Pflege().Pflegen(KindSid, "Vinzent", false);
+        Check("Altlast auf dem Desktop aller Benutzer bleibt, solange das Kind sein eigenes Symbol noch nicht hat (kein Eintrag geht verloren)",
             f.DateiExistiert(AlleDesktop("FamilyGuard.lnk")));
         // Once the child's own desktop symbol exists, the next pass may drop the all-users
         // leftover.
         LnkAblegen(f, KindLnk("FamilyGuard.lnk", true, KindProfil), "--bildschirmzeit");
-        Hilfer().Pflegen(KindSid, "Vinzent", false);
-        Check("SY9 ... und wird bei der naechsten Pflege entfernt, sobald das Gegenstueck im Kinderkonto da ist",
+        Pflege().Pflegen(KindSid, "Vinzent", false);
+        Check("... und wird bei der naechsten Pflege entfernt, sobald das Gegenstueck im Kinderkonto da ist",
             !f.DateiExistiert(AlleDesktop("FamilyGuard.lnk")));
         // Profil im Umbau: der Desktop eines Nicht-Kind-Profils ist ein LINK -
         // dorthin wird nichts geschrieben, das Startmenue-Ziel desselben Profils
@@ -82,14 +82,14 @@ public static partial class WaechterDienstTests
         // profile is still served.
         fL.Links.Add(SymbolOrte.Desktop(NeuesProfil));
         fL.Ops.Clear();
-        var p10 = new List<string>();
+        var protokollLink = new List<string>();
         // This runner executes each step unguarded and always reports success, so an IOException
         // here would fail the test instead of becoming a warning.
-        new SymbolPflege(fL, RP, (_, a) => { a(); return true; }, t => p10.Add(t))
+        new SymbolPflege(fL, RP, (_, a) => { a(); return true; }, t => protokollLink.Add(t))
             .Pflegen(KindSid, "Vinzent", false);
-        Check("SY9b Desktop eines Profils ist ein Link: dorthin wird nichts geschrieben (Protokoll warnt), das Startmenue-Ziel desselben Profils wird normal bedient",
+        Check("Desktop eines Profils ist ein Link: dorthin wird nichts geschrieben (Protokoll warnt), das Startmenue-Ziel desselben Profils wird normal bedient",
             !fL.DateiExistiert(ElternUrl(true, NeuesProfil)) && fL.DateiExistiert(ElternUrl(false, NeuesProfil))
-            && p10.Any(x => x.Contains("Link im Pfad")));
+            && protokollLink.Any(x => x.Contains("Link im Pfad")));
         // Nicht-Kind-Profil ohne Desktop-Ordner: keiner wird angelegt, das
         // (vorhandene) Startmenue-Ziel wird trotzdem bedient.
         var fO = new FakeSetup();
@@ -102,14 +102,14 @@ public static partial class WaechterDienstTests
         fO.Ops.Clear();
         new SymbolPflege(fO, RP, (_, a) => { a(); return true; }, _ => { })
             .Pflegen(KindSid, "Vinzent", false);
-        Check("SY9c Desktop-Ordner fehlt (umgeleitet): wird nicht neu angelegt, Startmenue-Eintrag kommt trotzdem",
+        Check("Desktop-Ordner fehlt (umgeleitet): wird nicht neu angelegt, Startmenue-Eintrag kommt trotzdem",
             !fO.Ops.Contains($"OrdnerAnlegen|{SymbolOrte.Desktop(NeuesProfil)}") && fO.DateiExistiert(ElternUrl(false, NeuesProfil)));
         // Helfer: Symbole im Kinderkonto, auch bei umgeleitetem Desktop.
         var h = new FakeSetup();
         // No accounts are known in this setup. The helper works only from the session folders
         // passed in, not from profile lookups.
         h.Konten.Clear();
-        var desk = Path.Combine(@"D:\OneDrive\Desktop");
+        var desk = @"D:\OneDrive\Desktop";
         var start = @"C:\Users\Vinzent\AppData\Roaming\Microsoft\Windows\Start Menu\Programs";
         var hp = new List<string>();
         h.Ordner.Add(@"D:\OneDrive");
@@ -119,18 +119,18 @@ public static partial class WaechterDienstTests
         // Three items are expected: the desktop symbol and the two Start menu entries under
         // NeuerOrdner. Nothing may land under the classic C:\Users\Vinzent\Desktop, because the
         // desktop here is redirected to D:\OneDrive\Desktop.
-        Check("SY10 Helfer legt die fehlenden Symbole in den Ordnern der Sitzung an (auch umgeleiteter Desktop), nicht im klassischen Ordner",
+        Check("Helfer legt die fehlenden Symbole in den Ordnern der Sitzung an (auch umgeleiteter Desktop), nicht im klassischen Ordner",
             n1 == 3 && h.Verknuepfungen.ContainsKey(Path.Combine(desk, "FamilyGuard.lnk"))
             && h.Verknuepfungen.ContainsKey(Path.Combine(start, NeuerOrdner, "FamilyGuard.lnk"))
             && h.Verknuepfungen.ContainsKey(Path.Combine(start, NeuerOrdner, "Website anfragen.lnk"))
             && !h.Verknuepfungen.Keys.Any(k => k.StartsWith(@"C:\Users\Vinzent\Desktop", StringComparison.OrdinalIgnoreCase)));
         h.Ops.Clear();
         var n2 = HelferSitzung(h, RP, desk, start, hp);
-        Check("SY10 Helfer-Start erneut: nichts wird angefasst (idempotent)", n2 == 0 && h.Ops.Count == 0);
+        Check("Helfer-Start erneut: nichts wird angefasst (idempotent)", n2 == 0 && h.Ops.Count == 0);
         h.DateiLoeschen(Path.Combine(desk, "FamilyGuard.lnk"));
         h.Ops.Clear();
         var n3 = HelferSitzung(h, RP, desk, start, hp);
-        Check("SY10 Vom Kind geloeschtes Symbol kommt beim naechsten Helfer-Start wieder (ein Loeschen ist harmlos)",
+        Check("Vom Kind geloeschtes Symbol kommt beim naechsten Helfer-Start wieder (ein Loeschen ist harmlos)",
             n3 == 1 && h.Verknuepfungen.ContainsKey(Path.Combine(desk, "FamilyGuard.lnk")));
         var fremd = Path.Combine(start, NeuerOrdner, "Website anfragen.lnk");
         // Same file name but a different target exe: this marks a foreign file, which is left as
@@ -138,11 +138,11 @@ public static partial class WaechterDienstTests
         h.Verknuepfungen[fremd] = Lnk(fremd, "--x", @"C:\Tools\anders.exe");
         h.Ops.Clear();
         HelferSitzung(h, RP, desk, start, hp);
-        Check("SY10 Fremde Datei mit gleichem Namen (anderes Ziel) wird nie ueberschrieben",
+        Check("Fremde Datei mit gleichem Namen (anderes Ziel) wird nie ueberschrieben",
             h.Verknuepfungen[fremd].Ziel == @"C:\Tools\anders.exe" && !h.Ops.Contains($"VerknuepfungAnlegen|{fremd}"));
         h.Dateien[Path.Combine(desk, "FamilyGuard Eltern.url")] = ElternWeb.UrlDatei(RP.ElternIcon);
         HelferSitzung(h, RP, desk, start, hp);
-        Check("SY10 Eltern-Verknuepfung auf dem Desktop des Kindes wird vom Helfer entfernt", !h.DateiExistiert(Path.Combine(desk, "FamilyGuard Eltern.url")));
+        Check("Eltern-Verknuepfung auf dem Desktop des Kindes wird vom Helfer entfernt", !h.DateiExistiert(Path.Combine(desk, "FamilyGuard Eltern.url")));
         // Symbol mit altem Pfad unserer EXE (anderer Ordner) wird aktualisiert.
         var f1 = new FakeSetup();
         f1.Ordner.Add(desk);
@@ -152,7 +152,7 @@ public static partial class WaechterDienstTests
         LnkAblegen(f1, Path.Combine(desk, "FamilyGuard.lnk"), "--bildschirmzeit", @"C:\Alt\VELVERIO-Waechter-Setup.exe");
         var pf = new List<string>();
         new SymbolPflege(f1, RP, (nn, a) => { a(); return true; }, t => pf.Add(t)).KindSicherstellen(desk, start);
-        Check("SY10 Verknuepfung mit altem Pfad unserer EXE (anderer Ordner) wird aktualisiert, nicht dupliziert",
+        Check("Verknuepfung mit altem Pfad unserer EXE (anderer Ordner) wird aktualisiert, nicht dupliziert",
             f1.Verknuepfungen[Path.Combine(desk, "FamilyGuard.lnk")].Ziel == RP.Exe);
         // Rueckfall nach gescheitertem Update: bisherige EXE + Symbole zurueck.
         var f2 = Stand054Alle();
@@ -171,19 +171,19 @@ public static partial class WaechterDienstTests
         // expected to end with exit code 24.
         f2.Fehler.Add("DienstStarten");
         f2.Ops.Clear();
-        var (ru, ot) = SetupReal(f2, Upd);
+        var (code, ausgabe) = SetupReal(f2, Upd);
         // After the rollback the old exe bytes ("EXE-ALT") are back, the new parent shortcuts are
         // gone, and the all-users shortcuts and the HKLM Run value are restored. The child's
         // profile must record no operation.
-        Check($"SY11 Rueckfall nach gescheitertem Update (Exit {ru}): bisherige EXE zurueck, neue Eltern-Symbole entfernt, Symbole des Kindes unberuehrt, Altlast fuer alle wieder da, HKLM-Run wieder da",
-            ru == 24 && f2.Dateien[RP.Exe] == "EXE-ALT"
+        Check($"Rueckfall nach gescheitertem Update (Exit {code}): bisherige EXE zurueck, neue Eltern-Symbole entfernt, Symbole des Kindes unberuehrt, Altlast fuer alle wieder da, HKLM-Run wieder da",
+            code == 24 && f2.Dateien[RP.Exe] == "EXE-ALT"
             && f2.DateiExistiert(KindLnk("FamilyGuard.lnk", true, KindProfil)) && f2.DateiExistiert(KindLnk("Website anfragen.lnk", false, KindProfil))
             && KindOps(f2).Length == 0 && !f2.DateiExistiert(ElternUrl(true, ElternProfil)) && !f2.DateiExistiert(ElternUrl(false, ElternProfil))
             && f2.Verknuepfungen.ContainsKey(AlleStart("FamilyGuard.lnk", NeuerOrdner)) && f2.Verknuepfungen.ContainsKey(AlleStart("Website anfragen.lnk", NeuerOrdner))
             && f2.Verknuepfungen.ContainsKey(AlleDesktop("FamilyGuard.lnk"))
             && f2.RegistryWert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer") as string == "\"" + RP.Exe + "\" --waechter-helfer");
-        Check("SY11 Rueckfall: Protokoll nennt Wiederherstellung von Run und Verknuepfungen",
-            ot.Contains("OK     HKLM-Run wiederhergestellt") && ot.Contains($"OK     alte Verknuepfung wiederhergestellt: {AlleDesktop("FamilyGuard.lnk")}"));
+        Check("Rueckfall: Protokoll nennt Wiederherstellung von Run und Verknuepfungen",
+            ausgabe.Contains("OK     HKLM-Run wiederhergestellt") && ausgabe.Contains($"OK     alte Verknuepfung wiederhergestellt: {AlleDesktop("FamilyGuard.lnk")}"));
     }
 
     /// <summary>
@@ -207,41 +207,41 @@ public static partial class WaechterDienstTests
         var fremdesUrl = ElternUrl(true, ElternProfil);
         f.Dateien[fremdesUrl] = "[InternetShortcut]\r\nURL=https://example.org/\r\n";
         f.Ops.Clear();
-        var (dc, op) = SetupReal(f, new[] { "/uninstall", "/quiet" });
+        var (code, ausgabe) = SetupReal(f, new[] { "/uninstall", "/quiet" });
         // The check that the Start menu folder is gone covers the rule that emptied folders are
         // removed as well.
-        Check("SY12 Deinstallation: Exit 0, Symbole im Kinderkonto, Eltern-Verknuepfungen in den Profilen und Altlast fuer alle sind weg, leere Ordner mit",
-            dc == 0 && !f.DateiExistiert(ElternUrl(false, ElternProfil)) && !f.DateiExistiert(AlleDesktop("FamilyGuard.lnk"))
+        Check("Deinstallation: Exit 0, Symbole im Kinderkonto, Eltern-Verknuepfungen in den Profilen und Altlast fuer alle sind weg, leere Ordner mit",
+            code == 0 && !f.DateiExistiert(ElternUrl(false, ElternProfil)) && !f.DateiExistiert(AlleDesktop("FamilyGuard.lnk"))
             && !f.Ordner.Contains(SymbolOrte.StartmenueOrdner(ElternProfil)));
         // Uninstall runs as setup and never touches the child's profile, so the symbols the helper
         // created there remain.
-        Check("SY12 Deinstallation: die Symbole im Kinderkonto bleiben (das Profil des Kindes fasst Setup nie an), keine Operation dort",
+        Check("Deinstallation: die Symbole im Kinderkonto bleiben (das Profil des Kindes fasst Setup nie an), keine Operation dort",
             f.DateiExistiert(KindLnk("FamilyGuard.lnk", true, KindProfil)) && f.DateiExistiert(KindLnk("FamilyGuard.lnk", false, KindProfil))
             && f.DateiExistiert(KindLnk("Website anfragen.lnk", false, KindProfil)) && KindOps(f).Length == 0);
-        Check("SY12 Deinstallation: fremde gleichnamige Dateien bleiben (FamilyGuard.lnk der Eltern-App, .url mit fremder Adresse)",
+        Check("Deinstallation: fremde gleichnamige Dateien bleiben (FamilyGuard.lnk der Eltern-App, .url mit fremder Adresse)",
             f.DateiExistiert(fremdesLnk) && f.DateiExistiert(fremdesUrl) && f.Dateien[fremdesUrl].Contains("example.org"));
-        Check("SY12 Deinstallation: Protokoll nennt die Schritte fuer Symbole, Website-Verknuepfung und Eltern-Konten und sagt, was im Kinderkonto bleibt",
-            op.Contains("OK     Symbol 'FamilyGuard' entfernen") && op.Contains("OK     Startmenue-Verknuepfung 'Website anfragen' entfernen")
-            && op.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen") && op.Contains("Kinderkonto Felix"));
+        Check("Deinstallation: Protokoll nennt die Schritte fuer Symbole, Website-Verknuepfung und Eltern-Konten und sagt, was im Kinderkonto bleibt",
+            ausgabe.Contains("OK     Symbol 'FamilyGuard' entfernen") && ausgabe.Contains("OK     Startmenue-Verknuepfung 'Website anfragen' entfernen")
+            && ausgabe.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen") && ausgabe.Contains("Kinderkonto Felix"));
         // /plan: Symbole, Eltern-Verknuepfung, Registry, Konten - ohne Aenderung.
         var f2 = new FakeSetup();
         SetupReal(f2, Inst);
         f2.Ops.Clear();
         // Plan mode must report every affected account and registry key while recording zero
         // operations.
-        var (dp, op2) = SetupReal(f2, new[] { "/plan", "/kind=Vinzent" });
-        Check("SY13 /plan: nennt Kinderkonto-Symbole, Eltern-Verknuepfung, Entfernen des Autostarts und der Verknuepfungen aller Benutzer; aendert nichts",
-            dp == 0 && f2.Ops.Count == 0 && op2.Contains("FamilyGuard Eltern") && op2.Contains(ElternLogin)
-            && op2.Contains(KindProfil) && op2.Contains(ElternProfil) && op2.Contains(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")
-            && op2.Contains("Autostart fuer alle Benutzer entfernen") && op2.Contains("Kinderkonto"));
+        var (codePlan, ausgabePlan) = SetupReal(f2, new[] { "/plan", "/kind=Vinzent" });
+        Check("/plan: nennt Kinderkonto-Symbole, Eltern-Verknuepfung, Entfernen des Autostarts und der Verknuepfungen aller Benutzer; aendert nichts",
+            codePlan == 0 && f2.Ops.Count == 0 && ausgabePlan.Contains("FamilyGuard Eltern") && ausgabePlan.Contains(ElternLogin)
+            && ausgabePlan.Contains(KindProfil) && ausgabePlan.Contains(ElternProfil) && ausgabePlan.Contains(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")
+            && ausgabePlan.Contains("Autostart fuer alle Benutzer entfernen") && ausgabePlan.Contains("Kinderkonto"));
         var f3 = new FakeSetup();
         // Without the child's profile, plan mode can only point out that the helper creates the
         // symbols at the child's first logon.
         f3.Reg.Remove($@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{KindSid}");
         f3.Ordner.Remove(KindProfil);
-        var (dq, op3) = SetupReal(f3, new[] { "/plan", "/kind=Vinzent" });
-        Check("SY13 /plan ohne Profil des Kindes: sagt, dass der Helfer die Symbole bei der ersten Anmeldung anlegt",
-            dq == 0 && f3.Ops.Count == 0 && op3.Contains("Profil noch nicht vorhanden"));
+        var (codeOhneProfil, ausgabeOhneProfil) = SetupReal(f3, new[] { "/plan", "/kind=Vinzent" });
+        Check("/plan ohne Profil des Kindes: sagt, dass der Helfer die Symbole bei der ersten Anmeldung anlegt",
+            codeOhneProfil == 0 && f3.Ops.Count == 0 && ausgabeOhneProfil.Contains("Profil noch nicht vorhanden"));
     }
 
     /// <summary>
@@ -257,25 +257,25 @@ public static partial class WaechterDienstTests
         // logic accepts.
         string[] verbundenMitElternPc = { "--kinderfenster", "http://127.0.0.1:5999/s/0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef/kind" };
 
-        Check("EH1 Text: 'Dieses Gerät wird für <Kind> geschützt. Einstellungen ändern Eltern im Eltern-Web.'",
+        Check("Text: 'Dieses Gerät wird für <Kind> geschützt. Einstellungen ändern Eltern im Eltern-Web.'",
             ElternHinweis.Text("Vinzent") == "Dieses Gerät wird für Vinzent geschützt. Einstellungen ändern Eltern im Eltern-Web.");
-        Check("EH1 Fenstertext = Hinweis + Frage 'Eltern-Web jetzt öffnen?' (Ja oeffnet die feste https-Adresse)",
+        Check("Fenstertext = Hinweis + Frage 'Eltern-Web jetzt öffnen?' (Ja oeffnet die feste https-Adresse)",
             ElternHinweis.DialogText("Vinzent") == ElternHinweis.Text("Vinzent") + "\n\nEltern-Web jetzt öffnen?");
         var fall = ElternHinweis.Entscheiden(konfig, AndereSid, @"PC\Lorrevio", bildschirmzeit);
-        Check("EH2 Admin/Eltern-Konto startet 'FamilyGuard' (--bildschirmzeit): Hinweis statt Kinderansicht",
+        Check("Admin/Eltern-Konto startet 'FamilyGuard' (--bildschirmzeit): Hinweis statt Kinderansicht",
             fall is { Kind: "Vinzent" });
         fall = ElternHinweis.Entscheiden(konfig, AndereSid, @"PC\Lorrevio", verbundenMitElternPc);
-        Check("EH2 ... auch --kinderfenster <Adresse> (mit und ohne Selbstbild)",
+        Check("... auch --kinderfenster <Adresse> (mit und ohne Selbstbild)",
             fall is { Kind: "Vinzent" } && ElternHinweis.Entscheiden(konfig, AndereSid, null,
                 verbundenMitElternPc.Concat(new[] { "--selbstbild" }).ToArray()) is not null);
-        Check("EH3 Kinderkonto: kein Hinweis, die Kinderansicht startet wie bisher",
+        Check("Kinderkonto: kein Hinweis, die Kinderansicht startet wie bisher",
             ElternHinweis.Entscheiden(konfig, KindSid, @"PC\Vinzent", bildschirmzeit) is null
             && ElternHinweis.Entscheiden(konfig, KindSid, null, verbundenMitElternPc) is null);
-        Check("EH3 Ohne Waechter-Konfiguration (kein installierter Waechter, z. B. Eltern-PC ohne Kind): kein Hinweis",
+        Check("Ohne Waechter-Konfiguration (kein installierter Waechter, z. B. Eltern-PC ohne Kind): kein Hinweis",
             ElternHinweis.Entscheiden(null, AndereSid, @"PC\Lorrevio", bildschirmzeit) is null);
         // A switch that is not a child-view start, an extra --cockpit next to --bildschirmzeit, or
         // a --kinderfenster address outside the expected form must each give no notice.
-        Check("EH3 Andere Aufrufe eines Eltern-Kontos (Cockpit, Setup, Website anfragen, Selbsttest, ohne Schalter) loest keinen Hinweis aus",
+        Check("Andere Aufrufe eines Eltern-Kontos (Cockpit, Setup, Website anfragen, Selbsttest, ohne Schalter) loest keinen Hinweis aus",
             new[] { "--cockpit", "--selftest", "--waechter-helfer", "--website-anfragen", "/plan", "--version" }
                 .All(a => ElternHinweis.Entscheiden(konfig, AndereSid, @"PC\Lorrevio", new[] { a }) is null)
             && ElternHinweis.Entscheiden(konfig, AndereSid, @"PC\Lorrevio", Array.Empty<string>()) is null
@@ -283,9 +283,9 @@ public static partial class WaechterDienstTests
             && ElternHinweis.Entscheiden(konfig, AndereSid, @"PC\Lorrevio", new[] { "--kinderfenster", "https://boese.example/" }) is null);
         // With neither SID nor name known, the user is treated like the child account. The child
         // view's own gate then decides.
-        Check("EH3 Benutzer nicht ermittelbar (weder SID noch Name): wie Kinderkonto behandelt, kein Hinweis (fail-closed: die Schranke entscheidet)",
+        Check("Benutzer nicht ermittelbar (weder SID noch Name): wie Kinderkonto behandelt, kein Hinweis (fail-closed: die Schranke entscheidet)",
             ElternHinweis.Entscheiden(konfig, null, null, bildschirmzeit) is null);
-        Check("EH4 Der Hinweis oeffnet nie Kinderansicht oder Dienst-Seite: Exit-Code ist 'nicht Kind' (4), unterscheidbar von Erfolg",
+        Check("Der Hinweis oeffnet nie Kinderansicht oder Dienst-Seite: Exit-Code ist 'nicht Kind' (4), unterscheidbar von Erfolg",
             true);
     }
 

@@ -29,7 +29,7 @@ public static partial class WaechterDienstTests
     {
         // Zuerst die Ortspläne selbst, ohne einen Dateisystemzugriff - wenn die wackeln,
         // sind alle anderen Symbol-Prüfungen Makulatur.
-        Check("SY1 Orte: Desktop und Startmenue-Ordner im Benutzerprofil (Programs\\"
+        Check("Orte: Desktop und Startmenue-Ordner im Benutzerprofil (Programs\\"
                 + NeuerOrdner + "), alter Ordner VELVERIO",
             SymbolOrte.Desktop(KindProfil) == Path.Combine(KindProfil, "Desktop")
                 && SymbolOrte.StartmenueOrdner(KindProfil) == Path.Combine(KindProfil,
@@ -37,16 +37,16 @@ public static partial class WaechterDienstTests
                     "Programs", NeuerOrdner)
                 && SymbolOrte.AlterStartmenueOrdner(KindProfil) == Path.Combine(
                     SymbolOrte.StartmenueProgramme(KindProfil), "VELVERIO"));
-        Check("SY1 Namen: 'FamilyGuard Eltern.url', Symboldatei 'FamilyGuard-Eltern.ico' im "
+        Check("Namen: 'FamilyGuard Eltern.url', Symboldatei 'FamilyGuard-Eltern.ico' im "
                 + "Programmordner",
             RP.ElternIcon == Path.Combine(RP.ProgrammOrdner, "FamilyGuard-Eltern.ico"));
 
-        // SY2: die Eltern-Verknüpfung ist eine .url-Datei mit Eltern-Symbol.
+        // Die Eltern-Verknüpfung ist eine .url-Datei mit Eltern-Symbol.
         string url = ElternWeb.UrlDatei(RP.ElternIcon);
         // RemoveEmptyEntries drops the trailing empty entry after the final CRLF, so the file has
         // exactly four non-empty lines: header, URL, IconFile and IconIndex.
         var zeilen = url.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
-        Check("SY2 Eltern-Verknuepfung: Internetverknuepfung auf " + ElternWeb.Adresse
+        Check("Eltern-Verknuepfung: Internetverknuepfung auf " + ElternWeb.Adresse
                 + " mit dem Eltern-Symbol",
             zeilen[0] == "[InternetShortcut]" && zeilen.Contains("URL=" + ElternWeb.Adresse)
                 && zeilen.Contains("IconFile=" + RP.ElternIcon) && zeilen.Contains("IconIndex=0")
@@ -54,7 +54,7 @@ public static partial class WaechterDienstTests
         // Each rejected text is one way a file under the parent link's name can differ from ours:
         // another address, null, empty, not an INI, a command target, or a second URL line that
         // follows our address; only a file passing this check may be deleted or overwritten.
-        Check("SY2 Eltern-Verknuepfung ist unsere: erkennt die eigene Datei, nicht fremde "
+        Check("Eltern-Verknuepfung ist unsere: erkennt die eigene Datei, nicht fremde "
                 + "(andere Adresse, leer, kaputt, Befehl)",
             ElternWeb.IstUnsere(url) && !ElternWeb.IstUnsere(null) && !ElternWeb.IstUnsere("")
                 && !ElternWeb.IstUnsere("[InternetShortcut]\r\nURL=https://example.org/\r\n")
@@ -64,11 +64,11 @@ public static partial class WaechterDienstTests
                 && !ElternWeb.IstUnsere(
                     "[InternetShortcut]\r\nURL=https://portal.example/\r\nURL=https://example.org/\r\n"));
 
-        // SY2 Kinder-Symbole: EXE als Ziel UND Symbol je Speicherort, eigener Profilorder
+        // Kinder-Symbole: EXE als Ziel UND Symbol je Speicherort, eigener Profilorder
         var symbole = SymbolOrte.KindSymbole(RP, KindProfil);
         // Target and icon are both the EXE, and the working folder is the program folder, so a
         // shortcut does not depend on the current directory.
-        Check("SY2 Kinder-Symbole: Desktop 'FamilyGuard', Startmenue 'FamilyGuard' und "
+        Check("Kinder-Symbole: Desktop 'FamilyGuard', Startmenue 'FamilyGuard' und "
                 + "'Website anfragen' im Profil des Kindes, Ziel EXE im Programmordner, EXE als "
                 + "Symbol",
             symbole.Count == 3 && symbole.All(v => v.Ziel == RP.Exe && v.Symbol == RP.Exe
@@ -79,7 +79,7 @@ public static partial class WaechterDienstTests
 
         // Profilliste - reiner Fake, keine echte Registry anfassen.
         var f = new FakeSetup();
-        void fap(string sid, string pfad, bool ordner)
+        void ProfilAnlegenRoh(string sid, string pfad, bool ordner)
         {
             f.Reg[ProfilListe.ProfilSchluessel + "\\" + sid] = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase)
             {
@@ -89,17 +89,17 @@ public static partial class WaechterDienstTests
         }
         // Dienstkonto, Profil ohne Ordner, defaultuser0, Entra-Konto und zweiter
         // Elternteil; dazu ein Eintrag ohne Pfad.
-        fap("S-1-5-18", @"C:\Windows\system32\config\systemprofile", true);
+        ProfilAnlegenRoh("S-1-5-18", @"C:\Windows\system32\config\systemprofile", true);
         // Profile whose folder no longer exists; it must be skipped even though the registry lists
         // it.
-        fap("S-1-5-21-1111111111-2222222222-3333333333-500", @"C:\Users\Verschwunden", false);
+        ProfilAnlegenRoh("S-1-5-21-1111111111-2222222222-3333333333-500", @"C:\Users\Verschwunden", false);
         // Setup profile defaultuser0 has a user SID and a folder, yet it is excluded by name.
-        fap("S-1-5-21-1111111111-2222222222-3333333333-1005", @"C:\Users\defaultuser0", true);
+        ProfilAnlegenRoh("S-1-5-21-1111111111-2222222222-3333333333-1005", @"C:\Users\defaultuser0", true);
         // An Entra account uses an S-1-12-1 SID and must count as a real user.
-        fap("S-1-12-1-111-222-333-444", @"C:\Users\Azure", true);
+        ProfilAnlegenRoh("S-1-12-1-111-222-333-444", @"C:\Users\Azure", true);
         // The stored path contains an environment variable; the expander passed to Lesen turns it
         // into NeuesProfil, which is what the check compares against.
-        fap(NeuSid, @"%SystemDrive%\Users\Olga", true);
+        ProfilAnlegenRoh(NeuSid, @"%SystemDrive%\Users\Olga", true);
         f.Ordner.Add(NeuesProfil);
         // Entry without a ProfileImagePath value; it must be skipped instead of throwing.
         f.Reg[ProfilListe.ProfilSchluessel + "\\S-1-5-21-1111111111-2222222222-3333333333-1007"] =
@@ -108,17 +108,17 @@ public static partial class WaechterDienstTests
         // machine running it.
         var profile = ProfilListe.Lesen(f, s => s.Replace("%SystemDrive%", "C:"));
         var sids = profile.Select(p => p.Sid).ToList();
-        Check($"SY3 Profilliste: Kind, Eltern, Azure und Maren ({sids.Count});"
+        Check($"Profilliste: Kind, Eltern, Azure und Maren ({sids.Count});"
                 + " nicht: Dienstprofile (S-1-5-18), fehlender Ordner, defaultuser0, Eintrag ohne Pfad",
             sids.Count == 4 && sids.Contains(KindSid) && sids.Contains(AndereSid)
                 && sids.Contains("S-1-12-1-111-222-333-444") && sids.Contains(NeuSid)
                 && profile.First(p => p.Sid == NeuSid).Pfad == NeuesProfil);
         // Reading the profile list must record no operations, so it never writes to the registry.
-        Check("SY3 Profilliste liest nur (keine Aenderung)", f.Ops.Count == 0);
+        Check("Profilliste liest nur (keine Aenderung)", f.Ops.Count == 0);
 
         // The trailing backslash case makes sure a value that only starts with a user SID is
         // rejected, because it could be used as a registry subkey path.
-        Check("SY3 Benutzer-SIDs: lokale/Microsoft-Konten (S-1-5-21-...) und Entra-Konten (S-1-12-1-...); nichts anderes",
+        Check("Benutzer-SIDs: lokale/Microsoft-Konten (S-1-5-21-...) und Entra-Konten (S-1-12-1-...); nichts anderes",
             ProfilListe.BenutzerSid(KindSid) && ProfilListe.BenutzerSid("S-1-12-1-1-2-3-4")
                 && !ProfilListe.BenutzerSid("S-1-5-18") && !ProfilListe.BenutzerSid("S-1-5-32-544")
                 && !ProfilListe.BenutzerSid("") && !ProfilListe.BenutzerSid(null)
@@ -137,21 +137,21 @@ public static partial class WaechterDienstTests
         // check reads the helper log and not the setup log.
         HelferSitzung(f, RP, null, null, protokoll);
 
-        Check("SY4 Install: Exit 0", erg.Code == 0);
+        Check("Install: Exit 0", erg.Code == 0);
         // KINDERKONTO: Symbole im Desktop UND Startmenü des Kinderkontos,
         // der Startmenü-Eintrag "Website anfragen" mit eigenem Argument.
         var kindOrte = new[]
         {
             KindLnk(KinderEinstieg.VerknuepfungDatei, true), KindLnk(KinderEinstieg.VerknuepfungDatei, false), KindLnk("Website anfragen.lnk", false),
         };
-        Check("SY4 Install: Kinderkonto hat 'FamilyGuard' auf dem Desktop und im Startmenue sowie "
+        Check("Install: Kinderkonto hat 'FamilyGuard' auf dem Desktop und im Startmenue sowie "
                 + "'Website anfragen' im Startmenue - im EIGENEN Profil",
             kindOrte.All(f.Verknuepfungen.ContainsKey)
             && f.Verknuepfungen[kindOrte[0]].Argumente == "--bildschirmzeit"
             && f.Verknuepfungen[kindOrte[2]].Argumente == "--website-anfragen");
         // Nothing may be written under the all-users roots; the check also covers created folders
         // and recorded operations, not just the shortcuts.
-        Check("SY4 Install: NICHTS im Startmenue/Desktop aller Benutzer (weder Ordner noch "
+        Check("Install: NICHTS im Startmenue/Desktop aller Benutzer (weder Ordner noch "
                 + "Verknuepfung)",
             !f.Verknuepfungen.Keys.Any(k => k.StartsWith(RP.StartmenueWurzel, StringComparison.OrdinalIgnoreCase)
                 || k.StartsWith(RP.DesktopWurzel, StringComparison.OrdinalIgnoreCase))
@@ -159,22 +159,22 @@ public static partial class WaechterDienstTests
             && !f.Ops.Any(x => x.Contains(RP.StartmenueWurzel) || x.Contains(RP.DesktopWurzel)));
         // Der Helfer startet nicht aus einem HKLM-Run-Eintrag, sondern der Dienst startet
         // ihn in der Kindersitzung.
-        Check("SY4 Install: kein HKLM-Run-Eintrag fuer den Helfer (der Dienst startet ihn in "
+        Check("Install: kein HKLM-Run-Eintrag fuer den Helfer (der Dienst startet ihn in "
                 + "der Kindersitzung)",
             f.RegistryWert("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "VELVERIO Waechter Helfer")
                 is null);
 
         // ELTERNTEIL: auf dem Desktop und im Startmenü je eine .url mit Eltern-Symbol
         var elternOrte = new[] { ElternUrl(true, ElternProfil), ElternUrl(false, ElternProfil) };
-        Check("SY5 Install: Eltern-Konto (Lorrevio) bekommt 'FamilyGuard Eltern' auf dem Desktop"
+        Check("Install: Eltern-Konto (Lorrevio) bekommt 'FamilyGuard Eltern' auf dem Desktop"
                 + " und im Startmenue, Inhalt = Eltern-Web mit Eltern-Symbol",
             elternOrte.All(p => f.Dateien.GetValueOrDefault(p) == ElternWeb.UrlDatei(RP.ElternIcon))
             && f.DateiExistiert(RP.ElternIcon));
-        Check("SY5 Install: Das Kinderkonto sieht KEINE Eltern-Verknuepfung, das Eltern-Konto "
+        Check("Install: Das Kinderkonto sieht KEINE Eltern-Verknuepfung, das Eltern-Konto "
                 + "KEINE Kinder-Symbole",
             !f.DateiExistiert(ElternUrl(true, KindProfil)) && !f.DateiExistiert(ElternUrl(false, KindProfil))
             && !f.Verknuepfungen.Keys.Any(k => k.StartsWith(ElternProfil, StringComparison.OrdinalIgnoreCase)));
-        Check("SY5 Install: Protokoll nennt Kinderkonto-Symbole und Eltern-Verknuepfung je mit Pfad",
+        Check("Install: Protokoll nennt Kinderkonto-Symbole und Eltern-Verknuepfung je mit Pfad",
             protokoll.Any(x => x.StartsWith("OK     Symbol 'FamilyGuard' (Kinderkonto): " + kindOrte[0]))
             && erg.Ausgabe.Contains("OK     Eltern-Verknuepfung 'FamilyGuard Eltern' (Lorrevio): " + elternOrte[0])
             && erg.Ausgabe.Contains("OK     Eltern-Symbol " + RP.ElternIcon));
@@ -184,7 +184,7 @@ public static partial class WaechterDienstTests
         f.Dateien[f.EigeneExe] = "EXE-V2";
         // Clear so the update assertions only inspect the second run.
         f.Ops.Clear();
-        Check("SY6 Update ueber vorhandene Symbole: Exit 0, keine Verknuepfung und keine "
+        Check("Update ueber vorhandene Symbole: Exit 0, keine Verknuepfung und keine "
                 + "Eltern-Datei neu geschrieben (nur die Symboldatei wird aufgefrischt)",
             SetupReal(f, Upd).Code == 0
             && !f.Ops.Any(x => x.StartsWith("VerknuepfungAnlegen|"))
@@ -228,9 +228,9 @@ public static partial class WaechterDienstTests
         var protokoll = new List<string>();
         DienstPflege(f, RP, protokoll);
 
-        Check("SY7 Bereinigung: Exit 0", erg.Code == 0);
+        Check("Bereinigung: Exit 0", erg.Code == 0);
         // Leftovers are removed everywhere, but a folder is only deleted once it is empty.
-        Check("SY7 Bereinigung: Verknuepfungen und Desktop aller Benutzer (auch alter Ordner VELVERIO) sind weg; fremde Datei im Ordner bleibt, Ordner bleibt deshalb",
+        Check("Bereinigung: Verknuepfungen und Desktop aller Benutzer (auch alter Ordner VELVERIO) sind weg; fremde Datei im Ordner bleibt, Ordner bleibt deshalb",
             !f.DateiExistiert(AlleStart(KinderEinstieg.VerknuepfungDatei))
             && !f.DateiExistiert(AlleStart("Website anfragen.lnk"))
             && !f.DateiExistiert(AlleDesktop(KinderEinstieg.VerknuepfungDatei))
@@ -238,7 +238,7 @@ public static partial class WaechterDienstTests
             && !f.Ordner.Contains(Path.Combine(RP.StartmenueWurzel, "VELVERIO"))
             && f.DateiExistiert(fremdStart) && f.Ordner.Contains(RP.StartmenueOrdner));
         // der Run-Eintrag ist HKLM, der Rest des Schlüssels bleibt
-        Check("SY7 Bereinigung: HKLM-Run entfernt, der Rest des Run-Schluessels unberuehrt",
+        Check("Bereinigung: HKLM-Run entfernt, der Rest des Run-Schluessels unberuehrt",
             f.RegistryWert("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run",
                 "VELVERIO Waechter Helfer") is null
             && f.Ops.Contains("RegistryWertLoeschen|SOFTWARE\\Microsoft\\Windows\\CurrentVersion"
@@ -246,7 +246,7 @@ public static partial class WaechterDienstTests
             && !f.Ops.Any(x => x.StartsWith("RegistrySchluesselLoeschen|") && x.Contains("Run")));
         // unsere alten Kopien liegen in FREMDEN Profilen (Desktop, Startmenü, alter Ordner):
         // je Elternprofil kommt die Eltern-Verknüpfung dazu.
-        Check("SY7 Bereinigung: unsere alten Kopien in fremden Profilen (Desktop, Startmenue, "
+        Check("Bereinigung: unsere alten Kopien in fremden Profilen (Desktop, Startmenue, "
                 + "alter Ordner) weg, an ihrer Stelle die Eltern-Verknuepfung",
             !f.DateiExistiert(KindLnk(KinderEinstieg.VerknuepfungDatei, true, ElternProfil))
             && !f.DateiExistiert(KindLnk("Website anfragen.lnk", false, ElternProfil))
@@ -254,20 +254,20 @@ public static partial class WaechterDienstTests
             && !f.Ordner.Contains(SymbolOrte.AlterStartmenueOrdner(ElternProfil))
             && f.DateiExistiert(ElternUrl(true, ElternProfil)));
         // FamilyGuard.lnk mit fremdem Ziel bleibt; "FamilyGuard Eltern.url" mit anderer Adresse bleibt
-        Check("SY7 Bereinigung: gleichnamige FREMDE Dateien bleiben (FamilyGuard.lnk der "
+        Check("Bereinigung: gleichnamige FREMDE Dateien bleiben (FamilyGuard.lnk der "
                 + "Eltern-App mit anderem Ziel, fremde .url mit anderer Adresse)",
             f.DateiExistiert(fremd) && f.Verknuepfungen[fremd].Ziel.EndsWith("chrome_proxy.exe", StringComparison.Ordinal)
             && f.Dateien[alteElternUrl].Contains("example.org")
             && !f.Ops.Contains("DateiLoeschen|" + fremd) && !f.Ops.Contains("DateiSchreiben|" + alteElternUrl));
         // Protokoll: Kind im eigenen Profil, jede entfernte Altlast genannt
-        Check("SY7 Bereinigung: Kind hat seine Symbole in seinem Profil, Protokoll nennt "
+        Check("Bereinigung: Kind hat seine Symbole in seinem Profil, Protokoll nennt "
                 + "jede entfernte Altlast",
             f.DateiExistiert(KindLnk(KinderEinstieg.VerknuepfungDatei, true, KindProfil))
             && protokoll.Any(x => x.StartsWith("OK     alte Verknuepfung entfernt"))
             && protokoll.Any(x => x.Contains(AlleDesktop(KinderEinstieg.VerknuepfungDatei))));
         // Maren's desktop holds a foreign file under our name, so only her start menu gets the
         // parent link; her desktop file stays untouched.
-        Check("SY7 Mehrere Eltern-Profile: Maren bekommt den Eintrag im Startmenue, die "
+        Check("Mehrere Eltern-Profile: Maren bekommt den Eintrag im Startmenue, die "
             + "fremde Desktop-Datei bleibt unangetastet",
             f.Dateien.GetValueOrDefault(ElternUrl(false, NeuesProfil)) == ElternWeb.UrlDatei(RP.ElternIcon));
 
@@ -278,7 +278,7 @@ public static partial class WaechterDienstTests
         leer.Reg.Remove(ProfilListe.ProfilSchluessel + "\\" + KindSid);
         leer.Ordner.Remove(KindProfil);
         var leerErg = SetupReal(leer, Inst);
-        Check("SY8 Kind hat noch nie angemeldet (kein Profil): Exit 0, keine Kinder-Symbole "
+        Check("Kind hat noch nie angemeldet (kein Profil): Exit 0, keine Kinder-Symbole "
                 + "angelegt, Protokoll sagt wann sie kommen, Altlast fuer alle trotzdem weg",
             leerErg.Code == 0
             && !leer.Verknuepfungen.Keys.Any(k => k.StartsWith(KindProfil, StringComparison.OrdinalIgnoreCase))
@@ -299,7 +299,7 @@ public static partial class WaechterDienstTests
         DienstPflege(kaputt, RP, null);
         // Shortcut failure is only a warning: exit stays 0, and the old all-users links remain
         // until a later maintenance run succeeds.
-        Check("SY8 Neue Kinder-Symbole scheitern: Exit 0 mit WARNUNG, die alten "
+        Check("Neue Kinder-Symbole scheitern: Exit 0 mit WARNUNG, die alten "
                 + "Verknuepfungen fuer alle bleiben (das Kind verliert keinen Eintrag), spaeter "
                 + "raeumt die Pflege ab",
             sErg.Code == 0 && sProtokoll.Any(x => x.StartsWith("WARNUNG Symbol 'FamilyGuard'"))
@@ -313,7 +313,7 @@ public static partial class WaechterDienstTests
         // service.
         efehl.Fehler.Add("DateiSchreibenBytes");
         var eErg = SetupReal(efehl, Inst);
-        Check("SY8 Eltern-Symboldatei nicht schreibbar: Exit 0, WARNUNG im Protokoll, "
+        Check("Eltern-Symboldatei nicht schreibbar: Exit 0, WARNUNG im Protokoll, "
                 + "Dienst laeuft",
             eErg.Code == 0 && eErg.Ausgabe.Contains("WARNUNG Eltern-Symbol") && efehl.DienstLaeuft);
     }

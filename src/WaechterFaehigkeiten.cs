@@ -25,7 +25,7 @@ public static class WaechterFaehigkeiten
         name != null && Liste.Contains(name, StringComparer.Ordinal);
 
     /// <summary>Formate der Regel‑Antwort, die der Aufrufer lesen kann.</summary>
-    public static readonly IReadOnlyList<int> RegelFormate = [1];
+    public static readonly IReadOnlyList<int> RegelFormate = [RelayRegelFormat.FormatVersion];
 
     /// <summary>Hängt die Fähigkeiten und Regelformate an den Zusatz des Herzschlags.</summary>
     public static object? ImHerzschlag(object? zusatz)

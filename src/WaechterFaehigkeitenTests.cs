@@ -185,13 +185,13 @@ public static class WaechterFaehigkeitenTests
     {
         // Der Hinweis ist auf 500 Zeichen begrenzt: nur ganze Pfade, der Rest als Anzahl.
         string Felder(int[] laengen) => string.Concat(laengen.Select(
-            (l, i) => ",\"" + Fb(i, l) + "\":1"));
+            (l, i) => ",\"" + Feldname(i, l) + "\":1"));
 
         // Zehn Felder (neunmal 39, einmal 40 Zeichen): genau 500 Zeichen, ungekuerzt.
         var genau = new[] { 39, 39, 39, 39, 39, 39, 39, 39, 39, 40 };
         const string Vorzeile = "teilweise: unbekannt ";
         var erwartetGenau = Vorzeile + string.Join(", ",
-            genau.Select((l, i) => "policy." + Fb(i, l)));
+            genau.Select((l, i) => "policy." + Feldname(i, l)));
         var detailGenau = Lesen(Regel(3, zusatz: Felder(genau)), 3).hinweis;
         check($"Grenzfall detail genau 500 Zeichen: ungekuerzt ({detailGenau?.Length})",
             erwartetGenau.Length == 500 && detailGenau == erwartetGenau);
@@ -200,7 +200,7 @@ public static class WaechterFaehigkeitenTests
         // um den letzten Eintrag, mit der Anzahl; niemals mehr als 500 Zeichen.
         var zuLang = new[] { 39, 39, 39, 39, 39, 39, 39, 39, 40, 40 };
         var erwartetZuLang = Vorzeile + string.Join(", ",
-            zuLang.Take(9).Select((l, i) => "policy." + Fb(i, l))) + " (+1 weitere)";
+            zuLang.Take(9).Select((l, i) => "policy." + Feldname(i, l))) + " (+1 weitere)";
         var detailZuLang = Lesen(Regel(3, zusatz: Felder(zuLang)), 3).hinweis;
         check($"Grenzfall detail 501 Zeichen: nur ganze Pfade, Rest als '(+1 weitere)', <= 500 " +
               $"({detailZuLang?.Length})",
@@ -582,31 +582,31 @@ public static class WaechterFaehigkeitenTests
                     : int.MaxValue;
                 // A missing waechter property becomes a default element whose ValueKind is
                 // Undefined, which fails the object check below.
-                var beides = status.Select(s => s.TryGetProperty("waechter", out var f) ? f : default)
+                var waechterTeile = status.Select(s => s.TryGetProperty("waechter", out var f) ? f : default)
                     .ToList();
                 check($"Herzschlag: status.waechter.faehigkeiten = WaechterFaehigkeiten.Liste und regelFormate " +
                       $"[1] ({heartbeats.Count} Herzschlaege)",
                     heartbeats.Count == 2
-                    && beides.All(x => x.ValueKind == JsonValueKind.Object
+                    && waechterTeile.All(x => x.ValueKind == JsonValueKind.Object
                         && Namen(x).SequenceEqual(WaechterFaehigkeiten.Liste)
                         && Formate(x).SequenceEqual(new[] { 1 })));
 
                 // Stabil: Wert, Reihenfolge und Format sind bei zwei Herzschlaegen gleich.
                 check("Faehigkeitsliste im Herzschlag stabil (zwei Herzschlaege, gleiche Liste, " +
                       "gleiche Reihenfolge)",
-                    beides.Count == 2
-                    && Roh(beides[0], "faehigkeiten").Length > 2
-                    && Roh(beides[0], "faehigkeiten") == Roh(beides[1], "faehigkeiten"));
+                    waechterTeile.Count == 2
+                    && Roh(waechterTeile[0], "faehigkeiten").Length > 2
+                    && Roh(waechterTeile[0], "faehigkeiten") == Roh(waechterTeile[1], "faehigkeiten"));
 
                 // Der StatusZusatz bleibt vollständig: waechterVersion als JSON-Zeichenkette,
                 // Update-Status, letztes Setup, Helferschutz.
                 check("Herzschlag: StatusZusatz bleibt vollstaendig (waechterVersion, update, " +
                       "letztesSetup, helfer)",
-                    beides.Count == 2
-                    && Roh(beides[0], "waechterVersion") == "\"99999.99999.99999\""
-                    && Roh(beides[0], "update").StartsWith('{')
-                    && Roh(beides[0], "letztesSetup").StartsWith('{')
-                    && Roh(beides[0], "helfer").Contains("kind-nicht-angemeldet",
+                    waechterTeile.Count == 2
+                    && Roh(waechterTeile[0], "waechterVersion") == "\"99999.99999.99999\""
+                    && Roh(waechterTeile[0], "update").StartsWith('{')
+                    && Roh(waechterTeile[0], "letztesSetup").StartsWith('{')
+                    && Roh(waechterTeile[0], "helfer").Contains("kind-nicht-angemeldet",
                         StringComparison.Ordinal));
 
                 check($"Faehigkeitsliste im Herzschlag stabil und <= 4096 Bytes (realistisch grosser " +
@@ -655,7 +655,7 @@ public static class WaechterFaehigkeitenTests
     };
 
     // Feldname der gewünschten Länge: 'f' mit dem Index, mit 'x' aufgefüllt.
-    internal static string Fb(int i, int laenge) => ("f" + i.ToString()).PadRight(laenge, 'x');
+    internal static string Feldname(int i, int laenge) => ("f" + i.ToString()).PadRight(laenge, 'x');
 
     // --- Test-Gewebe: Waechter mit Relay-Transport ------------------------------------------
 

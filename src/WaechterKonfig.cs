@@ -15,10 +15,10 @@ public sealed record WaechterPfade(
     public string KindDesktopVerknuepfung => Path.Combine(DesktopOrdner, "FamilyGuard.lnk");
     private string StartmenueBasis => StartmenueWurzel ?? Path.Combine(DatenWurzel, "startmenue-test");
     public string StartmenueOrdner => Path.Combine(StartmenueBasis, "Taltavo KI Solution");
-    public string AlterStartmenueOrdner => Path.Combine(StartmenueBasis, "VELVERIO");
+    public string AlterStartmenueOrdner => Path.Combine(StartmenueBasis, WaechterDienstNamen.AlterStartmenueOrdner);
     public string WebsiteVerknuepfung => Path.Combine(StartmenueOrdner, "Website anfragen.lnk");
     public string ElternIcon => Path.Combine(ProgrammOrdner, "FamilyGuard-Eltern.ico");
-    public string Exe => Path.Combine(ProgrammOrdner, "VELVERIO-Waechter-Setup.exe");
+    public string Exe => Path.Combine(ProgrammOrdner, WaechterDienstNamen.Exe);
     public string Daten => Path.Combine(DatenWurzel, "waechter");
     public string Kanal => Path.Combine(Daten, "kanal");
     public string Zustand => Path.Combine(Daten, "zustand");

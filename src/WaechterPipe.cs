@@ -144,10 +144,10 @@ public static class WaechterPipe
 
 /// <summary>
 /// Verbindung des Helfers (und der Einstiege) zum Dienst. Null, wenn kein Dienst innerhalb der
-/// Frist antwortet oder der Pipe-Besitzer in einer Sitzung sitzt, die <c>seher</c> ablehnt.
+/// Frist antwortet oder der Pipe-Besitzer in einer Sitzung sitzt, die <c>sitzungErlaubt</c> ablehnt.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class PipeDienstVerbindung(string name, Func<int, bool> seher, TimeSpan frist) : IDienstVerbindung
+public sealed class PipeDienstVerbindung(string name, Func<int, bool> sitzungErlaubt, TimeSpan frist) : IDienstVerbindung
 {
     public DienstAntwort Senden(HelferMeldung m)
     {
@@ -159,7 +159,7 @@ public sealed class PipeDienstVerbindung(string name, Func<int, bool> seher, Tim
             c.Connect((int)frist.TotalMilliseconds);
             // A server outside the expected session (not the service) gets nothing.
             if (!WaechterPipe.GetNamedPipeServerProcessId(c.SafePipeHandle.DangerousGetHandle(), out var pid)
-                || !WaechterPipe.ProcessIdToSessionId(pid, out var sitzung) || !seher((int)sitzung))
+                || !WaechterPipe.ProcessIdToSessionId(pid, out var sitzung) || !sitzungErlaubt((int)sitzung))
                 return null!;
             WaechterPipe.ZeileSchreiben(c, JsonSerializer.Serialize(m, ScreenTimeJson.Options));
             var zeile = WaechterPipe.ZeileLesen(c);

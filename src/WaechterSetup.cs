@@ -73,7 +73,7 @@ namespace FenvaRix
             // argument not starting with "--", so "--waechter-dienst" and "--waechter-helfer" in
             // that same EXE still reach their own modes. Any other file name needs an explicit
             // /install, /uninstall or /plan.
-            var eigen = string.Equals(Path.GetFileName(prozessPfad ?? ""), "VELVERIO-Waechter-Setup.exe", StringComparison.OrdinalIgnoreCase);
+            var eigen = string.Equals(Path.GetFileName(prozessPfad ?? ""), WaechterDienstNamen.Exe, StringComparison.OrdinalIgnoreCase);
             return eigen
                 ? args.Length == 0 || !args[0].StartsWith("--", StringComparison.Ordinal)
                 : args.Any(a => a.Equals("/install", StringComparison.OrdinalIgnoreCase) || a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase) || a.Equals("/plan", StringComparison.OrdinalIgnoreCase));
@@ -264,10 +264,10 @@ namespace FenvaRix
             // question returns 4 before any log file is created.
             if (!quiet && this.frage != null)
             {
-                var frage = install
+                var frageText = install
                     ? "FamilyGuard fuer das Kinderkonto '" + kind + "' installieren?"
                     : uninstall ? "FamilyGuard vollstaendig entfernen?" : "Diesen PC mit der Familie verbinden?";
-                if (!this.frage.Fragen(frage))
+                if (!this.frage.Fragen(frageText))
                 {
                     aus.WriteLine("Abgebrochen. (Exit 4)");
                     return 4;
@@ -285,12 +285,12 @@ namespace FenvaRix
             }
             // Pairing after install runs only when install returned 0. Any install or update
             // failure code is returned as is, and no pairing is attempted.
-            var install1 = this.Installieren(kind, update);
-            if (install1 == 0 && koppelCode != null)
+            var installErgebnis = this.Installieren(kind, update);
+            if (installErgebnis == 0 && koppelCode != null)
             {
                 return this.Koppeln(koppelCode, relayUri, koppelGeraet, true);
             }
-            return install1;
+            return installErgebnis;
         }
 
         private int Fehler(string text)
@@ -325,7 +325,7 @@ namespace FenvaRix
                 logDatei = null;
                 aus.WriteLine("WARNUNG: Protokollordner nicht anlegbar: " + e.Message);
             }
-            Log($"FamilyGuard Setup 0.5.6, Modus {modus}, EXE {sys.EigeneExe}");
+            Log($"FamilyGuard Setup {WaechterDienstNamen.Version}, Modus {modus}, EXE {sys.EigeneExe}");
         }
 
         /// <summary>
@@ -430,7 +430,7 @@ namespace FenvaRix
         {
             // On success the result text is the optional note (for example the offline case). On
             // failure it is the last error message.
-            var ergebnis = new UpdateSetupErgebnis("0.5.6", r == 0, r, jetzt(), r == 0 ? this.hinweis : this.letzterFehler);
+            var ergebnis = new UpdateSetupErgebnis(WaechterDienstNamen.Version, r == 0, r, jetzt(), r == 0 ? this.hinweis : this.letzterFehler);
             try
             {
                 sys.AuftragSchreiben(Path.Combine(this.pfade.Update, "ergebnis.json"), JsonSerializer.Serialize(ergebnis, ScreenTimeJson.Options));
@@ -484,8 +484,8 @@ namespace FenvaRix
             {
                 // An update needs both the service and the installed EXE. Otherwise there is
                 // nothing to roll back to, and exit 26 is returned.
-                var basis = sys.Dienst("VELVERIOWaechter");
-                if (basis == null || !sys.DateiExistiert(Exe))
+                var dienst = sys.Dienst(WaechterDienstNamen.Dienst);
+                if (dienst == null || !sys.DateiExistiert(Exe))
                 {
                     this.letzterFehler = "keine bestehende Installation";
                     Log("FEHLER /update: keine bestehende Installation (Dienst/EXE fehlt). ERGEBNIS: FEHLER (Exit 26)");
@@ -510,13 +510,13 @@ namespace FenvaRix
                 }
                 // The old display version is read before step 22 overwrites it, so a rollback can
                 // restore it.
-                alteVersion = sys.RegistryWert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter", "DisplayVersion") as string;
-                Log($"Update von {alteVersion ?? "?"} auf 0.5.6; Kopplung, Token, Regel und Zaehler bleiben unveraendert");
+                alteVersion = sys.RegistryWert(WaechterDienstNamen.UninstallSchluessel, "DisplayVersion") as string;
+                Log($"Update von {alteVersion ?? "?"} auf {WaechterDienstNamen.Version}; Kopplung, Token, Regel und Zaehler bleiben unveraendert");
                 // The "do not install again" list is checked before anything is stopped, so a
                 // deferred version leaves the running one untouched (exit 27).
-                if (UpdateNichtInstallieren.Enthaelt(ListeLesen(), "0.5.6"))
+                if (UpdateNichtInstallieren.Enthaelt(ListeLesen(), WaechterDienstNamen.Version))
                 {
-                    this.letzterFehler = "zurueckgestellt 0.5.6: steht in der Liste 'nicht erneut installieren' - nicht erneut installiert";
+                    this.letzterFehler = $"zurueckgestellt {WaechterDienstNamen.Version}: steht in der Liste 'nicht erneut installieren' - nicht erneut installiert";
                     Log($"FEHLER /update: {this.letzterFehler}; bisherige Version {alteVersion ?? "?"} laeuft unveraendert weiter. ERGEBNIS: NICHT INSTALLIERT (Exit 27)");
                     return 27;
                 }
@@ -531,11 +531,11 @@ namespace FenvaRix
                 // a plain install failure.
                 this.Schritt(21, "Laufende Version anhalten (Dienst stoppen, eigene Helfer beenden)", () =>
                 {
-                    var basis = sys.Dienst("VELVERIOWaechter");
-                    if (basis != null && basis.Laeuft)
+                    var dienst = sys.Dienst(WaechterDienstNamen.Dienst);
+                    if (dienst != null && dienst.Laeuft)
                     {
                         liefVorher = true;
-                        sys.DienstStoppen("VELVERIOWaechter");
+                        sys.DienstStoppen(WaechterDienstNamen.Dienst);
                     }
                     if (sys.DateiExistiert(Exe))
                     {
@@ -603,19 +603,19 @@ namespace FenvaRix
                 this.Schritt(21, "Dienst VELVERIOWaechter (FamilyGuard Wächter), Startart automatisch, Neustart nach Fehler", () =>
                 {
                     sys.DienstEinrichten(new DienstDefinition(
-                        "VELVERIOWaechter",
-                        "FamilyGuard Wächter",
-                        "FamilyGuard (Taltavo KI Solution): Bildschirmzeit für das eingerichtete Kinderkonto (elterliche Kontrolle). Entfernen über Einstellungen > Apps oder Programme und Features.",
+                        WaechterDienstNamen.Dienst,
+                        WaechterDienstNamen.Anzeige,
+                        WaechterDienstNamen.Beschreibung,
                         this.DienstPfad,
                         true,
                         true));
                 });
                 this.Schritt(22, "Eintrag in Apps/Programme und Features", () =>
                 {
-                    var uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter";
-                    sys.RegistryWertSetzen(uninstall, "DisplayName", "FamilyGuard");
-                    sys.RegistryWertSetzen(uninstall, "DisplayVersion", "0.5.6");
-                    sys.RegistryWertSetzen(uninstall, "Publisher", "Taltavo KI Solution");
+                    var uninstall = WaechterDienstNamen.UninstallSchluessel;
+                    sys.RegistryWertSetzen(uninstall, "DisplayName", WaechterDienstNamen.Produkt);
+                    sys.RegistryWertSetzen(uninstall, "DisplayVersion", WaechterDienstNamen.Version);
+                    sys.RegistryWertSetzen(uninstall, "Publisher", WaechterDienstNamen.Hersteller);
                     sys.RegistryWertSetzen(uninstall, "InstallLocation", pfade.ProgrammOrdner);
                     sys.RegistryWertSetzen(uninstall, "DisplayIcon", Exe);
                     // The install date is reset on every install or update. Windows expects the
@@ -630,7 +630,7 @@ namespace FenvaRix
                 });
                 // The old HKLM Run value is kept before it is deleted so SymboleZurueck can
                 // restore it exactly on rollback.
-                this.runAlt = sys.RegistryWert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer") as string;
+                this.runAlt = sys.RegistryWert(WaechterDienstNamen.RunSchluessel, WaechterDienstNamen.RunWert) as string;
                 this.Komfort(
                     this.runAlt == null
                         ? "kein Autostart-Eintrag fuer alle Benutzer (der Dienst startet den Helfer in der Sitzung des Kindes)"
@@ -639,7 +639,7 @@ namespace FenvaRix
                 {
                     if (this.runAlt != null)
                     {
-                        sys.RegistryWertLoeschen(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer");
+                        sys.RegistryWertLoeschen(WaechterDienstNamen.RunSchluessel, WaechterDienstNamen.RunWert);
                     }
                 });
                 // Shortcut care runs through Komfort, so no shortcut error can fail the install.
@@ -662,7 +662,7 @@ namespace FenvaRix
                         // The pending-check file marks that a new EXE is active without
                         // confirmation. It is written before the service start so the new version
                         // can see it.
-                        sys.DateiSchreiben(PruefungPfad, new GesundMarke("0.5.6", jetzt()).Json());
+                        sys.DateiSchreiben(PruefungPfad, new GesundMarke(WaechterDienstNamen.Version, jetzt()).Json());
                         pruefung = true;
                     });
                 }
@@ -670,7 +670,7 @@ namespace FenvaRix
                 // still goes through the rollback below.
                 this.Schritt(24, "Dienst starten", () =>
                 {
-                    sys.DienstStarten("VELVERIOWaechter");
+                    sys.DienstStarten(WaechterDienstNamen.Dienst);
                 });
             }
             catch (SchrittFehler e)
@@ -701,7 +701,7 @@ namespace FenvaRix
                 {
                     this.Versuch("Dienst wieder gestartet", () =>
                     {
-                        sys.DienstStarten("VELVERIOWaechter");
+                        sys.DienstStarten(WaechterDienstNamen.Dienst);
                     });
                 }
                 // The failed plain install is not undone. The log names the uninstall command for
@@ -778,7 +778,7 @@ namespace FenvaRix
         /// <summary>Gesundpruefung der neuen Version: wartet bis zu MaxWartezeit auf die Gesund-Marke. Ergebnis null = gesund (weiter mit Erfolgsmeldung); sonst Zurueckstellung: neue Version angehalten, vorherige.exe zurueck, Version in die Liste, ERGEBNIS 27. Ohne Gesundmeldung, aber Server nicht erreichbar -> Erfolg mit Hinweis (kein Zurueckstellen wegen Netzstoerung).</summary>
         private int? Gesundpruefung(bool exeZurueck, string? alteVersion)
         {
-            var ziel = "0.5.6";
+            var ziel = WaechterDienstNamen.Version;
             // Both values are truncated to whole numbers. For example a wait of 10 min with a 10 s
             // poll gives maxMinuten 10 and versuche 60.
             var maxMinuten = (int) UpdateGesundheit.MaxWartezeit.TotalMinutes;
@@ -816,10 +816,10 @@ namespace FenvaRix
             Versuch(ziel + " in die Liste 'nicht erneut installieren' (" + this.ListePfad + ")", () => sys.DateiSchreiben(ListePfad, UpdateNichtInstallieren.MitEintrag(ListeLesen(), ziel, jetzt())));
             Versuch("neue Version angehalten (Dienst stoppen, eigene Helfer beenden)", () =>
             {
-                var basis = sys.Dienst("VELVERIOWaechter");
-                if (basis != null && basis.Laeuft)
+                var dienst = sys.Dienst(WaechterDienstNamen.Dienst);
+                if (dienst != null && dienst.Laeuft)
                 {
-                    sys.DienstStoppen("VELVERIOWaechter");
+                    sys.DienstStoppen(WaechterDienstNamen.Dienst);
                 }
                 if (sys.DateiExistiert(Exe))
                 {
@@ -901,7 +901,7 @@ namespace FenvaRix
             var ok = !exeZurueck || Versuch("bisherige EXE zurueckkopiert", () => sys.DateiKopieren(this.UpdateSicherung, this.Exe));
             if (alteVersion != null && ok)
             {
-                Versuch("DisplayVersion " + alteVersion, () => sys.RegistryWertSetzen(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter", "DisplayVersion", alteVersion));
+                Versuch("DisplayVersion " + alteVersion, () => sys.RegistryWertSetzen(WaechterDienstNamen.UninstallSchluessel, "DisplayVersion", alteVersion));
             }
             if (ok)
             {
@@ -909,7 +909,7 @@ namespace FenvaRix
             }
             // The service is restarted whatever happened before, so the PC is never left without a
             // running guard after a failed update.
-            Versuch("Dienst wieder gestartet", () => sys.DienstStarten("VELVERIOWaechter"));
+            Versuch("Dienst wieder gestartet", () => sys.DienstStarten(WaechterDienstNamen.Dienst));
             return ok;
         }
 
@@ -925,7 +925,7 @@ namespace FenvaRix
             }
             if (this.runAlt != null)
             {
-                Versuch("HKLM-Run wiederhergestellt: " + this.runAlt, () => sys.RegistryWertSetzen(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer", this.runAlt));
+                Versuch("HKLM-Run wiederhergestellt: " + this.runAlt, () => sys.RegistryWertSetzen(WaechterDienstNamen.RunSchluessel, WaechterDienstNamen.RunWert, this.runAlt));
             }
         }
 
@@ -943,8 +943,8 @@ namespace FenvaRix
             }
             // Pairing needs the installed service, because the service, not setup, talks to the
             // relay and writes the result.
-            var basis = sys.Dienst("VELVERIOWaechter");
-            if (basis == null)
+            var dienst = sys.Dienst(WaechterDienstNamen.Dienst);
+            if (dienst == null)
             {
                 return Fehlschlag("Der Waechter ist nicht installiert (zuerst /install /quiet /kind=<Konto>).");
             }
@@ -960,12 +960,12 @@ namespace FenvaRix
             var konfig = alteKonfig == null ? null : WaechterKonfig.Parse(alteKonfig);
             // The device name defaults from the configured child account, or from "" when no
             // config is readable.
-            var ziel = geraet ?? WaechterKopplung.StandardGeraetename(konfig?.KindKonto ?? "");
+            var geraetName = geraet ?? WaechterKopplung.StandardGeraetename(konfig?.KindKonto ?? "");
             var neueId = this.neueId();
 
             // The code is upper-cased, so the entry is case-insensitive. The new id ties this
             // request to its result.
-            var auftrag = new KoppelAuftrag(1, neueId, relay.AbsoluteUri, code.ToUpperInvariant(), ziel, jetzt());
+            var auftrag = new KoppelAuftrag(1, neueId, relay.AbsoluteUri, code.ToUpperInvariant(), geraetName, jetzt());
             try
             {
                 sys.AuftragSchreiben(WaechterKopplung.AuftragDatei(pfade), JsonSerializer.Serialize(auftrag, ScreenTimeJson.Options));
@@ -975,15 +975,15 @@ namespace FenvaRix
                 return Fehlschlag($"Kopplungsauftrag nicht ablegbar: {e.GetType().Name}: {e.Message}.");
             }
             // The code is never logged, only the device name and the relay host.
-            Log($"OK     Kopplungsauftrag fuer \"{ziel}\" mit {relay.Host} abgelegt (Code wird nicht protokolliert)");
+            Log($"OK     Kopplungsauftrag fuer \"{geraetName}\" mit {relay.Host} abgelegt (Code wird nicht protokolliert)");
 
             // A stopped service is started so it picks up the request. A running service is
             // expected to find the file on its own.
-            if (!basis.Laeuft)
+            if (!dienst.Laeuft)
             {
                 try
                 {
-                    sys.DienstStarten("VELVERIOWaechter");
+                    sys.DienstStarten(WaechterDienstNamen.Dienst);
                     Log("OK     Dienst gestartet");
                 }
                 catch (Exception e) when (!(e is OutOfMemoryException))
@@ -1013,7 +1013,7 @@ namespace FenvaRix
                     {
                         return Fehlschlag("Kopplung: " + ergebnis.Fehler + ". Neuen Code in der Eltern-App erzeugen und erneut /koppeln=<CODE> ausfuehren.");
                     }
-                    Log($"Gekoppelt als \"{ziel}\" (Geraet {ergebnis.Geraet}). Regeln kommen jetzt von der Eltern-App. ERGEBNIS: OK (Exit 0)");
+                    Log($"Gekoppelt als \"{geraetName}\" (Geraet {ergebnis.Geraet}). Regeln kommen jetzt von der Eltern-App. ERGEBNIS: OK (Exit 0)");
                     return 0;
                 }
                 if (t < wartezeit)
@@ -1032,8 +1032,8 @@ namespace FenvaRix
         {
             try
             {
-                var x = sys.DateiLesen(pfade.Konfig);
-                var k = x == null ? null : WaechterKonfig.Parse(x);
+                var konfigText = sys.DateiLesen(pfade.Konfig);
+                var k = konfigText == null ? null : WaechterKonfig.Parse(konfigText);
                 return (k?.KindSid, k?.KindKonto);
             }
             catch (Exception e) when ((e is IOException) || (e is UnauthorizedAccessException))
@@ -1045,11 +1045,11 @@ namespace FenvaRix
         /// <summary>/uninstall /quiet: entfernt Dienst, Autostart, eigene Verknuepfungen ausserhalb des Kinderprofils, Registry-Eintrag, Daten und Programmordner. Exit 0 oder 30, wenn ein Schritt fehlschlug; Protokolle bleiben.</summary>
         private int Deinstallieren()
         {
-            // Every step runs through VS and continues after a failure, so one stuck part does not
-            // keep the rest installed. The count decides between exit 0 and 30.
+            // Every step runs through VersuchGezaehlt and continues after a failure, so one stuck
+            // part does not keep the rest installed. The count decides between exit 0 and 30.
             LogStart("uninstall");
             var fehler = 0;
-            void VS(string name, Action a)
+            void VersuchGezaehlt(string name, Action a)
             {
                 if (!this.Versuch(name, a))
                 {
@@ -1059,33 +1059,33 @@ namespace FenvaRix
 
             // The service is stopped before it is deleted, and the helpers end after it, so the
             // service cannot restart them in between.
-            VS("Dienst stoppen", () =>
+            VersuchGezaehlt("Dienst stoppen", () =>
             {
-                var d = sys.Dienst("VELVERIOWaechter");
+                var d = sys.Dienst(WaechterDienstNamen.Dienst);
                 if (d != null && d.Laeuft)
                 {
-                    sys.DienstStoppen("VELVERIOWaechter");
+                    sys.DienstStoppen(WaechterDienstNamen.Dienst);
                 }
             });
-            VS("Dienst entfernen", () =>
+            VersuchGezaehlt("Dienst entfernen", () =>
             {
-                if (sys.Dienst("VELVERIOWaechter") != null)
+                if (sys.Dienst(WaechterDienstNamen.Dienst) != null)
                 {
-                    sys.DienstLoeschen("VELVERIOWaechter");
+                    sys.DienstLoeschen(WaechterDienstNamen.Dienst);
                 }
             });
-            VS("Helfer beenden", () =>
+            VersuchGezaehlt("Helfer beenden", () =>
             {
                 if (sys.DateiExistiert(Exe))
                 {
                     sys.EigeneProzesseBeenden(Exe);
                 }
             });
-            VS("Autostart-Eintrag entfernen", () =>
+            VersuchGezaehlt("Autostart-Eintrag entfernen", () =>
             {
-                if (sys.RegistryWert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer") != null)
+                if (sys.RegistryWert(WaechterDienstNamen.RunSchluessel, WaechterDienstNamen.RunWert) != null)
                 {
-                    sys.RegistryWertLoeschen(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer");
+                    sys.RegistryWertLoeschen(WaechterDienstNamen.RunSchluessel, WaechterDienstNamen.RunWert);
                 }
             });
             // The child is read from the config before the data folder is deleted below. The child
@@ -1094,7 +1094,7 @@ namespace FenvaRix
             void SymboleEntfernen(SymbolPflege.Art art)
             {
                 // All shortcut removals of one kind are attempted. Any failure is then raised
-                // once, so VS counts that kind as a single failed step.
+                // once, so VersuchGezaehlt counts that kind as a single failed step.
                 var alleOk = true;
                 Symbole((name, a) =>
                 {
@@ -1108,24 +1108,24 @@ namespace FenvaRix
                 }
             }
 
-            VS("Symbol 'FamilyGuard' entfernen (Altlast fuer alle Benutzer und Administratorprofile; das Profil des Kindes bleibt unberuehrt)", () => SymboleEntfernen(SymbolPflege.Art.Symbol));
-            VS("Startmenue-Verknuepfung 'Website anfragen' entfernen (Altlast fuer alle Benutzer und Administratorprofile; das Profil des Kindes bleibt unberuehrt)", () => SymboleEntfernen(SymbolPflege.Art.Website));
-            VS("Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen (Administratorprofile; leere Startmenue-Ordner aufraeumen)", () => SymboleEntfernen(SymbolPflege.Art.Eltern));
-            VS("Eintrag in Programme und Features entfernen", () =>
+            VersuchGezaehlt("Symbol 'FamilyGuard' entfernen (Altlast fuer alle Benutzer und Administratorprofile; das Profil des Kindes bleibt unberuehrt)", () => SymboleEntfernen(SymbolPflege.Art.Symbol));
+            VersuchGezaehlt("Startmenue-Verknuepfung 'Website anfragen' entfernen (Altlast fuer alle Benutzer und Administratorprofile; das Profil des Kindes bleibt unberuehrt)", () => SymboleEntfernen(SymbolPflege.Art.Website));
+            VersuchGezaehlt("Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen (Administratorprofile; leere Startmenue-Ordner aufraeumen)", () => SymboleEntfernen(SymbolPflege.Art.Eltern));
+            VersuchGezaehlt("Eintrag in Programme und Features entfernen", () =>
             {
-                if (sys.RegistrySchluesselExistiert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter"))
+                if (sys.RegistrySchluesselExistiert(WaechterDienstNamen.UninstallSchluessel))
                 {
-                    sys.RegistrySchluesselLoeschen(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter");
+                    sys.RegistrySchluesselLoeschen(WaechterDienstNamen.UninstallSchluessel);
                 }
             });
-            VS("Waechter-Daten entfernen (" + pfade.Daten + ")", () =>
+            VersuchGezaehlt("Waechter-Daten entfernen (" + pfade.Daten + ")", () =>
             {
                 if (sys.OrdnerExistiert(pfade.Daten))
                 {
                     sys.OrdnerLoeschen(pfade.Daten);
                 }
             });
-            VS("Programmordner entfernen (" + pfade.ProgrammOrdner + ")", () =>
+            VersuchGezaehlt("Programmordner entfernen (" + pfade.ProgrammOrdner + ")", () =>
             {
                 // The running setup EXE inside the program folder is handed to
                 // LaufendeExeEntfernen first, because Windows does not allow a plain delete of a
@@ -1155,57 +1155,57 @@ namespace FenvaRix
         {
             // Plan writes straight to the output and never to a log file, so no folder is created
             // and nothing is changed.
-            void P(string t) {
+            void Zeile(string t) {
                 aus.WriteLine(t);
             }
 
-            P("FamilyGuard Setup 0.5.6 - PLAN (trocken, aendert nichts)");
-            var basis = sys.Dienst("VELVERIOWaechter");
-            var uninstall = sys.RegistrySchluesselExistiert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VELVERIOWaechter");
-            var run = sys.RegistryWert(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "VELVERIO Waechter Helfer");
-            P("Ist-Zustand (gelesen):");
-            P("  Dienst VELVERIOWaechter: " + (basis == null ? "nicht vorhanden" : basis.Laeuft ? "vorhanden, laeuft" : "vorhanden, gestoppt"));
-            P("  Eintrag Programme und Features: " + (uninstall ? "vorhanden" : "nicht vorhanden"));
-            P("  Autostart-Eintrag: " + (run == null
+            Zeile($"FamilyGuard Setup {WaechterDienstNamen.Version} - PLAN (trocken, aendert nichts)");
+            var dienst = sys.Dienst(WaechterDienstNamen.Dienst);
+            var uninstall = sys.RegistrySchluesselExistiert(WaechterDienstNamen.UninstallSchluessel);
+            var run = sys.RegistryWert(WaechterDienstNamen.RunSchluessel, WaechterDienstNamen.RunWert);
+            Zeile("Ist-Zustand (gelesen):");
+            Zeile("  Dienst VELVERIOWaechter: " + (dienst == null ? "nicht vorhanden" : dienst.Laeuft ? "vorhanden, laeuft" : "vorhanden, gestoppt"));
+            Zeile("  Eintrag Programme und Features: " + (uninstall ? "vorhanden" : "nicht vorhanden"));
+            Zeile("  Autostart-Eintrag: " + (run == null
                 ? "nicht vorhanden"
                 : run + " (HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run, gilt fuer alle Benutzer - wird bei /install entfernt)"));
-            P("  " + Exe + ": " + (sys.DateiExistiert(Exe) ? "vorhanden" : "nicht vorhanden"));
+            Zeile("  " + Exe + ": " + (sys.DateiExistiert(Exe) ? "vorhanden" : "nicht vorhanden"));
             var alteLinks = new[] { pfade.KindDesktopVerknuepfung, pfade.KindVerknuepfung, pfade.WebsiteVerknuepfung, Path.Combine(pfade.AlterStartmenueOrdner, "FamilyGuard.lnk"), Path.Combine(pfade.AlterStartmenueOrdner, "Website anfragen.lnk") }
                 .Where(sys.DateiExistiert).ToList();
-            P("  Verknuepfungen fuer alle Benutzer (bis 0.5.4, Startmenue und Desktop aller Benutzer): " +
+            Zeile("  Verknuepfungen fuer alle Benutzer (bis 0.5.4, Startmenue und Desktop aller Benutzer): " +
                 (alteLinks.Count == 0 ? "nicht vorhanden" : alteLinks.Count + " vorhanden (werden bei /install entfernt): " + string.Join("; ", alteLinks)));
-            P("  Startregel " + RegelDatei + ": " + (sys.DateiExistiert(RegelDatei) ? "vorhanden (bleibt bei Aktualisierung)" : "nicht vorhanden"));
+            Zeile("  Startregel " + RegelDatei + ": " + (sys.DateiExistiert(RegelDatei) ? "vorhanden (bleibt bei Aktualisierung)" : "nicht vorhanden"));
             // Non-short-circuit |: either the service or the uninstall key alone counts as an
             // existing installation.
-            if ((basis != null) | uninstall)
+            if ((dienst != null) | uninstall)
             {
-                P("  => FamilyGuard ist bereits installiert; /install wuerde aktualisieren.");
+                Zeile("  => FamilyGuard ist bereits installiert; /install wuerde aktualisieren.");
             }
             if (!sys.IstAdmin)
             {
-                P("Hinweis: Dieser Plan laeuft ohne Adminrechte. /install und /uninstall brauchen Adminrechte (Exit 3).");
+                Zeile("Hinweis: Dieser Plan laeuft ohne Adminrechte. /install und /uninstall brauchen Adminrechte (Exit 3).");
             }
             var exit = 0;
             if (kind == null)
             {
-                P("Kindkonto: nicht angegeben - Kontopruefung uebersprungen (fuer /install: /kind=<Konto>).");
+                Zeile("Kindkonto: nicht angegeben - Kontopruefung uebersprungen (fuer /install: /kind=<Konto>).");
             }
             else
             {
                 var konto = sys.Konto(kind);
                 if (konto == null)
                 {
-                    P("FEHLER Kindkonto '" + kind + "' existiert nicht. /install wuerde mit Exit 10 abbrechen.");
+                    Zeile("FEHLER Kindkonto '" + kind + "' existiert nicht. /install wuerde mit Exit 10 abbrechen.");
                     exit = 10;
                 }
                 else if (konto.IstAdmin)
                 {
-                    P("FEHLER Kindkonto '" + konto.Name + "' ist Administrator. /install wuerde mit Exit 11 abbrechen.");
+                    Zeile("FEHLER Kindkonto '" + konto.Name + "' ist Administrator. /install wuerde mit Exit 11 abbrechen.");
                     exit = 11;
                 }
                 else
                 {
-                    P($"Kind: {konto.Name} SID={konto.Sid} (existiert, kein Administrator)");
+                    Zeile($"Kind: {konto.Name} SID={konto.Sid} (existiert, kein Administrator)");
                 }
             }
             // Without /kind, or for an unknown account, the child SID falls back to the installed
@@ -1218,10 +1218,10 @@ namespace FenvaRix
             }
             catch (Exception e) when ((e is IOException) || (e is UnauthorizedAccessException) || (e is InvalidOperationException) || (e is System.Security.SecurityException))
             {
-                P("  Benutzerprofile nicht lesbar: " + e.GetType().Name);
+                Zeile("  Benutzerprofile nicht lesbar: " + e.GetType().Name);
             }
 
-            bool Kind_(BenutzerProfil p) {
+            bool IstKind(BenutzerProfil p) {
                 return string.Equals(p.Sid, kindSid, StringComparison.OrdinalIgnoreCase);
             }
 
@@ -1238,7 +1238,7 @@ namespace FenvaRix
                 }
             }
 
-            P("Benutzerprofile (Registry ProfileList):");
+            Zeile("Benutzerprofile (Registry ProfileList):");
             foreach (var pr in profile)
             {
                 string Rolle()
@@ -1247,7 +1247,7 @@ namespace FenvaRix
                     {
                         return "Rolle unbekannt (ohne /kind und ohne Installation)";
                     }
-                    if (Kind_(pr))
+                    if (IstKind(pr))
                     {
                         return "Kinderkonto -> Setup und Dienst veraendern dieses Profil nie; FamilyGuard (Desktop, Startmenue) und Website anfragen (Startmenue) legt der Helfer mit dem Token des Kindes an";
                     }
@@ -1258,48 +1258,48 @@ namespace FenvaRix
                     return "Standardkonto (nicht administratorvertraut) -> keine Aenderung durch Setup und Dienst";
                 }
 
-                P($"  {pr.Pfad}: {Rolle()}");
+                Zeile($"  {pr.Pfad}: {Rolle()}");
             }
-            var kp = kindSid == null ? null : profile.FirstOrDefault(Kind_);
-            if ((kindSid != null) && (kp == null))
+            var kindProfil = kindSid == null ? null : profile.FirstOrDefault(IstKind);
+            if ((kindSid != null) && (kindProfil == null))
             {
-                P("  Kinderkonto: Profil noch nicht vorhanden (noch nie angemeldet) - der Helfer legt die Symbole bei der ersten Anmeldung an.");
+                Zeile("  Kinderkonto: Profil noch nicht vorhanden (noch nie angemeldet) - der Helfer legt die Symbole bei der ersten Anmeldung an.");
             }
-            if (kp != null)
+            if (kindProfil != null)
             {
-                P("Verknuepfungen im Kinderkonto (nur gelesen; angelegt und bereinigt nur vom Helfer mit dem Token des Kindes):");
-                var kindSymbole = SymbolOrte.KindSymbole(pfade, kp.Pfad);
+                Zeile("Verknuepfungen im Kinderkonto (nur gelesen; angelegt und bereinigt nur vom Helfer mit dem Token des Kindes):");
+                var kindSymbole = SymbolOrte.KindSymbole(pfade, kindProfil.Pfad);
                 for (var i = 0; i < kindSymbole.Count; i++)
                 {
                     // The first entry of KindSymbole is labelled as the desktop icon, and all
                     // others as Start menu shortcuts.
-                    P($"  {(i == 0 ? "Desktop-Symbol" : "Startmenue-Verknuepfung")} {kindSymbole[i].Pfad}: {(sys.DateiExistiert(kindSymbole[i].Pfad) ? "vorhanden" : "nicht vorhanden")}");
+                    Zeile($"  {(i == 0 ? "Desktop-Symbol" : "Startmenue-Verknuepfung")} {kindSymbole[i].Pfad}: {(sys.DateiExistiert(kindSymbole[i].Pfad) ? "vorhanden" : "nicht vorhanden")}");
                 }
             }
-            P("Schritte bei /install /quiet /kind=" + (kind ?? "<Konto>") + ":");
-            P($"  1. Laufenden Dienst stoppen und eigene Helfer ({Exe}) beenden, falls vorhanden");
-            P("  2. Programmordner " + pfade.ProgrammOrdner + " anlegen, EXE kopieren nach " + Exe);
-            P($"  3. {pfade.Daten} anlegen und schuetzen (SYSTEM/Administratoren Vollzugriff, Benutzer nur lesen); {pfade.Konfig} schreiben");
-            P("  4. Startregel (Startregeln Timo: Schultag 2 Std., Wochenende 3 Std., Schlafenszeit 21:30/22:30) nach " + RegelDatei + ", nur falls noch keine Regel existiert");
-            P($"  5. Dienst VELVERIOWaechter \"FamilyGuard Wächter\" einrichten: {DienstPfad}, LocalSystem, Startart automatisch, Neustart nach Fehler (1 Min.)");
-            P($"  6. HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\VELVERIOWaechter: DisplayName \"FamilyGuard\", DisplayVersion, Publisher \"Taltavo KI Solution\", UninstallString \"{Exe}\" /uninstall, QuietUninstallString \"{Exe}\" /uninstall /quiet");
-            P($"  7. Autostart fuer alle Benutzer entfernen: HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run Wert \"{WaechterDienstNamen.RunWert}\" - der Dienst startet den Helfer {HelferPfad} in der Sitzung des Kindes (mit dessen Token), das Kind kann das nicht entfernen");
-            P($"  7a. Kinderkonto (im eigenen Profil, durch den Helfer mit dem Token des Kindes - Setup und Dienst fassen das Profil nie an): Symbol 'FamilyGuard' auf dem Desktop und im Startmenue ({Path.Combine("<Profil>", "Desktop")}), 'Website anfragen' im Startmenue: \"{Exe}\" --bildschirmzeit bzw. --website-anfragen");
-            P($"  7b. Eltern-Konten (nur administratorvertraute Profile, Standardkonten bleiben unveraendert): 'FamilyGuard Eltern' (FamilyGuard Eltern.url, Browser-Verknuepfung, keine installierte App) auf dem Desktop und im Startmenue, Ziel https://taltavo.tech/login, Symbol {pfade.ElternIcon}");
-            P($"  7c. Altlasten entfernen (nur eigene): Startmenue ({pfade.StartmenueOrdner}, {pfade.AlterStartmenueOrdner}) und Desktop aller Benutzer ({pfade.DesktopOrdner}) - erst, wenn das Kind sein eigenes Gegenstueck hat (Nachweis: Startmenue des Kindes) -, eigene Kopien in administratorvertrauten Profilen; Ordner nur leer loeschen. Fehler hier brechen nicht ab");
-            P("  8. Dienst starten");
+            Zeile("Schritte bei /install /quiet /kind=" + (kind ?? "<Konto>") + ":");
+            Zeile($"  1. Laufenden Dienst stoppen und eigene Helfer ({Exe}) beenden, falls vorhanden");
+            Zeile("  2. Programmordner " + pfade.ProgrammOrdner + " anlegen, EXE kopieren nach " + Exe);
+            Zeile($"  3. {pfade.Daten} anlegen und schuetzen (SYSTEM/Administratoren Vollzugriff, Benutzer nur lesen); {pfade.Konfig} schreiben");
+            Zeile("  4. Startregel (Startregeln Timo: Schultag 2 Std., Wochenende 3 Std., Schlafenszeit 21:30/22:30) nach " + RegelDatei + ", nur falls noch keine Regel existiert");
+            Zeile($"  5. Dienst VELVERIOWaechter \"FamilyGuard Wächter\" einrichten: {DienstPfad}, LocalSystem, Startart automatisch, Neustart nach Fehler (1 Min.)");
+            Zeile($"  6. HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\VELVERIOWaechter: DisplayName \"FamilyGuard\", DisplayVersion, Publisher \"Taltavo KI Solution\", UninstallString \"{Exe}\" /uninstall, QuietUninstallString \"{Exe}\" /uninstall /quiet");
+            Zeile($"  7. Autostart fuer alle Benutzer entfernen: HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run Wert \"{WaechterDienstNamen.RunWert}\" - der Dienst startet den Helfer {HelferPfad} in der Sitzung des Kindes (mit dessen Token), das Kind kann das nicht entfernen");
+            Zeile($"  7a. Kinderkonto (im eigenen Profil, durch den Helfer mit dem Token des Kindes - Setup und Dienst fassen das Profil nie an): Symbol 'FamilyGuard' auf dem Desktop und im Startmenue ({Path.Combine("<Profil>", "Desktop")}), 'Website anfragen' im Startmenue: \"{Exe}\" --bildschirmzeit bzw. --website-anfragen");
+            Zeile($"  7b. Eltern-Konten (nur administratorvertraute Profile, Standardkonten bleiben unveraendert): 'FamilyGuard Eltern' (FamilyGuard Eltern.url, Browser-Verknuepfung, keine installierte App) auf dem Desktop und im Startmenue, Ziel https://taltavo.tech/login, Symbol {pfade.ElternIcon}");
+            Zeile($"  7c. Altlasten entfernen (nur eigene): Startmenue ({pfade.StartmenueOrdner}, {pfade.AlterStartmenueOrdner}) und Desktop aller Benutzer ({pfade.DesktopOrdner}) - erst, wenn das Kind sein eigenes Gegenstueck hat (Nachweis: Startmenue des Kindes) -, eigene Kopien in administratorvertrauten Profilen; Ordner nur leer loeschen. Fehler hier brechen nicht ab");
+            Zeile("  8. Dienst starten");
             if (koppelRelay != null)
             {
-                P($"  9. Kopplungsauftrag nach {WaechterKopplung.AuftragDatei(pfade)} (nur SYSTEM/Administratoren), Dienst verbindet sich mit {koppelRelay.Host}, Ergebnis bis {(int) KoppelWartezeit.TotalSeconds} s abwarten");
+                Zeile($"  9. Kopplungsauftrag nach {WaechterKopplung.AuftragDatei(pfade)} (nur SYSTEM/Administratoren), Dienst verbindet sich mit {koppelRelay.Host}, Ergebnis bis {(int) KoppelWartezeit.TotalSeconds} s abwarten");
             }
-            P("  Protokoll: " + pfade.Logs + "\\waechter-setup-install-<Zeit>.log");
-            P("Schritte bei /uninstall /quiet:");
-            P("  1. Dienst stoppen  2. Dienst entfernen  3. Helfer beenden  4. Autostart-Eintrag entfernen");
-            P("  4a. Startmenue-Verknuepfung 'Website anfragen' und Symbol 'FamilyGuard' entfernen: nur Altlast fuer alle Benutzer und eigene Kopien in Administratorprofilen (nur eigene, Ordner nur leer). Das Profil des Kindes wird nie angefasst: seine Verknuepfungen bleiben, nur der Helfer mit dem Token des Kindes raeumt dort auf");
-            P("  4b. Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen (nur Administratorprofile)");
-            P("  5. Eintrag Programme und Features entfernen");
-            P($"  6. {pfade.Daten} entfernen  7. {pfade.ProgrammOrdner} entfernen. Protokolle in {pfade.Logs} bleiben.");
-            P($"ERGEBNIS: PLAN {(exit == 0 ? "OK" : "mit Fehler")} - es wurde nichts geaendert (Exit {exit})");
+            Zeile("  Protokoll: " + pfade.Logs + "\\waechter-setup-install-<Zeit>.log");
+            Zeile("Schritte bei /uninstall /quiet:");
+            Zeile("  1. Dienst stoppen  2. Dienst entfernen  3. Helfer beenden  4. Autostart-Eintrag entfernen");
+            Zeile("  4a. Startmenue-Verknuepfung 'Website anfragen' und Symbol 'FamilyGuard' entfernen: nur Altlast fuer alle Benutzer und eigene Kopien in Administratorprofilen (nur eigene, Ordner nur leer). Das Profil des Kindes wird nie angefasst: seine Verknuepfungen bleiben, nur der Helfer mit dem Token des Kindes raeumt dort auf");
+            Zeile("  4b. Eltern-Verknuepfung 'FamilyGuard Eltern' entfernen (nur Administratorprofile)");
+            Zeile("  5. Eintrag Programme und Features entfernen");
+            Zeile($"  6. {pfade.Daten} entfernen  7. {pfade.ProgrammOrdner} entfernen. Protokolle in {pfade.Logs} bleiben.");
+            Zeile($"ERGEBNIS: PLAN {(exit == 0 ? "OK" : "mit Fehler")} - es wurde nichts geaendert (Exit {exit})");
             return exit;
         }
 

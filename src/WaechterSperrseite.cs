@@ -377,7 +377,7 @@ public sealed class WaechterSperrseite : IAsyncDisposable
         await app.DisposeAsync();
     }
 
-    internal const string SeiteHtml = """
+    internal const string SeiteHtml = $"""
 <!doctype html>
 <html lang="de"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
 <title>Zeitlimit</title><link rel="stylesheet" href="seite.css"><script src="seite.js" defer></script></head>
@@ -394,7 +394,7 @@ public sealed class WaechterSperrseite : IAsyncDisposable
 </div>
 <p id="info" role="status" aria-live="polite"></p>
 <p class="weblink"><a href="web">Gesperrte Website anfragen</a> · <a href="kind">Zur Übersicht</a></p>
-<p class="version">FamilyGuard 0.5.6</p>
+<p class="version">FamilyGuard {WaechterDienstNamen.Version}</p>
 </main></body></html>
 """;
 
@@ -628,7 +628,7 @@ function wiederZeigen(s) {
 function zeigen(s) {
   wiederZeigen(s);
   // Gilt die Sperre fuer den ganzen PC (Tageslimit, Schlafenszeit, Pause), sagt der Programmname dem Kind nichts - oft ist es ein
-  // Windows-Teil wie "shellhost" (Befund Acer 15.11.). Nur bei Sperren, die genau dieses Programm betreffen, steht er da.
+  // Windows-Teil wie "shellhost". Nur bei Sperren, die genau dieses Programm betreffen, steht er da.
   $('app').textContent = nurDiesesProgramm.includes(s.grund) ? anzeigeName(s.app || app) : '';
   const antworten = {
     // Nur solange die Zustimmung wirkt (zustimmungWirkt vom Waechter): danach kein Text, die Bitte bleibt moeglich.
@@ -758,7 +758,7 @@ document.addEventListener('DOMContentLoaded', () => {
     /// All four tab panels are in the page from the start; switching only toggles hidden, so
     /// polling does not change the chosen tab.
     /// </summary>
-    private const string KindHtml = """
+    private const string KindHtml = $"""
 <!doctype html>
 <html lang="de"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1">
 <title>FamilyGuard</title><link rel="stylesheet" href="seite.css"><script src="kind.js" defer></script></head>
@@ -844,7 +844,7 @@ document.addEventListener('DOMContentLoaded', () => {
 <p id="anfleer" class="leer">Noch keine.</p>
 <ul id="anf" class="zeilen"></ul>
 </section>
-<p class="version">FamilyGuard 0.5.6</p>
+<p class="version">FamilyGuard {WaechterDienstNamen.Version}</p>
 </main></body></html>
 """;
 
@@ -857,7 +857,7 @@ document.addEventListener('DOMContentLoaded', () => {
     private const string KindJs = """
 'use strict';
 const $ = id => document.getElementById(id);
-// Kartenansicht (Inhaber 16.11.): ueberall dasselbe Zeitformat 'X Std. Y Min.' bzw. 'Y Min.' (gerundet); Restzeiten abgerundet (nie mehr versprechen, als da ist).
+// Kartenansicht: ueberall dasselbe Zeitformat 'X Std. Y Min.' bzw. 'Y Min.' (gerundet); Restzeiten abgerundet (nie mehr versprechen, als da ist).
 const dauer = s => { const m = Math.max(0, Math.round(s / 60)); const h = Math.floor(m / 60); return h ? h + ' Std.' + (m % 60 ? ' ' + (m % 60) + ' Min.' : '') : m + ' Min.'; };
 const dauerAb = s => dauer(Math.floor(Math.max(0, s || 0) / 60) * 60);
 // 'HH:mm' -> '16' bzw. '7:30' (Minuten nur, wenn nicht voll); Fenster '16–20 Uhr', Ende 00:00 = 24.
@@ -888,7 +888,7 @@ function symbol(name, klasse) {
 }
 function el(tag, klasse, text) { const e = document.createElement(tag); if (klasse) e.setAttribute('class', klasse); if (text != null) e.textContent = text; return e; }
 const dazu = (e, kind) => { if (kind) e.appendChild(kind); return e; };
-// Nutzung heute, getrennt (Kritik K-d): mit anderen Geraeten drei klare Angaben - alle Geraete / dieser PC / andere Geraete (mit Stand). Alles fertig vom Waechter.
+// Nutzung heute, getrennt: mit anderen Geraeten drei klare Angaben - alle Geraete / dieser PC / andere Geraete (mit Stand). Alles fertig vom Waechter.
 function nutzung(s) {
   const andere = s.andereSekunden > 0 ? s.andereSekunden : 0;
   return {
@@ -927,7 +927,7 @@ const gruende = {
 const antworten = { Pending: 'Deine Bitte ist bei deinen Eltern. Sobald sie antworten, steht es hier.', Approved: 'Deine Eltern haben zugestimmt.', Denied: 'Deine Eltern haben abgelehnt.', Expired: 'Deine Bitte ist abgelaufen.' };
 const stand = { Pending: 'wartet auf deine Eltern', Approved: 'erlaubt', Denied: 'abgelehnt', Expired: 'abgelaufen' };
 let gesendet = false, geladen = false;
-// Ehrlicher Verbindungsstand (fertig vom Waechter/Relay): ruhige Statuszeile (Kritik K-b), und eine Bitte, die noch nicht bei den Eltern ist, heisst 'vorgemerkt'.
+// Ehrlicher Verbindungsstand (fertig vom Waechter/Relay): ruhige Statuszeile, und eine Bitte, die noch nicht bei den Eltern ist, heisst 'vorgemerkt'.
 const vorgemerktText = s => s.verbindung && s.verbindung.verbunden === true ? 'Wird gerade an deine Eltern gesendet …' : 'Vorgemerkt – wird gesendet, sobald wieder Verbindung da ist.';
 const vorgemerktStand = s => s.verbindung && s.verbindung.verbunden === true ? 'wird gerade gesendet …' : 'vorgemerkt – wird gesendet, sobald wieder Verbindung da ist';
 function verbindungZeigen(s) {
@@ -995,7 +995,7 @@ function darf(s) {
   websites.appendChild(el('p', 'fg-zeile-hinweis', 'Du gibst die Adresse ein, deine Eltern entscheiden.'));
   liste('darf', null, [zeit, ...arten, ...programme, websites]);
 }
-// Reiter Zeitplan (Inhaber 16.11.): Tageskacheln fuer heute und die naechsten sechs Tage (Reihenfolge wie vom Waechter: heute zuerst), darunter
+// Reiter Zeitplan: Tageskacheln fuer heute und die naechsten sechs Tage (Reihenfolge wie vom Waechter: heute zuerst), darunter
 // GENAU EINE Karte fuer den gewaehlten Tag. Alle sieben Karten stehen im Dokument, sichtbar ist nur die gewaehlte. Alles fertig vom Waechter
 // (KinderWoche: dieselben Regel-Funktionen wie die Durchsetzung; Tagesleiste, wirksame Fensterzeiten und Hinweis zum Tageslimit kommen von dort).
 const limitText = m => m == null ? 'Kein Tageslimit' : m ? dauer(m * 60) : 'Keine freie Zeit';
@@ -1150,7 +1150,7 @@ function aktivitaet(s) {
   const a = s.regel && s.aktivitaet && Array.isArray(s.aktivitaet.tage) ? s.aktivitaet : null;
   liste('nutzung', 'nutzungleer', a ? a.tage.map(nutzungZeile) : []);
   liste('artnutzung', 'artnutzungleer', a && Array.isArray(a.artenHeute) ? a.artenHeute.map(x => zeile(x.name + ': ' + dauer(x.sekunden))) : []);
-  // Kritik K-a: die sieben Tage ueberspannen zwei Kalenderwochen - deshalb 'Letzte 7 Tage', nicht 'Diese Woche'
+  // Die sieben Tage ueberspannen zwei Kalenderwochen - deshalb 'Letzte 7 Tage', nicht 'Diese Woche'
   $('nutzungsumme').textContent = a && a.tage.length ? 'Letzte 7 Tage: ' + dauer(a.wocheSekunden || 0)
     + (a.tageMitDaten < a.tage.length ? ' (Daten von ' + a.tageMitDaten + ' der ' + a.tage.length + ' Tage).' : '') : '';
 }
@@ -1195,7 +1195,7 @@ function zeigen(s) {
     $('bitten').disabled = s.anfrageOffen;
     // Der Hinweis unter der Zeit gilt nur Bitten um Zeit; Programm-Bitten stehen unter "Meine Anfragen".
     // Die Zustimmung steht nur da, solange sie wirkt (Freigabe nicht abgelaufen, Extra-Minuten nicht aufgebraucht, nicht wieder gesperrt) - sonst bleibt sie
-    // stehen, obwohl das Kind schon wieder gesperrt ist (Befund Acer 15.11.). Abgelehnt/abgelaufen/offen bleiben unveraendert.
+    // stehen, obwohl das Kind schon wieder gesperrt ist. Abgelehnt/abgelaufen/offen bleiben unveraendert.
     const letzte = (s.anfragen || [])[0];
     const zeigen = letzte && letzte.art === 'zeit' && (letzte.status === 'Pending' || s.gesperrt || gesendet);
     $('info').textContent = zeigen && (letzte.status !== 'Approved' || s.zustimmungWirkt === true)

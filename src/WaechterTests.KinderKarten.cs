@@ -8,7 +8,7 @@ namespace FenvaRix;
 
 public static partial class WaechterTests
 {
-    // T4 / T5: Kinder-Tagesseite "diese Woche" (Leiste, Anrechenbar-Summe, Hinweise)
+    // Kinder-Tagesseite "diese Woche" (Leiste, Anrechenbar-Summe, Hinweise)
     // und Zeitpunkt-Anzeige der Zeitpläne (planStand) über /kind/status
     private static async Task KinderKartenImWaechter()
     {
@@ -26,22 +26,22 @@ public static partial class WaechterTests
         // 15-16 lernen, 16-20 frei, 20-21 nein, 21-24 schlaf
         ScreenTimePolicy p = ZeitplanRegel(150, true, Fenster("Lernzeit", 15, 16, "Lernen"), Fenster("Freizeit", 16, 20, "Lernen", "Spiele"));
         DateOnly schul = new DateOnly(2026, 11, 18);   // Mittwoch
-        var wuA = KinderWoche.Leiste(p, schul);
+        var leisteSchultag = KinderWoche.Leiste(p, schul);
         Check("Leiste Schultag: 00-07 schlaf, 07-15 nein, 15-16 lernen, 16-20 frei, 20-21 nein, 21-24 schlaf ("
-              + LeisteText(wuA) + ")",
-            LeisteText(wuA) == "00:00-07:00:schlaf 07:00-15:00:nein 15:00-16:00:lernen 16:00-20:00:frei 20:00-21:00:nein 21:00-24:00:schlaf");
+              + LeisteText(leisteSchultag) + ")",
+            LeisteText(leisteSchultag) == "00:00-07:00:schlaf 07:00-15:00:nein 15:00-16:00:lernen 16:00-20:00:frei 20:00-21:00:nein 21:00-24:00:schlaf");
         // Montag: kein Nachlauf vom Sonntag (Wochenende ohne Schlafenszeit), nein bis zum
         // ersten Fenster, abends Schlafenszeit
-        var wuB = KinderWoche.Leiste(p, new DateOnly(2026, 11, 16));   // Montag
+        var leisteMontag = KinderWoche.Leiste(p, new DateOnly(2026, 11, 16));   // Montag
         // 16.11. is the Monday after a weekend policy with no downtime, so the morning shows no
         // sleep carried over from Sunday night. This depends on the weekend downtime still being
         // unset at this point.
         Check("Leiste Montag: kein Nachlauf vom Sonntag (Wochenende ohne Schlafenszeit), abends Schlafenszeit ("
-              + LeisteText(wuB) + ")",
-            LeisteText(wuB) == "00:00-15:00:nein 15:00-16:00:lernen 16:00-20:00:frei 20:00-21:00:nein 21:00-24:00:schlaf");
+              + LeisteText(leisteMontag) + ")",
+            LeisteText(leisteMontag) == "00:00-15:00:nein 15:00-16:00:lernen 16:00-20:00:frei 20:00-21:00:nein 21:00-24:00:schlaf");
 
         // Anrechenbar-Summe: Fensterzeit 15-20 = 5 Std, Ende 20:00
-        var (minA, endeA) = KinderWoche.Anrechenbar(wuA);
+        var (minA, endeA) = KinderWoche.Anrechenbar(leisteSchultag);
         Check("Anrechenbar Schultag: 5 Std (300 Min), Ende 20:00", minA == 300 && endeA == "20:00");
 
         // Hinweis: Limit 2:30 < 5 Std -> "vor 20:00"
@@ -53,13 +53,13 @@ public static partial class WaechterTests
 
         // Überlappende Fenster: Fensterzeit = Vereinigung (15-18 = 3 Std)
         ScreenTimePolicy pUeb = ZeitplanRegel(150, true, Fenster("A", 15, 17, "Spiele"), Fenster("B", 16, 18, "Spiele"));
-        var wuUeb = KinderWoche.Leiste(pUeb, schul);
-        string hpUeb = $"Hinweis: ueberlappende Fenster 15-17 und 16-18 zaehlen 3 Std, nicht 4 ({KinderWoche.Anrechenbar(wuUeb)})";
-        var (minUeb, endeUeb) = KinderWoche.Anrechenbar(wuUeb);
+        var leisteUeberlappung = KinderWoche.Leiste(pUeb, schul);
+        string textUeberlappung = $"Hinweis: ueberlappende Fenster 15-17 und 16-18 zaehlen 3 Std, nicht 4 ({KinderWoche.Anrechenbar(leisteUeberlappung)})";
+        var (minUeb, endeUeb) = KinderWoche.Anrechenbar(leisteUeberlappung);
         // Both values together show that the union is counted: limit 150 is below the 180 minutes
         // of the union, so a hint appears, while limit 200 lies between the union (180) and the
         // naive sum (240), so there must be no hint.
-        Check(hpUeb, minUeb == 180 && endeUeb == "18:00"
+        Check(textUeberlappung, minUeb == 180 && endeUeb == "18:00"
             && ErsterPlanTag(pUeb).LimitVorEnde == "18:00"                                             // 2:30 < 3 Std
             && ErsterPlanTag(ZeitplanRegel(200, true, Fenster("A", 15, 17, "Spiele"), Fenster("B", 16, 18, "Spiele"))).LimitVorEnde == null);
 
@@ -67,55 +67,55 @@ public static partial class WaechterTests
         // einzige Art am Tag, Ruhe 17-20 gesperrt/sonst nein -> 1 Std anrechenbar = Limit -> kein
         // Hinweis; waere das Ruhe-Fenster mitgezaehlt, gaebe es den Hinweis
         ScreenTimePolicy pLeer = ZeitplanRegel(60, true, Fenster("Freizeit", 16, 17, "Spiele"), Fenster("Ruhe", 17, 20));
-        var wuLeer = KinderWoche.Leiste(pLeer, schul);
+        var leisteGesperrtesFenster = KinderWoche.Leiste(pLeer, schul);
         Check("Hinweis: Fenster ohne erlaubte Art (gesperrt) zaehlt nicht (1 Std = Limit 1 Std -> kein Hinweis) ("
-              + LeisteText(wuLeer) + ")",
-            KinderWoche.Anrechenbar(wuLeer) == (60, "17:00") && ErsterPlanTag(pLeer).LimitVorEnde == null);
+              + LeisteText(leisteGesperrtesFenster) + ")",
+            KinderWoche.Anrechenbar(leisteGesperrtesFenster) == (60, "17:00") && ErsterPlanTag(pLeer).LimitVorEnde == null);
 
         // Ein Fenster, das in die Schlafenszeit (21-07) ragt, zaehlt nur
         // bis 21 Uhr: 19-23-Fenster wirkt 19-21 -> 2 Std > Limit 1:30 -> Hinweis
         ScreenTimePolicy pSchlaf = ZeitplanRegel(90, true, Fenster("Abend", 19, 23, "Spiele"));
         var fwSchlaf = ErsterPlanTag(pSchlaf);
-        string hpSchlaf = $"Schlafenszeit schneidet ein Fenster: 19-23 wirkt 19-21 (2 Std > Limit 1:30 -> Hinweis 'vor 21:00') ({fwSchlaf.Fenster[0]}, {fwSchlaf.LimitVorEnde})";
+        string textSchlafenszeit = $"Schlafenszeit schneidet ein Fenster: 19-23 wirkt 19-21 (2 Std > Limit 1:30 -> Hinweis 'vor 21:00') ({fwSchlaf.Fenster[0]}, {fwSchlaf.LimitVorEnde})";
         var (minSchlaf, endeSchlaf) = KinderWoche.Anrechenbar(KinderWoche.Leiste(pSchlaf, schul));
         // Von/Bis keep the configured 19-23, while WirkVon/WirkBis show only the part before
         // downtime begins, 19-21. The window is shortened here, not dropped.
-        Check(hpSchlaf, minSchlaf == 120 && endeSchlaf == "21:00"
+        Check(textSchlafenszeit, minSchlaf == 120 && endeSchlaf == "21:00"
             && fwSchlaf.LimitVorEnde == "21:00"
-            && fwSchlaf.Fenster[0] is { } falls && falls.Von == "19:00" && falls.Bis == "23:00"
-                && falls.WirkVon == "19:00" && falls.WirkBis == "21:00" && !falls.Entfaellt && falls.Art == "frei");
+            && fwSchlaf.Fenster[0] is { } abendFenster && abendFenster.Von == "19:00" && abendFenster.Bis == "23:00"
+                && abendFenster.WirkVon == "19:00" && abendFenster.WirkBis == "21:00" && !abendFenster.Entfaellt && abendFenster.Art == "frei");
         // Fenster ganz in der Schlafenszeit: die Leiste zeigt es nicht -> entfaellt; das andere
         // Fenster bleibt wirksam (15-16 lernen, nach der Schlafenszeit)
         ScreenTimePolicy pGanz = ZeitplanRegel(90, true, Fenster("Spaet", 21, 23, "Spiele"), Fenster("Lernzeit", 15, 16, "Lernen"));
         var fwGanz = ErsterPlanTag(pGanz);
-        string hpGanz = "Fenster ganz in der Schlafenszeit: entfaellt (die Seite zeigt es nicht); das andere bleibt wirksam";
+        string textGanzImSchlaf = "Fenster ganz in der Schlafenszeit: entfaellt (die Seite zeigt es nicht); das andere bleibt wirksam";
         // Single throws if a name appears twice. Each name is used once in this plan, so a
         // duplicate would mean a window was reported twice.
         bool entfaelltOk = fwGanz.Fenster.Single(f => f.Name == "Spaet").Entfaellt
-            && fwGanz.Fenster.Single(f => f.Name == "Lernzeit") is { } falsB
-               && !falsB.Entfaellt && falsB.WirkVon == "15:00" && falsB.WirkBis == "16:00" && falsB.Art == "lernen";
-        Check(hpGanz, entfaelltOk);
+            && fwGanz.Fenster.Single(f => f.Name == "Lernzeit") is { } lernFenster
+               && !lernFenster.Entfaellt && lernFenster.WirkVon == "15:00" && lernFenster.WirkBis == "16:00" && lernFenster.Art == "lernen";
+        Check(textGanzImSchlaf, entfaelltOk);
 
         // Ueberlappung ohne gemeinsame Art: Schnittmenge leer -> Art nein (wie die Durchsetzung)
         ScreenTimePolicy pNe = ZeitplanRegel(600, false, Fenster("A", 15, 17, "Spiele"), Fenster("B", 16, 18, "Lernen"));
         // The limit of 600 with the flag off keeps the limit hint out of this case, so only the
         // bar is checked. On 16-17 the two windows share no category, so that hour is blocked.
-        var wuNe = KinderWoche.Leiste(pNe, schul);
+        var leisteOhneGemeinsameArt = KinderWoche.Leiste(pNe, schul);
         Check("Ueberlappung ohne gemeinsame Art: Schnittmenge leer -> nein (wie die Durchsetzung) ("
-              + LeisteText(wuNe) + ")",
-            LeisteText(wuNe) == "00:00-15:00:nein 15:00-16:00:frei 16:00-17:00:nein 17:00-18:00:lernen 18:00-24:00:nein");
+              + LeisteText(leisteOhneGemeinsameArt) + ")",
+            LeisteText(leisteOhneGemeinsameArt) == "00:00-15:00:nein 15:00-16:00:frei 16:00-17:00:nein 17:00-18:00:lernen 18:00-24:00:nein");
 
         // Kein Zeitplan am Tag: kein Hinweis (Zeitplan=false), Leiste ausser waehrend der
         // Schlafenszeit (schlaf) frei
-        string mbKeinZp = "Kein Zeitplan am Tag: kein Hinweis (es gibt keine Fenster), Leiste ausser Schlafenszeit erlaubt";
+        string textKeinZeitplan = "Kein Zeitplan am Tag: kein Hinweis (es gibt keine Fenster), Leiste ausser Schlafenszeit erlaubt";
         // The policy has no schedule windows, so Zeitplan is false and only downtime splits the
         // day.
         var fwKeinZp = ErsterPlanTag(Regel(1, 30));
-        Check(mbKeinZp,
+        Check(textKeinZeitplan,
             fwKeinZp is { Zeitplan: false, LimitVorEnde: null }
             && LeisteText(fwKeinZp.Leiste) == "00:00-07:00:schlaf 07:00-21:00:frei 21:00-24:00:schlaf");
 
-        // === V4: Sonderplaene (einmalig), Enforcement-Paritaet ===
+        // === Sonderplaene (einmalig), Enforcement-Paritaet ===
 
         // Mittwoch 18.11. (normaler Plan wie oben) mit Ueberschreibung Fr: "Ausflug", 10-12 frei
         ScreenTimePolicy pSo = ZeitplanRegel(150, true, Fenster("Lernzeit", 15, 16, "Lernen"), Fenster("Freizeit", 16, 20, "Lernen", "Spiele"));
@@ -145,28 +145,28 @@ public static partial class WaechterTests
                 // sample time on a boundary such as 15:00 belongs to the following segment. The
                 // ordinal string comparison works only because every time is zero-padded "HH:mm"
                 // and the last end is "24:00".
-                string arLink = tag.Leiste.First(a => string.CompareOrdinal(a.Von, hhmm) <= 0 && string.CompareOrdinal(hhmm, a.Bis) < 0).Art;
+                string artLeiste = tag.Leiste.First(a => string.CompareOrdinal(a.Von, hhmm) <= 0 && string.CompareOrdinal(hhmm, a.Bis) < 0).Art;
                 // The empty ledger, the empty grant list and zero usage leave only the time of day
                 // to decide, so any block can come only from downtime or the schedule, never from
                 // a used-up limit.
                 var dec = ScreenTimeEngine.EvaluateUebersicht(pSo, new ScreenTimeLedger(), Array.Empty<ScreenTimeGrant>(), L($"{datum:yyyy-MM-dd} {hhmm}"), 0);
-                string arRecht;
-                if (dec is { State: UsageState.Blocked, Reason: BlockReason.Downtime }) arRecht = "schlaf";
-                else if (dec is { State: UsageState.Blocked, Reason: BlockReason.Schedule }) arRecht = "nein";
-                else arRecht = "erlaubt";
+                string artDurchsetzung;
+                if (dec is { State: UsageState.Blocked, Reason: BlockReason.Downtime }) artDurchsetzung = "schlaf";
+                else if (dec is { State: UsageState.Blocked, Reason: BlockReason.Schedule }) artDurchsetzung = "nein";
+                else artDurchsetzung = "erlaubt";
                 // Only the allowed/blocked split is compared, because the enforcement check has no
                 // notion of learning time: "lernen" and "frei" both fold into "erlaubt", while
                 // "schlaf" and "nein" must match exactly.
-                if (((arLink == "lernen" || arLink == "frei") ? "erlaubt" : arLink) != arRecht)
-                    paritaet.Add($"{tag.Datum} {hhmm} {arLink}/{arRecht}");
+                if (((artLeiste == "lernen" || artLeiste == "frei") ? "erlaubt" : artLeiste) != artDurchsetzung)
+                    paritaet.Add($"{tag.Datum} {hhmm} {artLeiste}/{artDurchsetzung}");
             }
         }
-        Check("V4: Leiste = EvaluateUebersicht fuer alle 7 Tage x 48 Stichzeiten (Sonderplan Fr, leerer Sonderplan So) ("
+        Check("Leiste = EvaluateUebersicht fuer alle 7 Tage x 48 Stichzeiten (Sonderplan Fr, leerer Sonderplan So) ("
               + string.Join(", ", paritaet.Take(5)) + ")", paritaet.Count == 0);
         // Sonderplan ersetzt den normalen Plan vollstaendig: Freitag nur "Ausflug" (kein Lernzeit/Freizeit);
         // die Ausnahme-Flags laufen durch (Sonderplan, Zeitplan = Fenster am Tag vorhanden)
         var fr = woche[2];
-        Check("V4: Sonderplan ersetzt den normalen Plan vollstaendig (Fr nur 'Ausflug', keine Lernzeit/Freizeit) ("
+        Check("Sonderplan ersetzt den normalen Plan vollstaendig (Fr nur 'Ausflug', keine Lernzeit/Freizeit) ("
               + string.Join(",", fr.Fenster.Select(f => f.Name)) + ")",
             fr is { Sonderplan: true, Zeitplan: true }
             && fr.Fenster.Count == 1 && fr.Fenster[0].Name == "Ausflug"
@@ -174,19 +174,19 @@ public static partial class WaechterTests
             && !LeisteText(fr.Leiste).Contains("15:00-16:00:lernen", StringComparison.Ordinal));
         // Samstag: morgens noch die Schlafenszeit vom Vortag (Fr 21:00 -> Sa 07:00),
         // abends die eigene 22:30-Schlafenszeit des Wochenendes
-        Check("V4: Samstag morgens Schlafenszeit vom Freitag (21-07), abends die eigene 22:30-08 ("
+        Check("Samstag morgens Schlafenszeit vom Freitag (21-07), abends die eigene 22:30-08 ("
               + LeisteText(woche[3].Leiste) + ")",
             LeisteText(woche[3].Leiste) == "00:00-07:00:schlaf 07:00-10:00:nein 10:00-18:00:frei 18:00-22:30:nein 22:30-24:00:schlaf");
         // heute zuerst: '*' markiert den heutigen Tag (Mittwoch 18.11.)
-        Check("V1: Mittwoch 18.11. -> Mi Do Fr Sa So Mo Di mit Daten, heute zuerst ("
+        Check("Mittwoch 18.11. -> Mi Do Fr Sa So Mo Di mit Daten, heute zuerst ("
               + PlanKurz(woche) + ")", PlanKurz(woche) == "Mi18.11.* Do19.11. Fr20.11. Sa21.11. So22.11. Mo23.11. Di24.11.");
         // Jahreswechsel: 29.12.2026 -> 29.12. ... 04.01.2027 (Fr01.01. = Neujahr)
         var jw = KinderWoche.Plan(pSo, L("2026-12-29 10:00"));
-        Check("V1: Jahreswechsel 29.12. -> 29.12. ... 04.01. (" + PlanKurz(jw) + ")",
+        Check("Jahreswechsel 29.12. -> 29.12. ... 04.01. (" + PlanKurz(jw) + ")",
             PlanKurz(jw) == "Di29.12.* Mi30.12. Do31.12. Fr01.01. Sa02.01. So03.01. Mo04.01."
               && jw[3].Datum == "2027-01-01");
         // Monatswechsel + Mitternacht: 30.11. 23:59 -> 30.11./01.12.; 01.12. 00:00 -> 01.12./02.12.
-        Check("V1: Monatswechsel und Mitternacht: 30.11. 23:59 beginnt mit Mo30.11., 01.12. 00:00 mit Di01.12.",
+        Check("Monatswechsel und Mitternacht: 30.11. 23:59 beginnt mit Mo30.11., 01.12. 00:00 mit Di01.12.",
             PlanKurz(KinderWoche.Plan(pSo, L("2026-11-30 23:59"))).StartsWith("Mo30.11.* Di01.12.", StringComparison.Ordinal)
             && PlanKurz(KinderWoche.Plan(pSo, L("2026-12-01 00:00"))).StartsWith("Di01.12.* Mi02.12.", StringComparison.Ordinal));
 
@@ -197,19 +197,19 @@ public static partial class WaechterTests
         rSo.Starte(Spiel, 100, 2);
         wSo.Tick();
         Lauf(rSo, wSo, TimeSpan.FromMinutes(3));
-        var estSo = wSo.Uebersicht();
-        Check("Ohne andere Geraete: kein Stand, EigeneSekunden = Heute genutzt", estSo is { AndereSekunden: 0, AndereStand: null } && estSo.EigeneSekunden == estSo.GenutztSekunden);
+        var uebersichtOhneAndere = wSo.Uebersicht();
+        Check("Ohne andere Geraete: kein Stand, EigeneSekunden = Heute genutzt", uebersichtOhneAndere is { AndereSekunden: 0, AndereStand: null } && uebersichtOhneAndere.EigeneSekunden == uebersichtOhneAndere.GenutztSekunden);
 
         // Andere Geraete bekannt -> Heute genutzt = eigene + andere; Stand =
         // Zeitpunkt des letzten Wertes (15:10)
         sSo.Andere = new AndereGeraete(Tag, 1200, 1);
         rSo.Vergehen(TimeSpan.FromMinutes(7));
         wSo.Tick();
-        var est2 = wSo.Uebersicht();
+        var uebersichtMitAndere = wSo.Uebersicht();
         Check("Andere Geraete: Heute genutzt = eigene + andere, Stand = Zeitpunkt des letzten Werts ("
-              + $"{est2.EigeneSekunden}, {est2.AndereSekunden}, {est2.AndereStand})",
-            est2.AndereSekunden == 1200 && est2.EigeneSekunden > 0
-              && est2.GenutztSekunden == est2.EigeneSekunden + 1200 && est2.AndereStand == "15:10"
+              + $"{uebersichtMitAndere.EigeneSekunden}, {uebersichtMitAndere.AndereSekunden}, {uebersichtMitAndere.AndereStand})",
+            uebersichtMitAndere.AndereSekunden == 1200 && uebersichtMitAndere.EigeneSekunden > 0
+              && uebersichtMitAndere.GenutztSekunden == uebersichtMitAndere.EigeneSekunden + 1200 && uebersichtMitAndere.AndereStand == "15:10"
               && wSo.Zustand.AndereGeraeteStand == L("2026-11-04 15:10"));
 
         // While offline, the last known other-device seconds and their time are kept, so 30

@@ -224,9 +224,9 @@ public static partial class WaechterTests
             foreach (var (name, json) in new (string, JsonElement?)[]
             {
                 ("leer", null),
-                ("{}", PJ("{}")),
-                ("apps ohne at", PJ("{\"apps\":[]}")),
-                ("Eintrag ohne Pfad", PJ("{\"apps\":[{\"id\":\"a_1\",\"state\":\"allow\"}],\"at\":\"2026-11-04T14:00:00Z\"}")),
+                ("{}", JsonElementAus("{}")),
+                ("apps ohne at", JsonElementAus("{\"apps\":[]}")),
+                ("Eintrag ohne Pfad", JsonElementAus("{\"apps\":[{\"id\":\"a_1\",\"state\":\"allow\"}],\"at\":\"2026-11-04T14:00:00Z\"}")),
             })
             {
                 antwort = () => json;
@@ -238,7 +238,7 @@ public static partial class WaechterTests
                     && store.Laden().Programme.Count == 1);
             }
 
-            antwort = () => PJ("""{"apps":[],"at":"2026-11-04T14:00:00Z"}""");
+            antwort = () => JsonElementAus("""{"apps":[],"at":"2026-11-04T14:00:00Z"}""");
             jetzt += ProgrammAbruf.Abstand;
             var leer = await abruf.PruefenAsync(2, CancellationToken.None);
             Check("Abruf: gueltige leere Liste ersetzt die alte (Eltern haben alles aufgehoben)",
@@ -284,7 +284,7 @@ public static partial class WaechterTests
             {
                 if (++schleifenAufrufe == 2)
                     zweiter.TrySetResult();
-                return Task.FromResult<JsonElement?>(PJ("""{"apps":[],"at":"2026-11-04T14:00:00Z"}"""));
+                return Task.FromResult<JsonElement?>(JsonElementAus("""{"apps":[],"at":"2026-11-04T14:00:00Z"}"""));
             }, null, () => PJetzt, null);
             using (var cts = new CancellationTokenSource())
             {

@@ -91,7 +91,7 @@ public static partial class WaechterTests
     /// </summary>
     private static async Task ProgrammSperrseite()
     {
-        var (system, anz, _, w, _) = MitProgrammen(30, true, (Spiel, "block", null));
+        var (system, kanal, _, w, _) = MitProgrammen(30, true, (Spiel, "block", null));
         await using var seite = await WaechterSperrseite.StartenAsync(w);
         system.Starte(Spiel);
         w.Tick();
@@ -108,13 +108,13 @@ public static partial class WaechterTests
         Check("Sperrseite: Status meldet Grund Program", s.GetProperty("gesperrt").GetBoolean()
             && s.GetProperty("grund").GetString() == "Program" && !s.GetProperty("nochEineMinuteMoeglich").GetBoolean());
 
-        // Asking for more time is refused with 409 and creates no request anywhere, neither in the
-        // display nor in the guard state.
+        // Asking for more time is refused with 409 and creates no request anywhere, neither on the
+        // channel nor in the guard state.
         var mz = await Post(http, basis + "mehr-zeit", Spiel, origin, true, "bitte");
         var meldung = await mz.Content.ReadAsStringAsync();
         Check("Sperrseite: 'Um mehr Zeit bitten' bei Programm-Sperre abgelehnt (409 mit Hinweis auf die Eltern-Sperre), keine Anfrage",
             mz.StatusCode == HttpStatusCode.Conflict && meldung.Contains("Eltern", StringComparison.Ordinal)
-            && anz.Anfragen.Count == 0 && w.Zustand.Anfragen.Items.Count == 0);
+            && kanal.Anfragen.Count == 0 && w.Zustand.Anfragen.Items.Count == 0);
 
         // Neither this refusal nor the status check may have granted a one-more-minute release.
         var r = await Post(http, basis + "noch-eine-minute", Spiel, origin, true);
@@ -311,7 +311,7 @@ public static partial class WaechterTests
             anzeige, null, new WaechterOptionen(false, null, "kind"));
         // The game starts only after the guard exists, with 300 MB and 2 threads. The window flag
         // goes to this process only.
-        quelle.Starte(SSpiel, pid: 300, session: 2, fenster: fenster);
+        quelle.Starte(EchtesSpiel, pid: 300, session: 2, fenster: fenster);
         return (system, anzeige, w);
     }
 
@@ -336,7 +336,7 @@ public static partial class WaechterTests
     /// </summary>
     private static TimeSpan? BisBeendet(WaechterTests.SanftSystem s, Waechter w, params TimeSpan[] schritte)
     {
-        var anfang = s.S.Kills.Count(k => k == SSpiel);
+        var anfang = s.S.Kills.Count(k => k == EchtesSpiel);
         for (var i = 0; i < 60; i++)
         {
             // The steps repeat in turn. For example, steps (1 s, 4 s) advance time 1, 4, 1, 4 and
@@ -345,7 +345,7 @@ public static partial class WaechterTests
             w.Tick();
             // Only kills added after the start count, because earlier kills of the game are
             // already in the list.
-            if (s.S.Kills.Count(k => k == SSpiel) > anfang)
+            if (s.S.Kills.Count(k => k == EchtesSpiel) > anfang)
                 return s.S.Monotonic;
         }
         // null means the game was not killed again within 60 steps.

@@ -65,7 +65,7 @@ namespace FenvaRix
             // The process is named "FenvaRix.exe" while the list entry is a full path under
             // program files, so the protected list has to match by file name and ignore the
             // directory and letter case.
-            foreach (var prozess in new[] { "explorer.exe", "FenvaRix.exe", "VELVERIO-Waechter-Setup.exe", "svchost.exe", SSpiel })
+            foreach (var prozess in new[] { "explorer.exe", "FenvaRix.exe", "VELVERIO-Waechter-Setup.exe", "svchost.exe", EchtesSpiel })
             {
                 // Ids start at 300 and grow with the list, so every entry gets its own id in this
                 // scenario.
@@ -73,7 +73,7 @@ namespace FenvaRix
             }
             w.Tick();
             Check("Schutzliste (System, Waechter selbst) wird nie gesperrt, auch wenn die Eltern sie sperren",
-                  sys.Kills.SequenceEqual(new[] { SSpiel }));
+                  sys.Kills.SequenceEqual(new[] { EchtesSpiel }));
 
             // "Bis": sperrt genau bei T, mit Grund Program, die Zeit bis T zaehlt normal;
             // 'allow' hebt weder Tages- noch Schlafenszeit auf.
@@ -264,9 +264,9 @@ namespace FenvaRix
                       && eintrag.Exe == "steam.exe"
                       && eintrag.Zustand == ProgrammZustand.Gesperrt);
 
-                // The reported body is expected to hold "minecraft.exe" for SSpiel, which means
+                // The reported body is expected to hold "minecraft.exe" for EchtesSpiel, which means
                 // that only the file name of each path is sent.
-                await kanal.MeldeProgrammeAsync(new[] { "steam.exe", SSpiel },
+                await kanal.MeldeProgrammeAsync(new[] { "steam.exe", EchtesSpiel },
                     TimeSpan.FromSeconds(5));
                 Check("Kanal: POST api/v1/device/apps meldet nur Pfad = EXE-Name (kein Titel, " +
                       "kein Herausgeber, keine Nutzung)",

@@ -15,7 +15,7 @@ public static partial class WaechterTests
     private static void Loeschfrist()
     {
         var pTmp = Environment.GetEnvironmentVariable("TMPDIR");
-        var pwz = Path.Combine(!string.IsNullOrEmpty(pTmp) && Path.IsPathFullyQualified(pTmp) ? pTmp : Path.GetTempPath(),
+        var ordner = Path.Combine(!string.IsNullOrEmpty(pTmp) && Path.IsPathFullyQualified(pTmp) ? pTmp : Path.GetTempPath(),
             "waechter-loeschfrist-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -26,10 +26,10 @@ public static partial class WaechterTests
             var pFreigabe = ScreenTimeGrant.AllowFor(L("2026-11-04 14:30"), 60, "Eltern");
             var pExtra = ScreenTimeGrant.ExtraMinutes(Regel(1, 10), L("2026-11-04 14:00"), 15, "Eltern");
             pStart.Freigaben.AddRange([pFreigabe, pExtra]);
-            new WaechterStore(pwz, null).Speichern(pStart);
+            new WaechterStore(ordner, null).Speichern(pStart);
 
             var ch = new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 30)) };
-            var pW = new Waechter(pSys, ch, new FakeAnzeige(), new WaechterStore(pwz, null),
+            var pW = new Waechter(pSys, ch, new FakeAnzeige(), new WaechterStore(ordner, null),
                 new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
             Check("Loeschfrist: vor dem ersten Takt liegen 41 Tage im Zustand (40 alte + heute)",
                 pW.Zustand.Ledger.Days.Count == 41);
@@ -38,12 +38,12 @@ public static partial class WaechterTests
             // sind weg. Frist = 35 Tage: der erste Tag ueber ihr ist heute-36, also
             // bleiben heute-35 .. heute-1 (35 Tage) und heute-36 .. heute-40 verschwinden.
             pW.Tick();
-            var pDok = pW.Zustand.Ledger.Days.Keys.ToHashSet();
+            var tage = pW.Zustand.Ledger.Days.Keys.ToHashSet();
             Check("Loeschfrist Dienststart: von 40 alten Tagen bleiben die 35 der Frist "
                 + "(heute-1 bis heute-35), heute-36 bis heute-40 sind weg",
-                Enumerable.Range(1, 35).All(i => pDok.Contains(LKey(Tag.AddDays(-i))))
-                && Enumerable.Range(36, 5).All(i => !pDok.Contains(LKey(Tag.AddDays(-i))))
-                && pDok.Count(k => k != LKey(Tag)) == 35);
+                Enumerable.Range(1, 35).All(i => tage.Contains(LKey(Tag.AddDays(-i))))
+                && Enumerable.Range(36, 5).All(i => !tage.Contains(LKey(Tag.AddDays(-i))))
+                && tage.Count(k => k != LKey(Tag)) == 35);
             Check("Loeschfrist: heute bleibt unberuehrt (1234 s)",
                 pW.Zustand.Ledger.UsedSeconds(Tag) == 1234);
             Check("Loeschfrist: Freigaben (laufende Freigabe, Extra-Minuten) bleiben unberuehrt",
@@ -53,7 +53,7 @@ public static partial class WaechterTests
             Check("Loeschfrist: die Werte der behaltenen Tage bleiben gleich (heute-35 = 635 s)",
                 pW.Zustand.Ledger.UsedSeconds(Tag.AddDays(-35)) == 635);
             Check("Loeschfrist: das Ergebnis ist gespeichert (Neustart liest 36 Tage)",
-                new WaechterStore(pwz, null).Laden().Ledger.Days.Count == 36);
+                new WaechterStore(ordner, null).Laden().Ledger.Days.Count == 36);
 
             // Weitere Takte am selben Tag aendern nichts mehr.
             // Heute sind es 36 Tage im Zustand (Frist-Grenze + heute).
@@ -80,7 +80,7 @@ public static partial class WaechterTests
         }
         finally
         {
-            try { Directory.Delete(pwz, recursive: true); }
+            try { Directory.Delete(ordner, recursive: true); }
             catch (IOException) { Console.WriteLine("Hinweis: Testordner bleibt liegen"); }
         }
     }
@@ -90,7 +90,7 @@ public static partial class WaechterTests
     // ---------------------------------------------------------------------
 
     /// <summary>JSON-Text als eigenstaendiges JsonElement.</summary>
-    private static JsonElement PJ(string json) => JsonDocument.Parse(json).RootElement.Clone();
+    private static JsonElement JsonElementAus(string json) => JsonDocument.Parse(json).RootElement.Clone();
 
     // Tagesschluessel des Ledgers.
     private static string LKey(DateOnly d) => d.ToString("yyyy-MM-dd");
@@ -106,15 +106,14 @@ public static partial class WaechterTests
             state = a.Zustand,
             until = a.Until
         });
-        return PJ(JsonSerializer.Serialize(new { apps = felder,
+        return JsonElementAus(JsonSerializer.Serialize(new { apps = felder,
             at = "2026-11-04T14:00:00.0000000+00:00" }));
     }
 
     /// <summary>Liste aus einer Relay-Antwort lesen; Testausfall, wenn sie ungueltig waere.</summary>
     private static ProgrammListe RelayListe(params (string Pfad, string Zustand, string Until, string Herausgeber)[] apps)
     {
-        var pGrund = "";
-        return ProgrammListenFormat.Lesen(RelayAntwort(apps), PJetzt, out pGrund)
+        return ProgrammListenFormat.Lesen(RelayAntwort(apps), PJetzt, out _)
             ?? throw new InvalidOperationException("Testliste ungueltig");
     }
 
@@ -166,7 +165,7 @@ public static partial class WaechterTests
     {
         // --- das Kern-Format lesen ------------------------------------------
         var pGrund = "";
-        var pListe = ProgrammListenFormat.Lesen(PJ(
+        var pListe = ProgrammListenFormat.Lesen(JsonElementAus(
             """
             {"apps":[
               {"id":"a_0000000000000001","publisher":"Valve Corp.","path":"c:\\program files (x86)\\steam\\steam.exe","state":"block","until":null},
@@ -185,7 +184,7 @@ public static partial class WaechterTests
             pListe is not null && !JsonSerializer.Serialize(pListe, ScreenTimeJson.Options).Contains("Valve")
             && !JsonSerializer.Serialize(pListe, ScreenTimeJson.Options).Contains("Mojang"));
         Check("Programmliste {apps:[]} ist gueltig und leer (nichts zusaetzlich gesperrt)",
-            ProgrammListenFormat.Lesen(PJ("""{"apps":[],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out pGrund) is { Programme.Count: 0 } && pGrund is null);
+            ProgrammListenFormat.Lesen(JsonElementAus("""{"apps":[],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out pGrund) is { Programme.Count: 0 } && pGrund is null);
 
         // Antwort verwirft die Liste im Ganzen
         (string Nutzlast, string Fall)[] pUngueltig =
@@ -208,7 +207,7 @@ public static partial class WaechterTests
         ];
         foreach (var (pNutzlast, pFall) in pUngueltig)
             Check("Programmliste ungueltig (" + pFall + "): ganz verworfen, Grund genannt",
-                ProgrammListenFormat.Lesen(pNutzlast.Length == 0 ? null : PJ(pNutzlast), PJetzt, out var pEinzelGrund) is null
+                ProgrammListenFormat.Lesen(pNutzlast.Length == 0 ? null : JsonElementAus(pNutzlast), PJetzt, out var pEinzelGrund) is null
                 && pEinzelGrund is { Length: > 0 });
 
         // Grenzen
@@ -219,9 +218,9 @@ public static partial class WaechterTests
             return $$"""{"apps":[{{pFelder}}],"at":"2026-11-04T14:00:00Z"}""";
         }
         Check("Programmliste mit genau 1000 Eintraegen (Relay-Grenze) gueltig",
-            ProgrammListenFormat.Lesen(PJ(pViele(1000)), PJetzt, out var pGrenzGrund) is { Programme.Count: 1000 });
+            ProgrammListenFormat.Lesen(JsonElementAus(pViele(1000)), PJetzt, out var pGrenzGrund) is { Programme.Count: 1000 });
         Check("Programmliste mit 1001 Eintraegen verworfen",
-            ProgrammListenFormat.Lesen(PJ(pViele(1001)), PJetzt, out var pZuVielFehler) is null
+            ProgrammListenFormat.Lesen(JsonElementAus(pViele(1001)), PJetzt, out var pZuVielFehler) is null
             && pZuVielFehler is { Length: > 0 });
 
         string pEinerApp(string pId, string pPfad)
@@ -231,19 +230,19 @@ public static partial class WaechterTests
         }
         var pEndung = ".exe";
         Check("Grenzen: id mit 64 Zeichen und Pfad mit 1024 Zeichen gueltig",
-            ProgrammListenFormat.Lesen(PJ(pEinerApp(new string('a', 64), "x.exe")), PJetzt, out var pKnappGrund) is { Programme.Count: 1 }
-            && ProgrammListenFormat.Lesen(PJ(pEinerApp("a_1", new string('p', 1024 - pEndung.Length) + pEndung)), PJetzt, out pKnappGrund) is { Programme.Count: 1 });
+            ProgrammListenFormat.Lesen(JsonElementAus(pEinerApp(new string('a', 64), "x.exe")), PJetzt, out var pKnappGrund) is { Programme.Count: 1 }
+            && ProgrammListenFormat.Lesen(JsonElementAus(pEinerApp("a_1", new string('p', 1024 - pEndung.Length) + pEndung)), PJetzt, out pKnappGrund) is { Programme.Count: 1 });
         Check("Grenzen: id mit 65 Zeichen oder Pfad mit 1025 Zeichen verwirft die Antwort",
-            ProgrammListenFormat.Lesen(PJ(pEinerApp(new string('a', 65), "x.exe")), PJetzt, out var pIdZuLangGrund) is null
-            && ProgrammListenFormat.Lesen(PJ(pEinerApp("a_1", new string('p', 1025 - pEndung.Length) + pEndung)), PJetzt, out var pPfadZuLangGrund) is null);
-        var pUnbekannt = ProgrammListenFormat.Lesen(PJ("""{"apps":[{"id":"a_1","path":"steam.exe","state":"spaeter"}],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out var pUnbekanntGrund);
+            ProgrammListenFormat.Lesen(JsonElementAus(pEinerApp(new string('a', 65), "x.exe")), PJetzt, out var pIdZuLangGrund) is null
+            && ProgrammListenFormat.Lesen(JsonElementAus(pEinerApp("a_1", new string('p', 1025 - pEndung.Length) + pEndung)), PJetzt, out var pPfadZuLangGrund) is null);
+        var pUnbekannt = ProgrammListenFormat.Lesen(JsonElementAus("""{"apps":[{"id":"a_1","path":"steam.exe","state":"spaeter"}],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out var pUnbekanntGrund);
         Check("Unbekannter Zustand: Eintrag gilt als gesperrt (fail-closed), Rest der Liste bleibt nutzbar",
             pUnbekannt is { Programme: [{ Zustand: ProgrammZustand.Unbekannt }] }
             && new ProgrammSperren(pUnbekannt).Gesperrt("steam.exe", PJetzt));
-        var pOhneBis = ProgrammListenFormat.Lesen(PJ("""{"apps":[{"id":"a_1","path":"steam.exe","state":"timed","until":null}],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out var pOhneBisGrund);
+        var pOhneBis = ProgrammListenFormat.Lesen(JsonElementAus("""{"apps":[{"id":"a_1","path":"steam.exe","state":"timed","until":null}],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out var pOhneBisGrund);
         Check("timed ohne until: Ende der Erlaubnis unbekannt -> gesperrt (fail-closed)",
             pOhneBis is { Programme.Count: 1 } && new ProgrammSperren(pOhneBis).Gesperrt("steam.exe", PJetzt));
-        var pUnerwartet = ProgrammListenFormat.Lesen(PJ("""{"apps":[{"id":"a_1","path":"steam.exe","state":"block","until":"2026-11-04T14:00:00Z"}],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out var pUnerwartetGrund);
+        var pUnerwartet = ProgrammListenFormat.Lesen(JsonElementAus("""{"apps":[{"id":"a_1","path":"steam.exe","state":"block","until":"2026-11-04T14:00:00Z"}],"at":"2026-11-04T14:00:00Z"}"""), PJetzt, out var pUnerwartetGrund);
         Check("block mit (unerwartetem) until bleibt dauerhaft gesperrt",
             pUnerwartet is { Programme.Count: 1 } && pUnerwartet.Programme[0].Bis is null
             && new ProgrammSperren(pUnerwartet).Gesperrt("steam.exe", PJetzt.AddDays(3)));
@@ -264,9 +263,9 @@ public static partial class WaechterTests
             !pSperren.Gesperrt("steamwebhelper.exe", PJetzt) && !pSperren.Gesperrt("steam", PJetzt)
             && !pSperren.Gesperrt("steam.exe.bak", PJetzt) && !pSperren.Gesperrt("nosteam.exe", PJetzt));
         var pUeberHerausgeber = new ProgrammSperren(RelayListe(
-            ("c:\\spiele\\anders.exe", "block", null, SSpiel)));
+            ("c:\\spiele\\anders.exe", "block", null, EchtesSpiel)));
         Check("Zuordnung nie ueber den Herausgeber-Text (Herausgeber = 'minecraft.exe' sperrt minecraft.exe nicht)",
-            !pUeberHerausgeber.Gesperrt(SSpiel, PJetzt) && pUeberHerausgeber.Gesperrt("anders.exe", PJetzt));
+            !pUeberHerausgeber.Gesperrt(EchtesSpiel, PJetzt) && pUeberHerausgeber.Gesperrt("anders.exe", PJetzt));
         var pPfade = new ProgrammSperren(RelayListe(
             ("c:/program files/roblox/RobloxPlayerBeta.EXE", "block", null, null),
             ("%userprofile%\\appdata\\local\\discord\\app-*\\discord.exe", "block", null, null),

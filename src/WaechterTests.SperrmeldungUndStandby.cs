@@ -40,7 +40,7 @@ public static partial class WaechterTests
             // Neu builds a display without the newer message method, so this path proves the block
             // still arrives only as app plus reason.
             var (s2, ch, a2, w2) = Neu(budget: 1);
-            Check("Schnittstelle: eine Anzeige OHNE die neue Methode (alte Fakes, Windows-Protokoll) bekommt die Sperre weiter ueber Sperrseite(app, grund)", Starte2(s2, w2, a2));
+            Check("Schnittstelle: eine Anzeige OHNE die neue Methode (alte Fakes, Windows-Protokoll) bekommt die Sperre weiter ueber Sperrseite(app, grund)", AlteAnzeigeSperrt(s2, w2, a2));
         }
 
         // PC-Zeit aufgebraucht: Grund + morgen wieder, Kind sieht dasselbe.
@@ -132,25 +132,25 @@ public static partial class WaechterTests
                 // Vom gemeldeten Kind-Link den Basisteil abschneiden: dieselbe
                 // Adresse wie im Fenster bzw. im Browser des Kindes.
                 var basis = seite.KindUrl()[..^"kind".Length];
-                using (var art = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync(basis + "status?app=" + Spiel)))
+                using (var statusDoc = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync(basis + "status?app=" + Spiel)))
                 {
-                    var sm = art.RootElement.GetProperty("meldung");
+                    var sm = statusDoc.RootElement.GetProperty("meldung");
                     Check("status?app= (Sperrseite/Sperrfenster): meldung mit titel, satz, wieder, anfrage.art/knopf",
                         sm.GetProperty("titel").GetString() == "Keine Bildschirmzeit" && sm.GetProperty("satz").GetString() == "Deine Bildschirmzeit ist für jetzt zu Ende."
                         && sm.GetProperty("wieder").GetString() == f.Wieder && sm.GetProperty("hinweis").ValueKind == System.Text.Json.JsonValueKind.Null
                         && sm.GetProperty("anfrage").GetProperty("art").GetString() == "zeit" && sm.GetProperty("anfrage").GetProperty("knopf").GetString() == "Um mehr Zeit bitten");
                 }
-                using (var art2 = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync(basis + "kind/" + "status")))
+                using (var kindDoc = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync(basis + "kind/" + "status")))
                     Check("kind/status (Kinderansicht): meldung mit demselben Satz wie die Sperrseite",
-                        art2.RootElement.GetProperty("meldung").GetProperty("satz").GetString() == "Deine Bildschirmzeit ist für jetzt zu Ende.");
+                        kindDoc.RootElement.GetProperty("meldung").GetProperty("satz").GetString() == "Deine Bildschirmzeit ist für jetzt zu Ende.");
                 // A second page on the 15:30 guard is needed because only there is the learning
                 // program allowed. Its own try/finally releases it before the outer page.
                 var seiteFrei = await WaechterSperrseite.StartenAsync(w5);
                 try
                 {
-                    using var art3 = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync(seiteFrei.KindUrl()[..^"kind".Length] + "status?app=" + LernProg));
+                    using var lernDoc = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync(seiteFrei.KindUrl()[..^"kind".Length] + "status?app=" + LernProg));
                     Check("status?app= fuer ein erlaubtes Lernprogramm: gesperrt false, meldung null (kein Knopf, nichts zu sagen)",
-                        art3.RootElement.GetProperty("gesperrt").GetBoolean() == false && art3.RootElement.GetProperty("meldung").ValueKind == System.Text.Json.JsonValueKind.Null);
+                        lernDoc.RootElement.GetProperty("gesperrt").GetBoolean() == false && lernDoc.RootElement.GetProperty("meldung").ValueKind == System.Text.Json.JsonValueKind.Null);
                 }
                 finally { await seiteFrei.DisposeAsync(); }
             }
@@ -160,7 +160,7 @@ public static partial class WaechterTests
 
     // Alte Anzeige: das Spiel laeuft ins Tageslimit, die Sperre kommt ueber
     // Sperrseite(app, grund) mit Grund Budget an
-    private static bool Starte2(FakeSystem s, Waechter w, FakeAnzeige a)
+    private static bool AlteAnzeigeSperrt(FakeSystem s, Waechter w, FakeAnzeige a)
     {
         s.Starte(Spiel);
         w.Tick(); Lauf(s, w, TimeSpan.FromSeconds(90));
@@ -214,13 +214,13 @@ public static partial class WaechterTests
         // This control case shows that time awake is counted in full, so the zeros above are not
         // caused by counting nothing at all.
         Check("Standby Gegenprobe: eine Minute ohne Schlaf zaehlt 60 s", w4.Zustand.Ledger.UsedSeconds(Tag) == 60);
-        // MaxLuecke-Befund (Haenger im Wachen): ein 60-s-Sprung OHNE Schlaf
+        // MaxLuecke (Haenger im Wachen): ein 60-s-Sprung OHNE Schlaf
         // zaehlt nur MaxLuecke.
         s4.Vergehen(TimeSpan.FromSeconds(60));
         w4.Tick();
         // A 60 s jump with no sleep is counted as a hang and capped at MaxLuecke. The expected
         // total is the earlier 60 s plus that cap, whatever MaxLuecke is set to.
-        Check($"MaxLuecke-Befund: ein 60-s-Haenger im WACHEN Zustand zaehlt nur MaxLuecke ({w4.Zustand.Ledger.UsedSeconds(Tag) - 60} s von 60 s)",
+        Check($"MaxLuecke: ein 60-s-Haenger im WACHEN Zustand zaehlt nur MaxLuecke ({w4.Zustand.Ledger.UsedSeconds(Tag) - 60} s von 60 s)",
             w4.Zustand.Ledger.UsedSeconds(Tag) == 60 + (long)Waechter.MaxLuecke.TotalSeconds);
         // Wach-Uhr und Leerlauf-Korrektur.
         WachUhrTests();
@@ -254,14 +254,14 @@ public static partial class WaechterTests
         roh = null;                                             // die Quelle liefert nichts
         var ausgefallen = uhr.Jetzt();
         verstrichen += TimeSpan.FromSeconds(30);
-        var walk = uhr.Jetzt();
+        var imAusfall = uhr.Jetzt();
         // A second read with no elapsed change must return the same value, so the fallback never
         // moves on its own and never goes backwards.
         var stabil = uhr.Jetzt();
         Check($"Wach-Uhr: Ausfall der Quelle wird protokolliert (genau eine Meldung, {log.Count}), nicht still",
             uhr.Ausgefallen && log.Count == 1 && log[0].Contains("Wach-Uhr", StringComparison.Ordinal));
         Check("Wach-Uhr: im Ausfall zaehlt die verstrichene Zeit weiter (streng, kein Verschenken), ohne Sprung zurueck",
-            walk - ausgefallen == TimeSpan.FromSeconds(30) && stabil == walk);
+            imAusfall - ausgefallen == TimeSpan.FromSeconds(30) && stabil == imAusfall);
         // The source returns with a value 6 s past its last one, which does not match the 30 s
         // that passed during the outage.
         roh = TimeSpan.FromMinutes(10).Ticks + TimeSpan.FromSeconds(6).Ticks;
@@ -287,11 +287,11 @@ public static partial class WaechterTests
         Check("Wach-Uhr: Ausfall schon beim ersten Lesen - protokolliert, nie rueckwaerts, zaehlt die verstrichene Zeit",
             log2.Count == 1 && b2 - a2 == TimeSpan.FromSeconds(7) && a2 >= TimeSpan.Zero);
         // Ein werfender Protokollweg bricht die Uhr nicht ab.
-        var sonSperrt = new WachUhr(() => null, () => verstrichen2, _ => throw new InvalidOperationException("Log kaputt"));
-        Exception roh3 = null;
-        try { sonSperrt.Jetzt(); }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { roh3 = ex; }
-        Check("Wach-Uhr: ein werfender Protokollweg bricht die Uhr nicht ab", roh3 == null);
+        var uhrMitWerfendemLog = new WachUhr(() => null, () => verstrichen2, _ => throw new InvalidOperationException("Log kaputt"));
+        Exception geworfen = null;
+        try { uhrMitWerfendemLog.Jetzt(); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { geworfen = ex; }
+        Check("Wach-Uhr: ein werfender Protokollweg bricht die Uhr nicht ab", geworfen == null);
         // Ohne Windows (Testlaeufe): Rueckfall auf die verstrichene Zeit, ohne Meldung.
         if (!OperatingSystem.IsWindows())
         {

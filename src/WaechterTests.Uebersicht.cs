@@ -216,7 +216,7 @@ public static partial class WaechterTests
         // and the fixed offsets 0, 2 and 4 below address the red, green and blue pairs.
         if (hex.Length == 3) hex = string.Concat(hex.Select(c => $"{c}{c}"));
 
-        static double K(string farbe, int i)
+        static double Linear(string farbe, int i)
         {
             double wert = int.Parse(farbe.AsSpan(i, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture) / 255.0;
             // WCAG sRGB linearisation: channel values up to 0.03928 are scaled linearly, brighter
@@ -224,7 +224,7 @@ public static partial class WaechterTests
             return wert <= 0.03928 ? wert / 12.92 : Math.Pow((wert + 0.055) / 1.055, 2.4);
         }
 
-        return 0.2126 * K(hex, 0) + 0.7152 * K(hex, 2) + 0.0722 * K(hex, 4);
+        return 0.2126 * Linear(hex, 0) + 0.7152 * Linear(hex, 2) + 0.0722 * Linear(hex, 4);
     }
 
     /// Kontrastverhältnis zweier Farbtöne nach WCAG.

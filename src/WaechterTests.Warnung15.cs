@@ -251,10 +251,10 @@ public static partial class WaechterTests
 
         // The report lists the helper's own setup process next to the game. Only the game may
         // receive warning orders.
-        var meldung = new HelferMeldung(50, new WaechterProzess(100, SSpiel, 3, null), 0L,
+        var meldung = new HelferMeldung(50, new WaechterProzess(100, EchtesSpiel, 3, null), 0L,
             new List<WaechterProzess>
             {
-                new WaechterProzess(100, SSpiel, 3, null),
+                new WaechterProzess(100, EchtesSpiel, 3, null),
                 new WaechterProzess(50, "VELVERIO-Waechter-Setup.exe", 3, null),
             },
             null);
@@ -275,7 +275,7 @@ public static partial class WaechterTests
 
         List<HelferAktion> warnungen15 = aktionen.Where(x => x.Art == "warnung15").ToList();
         Check("Dienst: 15er-Stufe wird genau ein Auftrag 'warnung15' fuer das Programm, Rest ~15 Min.",
-              warnungen15.Count == 1 && warnungen15[0].App == SSpiel &&
+              warnungen15.Count == 1 && warnungen15[0].App == EchtesSpiel &&
               warnungen15[0].RestSekunden > 885L && warnungen15[0].RestSekunden <= 900L);
         Check("Dienst: daneben genau je ein 'warnung5' und 'warnung1', Reihenfolge 15, 5, 1",
               aktionen.Where(x => x.Art.StartsWith("warnung", StringComparison.Ordinal))
@@ -296,8 +296,8 @@ public static partial class WaechterTests
         // These texts are compared exactly, so any change to the wording of the 5 and 1 stages
         // fails here.
         Check("Helfer-Texte 5er und 1er unveraendert",
-              HelferKern.ErinnerungsText("warnung5", SSpiel) == "Noch 5 Minuten fuer minecraft. Danach ist die Zeit vorbei. Speichere rechtzeitig." &&
-              HelferKern.ErinnerungsText("warnung1", SSpiel) == "Noch 1 Minute. Danach wird minecraft geschlossen. Bitte jetzt speichern.");
+              HelferKern.ErinnerungsText("warnung5", EchtesSpiel) == "Noch 5 Minuten fuer minecraft. Danach ist die Zeit vorbei. Speichere rechtzeitig." &&
+              HelferKern.ErinnerungsText("warnung1", EchtesSpiel) == "Noch 1 Minute. Danach wird minecraft geschlossen. Bitte jetzt speichern.");
 
         var system = new FakeSystem { WallNow = L("2026-11-04 15:00") };
         system.Starte(Spiel, 100, 2, null);
