@@ -7,108 +7,108 @@ public static partial class WaechterTests
 {
     private static async Task DreissigMinuten()
     {
-        var (s1, konto1, anzeige1, waechter1) = Neu(budget: 1);
-        var ablaeufe = new List<string>();
-        waechter1.Protokoll = ablaeufe.Add;
+        var (s1, kanal1, anzeige1, waechter1) = Neu(budget: 1);
+        var protokoll = new List<string>();
+        waechter1.Protokoll = protokoll.Add;
         waechter1.Tick();
-        var antwort = AnfrageFuerSpiel(waechter1, s1.WallNow, BlockReason.Budget);
+        var bitte = AnfrageFuerSpiel(waechter1, s1.WallNow, BlockReason.Budget);
         // The clock moves on before the decision so its timestamp falls after the request was
         // created.
         s1.Vergehen(TimeSpan.FromMinutes(1));
         var rest = RestSekunden(waechter1, s1);
         var regel = waechter1.Zustand.Regel;
         var freigabe = ScreenTimeGrant.ExtraMinutes(regel, s1.WallNow, 30, "Eltern");
-        konto1.Entscheidungen.Add(Genehmigt(antwort, s1.WallNow, freigabe));
+        kanal1.Entscheidungen.Add(Genehmigt(bitte, s1.WallNow, freigabe));
         waechter1.Tick();
         waechter1.Tick();
         // The difference must be exactly 1800 s. The minute that passes before approval has
         // already been taken out of the first reading, so any drift beyond 30 minutes means the
         // grant was counted wrong. The empty log shows a valid length writes no rejection line.
         Check("+30 Min. (Tageslimit) angenommen und als 30 Minuten wirksam (Rest " + rest + " s -> " + RestSekunden(waechter1, s1) + " s), nichts im Protokoll",
-            antwort is not null && antwort.Status == RequestStatus.Approved && antwort.GrantId == freigabe.Id
+            bitte is not null && bitte.Status == RequestStatus.Approved && bitte.GrantId == freigabe.Id
                 && waechter1.Zustand.Freigaben.Count(g => g.Id == freigabe.Id) == 1
                 && RestSekunden(waechter1, s1) - rest == 30 * 60
-                && ablaeufe.Count == 0);
+                && protokoll.Count == 0);
 
         // 30 minutes are already used here, so the block under test is downtime rather than the
         // daily budget.
-        var (s2, konto2, anzeige2, waechter2) = Neu(budget: 30);
+        var (s2, kanal2, anzeige2, waechter2) = Neu(budget: 30);
         waechter2.Tick();
-        var antwortSperre = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
+        var bitteSperre = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
         s2.Vergehen(TimeSpan.FromMinutes(1));
         // The window starts at the approval time, not at the time of the request, so the expected
         // end is s2.WallNow+30 after the one-minute wait.
         var freigabeSperre = ScreenTimeGrant.AllowFor(s2.WallNow, 30, "Eltern");  // Zeitfenster jetzt bis jetzt+30
-        konto2.Entscheidungen.Add(Genehmigt(antwortSperre, s2.WallNow, freigabeSperre));
+        kanal2.Entscheidungen.Add(Genehmigt(bitteSperre, s2.WallNow, freigabeSperre));
         waechter2.Tick();
         Check("+30 Min. (Zeitfenster bei Sperrzeit) angenommen: jetzt bis jetzt+30",
-            antwortSperre!.Status == RequestStatus.Approved && antwortSperre.GrantId == freigabeSperre.Id
+            bitteSperre!.Status == RequestStatus.Approved && bitteSperre.GrantId == freigabeSperre.Id
                 && waechter2.Zustand.Freigaben.Any(g => g.Id == freigabeSperre.Id && g.Until == s2.WallNow.AddMinutes(30)));
 
-        var (s3, konto3, anzeige3, waechter3) = Neu(budget: 1);
-        var ablaeufe45 = new List<string>();
-        waechter3.Protokoll = ablaeufe45.Add;
+        var (s3, kanal3, anzeige3, waechter3) = Neu(budget: 1);
+        var protokoll45 = new List<string>();
+        waechter3.Protokoll = protokoll45.Add;
         waechter3.Tick();
-        var antwort45 = AnfrageFuerSpiel(waechter3, s3.WallNow, BlockReason.Budget);
+        var bitte45 = AnfrageFuerSpiel(waechter3, s3.WallNow, BlockReason.Budget);
         s3.Vergehen(TimeSpan.FromMinutes(1));
-        konto3.Entscheidungen.Add(Genehmigt(antwort45, s3.WallNow,
+        kanal3.Entscheidungen.Add(Genehmigt(bitte45, s3.WallNow,
             ScreenTimeGrant.ExtraMinutes(waechter3.Zustand.Regel, s3.WallNow, 45, "Eltern")));
         waechter3.Tick();
         waechter3.Tick();
         // A rejected length must leave the request open and add no grant, and it must write
         // exactly one log line that holds the request id and the reason.
         Check("+45 Min. verworfen (Bitte bleibt offen, keine Freigabe) und genau eine Protokollzeile mit Anfrage-Kennung und Grund",
-            antwort45!.Status == RequestStatus.Pending && waechter3.Zustand.Freigaben.Count == 0
-                && ablaeufe45.Count == 1
-                && ablaeufe45[0].Contains(antwort45.Id, StringComparison.Ordinal)
-                && ablaeufe45[0].Contains("ungueltig", StringComparison.Ordinal));
+            bitte45!.Status == RequestStatus.Pending && waechter3.Zustand.Freigaben.Count == 0
+                && protokoll45.Count == 1
+                && protokoll45[0].Contains(bitte45.Id, StringComparison.Ordinal)
+                && protokoll45[0].Contains("ungueltig", StringComparison.Ordinal));
 
         // These values sit on both sides of each accepted length (15, 30, 60) plus a few far
         // outside, so an off-by-one or range test that lets neighbours through is caught. Each
         // value is tried both as extra daily minutes (budget block) and as a time window (downtime
         // block); one acceptance in either path lists the value.
         var falsch = new[] { 1, 14, 16, 29, 31, 44, 45, 59, 61, 90, 120 };
-        var falscheAblaeufe = falsch.Where(m =>
+        var falschAngenommen = falsch.Where(m =>
         {
-            var (s, konto, anzeige, waechter) = Neu(budget: 1);
+            var (s, kanal, anzeige, waechter) = Neu(budget: 1);
             waechter.Tick();
-            var antwort = AnfrageFuerSpiel(waechter, s.WallNow, BlockReason.Budget);
+            var bitte = AnfrageFuerSpiel(waechter, s.WallNow, BlockReason.Budget);
             s.Vergehen(TimeSpan.FromMinutes(1));
-            konto.Entscheidungen.Add(Genehmigt(antwort, s.WallNow, ScreenTimeGrant.ExtraMinutes(waechter.Zustand.Regel, s.WallNow, m, "Eltern")));
+            kanal.Entscheidungen.Add(Genehmigt(bitte, s.WallNow, ScreenTimeGrant.ExtraMinutes(waechter.Zustand.Regel, s.WallNow, m, "Eltern")));
             waechter.Tick();
-            var (s2, konto2, anzeige2, waechter2) = Neu(budget: 30);
+            var (s2, kanal2, anzeige2, waechter2) = Neu(budget: 30);
             waechter2.Tick();
-            var antwort2 = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
+            var bitte2 = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
             s2.Vergehen(TimeSpan.FromMinutes(1));
-            konto2.Entscheidungen.Add(Genehmigt(antwort2, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
+            kanal2.Entscheidungen.Add(Genehmigt(bitte2, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
             waechter2.Tick();
-            return antwort!.Status != RequestStatus.Pending || antwort2!.Status != RequestStatus.Pending;
+            return bitte!.Status != RequestStatus.Pending || bitte2!.Status != RequestStatus.Pending;
         }).ToList();
-        Check("Nur 15, 30 und 60 Minuten: 1/14/16/29/31/44/45/59/61/90/120 als Zusatzminuten und als Zeitfenster verworfen (angenommen: " + string.Join(",", falscheAblaeufe) + ")",
-            falscheAblaeufe.Count == 0);
+        Check("Nur 15, 30 und 60 Minuten: 1/14/16/29/31/44/45/59/61/90/120 als Zusatzminuten und als Zeitfenster verworfen (angenommen: " + string.Join(",", falschAngenommen) + ")",
+            falschAngenommen.Count == 0);
 
         // 15 and 60 must still be accepted on both paths, and the budget grant must add exactly
         // m*60 seconds, e.g. 900 s for 15.
         Check("+15 und +60 Min. unveraendert angenommen (Zusatzminuten und Zeitfenster)",
             new[] { 15, 60 }.All(m =>
             {
-                var (s, konto, anzeige, waechter) = Neu(budget: 1);
+                var (s, kanal, anzeige, waechter) = Neu(budget: 1);
                 waechter.Tick();
-                var antwort = AnfrageFuerSpiel(waechter, s.WallNow, BlockReason.Budget);
+                var bitte = AnfrageFuerSpiel(waechter, s.WallNow, BlockReason.Budget);
                 s.Vergehen(TimeSpan.FromMinutes(1));
                 var rest = RestSekunden(waechter, s);
                 var freigabe = ScreenTimeGrant.ExtraMinutes(waechter.Zustand.Regel, s.WallNow, m, "Eltern");
-                konto.Entscheidungen.Add(Genehmigt(antwort, s.WallNow, freigabe));
+                kanal.Entscheidungen.Add(Genehmigt(bitte, s.WallNow, freigabe));
                 waechter.Tick();
-                var (s2, konto2, anzeige2, waechter2) = Neu(budget: 30);
+                var (s2, kanal2, anzeige2, waechter2) = Neu(budget: 30);
                 waechter2.Tick();
-                var antwortSperre = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
+                var bitteSperre = AnfrageFuerSpiel(waechter2, s2.WallNow, BlockReason.Downtime);
                 s2.Vergehen(TimeSpan.FromMinutes(1));
-                konto2.Entscheidungen.Add(Genehmigt(antwortSperre, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
+                kanal2.Entscheidungen.Add(Genehmigt(bitteSperre, s2.WallNow, ScreenTimeGrant.AllowFor(s2.WallNow, m, "Eltern")));
                 waechter2.Tick();
-                return antwort!.Status == RequestStatus.Approved
+                return bitte!.Status == RequestStatus.Approved
                     && RestSekunden(waechter, s) - rest == m * 60                            // genau die Minuten, nichts dazu
-                    && antwortSperre!.Status == RequestStatus.Approved;
+                    && bitteSperre!.Status == RequestStatus.Approved;
             }));
 
         Check("Faehigkeit 'extra-zeit-30' in WaechterFaehigkeiten.Liste (= RelayEntscheidung.Faehigkeit30)",
@@ -165,21 +165,21 @@ public static partial class WaechterTests
             RelayEntscheidung.Bauen(budgetBitte, "15", s1.WallNow, true) is { Freigabe.Minutes: 15 }
             && RelayEntscheidung.Bauen(budgetBitte, "60", s1.WallNow, true) is { Freigabe.Minutes: 60 });
 
-        var (s4, konto4, anzeige4, waechter4) = Neu(budget: 1);
+        var (s4, kanal4, anzeige4, waechter4) = Neu(budget: 1);
         waechter4.Tick();
-        var antwort30 = AnfrageFuerSpiel(waechter4, s4.WallNow, BlockReason.Budget);
+        var bitte30 = AnfrageFuerSpiel(waechter4, s4.WallNow, BlockReason.Budget);
         s4.Vergehen(TimeSpan.FromMinutes(1));
         var rest30 = RestSekunden(waechter4, s4);
         // The request is rebuilt from the watcher's own open request id and creation time, so the
         // parent-side builder and the device are checked against each other end to end.
-        konto4.Entscheidungen.Add(RelayEntscheidung.Bauen(
-            new RelayAnfrageInhalt(antwort30!.Id, "kind", Spiel, BlockReason.Budget, null, antwort30.CreatedAt, "Europe/Madrid"),
+        kanal4.Entscheidungen.Add(RelayEntscheidung.Bauen(
+            new RelayAnfrageInhalt(bitte30!.Id, "kind", Spiel, BlockReason.Budget, null, bitte30.CreatedAt, "Europe/Madrid"),
             "30", s4.WallNow, true));
         waechter4.Tick();
         Check("Ende zu Ende: Bauen('30', Ziel kann es) -> Waechter nimmt an, 30 Minuten mehr",
-            antwort30.Status == RequestStatus.Approved && RestSekunden(waechter4, s4) - rest30 == 30 * 60);
+            bitte30.Status == RequestStatus.Approved && RestSekunden(waechter4, s4) - rest30 == 30 * 60);
 
-        var http = new Ez30Http();
+        var http = new DreissigMinutenRelay();
         var basis = new Uri("https://relay.example/");
         using var client = new RelayElternClient(basis, new HttpClient(http) { BaseAddress = basis });
         client.DienstzugangVerwenden("vct_" + new string('a', 43));

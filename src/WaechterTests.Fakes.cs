@@ -162,7 +162,7 @@ public static partial class WaechterTests
         /// </summary>
         public IReadOnlyList<WaechterProzess> Sitzung(int sitzung) => new WaechterProzess[]
         {
-            new WaechterProzess(100, SSpiel, sitzung),
+            new WaechterProzess(100, EchtesSpiel, sitzung),
             new WaechterProzess(50, "VELVERIO-Waechter-Setup.exe", sitzung),
         };
         public bool Beenden(int pid, string erwarteterName, int sitzung) => true;
@@ -246,15 +246,15 @@ public static partial class WaechterTests
         internal Task<JsonElement?> OhneAntwort2(TimeSpan z, CancellationToken ct) =>
             Task.FromResult<JsonElement?>(null);
 
-        internal bool IstSpielName1(string k) => k == SSpiel;
+        internal bool IstSpielName1(string k) => k == EchtesSpiel;
 
-        internal bool IstSpielProzess1(WaechterProzess p) => p.Name == SSpiel;
+        internal bool IstSpielProzess1(WaechterProzess p) => p.Name == EchtesSpiel;
 
-        internal bool IstSpielProzess2(WaechterProzess p) => p.Name == SSpiel;
+        internal bool IstSpielProzess2(WaechterProzess p) => p.Name == EchtesSpiel;
 
-        internal bool IstSpielName2(string k) => k == SSpiel;
+        internal bool IstSpielName2(string k) => k == EchtesSpiel;
 
-        internal bool IstSpielName3(string k) => k == SSpiel;
+        internal bool IstSpielName3(string k) => k == EchtesSpiel;
 
         internal void StarteGeschuetzte(FakeSystem f)
         {
@@ -266,13 +266,13 @@ public static partial class WaechterTests
             f.Starte("fenvarix.exe", 4242, 2, true);
         }
 
-        internal bool IstSpielName4(string k) => k == SSpiel;
+        internal bool IstSpielName4(string k) => k == EchtesSpiel;
 
-        internal bool IstSpielName5(string k) => k == SSpiel;
+        internal bool IstSpielName5(string k) => k == EchtesSpiel;
 
-        internal bool IstSpielName6(string k) => k == SSpiel;
+        internal bool IstSpielName6(string k) => k == EchtesSpiel;
 
-        internal bool IstSpielName7(string k) => k == SSpiel;
+        internal bool IstSpielName7(string k) => k == EchtesSpiel;
 
         internal void StarteNotizenUndUpdater(FakeSystem f)
         {
@@ -280,38 +280,38 @@ public static partial class WaechterTests
             f.Starte("updater.exe", 21, 2, false);
         }
 
-        internal bool IstSpielProzess3(WaechterProzess p) => p.Name == SSpiel;
+        internal bool IstSpielProzess3(WaechterProzess p) => p.Name == EchtesSpiel;
 
-        internal bool IstSpielName8(string k) => k == SSpiel;
+        internal bool IstSpielName8(string k) => k == EchtesSpiel;
 
         internal bool IstNotizen(string k) => k == "notizen.exe";
 
         internal void StarteSpielZweimal(FakeSystem f)
         {
-            f.Starte(SSpiel, 301, 2, false);
+            f.Starte(EchtesSpiel, 301, 2, false);
             // The second start has window state null, so the tests cover a window that is unknown
             // as well as one that is missing.
-            f.Starte(SSpiel, 302, 2, null);
+            f.Starte(EchtesSpiel, 302, 2, null);
         }
 
-        internal bool IstSpielProzess4(WaechterProzess p) => p.Name == SSpiel;
+        internal bool IstSpielProzess4(WaechterProzess p) => p.Name == EchtesSpiel;
 
         internal bool IstPid300(WaechterProzess p) => p.Pid == 300;
 
         internal bool IstPid303(WaechterProzess p) => p.Pid == 303;
 
-        internal bool IstSpielProzess5(WaechterProzess p) => p.Name == SSpiel;
+        internal bool IstSpielProzess5(WaechterProzess p) => p.Name == EchtesSpiel;
 
-        internal bool IstSpielName9(string k) => k == SSpiel;
+        internal bool IstSpielName9(string k) => k == EchtesSpiel;
 
-        internal bool IstSpielProzess6(WaechterProzess p) => p.Name == SSpiel;
+        internal bool IstSpielProzess6(WaechterProzess p) => p.Name == EchtesSpiel;
 
         internal void StarteSpielOhneFenster(FakeSystem f)
         {
-            f.Starte(SSpiel, 301, 2, false);
+            f.Starte(EchtesSpiel, 301, 2, false);
         }
 
-        internal bool IstSpielName10(string k) => k == SSpiel;
+        internal bool IstSpielName10(string k) => k == EchtesSpiel;
 
         internal void StarteAndere(FakeSystem f)
         {

@@ -9,7 +9,7 @@ namespace FenvaRix;
 public static partial class WaechterTests
 {
     /// <summary>
-    /// BC-0004 (N1): das <see cref="Infobereich"/> sagt "gesperrt, wieder ab ...",
+    /// Das <see cref="Infobereich"/> sagt "gesperrt, wieder ab ...",
     /// wenn die Kinder-Uebersicht einen konkreten Wiederfrei-Zeitpunkt kennt — beide
     /// Gruende: Zeitplan (12:00 zwischen den Fenstern) und Bildschirmzeit (Tageslimit
     /// aufgebraucht, inkl. Sperrseite-Datum am naechsten Tag).
@@ -24,7 +24,7 @@ public static partial class WaechterTests
         var uebersicht = zwischen.Uebersicht();
         // Bis is compared as text with the overview, so both must format the time the same way
         // ("16:00", not a date).
-        Check($"Infobereich N1: Zeitplan 12:00 zwischen den Fenstern -> Tooltip 'wieder ab 16:00' wie die " +
+        Check($"Infobereich: Zeitplan 12:00 zwischen den Fenstern -> Tooltip 'wieder ab 16:00' wie die " +
               $"Kinder-Uebersicht ({stand.Bis} / {uebersicht.WiederFrei?.Text})",
             stand is { Gesperrt: true, Grund: BlockReason.Schedule, Bis: "16:00" }
             && uebersicht.WiederFrei?.Text == stand.Bis
@@ -35,7 +35,7 @@ public static partial class WaechterTests
         var stand2 = nachLetztem.InfobereichStand();
         // After the last window the next release is the first window of the next day, shown with
         // "morgen".
-        Check($"Infobereich N1: Zeitplan 20:30 nach dem letzten Fenster -> 'wieder ab morgen 07:00' wie die " +
+        Check($"Infobereich: Zeitplan 20:30 nach dem letzten Fenster -> 'wieder ab morgen 07:00' wie die " +
               $"Kinder-Uebersicht ({stand2.Bis})",
             stand2.Bis == "morgen 07:00"
             && nachLetztem.Uebersicht().WiederFrei?.Text == "morgen 07:00"
@@ -56,7 +56,7 @@ public static partial class WaechterTests
         var bsStatus = bsWaechter.Status(Spiel);
         // Tooltip, child overview and block page must all give the same text. The block page says
         // "morgen 07:00" because the limit is used up for today.
-        Check($"Infobereich N1: Tageslimit aufgebraucht -> Tooltip, Kinder-Uebersicht und Sperrseite dieselbe Angabe " +
+        Check($"Infobereich: Tageslimit aufgebraucht -> Tooltip, Kinder-Uebersicht und Sperrseite dieselbe Angabe " +
               $"'morgen 07:00' ({bsStand.Bis} / {bsUebersicht.WiederFrei?.Text} / {bsStatus.WiederFrei?.Text})",
             bsStand is { Gesperrt: true, Grund: BlockReason.Budget, Bis: "morgen 07:00" }
             && bsUebersicht.WiederFrei?.Text == bsStand.Bis
@@ -72,7 +72,7 @@ public static partial class WaechterTests
             null, new WaechterOptionen(false, null, "kind"));
         ohneLimit.Tick();
         var stand3 = ohneLimit.InfobereichStand();
-        Check($"Infobereich N1: naechste erlaubte Zeit unbekannt (Limit 0 an allen Tagen) -> keine Uhrzeit, wie die " +
+        Check($"Infobereich: naechste erlaubte Zeit unbekannt (Limit 0 an allen Tagen) -> keine Uhrzeit, wie die " +
               $"Kinder-Uebersicht ({stand3.Bis}, {ohneLimit.Uebersicht().WiederFrei})",
             stand3 is { Gesperrt: true, Grund: BlockReason.Budget, Bis: null }
             && ohneLimit.Uebersicht().WiederFrei is { Bekannt: false }
@@ -90,7 +90,7 @@ public static partial class WaechterTests
         var andereUebersicht = andereWaechter.Uebersicht();
         // Expected rest is 10 - 5 - 2 = 3 min = 180 s. The 175..185 range allows for tick
         // granularity, while the tooltip must still round to "noch 3 Min".
-        Check($"Infobereich N1: Restzeit mit anderen Geraeten (Limit 10, andere 5, eigene 2 Min) = 3 Min wie die " +
+        Check($"Infobereich: Restzeit mit anderen Geraeten (Limit 10, andere 5, eigene 2 Min) = 3 Min wie die " +
               $"Kinder-Uebersicht ({andereStand.RestSekunden} s / {andereUebersicht.RestSekunden} s, " +
               $"'{Infobereich.Text(andereStand)}')",
             andereStand.RestSekunden == andereUebersicht.RestSekunden
@@ -103,7 +103,7 @@ public static partial class WaechterTests
         // remaining time is 0 and the block reason is Budget.
         andereWaechter.Tick();
         andereStand = andereWaechter.InfobereichStand();
-        Check("Infobereich N1: andere Geraete verbrauchen den Rest -> Tooltip gesperrt (Tageszeit aufgebraucht), " +
+        Check("Infobereich: andere Geraete verbrauchen den Rest -> Tooltip gesperrt (Tageszeit aufgebraucht), " +
               $"wieder ab morgen 07:00 ('{Infobereich.Text(andereStand)}')",
             andereStand is { Gesperrt: true, Grund: BlockReason.Budget, Bis: "morgen 07:00" }
             && andereWaechter.Uebersicht().WiederFrei?.Text == "morgen 07:00"

@@ -134,15 +134,15 @@ public static partial class WaechterTests
             Infobereich.Anfrage() is { Frage: "infobereich", Prozesse: null });
 
         // ---------------- Infobereich: derselbe Stand wie Kinder-Seite und Office-Panel ----------------
-        var venezuelaUhr = new FakeSystem { WallNow = L("2026-11-04 15:00") };
+        var standUhr = new FakeSystem { WallNow = L("2026-11-04 15:00") };
         // The overview and the tray state are read from the same service instance, so they must
         // report identical remaining seconds at the same moment.
-        var venezuelaDienst = new Waechter(venezuelaUhr, new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 10)) },
+        var standDienst = new Waechter(standUhr, new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 10)) },
             new FakeAnzeige(), null, new WaechterOptionen(false, null, "kind"));
-        venezuelaUhr.Starte(SSpiel, pid: 300);
-        Lauf(venezuelaUhr, venezuelaDienst, TimeSpan.FromMinutes(2));
-        KindUebersicht uebersicht = venezuelaDienst.Uebersicht();
-        InfobereichStand startStand = venezuelaDienst.InfobereichStand();
+        standUhr.Starte(EchtesSpiel, pid: 300);
+        Lauf(standUhr, standDienst, TimeSpan.FromMinutes(2));
+        KindUebersicht uebersicht = standDienst.Uebersicht();
+        InfobereichStand startStand = standDienst.InfobereichStand();
         Check($"Infobereich Stand = Uebersicht: Restzeit {startStand.RestSekunden} s = {uebersicht.RestSekunden} s, "
             + $"frei, mit Limit", startStand is { Regel: true, Gesperrt: false, OhneLimit: false }
             && startStand.RestSekunden == uebersicht.RestSekunden && uebersicht.RestSekunden > 0);
@@ -152,14 +152,14 @@ public static partial class WaechterTests
             Infobereich.Text(startStand) == "FamilyGuard - noch " + Infobereich.Dauer(uebersicht.RestSekunden)
             && Infobereich.Dauer(480) == "8 Min");
         // Tageslimit aufgebraucht -> gesperrt, wieder ab morgen 07:00 (Budget hat Vorrang).
-        Lauf(venezuelaUhr, venezuelaDienst, TimeSpan.FromMinutes(9));
+        Lauf(standUhr, standDienst, TimeSpan.FromMinutes(9));
         // 2 plus 9 minutes runs past the 10-minute budget, so the lock is Budget and ends "morgen
         // 07:00", matching WiederFrei in the overview.
-        startStand = venezuelaDienst.InfobereichStand();
+        startStand = standDienst.InfobereichStand();
         Check("Infobereich Stand: Tagesbudget um -> gesperrt (Budget), wieder ab 'morgen 07:00' wie die "
-            + $"Kinder-Uebersicht ({startStand.Bis}, {venezuelaDienst.Uebersicht().WiederFrei?.Text})",
+            + $"Kinder-Uebersicht ({startStand.Bis}, {standDienst.Uebersicht().WiederFrei?.Text})",
             startStand is { Gesperrt: true, Grund: BlockReason.Budget, Bis: "morgen 07:00" }
-            && venezuelaDienst.Uebersicht().WiederFrei?.Text == "morgen 07:00"
+            && standDienst.Uebersicht().WiederFrei?.Text == "morgen 07:00"
             && Infobereich.Text(startStand) == "FamilyGuard - gesperrt, wieder ab morgen 07:00 (Tageszeit aufgebraucht)");
         // Schlafenszeit 21:00-07:00: abends -> morgen; fruehmorgens (Fenster vom Vortag) -> heute.
         foreach (var (wann, was0, erwartet) in new[]

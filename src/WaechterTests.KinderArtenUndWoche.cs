@@ -138,12 +138,12 @@ public static partial class WaechterTests
         var waechter = new Waechter(clock, new FakeChannel { Regel = new PolicyEnvelope(1, Regel(1, 1)) },
             anzeige, null, new WaechterOptionen(Testmodus: false, null, "kind"));
         clock.Starte("brave.exe", 300);
-        clock.Starte(SSpiel, 301);
+        clock.Starte(EchtesSpiel, 301);
 
         // 90 Sekunden: das Tageslimit des Spiels ist um -> beide Programme sofort beendet
         Lauf(clock, waechter, TimeSpan.FromSeconds(90));
         Check("Kinder-Fenster: Tageslimit um -> Spiel und Browser beendet, Sperrseite je Programm einmal",
-              clock.Kills.Contains(SSpiel) && clock.Kills.Contains("brave.exe") &&
+              clock.Kills.Contains(EchtesSpiel) && clock.Kills.Contains("brave.exe") &&
               anzeige.Sperren.Count == 2 && anzeige.Sperren.All(x => x.Grund == BlockReason.Budget));
 
         // neuer Start (neue PID) 30 s spaeter wieder in der Ueberwachung: erneut beendet,
@@ -183,7 +183,7 @@ public static partial class WaechterTests
         // daneben wie gehabt
         int killsVorher = clock.Kills.Count;
         // These PIDs start at 400 so they never clash with the earlier ones, 300 to 304.
-        int schonWinSoID = 400;
+        int naechstePid = 400;
         // "DllHost.exe" and "TeamViewer.exe" repeat lower-case names. Name matching must ignore
         // case, or these would be killed.
         foreach (var winProzess in new[]
@@ -198,7 +198,7 @@ public static partial class WaechterTests
             "teamviewer.exe", "tv_w32.exe", "tv_x64.exe", "TeamViewer.exe",
         })
         {
-            clock.Starte(winProzess, schonWinSoID++);
+            clock.Starte(winProzess, naechstePid++);
         }
         clock.Vergehen(TimeSpan.FromSeconds(5));
         waechter.Tick();
@@ -210,7 +210,7 @@ public static partial class WaechterTests
               + "Sperrseite aus",
               clock.Kills.Count == killsVorher && anzeige.Sperren.Count == 4);
         // This reuses the counter so the game gets a fresh PID and counts as a new start.
-        clock.Starte(SSpiel, schonWinSoID++);
+        clock.Starte(EchtesSpiel, naechstePid++);
         clock.Vergehen(TimeSpan.FromSeconds(5));
         waechter.Tick();
         Check("... ein echtes Programm daneben wird weiterhin beendet", clock.Kills.Count == killsVorher + 1);

@@ -49,17 +49,17 @@ public static partial class WaechterTests
         var (s, a, w) = SanftLage(true);
         var gesperrt = BisGesperrt(s, a, w);
         Check("Sanftes Beenden: Programm mit Fenster wird bei der Sperre gebeten, sich zu schliessen, nicht sofort beendet",
-            a.Sperren.Count == 1 && s.Gefragt.SequenceEqual(new[] { (300, SSpiel) }) && s.S.Kills.Count == 0);
+            a.Sperren.Count == 1 && s.Gefragt.SequenceEqual(new[] { (300, EchtesSpiel) }) && s.S.Kills.Count == 0);
         var beendet = BisBeendet(s, w, Waechter.Takt);
         Check($"Sanftes Beenden: bleibt es offen, wird es nach der Frist beendet ({(beendet - gesperrt)?.TotalSeconds} s)",
-            beendet is { } b && b - gesperrt > Waechter.Takt && b - gesperrt <= SFrist);
+            beendet is { } b && b - gesperrt > Waechter.Takt && b - gesperrt <= SanftFrist);
 
         var (s2, a2, w2) = SanftLage(true);
-        s2.SchliesstSich.Add(SSpiel);
+        s2.SchliesstSich.Add(EchtesSpiel);
         BisGesperrt(s2, a2, w2);
         BisBeendet(s2, w2, Waechter.Takt);
         Check("Sanftes Beenden: schliesst es sich selbst, wird nichts beendet",
-            s2.Gefragt.Count == 1 && s2.S.Kills.Count == 0 && !s2.S.Liste.Any(p => p.Name == SSpiel));
+            s2.Gefragt.Count == 1 && s2.S.Kills.Count == 0 && !s2.S.Liste.Any(p => p.Name == EchtesSpiel));
 
         var (s3, a3, w3) = SanftLage(false);
         BisGesperrt(s3, a3, w3);
@@ -67,7 +67,7 @@ public static partial class WaechterTests
         s4.Wirft = true;
         BisGesperrt(s4, a4, w4);
         Check("Sanftes Beenden: ohne Fenster oder wenn das Bitten scheitert, wird sofort beendet",
-            s3.Gefragt.Count == 0 && s3.S.Kills.SequenceEqual(new[] { SSpiel }) && s4.S.Kills.SequenceEqual(new[] { SSpiel }));
+            s3.Gefragt.Count == 0 && s3.S.Kills.SequenceEqual(new[] { EchtesSpiel }) && s4.S.Kills.SequenceEqual(new[] { EchtesSpiel }));
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public static partial class WaechterTests
         var scheitert = true;
         var jetzt = PJetzt;
         var abruf = new ProgrammAbruf(sperren, null,
-            (z, ct) => Task.FromResult<JsonElement?>(PJ("""{"apps":[],"at":"2026-11-04T14:00:00Z"}""")),
+            (z, ct) => Task.FromResult<JsonElement?>(JsonElementAus("""{"apps":[],"at":"2026-11-04T14:00:00Z"}""")),
             (namen, z, ct) =>
             {
                 gemeldet.Add(namen);

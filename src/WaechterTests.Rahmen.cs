@@ -143,7 +143,7 @@ namespace FenvaRix
         /// </summary>
         private static readonly DateTimeOffset PJetzt = L("2026-11-04 15:00");
 
-        private static readonly TimeSpan SFrist = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan SanftFrist = TimeSpan.FromSeconds(10);
 
         // ----- Helfer -----
 
@@ -445,7 +445,7 @@ namespace FenvaRix
         /// Records each request body and always answers 200 with the same approved request,
         /// whatever was sent.
         /// </summary>
-        private sealed class Ez30Http : HttpMessageHandler
+        private sealed class DreissigMinutenRelay : HttpMessageHandler
         {
             public readonly List<string> Rumpf = new();
 

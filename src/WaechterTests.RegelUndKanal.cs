@@ -8,7 +8,7 @@ public static partial class WaechterTests
     /// Rule changes take effect only from the tick that accepts them; the measurement interval
     /// already running is booked under the rule that was in force when it started.
     /// </summary>
-    private static void ReviewRegelwechsel()
+    private static void Regelwechsel()
     {
         // With the setup used here, each tick books one Takt of usage, and the checks below count
         // 5 seconds per tick.
@@ -72,7 +72,7 @@ public static partial class WaechterTests
     /// accept none of its grants. A file with one valid entry and one bad entry must not yield a
     /// partial grant.
     /// </summary>
-    private static void ReviewFreigabeDatei()
+    private static void FreigabeDatei()
     {
         // A unique directory per run keeps parallel or leftover runs from sharing channel files.
         var verzeichnis = Path.Combine(Path.GetTempPath(), "waechter-grant-review-" + Guid.NewGuid().ToString("N"));
@@ -219,43 +219,43 @@ public static partial class WaechterTests
                     waechter.Tick().Offline && abgelehnt.Status == RequestStatus.Denied &&
                     !waechter.Status(Spiel).AnfrageOffen && waechter.Status(Spiel).Gesperrt &&
                     waechter.Zustand.Freigaben.Count == 0);
-                var neueZuschlaege = waechter.MehrZeitBitten(Spiel, "Neuer Versuch");
-                var aenderungsgeschuetzt = ScreenTimeGrant.ExtraMinutes(regel, sys.WallNow, 15, "Lorrevio");
+                var neueAnfrage = waechter.MehrZeitBitten(Spiel, "Neuer Versuch");
+                var freigabe = ScreenTimeGrant.ExtraMinutes(regel, sys.WallNow, 15, "Lorrevio");
                 // 1440 minutes is over the 12-hour limit, so the approval has to be ignored and
                 // the request stays pending.
-                Entscheide(neueZuschlaege, RequestStatus.Approved, aenderungsgeschuetzt with { Minutes = 1440 });
+                Entscheide(neueAnfrage, RequestStatus.Approved, freigabe with { Minutes = 1440 });
                 Check("Teilkanal: defekte Freigaben lockern Entscheidungsvalidierung nicht " + defekt,
-                    waechter.Tick().Offline && neueZuschlaege.Status == RequestStatus.Pending &&
+                    waechter.Tick().Offline && neueAnfrage.Status == RequestStatus.Pending &&
                     waechter.Status(Spiel).Gesperrt && waechter.Zustand.Freigaben.Count == 0);
-                Entscheide(neueZuschlaege, RequestStatus.Approved, aenderungsgeschuetzt);
+                Entscheide(neueAnfrage, RequestStatus.Approved, freigabe);
                 // Starting the game only after the approval checks that the valid decision is
                 // applied without a kill.
                 sys.Starte(Spiel, 801);
                 Check("Teilkanal: Genehmigung wirkt trotz defekter Freigaben " + defekt,
-                    waechter.Tick().Offline && neueZuschlaege.Status == RequestStatus.Approved &&
-                    neueZuschlaege.GrantId == aenderungsgeschuetzt.Id && !waechter.Status(Spiel).Gesperrt &&
-                    sys.Kills.Count == 0 && waechter.Zustand.Freigaben.SequenceEqual(new[] { aenderungsgeschuetzt }));
+                    waechter.Tick().Offline && neueAnfrage.Status == RequestStatus.Approved &&
+                    neueAnfrage.GrantId == freigabe.Id && !waechter.Status(Spiel).Gesperrt &&
+                    sys.Kills.Count == 0 && waechter.Zustand.Freigaben.SequenceEqual(new[] { freigabe }));
                 // A second tick reads the same decision file again; the grant must not be added
                 // twice.
                 waechter.Tick();
                 Check("Teilkanal: Wiederholung verdoppelt Freigabe nicht " + defekt,
-                    waechter.Zustand.Freigaben.SequenceEqual(new[] { aenderungsgeschuetzt }));
+                    waechter.Zustand.Freigaben.SequenceEqual(new[] { freigabe }));
                 // The restart shares the same store; the approved request and its grant must both
                 // be restored from it, since no channel is available.
                 var offlineNeustart = new Waechter(sys, new FakeChannel { Offline = true },
                     new FakeAnzeige(), store, new WaechterOptionen(true, "vv-testspiel-*.exe", "kind"));
                 offlineNeustart.Tick();
                 Check("Teilkanal: Entscheidung und Freigabe gemeinsam neustartfest " + defekt,
-                    offlineNeustart.Zustand.Anfragen.Get(neueZuschlaege.Id)?.Status == RequestStatus.Approved &&
-                    offlineNeustart.Zustand.Anfragen.Get(neueZuschlaege.Id)?.GrantId == aenderungsgeschuetzt.Id &&
+                    offlineNeustart.Zustand.Anfragen.Get(neueAnfrage.Id)?.Status == RequestStatus.Approved &&
+                    offlineNeustart.Zustand.Anfragen.Get(neueAnfrage.Id)?.GrantId == freigabe.Id &&
                     !offlineNeustart.Status(Spiel).Gesperrt &&
-                    offlineNeustart.Zustand.Freigaben.SequenceEqual(new[] { aenderungsgeschuetzt }));
+                    offlineNeustart.Zustand.Freigaben.SequenceEqual(new[] { freigabe }));
                 // Once the grant file is fixed, the channel is online again and the grant that
                 // came in through the decisions file is kept.
                 File.WriteAllText(Path.Combine(root, "freigaben.json"), "[]");
                 Check("Teilkanal: nach Dateikorrektur wieder online ohne Freigabeverlust " + defekt,
-                    !waechter.Tick().Offline && neueZuschlaege.Status == RequestStatus.Approved &&
-                    waechter.Zustand.Freigaben.SequenceEqual(new[] { aenderungsgeschuetzt }));
+                    !waechter.Tick().Offline && neueAnfrage.Status == RequestStatus.Approved &&
+                    waechter.Zustand.Freigaben.SequenceEqual(new[] { freigabe }));
             }
         }
         finally { try { Directory.Delete(root, true); } catch (IOException) { } }

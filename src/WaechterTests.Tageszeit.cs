@@ -39,31 +39,31 @@ public static partial class WaechterTests
         Check($"Leerlauf nach 111 s Standby enthaelt die Schlafzeit nicht ({gedeckelt.TotalSeconds:0} s statt 172 s)",
             gedeckelt == TimeSpan.FromSeconds(61));
 
-        LeerlaufOhneSchlaf path = new();
-        uint pe = 1000000;
-        uint pj = 1000000;
-        TimeSpan pw = TimeSpan.FromHours(3);
-        path.Korrigieren(pe, pj, pw);
-        for (int i = 0; i < 20; i++) { pj += 5000; pw += TimeSpan.FromSeconds(5); path.Korrigieren(pe, pj, pw); }
-        pj += 111000;
+        LeerlaufOhneSchlaf korrektur2 = new();
+        uint eingabe2 = 1000000;
+        uint jetzt2 = 1000000;
+        TimeSpan wach2 = TimeSpan.FromHours(3);
+        korrektur2.Korrigieren(eingabe2, jetzt2, wach2);
+        for (int i = 0; i < 20; i++) { jetzt2 += 5000; wach2 += TimeSpan.FromSeconds(5); korrektur2.Korrigieren(eingabe2, jetzt2, wach2); }
+        jetzt2 += 111000;
         // Raw idle time is 20 × 5 s + 111 s = 211 s, which is above LeerlaufGrenze. The corrected
         // value counts only the 100 s that were awake.
-        TimeSpan roh = TimeSpan.FromMilliseconds(pj - pe);
-        TimeSpan zaehlt = path.Korrigieren(pe, pj, pw);
+        TimeSpan roh = TimeSpan.FromMilliseconds(jetzt2 - eingabe2);
+        TimeSpan zaehlt = korrektur2.Korrigieren(eingabe2, jetzt2, wach2);
         Check($"Leerlauf: roh {roh.TotalSeconds:0} s waere 'zaehlt nicht' (>= 3 Min.), korrigiert {zaehlt.TotalSeconds:0} s zaehlt weiter",
             roh >= Waechter.LeerlaufGrenze && zaehlt == TimeSpan.FromSeconds(100));
 
         // Direkt nach dem Aufwachen: die erste Eingabe setzt zurueck, Leerlauf ist normal.
-        pe = pj + 500; // 0,5 s nach dem Ende des Standby
-        pj += 1000;
-        pw += TimeSpan.FromMilliseconds(1000);
-        TimeSpan nachWecken = path.Korrigieren(pe, pj, pw);
-        pj += 5000;
-        pw += TimeSpan.FromSeconds(5);
+        eingabe2 = jetzt2 + 500; // 0,5 s nach dem Ende des Standby
+        jetzt2 += 1000;
+        wach2 += TimeSpan.FromMilliseconds(1000);
+        TimeSpan nachWecken = korrektur2.Korrigieren(eingabe2, jetzt2, wach2);
+        jetzt2 += 5000;
+        wach2 += TimeSpan.FromSeconds(5);
         // The next step adds 5 s of both tick and awake time, so idle time grows from 0.5 s to 5.5
         // s and nothing from the earlier standby comes back.
-        Check($"Leerlauf: Eingabe direkt nach dem Aufwachen setzt zurueck ({nachWecken.TotalSeconds:0.0} s), wachst danach nur wach ({path.Korrigieren(pe, pj, pw).TotalSeconds:0.0} s)",
-            nachWecken == TimeSpan.FromMilliseconds(500) && path.Korrigieren(pe, pj, pw) == TimeSpan.FromMilliseconds(5500));
+        Check($"Leerlauf: Eingabe direkt nach dem Aufwachen setzt zurueck ({nachWecken.TotalSeconds:0.0} s), wachst danach nur wach ({korrektur2.Korrigieren(eingabe2, jetzt2, wach2).TotalSeconds:0.0} s)",
+            nachWecken == TimeSpan.FromMilliseconds(500) && korrektur2.Korrigieren(eingabe2, jetzt2, wach2) == TimeSpan.FromMilliseconds(5500));
 
         // Nie groesser als der rohe Zaehler, auch mit kuenstlichem Ueberschuss ueber der Wanduhr:
         Check("Leerlauf: korrigierter Wert ist nie groesser als der rohe",
@@ -119,8 +119,7 @@ public static partial class WaechterTests
         Lauf(systemB, waechterB, TimeSpan.FromMinutes(5) + TimeSpan.FromSeconds(5));
         bool beendet = systemB.Kills.Count == 1;
         bool sperrseite = anzeigeB.Sperren.Count == 1 && anzeigeB.Sperren[0].Item2 == BlockReason.Budget;
-        var ginfo = waechterB.Uebersicht();
-        bool begruendung = ginfo is { Gesperrt: true, Grund: BlockReason.Budget, RestSekunden: 0 };
+        bool begruendung = waechterB.Uebersicht() is { Gesperrt: true, Grund: BlockReason.Budget, RestSekunden: 0 };
         Check("Tageszeit: Sperre frueher - nach 5 eigenen Minuten (statt 10) beendet, Sperrseite mit Grund Budget " +
                 $"(Kills {systemB.Kills.Count})",
             beendet && sperrseite && begruendung);
@@ -333,8 +332,8 @@ public static partial class WaechterTests
 
         // Each call gets its own suffix and so its own folder, so store state from the previous
         // account cannot carry over.
-        Task<JsonElement> HoleStatus(string konto, string stameld) =>
-            new StatusAbruf { wurzel = wurzel }.StatusNachZyklusAsync(konto, stameld);
+        Task<JsonElement> HoleStatus(string konto, string unterordner) =>
+            new StatusAbruf { wurzel = wurzel }.StatusNachZyklusAsync(konto, unterordner);
     }
 
     private static ScreenTimePolicy ZeitplanRegel(int budget, bool schlafenszeit, params ScheduleWindow[] fenster)

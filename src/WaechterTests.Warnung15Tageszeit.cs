@@ -6,7 +6,7 @@ public static partial class WaechterTests
 {
     // ========================== Bildschirmzeit-Vertrag ==========================
 
-    // N2 - Warnung nach der Gesamtrechnung bei Limit 120 Min.:
+    // Warnung nach der Gesamtrechnung bei Limit 120 Min.:
     // - Engine: 30 Min. eigene Nutzung + 75 Min. anderer Geraete -> Rest 15 Min., Stufe 15;
     //   ohne andere Geraete Rest 90 Min., keine Warnung.
     // - Waechter: nach 30 eigenen Minuten ohne andere Geraete keine Warnung; melden andere
@@ -25,7 +25,7 @@ public static partial class WaechterTests
             L("2026-11-04 15:00"), Spiel, false, andereSekunden: 4500);
         var allein = ScreenTimeEngine.Evaluate(regel, ledger, Array.Empty<ScreenTimeGrant>(),
             L("2026-11-04 15:00"), Spiel, false, andereSekunden: 0);
-        Check("N2 Engine: eigene 30 + andere 75 Min bei Limit 120 -> Rest 15 Min, Stufe 15 Minuten (ohne andere: Rest 90 Min, keine Warnung) ("
+        Check("Engine: eigene 30 + andere 75 Min bei Limit 120 -> Rest 15 Min, Stufe 15 Minuten (ohne andere: Rest 90 Min, keine Warnung) ("
             + eigene.RemainingSeconds + " s, " + eigene.Warning + ")",
             eigene != null && eigene.State == UsageState.Allowed && eigene.RemainingSeconds == 900
             && eigene.Warning == UsageWarning.FifteenMinutes
@@ -38,7 +38,7 @@ public static partial class WaechterTests
         sys.Starte(Spiel, pid: 100, session: 2);
         sc.Tick();
         Lauf(sys, sc, TimeSpan.FromMinutes(30));
-        Check("N2 Waechter: nach 30 eigenen Minuten ohne andere Geraete (Rest 90 Min) noch keine Warnung ("
+        Check("Waechter: nach 30 eigenen Minuten ohne andere Geraete (Rest 90 Min) noch keine Warnung ("
             + anzeige.Liste.Count + ")", anzeige.Liste.Count == 0);
         var jetzt = sys.WallNow;
         // This is the step the test is built around. Our own use has not changed, yet the other
@@ -49,7 +49,7 @@ public static partial class WaechterTests
         // The rest sits just below 900 s because the heartbeat ticked once after the start.
         // AndereSekunden must equal 75 × 60 = 4500, the same figure the engine was given as
         // eigeneUebernommenSeconds.
-        Check("N2 Waechter: andere Geraete melden 75 Min (Limit 120, eigene 30) -> 15-Minuten-Warnung JETZT, " +
+        Check("Waechter: andere Geraete melden 75 Min (Limit 120, eigene 30) -> 15-Minuten-Warnung JETZT, " +
             "fuer das Spiel, Rest knapp unter 15 Min (" + anzeige.Erste(UsageWarning.FifteenMinutes)?.RestSekunden + " s)",
             anzeige.Folge(UsageWarning.FifteenMinutes)
             && anzeige.Erste(UsageWarning.FifteenMinutes)?.App == Spiel
@@ -62,7 +62,7 @@ public static partial class WaechterTests
         // of the 5- and 1-minute warnings must have fired exactly once, followed by one budget
         // block.
         Lauf(sys, sc, TimeSpan.FromMinutes(15) + TimeSpan.FromSeconds(10));
-        Check("N2 Waechter: danach 5er und 1er je einmal, dann Sperre Tageslimit nach insgesamt 45 eigenen Minuten (" + string.Join(",", anzeige.Liste.Select(x => x.Warnung)) + ")",
+        Check("Waechter: danach 5er und 1er je einmal, dann Sperre Tageslimit nach insgesamt 45 eigenen Minuten (" + string.Join(",", anzeige.Liste.Select(x => x.Warnung)) + ")",
             anzeige.Folge(UsageWarning.FifteenMinutes, UsageWarning.FiveMinutes, UsageWarning.OneMinute) && anzeige.Sperren.Count == 1
             && anzeige.Sperren[0].Grund == BlockReason.Budget);
 
@@ -78,7 +78,7 @@ public static partial class WaechterTests
         // We run 31 minutes, so there is one minute past 15:30 to show that the warning fires once
         // and does not repeat. The allowed window of 15:30:00 to 15:30:05 covers the tick spacing.
         Lauf(sys2, sc2, TimeSpan.FromMinutes(31));   // Rest 15 nach 30 eigenen Minuten
-        Check("N2 Waechter: andere 75 Min von Anfang an -> 15er genau einmal um 15:30 (Rest 15 Min), nicht frueher ("
+        Check("Waechter: andere 75 Min von Anfang an -> 15er genau einmal um 15:30 (Rest 15 Min), nicht frueher ("
             + anz2.Erste(UsageWarning.FifteenMinutes)?.Uhr.ToString("HH:mm:ss") + ")",
             anz2.Zahl(UsageWarning.FifteenMinutes) == 1
             && anz2.Erste(UsageWarning.FifteenMinutes) is { } f15a

@@ -23,7 +23,7 @@ public static partial class WaechterTests
     private const string KkFensterUrl = "http://127.0.0.1:5999/s/0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef/kind";
     private const System.Reflection.BindingFlags IlAlle = System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance
         | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-    private const string SSpiel = "minecraft.exe", LernProg = "vv-testspiel-cd.exe", FreiProg = "vv-testspiel-lern.exe",
+    private const string EchtesSpiel = "minecraft.exe", LernProg = "vv-testspiel-cd.exe", FreiProg = "vv-testspiel-lern.exe",
         W15Sid = "S-1-5-21-1111111111-2222222222-3333333333-1001";
     /// <summary>
     /// Reads a local wall-clock time and attaches the offset Madrid has at that instant, so dates
@@ -81,7 +81,7 @@ public static partial class WaechterTests
         Durchsetzung();
         Freigaben();
         Kanal();
-        ReviewKanal(); ReviewRegelwechsel(); ReviewFreigabeDatei(); KanalTeilfehler(); Neustart(); Zeitplaene();
+        KanalBestaetigungNutzungAnfragen(); Regelwechsel(); FreigabeDatei(); KanalTeilfehler(); Neustart(); Zeitplaene();
         EntscheidungsKanal(); EntscheidungsGrenzen();
         // Each group runs in its own try so one throwing group is recorded as a single failed
         // check and the remaining groups still run; OutOfMemoryException is left to propagate.
@@ -257,10 +257,10 @@ public static partial class WaechterTests
         foreach (var p in new[] { "explorer.exe", "dwm.exe", "winlogon.exe", "csrss.exe", "lsass.exe", "svchost.exe",
             "sihost.exe", "ctfmon.exe", "Taskmgr.exe", "SystemSettings.exe", "FenvaRix.exe", "calc.exe" })
             s2.Liste.Add(new WaechterProzess(s2.Liste.Count + 300, p, 2));
-        s2.Liste.Add(new WaechterProzess(999, SSpiel, 2));
+        s2.Liste.Add(new WaechterProzess(999, EchtesSpiel, 2));
         w2.Tick();
         Check("Ohne Testmodus: feste Schutzliste und Immer erlaubt bleiben, gesperrtes Spiel wird beendet",
-            s2.Kills.SequenceEqual([SSpiel]));
+            s2.Kills.SequenceEqual([EchtesSpiel]));
     }
 
     // ------------------------------------------------------------------ Freigaben
@@ -381,7 +381,7 @@ public static partial class WaechterTests
 
     // ------------------------------------------------------------------ Kanal: Bestätigung, Nutzung, Anfragen
 
-    static void ReviewKanal()
+    static void KanalBestaetigungNutzungAnfragen()
     {
         var (s, da, _, wa) = Neu();
         // A failed acknowledgement marks the tick offline and is not recorded. The same version

@@ -23,7 +23,7 @@ public static partial class WaechterUpdateTests
         var b = await Pruefen(Manifest(Neu, DownloadUrl, bytes), bytes, DownloadUrl, q => q.AbbruchNachBytes = 1_000);
         // A broken download keeps its partial file named after the target version so a later
         // attempt can resume; a cleanly truncated file (line 23) is deleted instead.
-        Check("Abbruch mitten im Download: Fehler, nichts installiert, keine Setup-Datei, nichts ausgefuehrt; Teil-Datei BLEIBT zum Fortsetzen (0.5.3 F2, vorher geloescht)",
+        Check("Abbruch mitten im Download: Fehler, nichts installiert, keine Setup-Datei, nichts ausgefuehrt; Teil-Datei BLEIBT zum Fortsetzen (vorher geloescht)",
             b.E.Art == UpdateArt.Fehler && b.S.Gestartet.Count == 0
             && !File.Exists(Path.Combine(b.Ordner, "VELVERIO-Waechter-Setup.exe"))
             && File.Exists(Path.Combine(b.Ordner, Neu + ".part"))
@@ -203,10 +203,10 @@ public static partial class WaechterUpdateTests
         // The 500-character tail makes sure the heartbeat shortens long texts and stays under
         // 1,024 characters.
         status.Setzen(new UpdateErgebnis(UpdateArt.Abgelehnt, "0.6.0", "Signatur ungueltig " + new string('x', 500), false), Jetzt);
-        var kanal = JsonSerializer.Serialize<object>(status.Heartbeat(), ScreenTimeJson.Options);
-        Check($"Heartbeat-Status: Version + letztes Update-Ereignis, klein ({kanal.Length} Zeichen < 1024)",
-            kanal.Contains($"\"waechterVersion\":\"{Neu}\"") && kanal.Contains("abgelehnt") && kanal.Contains("0.6.0")
-            && kanal.Length < 1024);
+        var herzschlagJson = JsonSerializer.Serialize<object>(status.Heartbeat(), ScreenTimeJson.Options);
+        Check($"Heartbeat-Status: Version + letztes Update-Ereignis, klein ({herzschlagJson.Length} Zeichen < 1024)",
+            herzschlagJson.Contains($"\"waechterVersion\":\"{Neu}\"") && herzschlagJson.Contains("abgelehnt") && herzschlagJson.Contains("0.6.0")
+            && herzschlagJson.Length < 1024);
 
         // Bereinigung: Setup, Teil-Dateien, Sicherung der alten EXE weg.
         foreach (var testdatei in new[] { "VELVERIO-Waechter-Setup.exe", "0.4.0.part", "vorherige.exe", "versuche.json" })

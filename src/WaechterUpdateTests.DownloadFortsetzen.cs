@@ -15,7 +15,7 @@ public static partial class WaechterUpdateTests
 {
     private static async Task DownloadFortsetzen()
     {
-        Check("F2 Konstanten: Pause 30 Min, hoechstens 6 Download-Versuche je Version in 24 h, Versuchssperre 6 h unveraendert",
+        Check("Konstanten: Pause 30 Min, hoechstens 6 Download-Versuche je Version in 24 h, Versuchssperre 6 h unveraendert",
             UpdateKonstanten.DownloadPause == TimeSpan.FromMinutes(30)
             && UpdateKonstanten.DownloadFenster == TimeSpan.FromHours(24)
             && UpdateKonstanten.VersuchSperre == TimeSpan.FromHours(6));
@@ -25,7 +25,7 @@ public static partial class WaechterUpdateTests
         var start = Jetzt;
         try
         {
-            // ---- 1a) Abriss bei 120000 Byte: Fehler, Fruehwiederholung, nichts startet ----
+            // ---- Abriss bei 120000 Byte: Fehler, Fruehwiederholung, nichts startet ----
             var p = Payload(Neu, 300_000);
             var ordner = Path.Combine(Scratch("f2-fortsetzen"), "update");
             var sys = new FakeSystem(ordner);
@@ -77,7 +77,7 @@ public static partial class WaechterUpdateTests
                 l5.E!.Art == UpdateArt.Gesperrt && l5.E.Text.Contains("6 h")
                 && q.DateiAufrufe == 2 && sys.Gestartet.Count == 1);
 
-            // ---- 1c) Server ignoriert Range → saubere Wiederholung von Anfang an ----
+            // ---- Server ignoriert Range → saubere Wiederholung von Anfang an ----
             Jetzt = start;
             var o = Path.Combine(Scratch("f2-ohnerange"), "update");
             var sys2 = new FakeSystem(o);
@@ -93,7 +93,7 @@ public static partial class WaechterUpdateTests
                 && qo.Anfragen.SequenceEqual(new long[] { 0, 120_000 })
                 && qo.Geliefert == 120_000 + p.Length && sys2.Gestartet[0].Sha == Sha(p));
 
-            // ---- 1d) manipulierte Teil-Datei → Manifest-sha256-Pruefung lehnt ab, neu laden ----
+            // ---- manipulierte Teil-Datei → Manifest-sha256-Pruefung lehnt ab, neu laden ----
             Jetzt = start;
             var o2 = Path.Combine(Scratch("f2-manipuliert"), "update");
             var sys3 = new FakeSystem(o2);
@@ -136,7 +136,7 @@ public static partial class WaechterUpdateTests
             Check("Pruefungs-Ablehnung verbraucht weiterhin den 6-Stunden-Versuch (naechster Lauf: Gesperrt, kein Download)",
                 la.E!.Art == UpdateArt.Gesperrt && q4.DateiAufrufe == q4.Anfragen.Count && q4.Anfragen.Count == 2);
 
-            // ---- 1e) Server liefert mehr als angekuendigt → abgelehnt ----
+            // ---- Server liefert mehr als angekuendigt → abgelehnt ----
             var zuViel = new byte[p.Length + 10];
             // The first p.Length bytes are the real payload and the last 10 are zero. Only the
             // length differs from what was announced.
@@ -153,7 +153,7 @@ public static partial class WaechterUpdateTests
                 lb.E!.Art != UpdateArt.Gestartet && sys5.Gestartet.Count == 0
                 && !File.Exists(Path.Combine(o4, "VELVERIO-Waechter-Setup.exe")));
 
-            // ---- 1f) Abbruchkette: sechs Abrisse im 24-h-Fenster, danach Sperre; neueres Setup zaehlt nicht ----
+            // ---- Abbruchkette: sechs Abrisse im 24-h-Fenster, danach Sperre; neueres Setup zaehlt nicht ----
             Jetzt = start;
             var o5 = Path.Combine(Scratch("f2-grenze"), "update");
             var sys6 = new FakeSystem(o5);
@@ -196,7 +196,7 @@ public static partial class WaechterUpdateTests
             Check("Neuere Version 0.5.0 im selben Ordner: wird geladen und gestartet, obwohl 0.4.0 die Obergrenze erreicht hat",
                 lf.E!.Art == UpdateArt.Gestartet && qn.DateiAufrufe == 1);
 
-            // ---- 1g) neue EXE meldet die falsche Version: Abgelehnt, 6-h-Versuch verbraucht ----
+            // ---- neue EXE meldet die falsche Version: Abgelehnt, 6-h-Versuch verbraucht ----
             var o6 = Path.Combine(Scratch("f2-setupphase"), "update");
             // Every version query returns 9.9.9, so the downloaded EXE never reports the manifest
             // version.

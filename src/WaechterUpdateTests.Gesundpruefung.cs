@@ -236,8 +236,7 @@ public static partial class WaechterUpdateTests
         static string Auf(string json, int laenge)     // das JSON auf genau dieses Byte auspolstern
         {
             // Leerzeichen vor der abschliessenden Klammer: JSON-Leerraum ist wie bei JsonSerializer erlaubt
-            var aufgefuellt = json[..^1] + new string(' ', laenge - json.Length) + "}";
-            return aufgefuellt;
+            return json[..^1] + new string(' ', laenge - json.Length) + "}";
         }
         { // Gesundpruefung endet an der Marke: das Protokoll nennt die Gesundmeldung samt Laufzeit
             var f = Installiert();

@@ -7,15 +7,15 @@ public static partial class WaechterUpdateTests
 {
     private static async Task HttpPrüfenAsync()
     {
-        var daten = new bpa();
+        var daten = new HttpAntworten();
         // With redirects and cookies off, a 3xx reaches the update source instead of being
         // followed silently.
         Check("Standard-Handler folgt keinen Weiterleitungen, keine Cookies", UpdateHttp.StandardHandler() is { AllowAutoRedirect: false, UseCookies: false });
-        daten.m = Encoding.UTF8.GetBytes("{\"x\":1}");
-        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.vts)))
+        daten.manifestJson = Encoding.UTF8.GetBytes("{\"x\":1}");
+        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.ManifestAntwort)))
         {
             byte[] bytes = await quelle.ManifestLaden(ManifestUrl, CancellationToken.None);
-            Check("Manifest 200: Bytes unveraendert", bytes.SequenceEqual(daten.m));
+            Check("Manifest 200: Bytes unveraendert", bytes.SequenceEqual(daten.manifestJson));
         }
 
         var umleitung = new FakeHandler(_ => new HttpResponseMessage(HttpStatusCode.Found)
@@ -44,7 +44,7 @@ public static partial class WaechterUpdateTests
             Check("Manifest > 8 KB wird nicht vollstaendig gelesen, Fehler", fehler);
         }
 
-        var unverschluesselt = new FakeHandler(daten.vtt);
+        var unverschluesselt = new FakeHandler(daten.UnverschluesseltAntwort);
         using (var quelle = new HttpUpdateQuelle(unverschluesselt))
         {
             bool fehler = await Wirft(() => quelle.ManifestLaden(new Uri("http://waechter-updates.example/updates/waechter.json"), CancellationToken.None));
@@ -63,26 +63,26 @@ public static partial class WaechterUpdateTests
             Check("404: Fehler", fehler);
         }
 
-        daten.p = Payload(Neu, 50000);
-        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.vtu)))
+        daten.payload = Payload(Neu, 50000);
+        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.DateiAntwort)))
         {
             var ms = new MemoryStream();
-            await quelle.DateiLaden(new Uri(DownloadUrl), ms, daten.p.Length, CancellationToken.None);
-            Check("Download 200: Datei vollstaendig", ms.ToArray().SequenceEqual(daten.p));
+            await quelle.DateiLaden(new Uri(DownloadUrl), ms, daten.payload.Length, CancellationToken.None);
+            Check("Download 200: Datei vollstaendig", ms.ToArray().SequenceEqual(daten.payload));
         }
 
-        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.vtv)))
+        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.ZuGrosseDateiAntwort)))
         {
             var ms = new MemoryStream();
-            bool fehler = await Wirft(() => quelle.DateiLaden(new Uri(DownloadUrl), ms, daten.p.Length - 1, CancellationToken.None));
+            bool fehler = await Wirft(() => quelle.DateiLaden(new Uri(DownloadUrl), ms, daten.payload.Length - 1, CancellationToken.None));
             // The advertised length is one byte over the limit, so the request must fail before
             // any body byte is copied; ms.Length stays 0.
             Check("Content-Length groesser als erlaubt: Fehler vor dem Lesen", fehler && ms.Length == 0L);
         }
 
-        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.vtw)))
+        using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.AbbruchAntwort)))
         {
-            bool fehler = await Wirft(() => quelle.DateiLaden(new Uri(DownloadUrl), new MemoryStream(), daten.p.Length, CancellationToken.None));
+            bool fehler = await Wirft(() => quelle.DateiLaden(new Uri(DownloadUrl), new MemoryStream(), daten.payload.Length, CancellationToken.None));
             Check("Verbindungsabbruch im Download: Fehler", fehler);
         }
 
@@ -100,7 +100,7 @@ public static partial class WaechterUpdateTests
         string pfade = Path.Combine(Scratch("http-kette"), "update");
         // The manifest describes the full payload, which is why the truncated response fails
         // verification against it.
-        daten.manifest = Manifest(Neu, DownloadUrl, daten.p, null, null, null);
+        daten.manifest = Manifest(Neu, DownloadUrl, daten.payload, null, null, null);
         var kurzSystem = new FakeSystem(pfade);
         using (var quelle = new HttpUpdateQuelle(new FakeHandler(daten.ZuKurzeAntwort)))
         {
@@ -117,19 +117,19 @@ public static partial class WaechterUpdateTests
             UpdateErgebnis ergebnis = await new WaechterUpdater(new UpdateOptionen(ManifestUrl, "taltavo.tech", [Oeffentlich(Schluessel)], Aktuell, Kind), quelle, gueltigSystem, () => Jetzt, _ => { }).PruefenAsync(CancellationToken.None);
             // The third element of the started setup must equal the hash of the full payload,
             // tying the installed file to the exact bytes served.
-            Check("Echte HTTP-Quelle, gueltiges Update: Setup gestartet", ergebnis.Art == UpdateArt.Gestartet && gueltigSystem.Gestartet.Count == 1 && gueltigSystem.Gestartet[0].Item3 == Sha(daten.p));
+            Check("Echte HTTP-Quelle, gueltiges Update: Setup gestartet", ergebnis.Art == UpdateArt.Gestartet && gueltigSystem.Gestartet.Count == 1 && gueltigSystem.Gestartet[0].Item3 == Sha(daten.payload));
         }
     }
 
     // ---------------------------------------------------------------
     // Helfer
-    private sealed partial class bpa
+    private sealed partial class HttpAntworten
     {
         internal System.Net.Http.HttpResponseMessage OhneLaengeAntwort(System.Net.Http.HttpRequestMessage anfrage)
         {
             return new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK)
             {
-                Content = new System.Net.Http.StreamContent(new AbbruchStream(p, int.MaxValue)),
+                Content = new System.Net.Http.StreamContent(new AbbruchStream(payload, int.MaxValue)),
             }
             ;
         }
@@ -137,7 +137,7 @@ public static partial class WaechterUpdateTests
         {
             return new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK)
             {
-                Content = r.RequestUri.AbsoluteUri == ManifestUrl.AbsoluteUri ? new System.Net.Http.ByteArrayContent(this.manifest) : new System.Net.Http.ByteArrayContent(p[..^100]),
+                Content = r.RequestUri.AbsoluteUri == ManifestUrl.AbsoluteUri ? new System.Net.Http.ByteArrayContent(this.manifest) : new System.Net.Http.ByteArrayContent(payload[..^100]),
             }
             ;
         }
@@ -145,7 +145,7 @@ public static partial class WaechterUpdateTests
         {
             return new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK)
             {
-                Content = r.RequestUri.AbsoluteUri == ManifestUrl.AbsoluteUri ? new System.Net.Http.ByteArrayContent(this.manifest) : new System.Net.Http.ByteArrayContent(p),
+                Content = r.RequestUri.AbsoluteUri == ManifestUrl.AbsoluteUri ? new System.Net.Http.ByteArrayContent(this.manifest) : new System.Net.Http.ByteArrayContent(payload),
             }
             ;
         }

@@ -282,7 +282,7 @@ public static partial class WaechterUpdateTests
         var (exitLeer, textLeer) = Setup(leer, UpdateArgs);
         // Even a refused update must leave a result file, because the service reads the outcome
         // from that file and not from the setup's exit code.
-        Check("Pareto /update ohne Installation: Exit 26, Protokoll nennt den Grund, Ergebnisdatei (Ok=false, Exit 26, 'keine bestehende Installation') fuer den Dienst",
+        Check("/update ohne Installation: Exit 26, Protokoll nennt den Grund, Ergebnisdatei (Ok=false, Exit 26, 'keine bestehende Installation') fuer den Dienst",
             exitLeer == 26
             && textLeer.Contains("FEHLER /update: keine bestehende Installation (Dienst/EXE fehlt). ERGEBNIS: FEHLER (Exit 26)")
             && textLeer.Contains("OK     Update-Ergebnis fuer den Dienst abgelegt")
@@ -291,7 +291,7 @@ public static partial class WaechterUpdateTests
         var anderes = Installiert();
         anderes.Konten["Welrovel"] = new SetupKonto("Welrovel", sid, false);
         var (exitAnderes, textAnderes) = Setup(anderes, new[] { "/install", "/quiet", "/kind=Welrovel", "/update" });
-        Check("Pareto /update fuer ein anderes Kind: Exit 26, Protokoll nennt installiertes und angefragtes Kind, Ergebnis 'Kind passt nicht zur Installation'",
+        Check("/update fuer ein anderes Kind: Exit 26, Protokoll nennt installiertes und angefragtes Kind, Ergebnis 'Kind passt nicht zur Installation'",
             exitAnderes == 26
             && textAnderes.Contains("FEHLER /update: installiert ist 'Bratatra', angefragt 'Welrovel' - Kindwechsel nur per /install von Hand. ERGEBNIS: FEHLER (Exit 26)")
             && ErgebnisDatei(anderes) is { Ok: false, Exit: 26, Text: "Kind passt nicht zur Installation" });
@@ -304,7 +304,7 @@ public static partial class WaechterUpdateTests
         kaputteKonfig.Dateien[WaechterDienstTests.P.Konfig] = "{kaputt";
         var (exitOhneKonfig, textOhneKonfig) = Setup(ohneKonfig, UpdateArgs);
         var (exitKaputteKonfig, textKaputteKonfig) = Setup(kaputteKonfig, UpdateArgs);
-        Check("Pareto /update ohne lesbare Konfig (fehlt / kaputt): Exit 26 mit '?' als installiertem Kind, nichts gestoppt oder kopiert",
+        Check("/update ohne lesbare Konfig (fehlt / kaputt): Exit 26 mit '?' als installiertem Kind, nichts gestoppt oder kopiert",
             exitOhneKonfig == 26 && exitKaputteKonfig == 26
             && textOhneKonfig.Contains("installiert ist '?'")
             && textKaputteKonfig.Contains("installiert ist '?'")
@@ -315,7 +315,7 @@ public static partial class WaechterUpdateTests
         var exitKontoFehlt = Setup(kontoFehlt, new[] { "/install", "/quiet", "/kind=Niemand", "/update" }).Item1;
         var administrator = Installiert();
         var exitAdministrator = Setup(administrator, new[] { "/install", "/quiet", "/kind=Lorrevio", "/update" }).Item1;
-        Check("Pareto /update: Kindkonto fehlt -> Exit 10, Administrator -> Exit 11; Ergebnisdatei nennt den Grund, nichts gestoppt",
+        Check("/update: Kindkonto fehlt -> Exit 10, Administrator -> Exit 11; Ergebnisdatei nennt den Grund, nichts gestoppt",
             exitKontoFehlt == 10
             && ErgebnisDatei(kontoFehlt) is { Ok: false, Exit: 10, Text: "Kindkonto fehlt" }
             && exitAdministrator == 11
@@ -324,12 +324,12 @@ public static partial class WaechterUpdateTests
             && administrator.Index("DienstStoppen") < 0);
 
         var gewoehnlich = Installiert();
-        Check("Pareto: eine gewoehnliche /install-Installation (ohne /update) schreibt keine Ergebnisdatei fuer den Dienst",
+        Check("Eine gewoehnliche /install-Installation (ohne /update) schreibt keine Ergebnisdatei fuer den Dienst",
             ErgebnisDatei(gewoehnlich) is null);
 
         var erfolg = Installiert();
         var (exitErfolg, textErfolg) = Setup(erfolg, UpdateArgs);
-        Check("Pareto /update: Protokoll nennt alte und neue Version; Ergebnis wird abgelegt und protokolliert; offline ohne Marke -> Ergebnistext 'ohne Gesundmeldung, offline'",
+        Check("/update: Protokoll nennt alte und neue Version; Ergebnis wird abgelegt und protokolliert; offline ohne Marke -> Ergebnistext 'ohne Gesundmeldung, offline'",
             exitErfolg == 0
             && textErfolg.Contains("Update von 0.2.0 auf " + version + "; Kopplung, Token, Regel und Zaehler bleiben unveraendert")
             && textErfolg.Contains("OK     Update-Ergebnis fuer den Dienst abgelegt")
@@ -339,7 +339,7 @@ public static partial class WaechterUpdateTests
 
         var ohneAnzeige = Installiert();
         ohneAnzeige.Reg["SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\VELVERIOWaechter"].Remove("DisplayVersion");
-        Check("Pareto /update ohne bisherige Anzeigeversion: Protokoll zeigt '?'",
+        Check("/update ohne bisherige Anzeigeversion: Protokoll zeigt '?'",
             Setup(ohneAnzeige, UpdateArgs).Item2.Contains("Update von ? auf " + version + ";"));
 
         var nichtAblegbar = Installiert();
@@ -347,14 +347,14 @@ public static partial class WaechterUpdateTests
         // code stays 0 and only the log names the exception type.
         nichtAblegbar.Fehler.Add("AuftragSchreiben");
         var (exitNichtAblegbar, textNichtAblegbar) = Setup(nichtAblegbar, UpdateArgs);
-        Check("Pareto /update: Ergebnisdatei nicht ablegbar -> Exit bleibt 0, Protokoll nennt den Ausnahmetyp",
+        Check("/update: Ergebnisdatei nicht ablegbar -> Exit bleibt 0, Protokoll nennt den Ausnahmetyp",
             exitNichtAblegbar == 0
             && textNichtAblegbar.Contains("FEHLER Update-Ergebnis nicht ablegbar: IOException"));
 
         var ohneKopplung = Installiert();
         ohneKopplung.Dateien.Remove(WaechterKopplung.TokenDatei(p));
         var (exitOhneKopplung, textOhneKopplung) = Setup(ohneKopplung, UpdateArgs);
-        Check("Pareto /update ohne Kopplung: 'Gesundpruefung entfaellt: nicht mit der Familie gekoppelt', weder gewartet noch Erreichbarkeit gefragt",
+        Check("/update ohne Kopplung: 'Gesundpruefung entfaellt: nicht mit der Familie gekoppelt', weder gewartet noch Erreichbarkeit gefragt",
             exitOhneKopplung == 0
             && textOhneKopplung.Contains("Gesundpruefung entfaellt: nicht mit der Familie gekoppelt (kein Herzschlag moeglich)")
             && !textOhneKopplung.Contains("Gesundpruefung: warte")
@@ -365,7 +365,7 @@ public static partial class WaechterUpdateTests
         // no backup, and without a backup there is nothing to roll back to and no health check.
         ausProgramm.EigeneExe = p.Exe;
         var (exitAusProgramm, textAusProgramm) = Setup(ausProgramm, UpdateArgs);
-        Check("Pareto /update aus dem Programmordner (EXE wird nicht ersetzt): keine Sicherung, keine Kopie, 'Gesundpruefung entfaellt: keine Sicherung', Erreichbarkeit nicht gefragt",
+        Check("/update aus dem Programmordner (EXE wird nicht ersetzt): keine Sicherung, keine Kopie, 'Gesundpruefung entfaellt: keine Sicherung', Erreichbarkeit nicht gefragt",
             exitAusProgramm == 0
             && textAusProgramm.Contains("Gesundpruefung entfaellt: keine Sicherung der bisherigen Version")
             && !textAusProgramm.Contains("bisherige EXE gesichert")
@@ -378,7 +378,7 @@ public static partial class WaechterUpdateTests
         ausProgrammFehler.EigeneExe = p.Exe;
         ausProgrammFehler.Fehler.Add("DienstStarten");
         var (exitAusProgrammFehler, textAusProgrammFehler) = Setup(ausProgrammFehler, UpdateArgs);
-        Check("Pareto /update aus dem Programmordner scheitert beim Dienststart: Exit 24, Rueckfall kopiert KEINE EXE zurueck (es gab nichts zu ersetzen), Anzeigeversion wird zurueckgesetzt",
+        Check("/update aus dem Programmordner scheitert beim Dienststart: Exit 24, Rueckfall kopiert KEINE EXE zurueck (es gab nichts zu ersetzen), Anzeigeversion wird zurueckgesetzt",
             exitAusProgrammFehler == 24
             && textAusProgrammFehler.Contains("Rueckfall auf die bisherige Version:")
             && !textAusProgrammFehler.Contains("bisherige EXE zurueckkopiert")
@@ -397,14 +397,14 @@ public static partial class WaechterUpdateTests
         }
         rueckfall.Fehler.Add("DienstStarten");
         var (exitRueckfall, textRueckfall) = Setup(rueckfall, UpdateArgs);
-        Check("Pareto /update scheitert beim Dienststart: Exit 24, Ergebnis (Ok=false, Exit 24, 'Dienst starten'), Protokoll fuehrt Rueckfall und Abschlusszeile",
+        Check("/update scheitert beim Dienststart: Exit 24, Ergebnis (Ok=false, Exit 24, 'Dienst starten'), Protokoll fuehrt Rueckfall und Abschlusszeile",
             exitRueckfall == 24
             && ErgebnisDatei(rueckfall) is { Ok: false, Exit: 24, Text: "Dienst starten" }
             && textRueckfall.Contains("ERGEBNIS: UPDATE FEHLGESCHLAGEN bei 'Dienst starten' (Exit 24), bisherige Version wiederhergestellt")
             && textRueckfall.Contains("OK     bisherige EXE zurueckkopiert")
             && textRueckfall.Contains("OK     DisplayVersion 0.2.0")
             && textRueckfall.Contains("FEHLER Dienst wieder gestartet: IOException: Testfehler DienstStarten"));
-        Check("Pareto /update-Rueckfall: nur die in diesem Lauf NEU angelegten Verknuepfungen (Eltern-Verknuepfungen im Administratorprofil) werden entfernt, im Profil des Kindes geschieht nichts, das vorhandene Startmenue-Symbol bleibt",
+        Check("/update-Rueckfall: nur die in diesem Lauf NEU angelegten Verknuepfungen (Eltern-Verknuepfungen im Administratorprofil) werden entfernt, im Profil des Kindes geschieht nichts, das vorhandene Startmenue-Symbol bleibt",
             eltern.All(e => rueckfall.Ops.Contains("DateiLoeschen|" + e))
             && WaechterDienstTests.KindOps(rueckfall).Length == 0
             && !rueckfall.Ops.Contains("DateiLoeschen|" + WaechterDienstTests.KStart)
@@ -412,7 +412,7 @@ public static partial class WaechterUpdateTests
             && !textRueckfall.Contains("neue Verknuepfung entfernt: " + WaechterDienstTests.KStart));
         // The health check file has to be removed before the rollback starts, or the service would
         // keep the rolled-back state in a health check that can never succeed.
-        Check("Pareto /update-Rueckfall nach vorbereiteter Gesundpruefung: Pruefungsdatei wird beendet (Protokoll + Datei weg), und zwar vor dem Rueckfall",
+        Check("/update-Rueckfall nach vorbereiteter Gesundpruefung: Pruefungsdatei wird beendet (Protokoll + Datei weg), und zwar vor dem Rueckfall",
             textRueckfall.Contains("OK     Gesundpruefung beendet (" + PruefungPfad + " entfernt)")
             && !rueckfall.Dateien.ContainsKey(PruefungPfad)
             && textRueckfall.IndexOf("Gesundpruefung beendet", StringComparison.Ordinal)
@@ -421,7 +421,7 @@ public static partial class WaechterUpdateTests
         var vorhanden = Installiert();
         vorhanden.Fehler.Add("DienstStarten");
         Setup(vorhanden, UpdateArgs);
-        Check("Pareto /update-Rueckfall: schon vorhandene Verknuepfungen (aus der Vorversion) werden NIE entfernt",
+        Check("/update-Rueckfall: schon vorhandene Verknuepfungen (aus der Vorversion) werden NIE entfernt",
             !vorhanden.Ops.Contains("DateiLoeschen|" + WaechterDienstTests.KWeb)
             && !vorhanden.Ops.Contains("DateiLoeschen|" + WaechterDienstTests.KStart)
             && !vorhanden.Ops.Contains("DateiLoeschen|" + WaechterDienstTests.KDesk));
@@ -436,7 +436,7 @@ public static partial class WaechterUpdateTests
         // must not end a health check that was never started.
         vorVerknuepfungen.Fehler.Add("DienstEinrichten");
         var (exitVor, textVor) = Setup(vorVerknuepfungen, UpdateArgs);
-        Check("Pareto /update scheitert VOR den Verknuepfungen (Dienst einrichten): Exit 21, keine Verknuepfung entfernt, keine Gesundpruefung begonnen/beendet, EXE zurueck",
+        Check("/update scheitert VOR den Verknuepfungen (Dienst einrichten): Exit 21, keine Verknuepfung entfernt, keine Gesundpruefung begonnen/beendet, EXE zurueck",
             exitVor == 21
             && !vorVerknuepfungen.Ops.Any(x => x == "DateiLoeschen|" + WaechterDienstTests.KWeb
                 || x == "DateiLoeschen|" + WaechterDienstTests.KStart
@@ -451,7 +451,7 @@ public static partial class WaechterUpdateTests
         // touched, so the running service stays up.
         zurueckgestellt.Dateien[ListePfad] = UpdateNichtInstallieren.MitEintrag(null, version, Jetzt);
         var (exitZurueck, textZurueck) = Setup(zurueckgestellt, UpdateArgs);
-        Check("Pareto /update einer zurueckgestellten Version: Exit 27, Protokoll nennt Grund und weiterlaufende Version, nichts angehalten oder kopiert",
+        Check("/update einer zurueckgestellten Version: Exit 27, Protokoll nennt Grund und weiterlaufende Version, nichts angehalten oder kopiert",
             exitZurueck == 27
             && textZurueck.Contains("FEHLER /update: zurueckgestellt " + version + ": steht in der Liste 'nicht erneut installieren' - nicht erneut installiert; bisherige Version 0.2.0 laeuft unveraendert weiter. ERGEBNIS: NICHT INSTALLIERT (Exit 27)")
             && zurueckgestellt.Index("DienstStoppen") < 0

@@ -22,7 +22,7 @@ public static partial class WaechterUpdateTests
         // Der Lauf bekommt eine eigene Uhr; ab 20 Sekunden auf dieser Uhr legt der Schreiber
         // eine Erfolgsmarke der neuen Version ab.
         var lauf = UpdateMitUhr(setup, seit => { if (seit >= TimeSpan.FromSeconds(20)) MarkeAblegen(setup, version, null); });
-        Check("Pareto Gesundpruefung: Marke nach 20 s -> Protokoll nennt Hoechstdauer und Version, 'Gesundmeldung ... nach 30 s', beendet die Pruefung; Abschluss ohne Zusatz",
+        Check("Gesundpruefung: Marke nach 20 s -> Protokoll nennt Hoechstdauer und Version, 'Gesundmeldung ... nach 30 s', beendet die Pruefung; Abschluss ohne Zusatz",
             lauf.Ausgabe.Contains($"Gesundpruefung: warte bis 10 Min. auf die Gesundmeldung von {version} (Herzschlag vom Relay angenommen, Regel geladen)")
             && lauf.Ausgabe.Contains($"OK     Gesundmeldung von {version} nach 30 s")
             && lauf.Ausgabe.Contains($"OK     Gesundpruefung beendet ({PruefungPfad} entfernt)")
@@ -33,7 +33,7 @@ public static partial class WaechterUpdateTests
         // rollback and exit 27.
         var server = Installiert(); server.Server = true;
         var zurueck = UpdateMitUhr(server, null);
-        Check("Pareto Gesundpruefung: keine Marke, Server erreichbar -> Protokoll: FEHLER ..., Liste, Anhalten, Abschlusszeile 'ZURUECKGESTELLT' (Exit 27)",
+        Check("Gesundpruefung: keine Marke, Server erreichbar -> Protokoll: FEHLER ..., Liste, Anhalten, Abschlusszeile 'ZURUECKGESTELLT' (Exit 27)",
             zurueck.Ausgabe.Contains($"FEHLER keine Gesundmeldung von {version} binnen 10 Min., Server erreichbar - bisherige Version wird zurueckgestellt")
             && zurueck.Ausgabe.Contains($"OK     {version} in die Liste 'nicht erneut installieren' ({ListePfad})")
             && zurueck.Ausgabe.Contains("OK     neue Version angehalten (Dienst stoppen, eigene Helfer beenden)")
@@ -43,7 +43,7 @@ public static partial class WaechterUpdateTests
         // version is kept with exit 0.
         var offline = Installiert();
         var weiter = UpdateMitUhr(offline, null);
-        Check("Pareto Gesundpruefung: keine Marke, Server nicht erreichbar -> WARNUNG im Protokoll, Abschlusszeile traegt den Hinweis 'ohne Gesundmeldung, offline'",
+        Check("Gesundpruefung: keine Marke, Server nicht erreichbar -> WARNUNG im Protokoll, Abschlusszeile traegt den Hinweis 'ohne Gesundmeldung, offline'",
             weiter.Ausgabe.Contains($"WARNUNG keine Gesundmeldung von {version} binnen 10 Min., Server nicht erreichbar - neue Version bleibt (kein Zurueckstellen wegen Netzstoerung)")
             && weiter.Ausgabe.Contains("ERGEBNIS: OK (Exit 0), ohne Gesundmeldung, offline"));
 
@@ -52,7 +52,7 @@ public static partial class WaechterUpdateTests
         // The reachability check throws even though Server is true; the expected warning shows the
         // exception is treated as offline and not as reachable.
         pruefausfall.Fehler.Add("ServerErreichbar");
-        Check("Pareto Gesundpruefung: Erreichbarkeitspruefung wirft -> WARNUNG mit Ausnahmetyp, gilt als offline",
+        Check("Gesundpruefung: Erreichbarkeitspruefung wirft -> WARNUNG mit Ausnahmetyp, gilt als offline",
             UpdateMitUhr(pruefausfall, null).Ausgabe.Contains("WARNUNG Erreichbarkeit nicht pruefbar (IOException) - gilt als offline"));
 
         // Zurueckstellen scheitert, obwohl der Server erreichbar ist: die bisherige EXE kommt nicht
@@ -63,7 +63,7 @@ public static partial class WaechterUpdateTests
         // The callback adds the copy failure only once the clock is running, so the copies made
         // during the update still succeed and only the later copy back of the previous EXE fails.
         var zurueckgestellt = UpdateMitUhr(fehlkopie, _ => fehlkopie.Fehler.Add("DateiKopieren"));
-        Check("Pareto Gesundpruefung: Zurueckkopieren scheitert -> Abschlusszeile 'NICHT ZURUECKGESTELLT' mit Begruendung, Exit bleibt 27",
+        Check("Gesundpruefung: Zurueckkopieren scheitert -> Abschlusszeile 'NICHT ZURUECKGESTELLT' mit Begruendung, Exit bleibt 27",
             zurueckgestellt.Exit == 27
             && zurueckgestellt.Ausgabe.Contains(
                 $"ERGEBNIS: UPDATE NICHT ZURUECKGESTELLT: Zurueckstellen von {version} fehlgeschlagen (bisherige EXE nicht wiederhergestellt) - {version} laeuft weiter (Exit 27)"));
@@ -71,27 +71,27 @@ public static partial class WaechterUpdateTests
         // In diesem Lauf neu angelegte Verknuepfungen: beim Zurueckstellen werden sie entfernt,
         // wenn die bisherige EXE zurueckgeholt ist; scheitert das Zurueckkopieren, bleiben sie.
         // Im Kindprofil wird nie etwas geloescht.
-        var altHamUnd = Installiert();
-        altHamUnd.Server = true;
+        var mitRueckkopie = Installiert();
+        mitRueckkopie.Server = true;
         // Removing every shortcut first makes the update create them anew in this run, which is
         // the only case where rolling back may delete them again.
-        OhneLinks(altHamUnd);
-        var wieder = UpdateMitUhr(altHamUnd, null);
-        var altHamNicht = Installiert();
-        altHamNicht.Server = true;
-        OhneLinks(altHamNicht);
+        OhneLinks(mitRueckkopie);
+        var wieder = UpdateMitUhr(mitRueckkopie, null);
+        var ohneRueckkopie = Installiert();
+        ohneRueckkopie.Server = true;
+        OhneLinks(ohneRueckkopie);
         // Same setup as the previous run, except that the copy back fails, so the two runs differ
         // only in whether the previous EXE came back.
-        var bleiben = UpdateMitUhr(altHamNicht, _ => altHamNicht.Fehler.Add("DateiKopieren"));
+        var bleiben = UpdateMitUhr(ohneRueckkopie, _ => ohneRueckkopie.Fehler.Add("DateiKopieren"));
         var elternLinks = ElternVerknuepfungen;
-        Check("Pareto Zurueckstellen: in diesem Lauf neu angelegte Verknuepfungen werden entfernt, wenn die EXE zurueckgeholt ist - sonst bleiben sie (EXE-Rueckkopie gescheitert); im Kindprofil nie eine Operation",
+        Check("Zurueckstellen: in diesem Lauf neu angelegte Verknuepfungen werden entfernt, wenn die EXE zurueckgeholt ist - sonst bleiben sie (EXE-Rueckkopie gescheitert); im Kindprofil nie eine Operation",
             wieder.Exit == 27
-            && elternLinks.All(l => altHamUnd.Ops.Contains($"DateiLoeschen|{l}"))
+            && elternLinks.All(l => mitRueckkopie.Ops.Contains($"DateiLoeschen|{l}"))
             && wieder.Ausgabe.Contains($"OK     neue Verknuepfung entfernt: {elternLinks[0]}")
             && bleiben.Exit == 27
-            && !elternLinks.Any(l => altHamNicht.Ops.Contains($"DateiLoeschen|{l}"))
+            && !elternLinks.Any(l => ohneRueckkopie.Ops.Contains($"DateiLoeschen|{l}"))
             && bleiben.Ausgabe.Contains("FEHLER bisherige EXE zurueckkopiert: IOException: Testfehler DateiKopieren")
-            && KindOps(altHamUnd).Length == 0 && KindOps(altHamNicht).Length == 0);
+            && KindOps(mitRueckkopie).Length == 0 && KindOps(ohneRueckkopie).Length == 0);
 
         void OhneLinks(FakeSetup t)
         {
@@ -114,12 +114,12 @@ public static partial class WaechterUpdateTests
         // so all other reads behave normally.
         var bl = new LeseFehlerSetup(blockiert, pfad => pfad == ListePfad ? new IOException("gesperrt") : null);
         var (r, _) = SetupMit(bl, UpdateArgs);
-        Check("Pareto Setup: unlesbare Liste 'nicht erneut installieren' (IOException) sperrt nie das Update - Exit 0, neue EXE",
+        Check("Setup: unlesbare Liste 'nicht erneut installieren' (IOException) sperrt nie das Update - Exit 0, neue EXE",
             r == 0 && bl.Gelesen.Contains(ListePfad) && blockiert.Dateien[p.Exe] == "EXE-V3");
 
         var blockiert2 = Installiert();
         var bl2 = new LeseFehlerSetup(blockiert2, pfad => pfad == ListePfad ? new UnauthorizedAccessException("kein Zugriff") : null);
-        Check("Pareto Setup: dasselbe mit UnauthorizedAccessException",
+        Check("Setup: dasselbe mit UnauthorizedAccessException",
             SetupMit(bl2, UpdateArgs).Item1 == 0 && blockiert2.Dateien[p.Exe] == "EXE-V3");
 
         var kaputt = Installiert();
@@ -127,12 +127,12 @@ public static partial class WaechterUpdateTests
         var (r2, m2) = SetupMit(kap, UpdateArgs);
         // A DienstStoppen index below zero means the service was never stopped, so the failed
         // config read happened before anything was changed.
-        Check("Pareto Setup: unlesbare Konfig bei /update (IOException) -> Exit 26 mit '?' statt Absturz, nichts gestoppt",
+        Check("Setup: unlesbare Konfig bei /update (IOException) -> Exit 26 mit '?' statt Absturz, nichts gestoppt",
             r2 == 26 && m2.Contains("installiert ist '?'") && kaputt.Index("DienstStoppen") < 0);
 
         var kaputt2 = Installiert();
         var kap2 = new LeseFehlerSetup(kaputt2, pfad => pfad == p.Konfig ? new UnauthorizedAccessException("kein Zugriff") : null);
-        Check("Pareto Setup: dasselbe mit UnauthorizedAccessException",
+        Check("Setup: dasselbe mit UnauthorizedAccessException",
             SetupMit(kap2, UpdateArgs).Item1 == 26);
 
         var kanalGesperrt = Installiert();
@@ -141,7 +141,7 @@ public static partial class WaechterUpdateTests
 
         var kanalWeg = Installiert();
         var kw = new LeseFehlerSetup(kanalWeg, pfad => pfad == RelayKanalPfad ? new UnauthorizedAccessException("kein Zugriff") : null);
-        Check("Pareto Setup: unlesbarer Relay-Kanalstand (IOException / UnauthorizedAccessException) -> gilt als nicht gekoppelt, keine Gesundpruefung, Update gelingt",
+        Check("Setup: unlesbarer Relay-Kanalstand (IOException / UnauthorizedAccessException) -> gilt als nicht gekoppelt, keine Gesundpruefung, Update gelingt",
             r3 == 0 && m3.Contains("Gesundpruefung entfaellt: nicht mit der Familie gekoppelt")
             && SetupMit(kw, UpdateArgs).Item1 == 0
             && kanalGesperrt.ServerAbfragen == 0 && kanalWeg.ServerAbfragen == 0);
@@ -152,7 +152,7 @@ public static partial class WaechterUpdateTests
 
         var markeWeg = Installiert(); markeWeg.Server = true;
         var mw = new LeseFehlerSetup(markeWeg, pfad => pfad == MarkePfad ? new UnauthorizedAccessException("kein Zugriff") : null);
-        Check("Pareto Setup: unlesbare Gesund-Marke (IOException / UnauthorizedAccessException) zaehlt nicht gesund - kein Absturz, Server erreichbar -> zurueckgestellt (Exit 27)",
+        Check("Setup: unlesbare Gesund-Marke (IOException / UnauthorizedAccessException) zaehlt nicht gesund - kein Absturz, Server erreichbar -> zurueckgestellt (Exit 27)",
             r4 == 27 && mg.Gelesen.Contains(MarkePfad) && m4.Contains("UPDATE ZURUECKGESTELLT")
             && SetupMit(mw, UpdateArgs).Item1 == 27);
 
@@ -169,7 +169,7 @@ public static partial class WaechterUpdateTests
         var blk2 = new LeseFehlerSetup(kopplungKonfigWeg,
             pfad => pfad == p.Konfig ? new UnauthorizedAccessException("kein Zugriff") : null);
         var blk2r = SetupMit(blk2, ["/koppeln=AB2C-D3EF", "/quiet"]);
-        Check("Pareto Setup /koppeln: unlesbare Konfig (IOException / UnauthorizedAccessException) -> Kopplung laeuft mit dem neutralen Namen 'Kinders PC'",
+        Check("Setup /koppeln: unlesbare Konfig (IOException / UnauthorizedAccessException) -> Kopplung laeuft mit dem neutralen Namen 'Kinders PC'",
             blk1r.Item1 == 0 && blk2r.Item1 == 0
             && KoppelAuftragLesen(kopplungOhneKonfig)!.Geraet == "Kinders PC"
             && KoppelAuftragLesen(kopplungKonfigWeg)!.Geraet == "Kinders PC");
@@ -181,7 +181,7 @@ public static partial class WaechterUpdateTests
             pfad => { if (pfad == WaechterKopplung.ErgebnisDatei(p) && ++gesperrtZaehler == 1) return new IOException("gesperrt"); return null; });
         kopplungErgebnisGesperrt.Dienstantwort = a => new KoppelErgebnis(a.Id, true, Jetzt, "d_0123456789abcdef01234567", null);
         var egr = SetupMit(kopplungEg, ["/koppeln=AB2C-D3EF", "/quiet"]);
-        Check("Pareto Setup /koppeln: Ergebnisdatei beim ersten Lesen gesperrt (IOException) -> ignoriert, beim naechsten Versuch gelesen, Kopplung gelingt",
+        Check("Setup /koppeln: Ergebnisdatei beim ersten Lesen gesperrt (IOException) -> ignoriert, beim naechsten Versuch gelesen, Kopplung gelingt",
             egr.Item1 == 0 && gesperrtZaehler >= 2 && egr.Item2.Contains("ERGEBNIS: OK (Exit 0)"));
     }
 

@@ -231,11 +231,11 @@ public static partial class WaechterUpdateTests
               && !File.Exists(Path.Combine(ausgabe2, "waechter.json")));
         // Separate writer for the invalid version "0.4"; exit 2 must come from parameter checking
         // before any output is written.
-        var falscheVerson = new StringWriter();
+        var ungueltigeVersion = new StringWriter();
         Check("Veroeffentlichen: ungueltige Version -> Exit 2",
-              UpdateWerkzeug.Veroeffentlichen(setup, "0.4", ausgabe2, key, pub, Kopfversion, falscheVerson) == 2
+              UpdateWerkzeug.Veroeffentlichen(setup, "0.4", ausgabe2, key, pub, Kopfversion, ungueltigeVersion) == 2
               && !File.Exists(Path.Combine(ausgabe2, "waechter.json")));
-        lock (Ausgaben) { Ausgaben.Add(falscheVersion.ToString()); Ausgaben.Add(andererSchluessel.ToString()); Ausgaben.Add(falscheVerson.ToString()); }
+        lock (Ausgaben) { Ausgaben.Add(falscheVersion.ToString()); Ausgaben.Add(andererSchluessel.ToString()); Ausgaben.Add(ungueltigeVersion.ToString()); }
 
         // Console output is redirected so CLI output also reaches the key check; the finally block
         // restores the console even if Run throws.
@@ -306,7 +306,7 @@ public static partial class WaechterUpdateTests
 
     // ---------------- Dienst-Aufrufe (wie WaechterDienstTests) ----------------
 
-    static async Task<Lauf2> LaufMit(IUpdateQuelle q, FakeSystem sys)
+    static async Task<DienstLauf> LaufMit(IUpdateQuelle q, FakeSystem sys)
     {
         var log = new List<string>();
         // The updater trusts only the public key of Schluessel; its log lines also go into

@@ -53,7 +53,7 @@ public static partial class WaechterUpdateTests
 
     // ---------- Helfer ----------
 
-    private sealed record Lauf2(UpdateErgebnis E, List<string> Log);
+    private sealed record DienstLauf(UpdateErgebnis E, List<string> Log);
 
     private sealed record GesundLauf(int Exit, string Ausgabe, TimeSpan Gewartet, UpdateSetupErgebnis? Ergebnis);
 
@@ -155,15 +155,15 @@ public static partial class WaechterUpdateTests
         }
     }
 
-    private sealed partial class bpa
+    private sealed partial class HttpAntworten
     {
-        internal byte[] m = [], p = [], manifest = [];
+        internal byte[] manifestJson = [], payload = [], manifest = [];
 
-        internal HttpResponseMessage vts(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(m) };
-        internal HttpResponseMessage vtt(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(m) };
-        internal HttpResponseMessage vtu(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(p) };
-        internal HttpResponseMessage vtv(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(p) };
-        internal HttpResponseMessage vtw(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new StreamContent(new AbbruchStream(p, p.Length / 2)) };
+        internal HttpResponseMessage ManifestAntwort(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(manifestJson) };
+        internal HttpResponseMessage UnverschluesseltAntwort(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(manifestJson) };
+        internal HttpResponseMessage DateiAntwort(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(payload) };
+        internal HttpResponseMessage ZuGrosseDateiAntwort(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(payload) };
+        internal HttpResponseMessage AbbruchAntwort(HttpRequestMessage r) => new(HttpStatusCode.OK) { Content = new StreamContent(new AbbruchStream(payload, payload.Length / 2)) };
     }
 
     /// <summary>Setup-System, das beim Lesen einzelner Dateien eine Ausnahme wirft; alles andere geht an das Fake.</summary>

@@ -92,17 +92,17 @@ public static partial class WaechterUpdateTests
         await GruppeAsync("MacBook-Schluessel", MacBookSchluessel);
         await GruppeAsync("Notfall-Schluessel", NotfallSchluessel);
         await GruppeAsync("Download", DownloadFehler);
-        await GruppeAsync("Download fortsetzen (0.5.3 F2)", DownloadFortsetzen);
+        await GruppeAsync("Download fortsetzen", DownloadFortsetzen);
         await GruppeAsync("Versuchssperre", Versuchssperre);
         await GruppeAsync("HTTP-Quelle", HttpPrüfenAsync);
         Gruppe("Plan und Konfiguration", PlanUndKonfig);
         Gruppe("Dienst-Seite", DienstSeite);
         Gruppe("Setup /update", SetupUpdate);
-        Gruppe("Setup /update Verhalten (Pareto)", SetupUpdateVerhalten);
-        Gruppe("Setup /update Ueberschreiben scheitert (0.5.3 F5)", SetupUeberschreibenScheitert);
-        Gruppe("Gesundpruefung Verhalten (Pareto)", SetupGesundVerhalten);
-        Gruppe("Setup Lesefehler (Pareto)", SetupLeseFehler);
-        Gruppe("ExeVersion Grenzen (Pareto)", ExeVersionGrenzen);
+        Gruppe("Setup /update Verhalten", SetupUpdateVerhalten);
+        Gruppe("Setup /update Ueberschreiben scheitert", SetupUeberschreibenScheitert);
+        Gruppe("Gesundpruefung Verhalten", SetupGesundVerhalten);
+        Gruppe("Setup Lesefehler", SetupLeseFehler);
+        Gruppe("ExeVersion Grenzen", ExeVersionGrenzen);
         Gruppe("Gesundpruefung Setup", GesundpruefungSetup);
         Gruppe("Setup prueft Liste", SetupPrueftListe);
         Gruppe("Gesundpruefung Grenzen", GesundGrenzen);
@@ -313,30 +313,30 @@ public static partial class WaechterUpdateTests
 
     private static void Adressen()
     {
-        Check("https://taltavo.tech/updates/x.exe erlaubt", WaechterUpdater.AderresseVerwendbar(DownloadUrl, ".exe"));
-        Check("http statt https abgelehnt", !WaechterUpdater.AderresseVerwendbar("http://taltavo.tech/updates/x.exe", ".exe"));
-        Check("Fremder Host abgelehnt", !WaechterUpdater.AderresseVerwendbar("https://evil.example/updates/x.exe", ".exe"));
+        Check("https://taltavo.tech/updates/x.exe erlaubt", WaechterUpdater.AdresseVerwendbar(DownloadUrl, ".exe"));
+        Check("http statt https abgelehnt", !WaechterUpdater.AdresseVerwendbar("http://taltavo.tech/updates/x.exe", ".exe"));
+        Check("Fremder Host abgelehnt", !WaechterUpdater.AdresseVerwendbar("https://evil.example/updates/x.exe", ".exe"));
         Check("Aehnliche Hosts abgelehnt (Suffix, Praefix, Subdomain, Punkt am Ende)",
-            !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech.evil.example/x.exe", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://eviltaltavo.tech/x.exe", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://cdn.taltavo.tech/x.exe", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech./x.exe", ".exe"));
+            !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech.evil.example/x.exe", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://eviltaltavo.tech/x.exe", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://cdn.taltavo.tech/x.exe", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech./x.exe", ".exe"));
         Check("Anderer Port, Anmeldedaten, Query, Fragment abgelehnt",
-            !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech:8443/x.exe", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://a@taltavo.tech/x.exe", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech/x.exe?y=1", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech/x.exe#f", ".exe"));
+            !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech:8443/x.exe", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://a@taltavo.tech/x.exe", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech/x.exe?y=1", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech/x.exe#f", ".exe"));
         Check("Nicht-normalisierte Pfade (..) und falsche Endung abgelehnt",
-            !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech/updates/../x.exe", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech/x.msi", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("https://taltavo.tech/x.exe", ".json"));
+            !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech/updates/../x.exe", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech/x.msi", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("https://taltavo.tech/x.exe", ".json"));
         Check("Relative/leere Adresse abgelehnt",
-            !WaechterUpdater.AderresseVerwendbar("/updates/x.exe", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("", ".exe")
-            && !WaechterUpdater.AderresseVerwendbar("file:///C:/x.exe", ".exe"));
+            !WaechterUpdater.AdresseVerwendbar("/updates/x.exe", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("", ".exe")
+            && !WaechterUpdater.AdresseVerwendbar("file:///C:/x.exe", ".exe"));
         // A host in capital letters is the same host, but a non-canonical spelling is rejected as
         // well.
-        Check("Grossschreibung im Host: nicht kanonisch -> abgelehnt", !WaechterUpdater.AderresseVerwendbar("https://TALTAVO.TECH/x.exe", ".exe"));
+        Check("Grossschreibung im Host: nicht kanonisch -> abgelehnt", !WaechterUpdater.AdresseVerwendbar("https://TALTAVO.TECH/x.exe", ".exe"));
     }
 
     private static void ManifestStreng()

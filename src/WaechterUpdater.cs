@@ -13,7 +13,7 @@ public sealed class WaechterUpdater(UpdateOptionen optionen, IUpdateQuelle quell
     public static string Version => WaechterDienstNamen.Version;
     public static string StandardManifestUrl => UpdateKonstanten.StandardManifest;
 
-    public static bool AderresseVerwendbar(string url, string endung)
+    public static bool AdresseVerwendbar(string url, string endung)
     {
         try { UpdateAdresse.Pruefen(url, UpdateKonstanten.Host, endung); return true; }
         catch (UpdateAbgelehnt) { return false; }

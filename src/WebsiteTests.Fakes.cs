@@ -40,12 +40,12 @@ public static partial class WebsiteTests
         public int Lesungen;
 
         public readonly List<RelayAnfrage> Anfragen = new();
-        public readonly List<RelayGeraet> Geraete_ = new();
+        public readonly List<RelayGeraet> GeraeteListe = new();
         public readonly List<(string requestId, string result, string detail)> Meldungen = new();
 
         public FakeRelay()
         {
-            Geraete_.Add(new RelayGeraet(Geraet, "Testkinds PC", "windows", T0.AddDays(-1), T0, true, false,
+            GeraeteListe.Add(new RelayGeraet(Geraet, "Testkinds PC", "windows", T0.AddDays(-1), T0, true, false,
                 null, "0.1.0", 1L, 1L, "applied", null, null));
         }
 
@@ -62,7 +62,7 @@ public static partial class WebsiteTests
         }
 
         public Task<IReadOnlyList<RelayGeraet>> Geraete(CancellationToken ct)
-            => Task.FromResult<IReadOnlyList<RelayGeraet>>(Geraete_.ToList());
+            => Task.FromResult<IReadOnlyList<RelayGeraet>>(GeraeteListe.ToList());
 
         public Task Melden(string requestId, string result, string detail, CancellationToken ct)
         {

@@ -65,8 +65,8 @@ public static partial class WebsiteTests
         {
             format = WebsiteVertrag.Format, formatVersion = 1, anfrageId = w.LocalId, kindId = w.KindId, domain = domain ?? w.Domain,
             entschiedenAm = iso(entschieden), von = "Eltern", status = "Approved",
-            dauer = (string?)option, bis = option == "1tag" ? iso(entschieden.AddHours(24)) : null,
-            freigabeId = (string?)Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), umsetzung = (string?)"eltern-pc"
+            dauer = option, bis = option == "1tag" ? iso(entschieden.AddHours(24)) : null,
+            freigabeId = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), umsetzung = "eltern-pc"
         };
     }
 

@@ -54,14 +54,14 @@ public static partial class WebsiteTests
         u.Relay.Neu("example.org", "dauerhaft", T0);
         await u.Neu().Durchlauf(CancellationToken.None);
 
-        string tag = u.Relay.Neu("museum.example", "1tag", T0);
+        string einTagId = u.Relay.Neu("museum.example", "1tag", T0);
         u.Relay.MeldenFehler = true;
         WebsiteUmsetzungDurchlauf d3 = await u.Neu().Durchlauf(CancellationToken.None);
         u.Relay.MeldenFehler = false;
         WebsiteUmsetzungDurchlauf d4 = await u.Neu().Durchlauf(CancellationToken.None);
         Check("Umsetzung: verlorene Meldung -> nächster Durchlauf meldet nach, ohne erneut zu schreiben",
             d3 is { Umgesetzt: 1, Gemeldet: 0 } && d4.Gemeldet == 1 && u.Provider.Writes == 2
-            && u.Relay.Meldung(tag) is ("applied", _) && u.Regeln.Contains("@@||museum.example^$important"));
+            && u.Relay.Meldung(einTagId) is ("applied", _) && u.Regeln.Contains("@@||museum.example^$important"));
     }
 
     static Task VolleKette(TestRelay tr, string root) => Websites(tr, root);

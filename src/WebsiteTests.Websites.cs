@@ -11,7 +11,7 @@ namespace FenvaRix;
 public static partial class WebsiteTests
 {
     /// <summary>
-    /// B.3-Kette ohne echten Windows-Dienst und ohne AdGuard: ein temporärer
+    /// Kette ohne echten Windows-Dienst und ohne AdGuard: ein temporärer
     /// Kestrel-Port mit dem Cockpit darauf, Fake-Backends, ein laufender
     /// Wächter und einzeln angestoßene Zyklen.
     /// Geprüft werden Cockpit-Endpunkte direkt per HttpClient, der
@@ -142,7 +142,7 @@ public static partial class WebsiteTests
         // --- 7) Bereits abgelaufene 1-Tag-Freigabe: manuell fällige Anfrage,
         //       Entscheidung 25 Std. alt -> Cockpit meldet failed 'abgelaufen',
         //       KEIN PUT. ------------------------------------------------------
-        var schreibzaehlAnkuenden = u.Provider.Writes;
+        var schreibzaehlAbgelaufen = u.Provider.Writes;
         var altId = Guid.NewGuid().ToString("N");
         // Build a request with a timestamp 26 hours in the past and hand it straight to the
         // channel, skipping the block page. The decision below is dated 25 hours ago, so a one-day
@@ -157,7 +157,7 @@ public static partial class WebsiteTests
         var altGemeldet = await Bis(async () => await Erfuellung(altR.RequestId) is not null, 20000);
         Check("Kette: 1-Tag-Freigabe schon abgelaufen -> failed 'abgelaufen', kein PUT",
             altGemeldet && (await Erfuellung(altR.RequestId))!.Detail!.Contains("abgelaufen")
-            && u.Provider.Writes == schreibzaehlAnkuenden);
+            && u.Provider.Writes == schreibzaehlAbgelaufen);
 
         // --- 8) Umsetzung vor Ablauf: 1 Tag -----------------------------------------
         var e = await KindFragt("museum.example", null);
@@ -209,10 +209,10 @@ public static partial class WebsiteTests
             && BrowseDauerhaft.Liste(u.Provider.Settings).Count == 1);
 
         // --- 11) Wieder sperren: eigener Marker weg, fremde Regeln bleiben ----------
-        var wo = await WiederSperren(true, true, true, null);
-        var wore = JsonNode.Parse(await wo.Content.ReadAsStringAsync());
+        var wiederAntwort = await WiederSperren(true, true, true, null);
+        var wiederJson = JsonNode.Parse(await wiederAntwort.Content.ReadAsStringAsync());
         Check("Kette: Wieder sperren bestätigt -> eigener Marker entfernt, fremde Regeln bleiben",
-            wo.IsSuccessStatusCode && (bool?)wore?["verifiziert"] == true
+            wiederAntwort.IsSuccessStatusCode && (bool?)wiederJson?["verifiziert"] == true
             && BrowseDauerhaft.Liste(u.Provider.Settings).Count == 0
             && u.Regeln.Contains("! Bernds Kommentar") && u.Regeln.Contains("||fremd.example^"));
         // Re-blocking is reported back to the original wikipedia.org request as failed with

@@ -68,7 +68,7 @@ public sealed partial class WebsiteUmsetzung
         {
             IReadOnlyList<RelayAnfrage> approved = await relay.Genehmigte(ct);
             List<RelayAnfrage> anfragen =
-                approved.Where(a => a.Type == "website" && a.State == "approved").ToList();
+                approved.Where(a => a.Type == WebsiteVertrag.Typ && a.State == "approved").ToList();
             List<UmsetzungEintrag> ledger = store.Laden();
 
             int umgesetzt = 0;
@@ -207,7 +207,7 @@ public sealed partial class WebsiteUmsetzung
         };
 
         DateTimeOffset jetzt = zeit.GetUtcNow();
-        if (freigabe.Dauer == "1tag")
+        if (freigabe.Dauer == WebsiteVertrag.EinTag)
         {
             // Eine Tagesfreigabe muss beim Umsetzen noch gelten.
             if (freigabe.Bis is DateTimeOffset bis && bis <= jetzt)
@@ -245,7 +245,7 @@ public sealed partial class WebsiteUmsetzung
         // Permanent unblocks are checked by reading the rules.
         UmsetzungEintrag begonnen2 = basis with
         {
-            AuftragId = freigabe.Dauer == "1tag" ? Guid.NewGuid().ToString("N") : null,
+            AuftragId = freigabe.Dauer == WebsiteVertrag.EinTag ? Guid.NewGuid().ToString("N") : null,
             Zeit = jetzt,
         };
         // The entry is saved as begun before anything is written to the filter. If the process
@@ -255,7 +255,7 @@ public sealed partial class WebsiteUmsetzung
 
         try
         {
-            WebsiteErgebnis ausgang = freigabe.Dauer == "1tag"
+            WebsiteErgebnis ausgang = freigabe.Dauer == WebsiteVertrag.EinTag
                 ? await journal.Freigeben(
                     begonnen2.AuftragId!, new(freigabe.FreigabeId, freigabe.Domain,
                         freigabe.Bis!.Value), rev, true, jetzt, ct)
@@ -289,7 +289,7 @@ public sealed partial class WebsiteUmsetzung
     /// <summary>Ob die fragliche Freigabe in den Regeln steht, inhaltsgleich.</summary>
     private static bool Vorhanden(JsonNode settings, UmsetzungEintrag e)
     {
-        if (e.Dauer == "1tag")
+        if (e.Dauer == WebsiteVertrag.EinTag)
         {
             WebsiteFreigabe? gefunden = BrowseAdGuard.Gefunden(settings, e.FreigabeId!);
             return gefunden is not null
@@ -319,7 +319,7 @@ public sealed partial class WebsiteUmsetzung
             // One-day unblocks are clarified through the journal by order id. Everything else,
             // including a one-day entry without an end time, is clarified by looking for the rule
             // in the current settings.
-            bool gesetzt = einer.Dauer == "1tag" && einer.Bis is DateTimeOffset bis
+            bool gesetzt = einer.Dauer == WebsiteVertrag.EinTag && einer.Bis is DateTimeOffset bis
                 ? await journal.Aufklaeren(
                     einer.AuftragId!, new(einer.FreigabeId, einer.Domain, bis), ct)
                 : Vorhanden(await api.Einstellungen(ct), einer);

@@ -17,7 +17,7 @@ public static class WebsiteVertrag
 
     public const string Dauerhaft = "dauerhaft";
     public const string EinTag = "1tag";
-    public const int MaxNotiz = 200;
+    public const int MaxVon = 200;
 
     /// <summary>Optionaler String; null, wenn der Schlüssel fehlt. Steuerzeichen → ablehnen.</summary>
     private static bool Text(JsonElement p, string name, int max, out string? wert)
@@ -107,7 +107,7 @@ public static class WebsiteVertrag
             !Text(p, "dauer", 16, out var dauer) ||
             !Zeit(p, "bis", out var ablauf) ||
             !Zeit(p, "entschiedenAm", out var zeit) ||
-            !Text(p, "von", MaxNotiz, out var von) ||
+            !Text(p, "von", MaxVon, out var von) ||
             !Text(p, "freigabeId", 64, out var freigabeId) ||
             !Text(p, "umsetzung", 32, out var umsetzung))
             return null;

@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 namespace FenvaRix;
 
-// Sammelt den Zustand aus der Anleitung (Abschnitt 8.1) als maschinell lesbares Ergebnis.
+// Sammelt den Zustand aus der Anleitung als maschinell lesbares Ergebnis.
 // Die eigentlichen Ausführungen und Lesungen liegen hinter `ISchutzQuellen`, damit die Auswertung
 // ohne echtes Gerät prüfbar bleibt.
 [SupportedOSPlatform("windows")]
@@ -30,10 +30,10 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
     /// </summary>
     private const int MaxAusgabe = 2 * 1024 * 1024;
 
-    private string erf;
+    private string datenWurzel;
     public WindowsSchutzQuellen(string datenWurzel)
     {
-        erf = datenWurzel;
+        this.datenWurzel = datenWurzel;
     }
 
     public string Rechner
@@ -41,7 +41,7 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
         get { return Environment.MachineName; }
     }
 
-    // Das Skript liegt im Programm und wird kodiert übergeben (§8.2) — Argumente sind keine Schnittstelle.
+    // Das Skript liegt im Programm und wird kodiert übergeben — Argumente sind keine Schnittstelle.
     public SchutzPsDaten PowerShell(TimeSpan zeitlimit)
     {
         // Absolute path under the system directory, so no powershell.exe earlier on PATH is
@@ -77,7 +77,7 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
             if (!p.WaitForExit(zeitlimit))
             {
                 // Das Zeitlimit ist Pflicht: sonst kann ein Gerät den gesamten Durchgang verzögern
-                // oder einfrieren (§B2) — er fällt nach dem Zeitlimit ohne Sammlung aus.
+                // oder einfrieren — er fällt nach dem Zeitlimit ohne Sammlung aus.
                 try { p.Kill(true); } catch (InvalidOperationException) { } // längst beendet
                 throw new System.TimeoutException("powershell-zeitlimit");
             }
@@ -111,7 +111,7 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
         }
     }
 
-    // Die Administratorengruppe wird per NetLocalGroupGetMembers gelesen — kein externes Programm (§8.1/§5).
+    // Die Administratorengruppe wird per NetLocalGroupGetMembers gelesen — kein externes Programm.
     public IReadOnlyList<string> AdminSids()
     {
         SecurityIdentifier gruppe = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
@@ -152,9 +152,9 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
     {
         // The backup folder must exist, must not be a reparse point and must be owned by
         // Administrators or SYSTEM; otherwise it is treated like no backup.
-        string ordner = Path.Combine(erf, "applocker-sicherung");
+        string ordner = Path.Combine(datenWurzel, "applocker-sicherung");
         // Ablegend, nicht vertrauend: eine unvertraute Sicherung wird genauso behandelt wie
-        // „keine Sicherung" (§5.4).
+        // „keine Sicherung".
         if (!Directory.Exists(ordner) || (new DirectoryInfo(ordner).Attributes & FileAttributes.ReparsePoint) != 0
             || !BesitzerVertraut(ordner))
         {
@@ -211,9 +211,9 @@ public sealed class WindowsSchutzQuellen : ISchutzQuellen
             return new SchutzSicherung(
                 true,
                 maschinell,
-                // Fremddateien sind niemals vertraut (§5.4) — Versionsmuster prüfen.
+                // Fremddateien sind niemals vertraut — Versionsmuster prüfen.
                 version != null && version.Length <= 16 && version.All(c => char.IsAsciiDigit(c) || c == '.') ? version : null,
-                // Fremddateien sind niemals vertraut: keine Steuerzeichen und keine Überlängen (§5.4).
+                // Fremddateien sind niemals vertraut: keine Steuerzeichen und keine Überlängen.
                 zeit != null && zeit.Length <= 40 && !zeit.Any(char.IsControl) ? zeit : null);
         }
         // Reached when no marker among the newest twenty passes the checks.

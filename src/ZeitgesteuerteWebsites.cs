@@ -1,5 +1,5 @@
 // Zeitgesteuerte Websites – lokaler Browse-Fassade: Begriffe, Prüfungen,
-// Browse-Auftrag-Journal, Ablauf-Durchlauf. Siehe ZeitgesteuerteWebsites.md.
+// Browse-Auftrag-Journal, Ablauf-Durchlauf.
 
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -23,7 +23,7 @@ internal sealed class BrowseAblaufTestUhr : TimeProvider
     }
 
     /// <summary>Wartende Timer – ohne wartenden Durchlauf ist der Ruhezustand
-    /// echte Ereignisfreiheit, nicht nur Zeitmangel (3A.5.3.10.12.3.1).</summary>
+    /// echte Ereignisfreiheit, nicht nur Zeitmangel.</summary>
     public int Wartend
     {
         get
@@ -113,7 +113,7 @@ internal sealed class BrowseAblaufTestUhr : TimeProvider
     }
 }
 
-/// <summary>Ein Ablauf-Durchlauf auf der gemeinsamen Uhr (3A.5.3.10.12.3.2.8):
+/// <summary>Ein Ablauf-Durchlauf auf der gemeinsamen Uhr:
 /// frischer Lauf mit der Browse-Uhr, Prüfung, Fristunterstellung, Schreibweg.</summary>
 public sealed record WebsiteAblaufDurchlauf(
     DateTimeOffset Stichtag, string Revision, string? AuftragId, WebsiteErgebnis? Ergebnis);
@@ -121,7 +121,7 @@ public sealed record WebsiteAblaufDurchlauf(
 /// <summary>Eine Instanz des Ablauf-Durchlaufs über dieselben Bausteine wie
 /// Benutzeraktionen und Erholung. Kein zweiter Service-Preflight: die
 /// Anerkennung liegt zum Zeitpunkt des Auslösens; nach Auslauf eine neue
-/// Auslösung (3A.5.3.10.12.3.7.2).</summary>
+/// Auslösung.</summary>
 public sealed class BrowseAblaufWorker
 {
     private readonly DienstSperrenApi api;
@@ -133,7 +133,7 @@ public sealed class BrowseAblaufWorker
     private int gemeldet;
 
     /// <summary>Warnung zu einer beschädigten Randzeile: zwei zeitversetzte
-    /// Durchläufe mit derselben Störung melden sie genau einmal (19.12.2025).</summary>
+    /// Durchläufe mit derselben Störung melden sie genau einmal.</summary>
     private void BeschaedigtMelden(int kaputt)
     {
         // Stores the current count even when it is zero, so a damage that clears and later returns
@@ -178,8 +178,8 @@ public sealed class BrowseAblaufWorker
             JsonNode? st = await api.Einstellungen(ct);
             ct.ThrowIfCancellationRequested();
             string revision = DienstSperren.Revision(st);
-            // Harte Prüfung zuerst (4.2): beschädigte Einzelzeile vor Fehlende-Kopf-Ausfall,
-            // nach Beheben ohne Neustart aufnehmen (19.12.2025). Gesundes Journal: Null.
+            // Harte Prüfung zuerst: beschädigte Einzelzeile vor Fehlende-Kopf-Ausfall,
+            // nach Beheben ohne Neustart aufnehmen. Gesundes Journal: Null.
             bool hatAblauf = BrowseAdGuard.AblaufPruefen(st, stichtag, out int kaputt);
             // Reported before the branch, so damaged lines are announced even when no intact entry
             // is due.
