@@ -25,7 +25,7 @@ public static partial class WaechterDienstTests
     /// so a single stray step in the child's profile fails the check.
     /// </summary>
     internal static void KindUnberuehrtPruefen(string was, FakeSetup f, string vorher, int exit, int erwartet = 0) =>
-        Check($"RF2 {was}: Exit {erwartet}, im Profil des Kindes keine einzige Operation, Zustand unveraendert, nichts durch einen Link (Reparse-Wettlauf)",
+        Check($"{was}: Exit {erwartet}, im Profil des Kindes keine einzige Operation, Zustand unveraendert, nichts durch einen Link (Reparse-Wettlauf)",
             exit == erwartet && KindOps(f).Length == 0 && KindZustand(f) == vorher && f.DurchLink.Count == 0);
 
     /// <summary>Die Mitglieder einer Gruppe, oder null, wenn es die Gruppe nicht gibt.</summary>
